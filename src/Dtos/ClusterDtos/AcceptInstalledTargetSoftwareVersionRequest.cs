@@ -1,0 +1,13 @@
+/*
+ * Request naming a target software and the installed version to accept for it; both are required.
+ */
+namespace BrameRix.Dtos.ClusterDtos;
+
+public class AcceptInstalledTargetSoftwareVersionRequest
+{
+    [Required]
+    public string TargetSoftwareName { get; set; } = null!;
+
+    [Required]
+    public string AcceptedVersion { get; set; } = null!;
+}

@@ -1,0 +1,9 @@
+namespace BrameRix.Dtos.ClusterDtos;
+
+public enum ClusterHealthProblem
+{
+    HostsNotRunning,
+    ServicesNotRunning,
+    HostsNeedsConfigUpdate,
+    DiskUsageWarning
+}

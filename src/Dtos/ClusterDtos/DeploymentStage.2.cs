@@ -1,0 +1,7 @@
+namespace BrameRix.Dtos.ClusterDtos;
+
+public enum DeploymentStage
+{
+    Validation,
+    Deployment
+}

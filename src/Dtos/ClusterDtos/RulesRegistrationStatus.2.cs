@@ -1,0 +1,8 @@
+namespace BrameRix.Dtos.ClusterDtos;
+
+public enum RulesRegistrationStatus
+{
+    Ready,
+
+    PathUnknown
+}

@@ -1,0 +1,11 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace BrameRix.Dtos.IDSRuleDtos
+{
+
+    public class IDSRuleInputDto
+    {
+        public long Id { get; set; }
+    }
+
+}

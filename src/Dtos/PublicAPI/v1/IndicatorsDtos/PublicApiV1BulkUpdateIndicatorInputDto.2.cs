@@ -1,0 +1,38 @@
+using System.ComponentModel.DataAnnotations;
+using System.Configuration;
+using BrameRix.Dtos.IndicatorsDtos;
+using BrameRix.Security.Validation;
+
+namespace BrameRix.Dtos.PublicAPI.v1.IndicatorsDtos;
+
+[Helpers.CustomSwaggerSchemaId("BulkUpdateIndicatorInput")]
+// ReSharper disable once InconsistentNaming
+public class PublicApiV1BulkUpdateIndicatorInputDto
+{
+    [Required]
+    [Range(1, long.MaxValue, ErrorMessage = "The id field must be a positive long value")]
+    public long? Id { get; set; }
+
+    [IsSupportedIndicatorValueType] public string? Value { get; set; }
+
+    [Required]
+    [IntegerValidator(MinValue = 1, MaxValue = 10, ExcludeRange = true)]
+    public long? Score { get; set; }
+
+    [Required]
+    [AllowedValues("enabled", "disabled", "expired", "review", "whitelisted",
+        ErrorMessage =
+            "The status field value is invalid, allowed values are: enabled, disabled, expired, review & whitelisted")]
+    public string Status { get; set; } = null!;
+
+    [Required]
+    [MinLength(1)]
+    [HasNoNullValues(ErrorMessage = "The sources field must not contain null values")]
+    public ICollection<string> Sources { get; set; } = null!;
+
+    [Required]
+    [IsIso8601DateTime]
+    public string ExpiresAt { get; set; } = null!;
+
+    public ICollection<PublicApiV1IndicatorAttributeInputDto>? Attributes { get; set; }
+}

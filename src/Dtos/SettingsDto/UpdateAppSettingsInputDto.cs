@@ -1,0 +1,41 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace BrameRix.Dtos.SettingsDto
+{
+    public class UpdateAppSettingsInputDto
+    {
+        public bool IndicatorsAlertingIsEnabled { get; set; }
+        public bool AlertOnOutboundConnectionsToMaliciousIPs { get; set; }
+        public bool AlertOnInboundConnectionsFromMaliciousIPs { get; set; }
+        public bool AlertOnDNSQueriesToMaliciousFQDNs { get; set; }
+        public bool AlertOnHttpRequestsToMaliciousFQDNs { get; set; }
+        public bool AlertOnTlsConnectionsToMaliciousFQDNs { get; set; }
+        public bool AlertOnMaliciousFilesDownloads { get; set; }
+        public bool AlertOnMaliciousFilesUploads { get; set; }
+        public bool DeleteExpiredIndicators { get; set; }
+        [Range(7, 365 - 9, ErrorMessage = "Please enter a value between {1} and {2} days.")]
+        public int? DeleteExpiredIndicatorsAfter { get; set; }
+
+        public bool TransformRuleAction { get; set; }
+
+        public bool TransformPriorityKeyword { get; set; }
+
+        public bool TransformThresholdKeyword { get; set; }
+
+        public bool TransformTargetKeyword { get; set; }
+
+        public bool UseHeuristicsToSetTargetKeyword { get; set; }
+
+        public bool InjectUserAddedAttributesToRulesMetadataKeyword { get; set; }
+
+        public bool InjectRuleIdToRulesMetadataKeyword { get; set; }
+
+        public bool InjectRuleUrlToRulesMetadataKeyword { get; set; }
+
+        public bool InjectCategoryToRulesMetadataKeyword { get; set; }
+
+        public bool InjectExtractedReferencesToRulesMetadataKeyword { get; set; }
+
+        public bool TransformExternalNetToAny { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace BrameRix.Dtos.UserDtos;
+
+public class ChangeUserPasswordInputDto
+{
+    [Required]
+    public string Password { get; set; }
+}

@@ -1,0 +1,9 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace BrameRix.Dtos.UserDtos;
+
+public class DeleteUserInputDto
+{
+    [Required]
+    public string UserName { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace BrameRix.Infrastructure.Extensions;
+
+public class ApiResponseException : Exception {
+    public ApiResponseException(string message) : base(message) {}
+}

@@ -1,0 +1,28 @@
+using BrameRix.Dtos.SettingsDto.ApiKeysDtos;
+using BrameRix.Models;
+using BrameRix.Services;
+
+namespace BrameRix.Infrastructure.Extensions.DtoMapping;
+
+public static class ApiKeyMappingExtensions
+{
+    public static ApiKeyOutputDto ToDto(this ApiKey apiKey)
+    {
+        return new ApiKeyOutputDto
+        {
+            Id = apiKey.Id,
+            Name = apiKey.Name,
+            Value = apiKey.Value,
+            IsEnabled = apiKey.IsEnabled,
+            CreatedBy = apiKey.CreatedBy,
+            CreatedAt = apiKey.CreatedAt,
+            UpdatedAt = apiKey.UpdatedAt,
+            LastUsedAt = apiKey.LastUsedAt
+        };
+    }
+
+    public static ICollection<ApiKeyOutputDto> ToDto(this IEnumerable<ApiKey> apiKeys)
+    {
+        return apiKeys.Select(apiKey => apiKey.ToDto()).ToList();
+    }
+}

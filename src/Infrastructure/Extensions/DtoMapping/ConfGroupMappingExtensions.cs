@@ -1,0 +1,29 @@
+/*
+ * Maps configuration groups to output objects, delegating hosts and configuration sets to their
+ * own mappers. Either nested collection stays null when the group's own collection is null.
+ */
+using BrameRix.Dtos.ConfGroupDto;
+using BrameRix.Dtos.HostDtos;
+using BrameRix.Models;
+
+namespace BrameRix.Infrastructure.Extensions.DtoMapping;
+
+public static class ConfGroupMappingExtensions
+{
+    public static ConfGroupOutputDto ToDto(this ConfGroup confGroup)
+    {
+        return new()
+        {
+            Id = confGroup.Id,
+            Name = confGroup.Name,
+            Description = confGroup.Description,
+            Hosts = confGroup.Hosts?.ToDto(),
+            ConfSets = confGroup.ConfSets?.ToDto()
+        };
+    }
+
+    public static ICollection<ConfGroupOutputDto> ToDto(this IEnumerable<ConfGroup> confGroups)
+    {
+        return [.. confGroups.Select(cg => cg.ToDto())];
+    }
+}

@@ -1,0 +1,28 @@
+/*
+ * Copies stored export definitions, including the auth key, field by field into output objects.
+ * The list overload maps exports in the order given, without sorting.
+ */
+using BrameRix.Dtos.SettingsDto.ExportsDtos;
+using BrameRix.Models;
+
+namespace BrameRix.Infrastructure.Extensions.DtoMapping;
+
+public static class ExportMappingExtensions
+{
+    public static ExportOutputDto ToDto(this Export export) => new ExportOutputDto
+    {
+        Id = export.Id,
+        Name = export.Name,
+        Description = export.Description,
+        IsEnabled = export.IsEnabled,
+        AuthKey = export.AuthKey,
+        Type = export.Type,
+        OutputFormat = export.OutputFormat,
+        Settings = export.Settings,
+        CreatedAt = export.CreatedAt,
+        UpdatedAt = export.UpdatedAt
+    };
+
+    public static ICollection<ExportOutputDto> ToDto(this IEnumerable<Export> exports) => exports.Select(e => e.ToDto())
+        .ToList();
+}

@@ -1,0 +1,10 @@
+/*
+ * Connector kinds; only AWS exists, at one.
+ */
+namespace BrameRix.Models
+{
+    public enum ConnectorType
+    {
+        AWS = 1,
+    }
+}

@@ -1,0 +1,9 @@
+namespace BrameRix.Models;
+
+public enum DeploymentType
+{
+    Fresh,
+    Existing,
+    Agent,
+    Manual
+}

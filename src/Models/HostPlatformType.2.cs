@@ -1,0 +1,11 @@
+namespace BrameRix.Models;
+
+public enum HostPlatformType
+{
+    None,
+    SecurityOnion,
+    VyOS,
+    pfSense,
+    OPNsense,
+    Untangle
+}

@@ -1,0 +1,14 @@
+/*
+ * Indicator lifecycle states numbered 1 to 5, including Review and Whitelisted.
+ */
+namespace BrameRix.Models
+{
+    public enum IndicatorStatus
+    {
+        Enabled = 1,
+        Disabled = 2,
+        Expired = 3,
+        Review = 4,
+        Whitelisted = 5
+    }
+}

@@ -1,0 +1,27 @@
+namespace BrameRix.Services.Interfaces;
+
+public interface IResourceManager
+{
+	SemaphoreSlim CpuIntensiveOperationsSemaphore { get; }
+	SemaphoreSlim IoIntensiveOperationsSemaphore { get; }
+	SemaphoreSlim DatabaseOperationsSemaphore { get; }
+	int MaxConcurrentOperations { get; }
+
+	Task<T> ExecuteWithCpuSemaphoreAsync<T>(Func<Task<T>> operation, string operationName,
+		CancellationToken cancellationToken = default);
+
+	Task ExecuteWithCpuSemaphoreAsync(Func<Task> operation, string operationName,
+		CancellationToken cancellationToken = default);
+
+	Task<T> ExecuteWithIoSemaphoreAsync<T>(Func<Task<T>> operation, string operationName,
+		CancellationToken cancellationToken = default);
+
+	Task ExecuteWithIoSemaphoreAsync(Func<Task> operation, string operationName,
+		CancellationToken cancellationToken = default);
+
+	Task<T> ExecuteWithDatabaseSemaphoreAsync<T>(Func<Task<T>> operation, string operationName,
+		CancellationToken cancellationToken = default);
+
+	Task ExecuteWithDatabaseSemaphoreAsync(Func<Task> operation, string operationName,
+		CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,8 @@
+namespace BrameRix.Services.ScheduledTasks;
+
+public interface IScheduleConfig<T>
+{
+	string CronExpression { get; set; }
+
+	TimeZoneInfo TimeZoneInfo { get; set; }
+}
