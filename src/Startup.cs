@@ -29,8 +29,8 @@ using BrameRix.Services.LicenseService;
 using BrameRix.Services.ScheduledTasks;
 using BrameRix.Services.SettingsService;
 using BrameRix.Services.TelemetryService;
-using BrameRix.Services.TelemetrySanitizer;
-using BrameRix.Services.TelemetryFailureReporter;
+// Pending issue 'Telemetry': using BrameRix.Services.TelemetrySanitizer;
+// Pending issue 'Telemetry': using BrameRix.Services.TelemetryFailureReporter;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Builder;
@@ -139,7 +139,7 @@ namespace BrameRix
             };
 
             // Services
-            services.AddScoped<IUserService, UserService>();
+            // Pending issue 'Users': services.AddScoped<IUserService, UserService>();
 
             // Authentication
             if (appConfig.AdvancedSettings.DisableAuthentication)
@@ -371,78 +371,78 @@ namespace BrameRix
                 // Keys are valid for 30 days instead of the default 90
                 .SetDefaultKeyLifetime(TimeSpan.FromDays(30));
 
-            services.AddScoped<IAnsiblePlaybookService, AnsiblePlaybookService>();
-            services.AddScoped<IClusterService, ClusterService>();
-            services.AddScoped<IHostService, HostService>();
-            services.AddScoped<IConfGroupService, ConfGroupService>();
-            services.AddScoped<IConfAttributeService, ConfAttributeService>();
-            services.AddScoped<IConfSetService, ConfSetService>();
-            services.AddScoped<IIDSRuleService, IDSRuleService>();
+            // Pending issue 'Ansible': services.AddScoped<IAnsiblePlaybookService, AnsiblePlaybookService>();
+            // Pending issue 'Clusters': services.AddScoped<IClusterService, ClusterService>();
+            // Pending issue 'Hosts': services.AddScoped<IHostService, HostService>();
+            // Pending issue 'Clusters': services.AddScoped<IConfGroupService, ConfGroupService>();
+            // Pending issue 'Clusters': services.AddScoped<IConfAttributeService, ConfAttributeService>();
+            // Pending issue 'Clusters': services.AddScoped<IConfSetService, ConfSetService>();
+            // Pending issue 'IDS rules': services.AddScoped<IIDSRuleService, IDSRuleService>();
             services.AddSingleton<ILicenseState, LicenseState>();
-            services.AddScoped<ILicenseService, LicenseService>();
-            services.AddScoped<ISettingsService, SettingsService>();
-            services.AddScoped<ITelemetryService, TelemetryService>();
-            services.AddSingleton<ITelemetrySanitizer, TelemetrySanitizer>();
-            services.AddSingleton<ITelemetryFailureReporter, TelemetryFailureReporter>();
-            services.AddScoped<IFeedService, FeedService>();
-            services.AddScoped<IIndicatorService, IndicatorService>();
-            services.AddScoped<IAWSConnectorService, AWSConnectorService>();
-            services.AddScoped<IExportsService, ExportsService>();
+            // Pending issue 'Users': services.AddScoped<ILicenseService, LicenseService>();
+            // Pending issue 'Settings': services.AddScoped<ISettingsService, SettingsService>();
+            // Pending issue 'Telemetry': services.AddScoped<ITelemetryService, TelemetryService>();
+            // Pending issue 'Telemetry': services.AddSingleton<ITelemetrySanitizer, TelemetrySanitizer>();
+            // Pending issue 'Telemetry': services.AddSingleton<ITelemetryFailureReporter, TelemetryFailureReporter>();
+            // Pending issue 'Feeds': services.AddScoped<IFeedService, FeedService>();
+            // Pending issue 'Indicators': services.AddScoped<IIndicatorService, IndicatorService>();
+            // Pending issue 'AWS connector': services.AddScoped<IAWSConnectorService, AWSConnectorService>();
+            // Pending issue 'Exports': services.AddScoped<IExportsService, ExportsService>();
             services.AddSingleton<IDateTimeProvider, DateTimeProvider>();
             services.AddScoped<IGuidGenerator, GuidGenerator>();
             services.AddSingleton<IIndexHtmlModifier, IndexHtmlModifier>();
-            services.AddSingleton<IResourceManager, ResourceManager>();
+            // Pending issue 'Ansible': services.AddSingleton<IResourceManager, ResourceManager>();
             services.AddSingleton<IGeneratedFileCache, GeneratedFileCache>();
 
-            services.AddCronJob<FeedsUpdateScheduledTask>(c =>
-            {
-                c.TimeZoneInfo = TimeZoneInfo.Local;
-                c.CronExpression = @"* * * * *"; // Each minute
-            });
+            // Pending issue 'Feeds': services.AddCronJob<FeedsUpdateScheduledTask>(c =>
+            // Pending issue 'Feeds': {
+            // Pending issue 'Feeds':     c.TimeZoneInfo = TimeZoneInfo.Local;
+            // Pending issue 'Feeds':     c.CronExpression = @"* * * * *"; // Each minute
+            // Pending issue 'Feeds': });
 
-            services.AddCronJob<IndicatorsExpiryScheduledTask>(c =>
-            {
-                c.TimeZoneInfo = TimeZoneInfo.Local;
-                c.CronExpression = @"30 * * * *"; // At 30 minutes past the hour
-            });
+            // Pending issue 'Indicators': services.AddCronJob<IndicatorsExpiryScheduledTask>(c =>
+            // Pending issue 'Indicators': {
+            // Pending issue 'Indicators':     c.TimeZoneInfo = TimeZoneInfo.Local;
+            // Pending issue 'Indicators':     c.CronExpression = @"30 * * * *"; // At 30 minutes past the hour
+            // Pending issue 'Indicators': });
 
-            services.AddCronJob<DeleteExpiredIndicatorsScheduledTask>(c =>
-            {
-                c.TimeZoneInfo = TimeZoneInfo.Local;
-                c.CronExpression = @"10 0 * * *"; // Midnight + 10 mins
-            });
+            // Pending issue 'Indicators': services.AddCronJob<DeleteExpiredIndicatorsScheduledTask>(c =>
+            // Pending issue 'Indicators': {
+            // Pending issue 'Indicators':     c.TimeZoneInfo = TimeZoneInfo.Local;
+            // Pending issue 'Indicators':     c.CronExpression = @"10 0 * * *"; // Midnight + 10 mins
+            // Pending issue 'Indicators': });
             
-            services.AddCronJob<DeleteExpiredRulesScheduledTask>(c =>
-            {
-                c.TimeZoneInfo = TimeZoneInfo.Local;
-                c.CronExpression = @"20 0 * * *"; // Midnight + 20 mins
-            });
+            // Pending issue 'IDS rules': services.AddCronJob<DeleteExpiredRulesScheduledTask>(c =>
+            // Pending issue 'IDS rules': {
+            // Pending issue 'IDS rules':     c.TimeZoneInfo = TimeZoneInfo.Local;
+            // Pending issue 'IDS rules':     c.CronExpression = @"20 0 * * *"; // Midnight + 20 mins
+            // Pending issue 'IDS rules': });
 
-            services.AddCronJob<CheckForAppUpdatesScheduledTask>(c =>
-            {
-                c.TimeZoneInfo = TimeZoneInfo.Local;
-                c.CronExpression = @"0 0 * * *"; // Midnight
-            });
+            // Pending issue 'Telemetry': services.AddCronJob<CheckForAppUpdatesScheduledTask>(c =>
+            // Pending issue 'Telemetry': {
+            // Pending issue 'Telemetry':     c.TimeZoneInfo = TimeZoneInfo.Local;
+            // Pending issue 'Telemetry':     c.CronExpression = @"0 0 * * *"; // Midnight
+            // Pending issue 'Telemetry': });
 
-            services.AddCronJob<TelemetrySnapshotScheduledTask>(c =>
-            {
-                c.TimeZoneInfo = TimeZoneInfo.Local;
-                c.CronExpression = @"40 0 * * *"; // Midnight + 40 mins
-            });
+            // Pending issue 'Telemetry': services.AddCronJob<TelemetrySnapshotScheduledTask>(c =>
+            // Pending issue 'Telemetry': {
+            // Pending issue 'Telemetry':     c.TimeZoneInfo = TimeZoneInfo.Local;
+            // Pending issue 'Telemetry':     c.CronExpression = @"40 0 * * *"; // Midnight + 40 mins
+            // Pending issue 'Telemetry': });
 
-            services.AddCronJob<StaleTemporaryFilesScheduledTask>(c =>
-            {
-                c.TimeZoneInfo = TimeZoneInfo.Local;
-                c.CronExpression = @"45 * * * *"; // At 45 minutes past the hour
-            });
+            // Pending issue 'Telemetry': services.AddCronJob<StaleTemporaryFilesScheduledTask>(c =>
+            // Pending issue 'Telemetry': {
+            // Pending issue 'Telemetry':     c.TimeZoneInfo = TimeZoneInfo.Local;
+            // Pending issue 'Telemetry':     c.CronExpression = @"45 * * * *"; // At 45 minutes past the hour
+            // Pending issue 'Telemetry': });
 
             if (!appConfig.DemoModeEnabled)
             {
-                services.AddCronJob<AWSConnectorScheduledTask>(c =>
-                {
-                    c.TimeZoneInfo = TimeZoneInfo.Local;
-                    c.CronExpression = @"*/15 * * * *"; // every 15th minute
-                });
+                // Pending issue 'AWS connector': services.AddCronJob<AWSConnectorScheduledTask>(c =>
+                // Pending issue 'AWS connector': {
+                // Pending issue 'AWS connector':     c.TimeZoneInfo = TimeZoneInfo.Local;
+                // Pending issue 'AWS connector':     c.CronExpression = @"*/15 * * * *"; // every 15th minute
+                // Pending issue 'AWS connector': });
             }
         }
 

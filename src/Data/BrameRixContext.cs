@@ -11,7 +11,7 @@
 using Microsoft.EntityFrameworkCore;
 using BrameRix.Models;
 using Microsoft.AspNetCore.DataProtection.EntityFrameworkCore;
-using static BrameRix.Data.DatabaseMigrationFunctions;
+
 
 namespace BrameRix.Data
 {

@@ -106,6 +106,11 @@ public static class DatabaseUtils
     };
 
     /// <summary>
+    /// The newest schema version, the one a new database is created at.
+    /// </summary>
+    public static Version LatestDatabaseSchemaVersion => databaseSchemaVersionList.Last();
+
+    /// <summary>
     /// Used only in log and exception text. The insert in RecordSchemaVersionAsync spells the table
     /// name out itself, so a rename must change both places.
     /// </summary>

@@ -95,6 +95,55 @@ public class Logging : Validatable
     public string LogTemplate { get; set; } = "{Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{Level}] {Message}{NewLine}{Exception}";
 }
 
+public class AdvancedSettings : Validatable
+{
+    /// <summary>
+    /// Every request runs as the anonymous admin when this is on; it is how a fresh installation
+    /// adds its first account.
+    /// </summary>
+    public bool DisableAuthentication { get; set; } = false;
+
+    /// <summary>
+    /// The playbook file; its directory also holds files/ with the configuration profile templates.
+    /// </summary>
+    [Required]
+    public string AnsiblePlaybooksPath { get; set; } = "/opt/bramerix/ansible/playbook.yml";
+
+    [ValidExecutablePath]
+    public string AnsiblePlaybookBinaryPath { get; set; }
+
+    public bool EnableAnsibleTaskProfiling { get; set; } = false;
+
+    [Required]
+    public string AwsExportsNamePrefix { get; set; } = "bramerix";
+
+    [Required]
+    public string GeneratedFileCachePath { get; set; } = "/var/cache/bramerix";
+
+    [Range(1, int.MaxValue)]
+    public int GeneratedPayloadCacheLifetimeMinutes { get; set; } = 60;
+
+    [Range(1, int.MaxValue)]
+    public int GeneratedPayloadRetryAfterSeconds { get; set; } = 10;
+
+    /// <summary>
+    /// "RSA", or anything else for ECDSA.
+    /// </summary>
+    public string SSHKeyType { get; set; } = "RSA";
+
+    public int SSHKeySize { get; set; } = 4096;
+
+    public string BuiltInPackagesRepositoryDictionariesPath { get; set; } = "/opt/bramerix/packages";
+
+    public string UserCustomPackagesRepositoryDictionariesPath { get; set; } = "/opt/bramerix/custom-packages";
+
+    [Range(1, int.MaxValue)]
+    public int IndicatorsFetchChunkRows { get; set; } = 10000;
+
+    [Range(1, int.MaxValue)]
+    public int RulesFetchChunkRows { get; set; } = 10000;
+}
+
 public class AppConfig : Validatable
 {
     [Required]

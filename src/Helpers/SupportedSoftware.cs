@@ -93,7 +93,7 @@ public static class SupportedSoftware
     /// matching case-insensitively against the wellknown IDS and Log Shipper softwares.
     /// Throws <see cref="ArgumentException"/> for unknown software names.
     /// </summary>
-    public static ClusterDtos.SoftwareType GetSoftwareType(string softwareName)
+    public static Dtos.ClusterDtos.SoftwareType GetSoftwareType(string softwareName)
     {
         // IDS is checked before log shipper, so a name on both lists would resolve to IDS.
         if (IsIdsSoftware(softwareName))

@@ -2,6 +2,7 @@
  * Request to add new hosts to a cluster under the configuration group given by ConfGroupId. The
  * optional SSH password and private key go with it, and this type checks neither.
  */
+using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 using BrameRix.Dtos.HostDtos;
 using BrameRix.Security.Validation;

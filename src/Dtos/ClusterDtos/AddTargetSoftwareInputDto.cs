@@ -2,6 +2,7 @@
  * Request to add a target software package to a cluster. It names the software, its major version
  * and exact version, the package type, the repository and an optional configuration profile.
  */
+using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 
 namespace BrameRix.Dtos.ClusterDtos;

@@ -1,6 +1,8 @@
 /*
  * Request to switch a target software to the configuration profile with the given id.
  */
+using System.ComponentModel.DataAnnotations;
+
 namespace BrameRix.Dtos.ClusterDtos;
 
 public class ChangeConfigurationProfileInputDto

@@ -1,6 +1,7 @@
 /*
  * Request listing one or more host service instances whose monitored interfaces are to change.
  */
+using System.ComponentModel.DataAnnotations;
 using BrameRix.Dtos.HostDtos;
 
 namespace BrameRix.Dtos.ClusterDtos;

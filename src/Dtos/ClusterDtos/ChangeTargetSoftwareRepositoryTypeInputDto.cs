@@ -1,6 +1,8 @@
 /*
  * Request to change the repository type used for a named target software.
  */
+using System.ComponentModel.DataAnnotations;
+
 namespace BrameRix.Dtos.ClusterDtos;
 
 public class ChangeTargetSoftwareRepositoryTypeInputDto

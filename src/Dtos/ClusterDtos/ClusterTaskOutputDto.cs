@@ -6,6 +6,7 @@
  * AnsibleHostFacts, ignoring case. Each query catches its own exceptions and falls back to false,
  * an empty list or null.
  */
+using System.ComponentModel.DataAnnotations;
 using BrameRix.Dtos.AnsibleDtos;
 
 using System.Reflection;

@@ -2,6 +2,7 @@
  * Request naming a target software and the configuration profile id to use for it; both are
  * required.
  */
+using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 
 namespace BrameRix.Dtos.ClusterDtos;

@@ -1,6 +1,7 @@
 /*
  * Reference to a configuration profile by id, with an optional name.
  */
+using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 
 namespace BrameRix.Dtos.ClusterDtos;

@@ -1,6 +1,7 @@
 /*
  * Applies one service action to a non-empty list of host service instances.
  */
+using System.ComponentModel.DataAnnotations;
 using BrameRix.Dtos.HostDtos;
 
 namespace BrameRix.Dtos.ClusterDtos;

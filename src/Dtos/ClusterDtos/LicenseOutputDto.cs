@@ -41,7 +41,7 @@ public class LicenseOutputDto
     public int Users { get; set; }
 
     [JsonPropertyName("licenseType")]
-    public LicenseService.LicenseType LicenseType { get; set; }
+    public Services.LicenseService.LicenseType LicenseType { get; set; }
 
     [JsonPropertyName("appVersion")]
     public string? AppVersion { get; set; }

@@ -11,7 +11,6 @@ using BrameRix.Security.Validation;
 using System.Collections.Generic;
 using BrameRix.Dtos.HostDtos;
 using System.Text.Json.Serialization;
-using BrameRix.Models.Ids;
 
 namespace BrameRix.Dtos.ClusterDtos;
 

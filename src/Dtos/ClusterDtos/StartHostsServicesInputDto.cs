@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using BrameRix.Dtos.HostDtos;
 using BrameRix.Security.Validation;
-using BrameRix.Models.Ids;
 
 namespace BrameRix.Dtos.ClusterDtos;
 

@@ -2,6 +2,7 @@
  * Settings for one target software: its name, a configuration profile reference, and a map of
  * custom setting keys to values.
  */
+using System.ComponentModel.DataAnnotations;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

@@ -2,6 +2,7 @@
  * Request listing hosts whose configuration is to be updated; the list must be non-empty and must
  * also pass HasUniqueHosts.
  */
+using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 using BrameRix.Dtos.HostDtos;
 using BrameRix.Security.Validation;

@@ -3,6 +3,7 @@
  * request may omit any of them. The four relationship collections list deployment links at
  * cluster, configuration group, host and instance level.
  */
+using System.ComponentModel.DataAnnotations;
 using BrameRix.Models;
 
 namespace BrameRix.Dtos.IDSRuleDtos;

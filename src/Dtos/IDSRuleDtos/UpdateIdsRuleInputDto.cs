@@ -3,8 +3,8 @@
  * present. The action, priority, target and threshold overrides are optional, and the
  * data-annotation attributes check their values.
  */
+using System.ComponentModel.DataAnnotations;
 using BrameRix.Models;
-using BrameRix.Models.Serializable;
 using BrameRix.Security.Validation;
 
 namespace BrameRix.Dtos.IDSRuleDtos;

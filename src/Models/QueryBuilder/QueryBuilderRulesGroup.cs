@@ -1,4 +1,4 @@
-using BrameRix.Models.AdminArea.BroEventConsumers.v1.Dtos;
+
 using BrameRix.Security.Validation;
 using System.ComponentModel.DataAnnotations;
 

@@ -9,7 +9,7 @@
  */
 using BrameRix.Dtos.ClusterDtos;
 using BrameRix.Dtos.ConfGroupDto;
-using BrameRix.Dtos.ConfSetDto;
+using BrameRix.Dtos.HostDtos;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
 

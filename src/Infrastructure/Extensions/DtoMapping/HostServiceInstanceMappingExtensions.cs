@@ -9,7 +9,6 @@ using System.Text.Json;
 using BrameRix.Dtos.HostDtos;
 using BrameRix.Models;
 using BrameRix.Helpers;
-using BrameRix.Helpers.Extensions;
 
 namespace BrameRix.Infrastructure.Extensions.DtoMapping;
 

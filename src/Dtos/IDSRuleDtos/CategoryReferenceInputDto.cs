@@ -1,0 +1,9 @@
+/*
+ * Reference to an existing rule category by id.
+ */
+namespace BrameRix.Dtos.IDSRuleDtos;
+
+public class CategoryReferenceInputDto
+{
+    public long Id { get; set; }
+}
