@@ -46,6 +46,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using NWebsec.Core.Common.HttpHeaders.Configuration;
 using Swashbuckle.AspNetCore.Filters;
+using Swashbuckle.AspNetCore.SwaggerGen;
 using Microsoft.AspNetCore.Cors;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.DataProtection;

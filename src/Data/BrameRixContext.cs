@@ -10,6 +10,7 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BrameRix.Models;
+using RBAC = BrameRix.Models.RBAC;
 using Microsoft.AspNetCore.DataProtection.EntityFrameworkCore;
 
 

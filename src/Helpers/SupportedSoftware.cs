@@ -98,13 +98,13 @@ public static class SupportedSoftware
         // IDS is checked before log shipper, so a name on both lists would resolve to IDS.
         if (IsIdsSoftware(softwareName))
         {
-            return ClusterDtos.SoftwareType.IDS;
+            return Dtos.ClusterDtos.SoftwareType.IDS;
         }
 
         // With the current lists, Filebeat in any letter case reaches this branch.
         if (IsLogShipperSoftware(softwareName))
         {
-            return ClusterDtos.SoftwareType.LogShipper;
+            return Dtos.ClusterDtos.SoftwareType.LogShipper;
         }
 
         // Unknown names, including empty or null ones, reach this throw because neither

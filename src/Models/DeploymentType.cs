@@ -8,6 +8,8 @@ namespace BrameRix.Models
         Fresh,
         Existing,
         Agent,
-        Manual
+        Manual,
+        PrimarySecondary,
+        Onprem
     }
 }

@@ -1,10 +1,14 @@
 /*
  * Turns a deployment task result, which may be null, into a failed response. The response carries
- * a status, the caller's message and the result's structured errors.
+ * a status, the caller's message and the result's structured errors. ToApiResponseResult shapes a
+ * service response into the HTTP reply: the ApiResponse envelope with the HTTP status its
+ * outcome stands for.
  */
 using BrameRix.Dtos.ClusterDtos;
 using BrameRix.Dtos;
 using BrameRix.Infrastructure.ResponseHandler;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 
 namespace BrameRix.Infrastructure.Extensions;
 
@@ -33,5 +37,35 @@ public static class ServiceResponseExtensions
             message,
             ansibleResult?.StructuredErrors ?? []
         );
+    }
+
+    public static ActionResult ToApiResponseResult<T>(this ServiceResponse<T> response)
+    {
+        var body = new ApiResponse<T>(response.Success, response.StatusCode)
+        {
+            ErrorSummary = response.ErrorSummary,
+            Warnings = response.Warnings,
+            StructuredErrors = response.StructuredErrors,
+            Data = response.Data
+        };
+        return new ObjectResult(body) { StatusCode = GetHttpStatusCode(response) };
+    }
+
+    private static int GetHttpStatusCode<T>(ServiceResponse<T> response)
+    {
+        if (response.Success)
+            return StatusCodes.Status200OK;
+
+        return response.StatusCode switch
+        {
+            ResponseStatus.NotFound => StatusCodes.Status404NotFound,
+            ResponseStatus.Unauthorized => StatusCodes.Status401Unauthorized,
+            ResponseStatus.InvalidLicense or ResponseStatus.LicenseNotConfigured => StatusCodes.Status402PaymentRequired,
+            ResponseStatus.LicenseLimitReached or ResponseStatus.LicenseFeatureNotIncluded => StatusCodes.Status403Forbidden,
+            ResponseStatus.Conflict or ResponseStatus.ResourceExists => StatusCodes.Status409Conflict,
+            ResponseStatus.OperationTimedOut or ResponseStatus.PlaybookTimedOut => StatusCodes.Status504GatewayTimeout,
+            ResponseStatus.BackendError or ResponseStatus.InternalError or ResponseStatus.None => StatusCodes.Status500InternalServerError,
+            _ => StatusCodes.Status400BadRequest
+        };
     }
 }

@@ -55,7 +55,7 @@ public class RequireClusterCapabilityAttribute : ActionFilterAttribute
     }
 
     // Onprem clusters always have all the capabilities
-    if (cluster.DeploymentType == ClusterDeploymentType.Onprem)
+    if (cluster.DeploymentType == DeploymentType.Onprem)
     {
       await next();
       return;

@@ -1,26 +1,26 @@
 namespace BrameRix.Infrastructure.ResponseHandler
 {
-    public class ApiResponce<T> : GenericResponce<T>
+    public class ApiResponse<T> : GenericResponse<T>
     {
         #region Constructors
-        public ApiResponce(bool success, ResponseStatus statusCode) : base(success, statusCode)
+        public ApiResponse(bool success, ResponseStatus statusCode) : base(success, statusCode)
         {
         }
-        public ApiResponce(
+        public ApiResponse(
             bool success,
             ResponseStatus statusCode,
             ICollection<string> warnings) : base(success, statusCode, warnings)
         {
         }
 
-        public ApiResponce(
+        public ApiResponse(
             bool success,
             ResponseStatus statusCode,
             string description) : base(success, statusCode, description)
         {
         }
 
-        public ApiResponce(
+        public ApiResponse(
             bool success,
             ResponseStatus statusCode,
             string description,
@@ -28,14 +28,14 @@ namespace BrameRix.Infrastructure.ResponseHandler
         {
         }
 
-        public ApiResponce(
+        public ApiResponse(
             bool success,
             ResponseStatus statusCode,
             T data) : base(success, statusCode, data)
         {
         }
 
-        public ApiResponce(
+        public ApiResponse(
             bool success,
             ResponseStatus statusCode,
             ICollection<string> warnings,
@@ -43,7 +43,7 @@ namespace BrameRix.Infrastructure.ResponseHandler
         {
         }
 
-        public ApiResponce(
+        public ApiResponse(
             bool success,
             ResponseStatus statusCode,
             string description,

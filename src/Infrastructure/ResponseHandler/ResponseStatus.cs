@@ -59,5 +59,13 @@ namespace BrameRix.Infrastructure.ResponseHandler {
         /// The cluster's active license is valid but its plan does not grant a feature the operation or configuration needs (e.g. a Storage Management or CM-takeover cluster, a custom playbook, or a Syslog auth type that is Enterprise-only). Distinct from <see cref="LicenseLimitReached"/>, which is a quantity cap; this signals a whole-product-tier restriction.
         /// </summary>
         LicenseFeatureNotIncluded = 30,
+        None = 31,
+        InternalError = 32,
+        PlaybookTimedOut = 33,
+        PlaybookPreconditionFailed = 34,
+        ResourceExists = 35,
+        ValidationError = 36,
+        Warning = 37,
+        Conflict = 38,
     }
 }

@@ -52,7 +52,7 @@ public class PermissionAuthorizationHandler : AuthorizationHandler<PermissionReq
             // The claim must parse as a long; a value like "abc" throws FormatException, which the
             // catch below turns into a failure.
             var hasPermission = await _userService.HasPermissionAsync(long.Parse(userId), requirement.Permission);
-            if (hasPermission.Success && hasPermission.StatusCode == BrameRix.Infrastructure.ResponseHandler.ReturnStatusCode.OK && hasPermission.Data)
+            if (hasPermission.Success && hasPermission.StatusCode == BrameRix.Infrastructure.ResponseHandler.ResponseStatus.Ok && hasPermission.Data)
             {
                 context.Succeed(requirement);
             }

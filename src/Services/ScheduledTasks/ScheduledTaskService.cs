@@ -183,4 +183,9 @@ public abstract partial class ScheduledTaskService: IHostedService, IDisposable
             _stoppingCts.Dispose();
         }
     }
+
+    public virtual Task DoWorkAsync(CancellationToken cancellationToken)
+    {
+        return Task.CompletedTask;
+    }
 }
