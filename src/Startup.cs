@@ -381,7 +381,7 @@ namespace BrameRix
             // Pending issue 'IDS rules': services.AddScoped<IIDSRuleService, IDSRuleService>();
             services.AddSingleton<ILicenseState, LicenseState>();
             // Pending issue 'Users': services.AddScoped<ILicenseService, LicenseService>();
-            // Pending issue 'Settings': services.AddScoped<ISettingsService, SettingsService>();
+            services.AddScoped<ISettingsService, SettingsService>();
             // Pending issue 'Telemetry': services.AddScoped<ITelemetryService, TelemetryService>();
             // Pending issue 'Telemetry': services.AddSingleton<ITelemetrySanitizer, TelemetrySanitizer>();
             // Pending issue 'Telemetry': services.AddSingleton<ITelemetryFailureReporter, TelemetryFailureReporter>();

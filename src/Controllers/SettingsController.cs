@@ -13,10 +13,8 @@ using BrameRix.Dtos.ClusterDtos;
 using BrameRix.Dtos.SettingsDto;
 using BrameRix.Dtos.SettingsDto.ApiKeysDtos;
 using BrameRix.Dtos.SettingsDto.ExportsDtos;
-using BrameRix.Dtos.SettingsDto.ExportsDtos.SiemExports;
 using BrameRix.Dtos.SettingsDto.Feeds;
 using BrameRix.Helpers;
-using BrameRix.Infrastructure.Authorization;
 using BrameRix.Infrastructure.Extensions;
 using BrameRix.Infrastructure.Filters;
 using BrameRix.Infrastructure.ResponseHandler;
@@ -354,7 +352,7 @@ namespace BrameRix.Controllers
 
             // A non-success result, such as an error or a missing section, is returned as-is
             // without projection.
-            if (result.StatusCode != ResponseStatus.Success)
+            if (result.StatusCode != ResponseStatus.Ok)
             {
                 return result.ToApiResponseResult();
             }
@@ -432,7 +430,7 @@ namespace BrameRix.Controllers
         {
             var result = await _settingsService.GetAppSettingsAsync(new List<string>() { "IdsRulesManagement" });
 
-            if (result.StatusCode != ResponseStatus.Success)
+            if (result.StatusCode != ResponseStatus.Ok)
             {
                 return result.ToApiResponseResult();
             }
@@ -485,7 +483,7 @@ namespace BrameRix.Controllers
         {
             var result = await _settingsService.GetAppSettingsAsync(new List<string>() { "IndicatorsAlerting" });
 
-            if (result.StatusCode != ResponseStatus.Success)
+            if (result.StatusCode != ResponseStatus.Ok)
             {
                 return result.ToApiResponseResult();
             }

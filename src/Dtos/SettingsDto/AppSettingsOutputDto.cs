@@ -24,4 +24,7 @@ public class AppSettingsOutputDto
     public bool? AlertOnMaliciousFilesUploads { get; set; }
     public bool? DeleteExpiredIndicators { get; set; }
     public int? DeleteExpiredIndicatorsAfter { get; set; }
+
+    public bool? DeleteExpiredRules { get; set; }
+    public int? DeleteExpiredRulesAfter { get; set; }
 }

@@ -33,6 +33,7 @@ public interface ISettingsService
     Task<ServiceResponse<bool>> DeleteFeedAsync(long id);
     Task<ServiceResponse<bool>> AddNewFeedAsync(addNewFeedInputDto input);
     Task<ServiceResponse<ICollection<Feed>>> GetOutdatedFeedsAsync();
+    Task<ServiceResponse<bool>> SetFeedAsUpdatedAsync(long id, string lastDownloadedFeedContentHash);
     
     /// <summary>
     /// The group filter is optional and defaults to null, so callers may omit it.

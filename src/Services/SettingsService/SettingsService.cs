@@ -25,10 +25,12 @@ namespace BrameRix.Services.SettingsService;
 /// <param name="options"></param>
 /// <param name="dateTimeProvider"></param>
 /// <param name="logger"></param>
-public class SettingsService(BrameRixContext dbcontext, IOptions<AppConfig> options, IDateTimeProvider dateTimeProvider, ILogger<SettingsService> logger) : ISettingsService
+/// <param name="licenseState"></param>
+public class SettingsService(BrameRixContext dbcontext, IOptions<AppConfig> options, IDateTimeProvider dateTimeProvider, ILogger<SettingsService> logger, ILicenseState licenseState) : ISettingsService
 {
     private readonly BrameRixContext _dbcontext = dbcontext;
     private readonly AppConfig _appConfig = options.Value;
+    private readonly ILicenseState _licenseState = licenseState;
     private readonly IDateTimeProvider _dateTimeProvider = dateTimeProvider;
     private readonly ILogger<SettingsService> _logger = logger;
 
@@ -185,7 +187,7 @@ public class SettingsService(BrameRixContext dbcontext, IOptions<AppConfig> opti
                 ImportOldRuleRev = input.ImportOldRuleRev,
                 DeploymentMode = input.Type == FeedType.Rules
                                  ? input.DeploymentMode
-                                 : DeploymentMode.Legacy,
+                                 : DeploymentMode.Default,
                 DeploymentTemplateId = (input.Type == FeedType.Rules && input.DeploymentMode == DeploymentMode.Custom)
                                  ? template?.Id
                                  : null,
@@ -705,6 +707,54 @@ public class SettingsService(BrameRixContext dbcontext, IOptions<AppConfig> opti
                         // log 
                         _logger.LogDebug(nameof(AppSettings.TransformExternalNetToAny) + " Option is set to: {Value}", appSettings.TransformExternalNetToAny);
                         break;
+                    // DeleteExpiredRules
+                    case nameof(AppSettings.DeleteExpiredRules):
+                        appSettings.DeleteExpiredRules = item.Value.ToLower() == "true" ? true : false;
+                        // log 
+                        _logger.LogDebug(nameof(AppSettings.DeleteExpiredRules) + " Option is set to: {Value}", appSettings.DeleteExpiredRules);
+                        break;
+                    // DeleteExpiredRulesAfter
+                    case nameof(AppSettings.DeleteExpiredRulesAfter):
+                        appSettings.DeleteExpiredRulesAfter = int.Parse(item.Value);
+                        // log 
+                        _logger.LogDebug(nameof(AppSettings.DeleteExpiredRulesAfter) + " Option is set to: {Value}", appSettings.DeleteExpiredRulesAfter);
+                        break;
+                    // CheckForUpdatesEnabled
+                    case nameof(AppSettings.CheckForUpdatesEnabled):
+                        appSettings.CheckForUpdatesEnabled = item.Value.ToLower() == "true" ? true : false;
+                        // log 
+                        _logger.LogDebug(nameof(AppSettings.CheckForUpdatesEnabled) + " Option is set to: {Value}", appSettings.CheckForUpdatesEnabled);
+                        break;
+                    // TelemetryEnabled
+                    case nameof(AppSettings.TelemetryEnabled):
+                        appSettings.TelemetryEnabled = item.Value.ToLower() == "true" ? true : false;
+                        // log 
+                        _logger.LogDebug(nameof(AppSettings.TelemetryEnabled) + " Option is set to: {Value}", appSettings.TelemetryEnabled);
+                        break;
+                    // InstanceId
+                    case nameof(AppSettings.InstanceId):
+                        appSettings.InstanceId = item.Value;
+                        // log 
+                        _logger.LogDebug(nameof(AppSettings.InstanceId) + " Option is set to: {Value}", appSettings.InstanceId);
+                        break;
+                    // PackageManagerTaskTimeoutSeconds
+                    case nameof(AppSettings.PackageManagerTaskTimeoutSeconds):
+                        appSettings.PackageManagerTaskTimeoutSeconds = int.Parse(item.Value);
+                        // log 
+                        _logger.LogDebug(nameof(AppSettings.PackageManagerTaskTimeoutSeconds) + " Option is set to: {Value}", appSettings.PackageManagerTaskTimeoutSeconds);
+                        break;
+                    // QuickOperationTimeoutSeconds
+                    case nameof(AppSettings.QuickOperationTimeoutSeconds):
+                        appSettings.QuickOperationTimeoutSeconds = int.Parse(item.Value);
+                        // log 
+                        _logger.LogDebug(nameof(AppSettings.QuickOperationTimeoutSeconds) + " Option is set to: {Value}", appSettings.QuickOperationTimeoutSeconds);
+                        break;
+                    // LongOperationTimeoutSeconds
+                    case nameof(AppSettings.LongOperationTimeoutSeconds):
+                        appSettings.LongOperationTimeoutSeconds = int.Parse(item.Value);
+                        // log 
+                        _logger.LogDebug(nameof(AppSettings.LongOperationTimeoutSeconds) + " Option is set to: {Value}", appSettings.LongOperationTimeoutSeconds);
+                        break;
                     // AppUpdatesCheckResults
                     case nameof(AppSettings.AppUpdatesCheckResults):
                         appSettings.AppUpdatesCheckResults = item.Value;
@@ -909,18 +959,22 @@ public class SettingsService(BrameRixContext dbcontext, IOptions<AppConfig> opti
             // log
             _logger.LogDebug("Running GetLicenseDetailsAsync");
 
-            // get the license details from the app config
+            // get the license details from the license state
+            var license = _licenseState.Current ?? new();
             LicenseOutputDto output = new()
             {
-                LicenseId = _appConfig.GetLicenseId(),
-                ClientName = _appConfig.GetLicenseClientName(),
-                StartDate = _appConfig.GetLicenseStartDate(),
-                ExpiryDate = _appConfig.GetLicenseExpiryDate(),
-                Clusters = _appConfig.GetLicensedClustersCount(),
-                Servers = _appConfig.GetLicensedServersCount(),
-                AwsRegions = _appConfig.GetLicensedAwsRegionsCount(),
-                Users = _appConfig.GetLicensedUsersCount(),
-                LicenseType = _appConfig.GetLicenseType(),
+                LicenseId = license.LicenseId,
+                ClientName = license.ClientName,
+                StartDate = license.StartDate,
+                ExpiryDate = license.ExpiryDate,
+                Clusters = license.Clusters,
+                Servers = license.Servers,
+                AwsRegions = _licenseState.GetLicensedAwsRegionsCount(),
+                Users = license.Users,
+                LicenseType = license.LicenseType,
+                IsConfigured = _licenseState.IsConfigured,
+                IsValid = _licenseState.IsValid,
+                ValidationError = _licenseState.ValidationError,
                 AppVersion = BrameRix.Helpers.Utils.GetAppVersion()
             };
 
@@ -1016,6 +1070,52 @@ public class SettingsService(BrameRixContext dbcontext, IOptions<AppConfig> opti
 
             // return
             return new ServiceResponse<ICollection<Feed>?>(false, ResponseStatus.BackendError, "Unexpected error encountered while retrieving outdated feeds list.");
+        }
+    }
+
+    /// <summary>
+    /// Sets a feed as updated.
+    /// </summary>
+    /// <param name="id">The feed ID.</param>
+    /// <param name="lastDownloadedFeedContentHash">The hash of the last downloaded feed content.</param>
+    /// <returns>A <see cref="ServiceResponse{T}"/> indicating the success of the operation.</returns>
+    public async Task<ServiceResponse<bool>> SetFeedAsUpdatedAsync(long id, string lastDownloadedFeedContentHash)
+    {
+        try
+        {
+            this._logger.LogDebug("Running SetFeedAsUpdatedAsync");
+
+            var feed = await _dbcontext.Feeds.FindAsync(id);
+            if (feed == null)
+            {
+                this._logger.LogWarning($"Could not find feed with id: {id}.");
+                return new ServiceResponse<bool>(
+                    success: false,
+                    statusCode: ResponseStatus.BackendError,
+                    $"Could not find feed with id: {id}.");
+            }
+            _dbcontext.Attach(feed);
+            feed.LastSuccessfulUpdate = _dateTimeProvider.UtcNow;
+            feed.LastSuccessfulCheck = _dateTimeProvider.UtcNow;
+            feed.LastDownloadedVersionHash = lastDownloadedFeedContentHash;
+            _dbcontext.Entry(feed).Property(f => f.LastSuccessfulUpdate).IsModified = true;
+            _dbcontext.Entry(feed).Property(f => f.LastSuccessfulCheck).IsModified = true;
+            _dbcontext.Entry(feed).Property(f => f.LastDownloadedVersionHash).IsModified = true;
+            await this._dbcontext.SaveChangesAsync();
+
+            this._logger.LogDebug("Exiting SetFeedAsUpdatedAsync successfully");
+            return new ServiceResponse<bool>(
+                success: true,
+                statusCode: ResponseStatus.Ok);
+        }
+        catch (Exception ex)
+        {
+            this._logger.LogError("Error in SetFeedAsUpdatedAsync: " + ex.Message);
+            this._logger.LogDebug(ex.ToString());
+            return new ServiceResponse<bool>(
+                success: false,
+                statusCode: ResponseStatus.BackendError,
+                "Unexpected error encountered while running SetFeedAsUpdatedAsync.");
         }
     }
 
@@ -1256,6 +1356,60 @@ public class SettingsService(BrameRixContext dbcontext, IOptions<AppConfig> opti
             return new(false, ResponseStatus.BackendError, "Unexpected error encountered while updating app setting with name: " + settingName + ".");
         }
 
+    }
+
+    /// <summary>
+    /// Update several settings of one group in a single save. Nothing is saved when one of the
+    /// names is not a setting of the group.
+    /// </summary>
+    /// <param name="group"></param>
+    /// <param name="settings">setting name to new value</param>
+    /// <returns></returns>
+    public async Task<ServiceResponse<bool>> UpdateAppSettingsAsync(string group, IReadOnlyDictionary<string, string> settings)
+    {
+        try
+        {
+            // log
+            _logger.LogDebug("Running UpdateAppSettingsAsync with group: {Group}, settings: {Names}", group, string.Join(", ", settings.Keys));
+
+            // get the settings of the group that are to be updated
+            List<string> names = settings.Keys.ToList();
+            List<Setting> dbSettings = await _dbcontext.Settings.Where(s => s.Group == group && names.Contains(s.Name)).ToListAsync();
+
+            foreach (var (settingName, settingValue) in settings)
+            {
+                Setting? setting = dbSettings.FirstOrDefault(s => s.Name == settingName);
+                if (setting is null)
+                {
+                    _logger.LogWarning("app setting with name: {Name} not found in group: {Group}.", settingName, group);
+                    return new(false, ResponseStatus.NotFound, "app setting with name: " + settingName + " not found in group: " + group + ".");
+                }
+
+                // update the setting value
+                setting.Value = settingValue;
+                _dbcontext.Entry(setting).Property(s => s.Value).IsModified = true;
+                setting.UpdatedAt = _dateTimeProvider.UtcNow;
+                _dbcontext.Entry(setting).Property(s => s.UpdatedAt).IsModified = true;
+            }
+            await _dbcontext.SaveChangesAsync();
+
+            // log
+            _logger.LogInformation("app settings of group: {Group} updated: {Names}.", group, string.Join(", ", settings.Keys));
+            _logger.LogDebug("Exiting UpdateAppSettingsAsync successfully");
+
+            // return
+            return new(true, ResponseStatus.Ok, true);
+
+        }
+        catch (Exception ex)
+        {
+            // log
+            _logger.LogError(ex, "Error in UpdateAppSettingsAsync: {Msg}", ex.Message);
+            _logger.LogDebug(ex.ToString());
+
+            // return
+            return new(false, ResponseStatus.BackendError, "Unexpected error encountered while updating app settings of group: " + group + ".");
+        }
     }
 
     /// <summary>
