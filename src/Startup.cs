@@ -371,7 +371,7 @@ namespace BrameRix
                 // Keys are valid for 30 days instead of the default 90
                 .SetDefaultKeyLifetime(TimeSpan.FromDays(30));
 
-            // Pending issue 'Ansible': services.AddScoped<IAnsiblePlaybookService, AnsiblePlaybookService>();
+            services.AddScoped<IAnsiblePlaybookService, AnsiblePlaybookService>();
             // Pending issue 'Clusters': services.AddScoped<IClusterService, ClusterService>();
             // Pending issue 'Hosts': services.AddScoped<IHostService, HostService>();
             // Pending issue 'Clusters': services.AddScoped<IConfGroupService, ConfGroupService>();
@@ -391,7 +391,7 @@ namespace BrameRix
             services.AddSingleton<IDateTimeProvider, DateTimeProvider>();
             services.AddScoped<IGuidGenerator, GuidGenerator>();
             services.AddSingleton<IIndexHtmlModifier, IndexHtmlModifier>();
-            // Pending issue 'Ansible': services.AddSingleton<IResourceManager, ResourceManager>();
+            services.AddSingleton<IResourceManager, ResourceManager>();
             services.AddSingleton<IGeneratedFileCache, GeneratedFileCache>();
 
             // Pending issue 'Feeds': services.AddCronJob<FeedsUpdateScheduledTask>(c =>

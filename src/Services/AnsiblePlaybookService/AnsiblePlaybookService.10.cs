@@ -7,22 +7,15 @@
  * succeeds and reports no failed hosts.
  */
 using BrameRix.Infrastructure.ResponseHandler;
-using BrameRix.Infrastructure.ResponseHandler.Constants;
-using BrameRix.Framework.Configurations;
-using BrameRix.Infrastructure.FileOperations;
-using BrameRix.Infrastructure.Logging;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Dtos;
 using BrameRix.Dtos.ClusterDtos;
-using BrameRix.Infrastructure.ResponseHandler.Constants;
 using BrameRix.Infrastructure.Extensions;
 using Microsoft.Extensions.Options;
 using System.Text;
 using System.Text.Json;
-using static BrameRix.Infrastructure.Constants.Enums;
 using Microsoft.Extensions.Configuration;
 using LoggerExtensions = Microsoft.Extensions.Logging.LoggerExtensions;
-using BrameRix.Dtos.AutomationDtos.Requests;
 using BrameRix.Models;
 
 namespace BrameRix.Services.AnsiblePlaybookService
@@ -34,7 +27,7 @@ namespace BrameRix.Services.AnsiblePlaybookService
         /// Returns BadRequest for missing input, BackendError for preparation or unexpected
         /// failures, and otherwise the playbook's own status and errors or its output data.
         /// </summary>
-        public async Task<ServiceResponse<ClusterTaskOutputDto>> ResetSSHTrustAsync(List<string> hostsFQDNs, string sshUserAccount, int sshPort, string sshPassword, string sshAuthKey, string clusterPublicSshKeyContent, string clusterPrivateSshKeyContent, DeploymentType deploymentType, ClusterCapabilities? capabilities)
+        public async Task<ServiceResponse<ClusterTaskOutputDto>> ResetSSHTrustAsync(List<string> hostsFQDNs, string sshUserAccount, string sshPassword, string sshAuthKey, int sshPort, string clusterPublicSshKeyContent, string clusterPrivateSshKeyContent, DeploymentType deploymentType, ClusterCapabilities? capabilities)
         {
             try
             {

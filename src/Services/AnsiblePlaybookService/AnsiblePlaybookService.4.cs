@@ -6,16 +6,13 @@
  * runs on the thread pool under a time limit. Failed playbook tasks are grouped into telemetry
  * reports, and each host in mixed-versions mode gets its own highest version matching a prefix.
  */
-using BrameRix.Constants;
 using BrameRix.Dtos;
 using BrameRix.Dtos.ClusterDtos;
-using BrameRix.Dtos.ClusterDtos.LifecycleManagementDtos;
 using BrameRix.Helpers;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Infrastructure.Extensions;
 using BrameRix.Models;
 using BrameRix.Services.Interfaces;
-using BrameRix.Services.SecurityAuthenticationService;
 using Microsoft.AspNetCore.Mvc;
 using System.Collections.Concurrent;
 using System.Diagnostics;

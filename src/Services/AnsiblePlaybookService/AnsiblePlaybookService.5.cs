@@ -18,58 +18,12 @@ using System.Text.Json;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Dtos.HostDtos;
 using BrameRix.Helpers;
-using BrameRix.Infrastructure.Constants;
-using BrameRix.Infrastructure.Utilities;
 using BrameRix.Infrastructure.Extensions;
 
 namespace BrameRix.Services.AnsiblePlaybookService;
 
-public partial class AnsiblePlaybookService(
-    IEncryptionService encryptionService,
-    AppConfig appConfig,
-    ILogger<AnsiblePlaybookService> logger
-) : IAnsiblePlaybookService
+public partial class AnsiblePlaybookService : IAnsiblePlaybookService
 {
-    private readonly IEncryptionService _encryptionService = encryptionService;
-    private readonly AppConfig _appConfig = appConfig;
-    private readonly ILogger<AnsiblePlaybookService> _logger = logger;
-    /// <summary>
-    /// Set only when the caller of the unregistered-host setup supplies a private key, which is
-    /// then written to a temporary file.
-    /// </summary>
-    private string userProvidedPrivateKeyFilePath;
-    /// <summary>
-    /// Path of the written public key, set only by SetupTemporarySshKeysFilesForAnsibleAsync.
-    /// </summary>
-    private string publicSshKeyPath;
-    /// <summary>
-    /// Shared by two paths: the registered-host run writes the decrypted cluster key here, and
-    /// new-cluster key setup writes the generated private key here.
-    /// </summary>
-    private string privateSshKeyPath;
-    /// <summary>
-    /// Keyed by command-line flag, such as "--tags" or "-u"; setting the same flag again replaces
-    /// the earlier value.
-    /// </summary>
-    private Dictionary<string, string> ToolOptions = [];
-    /// <summary>
-    /// Plain key/value extra variables; a repeated key keeps only the last value.
-    /// </summary>
-    private Dictionary<string, string> ToolExtraVars = [];
-    /// <summary>
-    /// Holds whole JSON objects that have already had their quotes escaped; entries are only
-    /// appended, so repeated calls add duplicates.
-    /// </summary>
-    private List<string> ToolJsonExtraVars = [];
-    /// <summary>
-    /// Copied one entry at a time into the process start info by SetToolEnvironmentVariables.
-    /// </summary>
-    private Dictionary<string, string> EnvironmentVariables = [];
-    /// <summary>
-    /// Raw and escaped SSH secrets from the current operation, deduplicated by exact ordinal match.
-    /// </summary>
-    private readonly List<string> transientOperationSecrets = [];
-
     /// <summary>
     /// Fills the shared option collections from the cluster and its hosts, runs ExecuteAsync
     /// against the host list, and maps the outcome to a ClusterTaskOutputDto response. Every

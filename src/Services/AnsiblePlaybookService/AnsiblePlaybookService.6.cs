@@ -9,7 +9,6 @@
  */
 using BrameRix.Dtos;
 using BrameRix.Dtos.ClusterDtos;
-using BrameRix.Enums;
 using BrameRix.Helpers;
 using BrameRix.Infrastructure.Extensions;
 using BrameRix.Infrastructure.ResponseHandler;

@@ -15,7 +15,6 @@ using BrameRix.Helpers;
 using BrameRix.Infrastructure.Extensions;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
-using BrameRix.OSProviders;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
 using System.Text.RegularExpressions;

@@ -20,11 +20,7 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using BrameRix.Dtos.AnsibleDtos;
 using BrameRix.Dtos.ClusterDtos;
-using BrameRix.Dtos.InstallerDtos;
-using BrameRix.Dtos.InventoryDtos;
-using BrameRix.Dtos.Progress;
 using BrameRix.Helpers;
-using BrameRix.Helpers.Extensions;
 using BrameRix.Infrastructure.Extensions;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
@@ -335,12 +331,6 @@ namespace BrameRix.Services.AnsiblePlaybookService
 
         // Time limit for the stale temporary file cleanup at startup.
         internal static readonly TimeSpan StaleTemporaryFilesStartupTimeLimit = TimeSpan.FromSeconds(30);
-
-        /// <summary>Registers a temporary key's path for as long as its file should not be mistaken for a leftover.</summary>
-        internal static void RegisterLiveTemporaryPath(string path) => LiveTemporaryPaths[path] = 0;
-
-        /// <summary>Removes a path without deleting the file — for registration that never led to a file on disk.</summary>
-        internal static void UnregisterLiveTemporaryPath(string path) => LiveTemporaryPaths.TryRemove(path, out _);
 
     }
 }

@@ -14,7 +14,6 @@ using BrameRix.Dtos;
 using BrameRix.Dtos.AnsibleDtos;
 using BrameRix.Dtos.ClusterDtos;
 using BrameRix.Helpers;
-using BrameRix.Infrastructure.DatabaseClasses;
 using BrameRix.Infrastructure.ResponseHandler;
 using Microsoft.Extensions.Logging;
 
@@ -359,7 +358,7 @@ public partial class AnsiblePlaybookService : IAnsiblePlaybookService
                             hostStat.Key,
                             task,
                             hostFacts,
-                            usingPrivateKeyForSshAuth: sshKeyAuthEngaged,
+                            connectsWithClusterSshKey: sshKeyAuthEngaged,
                             _logger);
                         hostStatus.Description = hostDescription;
                         structuredErrors.Add(errorDetail);
