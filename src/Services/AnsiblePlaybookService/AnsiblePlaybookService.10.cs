@@ -146,7 +146,7 @@ namespace BrameRix.Services.AnsiblePlaybookService
                 // Any one of three conditions fails the call: an unsuccessful response, a status
                 // other than Success, or at least one failed host. When Data is null the
                 // failed-host comparison yields false, so only the first two conditions apply.
-                if (!resultResponse.Success || resultResponse.StatusCode != ResponseStatus.Success || (resultResponse.Data?.GetFailedHosts().Count > 0))
+                if (!resultResponse.Success || resultResponse.StatusCode != ResponseStatus.Ok || (resultResponse.Data?.GetFailedHosts().Count > 0))
                 {
                     _logger.LogDebug("Reset SSH trust playbook execution failed with status code: {StatusCode}, description: {Description}, details: {Details}"
                         , resultResponse.StatusCode, resultResponse.ErrorSummary, resultResponse.StructuredErrors.ToLogString());

@@ -99,7 +99,7 @@ public partial class AnsiblePlaybookService : IAnsiblePlaybookService
                 return validateResponse;
             }
 
-            var setupResult = await SetupAnsibleParametersForNewClusterAsync(input, targetSoftwareSettings, publicSshKeyContent, privateSshKeyContent, useStreamingProgress: false);
+            var setupResult = await SetupAnsibleParametersForNewClusterAsync(input, targetSoftwareSettings, publicSshKeyContent, privateSshKeyContent, isClusterValidationStep: false);
             if (!setupResult.Success)
             {
                 return ServiceResponse<ClusterTaskOutputDto>.Fail(setupResult.StatusCode, setupResult.ErrorSummary);
@@ -107,7 +107,7 @@ public partial class AnsiblePlaybookService : IAnsiblePlaybookService
             var ansibleHosts = setupResult.Data!;
 
             _logger.LogDebug("We are doing the actual setup on this new cluster.");
-            if (input.DeploymentType == DeploymentType.New)
+            if (input.DeploymentType == DeploymentType.Fresh)
             {
                 SetToolOption("--tags", "\"guardExistingInstallation, setupSSHTrust, install\"");
             }
@@ -151,7 +151,7 @@ public partial class AnsiblePlaybookService : IAnsiblePlaybookService
             var response = await ExecuteAsync(
                 ansibleHosts,
                 _appConfig.AdvancedSettings.AnsiblePlaybooksPath,
-                collectHostFacts: true);
+                isLongRunningOperation: true);
 
             if (!response.Success)
             {
@@ -599,7 +599,7 @@ public partial class AnsiblePlaybookService : IAnsiblePlaybookService
     /// </summary>
     internal static string? CreateRunSshControlDirectory(string temporaryDirectory, ILogger logger)
     {
-        var runSshControlDirectory = Path.Combine(temporaryDirectory, RunSshControlDirectoryPrefix + GenerateSecureRandomString(tokenLength: 6));
+        var runSshControlDirectory = Path.Combine(temporaryDirectory, RunSshControlDirectoryPrefix + GenerateSecureRandomString(length: 6));
         if (!Path.IsPathRooted(runSshControlDirectory) || runSshControlDirectory.Any(IsAlteredInSshOptions))
         {
             logger.LogWarning(

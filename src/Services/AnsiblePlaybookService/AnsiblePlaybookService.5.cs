@@ -196,7 +196,7 @@ public partial class AnsiblePlaybookService : IAnsiblePlaybookService
 
             // A response is treated as failed if either its Success flag is false or its status
             // code is anything other than Success.
-            if (!cmdOutput.Success || cmdOutput.StatusCode != ResponseStatus.Success)
+            if (!cmdOutput.Success || cmdOutput.StatusCode != ResponseStatus.Ok)
             {
                 _logger.LogDebug("Failed Executing Task on Hosts, Error Summary: {ErrorSummary}, Details: {StructuredErrors}", cmdOutput.ErrorSummary, cmdOutput.StructuredErrors.ToLogString());
                 return ServiceResponse<ClusterTaskOutputDto>.Fail(cmdOutput.StatusCode, cmdOutput.ErrorSummary, cmdOutput.StructuredErrors);
@@ -381,7 +381,7 @@ public partial class AnsiblePlaybookService : IAnsiblePlaybookService
 
             // The acknowledgement flag is sent only for New deployments, as the lowercase text
             // "true" or "false".
-            if (input.DeploymentType == DeploymentType.New)
+            if (input.DeploymentType == DeploymentType.Fresh)
             {
                 _logger.LogDebug("setting acknowledgeExistingInstallation: {Value}", input.AcknowledgeExistingInstallation);
                 SetToolExtraVars("acknowledgeExistingInstallation", input.AcknowledgeExistingInstallation ? "true" : "false");

@@ -56,7 +56,7 @@ namespace BrameRix.Services.AnsiblePlaybookService
                 // host and detection checks. Any other deployment type fails with BadRequest
                 // before the playbook runs. Each tag value carries its own double quotes around
                 // the comma-separated list.
-                if (input.DeploymentType == DeploymentType.Greenfield)
+                if (input.DeploymentType == DeploymentType.Fresh)
                     SetToolOption("--tags", "\"guardExistingInstallation, validateHosts, validateTargetSoftwareRequirements\"");
                 else if (input.DeploymentType == DeploymentType.Existing)
                     SetToolOption("--tags", "\"validateHosts, detectExistingInstallation, detectPlatformType\"");

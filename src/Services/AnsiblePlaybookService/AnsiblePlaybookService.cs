@@ -250,7 +250,7 @@ namespace BrameRix.Services.AnsiblePlaybookService
                 // the playbook must compare against integers.
                 SetToolExtraVars("clusterDeploymentType", ((int)cluster.DeploymentType).ToString());
 
-                if (cluster.DeploymentType == DeploymentType.New)
+                if (cluster.DeploymentType == DeploymentType.Fresh)
                 {
                     _logger.LogDebug("setting acknowledgeExistingInstallation: {Value}", input.AcknowledgeExistingInstallation);
                     // Only new clusters get this flag, sent as the lowercase strings "true" or
@@ -345,7 +345,7 @@ namespace BrameRix.Services.AnsiblePlaybookService
                 ServiceResponse<ClusterTaskOutputDto> analysisResult = await ExecuteAsync(hostsFQDNs, _appConfig.AdvancedSettings.AnsiblePlaybooksPath, true);
                 // A result counts as a failure if either Success is false or the status is not
                 // Success, and its summary and structured errors are passed on unchanged.
-                if (!analysisResult.Success || analysisResult.StatusCode != ResponseStatus.Success)
+                if (!analysisResult.Success || analysisResult.StatusCode != ResponseStatus.Ok)
                 {
                     _logger.LogDebug("Failed adding new hosts to cluster: {Description}", analysisResult.StructuredErrors.ToLogString());
                     return ServiceResponse<ClusterTaskOutputDto>.Fail(analysisResult.StatusCode, analysisResult.ErrorSummary, analysisResult.StructuredErrors);
