@@ -29,8 +29,8 @@ using BrameRix.Services.LicenseService;
 using BrameRix.Services.ScheduledTasks;
 using BrameRix.Services.SettingsService;
 using BrameRix.Services.TelemetryService;
-// Pending issue 'Telemetry': using BrameRix.Services.TelemetrySanitizer;
-// Pending issue 'Telemetry': using BrameRix.Services.TelemetryFailureReporter;
+using BrameRix.Services.TelemetrySanitizer;
+using BrameRix.Services.TelemetryFailureReporter;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Builder;
@@ -381,9 +381,9 @@ namespace BrameRix
             services.AddSingleton<ILicenseState, LicenseState>();
             // Pending issue 'Users': services.AddScoped<ILicenseService, LicenseService>();
             // Pending issue 'Settings': services.AddScoped<ISettingsService, SettingsService>();
-            // Pending issue 'Telemetry': services.AddScoped<ITelemetryService, TelemetryService>();
-            // Pending issue 'Telemetry': services.AddSingleton<ITelemetrySanitizer, TelemetrySanitizer>();
-            // Pending issue 'Telemetry': services.AddSingleton<ITelemetryFailureReporter, TelemetryFailureReporter>();
+            services.AddScoped<ITelemetryService, TelemetryService>();
+            services.AddSingleton<ITelemetrySanitizer, TelemetrySanitizer>();
+            services.AddSingleton<ITelemetryFailureReporter, TelemetryFailureReporter>();
             // Pending issue 'Feeds': services.AddScoped<IFeedService, FeedService>();
             // Pending issue 'Indicators': services.AddScoped<IIndicatorService, IndicatorService>();
             // Pending issue 'AWS connector': services.AddScoped<IAWSConnectorService, AWSConnectorService>();
@@ -418,17 +418,17 @@ namespace BrameRix
             // Pending issue 'IDS rules':     c.CronExpression = @"20 0 * * *"; // Midnight + 20 mins
             // Pending issue 'IDS rules': });
 
-            // Pending issue 'Telemetry': services.AddCronJob<CheckForAppUpdatesScheduledTask>(c =>
-            // Pending issue 'Telemetry': {
-            // Pending issue 'Telemetry':     c.TimeZoneInfo = TimeZoneInfo.Local;
-            // Pending issue 'Telemetry':     c.CronExpression = @"0 0 * * *"; // Midnight
-            // Pending issue 'Telemetry': });
+            services.AddCronJob<CheckForAppUpdatesScheduledTask>(c =>
+            {
+                c.TimeZoneInfo = TimeZoneInfo.Local;
+                c.CronExpression = @"0 0 * * *"; // Midnight
+            });
 
-            // Pending issue 'Telemetry': services.AddCronJob<TelemetrySnapshotScheduledTask>(c =>
-            // Pending issue 'Telemetry': {
-            // Pending issue 'Telemetry':     c.TimeZoneInfo = TimeZoneInfo.Local;
-            // Pending issue 'Telemetry':     c.CronExpression = @"40 0 * * *"; // Midnight + 40 mins
-            // Pending issue 'Telemetry': });
+            services.AddCronJob<TelemetrySnapshotScheduledTask>(c =>
+            {
+                c.TimeZoneInfo = TimeZoneInfo.Local;
+                c.CronExpression = @"40 0 * * *"; // Midnight + 40 mins
+            });
 
             // Pending issue 'Telemetry': services.AddCronJob<StaleTemporaryFilesScheduledTask>(c =>
             // Pending issue 'Telemetry': {

@@ -142,6 +142,12 @@ public class AdvancedSettings : Validatable
 
     [Range(1, int.MaxValue)]
     public int RulesFetchChunkRows { get; set; } = 10000;
+
+    /// <summary>
+    /// The update and telemetry server the update check, the snapshot and the failure reports go
+    /// to; null means the vendor's address.
+    /// </summary>
+    public string TelemetryServerUrl { get; set; } = null;
 }
 
 public class AppConfig : Validatable

@@ -35,6 +35,9 @@ public class TestHost : WebApplicationFactory<Program>
             ["AdvancedSettings:AnsiblePlaybooksPath"] = Path.Combine(SourceDirectory, "resources", "ansible", "playbook.yml"),
             ["AdvancedSettings:AnsiblePlaybookBinaryPath"] = Path.Combine(RepositoryDirectory, "stubs", "ansible-playbook"),
             ["AdvancedSettings:GeneratedFileCachePath"] = Path.Combine(WorkDirectory, "cache"),
+            // Telemetry is seeded on: reports, snapshots and update checks go to a closed loopback
+            // port (discard), never to the vendor. TelemetryTests point it at their own listener.
+            ["AdvancedSettings:TelemetryServerUrl"] = "http://127.0.0.1:9/check.php",
         };
         foreach (var setting in settings ?? new())
             _settings[setting.Key] = setting.Value;

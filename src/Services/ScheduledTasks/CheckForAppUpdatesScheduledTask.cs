@@ -19,6 +19,7 @@ using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Services.TelemetryService;
 using BrameRix.Dtos.SettingsDto;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
 
 
     public class CheckForAppUpdatesScheduledTask(
@@ -65,7 +66,8 @@ using Microsoft.EntityFrameworkCore;
                 var httpClient = httpClientFactory.CreateClient("StandardClient");
 
                 string licenseId = licenseService.GetLicenseId();
-                var latestAppVersion = await GetLatestAppVersionAsync(httpClient, licenseId, stateResponse.Data.InstanceId, _logger);
+                var updateServerUrl = scope.ServiceProvider.GetRequiredService<IOptions<AppConfig>>().Value.AdvancedSettings.TelemetryServerUrl;
+                var latestAppVersion = await GetLatestAppVersionAsync(httpClient, licenseId, stateResponse.Data.InstanceId, _logger, updateServerUrl: updateServerUrl);
 
                 // A failed check leaves the stored setting untouched, so the last successful
                 // result stays in place.
@@ -121,9 +123,9 @@ using Microsoft.EntityFrameworkCore;
         /// <summary>
         /// A null logger or outputLogs set to false silences every log call. Every exception raised
         /// inside is caught, and each path returns a ServiceResponse that carries data only on
-        /// success.
+        /// success. A null updateServerUrl means the vendor's address.
         /// </summary>
-        public static async Task<ServiceResponse<CheckForAppUpdatesDto>> GetLatestAppVersionAsync(HttpClient httpClient, string licenseId, string instanceId, ILogger<CheckForAppUpdatesScheduledTask> _logger, bool outputLogs = true)
+        public static async Task<ServiceResponse<CheckForAppUpdatesDto>> GetLatestAppVersionAsync(HttpClient httpClient, string licenseId, string instanceId, ILogger<CheckForAppUpdatesScheduledTask> _logger, bool outputLogs = true, string? updateServerUrl = null)
         {
             try
             {
@@ -136,7 +138,7 @@ using Microsoft.EntityFrameworkCore;
                 // an empty parameter.
                 string isContainer = Utils.IsRunningInContainer().ToString();
                 string instanceGuid = instanceId ?? string.Empty;
-                string requestUri = $"https://update.vendor.example/check.php?id={Uri.EscapeDataString(licenseId ?? string.Empty)}&version={Uri.EscapeDataString(appVersion ?? string.Empty)}&os={osName}&container={isContainer}&instance={Uri.EscapeDataString(instanceGuid)}";
+                string requestUri = $"{updateServerUrl ?? "https://update.vendor.example/check.php"}?id={Uri.EscapeDataString(licenseId ?? string.Empty)}&version={Uri.EscapeDataString(appVersion ?? string.Empty)}&os={osName}&container={isContainer}&instance={Uri.EscapeDataString(instanceGuid)}";
 
                 using (var response = await httpClient.GetAsync(requestUri))
                 {

@@ -17,6 +17,7 @@ using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
 using BrameRix.Services.Interfaces;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
 
 namespace BrameRix.Services.TelemetryService;
 
@@ -46,8 +47,12 @@ public class TelemetryService : ITelemetryService
     /// </summary>
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ILogger<TelemetryService> _logger;
+    /// <summary>
+    /// AdvancedSettings.TelemetryServerUrl, when set, replaces the vendor address below.
+    /// </summary>
+    private readonly AppConfig _appConfig;
 
-    //  The snapshot endpoint this instance reports to.
+    //  The snapshot endpoint this instance reports to, unless AdvancedSettings.TelemetryServerUrl names another.
     internal const string SnapshotEndpointUrl = "https://update.vendor.example/check.php";
 
     //  How long a single snapshot request may take before it is given up on.
@@ -65,13 +70,14 @@ public class TelemetryService : ITelemetryService
 
 
     public TelemetryService(BrameRixContext dbcontext, ILicenseState licenseState, IDateTimeProvider dateTimeProvider,
-        IHttpClientFactory httpClientFactory, ILogger<TelemetryService> logger)
+        IHttpClientFactory httpClientFactory, ILogger<TelemetryService> logger, IOptions<AppConfig> appConfig)
     {
         _dbcontext = dbcontext;
         _licenseState = licenseState;
         _dateTimeProvider = dateTimeProvider;
         _httpClientFactory = httpClientFactory;
         _logger = logger;
+        _appConfig = appConfig.Value;
     }
 
 
@@ -229,8 +235,8 @@ public class TelemetryService : ITelemetryService
     /// Escaping keeps the report type a single query value; "snapshot" and "error" pass through
     /// unchanged.
     /// </summary>
-    private static string BuildEndpointUrl(string reportType) =>
-        $"{SnapshotEndpointUrl}?{ReportTypeQueryParameter}={Uri.EscapeDataString(reportType)}";
+    private string BuildEndpointUrl(string reportType) =>
+        $"{_appConfig.AdvancedSettings.TelemetryServerUrl ?? SnapshotEndpointUrl}?{ReportTypeQueryParameter}={Uri.EscapeDataString(reportType)}";
 
 
     /// <summary>
