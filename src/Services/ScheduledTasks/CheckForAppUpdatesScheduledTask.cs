@@ -176,15 +176,15 @@ using Microsoft.Extensions.Options;
                                 // stack trace, not just the exception message.
                                 return new ServiceResponse<CheckForAppUpdatesDto>(
                                     success: false,
-                                    status: ResponseStatus.BackendError,
-                                    message: ex.ToString()
+                                    statusCode: ResponseStatus.BackendError,
+                                    errorSummary: ex.ToString()
                                 );
                             }
                             if (outputLogs) _logger?.LogDebug("Version Data: LatestAppVersion: {LatestAppVersion}, ReleaseDate: {ReleaseDate}", latestAppVersion.LatestAppVersion, latestAppVersion.ReleaseDate);
                             if (outputLogs) _logger?.LogDebug("Exiting GetLatestAppVersionAsync Successfully");
                             return new ServiceResponse<CheckForAppUpdatesDto>(
                             success: true,
-                            status: ResponseStatus.Ok,
+                            statusCode: ResponseStatus.Ok,
                             data: latestAppVersion
                             );
 
@@ -194,8 +194,8 @@ using Microsoft.Extensions.Options;
                     if (_logger != null && outputLogs) _logger.LogDebug("Exiting GetLatestAppVersionAsync, Got HTTP Status Code: {StatusCode}", response.StatusCode);
                     return new ServiceResponse<CheckForAppUpdatesDto>(
                         success: false,
-                        status: ResponseStatus.BackendError,
-                        message: $"Got HTTP Status Code: {response.StatusCode}"
+                        statusCode: ResponseStatus.BackendError,
+                        errorSummary: $"Got HTTP Status Code: {response.StatusCode}"
                     );
                 }
             }
@@ -211,8 +211,8 @@ using Microsoft.Extensions.Options;
                 // receives the exception itself.
                 return new ServiceResponse<CheckForAppUpdatesDto>(
                     success: false,
-                    status: ResponseStatus.BackendError,
-                    message: "Unexpected error encountered while running GetLatestAppVersionAsync."
+                    statusCode: ResponseStatus.BackendError,
+                    errorSummary: "Unexpected error encountered while running GetLatestAppVersionAsync."
                 );
             }
         }

@@ -587,9 +587,9 @@ public class TelemetryService : ITelemetryService
         {
             Increment(counters.HostOsMix, BuildOsLabel(host.Distribution, host.DistributionVersion));
 
-            // Hosts with an Unknown platform stay out of the platform mix, while every host lands
+            // Hosts with no detected platform (None) stay out of the platform mix, while every host lands
             // in the OS mix, "unknown" label included.
-            if (host.DetectedPlatformType != HostPlatformType.Unknown)
+            if (host.DetectedPlatformType != HostPlatformType.None)
             {
                 Increment(counters.HostPlatformMix, host.DetectedPlatformType.ToString());
             }
