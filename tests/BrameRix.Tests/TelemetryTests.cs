@@ -247,6 +247,7 @@ public class TelemetryTests
         try
         {
             await ReportFromBrowser(host, "opted out");
+            host.Services.GetRequiredService<ILoggerFactory>().CreateLogger("BrameRix.Services.SyncService").LogWarning("Warning while opted out");
             await ScheduledTask<TelemetrySnapshotScheduledTask>(host).DoWorkAsync(CancellationToken.None);
             await ScheduledTask<CheckForAppUpdatesScheduledTask>(host).DoWorkAsync(CancellationToken.None);
             await Task.Delay(1500);
@@ -257,7 +258,8 @@ public class TelemetryTests
             Environment.SetEnvironmentVariable(TelemetryOverrides.UpdateCheckOptOutVariable, null);
         }
 
-        Assert.Empty(listener.Requests);
+        // Reports of warnings logged at start, before opting out, may still arrive.
+        Assert.DoesNotContain(listener.Requests, r => r.Method == "GET" || r.Query.GetValueOrDefault("type") == "snapshot" || r.Body.Contains("opted out"));
     }
 
     [Theory]
