@@ -7,22 +7,15 @@
  * succeeds and reports no failed hosts.
  */
 using BrameRix.Infrastructure.ResponseHandler;
-using BrameRix.Infrastructure.ResponseHandler.Constants;
-using BrameRix.Framework.Configurations;
-using BrameRix.Infrastructure.FileOperations;
-using BrameRix.Infrastructure.Logging;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Dtos;
 using BrameRix.Dtos.ClusterDtos;
-using BrameRix.Infrastructure.ResponseHandler.Constants;
 using BrameRix.Infrastructure.Extensions;
 using Microsoft.Extensions.Options;
 using System.Text;
 using System.Text.Json;
-using static BrameRix.Infrastructure.Constants.Enums;
 using Microsoft.Extensions.Configuration;
 using LoggerExtensions = Microsoft.Extensions.Logging.LoggerExtensions;
-using BrameRix.Dtos.AutomationDtos.Requests;
 using BrameRix.Models;
 
 namespace BrameRix.Services.AnsiblePlaybookService
@@ -34,7 +27,7 @@ namespace BrameRix.Services.AnsiblePlaybookService
         /// Returns BadRequest for missing input, BackendError for preparation or unexpected
         /// failures, and otherwise the playbook's own status and errors or its output data.
         /// </summary>
-        public async Task<ServiceResponse<ClusterTaskOutputDto>> ResetSSHTrustAsync(List<string> hostsFQDNs, string sshUserAccount, int sshPort, string sshPassword, string sshAuthKey, string clusterPublicSshKeyContent, string clusterPrivateSshKeyContent, DeploymentType deploymentType, ClusterCapabilities? capabilities)
+        public async Task<ServiceResponse<ClusterTaskOutputDto>> ResetSSHTrustAsync(List<string> hostsFQDNs, string sshUserAccount, string sshPassword, string sshAuthKey, int sshPort, string clusterPublicSshKeyContent, string clusterPrivateSshKeyContent, DeploymentType deploymentType, ClusterCapabilities? capabilities)
         {
             try
             {
@@ -153,7 +146,7 @@ namespace BrameRix.Services.AnsiblePlaybookService
                 // Any one of three conditions fails the call: an unsuccessful response, a status
                 // other than Success, or at least one failed host. When Data is null the
                 // failed-host comparison yields false, so only the first two conditions apply.
-                if (!resultResponse.Success || resultResponse.StatusCode != ResponseStatus.Success || (resultResponse.Data?.GetFailedHosts().Count > 0))
+                if (!resultResponse.Success || resultResponse.StatusCode != ResponseStatus.Ok || (resultResponse.Data?.GetFailedHosts().Count > 0))
                 {
                     _logger.LogDebug("Reset SSH trust playbook execution failed with status code: {StatusCode}, description: {Description}, details: {Details}"
                         , resultResponse.StatusCode, resultResponse.ErrorSummary, resultResponse.StructuredErrors.ToLogString());
