@@ -431,11 +431,11 @@ namespace BrameRix
                 c.CronExpression = @"40 0 * * *"; // Midnight + 40 mins
             });
 
-            // Pending issue 'Telemetry': services.AddCronJob<StaleTemporaryFilesScheduledTask>(c =>
-            // Pending issue 'Telemetry': {
-            // Pending issue 'Telemetry':     c.TimeZoneInfo = TimeZoneInfo.Local;
-            // Pending issue 'Telemetry':     c.CronExpression = @"45 * * * *"; // At 45 minutes past the hour
-            // Pending issue 'Telemetry': });
+            services.AddCronJob<StaleTemporaryFilesScheduledTask>(c =>
+            {
+                c.TimeZoneInfo = TimeZoneInfo.Local;
+                c.CronExpression = @"45 * * * *"; // At 45 minutes past the hour
+            });
 
             if (!appConfig.DemoModeEnabled)
             {

@@ -3,8 +3,9 @@
  * server (AdvancedSettings.TelemetryServerUrl points the program at it): a front-end failure
  * report, a server-side warning through the log sink, the daily snapshot and the update check each
  * reach it with the fields the code builds, and none does when opted out by environment variable
- * or by the settings rows. Then the sanitizer's rules. The class runs alone, because the opt-out
- * variables and the log sink's reporter are process-wide.
+ * or by the settings rows. The hourly clean-up removes only SSH leftovers older than the operation
+ * timeouts allow. Then the sanitizer's rules. The class runs alone, because the opt-out variables
+ * and the log sink's reporter are process-wide.
  */
 using System.Collections.Concurrent;
 using System.Net;
@@ -225,6 +226,38 @@ public class TelemetryTests
         var stored = await scope.ServiceProvider.GetRequiredService<BrameRixContext>().Settings
             .Where(s => s.Name == "AppUpdatesCheckResults").Select(s => s.Value).SingleAsync();
         Assert.Contains("\"LatestAppVersion\":\"9.8.7\"", stored);
+    }
+
+    [Fact]
+    public async Task StaleFilesTask_RemovesSshLeftoversOlderThanTheOperationTimeoutsAllow()
+    {
+        using var host = await new TestHost().StartAsync();
+        // Longest timeout 2 h: files are stale after 3 h, with the hour of margin.
+        await SetSettingAsync(host, "LongOperationTimeoutSeconds", "7200");
+        var directory = Directory.CreateTempSubdirectory("bramerix_stale_").FullName;
+        var now = DateTime.UtcNow;
+        string KeyFile(char digit, double hoursOld)
+        {
+            var path = Path.Combine(directory, "bramerix_ssh_key_" + new string(digit, 64));
+            File.WriteAllText(path, "key");
+            File.SetLastWriteTimeUtc(path, now.AddHours(-hoursOld));
+            return path;
+        }
+        var staleKey = KeyFile('a', 4);
+        var recentKey = KeyFile('b', 2);
+        var lookalike = KeyFile('C', 4);
+        var staleFolder = Directory.CreateDirectory(Path.Combine(directory, "bramerix_ssh_cp_" + new string('d', 12))).FullName;
+        Directory.SetLastWriteTimeUtc(staleFolder, now.AddHours(-4));
+
+        var task = ScheduledTask<StaleTemporaryFilesScheduledTask>(host);
+        task.TemporaryDirectory = directory;
+        await task.DoWorkAsync(CancellationToken.None);
+
+        Assert.False(File.Exists(staleKey));
+        Assert.False(Directory.Exists(staleFolder));
+        Assert.True(File.Exists(recentKey));
+        Assert.True(File.Exists(lookalike));
+        Directory.Delete(directory, recursive: true);
     }
 
     [Theory]
