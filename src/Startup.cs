@@ -139,7 +139,7 @@ namespace BrameRix
             };
 
             // Services
-            // Pending issue 'Users': services.AddScoped<IUserService, UserService>();
+            services.AddScoped<IUserService, UserService>();
 
             // Authentication
             if (appConfig.AdvancedSettings.DisableAuthentication)
@@ -379,7 +379,7 @@ namespace BrameRix
             // Pending issue 'Clusters': services.AddScoped<IConfSetService, ConfSetService>();
             // Pending issue 'IDS rules': services.AddScoped<IIDSRuleService, IDSRuleService>();
             services.AddSingleton<ILicenseState, LicenseState>();
-            // Pending issue 'Users': services.AddScoped<ILicenseService, LicenseService>();
+            services.AddScoped<ILicenseService, LicenseService>();
             // Pending issue 'Settings': services.AddScoped<ISettingsService, SettingsService>();
             // Pending issue 'Telemetry': services.AddScoped<ITelemetryService, TelemetryService>();
             // Pending issue 'Telemetry': services.AddSingleton<ITelemetrySanitizer, TelemetrySanitizer>();

@@ -144,8 +144,8 @@ namespace BrameRix.Services
                     ServiceResponse<UserOutputDto> serviceResponse = await GetAnonymousUserDataAsync();
                     if (!serviceResponse.Success)
                     {
-                        _logger.LogWarning("Unexpected error retrieving user details, {Description}", serviceResponse.Description);
-                        return new ServiceResponse<UserOutputDto>(success: false, statusCode: ResponseStatus.BackendError, "Unexpected error retrieving user details, " + serviceResponse.Description);
+                        _logger.LogWarning("Unexpected error retrieving user details, {Description}", serviceResponse.ErrorSummary);
+                        return new ServiceResponse<UserOutputDto>(success: false, statusCode: ResponseStatus.BackendError, "Unexpected error retrieving user details, " + serviceResponse.ErrorSummary);
                     }
                     _logger.LogDebug("Exiting {MethodName} successfully", nameof(GetLoggedInUserDetailsAsync));
                     return new ServiceResponse<UserOutputDto>(success: true, statusCode: ResponseStatus.Ok, data: serviceResponse.Data!);
@@ -571,7 +571,7 @@ namespace BrameRix.Services
                     return new ServiceResponse<bool>(
                         success: false,
                         statusCode: ResponseStatus.NotFound,
-                        description: "No userPermissions found");
+                        errorSummary: "No userPermissions found");
                 }
 
                 var hasPermission = getOrCreateResponse.Data.Contains(permissionToCheck);
@@ -580,7 +580,7 @@ namespace BrameRix.Services
                 return new ServiceResponse<bool>(
                     success: true,
                     statusCode: ResponseStatus.Ok,
-                    description: hasPermission ? "User has the required permission" : "User lacks the required permission",
+                    errorSummary: hasPermission ? "User has the required permission" : "User lacks the required permission",
                     data: hasPermission);
             }
             catch (Exception exp)
@@ -589,7 +589,7 @@ namespace BrameRix.Services
                 return new ServiceResponse<bool>(
                     success: false,
                     statusCode: ResponseStatus.BackendError,
-                    description: exp.Message);
+                    errorSummary: exp.Message);
             }
         }
 
@@ -614,7 +614,7 @@ namespace BrameRix.Services
                     return new ServiceResponse<ICollection<string>>(
                         success: false,
                         statusCode: ResponseStatus.NotFound,
-                        description: "User not found");
+                        errorSummary: "User not found");
                 }
 
                 var rolePermissions = user.UserRoles
@@ -634,7 +634,7 @@ namespace BrameRix.Services
                 return new ServiceResponse<ICollection<string>>(
                     success: false,
                     statusCode: ResponseStatus.BackendError,
-                    description: exp.Message);
+                    errorSummary: exp.Message);
             }
         }
 
@@ -714,8 +714,8 @@ namespace BrameRix.Services
                 ServiceResponse<bool> rbacLicenseCheckResponse = await IsRBACLicenseValidAsync();
                 if (!rbacLicenseCheckResponse.Success)
                 {
-                    _logger.LogWarning("License Error: {Description}", rbacLicenseCheckResponse.Description);
-                    return new ServiceResponse<bool>(success: false, statusCode: ResponseStatus.BadRequest, rbacLicenseCheckResponse.Description);
+                    _logger.LogWarning("License Error: {Description}", rbacLicenseCheckResponse.ErrorSummary);
+                    return new ServiceResponse<bool>(success: false, statusCode: ResponseStatus.BadRequest, rbacLicenseCheckResponse.ErrorSummary);
                 }
 
                 Role? role = await _dbcontext.Roles.AsNoTracking().Where(r => r.Name == input.Name).FirstOrDefaultAsync();
@@ -767,8 +767,8 @@ namespace BrameRix.Services
                 ServiceResponse<bool> rbacLicenseCheckResponse = await IsRBACLicenseValidAsync();
                 if (!rbacLicenseCheckResponse.Success)
                 {
-                    _logger.LogWarning("License Error: {Description}", rbacLicenseCheckResponse.Description);
-                    return new ServiceResponse<bool>(success: false, statusCode: ResponseStatus.BadRequest, rbacLicenseCheckResponse.Description);
+                    _logger.LogWarning("License Error: {Description}", rbacLicenseCheckResponse.ErrorSummary);
+                    return new ServiceResponse<bool>(success: false, statusCode: ResponseStatus.BadRequest, rbacLicenseCheckResponse.ErrorSummary);
                 }
 
                 Role? role = await _dbcontext.Roles.Where(r => r.Id == roleId).Include(r => r.RolePermissions).FirstOrDefaultAsync();
@@ -841,8 +841,8 @@ namespace BrameRix.Services
                 ServiceResponse<bool> rbacLicenseCheckResponse = await IsRBACLicenseValidAsync();
                 if (!rbacLicenseCheckResponse.Success)
                 {
-                    _logger.LogWarning("License Error: {Description}", rbacLicenseCheckResponse.Description);
-                    return new ServiceResponse<bool>(success: false, statusCode: ResponseStatus.BadRequest, rbacLicenseCheckResponse.Description);
+                    _logger.LogWarning("License Error: {Description}", rbacLicenseCheckResponse.ErrorSummary);
+                    return new ServiceResponse<bool>(success: false, statusCode: ResponseStatus.BadRequest, rbacLicenseCheckResponse.ErrorSummary);
                 }
 
                 Role? role = await _dbcontext.Roles.Where(r => r.Id == roleId).FirstOrDefaultAsync();

@@ -16,12 +16,16 @@ namespace BrameRix.Tests;
 
 public class TestHost : WebApplicationFactory<Program>
 {
-    public string DatabaseName { get; } = "bramerix_test_" + Guid.NewGuid().ToString("N")[..12];
+    public string DatabaseName { get; }
     public string WorkDirectory { get; } = Directory.CreateTempSubdirectory("bramerix_test_").FullName;
     private readonly Dictionary<string, string?> _settings;
 
-    public TestHost(Dictionary<string, string?>? settings = null)
+    /// <summary>
+    /// A databaseName of another host starts this one on that host's database.
+    /// </summary>
+    public TestHost(Dictionary<string, string?>? settings = null, string? databaseName = null)
     {
+        DatabaseName = databaseName ?? "bramerix_test_" + Guid.NewGuid().ToString("N")[..12];
         _settings = new Dictionary<string, string?>
         {
             ["Database:Host"] = Environment.GetEnvironmentVariable("Database__Host") ?? "127.0.0.1",
