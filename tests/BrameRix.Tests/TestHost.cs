@@ -44,6 +44,11 @@ public class TestHost : WebApplicationFactory<Program>
             _settings[setting.Key] = setting.Value;
     }
 
+    /// <summary>
+    /// The configuration the host starts with, keys in the "Section:Key" form.
+    /// </summary>
+    public IReadOnlyDictionary<string, string?> Settings => _settings;
+
     public static string RepositoryDirectory
     {
         get

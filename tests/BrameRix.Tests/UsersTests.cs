@@ -287,17 +287,30 @@ public class UsersTests(UsersFixture fixture) : IClassFixture<UsersFixture>
     [Fact]
     public async Task InvalidLicenceKeys_AreRefused_AndNothingIsStored()
     {
+        // The start's --set-license-key option, on the fixture's database. The key is well formed,
+        // with the claims of an Enterprise licence, but not signed by the vendor's key.
+        var configFile = Path.Combine(fixture.Host.WorkDirectory, "set-license-key.json");
+        await File.WriteAllTextAsync(configFile, JsonSerializer.Serialize(fixture.Host.Settings));
+        var error = new StringWriter();
+        var originalError = Console.Error;
+        Console.SetError(error);
+        int exitCode;
+        try
+        {
+            exitCode = await Program.Main(["--config", configFile, "--set-license-key", TokenSignedByAnotherKey()]);
+        }
+        finally
+        {
+            Console.SetError(originalError);
+        }
+        Assert.Equal(1, exitCode);
+        Assert.Contains("The licence key was not stored: License Error, Invalid Signature.", error.ToString());
+
         await using var scope = fixture.Host.Scope();
         var licenseService = scope.ServiceProvider.GetRequiredService<ILicenseService>();
-
         var malformed = await licenseService.SaveLicenseKeyAsync("not-a-licence-key");
         Assert.False(malformed.Success);
         Assert.Equal(ResponseStatus.InvalidLicense, malformed.StatusCode);
-
-        // Well formed, with the claims of an Enterprise licence, but not signed by the vendor's key.
-        var foreignSigned = await licenseService.SaveLicenseKeyAsync(TokenSignedByAnotherKey());
-        Assert.False(foreignSigned.Success);
-        Assert.Equal("License Error, Invalid Signature.", foreignSigned.ErrorSummary);
 
         var context = scope.ServiceProvider.GetRequiredService<BrameRixContext>();
         Assert.False(await context.Settings.AnyAsync(s => s.Group == SettingsGroups.License && s.Name == SettingNames.License.Key));
