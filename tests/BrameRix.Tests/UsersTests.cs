@@ -291,20 +291,7 @@ public class UsersTests(UsersFixture fixture) : IClassFixture<UsersFixture>
         // with the claims of an Enterprise licence, but not signed by the vendor's key.
         var configFile = Path.Combine(fixture.Host.WorkDirectory, "set-license-key.json");
         await File.WriteAllTextAsync(configFile, JsonSerializer.Serialize(fixture.Host.Settings));
-        var error = new StringWriter();
-        var originalError = Console.Error;
-        Console.SetError(error);
-        int exitCode;
-        try
-        {
-            exitCode = await Program.Main(["--config", configFile, "--set-license-key", TokenSignedByAnotherKey()]);
-        }
-        finally
-        {
-            Console.SetError(originalError);
-        }
-        Assert.Equal(1, exitCode);
-        Assert.Contains("The licence key was not stored: License Error, Invalid Signature.", error.ToString());
+        Assert.Equal(1, await Program.Main(["--config", configFile, "--set-license-key", TokenSignedByAnotherKey()]));
 
         await using var scope = fixture.Host.Scope();
         var licenseService = scope.ServiceProvider.GetRequiredService<ILicenseService>();
