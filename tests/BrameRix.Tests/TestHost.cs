@@ -16,12 +16,16 @@ namespace BrameRix.Tests;
 
 public class TestHost : WebApplicationFactory<Program>
 {
-    public string DatabaseName { get; } = "bramerix_test_" + Guid.NewGuid().ToString("N")[..12];
+    public string DatabaseName { get; }
     public string WorkDirectory { get; } = Directory.CreateTempSubdirectory("bramerix_test_").FullName;
     private readonly Dictionary<string, string?> _settings;
 
-    public TestHost(Dictionary<string, string?>? settings = null)
+    /// <summary>
+    /// A databaseName of another host starts this one on that host's database.
+    /// </summary>
+    public TestHost(Dictionary<string, string?>? settings = null, string? databaseName = null)
     {
+        DatabaseName = databaseName ?? "bramerix_test_" + Guid.NewGuid().ToString("N")[..12];
         _settings = new Dictionary<string, string?>
         {
             ["Database:Host"] = Environment.GetEnvironmentVariable("Database__Host") ?? "127.0.0.1",
@@ -35,10 +39,18 @@ public class TestHost : WebApplicationFactory<Program>
             ["AdvancedSettings:AnsiblePlaybooksPath"] = Path.Combine(SourceDirectory, "resources", "ansible", "playbook.yml"),
             ["AdvancedSettings:AnsiblePlaybookBinaryPath"] = Path.Combine(RepositoryDirectory, "stubs", "ansible-playbook"),
             ["AdvancedSettings:GeneratedFileCachePath"] = Path.Combine(WorkDirectory, "cache"),
+            // Telemetry is seeded on: reports, snapshots and update checks go to a closed loopback
+            // port (discard), never to the vendor. TelemetryTests point it at their own listener.
+            ["AdvancedSettings:TelemetryServerUrl"] = "http://127.0.0.1:9/check.php",
         };
         foreach (var setting in settings ?? new())
             _settings[setting.Key] = setting.Value;
     }
+
+    /// <summary>
+    /// The configuration the host starts with, keys in the "Section:Key" form.
+    /// </summary>
+    public IReadOnlyDictionary<string, string?> Settings => _settings;
 
     public static string RepositoryDirectory
     {
