@@ -325,7 +325,7 @@ public class UsersTests(UsersFixture fixture) : IClassFixture<UsersFixture>
             Assert.False(state.IsValid);
         }
 
-        var gated = await host.CreateClient().GetAsync("/api/v1/Settings/feeds");
+        var gated = await host.CreateClient().GetAsync("/integration/v1/anything");
         Assert.Equal(HttpStatusCode.PaymentRequired, gated.StatusCode);
         Assert.Equal("License Error, Invalid Signature.", (await JsonOf(gated)).GetProperty("errorSummary").GetString());
     }
