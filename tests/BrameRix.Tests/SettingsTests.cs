@@ -14,6 +14,7 @@ using BrameRix.Dtos.SettingsDto.Feeds;
 using BrameRix.Helpers;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
+using BrameRix.Services.Interfaces;
 using BrameRix.Services.SettingsService;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -102,23 +103,41 @@ public class SettingsTests(SettingsFixture fixture) : IClassFixture<SettingsFixt
         Assert.False(details.Data.AppVersionIsUpToDate);
     }
 
-    // J6
+    // J6: the stored switches are what the telemetry state reads, but an opt-out in the
+    // environment wins over a switch that is on.
     [Fact]
-    public async Task TelemetrySettings_UpdateStoresBothSwitches()
+    public async Task TelemetrySettings_UpdateStoresTheSwitches_AndTheEnvironmentOptOutWins()
     {
-        var before = await GroupAsync(SettingsGroups.Telemetry);
-        Assert.Equal((true, true), (before.CheckForUpdatesEnabled, before.TelemetryEnabled));
-
-        var result = await Settings(s => s.UpdateAppSettingsAsync(SettingsGroups.Telemetry, new Dictionary<string, string>
+        var instanceId = (await GroupAsync(SettingsGroups.Telemetry)).InstanceId;
+        Task<ServiceResponse<bool>> SetAsync(string updateCheck, string telemetry) => Settings(s => s.UpdateAppSettingsAsync(SettingsGroups.Telemetry, new Dictionary<string, string>
         {
-            [SettingNames.Telemetry.CheckForUpdatesEnabled] = "false",
-            [SettingNames.Telemetry.TelemetryEnabled] = "false",
+            [SettingNames.Telemetry.CheckForUpdatesEnabled] = updateCheck,
+            [SettingNames.Telemetry.TelemetryEnabled] = telemetry,
         }));
+        async Task<(bool, bool)> StateAsync()
+        {
+            await using var scope = fixture.Host.Scope();
+            var state = (await scope.ServiceProvider.GetRequiredService<ITelemetryService>().GetStateAsync()).Data!;
+            return (state.UpdateCheckEnabled, state.TelemetryEnabled);
+        }
 
-        Assert.True(result.Success, result.ErrorSummary);
-        var after = await GroupAsync(SettingsGroups.Telemetry);
-        Assert.Equal((false, false), (after.CheckForUpdatesEnabled, after.TelemetryEnabled));
-        Assert.Equal(before.InstanceId, after.InstanceId);
+        Assert.True((await SetAsync("false", "false")).Success);
+        var stored = await GroupAsync(SettingsGroups.Telemetry);
+        Assert.Equal((false, false, instanceId), (stored.CheckForUpdatesEnabled, stored.TelemetryEnabled, stored.InstanceId));
+        Assert.Equal((false, false), await StateAsync());
+
+        Assert.True((await SetAsync("true", "true")).Success);
+        Assert.Equal((true, true), await StateAsync());
+        Environment.SetEnvironmentVariable(TelemetryOverrides.UpdateCheckOptOutVariable, "1");
+        try
+        {
+            Assert.Equal((false, true), await StateAsync());
+            Assert.True((await GroupAsync(SettingsGroups.Telemetry)).CheckForUpdatesEnabled);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(TelemetryOverrides.UpdateCheckOptOutVariable, null);
+        }
     }
 
     // J8
