@@ -29,7 +29,7 @@ public class StartTests
         var first = await CountAsync();
         Assert.Equal(["3.2.0"], first.versions);
         Assert.Equal(4, first.profiles);
-        Assert.Equal(11, first.feeds);
+        Assert.Equal(12, first.feeds);
         Assert.True(first.settings > 0 && first.permissions > 0 && first.roles > 0);
 
         await host.StartAsync();
