@@ -386,7 +386,7 @@ namespace BrameRix
             // Pending issue 'Telemetry': services.AddSingleton<ITelemetrySanitizer, TelemetrySanitizer>();
             // Pending issue 'Telemetry': services.AddSingleton<ITelemetryFailureReporter, TelemetryFailureReporter>();
             // Pending issue 'Feeds': services.AddScoped<IFeedService, FeedService>();
-            // Pending issue 'Indicators': services.AddScoped<IIndicatorService, IndicatorService>();
+            services.AddScoped<IIndicatorService, IndicatorService>();
             // Pending issue 'AWS connector': services.AddScoped<IAWSConnectorService, AWSConnectorService>();
             // Pending issue 'Exports': services.AddScoped<IExportsService, ExportsService>();
             services.AddSingleton<IDateTimeProvider, DateTimeProvider>();
@@ -401,17 +401,17 @@ namespace BrameRix
             // Pending issue 'Feeds':     c.CronExpression = @"* * * * *"; // Each minute
             // Pending issue 'Feeds': });
 
-            // Pending issue 'Indicators': services.AddCronJob<IndicatorsExpiryScheduledTask>(c =>
-            // Pending issue 'Indicators': {
-            // Pending issue 'Indicators':     c.TimeZoneInfo = TimeZoneInfo.Local;
-            // Pending issue 'Indicators':     c.CronExpression = @"30 * * * *"; // At 30 minutes past the hour
-            // Pending issue 'Indicators': });
+            services.AddCronJob<IndicatorsExpiryScheduledTask>(c =>
+            {
+                c.TimeZoneInfo = TimeZoneInfo.Local;
+                c.CronExpression = @"30 * * * *"; // At 30 minutes past the hour
+            });
 
-            // Pending issue 'Indicators': services.AddCronJob<DeleteExpiredIndicatorsScheduledTask>(c =>
-            // Pending issue 'Indicators': {
-            // Pending issue 'Indicators':     c.TimeZoneInfo = TimeZoneInfo.Local;
-            // Pending issue 'Indicators':     c.CronExpression = @"10 0 * * *"; // Midnight + 10 mins
-            // Pending issue 'Indicators': });
+            services.AddCronJob<DeleteExpiredIndicatorsScheduledTask>(c =>
+            {
+                c.TimeZoneInfo = TimeZoneInfo.Local;
+                c.CronExpression = @"10 0 * * *"; // Midnight + 10 mins
+            });
             
             // Pending issue 'IDS rules': services.AddCronJob<DeleteExpiredRulesScheduledTask>(c =>
             // Pending issue 'IDS rules': {

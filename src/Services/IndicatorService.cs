@@ -1092,7 +1092,7 @@ public class IndicatorService : IIndicatorService
             {
                 // Passes on the selection's own error code and summary, such as BadRequest when no
                 // search parameters or ids were given.
-                return new(false, selectedIndicators.ErrorCode!.Value, selectedIndicators.ErrorSummary!);
+                return new(false, selectedIndicators.StatusCode, selectedIndicators.ErrorSummary!);
             }
             else if (await selectedIndicators.Data.CountAsync() == 0)
             {
@@ -1530,8 +1530,9 @@ public class IndicatorService : IIndicatorService
     /// Serves the public list endpoint. Optional filters on a value substring, types, statuses,
     /// attribute name and attribute value are applied in that order, followed by ordering and one
     /// page. Each stage is a local function that rewrites the query through ref and leaves it
-    /// unchanged when its argument is null. Returns the filtered total and the page, with types and
-    /// statuses turned into strings.
+    /// unchanged when its argument is null (or, for types and statuses, empty). Returns the request
+    /// parameters, the filtered total with its page count, and the page, with types and statuses
+    /// turned into strings.
     /// </summary>
     public async Task<ServiceResponse<PublicApiV1GetIndicatorsOutputDto>> PublicApi_GetIndicatorsAsync(string? valueFilter, string[]? types, string[]? statuses, string? attributeName, string? attributeValue, string? orderBy, string? orderDirection, int pageNumber, int pageSize)
     {
@@ -1553,7 +1554,7 @@ public class IndicatorService : IIndicatorService
 
             void FilterWithType(ref IQueryable<Indicator> query)
             {
-                if (types == null)
+                if (types == null || types.Length == 0)
                 {
                     _logger.LogDebug("Type filter was not provided.");
                     return;
@@ -1567,7 +1568,7 @@ public class IndicatorService : IIndicatorService
 
             void FilterWithStatus(ref IQueryable<Indicator> query)
             {
-                if (statuses == null)
+                if (statuses == null || statuses.Length == 0)
                 {
                     _logger.LogDebug("Status filter was not provided.");
                     return;
@@ -1608,7 +1609,7 @@ public class IndicatorService : IIndicatorService
             void ApplyOrderBy(ref IQueryable<Indicator> query)
             {
                 _logger.LogDebug("Ordering results by: {orderBy}", orderBy);
-                query = orderBy!.ToLower() switch // this must be lower cased
+                query = orderBy?.ToLower() switch // this must be lower cased
                 {
                     "id" => query.OrderBy(d => d.Id),
                     "value" => query.OrderBy(d => d.Value),
@@ -1713,10 +1714,22 @@ public class IndicatorService : IIndicatorService
             _logger.LogDebug("Exiting PublicApi_GetIndicatorsAsync successfully");
             return new(true, ResponseStatus.Ok, new PublicApiV1GetIndicatorsOutputDto
             {
-                TotalNumberOfIndicators = totalNumber,
-                numberOfReturnedIndicators = indicatorsRetrievalResult.Count,
-                PageNumber = pageNumber,
-                PageSize = pageSize,
+                RequestParameters = new RequestParametersDto()
+                {
+                    ValueFilter = valueFilter,
+                    Type = types,
+                    Status = statuses,
+                    AttributeName = attributeName,
+                    AttributeValue = attributeValue,
+                    OrderBy = orderBy,
+                    OrderDirection = orderDirection,
+                    PageNumber = pageNumber,
+                    PageSize = pageSize
+                },
+                CurrentPage = pageNumber,
+                IndicatorsPerPage = pageSize,
+                TotalPages = (int)Math.Ceiling((double)totalNumber / pageSize),
+                TotalIndicators = totalNumber,
                 Indicators = indicatorsRetrievalResult.ToList()
             });
         }
@@ -2095,7 +2108,7 @@ public class IndicatorService : IIndicatorService
 
             if (selectedIndicators.Success == false || selectedIndicators.Data == null)
             {
-                return new(false, selectedIndicators.ErrorCode!.Value, selectedIndicators.ErrorSummary!);
+                return new(false, selectedIndicators.StatusCode, selectedIndicators.ErrorSummary!);
             }
 
             // Calculate and Apply the new expiry date

@@ -20,9 +20,10 @@ public interface IIndicatorService
     /// <summary>
     /// Each indicator is paired with its attributes. Status, score and expireAfter are nullable,
     /// and existingExpiryHandling selects how the expiry of indicators that already exist is
-    /// treated.
+    /// treated. All but the list have defaults (Replace for the expiry handling), so a caller whose
+    /// indicators carry their own status, score, expiry and sources passes the list alone.
     /// </summary>
-    Task<ServiceResponse<CreateIndicatorsOutputDto>> CreateIndicatorsAsync(ICollection<KeyValuePair<Indicator, ICollection<IndicatorAttribute>>> indicators, IndicatorStatus? status, long? score, long? expireAfter, string sourceName, ExistingExpiryHandling existingExpiryHandling);
+    Task<ServiceResponse<CreateIndicatorsOutputDto>> CreateIndicatorsAsync(ICollection<KeyValuePair<Indicator, ICollection<IndicatorAttribute>>> indicators, IndicatorStatus? status = null, long? score = null, long? expireAfter = null, string sourceName = null, ExistingExpiryHandling existingExpiryHandling = ExistingExpiryHandling.Replace);
     Task<ServiceResponse<GetIndicatorsOutputDto>> GetIndicatorsAsync(GetIndicatorsInputDto input);
     /// <summary>
     /// Unlike the IDS rule export call, this returns ExportIndicatorDto items and takes no
