@@ -394,10 +394,10 @@ public class IndicatorService : IIndicatorService
                     };
 
                     // Detect indicator type
-                    if (indicator.Type == IndicatorType.Unknown)
+                    if (indicator.Type == IndicatorType.Unknown || indicator.Type == default)
                     {
-                        // Type is only guessed when the caller left it Unknown, and the helper's
-                        // answer decides whether the value is kept just below.
+                        // Type is only guessed when the caller left it unset or Unknown, and the
+                        // helper's answer decides whether the value is kept just below.
                         newIndicator.Type = await BrameRix.Helpers.Utils.GuessIndicatorTypeAsync(indicator.Value);
                     }
                     else
@@ -1561,8 +1561,9 @@ public class IndicatorService : IIndicatorService
                 }
                 _logger.LogDebug("Applying type filter: {types}", types);
                 // The strings are converted with Indicator.StringToIndicatorType before filtering,
-                // so the database compares enum values.
-                var filteredTypes = types.Select(t => BrameRix.Models.Indicator.StringToIndicatorType(t)).ToArray();
+                // so the database compares enum values. A list, not an array: C# 14 binds an
+                // array's Contains to the span overload, which EF Core 9.0.11 cannot evaluate.
+                var filteredTypes = types.Select(t => BrameRix.Models.Indicator.StringToIndicatorType(t)).ToList();
                 query = query.Where(d => filteredTypes.Contains(d.Type));
             }
 
@@ -1575,7 +1576,7 @@ public class IndicatorService : IIndicatorService
                 }
 
                 _logger.LogDebug("Applying status filter: {statuses}", statuses);
-                var filteredStatuses = statuses.Select(s => BrameRix.Models.Indicator.StringToIndicatorStatus(s)).ToArray();
+                var filteredStatuses = statuses.Select(s => BrameRix.Models.Indicator.StringToIndicatorStatus(s)).ToList();
                 query = query.Where(d => filteredStatuses.Contains(d.Status));
             }
 
