@@ -278,7 +278,7 @@ public static partial class DatabaseMigrationFunctions
   /// </summary>
   private static async System.Threading.Tasks.Task LogOverridesForReviewAsync(BrameRix.Data.BrameRixContext dbContext, BrameRix.Services.IDSRuleService.IDSRuleService parser, LatestUserValueChanges latestUserChanges, System.Collections.Generic.IReadOnlySet<long> unreadableRuleIds, Microsoft.Extensions.Logging.ILogger logger)
   {
-    System.Collections.Generic.List<KeptOverride> storedOverrides = await ReadKeptOverridesAsync(dbContext);
+    System.Collections.Generic.List<KeptOverride> storedOverrides = await dbContext.GetOverridesFromConfigurationAsync();
     // Rules with unreadable text are left out here because their overrides were forced by the
     // unreadable text and are already logged by LogUnreadableRules.
     System.Collections.Generic.List<KeptOverride> keptOverrides = storedOverrides.Where(kept => !unreadableRuleIds.Contains(kept.RuleId)).ToList();
@@ -292,7 +292,7 @@ public static partial class DatabaseMigrationFunctions
       .Select(kept => kept.SignatureId)
       .Distinct()
       .ToList();
-    OriginEvidence evidence = await LoadOriginEvidenceAsync(dbContext, parser, sidsWithoutLatestChange);
+    OriginEvidence evidence = await CollectOriginEvidenceAsync(sidsWithoutLatestChange, dbContext, parser);
     LogReview(logger, keptOverrides.Select(kept => ExplainOverride(kept, latestUserChanges, evidence)).ToList());
   }
 

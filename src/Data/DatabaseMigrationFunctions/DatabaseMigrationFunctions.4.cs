@@ -79,11 +79,4 @@ public static partial class DatabaseMigrationFunctions
             .Where(value => value.Reason == RuleValueReason.TooLongResetToTheText)
             .Select(value => value.HistoryItem);
     }
-
-    private sealed partial record KeptOverride(
-        long SignatureId,
-        long ValueHistoryId,
-        long ReasonHistoryId,
-        RuleChangedItem Item,
-        string OverrideText);
 }

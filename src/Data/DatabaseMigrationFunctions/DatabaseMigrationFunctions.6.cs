@@ -9,7 +9,6 @@
 using System;
 using System.Linq;
 using BrameRix.Models;
-using BrameRix.Models.InternalModels;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

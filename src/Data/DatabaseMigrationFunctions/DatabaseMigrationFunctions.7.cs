@@ -18,7 +18,7 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
         /// Collects, per signature, the current revision's values and the
         /// values each recorded edit had before it was made.
         /// </summary>
-        public static async Task<OriginEvidence> CollectOriginEvidenceAsync(List<long> sids, BrameRixContext dbContext, IDSRuleService parser)
+        private static async Task<OriginEvidence> CollectOriginEvidenceAsync(List<long> sids, BrameRixContext dbContext, IDSRuleService parser)
         {
             // Both lists grow across all chunks and become lookups only at the end, so a SID with
             // no rule row or no history gives an empty sequence rather than a missing key.

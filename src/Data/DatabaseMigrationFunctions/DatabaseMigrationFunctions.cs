@@ -1052,7 +1052,7 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
             // Review logging runs last and uses the parser, history and unreadable ids produced
             // above; neither call is wrapped in a try here.
             await LogOverridesForReviewAsync(dbContext, customizingColumnIdsParser, latestUserChanges, unreadableRuleIds, logger);
-            await LogThresholdOverridesSuricata8CannotLoadAsync(dbContext, logger);
+            await CollectRuleValueOverridesKeptAsync(dbContext, logger);
 
             return true;
         }
@@ -1553,7 +1553,7 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
 
             try
             {
-                await LogThresholdOverridesSuricata8CannotLoadAsync(dbContext, logger);
+                await CollectRuleValueOverridesKeptAsync(dbContext, logger);
             }
             catch (Exception ex)
             {
