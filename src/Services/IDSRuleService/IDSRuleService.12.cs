@@ -20,13 +20,11 @@ using System.ComponentModel.DataAnnotations;
 using System.IO.Compression;
 using System.Diagnostics;
 using BrameRix.Services.Interfaces;
-using BrameRix.Infrastructure.ResponseHandler.Extensions;
 using Microsoft.Extensions.Caching.Memory;
 using BrameRix.Infrastructure.GeneratedFileCaching;
 using Microsoft.Extensions.Logging;
 using Cronos;
 using Microsoft.Extensions.Options;
-using BrameRix.Infrastructure.Configuration;
 using Amazon;
 using Amazon.NetworkFirewall;
 using Amazon.NetworkFirewall.Model;
@@ -34,8 +32,6 @@ using Amazon.Runtime;
 using System.Text.Json;
 using Amazon.SecurityToken.Model;
 using System.Collections.Concurrent;
-using BrameRix.Services.AuthorizationService;
-using BrameRix.Infrastructure.ResponseHandler.Interfaces;
 
 namespace BrameRix.Services.IDSRuleService
 {

@@ -11,17 +11,9 @@ using System.Collections.Immutable;
 using System.Linq.Expressions;
 using System.Text.Json.Nodes;
 using Amazon.NetworkFirewall.Model;
-using CsvHelper.Configuration;
-using BrameRix.Configuration.ClientValueSettings;
-using BrameRix.Configuration.Requests.AdoptableRuleRevisionHandling;
-using BrameRix.DataStructures.AwsNFW;
-using BrameRix.DataStructures.IDSRule;
-using BrameRix.DataStructures.SnortApiSampleResponse;
-using BrameRix.Dtos.AWSNFW;
 using BrameRix.Dtos.IDSRuleDtos;
 using BrameRix.Infrastructure.Extensions.DtoMapping;
 using BrameRix.Infrastructure.ResponseHandler;
-using BrameRix.Infrastructure.Utilities;
 using BrameRix.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -40,23 +32,13 @@ using System.Linq.Expressions;
 using System.Linq;
 using Cronos;
 using BrameRix.Infrastructure.ResponseHandler;
-using BrameRix.Dtos.Misc;
-using BrameRix.Infrastructure.Formatting;
 using Microsoft.EntityFrameworkCore.Metadata.Internal;
-using BrameRix.Infrastructure.IOUtilities;
 using static Microsoft.EntityFrameworkCore.DbLoggerCategory;
 using Microsoft.Extensions.Caching.Memory;
-using BrameRix.Infrastructure.Services.SnortObjectDiscovery;
-using BrameRix.Dtos.General;
 using CsvHelper;
 using Newtonsoft.Json.Linq;
-using BrameRix.Infrastructure.NWFirewallRuleEngine.RouteHandlingRules;
-using BrameRix.api.Controllers;
-using BrameRix.Infrastructure.Services.AIModelsIntegration.Models.Requests;
-using BrameRix.Infrastructure.Services.AIModelsIntegration.Models.Responses;
 using MySqlConnector;
 using ICSharpCode.SharpZipLib.Zip;
-using BrameRix.Infrastructure.Services.AIModelsIntegration.Interfaces;
 
 
 namespace BrameRix.Services.IDSRuleService;
@@ -260,47 +242,5 @@ public partial class IDSRuleService : IIDSRuleService
             _logger.LogDebug(ex.ToString());
             return new(success: false, statusCode: ResponseStatus.BackendError, errorSummary: "Unexpected error encountered while adding new IDS Rule.");
         }
-    }
-
-
-    /// <summary>
-    /// Unlike the add, this method has no catch, so exceptions from the lookups or the save reach
-    /// the caller.
-    /// </summary>
-    async public Task<ServiceResponse<bool>> ChangeIDSRulesActionAsync(ChangeIDSRulesActionInputDto input, string changedBy)
-    {
-        // A failed lookup is passed back as it is, retyped to a bool response.
-        var rulesResult = await GetRulesByIdsAsync(idsRules: input.IDSRules);
-        if (!rulesResult.Success)
-        {
-            return rulesResult.GetServiceResponse<bool>();
-        }
-
-        var rules = rulesResult.Data!;
-        // A given rule list takes this path. Otherwise the path below uses CategoryId, which must
-        // then have a value.
-        if (input.IDSRules is not null)
-        {
-            await rules.ForEachAsync(rule =>
-            {
-                UpdateRule(rule, input.Action, changedBy);
-            });
-
-            await _dbcontext.SaveChangesAsync();
-            return new(success: true, statusCode: ResponseStatus.Ok);
-        }
-
-        // SingleAsync throws when no category, or more than one, has this Id, and Value throws
-        // when CategoryId is null. Each rule is also moved into this category before its action is
-        // changed.
-        var category = await _dbcontext.Categories.SingleAsync(c => c.Id == input.CategoryId!.Value);
-        await rules.ForEachAsync(async rule =>
-        {
-            rule.Category = category;
-            UpdateRule(rule, input.Action, changedBy);
-        });
-
-        await _dbcontext.SaveChangesAsync();
-        return new(success: true, statusCode: ResponseStatus.Ok);
     }
 }

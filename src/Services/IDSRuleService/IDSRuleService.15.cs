@@ -1,8 +1,8 @@
 /*
- * Bulk-changes either the priority override or the target aspect of IDS rules, chosen from an
- * explicit list or from a search, on behalf of a named user. Both methods follow one path. They
- * validate the input, get a rule query from GetIdsRulesSearchQuery and narrow it to the rules
- * whose value would change. They then read those rows into RuleChange history entries and pass the
+ * Bulk-changes the priority override of IDS rules, chosen from an explicit list or from a search,
+ * on behalf of a named user (the target change lives in IDSRuleService.16.cs). The method
+ * validates the input, gets a rule query from GetIdsRulesSearchQuery and narrows it to the rules
+ * whose value would change. It then reads those rows into RuleChange history entries and passes the
  * entries and a bulk update to InsertHistoryThenUpdateRulesAsync. The narrowed query runs twice,
  * once to read and once to update, so the read must come first.
  */
@@ -11,9 +11,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using CsvHelper;
-using CsvHelper.Configuration;
 using BrameRix.Dtos.IDSRuleDtos;
-using BrameRix.Infrastructure.DateTimeProvider;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
 using Microsoft.EntityFrameworkCore;
@@ -23,8 +21,8 @@ namespace BrameRix.Services.IDSRuleService;
 
 public partial class IDSRuleService : IIDSRuleService
 {
-    public async Task<ServiceResponse<bool>> ChangeIDSRulesPriorityAsync(string changedBy,
-            ChangeIdsRulesPriorityInputDto input)
+    public async Task<ServiceResponse<bool>> ChangeIDSRulesPriorityAsync(ChangeIdsRulesPriorityInputDto input,
+            string changedBy)
     {
         _logger.LogDebug("Running ChangeIDSRulesPriorityAsync with RulePriority: {Priority}, ResetToDefault: {ResetToDefault} and ApplyActionOnAllSearchResults: {ApplyActionOnAllSearchResults}", input.RulePriority, input.ResetToDefault, input.ApplyActionOnAllSearchResults);
         
@@ -90,27 +88,28 @@ public partial class IDSRuleService : IIDSRuleService
             var list =  changingRulesList
                 .Select(r => new RuleChange
                 {
-                    RuleSid = r.SignatureId,
-                    Rev = r.SignatureRev,
-                    Action = "changed",
-                    FieldChanged = "SignaturePriorityOverride",
+                    SignatureId = r.SignatureId,
+                    ChangesCorrelationId = correlationId,
+                    SignatureRev = r.SignatureRev,
+                    ChangeType = RuleChangeType.RuleRevisionUpdated,
+                    ChangedItem = RuleChangedItem.PriorityOverrideSettings,
                     OldValue = r.SignaturePriority == null ? null : r.SignaturePriority.ToString(),
                     NewValue = requestedPriority.ToString(),
+                    CreatedBy = changedBy,
+                    CreatedAt = now,
                 })
                 .ToList();
             
             _logger.LogDebug("Setting the priority override of {Count} rules to: {Priority}.", list.Count, requestedPriority?.ToString() ?? "none (the rule text's priority)");
             // The callback gets its timestamp from InsertHistoryThenUpdateRulesAsync and writes it
-            // to both ChangedDate and RuleChangedFlag, so the two columns hold the same instant.
-            await InsertHistoryThenUpdateRulesAsync(list, async now =>
+            // to UpdatedAt.
+            await InsertHistoryThenUpdateRulesAsync(list, async updatedAt =>
             {
                 // ExecuteUpdateAsync sends one set-based UPDATE that re-evaluates the narrowing
                 // filter in the database, without loading or tracking entities.
                 await changingRules.ExecuteUpdateAsync(s => s
                     .SetProperty(r => r.SignaturePriorityOverride, requestedPriority)
-                    .SetProperty(r => r.ChangedBy, changedBy)
-                    .SetProperty(r => r.ChangedDate, now)
-                    .SetProperty(r => r.RuleChangedFlag, now));
+                    .SetProperty(r => r.UpdatedAt, updatedAt));
             });
             
             _logger.LogDebug("Exiting ChangeIDSRulesPriorityAsync successfully");
@@ -123,66 +122,6 @@ public partial class IDSRuleService : IIDSRuleService
             _logger.LogError(ex, "Error in ChangeIDSRulesPriorityAsync: {Msg}", ex.Message);
             _logger.LogDebug(ex.ToString());
             return new ServiceResponse<bool>(false, ResponseStatus.BackendError, "Unexpected error encountered while changing rules priority");
-        }
-    }
-
-    public async Task<ServiceResponse<bool>> ChangeIDSRulesTargetAsync(string changedBy,
-        ChangeIdsRulesTargetInputDto input)
-    {
-        _logger.LogDebug("Running ChangeIDSRulesTargetAsync with TargetAspect: {TargetAspect}", input.TargetAspect);
-
-        try
-        {
-            // This is the same search call as in the priority method, and a failure is passed
-            // through unchanged.
-            var result = await GetIdsRulesSearchQuery(false, input.ApplyActionOnAllSearchResults,
-                input.SearchParameters, input.Rules);
-
-            if (!result.Success)
-                return new ServiceResponse<bool>(result.Success, result.StatusCode, result.ErrorSummary);
-
-            var correlationId = Guid.CreateVersion7();
-            var now = _dateTimeProvider.UtcNow;
-            // With EF Core's default null handling, a rule that has no target counts as different
-            // from a non-null requested target and is kept.
-            var changedRules = result.Data!.Where(r => r.TargetAspect != input.TargetAspect);
-            
-            _logger.LogDebug("Preparing the rule change logs...");
-            // The values are already strings, so they are projected into RuleChange inside the
-            // query. The list is still read before the update changes these rows.
-            var list = await changedRules
-                .Select(r => new RuleChange
-                {
-                    RuleSid = r.SignatureId,
-                    Rev = r.SignatureRev,
-                    Action = "changed",
-                    FieldChanged = "TargetAspect",
-                    OldValue = r.TargetAspect,
-                    NewValue = input.TargetAspect,
-                })
-                .ToListAsync();
-            
-            _logger.LogDebug("Changing the target of {Count} rules to: {Target}.", list.Count, input.TargetAspect);
-            // The update runs inside the helper's callback, after the history entries are handed
-            // over, and uses the helper's timestamp.
-            await InsertHistoryThenUpdateRulesAsync(list, async now =>
-            {
-                await changedRules.ExecuteUpdateAsync(s => s
-                    .SetProperty(r => r.TargetAspect, input.TargetAspect)
-                    .SetProperty(r => r.ChangedBy, changedBy)
-                    .SetProperty(r => r.ChangedDate, now)
-                    .SetProperty(r => r.RuleChangedFlag, now));
-            });
-
-            _logger.LogDebug("Exiting ChangeIDSRulesTargetAsync successfully");
-            return new ServiceResponse<bool>(true, ResponseStatus.Ok, true);
-
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error in ChangeIDSRulesTargetAsync: {Msg}", ex.Message);
-            _logger.LogDebug(ex.ToString());
-            return new ServiceResponse<bool>(false, ResponseStatus.BackendError, "Unexpected error encountered while changing rules target");
         }
     }
 }

@@ -4,9 +4,7 @@
  * actually changes, all under one correlation id, and then bulk-updates those same rules. Bad
  * input returns BadRequest. Any exception after validation returns BackendError.
  */
-using BrameRix.Dtos.DashboardDtos;
 using BrameRix.Dtos.IDSRuleDtos;
-using BrameRix.Dtos.ReportsDtos;
 using BrameRix.Infrastructure;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;

@@ -13,10 +13,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using BrameRix.Data;
 using BrameRix.Dtos.IDSRuleDtos;
-using BrameRix.Infrastructure.Exceptions;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
-using BrameRix.Services.DateTimeProvider;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

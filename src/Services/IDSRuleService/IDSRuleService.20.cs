@@ -6,7 +6,6 @@
  * in memory on that list, and any exception becomes a BackendError response.
  */
 using BrameRix.Dtos.IDSRuleDtos;
-using BrameRix.Infrastructure.Context;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
 using BrameRix.Services.LicenseService;

@@ -8,17 +8,9 @@
  */
 using System.Text.Encodings.Web;
 using CsvHelper;
-using CsvHelper.Configuration;
-using BrameRix.Dbcontext;
 using BrameRix.Dtos.IDSRuleDtos;
-using BrameRix.Exceptions;
-using BrameRix.Infrastructure.BackgroundJob;
 using BrameRix.Infrastructure.ResponseHandler;
-using BrameRix.Infrastructure.Security.CredentialProtection;
-using BrameRix.Infrastructure.Security.Encryption;
 using BrameRix.Models;
-using BrameRix.Services.MiddlewareService;
-using BrameRix.Utilities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Serilog.Context;

@@ -9,14 +9,11 @@
  * attributes and change log together, so an edit rejected by a check writes nothing.
  */
 using Amazon.NetworkFirewall.Model;
-using BrameRix.DBContext;
 using BrameRix.Dtos.IDSRuleDtos;
 using BrameRix.Helpers;
 using BrameRix.Infrastructure.Extensions.DtoMapping;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
-using BrameRix.Services.AuthenticationService;
-using BrameRix.Services.DateTimeProviderService;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.ObjectModel;
 
@@ -28,7 +25,7 @@ namespace BrameRix.Services.IDSRuleService
         /// Updates the rule, and if anything has changed (metadata, name, enabled state) 
         /// a RuleChange entry is recorded for audit & monitoring
         /// </summary>
-        public async Task<ServiceResponse<bool>> UpdateIDSRuleAsync(long ruleId, IDSRuleUpdateInputDto input, string changedBy)
+        public async Task<ServiceResponse<bool>> UpdateIDSRuleAsync(long ruleId, UpdateIDSRuleInputDto input, string changedBy)
         {
             // Any exception from the queries, the parser or the save is caught below and turned
             // into a BackendError response instead of being thrown to the caller.

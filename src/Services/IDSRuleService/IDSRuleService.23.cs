@@ -282,8 +282,3 @@ public partial class IDSRuleService(
 
     #endregion
 }
-/// <summary>
-/// Name and new value of one attribute whose value actually changed; these make up the history
-/// comment.
-/// </summary>
-internal sealed record RuleAttributeInput(string Name, string Value);

@@ -14,18 +14,12 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using CsvHelper;
-using CsvHelper.Configuration;
 using ICSharpCode.SharpZipLib.Zip;
 using BrameRix.Data;
 using BrameRix.Dtos.IDSRuleDtos;
-using BrameRix.Infrastructure.EmailTemplateGenerator;
-using BrameRix.Infrastructure.IDSRuleFileGenerator;
 using BrameRix.Infrastructure.GeneratedFileCaching;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
-using BrameRix.Cli;
-using BrameRix.Cli.IDSRuleService;
-using BrameRix.Cli.NeoPI;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -33,9 +27,7 @@ using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Cronos;
 using BrameRix.Helpers;
-using BrameRix.Models.Profiles;
 using BrameRix.Services.Interfaces;
-using BrameRix.Helpers.Extensions;
 using System.Linq.Expressions;
 
 namespace BrameRix.Services.IDSRuleService;
@@ -63,70 +55,6 @@ public partial class IDSRuleService : IIDSRuleService
         _dateTimeProvider = dateTimeProvider;
         _logger = logger;
         _resourceManager = resourceManager ?? throw new ArgumentNullException(nameof(resourceManager));
-    }
-
-    /// <summary>
-    /// Deletes rules whose ValidToDate is on or before now minus expiredSinceDays. For example, 30
-    /// removes rules that expired at least 30 days ago, and 0 removes everything expired up to now.
-    /// Rows with a null ValidToDate never satisfy the comparison, so they are never deleted here.
-    /// This method has no try/catch, so a database error reaches the caller.
-    /// </summary>
-    public async Task<ServiceResponse<bool>> DeleteExpiredRulesAsync(int expiredSinceDays)
-    {
-        _logger.LogDebug("Running DeleteExpiredRulesAsync, for rows expired for more than {Days}", expiredSinceDays);
-        var totalRowsDeleted = 0;
-        // The cutoff is computed once, before the loop, so every batch uses the same boundary even
-        // if the loop runs for a long time.
-        var cutoffDate = _dateTimeProvider.Now.AddDays(-expiredSinceDays);
-
-        // Each pass re-queries for at most 10000 matching ids, so the loop stops only when a query
-        // finds none. For example, 25000 expired rows are removed in batches of 10000, 10000 and
-        // 5000, and a fourth, empty query ends the loop.
-        while (true)
-        {
-            // 1. Materialize only the PK values in memory
-            var idsToDelete = await _dbcontext.IDSRules.Where(r => r.ValidToDate <= cutoffDate).Select(r => r.Id).Take(10000).ToListAsync(); // Caps memory usage if millions of rows are expired
-
-            if (idsToDelete.Count == 0)
-                break;
-
-            // 2. Perform the surgical delete by passing the IDs back to the temp table
-            await _dbcontext.IDSRules.Where(r => idsToDelete.Contains(r.Id)).ExecuteDeleteAsync();
-            // The running total adds the number of ids fetched, which is what the final log line
-            // reports.
-            totalRowsDeleted += idsToDelete.Count;
-            _logger.LogDebug("Deleted {Count} expired rules in this batch.", idsToDelete.Count);
-        }
-
-        _logger.LogDebug("Done deleting {Count} expired rows.", totalRowsDeleted);
-        return new ServiceResponse<bool>(true, ResponseStatus.Ok, true);
-    }
-
-
-
-
-    /// <summary>
-    /// Stamps ChangedBy on the selected rows and then deletes them, as two separate set-based
-    /// statements that skip the change tracker. Ids that match no rule are ignored, and an empty
-    /// Ids list affects no rows but still returns Ok.
-    /// </summary>
-    public async Task<ServiceResponse<bool>> DeleteRuleAsync(IDSRulesActionInputDto input, string changedBy)
-    {
-        try
-        {
-            _logger.LogDebug("Running DeleteRuleAsync with: {@Context}", input);
-            // Use ExecuteDeleteAsync for bulk delete
-            await _dbcontext.IDSRules.Where(r => input.Ids.Contains(r.Id)).ExecuteUpdateAsync(s => s.SetProperty(r => r.ChangedBy, changedBy));
-            await _dbcontext.IDSRules.Where(r => input.Ids.Contains(r.Id)).ExecuteDeleteAsync();
-            _logger.LogDebug("Successfully deleted rules with IDs: {ids}", input.Ids);
-            return new ServiceResponse<bool>(true, ResponseStatus.Ok, true);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error in DeleteRuleAsync with: {@Context}, Msg: {Msg}", input, ex.Message);
-            _logger.LogDebug("{Stack}", ex.ToString());
-            return new ServiceResponse<bool>(false, ResponseStatus.BackendError, "Unexpected error encountered while deleting rule.");
-        }
     }
 
     /// <summary>
@@ -171,62 +99,6 @@ public partial class IDSRuleService : IIDSRuleService
             _logger.LogError(ex, "Error in DeleteIdsRuleDeploymentTemplateAsync: {Msg}", ex.Message);
             _logger.LogDebug("{StackTrace}", ex.ToString());
             return new ServiceResponse<bool>(false, ResponseStatus.BackendError, "Unexpected error encountered while deleting deployment policy template.");
-        }
-    }
-
-    /// <summary>
-    /// Stamps and deletes every rule whose CategoryId matches, then deletes the category row
-    /// itself. All statements run directly against the database without loading entities.
-    /// </summary>
-    public async Task<ServiceResponse<bool>> DeleteCategoryAsync(CategoryInputDto input, string changedBy)
-    {
-        try
-        {
-            _logger.LogDebug("Running DeleteCategoryAsync: [{Context}]", input);
-            // The id is converted to long once, and the three queries below compare CategoryId and
-            // Id against that value.
-            var inputId = (long)input.Id;
-            // Use ExecuteDeleteAsync for bulk delete
-            await _dbcontext.IDSRules.Where(r => r.CategoryId == inputId).ExecuteUpdateAsync(s => s.SetProperty(r => r.ChangedBy, changedBy));
-            await _dbcontext.IDSRules.Where(r => r.CategoryId == inputId).ExecuteDeleteAsync();
-            // Use ExecuteDeleteAsync for bulk delete
-            if (!await _dbcontext.Categories.Where(r => r.Id == inputId).AnyAsync())
-                return new ServiceResponse<bool>(false, ResponseStatus.NotFound, $"Could not find category to be deleted with Id: {inputId}");
-
-            // This runs only after AnyAsync has confirmed that a category row with this id exists.
-            // Otherwise the method has already returned NotFound.
-            await _dbcontext.Categories.Where(r => r.Id == inputId).ExecuteDeleteAsync();
-            _logger.LogDebug("Successfully deleted category with id:{Id}", inputId);
-            return new ServiceResponse<bool>(true, ResponseStatus.Ok, true);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error in DeleteCategoryAsync with: {@Context}, Msg: {Msg}", input, ex.Message);
-            _logger.LogDebug("{Stack}", ex.ToString());
-            return new ServiceResponse<bool>(false, ResponseStatus.BackendError, "Unexpected error encountered while deleting category.");
-        }
-    }
-
-    /// <summary>
-    /// Returns every deployment template, unfiltered and read without tracking, each mapped through
-    /// ToIdsRuleDeploymentTemplateOutputDto. An empty table gives an empty list with Ok.
-    /// </summary>
-    public async Task<ServiceResponse<ICollection<IdsRuleDeploymentTemplateOutputDto>>> GetAvailableIdsRuleDeploymentTemplatesAsync()
-    {
-        try
-        {
-            _logger.LogDebug("Running GetAvailableIdsRuleDeploymentTemplatesAsync");
-            var rows = await _dbcontext.IdsRuleDeploymentTemplates.AsNoTracking().ToListAsync();
-
-            ICollection<IdsRuleDeploymentTemplateOutputDto> returnedRows = rows.Select(r => r.ToIdsRuleDeploymentTemplateOutputDto()).ToList();
-            _logger.LogDebug("{Count} rows are returned", returnedRows.Count);
-            return new ServiceResponse<ICollection<IdsRuleDeploymentTemplateOutputDto>>(true, ResponseStatus.Ok, returnedRows);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error in GetAvailableIdsRuleDeploymentTemplatesAsync: {Msg}", ex.Message);
-            _logger.LogDebug("{Stack}", ex.ToString());
-            return new ServiceResponse<ICollection<IdsRuleDeploymentTemplateOutputDto>>(false, ResponseStatus.BackendError, "Unexpected error encountered getting deployment policy templates.");
         }
     }
 

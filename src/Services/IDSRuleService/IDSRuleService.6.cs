@@ -8,15 +8,12 @@
  */
 using BrameRix.Data;
 using BrameRix.Dtos.IDSRuleDtos;
-using BrameRix.Dtos.IDSRuleDtos.Validators;
 using BrameRix.Dtos.SettingsDto.ExportsDtos;
-using BrameRix.Enums;
 using BrameRix.Helpers;
 using BrameRix.Infrastructure.Extensions.DtoMapping;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
 using BrameRix.Models.QueryBuilder;
-using BrameRix.Services.ConversionService;
 using BrameRix.Services.SettingsService;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -218,7 +215,7 @@ namespace BrameRix.Services.IDSRuleService
         /// adding each result through the compiledRules.Add callback. Rules it cannot transform are
         /// logged and left out. They do not fail the export.
         /// </summary>
-        public async Task<ServiceResponse<ICollection<(long sid, string ruleSource)>>>
+        public async Task<ServiceResponse<ICollection<(long Id, string EntityKey)>>>
         GetTransformedIDSRulesForExportsAsync(bool useCustomFiltrationSettings,
         QueryBuilderRulesGroup customFiltrationSettings, bool limitRulesCount, AppSettings transformationSettings)
 

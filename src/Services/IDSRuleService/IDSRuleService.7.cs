@@ -7,7 +7,6 @@
  * turns the whole result into a failure. Any exception yields a generic backend error.
  */
 using System.Collections.Concurrent;
-using BrameRix.Database;
 using BrameRix.Dtos.IDSRuleDtos;
 using BrameRix.Helpers;
 using BrameRix.Infrastructure.ResponseHandler;

@@ -1,7 +1,7 @@
 /*
  * Writes metadata entries into IDS rule text, finds other enabled revisions of a rule's signature,
- * pulls named regex groups out of text, and moves rules into a category. Each Inject method checks
- * its flag and an emptiness test, then passes one formatted entry to
+ * pulls named regex groups out of text, sets the status of rules and moves rules into a category.
+ * Each Inject method checks its flag and an emptiness test, then passes one formatted entry to
  * AppendToOrCreateMetadataKeyword; because each takes and returns the rule text, calls can feed
  * one result into the next. InsertHistoryThenUpdateRulesAsync runs the change-log insert and a
  * caller-supplied rule update in one database transaction, history first. The public and lookup
@@ -9,6 +9,7 @@
  */
 using Cronos;
 using BrameRix.Dtos.IDSRuleDtos;
+using BrameRix.Helpers;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
 using BrameRix.Services.Interfaces;
@@ -349,6 +350,57 @@ namespace BrameRix.Services.IDSRuleService
                 _logger.LogError(ex, "Error in MoveIDSRulesToCategoryAsync: {Msg}", ex.Message);
                 _logger.LogDebug(ex.ToString());
                 return new ServiceResponse<bool>(false, ResponseStatus.BackendError, "Unexpected error encountered while changing rules category");
+            }
+        }
+
+        /// <summary>
+        /// Sets the status of the selected rules (the given rules, or all search results) and
+        /// records one Status change per rule whose status really changes.
+        /// </summary>
+        public async Task<ServiceResponse<bool>> SetRuleStatusAsync(IDSRulesActionInputDto input, SignatureStatus newStatus, string changedBy)
+        {
+            try
+            {
+                // Get the rules and their current status before changing it
+                var searchResponse = await GetIdsRulesSearchQuery(false, input.ApplyActionOnAllSearchResults, input.SearchParameters, input.Rules, false, false, false, false);
+                if (!searchResponse.Success)
+                {
+                    return new ServiceResponse<bool>(searchResponse.Success, searchResponse.StatusCode, searchResponse.ErrorSummary);
+                }
+                var changingRules = searchResponse.Data.Where(r => r.Status != newStatus);
+
+                // Store the previous status in the change history
+                var correlationId = Guid.CreateVersion7();
+                var now = _dateTimeProvider.UtcNow;
+                var ruleChanges = (await changingRules.Select(r => new { r.SignatureId, r.SignatureRev, r.Status }).ToListAsync())
+                    .Select(r => new RuleChange
+                    {
+                        SignatureId = r.SignatureId,
+                        ChangesCorrelationId = correlationId,
+                        SignatureRev = r.SignatureRev,
+                        ChangeType = RuleChangeType.RuleRevisionUpdated,
+                        ChangedItem = RuleChangedItem.Status,
+                        OldValue = Utils.GetSignatureStatusAsString(r.Status),
+                        NewValue = Utils.GetSignatureStatusAsString(newStatus),
+                        CreatedBy = changedBy,
+                        CreatedAt = now
+                    }).ToList();
+
+                // Set the signature status
+                await InsertHistoryThenUpdateRulesAsync(ruleChanges, updatedAt => changingRules.ExecuteUpdateAsync(s => s
+                    .SetProperty(r => r.Status, newStatus)
+                    .SetProperty(r => r.UpdatedAt, updatedAt)));
+
+                _logger.LogInformation("IDS rule status of {Count} rules changed to {NewStatus}",
+                    ruleChanges.Count, newStatus);
+
+                return new ServiceResponse<bool>(true, ResponseStatus.Ok, true);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error setting status of IDS rules: {Msg}", ex.Message);
+                return new ServiceResponse<bool>(false, ResponseStatus.BackendError,
+                    $"Unexpected error encountered while setting status of IDS rule: {ex.Message}");
             }
         }
 

@@ -13,7 +13,6 @@ using System.Linq;
 using Amazon.NetworkFirewall;
 using Amazon.NetworkFirewall.Model;
 using CsvHelper;
-using CsvHelper.Configuration;
 using ICSharpCode.SharpZipLib.Zip;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;

@@ -22,7 +22,6 @@ using BrameRix.Models;
 using BrameRix.Dtos.IDSRuleDtos;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Services.Interfaces;
-using BrameRix.Extensions;
 using BrameRix.Helpers;
 using BrameRix.Infrastructure.GeneratedFileCaching;
 
@@ -112,8 +111,8 @@ namespace BrameRix.Services.IDSRuleService
         /// destination_network=$EXTERNAL_NET, destination_port=80.
         /// </summary>
         internal const string fullNetworkPattern = DestinationPortAttributePattern;
-        internal static readonly List<string> fullNetworkPatternMatchGroupNames;
-        internal readonly List<string> NetworkPatternMatchGroupNames;
+        internal static readonly List<string> fullNetworkPatternMatchGroupNames = new List<string> { "action", "protocol", "source_network", "source_port", "direction", "destination_network", "destination_port" };
+        internal readonly List<string> NetworkPatternMatchGroupNames = new List<string> { ActionAttributePatternMatchGroupName, ProtocolAttributePatternMatchGroupName, SourceNetworkAttributePatternMatchGroupName, SourcePortAttributePatternMatchGroupName, DirectionAttributePatternMatchGroupName, DestinationNetworkAttributePatternMatchGroupName, DestinationPortAttributePatternMatchGroupName };
 
         /// <summary>
         /// The match starts at the first "(" that can reach the end, and the lazy group grows until
@@ -168,7 +167,7 @@ namespace BrameRix.Services.IDSRuleService
         /// </summary>
         internal const string ThresholdPattern =
             @"\s*threshold:\s*type\s*(?<type>threshold|limit|both|backoff)\s*,\s*(?<key1>[^\s,]+)\s+(?<key1_value>[^\s,]+)\s*,\s*(?<key2>[^\s,]+)\s+(?<key2_value>[^\s,;]+)(?:\s*,\s*(?<key3>[^\s,]+)\s+(?<key3_value>[^\s,;]+))?(?:\s*,\s*(?<key4>[^\s,]+)\s+(?<key4_value>[^\s,;]+))?\s*;";
-        internal readonly List<(string, bool)> ThresholdPatternMatchGroupNames;
+        internal readonly List<(string, bool)> ThresholdPatternMatchGroupNames = new List<(string, bool)> { ("type", true), ("key1", true), ("key1_value", true), ("key2", true), ("key2_value", true), ("key3", false), ("key3_value", false), ("key4", false), ("key4_value", false) };
 
         /// <summary>
         /// The reference type must be one of the listed keywords. The value stops at the first
@@ -177,21 +176,21 @@ namespace BrameRix.Services.IDSRuleService
         /// </summary>
         internal const string ReferenceAttributePattern =
             @"reference:\s*(?<referencetype>bugtraq|bid|cve|secunia|arachNIDS|McAfee|nessus|url|et|etpro|telus|osvdb|threatexpert|md5|exploitdb|openpacket|securitytracker|secunia|xforce|msft)\s*,\s*(?<referencevalue>[^, ;]+)\s*;";
-        internal readonly List<string> ReferenceAttributePatternMatchGroupNames;
+        internal readonly List<string> ReferenceAttributePatternMatchGroupNames = new List<string>() { "referencetype", "referencevalue" };
 
         /// <summary>
         /// Captures the whole run of "key value" pairs, with optional commas between them, up to
         /// the closing ";". For "metadata: k1 v1, k2 v2;" the capture is "k1 v1, k2 v2".
         /// </summary>
         internal const string MetadataAttributePattern = @"metadata:\s*(?<metadata>([^\s,;]+\s+[^\s,;]+\s*,?\s*)+);";
-        internal readonly List<string> MetadataAttributePatternMatchGroupNames;
+        internal readonly List<string> MetadataAttributePatternMatchGroupNames = new List<string>() { "metadata" };
 
         /// <summary>
         /// Applied to the metadata capture to split it into pairs; "k1 v1, k2 v2" gives two
         /// matches, (k1, v1) and (k2, v2).
         /// </summary>
         internal const string MetadataKeyValuePairPattern = @"(?<key>[^\s,;]+)\s+(?<value>[^\s,;]+)";
-        internal readonly List<string> MetadataKeyValuePairPatternMatchGroupNames;
+        internal readonly List<string> MetadataKeyValuePairPatternMatchGroupNames = new List<string>() { "key", "value" };
 
         /// <summary>
         /// Requires the last option's ";" to be directly followed, apart from whitespace, by the
@@ -199,9 +198,11 @@ namespace BrameRix.Services.IDSRuleService
         /// </summary>
         internal const string EndOfRulePattern = @";\s*\)\s*$";
 
-        private static readonly List<string> AcceptedRuleActions;
-        private static readonly List<string> AcceptedRuleTargets;
-        private static readonly HashSet<string> AwsRejectCapableProtocols;
+        private static readonly List<string> AcceptedRuleActions = new List<string> {
+            "pass", "drop", "reject", "alert", "rejectsrc", "rejectdst", "rejectboth"
+        };
+        private static readonly List<string> AcceptedRuleTargets = new List<string> { "src_ip", "dest_ip" };
+        private static readonly HashSet<string> AwsRejectCapableProtocols = new HashSet<string> { "tcp" };
 
         private const int ExpiredRulesDeletionBatchSize = 1000;
         private const string ExpiredRulesDeletionChangedBy = "System: Expired Rules Cleanup";
@@ -265,155 +266,6 @@ namespace BrameRix.Services.IDSRuleService
 
                 return new ServiceResponse<bool>(false, ResponseStatus.BackendError,
                     $"Unexpected error encountered while adding new category.");
-            }
-        }
-
-        /// <summary>
-        /// Parses the rule text, validates and parses the overrides, then hands off to the
-        /// originalrev or non-originalrev add path. The inner status ResourceExists still yields an
-        /// Ok response, with "skipped" in the message.
-        /// </summary>
-        public async Task<ServiceResponse<IDSRuleOutputDto>> AddNewIDSRuleAsync(NewIDSRuleInputDto input, string
-            changedBy)
-        {
-            try
-            {
-                _logger.LogDebug("Running AddNewIDSRuleAsync Rule: {Rule}",
-                    input.Rule);
-
-                // extract rule attributes.
-                ServiceResponse<IDSRule> ruleAttributesExtractResp = await ExtractRuleAttributesAsync(input.Rule);
-                if (ruleAttributesExtractResp.Status != ResponseStatus.Ok)
-                {
-                    _logger.LogWarning(
-                    "Error in extracting rule attributes in AddNewIDSRuleAsync " +
-                    "(relaying back from helper ExtractRuleAttributesAsync). Details: \n\t" +
-                    "Status: {Status}\n\tMessage: {Msg}", ruleAttributesExtractResp.Status, ruleAttributesExtractResp.Message);
-                    return new ServiceResponse<IDSRuleOutputDto>(
-                        false,
-                        ruleAttributesExtractResp.Status,
-                        ruleAttributesExtractResp.Message);
-                }
-                // Content is taken as non-null here because extraction returned Ok.
-                IDSRule newRule = ruleAttributesExtractResp.Content!;
-
-                // Validate explicit signature overrides against rule attributes.
-                GetRuleAttributePriority(newRule, out long? newRuleAttrPriority);
-
-                // The action, the priority read just before, and the target are the rule's own
-                // values, against which the requested overrides are checked.
-                string? ruleActionForValidation = GetRuleAction(newRule);
-                // The target attribute is read only when newRuleTargetIsSpecified reports one;
-                // otherwise null is passed, so validation treats the rule as having no target.
-                string? ruleTargetForValidation = newRuleTargetIsSpecified(newRule)
-                    ? newRule.RuleAttributes!.First(a => a.AttributeName == "target").AttributeValue
-                    : null;
-
-                // Runs before any database work, so an override that conflicts with the rule's own
-                // attributes is rejected without writing anything.
-                ServiceResponse<bool> overrideValidation =
-                    ValidateExplicitOverridesAgainstRuleAttributes(
-                        input.SignatureActionOverride,
-                        input.SignaturePriorityOverride,
-                        newRuleAttrPriority,
-                        input.SignatureTargetOverride,
-                        ruleActionForValidation,
-                        ruleTargetForValidation);
-
-                if (overrideValidation.Status != ResponseStatus.Ok)
-                {
-                    _logger.LogWarning(
-                    "Unable to add new IDS rule due to override validation error - Status: {Status} - Msg: {Msg}",
-                    overrideValidation.Status, overrideValidation.Message);
-                    return new ServiceResponse<IDSRuleOutputDto>(
-                        false,
-                        overrideValidation.Status,
-                        overrideValidation.Message ?? string.Empty);
-                }
-
-                // Parse explicit metadata policies as full replacements for IDS rule metadata.
-                ServiceResponse<MetadataReplacementPoliciesDto?> explicitMetadataResp =
-                    ParseExplicitMetadataReplacementInputs(
-                        input.SignaturePriorityOverride,
-                        input.SignatureTargetOverride,
-                        input.SignatureActionOverride,
-                        input.SignatureThresholdOverride);
-                // The parsed metadata policies are not used further in this method; only a failing
-                // status stops the add.
-                if (explicitMetadataResp.Status != ResponseStatus.Ok)
-                {
-                    _logger.LogWarning("Unable to add IDS rule due to invalid explicit metadata policy input. Details: \n\t" +
-                        "Status: {Status}\n\tMessage: {Msg}",
-                        explicitMetadataResp.Status, explicitMetadataResp.Message);
-                    return new ServiceResponse<IDSRuleOutputDto>(
-                        false,
-                        explicitMetadataResp.Status,
-                        explicitMetadataResp.Message);
-                }
-
-                // The choice of add path depends only on whether an attribute named "originalrev"
-                // exists, not on its value.
-                var hasOriginalRevInRule =
-                    newRule.RuleAttributes!.Any(a => a.AttributeName == "originalrev");
-
-                // The tuple carries the saved rule, a per-rule status and a message. The tuple's
-                // status is separate from the response's own status.
-                ServiceResponse<(IDSRule, ResponseStatus, string)> addIDSResponse;
-                if (hasOriginalRevInRule)
-                {
-                    // Rule contains originalrev metadata, its revision and content must be attached to a parent
-                    addIDSResponse = await AddRuleWithOriginalRevAsync(input.Rule, newRule, changedBy,
-                        input.BreakConflictingRelationships, input.SignatureActionOverride,
-                        input.SignaturePriorityOverride, input.SignatureTargetOverride, input.SignatureThresholdOverride,
-                        input.PendingDeploymentMode, input.PendingDeploymentTemplateId);
-                }
-                else
-                {
-                    // Rule that does not have originalrev metadata, content addition will be based on comparing
-                    // the incoming content with already existing content
-                    addIDSResponse = await AddRuleWithoutOriginalRevAsync(input.Rule, newRule, changedBy,
-                        input.SignatureActionOverride, input.SignaturePriorityOverride,
-                        input.SignatureTargetOverride, input.SignatureThresholdOverride,
-                        input.PendingDeploymentMode, input.PendingDeploymentTemplateId);
-                }
-
-                if (addIDSResponse.Status != ResponseStatus.Ok)
-                {
-                    _logger.LogWarning(
-                    "Unable to add new IDS rule (Database entry + attachment) due to error. Details: \n\t" +
-                    "Status: {Status}\n\tMessage: {Msg}", addIDSResponse.Status, addIDSResponse.Message);
-                    return new ServiceResponse<IDSRuleOutputDto>(
-                        false,
-                        addIDSResponse.Status,
-                        addIDSResponse.Message!);
-                }
-                // Unpack result
-                (IDSRule rule, ResponseStatus status, string outputMsg) = addIDSResponse.Content;
-                // A rule that already exists is reported as "skipped" but still returns Ok, so
-                // callers must read the message to tell the two cases apart.
-                string ruleAction = status == ResponseStatus.ResourceExists ? "skipped" : "added";
-                // Build output DTO
-                IDSRuleOutputDto ouput = MapIDSRuleModelToOutputDto(rule);
-                _logger.LogDebug("Exiting AddNewIDSRuleAsync successfully");
-                return new ServiceResponse<IDSRuleOutputDto>(
-                    true,
-                    ResponseStatus.Ok,
-                    ouput,
-                    $"New IDS Rule {ruleAction} successfully and file with rule generated.");
-            }
-            catch (Exception e)
-            {
-                _logger.LogError("Error in AddNewIDSRuleAsync: {Msg}", e.Message);
-                _logger.LogDebug(e.ToString());
-
-                // Unlike the category path, the exception message is included in the response
-                // returned to the caller.
-                return new ServiceResponse<IDSRuleOutputDto>(
-                    false,
-                    ResponseStatus.BackendError,
-                    $"Unexpected error encountered while adding new IDS rule." +
-                    $"Details: {e.Message}"
-                    );
             }
         }
 

@@ -76,3 +76,9 @@ internal sealed record RuleTransformInput
     /// </summary>
     public required IReadOnlyList<RuleAttributeInput> ExtractedReferences { get; init; }
 }
+
+/// <summary>
+/// Name and new value of one attribute whose value actually changed; these make up the history
+/// comment.
+/// </summary>
+internal sealed record RuleAttributeInput(string Name, string Value);
