@@ -377,7 +377,7 @@ namespace BrameRix
             // Pending issue 'Clusters': services.AddScoped<IConfGroupService, ConfGroupService>();
             // Pending issue 'Clusters': services.AddScoped<IConfAttributeService, ConfAttributeService>();
             // Pending issue 'Clusters': services.AddScoped<IConfSetService, ConfSetService>();
-            // Pending issue 'IDS rules': services.AddScoped<IIDSRuleService, IDSRuleService>();
+            services.AddScoped<IIDSRuleService, IDSRuleService>();
             services.AddSingleton<ILicenseState, LicenseState>();
             // Pending issue 'Users': services.AddScoped<ILicenseService, LicenseService>();
             // Pending issue 'Settings': services.AddScoped<ISettingsService, SettingsService>();
@@ -412,11 +412,11 @@ namespace BrameRix
             // Pending issue 'Indicators':     c.CronExpression = @"10 0 * * *"; // Midnight + 10 mins
             // Pending issue 'Indicators': });
             
-            // Pending issue 'IDS rules': services.AddCronJob<DeleteExpiredRulesScheduledTask>(c =>
-            // Pending issue 'IDS rules': {
-            // Pending issue 'IDS rules':     c.TimeZoneInfo = TimeZoneInfo.Local;
-            // Pending issue 'IDS rules':     c.CronExpression = @"20 0 * * *"; // Midnight + 20 mins
-            // Pending issue 'IDS rules': });
+            services.AddCronJob<DeleteExpiredRulesScheduledTask>(c =>
+            {
+                c.TimeZoneInfo = TimeZoneInfo.Local;
+                c.CronExpression = @"20 0 * * *"; // Midnight + 20 mins
+            });
 
             // Pending issue 'Telemetry': services.AddCronJob<CheckForAppUpdatesScheduledTask>(c =>
             // Pending issue 'Telemetry': {

@@ -449,6 +449,27 @@ namespace BrameRix.Controllers
             return response.ToApiResponseResult();
         }
 
+        [HttpPost("changeCategory")]
+        [Authorize(Policy = "Rules.Update")]
+        public async Task<ActionResult> ChangeIDSRulesCategoryAsync(ChangeIDSRulesCategoryInputDto input)
+        {
+            var loggedInUser = await _userService.GetLoggedInUserDetailsAsync();
+            if (!loggedInUser.Success)
+            {
+                return loggedInUser.ToApiResponseResult();
+            }
+
+            // The service's move to a category does this change; it takes the same selection.
+            var response = await _idsRuleService.MoveIDSRulesToCategoryAsync(new MoveIDSRulesToCategoryInputDto
+            {
+                CategoryId = input.CategoryId,
+                Rules = input.Rules,
+                ApplyActionOnAllSearchResults = input.ApplyActionOnAllSearchResults,
+                SearchParameters = input.SearchParameters
+            }, loggedInUser.Data.UserName);
+            return response.ToApiResponseResult();
+        }
+
         /// <summary>
         /// Endpoint to remove an IDS rules from its assigned category.
         /// </summary>

@@ -24,6 +24,8 @@ namespace BrameRix.Dtos.IDSRuleDtos
         [HasNoNullValues]
         public ICollection<RuleTagDto> TagsFilter { get; set; }
 
+        public ICollection<OverridableRuleValue> OverriddenFilter { get; set; } = [];
+
         public string? OrderBy { get; set; }
         public bool DescendingOrder { get; set; }
     }

@@ -17,6 +17,10 @@ namespace BrameRix.Dtos.IDSRuleDtos
         public string? SignatureTarget { get; set; }
 
         public SignatureThreshold? SignatureThreshold { get; set; }
+        public string? SignatureActionOverride { get; set; }
+        public long? SignaturePriorityOverride { get; set; }
+        public string? SignatureTargetOverride { get; set; }
+        public SignatureThreshold? SignatureThresholdOverride { get; set; }
 
         public SignatureStatus Status { get; set; }
         public ICollection<string> Software { get; set; }

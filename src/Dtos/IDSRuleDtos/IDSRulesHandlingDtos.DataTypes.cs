@@ -6,10 +6,11 @@ namespace BrameRix.Dtos.IDSRuleDtos;
 
 public class ChangeIDSRulesActionInputDto
 {
-    [Required]
     [RegularExpression("^(ResetToDefault|pass|drop|alert|reject|rejectsrc|rejectdst|rejectboth)$", ErrorMessage =
         "Action can only be one of the following values: ResetToDefault|pass,drop,alert,reject,rejectsrc,rejectdst,rejectboth")]
-    public string RuleAction { get; set; } = null!;
+    public string? RuleAction { get; set; }
+
+    public bool ResetToDefault { get; set; }
 
     public ICollection<IDSRuleInputDto>? Rules { get; set; }
 

@@ -219,7 +219,7 @@ namespace BrameRix.Services.IDSRuleService
                 return sourceCode;
             }
 
-            var matchExpression = MatchPattern(sourceCode, ActionAttributePattern, grouping: [ActionAttributePatternMatchGroupName]);
+            var matchExpression = MatchPattern(sourceCode, ActionAttributePattern, matchGroupNames: [ActionAttributePatternMatchGroupName]);
             if (matchExpression.Success)
             {
                 // Lowercasing the requested action makes "DROP" compare equal to an existing
@@ -314,7 +314,7 @@ namespace BrameRix.Services.IDSRuleService
                 }
 
                 // We can try to set the target keyboard using heuristics if target value wasn't entered by user
-                var response = await GetRuleTargetKeywordValueUsingHeuristicsAsync(sourceCode);
+                var response = await getRuleTargetKeywordValueUsingHeuristicsAsync(sourceCode);
 
                 // If the heuristic lookup fails, the rule is returned unchanged without a target
                 // keyword.

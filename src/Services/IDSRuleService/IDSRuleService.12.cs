@@ -3,10 +3,9 @@
  * all through the shared database context. The template update loads the tracked entity first and
  * refuses a rename that collides with another template. It then copies over only the supplied,
  * differing fields and delegates link changes to the relationship helper. It saves only when
- * something changed and returns an untracked reload with the rule count. The category update first
- * resolves the rule ids, either from a search or from the supplied rules. For each id it sets
- * categories according to the rule's current source row, records a change note and refreshes that
- * rule's net-new state.
+ * something changed and returns an untracked reload with the rule count. The category update
+ * selects the rules, either from a search or from the supplied rules, records a Category change for
+ * each rule whose category changes and then sets their category in one bulk update.
  */
 using BrameRix.Data;
 using BrameRix.Models;
@@ -200,73 +199,45 @@ namespace BrameRix.Services.IDSRuleService
 
             try
             {
-                var orgSig = await _dbcontext.OrganizationalSignatures.SingleAsync(os => os.IsCurrent == true);
                 _logger.LogDebug("ApplyActionOnAllSearchResults is {applyActionOnAllSearchResults}", applyActionOnAllSearchResults);
                 _logger.LogDebug("searchParameters not provided? {searchParameters}", searchParameters is null);
-                List<IDSRule> updatedRules = [];
-                List<long> ruleIdsToUpdate = [];
-                // The search is used only when the flag is set and search parameters are present.
-                // A set flag with null parameters falls back to the explicit rule list.
-                if (applyActionOnAllSearchResults && searchParameters != null)
+                // The rules come from the search when the flag is set, otherwise from the given
+                // rules; a missing selection is answered with BadRequest.
+                var searchResponse = await GetIdsRulesSearchQuery(false, applyActionOnAllSearchResults, searchParameters, rules, false, false, false, false);
+                if (!searchResponse.Success)
                 {
-                    _logger.LogDebug("Retrieving search parameter result page");
-                    var pagedResults = await GetPagedIDSRules(searchParameters, false);
-
-                    _logger.LogDebug("Preparing last result");
-                    // Only the ids on the LastResult page of the search response are taken, and
-                    // each is processed by the loop below.
-                    ruleIdsToUpdate = [.. pagedResults.LastResult.PageResults.Select(idsrl => idsrl.Id)];
-                }
-                else
-                {
-                    _logger.LogDebug("Preparing last result by input");
-                    // In the explicit case the ids come straight from the input DTOs. A null rules
-                    // collection throws here and ends in the BackendError response.
-                    ruleIdsToUpdate = [.. rules.Select(r => r.Id)];
+                    return new(searchResponse.Success, searchResponse.StatusCode, searchResponse.ErrorSummary);
                 }
 
-                // FirstAsync throws when no category carries DefaultCategoryName. The catch block
-                // turns that into a BackendError before any rule has been touched.
-                var defaultCategory = await _dbcontext.Categories.FirstAsync(c => c.Name == DefaultCategoryName);
-                // Each rule is handled separately: one source lookup, one category update, one
-                // change record and one net-new refresh per id. A large selection therefore issues
-                // many round trips.
-                foreach (var ruleId in ruleIdsToUpdate)
+                // A null category takes the rules out of their category.
+                long? newCategoryId = category?.Id;
+                string? newCategoryName = category?.Name;
+                var changingRules = searchResponse.Data.Where(r => r.CategoryId != newCategoryId);
+
+                // A change record naming the old and new category is written for every rule whose
+                // category changes, all under one correlation id, before the rules are updated.
+                var correlationId = Guid.CreateVersion7();
+                var now = _dateTimeProvider.UtcNow;
+                List<RuleChange> ruleChanges = await changingRules.Select(r => new RuleChange
                 {
-                    // The source lookup takes a list but is called with a single id, so the
-                    // dictionary holds at most that rule.
-                    var sourceByRuleId6 = await GetCurrentSourceByRuleIdAsync([ruleId]);
-                    // A rule with no current source row leaves sourceRule6 null and goes to the
-                    // non-simple branch.
-                    sourceByRuleId6.TryGetValue(ruleId, out var sourceRule6);
-                    var isSimpleRow6 = sourceRule6 != null && IsSimpleSourceRow(sourceRule6);
-                    if (isSimpleRow6)
-                    {
-                        await ManageCategories(ruleId, [category.Id]);
-                        category = defaultCategory;
-                    }
-                    else
-                    {
-                        // Non-simple rows call ManageCategories with two extra arguments, a null
-                        // and true. Simple rows use the two-argument form.
-                        await ManageCategories(ruleId, [category.Id], null, true);
-                    }
+                    SignatureId = r.SignatureId,
+                    ChangesCorrelationId = correlationId,
+                    SignatureRev = r.SignatureRev,
+                    ChangeType = RuleChangeType.RuleRevisionUpdated,
+                    ChangedItem = RuleChangedItem.Category,
+                    OldValue = r.Category == null ? null : r.Category.Name,
+                    NewValue = newCategoryName,
+                    CreatedBy = changedBy,
+                    CreatedAt = now
+                }).ToListAsync();
 
-                    // A change note naming the category is recorded against the rule, attributed
-                    // to changedBy.
-                    await AddChangeToIDSRule(ruleId, changedBy, $"Category changed to {category.Name}: ");
+                await InsertHistoryThenUpdateRulesAsync(ruleChanges, updatedAt => changingRules.ExecuteUpdateAsync(s => s
+                    .SetProperty(r => r.CategoryId, newCategoryId)
+                    .SetProperty(r => r.UpdatedAt, updatedAt)));
 
-                    // The net-new state of each rule is refreshed after its category change, and
-                    // the returned page results are gathered.
-                    var updateResult = await UpdateNetNewForIDSRule(ruleId, false);
-                    updatedRules.AddRange(updateResult.PageResults);
-                }
+                _logger.LogInformation("Updated a batch of {Count} rules (assigned a new category) in {Seconds} seconds.", ruleChanges.Count, updatePageStopwatch.Elapsed.TotalSeconds);
 
-                _logger.LogInformation("Updated a batch of rules (assigned a new category) ready for update in {Seconds} seconds.", updatePageStopwatch.Elapsed.TotalSeconds);
-
-                // Success carries no payload beyond the flag. An exception midway leaves the rules
-                // already processed in their updated state.
-                return new(true);
+                return new(true, ResponseStatus.Ok, true);
             }
             catch (Exception ex)
             {

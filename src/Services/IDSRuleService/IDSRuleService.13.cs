@@ -131,12 +131,10 @@ public partial class IDSRuleService : IIDSRuleService
             var newRule = parsedRule.Data.Item1;
             newRule.Status = input.Status;
             newRule.Category = category;
-            newRule.SignatureActionOverride = OverrideOrNull(input.SignatureActionOverride, newRule.SignatureAction);
-            newRule.SignaturePriorityOverride = OverrideOrNull(input.SignaturePriorityOverride, newRule.SignaturePriority);
-            newRule.SignatureTargetOverride = OverrideOrNull(input.SignatureTargetOverride, newRule.SignatureTarget);
-            // The threshold override is converted to an entity before it is passed on. A null
-            // input stays null through the ?. operator.
-            newRule.SignatureThresholdOverride = OverrideOrNull(input.SignatureThresholdOverride?.ToEntity(), newRule.SignatureThreshold);
+            newRule.SignatureActionOverride = OverrideOrNull(input.SignatureAction, newRule.SignatureAction);
+            newRule.SignaturePriorityOverride = OverrideOrNull(input.SignaturePriority, newRule.SignaturePriority);
+            newRule.SignatureTargetOverride = OverrideOrNull(input.SignatureTarget, newRule.SignatureTarget);
+            newRule.SignatureThresholdOverride = OverrideOrNull(input.SignatureThreshold, newRule.SignatureThreshold);
             newRule.DeploymentMode = input.DeploymentMode;
             // Only Custom mode keeps a template; every other mode clears both the Id and the
             // navigation.

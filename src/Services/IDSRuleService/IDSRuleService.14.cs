@@ -46,9 +46,9 @@ public partial class IDSRuleService : IIDSRuleService
 
             // Related data and sorting are skipped because only scalar rule columns are read and
             // updated.
-            var searchResponse = await GetIdsRulesSearchQuery(applyTagSearch: false, applyFiltersOnCollection: input.ApplyActionOnAllSearchResults,
-                                                           searchParameters: input.SearchParameters, ruleIds: input.Rules,
-                                                           loadNormalizedText: false, loadApplicationProtocol: false, loadTags: false, applySorting: false);
+            var searchResponse = await GetIdsRulesSearchQuery(trackEntities: false, applyActionOnAllSearchResults: input.ApplyActionOnAllSearchResults,
+                                                           searchParameters: input.SearchParameters, rules: input.Rules,
+                                                           includeCategories: false, includeRuleAttributes: false, includeRuleSources: false, includeRuleDeploymentTemplate: false);
             // A failed search is passed on with its own status and error summary.
             if (!searchResponse.Success) { return new ServiceResponse<bool>(searchResponse.Success, searchResponse.StatusCode, searchResponse.ErrorSummary); }
 
@@ -85,14 +85,12 @@ public partial class IDSRuleService : IIDSRuleService
 
             _logger.LogDebug("Setting the action override of {Count} rules to: {Action}.", ruleChanges.Count, requestedAction ?? "none (the rule text's action)");
             // The update is a delegate, so the helper decides when it runs relative to the history
-            // insert; the helper also supplies the timestamp for Saved and Updated.
+            // insert; the helper also supplies the timestamp for UpdatedAt.
             await InsertHistoryThenUpdateRulesAsync(
                 ruleChanges,
                 timestamp => changingRules.ExecuteUpdateAsync(s => s
                     .SetProperty(r => r.SignatureActionOverride, requestedAction)
-                    .SetProperty(r => r.IsModified, true)
-                    .SetProperty(r => r.Saved, timestamp)
-                    .SetProperty(r => r.Updated, timestamp)));
+                    .SetProperty(r => r.UpdatedAt, timestamp)));
 
             _logger.LogDebug("Exiting ChangeIDSRulesActionAsync successfully");
             // Success is returned even when no rule matched.

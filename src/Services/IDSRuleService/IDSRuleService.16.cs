@@ -48,7 +48,7 @@ namespace BrameRix.Services.IDSRuleService
             {
                 // The result is used below as a query. Both ToListAsync and ExecuteUpdateAsync run
                 // it against the database rather than over loaded rows.
-                var searchQueryResponse = await GetIdsRulesSearchQuery(applyFilter: false, applyActionOnAllSearchResults: input.ApplyActionOnAllSearchResults, input.SearchParameters, input.Rules, false, false, false, false);
+                var searchQueryResponse = await GetIdsRulesSearchQuery(trackEntities: false, applyActionOnAllSearchResults: input.ApplyActionOnAllSearchResults, input.SearchParameters, input.Rules, false, false, false, false);
                 if (!searchQueryResponse.Success)
                 {
                     return new ServiceResponse<bool>(searchQueryResponse.Success, searchQueryResponse.StatusCode, searchQueryResponse.ErrorSummary);
@@ -91,11 +91,11 @@ namespace BrameRix.Services.IDSRuleService
                 _logger.LogDebug("Setting the target override of {Count} rules to: {Target}.", changes.Count, requestedTarget ?? "none (the rule text's target)");
 
                 // The update is passed as a callback so the history insert runs first. The rule
-                // query is evaluated again at update time, and DateUpdated takes the timestamp
+                // query is evaluated again at update time, and UpdatedAt takes the timestamp
                 // that the helper supplies.
                 await InsertHistoryThenUpdateRulesAsync(changes, written => changingRules.ExecuteUpdateAsync(s => s
                     .SetProperty(r => r.SignatureTargetOverride, requestedTarget)
-                    .SetProperty(r => r.DateUpdated, written)));
+                    .SetProperty(r => r.UpdatedAt, written)));
 
                 _logger.LogDebug("Exiting ChangeIDSRulesTargetAsync successfully");
                 return new ServiceResponse<bool>(true, ResponseStatus.Ok, true);

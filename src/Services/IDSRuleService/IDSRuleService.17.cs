@@ -23,8 +23,8 @@ namespace BrameRix.Services.IDSRuleService;
 public partial class IDSRuleService : IIDSRuleService
 {
     public async Task<ServiceResponse<bool>> ChangeIDSRulesThresholdAsync(
-        string changedBy,
         ChangeIdsRulesThresholdInputDto input,
+        string changedBy,
         int batchSize = 1000
     )
     {
@@ -98,12 +98,12 @@ public partial class IDSRuleService : IIDSRuleService
             // ApplyActionOnAllSearchResults. The query is not executed until it is projected
             // below.
             var searchResults = await GetIdsRulesSearchQuery(
-                forConversion: false,
-                includeAllSearchResults: input.ApplyActionOnAllSearchResults,
+                trackEntities: false,
+                applyActionOnAllSearchResults: input.ApplyActionOnAllSearchResults,
                 searchParameters: input.SearchParameters,
-                selectedRules: input.Rules,
-                orderByDesc: false,
-                sortByIdsName: false
+                rules: input.Rules,
+                includeCategories: false,
+                includeRuleAttributes: false
             );
             // A failed search is returned with its own status code and error summary, so the
             // caller sees why selection failed.
@@ -164,20 +164,19 @@ public partial class IDSRuleService : IIDSRuleService
                 .ToList();
 
             _logger.LogDebug("Preparing the rule change logs...");
-            // The previous override is stored under "removed". For a rule that had no override
-            // before, the value in this JSON is null.
+            // The previous override is the old value and the requested one the new value; a rule
+            // that had no override before has a null old value.
             var ruleChanges = changed.Select(c => new RuleChange
             {
                 SignatureId = c.Rule.SignatureId,
                 SignatureRev = c.Rule.SignatureRev,
-                CorrelationId = correlationId,
-                JsonDataBefore = JsonConvert.SerializeObject(
-                    new { removed = new { type = "threshold", value = c.Rule.SignatureThresholdOverride } }
-                ),
-                ActionType = "threshold",
+                ChangesCorrelationId = correlationId,
+                ChangeType = RuleChangeType.RuleRevisionUpdated,
+                ChangedItem = RuleChangedItem.ThresholdOverrideSettings,
+                OldValue = c.Rule.SignatureThresholdOverride?.ToString(),
+                NewValue = c.NewOverride?.ToString(),
                 CreatedAt = now,
                 CreatedBy = changedBy,
-                Description = null,
             }).ToList();
 
             _logger.LogDebug("Setting the threshold override of {Count} rules to: {Threshold}.",
@@ -198,31 +197,29 @@ public partial class IDSRuleService : IIDSRuleService
             // when the id lists are empty.
             await InsertHistoryThenUpdateRulesAsync(
                 ruleChanges,
-                updateRulesAtTime: async updatedAt =>
+                updateRulesAsync: async updatedAt =>
                 {
                     // History is included in the write's transaction, so it can't commit without the rule update.
-                    var tookTheThreshold = await _dbContext
+                    var tookTheThreshold = await _dbcontext
                         .IDSRules.TagWith(
                             "Job: IDSRuleService.ChangeIDSRulesThresholdAsync - add threshold overrides with bulk updates"
                         )
                         .Where(r => idsTakingTheThreshold.Contains(r.Id))
                         .ExecuteUpdateAsync(r =>
                             r.SetProperty(x => x.SignatureThresholdOverride, requestedThreshold)
-                                .SetProperty(x => x.UpdatedBy, changedBy)
                                 .SetProperty(x => x.UpdatedAt, updatedAt)
                         );
 
                     // ExecuteUpdateAsync issues a set-based UPDATE straight to the database
                     // without loading entities, and it returns the number of affected rows. The id
                     // list is translated into the WHERE filter.
-                    var lostTheThreshold = await _dbContext
+                    var lostTheThreshold = await _dbcontext
                         .IDSRules.TagWith(
                             "Job: IDSRuleService.ChangeIDSRulesThresholdAsync - remove threshold overrides by bulk update"
                         )
                         .Where(r => idsLosingTheOverride.Contains(r.Id))
                         .ExecuteUpdateAsync(r =>
                             r.SetProperty(x => x.SignatureThresholdOverride, default(SignatureThreshold?))
-                                .SetProperty(x => x.UpdatedBy, changedBy)
                                 .SetProperty(x => x.UpdatedAt, updatedAt)
                         );
 

@@ -69,8 +69,8 @@ namespace BrameRix.Services.IDSRuleService
 
                 _logger.LogDebug("Taking category: {Name} out of {Count} rule revisions and deleting it", categoryName, ruleChanges.Count);
                 await InsertHistoryThenUpdateRulesAsync(
-                    ruleChanges: ruleChanges,
-                    updateRules: async _ =>
+                    ruleChangeLogs: ruleChanges,
+                    updateRulesAsync: async _ =>
                     {
                         // This runs one UPDATE in the database without the change tracker. The
                         // cast gives SetProperty the nullable column type it needs for null.
@@ -83,7 +83,7 @@ namespace BrameRix.Services.IDSRuleService
                 );
 
                 _logger.LogDebug("Exiting DeleteCategoryAsync successfully");
-                return new ServiceResponse<bool>(Data: true);
+                return new ServiceResponse<bool>(true, ResponseStatus.Ok, true);
             }
             catch (Exception e)
             {
@@ -114,7 +114,7 @@ namespace BrameRix.Services.IDSRuleService
                     // Ordering by Id makes Take pick a stable set, and projecting four columns
                     // avoids tracking full entities.
                     var batch = await _dbcontext.IDSRules
-                        .Where(r => r.Status == IDSStatus.Expired && r.UpdatedAt <= cutoff)
+                        .Where(r => r.Status == SignatureStatus.Expired && r.UpdatedAt <= cutoff)
                         .OrderBy(r => r.Id)
                         .Select(r => new { r.Id, r.SignatureId, r.SignatureRev, r.SignatureSourceCode })
                         .Take(1000)
@@ -128,8 +128,8 @@ namespace BrameRix.Services.IDSRuleService
                         SignatureId = r.SignatureId,
                         ChangesCorrelationId = correlationId,
                         SignatureRev = r.SignatureRev,
-                        ChangeType = RuleChangeType.RuleDeleted,
-                        ChangedItem = RuleChangedItem.Rule,
+                        ChangeType = RuleChangeType.RuleRevisionDeleted,
+                        ChangedItem = RuleChangedItem.RuleOrRevisionAddedOrDeleted,
                         OldValue = r.SignatureSourceCode,
                         NewValue = null,
                         CreatedBy = null,
@@ -153,7 +153,7 @@ namespace BrameRix.Services.IDSRuleService
                 }
 
                 _logger.LogInformation("Deleted {Count} IDS rule revisions that expired more than {Days} days ago", totalDeleted, expiredSinceDays);
-                return new ServiceResponse<bool>(Data: true);
+                return new ServiceResponse<bool>(true, ResponseStatus.Ok, true);
             }
             catch (Exception e)
             {

@@ -189,10 +189,19 @@ namespace BrameRix.Services.IDSRuleService
                     DescendingOrder = descendingOrder,
                     GroupedRuleChanges = pagedResults.Select((rcg, index) => new GroupedRuleChangesOutputDto{
                         ChangesCorrelationId = rcg.ChangesCorrelationId,
-                        Index = descendingOrder ? globalIndexStart - index : globalIndexStart + index + 1,
+                        SequentialGroupId = descendingOrder ? globalIndexStart - index : globalIndexStart + index + 1,
                         CreatedBy = rcg.CreatedBy,
                         CreatedAt = rcg.CreatedAt,
-                        Changes = rcg.Changes
+                        IndividualRuleChanges = rcg.Changes.Select(rc => new RuleChangeOutputDto
+                        {
+                            Id = rc.Id,
+                            SignatureId = rc.SignatureId,
+                            SignatureRev = rc.SignatureRev,
+                            RuleChangeType = rc.ChangeType,
+                            RuleChangedItem = rc.ChangedItem,
+                            OldValue = rc.OldValue,
+                            NewValue = rc.NewValue
+                        }).ToList()
                     }).ToList()
                 });
 

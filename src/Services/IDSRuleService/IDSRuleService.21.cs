@@ -83,7 +83,7 @@ public partial class IDSRuleService : IIDSRuleService {
             _logger.LogDebug(ex.ToString());
             return
                 new ServiceResponse<GetIDSRulesStatsOutputDto>(success: false,
-                    message: "Unexpected error encountered while retrieving IDS Rules stats.",
+                    errorSummary: "Unexpected error encountered while retrieving IDS Rules stats.",
                     statusCode: ResponseStatus.BackendError);
         }
     }
@@ -108,7 +108,7 @@ public partial class IDSRuleService : IIDSRuleService {
                 return new ServiceResponse<string>(
                     success: false,
                     statusCode: patternMatch.StatusCode,
-                    message: patternMatch.ErrorSummary
+                    errorSummary: patternMatch.ErrorSummary
                 );
             }
 
@@ -163,7 +163,7 @@ public partial class IDSRuleService : IIDSRuleService {
                 new ServiceResponse<string>(
                     success: false,
                     statusCode: ResponseStatus.NotFound,
-                    message: "Could not determine Target Keyword Value using Heuristics"
+                    errorSummary: "Could not determine Target Keyword Value using Heuristics"
                 );
         }
         catch (Exception ex) {
@@ -178,7 +178,7 @@ public partial class IDSRuleService : IIDSRuleService {
             return
                 new ServiceResponse<string>(
                     success: false,
-                    message: $"Unexpected error encountered while running {nameof(getRuleTargetKeywordValueUsingHeuristicsAsync)}.",
+                    errorSummary: $"Unexpected error encountered while running {nameof(getRuleTargetKeywordValueUsingHeuristicsAsync)}.",
                     statusCode: ResponseStatus.BackendError
                 );
         }

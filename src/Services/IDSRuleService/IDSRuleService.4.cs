@@ -104,9 +104,9 @@ public partial class IDSRuleService : IIDSRuleService
 
     /// <summary>
     /// Builds the rule package for one instance. It filters rules in the database, projects them to
-    /// RuleTransformInput, applies the license filter, and compiles them through
-    /// GetFinalRulesString. The result is the joined rule bytes, a cache string and usage
-    /// statistics. A failure from GetFinalRulesString is passed through as a failed response.
+    /// RuleTransformInput and compiles them through GetFinalRulesString. The result is the joined
+    /// rule text with the warnings. A failure from GetFinalRulesString is passed through as a
+    /// failed response.
     /// </summary>
     public async Task<ServiceResponse<GeneratedPayload>> GetEnabledAndTransformedIDSRulesAsync(AppSettings appSettings, string cacheEntryNameSuffix, bool awsNetworkFirewallCompatible, ICollection<string> definedAwsRuleVariables, HostServiceInstance instance,
         DateTime? requesterUpdatedAt, DateTime buildBeganAt)
@@ -124,54 +124,38 @@ public partial class IDSRuleService : IIDSRuleService
          instance.Id, buildBeganAt, requesterUpdatedAt);
         try
         {
-            // Keeps enabled rules that have no ValidToDate or whose ValidToDate is still in the
-            // future. A null ValidToDate therefore means the rule never expires for export.
-            var rulesQuery = _dbcontext.IDSRules.Where(r => r.Enabled == true && (r.ValidToDate == null || r.ValidToDate > DateTime.Now)).AsNoTracking();
-            // Instances flagged this way receive no rules whose DeploymentMode is Block. All other
-            // modes are still exported.
-            if (instance.BlockedIDSRulesExport == true)
-            {
-                _logger.LogDebug("The requesting instance used in Audit mode, so blocked IDS rules are not exported.");
-                rulesQuery = rulesQuery.Where(r => !(r.DeploymentMode == ERuleDeploymentMode.Block));
-            }
-            // An empty category list means no category filter, so rules from all categories are
-            // exported. Otherwise CategoryId must be one of the listed category ids.
-            rulesQuery = instance.ExportedEnabledIDSRuleCategories.Count == 0 ? rulesQuery :
-            rulesQuery.Where(r => instance.ExportedEnabledIDSRuleCategories.Select(c => c.Id).ToList().Contains(r.CategoryId));
+            // Keeps enabled rules, narrowed to the rules the deployment settings give this
+            // instance.
+            var rulesQuery = BuildDeploymentFilterQuery(_dbcontext.IDSRules.Where(r => r.Status == SignatureStatus.Enabled).AsNoTracking(), instance);
             // Only the columns needed by the transforms are selected, so full rule entities are
             // never loaded.
             var rules = await rulesQuery
-            .Select(r => new RuleTransformInput(r.Id, r.SignatureSourceCode, r.CategoryName, r.SignatureId, r.SignatureMessage, r.SignatureActionOverride, r.SignaturePriorityOverride, r.SignatureTargetOverride,
-            r.SignatureThresholdOverride, r.UserAddedAttributes, r.ExtractedReferences)).ToListAsync();
+            .Select(RuleTransformInput.FromRule).ToListAsync();
 
             _logger.LogDebug("Loaded {Count} rows from the DB onto the memeory", rules.Count);
-            // The license service may remove rules here, judging each one by its
-            // SignatureSourceCode.
-            var licensedRules = _licenseService.ValidateOrFilterLicensedRules(rules, a => a.SignatureSourceCode);
-            var idsRulesString = GetFinalRulesString(licensedRules, appSettings, definedAwsRuleVariables: definedAwsRuleVariables,
+            var idsRulesString = GetFinalRulesString(rules, appSettings, definedAwsRuleVariables: definedAwsRuleVariables,
             awsNetworkFirewallCompatible: awsNetworkFirewallCompatible);
-            // The maximum ModifiedAt is taken over the whole IDSRules table, not only the exported
-            // rows. An empty table or all-null values fall back to the provider's current time.
-            var maxLastModifiedDate = await _dbcontext.IDSRules.MaxAsync(r => r.ModifiedAt) ?? _dateTimeProvider.Now;
+            // The maximum UpdatedAt is taken over the whole IDSRules table, not only the exported
+            // rows. An empty table falls back to the provider's current time.
+            var maxLastModifiedDate = await _dbcontext.IDSRules.MaxAsync(r => (DateTime?)r.UpdatedAt) ?? _dateTimeProvider.UtcNow;
             var lastModifiedTime = GetTransformedIDSRulesLastModifiedTimeString($"{cacheEntryNameSuffix}-{maxLastModifiedDate}");
-            // A failed compile is returned with the inner response attached as its source, so the
-            // caller sees the original status and error summary.
+            // A failed compile is returned with the inner status and error summary, so the caller
+            // sees the original failure.
             if (!idsRulesString.Success)
             {
-                _logger.LogDebug("GetFinalRulesString did not succeed in getting the IDS rules final string, responded with status: {Code}, data: {Data}, Msg: {Msg}.", idsRulesString.ResponseStatus, idsRulesString.Data, idsRulesString.ErrorSummary);
-                return new ServiceResponse<GeneratedPayload>(false, sourceServiceResponse: idsRulesString);
+                _logger.LogDebug("GetFinalRulesString did not succeed in getting the IDS rules final string, responded with status: {Code}, data: {Data}, Msg: {Msg}.", idsRulesString.StatusCode, idsRulesString.Data, idsRulesString.ErrorSummary);
+                return new ServiceResponse<GeneratedPayload>(false, idsRulesString.StatusCode, idsRulesString.ErrorSummary);
             }
 
             var (rulesString, rulesWarnings) = idsRulesString.Data;
             // Rule texts are joined with newlines in the SignatureId order that
-            // GetFinalRulesString returns, then encoded as ASCII bytes.
-            var bytes = Encoding.ASCII.GetBytes(string.Join("\n", rulesString.Select(r => r.RuleString)));
+            // GetFinalRulesString returns.
+            var rulesText = string.Join("\n", rulesString.Select(r => r.RuleString));
             _logger.LogDebug("Finished GetEnabledAndTransformedIDSRulesAsync method.");
-            // The second statistic is rules loaded minus warning entries. For example, 100 rules
-            // with 3 warnings gives 97. A rule can add several warnings, and rules that succeed
-            // with warnings are counted too. The third value is true when the license is not
-            // valid.
-            return new ServiceResponse<GeneratedPayload>(true, ResponseStatus.Ok, new(bytes, lastModifiedTime, new(rules.Count, rules.Count - rulesWarnings.Count, !_licenseService.IsLicenseValid(), _licenseService.LicenseFilePath, _licenseService.SignaturesLicenseUsageStats, appSettings.GetAppSettingsSnapshot() ?? new Dictionary<string, object?>() )));
+            _logger.LogDebug("Built {Count} rules with {Warnings} warnings, last modified: {LastModified}.", rules.Count, rulesWarnings.Count, lastModifiedTime);
+            // The payload carries the rules text and the warnings of the rules that were changed
+            // or left out.
+            return new ServiceResponse<GeneratedPayload>(true, ResponseStatus.Ok, GeneratedPayload.Inline(rulesText, rulesWarnings.Select(w => w.Warning).ToList()));
         }
         catch (Exception ex)
         {
@@ -188,7 +172,7 @@ public partial class IDSRuleService : IIDSRuleService
     /// ErrorSummary as a warning, so skipped rules appear only in the warnings list. ConcurrentBag
     /// is used because the callbacks add items from several threads.
     /// </summary>
-    internal ServiceResponse<(ICollection<(long SignatureId, string RuleString)>, ICollection<(long SignatureId, string Warning)>)> GetFinalRulesString(IReadOnlyList<RuleTransformInput> rulesList, AppSettings appSettings, bool awsNetworkFirewallCompatible, ICollection<string> definedAwsRuleVariables)
+    internal ServiceResponse<(ICollection<(long SignatureId, string RuleString)> compiledRules, ICollection<(long SignatureId, string Warning)> rulesWarnings)> GetFinalRulesString(IReadOnlyList<RuleTransformInput> rulesList, AppSettings appSettings, bool awsNetworkFirewallCompatible, ICollection<string> definedAwsRuleVariables)
     {
         try
         {

@@ -244,9 +244,9 @@ namespace BrameRix.Services.IDSRuleService
                 // entry shorter: with 100 ids and 3 skipped, the response holds 97 pairs.
                 List<(long sid, string ruleSource)> compiledRules = new(selectedRulesIdsList.Count);
 
-                (List<(long, string)> skipped, int totalCount) = await TransformRulesInChunksAsync(ruleIds: selectedRulesIdsList,
-                appSettings: transformationSettings, addAlphabeticalVariablesNumbering: false,
-                excludingRulesSids: [], AddToExportedRules: compiledRules.Add);
+                (List<(long, string)> skipped, int totalCount) = await TransformRulesInChunksAsync(orderedRuleIds: selectedRulesIdsList,
+                appSettings: transformationSettings, awsNetworkFirewallCompatible: false,
+                definedAwsRuleVariables: [], appendCompiledRule: compiledRules.Add);
 
                 // Each skipped rule is reported as a warning with its SID, and the response is
                 // still Ok.

@@ -56,11 +56,11 @@ namespace BrameRix.Services.IDSRuleService {
 
         private static bool IsTextDerivedAttribute(RuleAttributeType type) {
             return type switch {
-                RuleAttributeType.Reference => true,
-                RuleAttributeType.Classification => true,
-                RuleAttributeType.TargetService => true,
-                RuleAttributeType.FlowOption => true,
-                RuleAttributeType.MetadataOption => true,
+                RuleAttributeType.RuleReference => true,
+                RuleAttributeType.RuleClassType => true,
+                RuleAttributeType.RuleProtocol => true,
+                RuleAttributeType.RuleAction => true,
+                RuleAttributeType.RuleMetadata => true,
                 _ => false
             };
         }

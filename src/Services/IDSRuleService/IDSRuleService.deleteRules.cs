@@ -23,11 +23,11 @@ public partial class IDSRuleService
             // Details are left out because only three scalar columns are read below. A failed
             // query result is handed back with its own status and error summary.
             var query = await GetIdsRulesSearchQuery(
-                includeDetails: false,
-                applyActionOnResults: input.ApplyActionOnAllSearchResults,
+                trackEntities: false,
+                applyActionOnAllSearchResults: input.ApplyActionOnAllSearchResults,
                 searchParameters: input.SearchParameters,
-                requestRules: input.Rules,
-                excludeDeleted: false);
+                rules: input.Rules,
+                includeCategories: false);
             if (!query.Success)
                 return new ServiceResponse<bool>(query.Success, query.StatusCode, query.ErrorSummary);
 
@@ -51,12 +51,12 @@ public partial class IDSRuleService
                     {
                         SignatureId = r.SignatureId,
                         SignatureRev = r.SignatureRev,
-                        Operation = RuleChange.RuleOperation.Delete,
-                        OperationTime = now,
-                        OperationBy = changedBy,
-                        DangerLevel = null,
-                        Summary = $"Deleted a {r.SignatureSourceCode} rule revision {r.SignatureRev}",
-                        CorrelationId = correlationId
+                        ChangeType = RuleChangeType.RuleRevisionDeleted,
+                        ChangedItem = RuleChangedItem.RuleOrRevisionAddedOrDeleted,
+                        CreatedAt = now,
+                        CreatedBy = changedBy,
+                        OldValue = r.SignatureSourceCode,
+                        ChangesCorrelationId = correlationId
                     })
                 .ToList();
 
@@ -75,7 +75,7 @@ public partial class IDSRuleService
             }
 
             _logger.LogDebug("Exiting DeleteRuleAsync successfully");
-            return new ServiceResponse<bool>(success: true, status: ResponseStatus.Ok, body: true);
+            return new ServiceResponse<bool>(success: true, statusCode: ResponseStatus.Ok, data: true);
         }
         catch (Exception ex)
         {
@@ -85,8 +85,8 @@ public partial class IDSRuleService
             _logger.LogDebug(ex.ToString());
             return new ServiceResponse<bool>(
                 success: false,
-                status: ResponseStatus.BackendError,
-                body: "Unexpected error encountered while deleting Rule.");
+                statusCode: ResponseStatus.BackendError,
+                errorSummary: "Unexpected error encountered while deleting Rule.");
         }
     }
 }

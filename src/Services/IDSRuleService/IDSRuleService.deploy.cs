@@ -61,8 +61,8 @@ public partial class IDSRuleService
             _logger.LogDebug("Exiting GetAvailableIdsRuleDeploymentTemplatesAsync successfully");
             return new ServiceResponse<ICollection<IdsRuleDeploymentTemplateOutputDto>>(
                 success: true,
-                status: ResponseStatus.Ok,
-                body: mappedTemplates);
+                statusCode: ResponseStatus.Ok,
+                data: mappedTemplates);
         }
         catch (Exception ex)
         {
@@ -71,8 +71,8 @@ public partial class IDSRuleService
             _logger.LogDebug(ex.ToString());
             return new ServiceResponse<ICollection<IdsRuleDeploymentTemplateOutputDto>>(
                 success: false,
-                status: ResponseStatus.BackendError,
-                body: "Unexpected error encountered while retrieving deployment policy templates.");
+                statusCode: ResponseStatus.BackendError,
+                errorSummary: "Unexpected error encountered while retrieving deployment policy templates.");
         }
     }
 }

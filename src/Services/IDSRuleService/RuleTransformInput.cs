@@ -30,12 +30,12 @@ internal sealed record RuleTransformInput
         SignatureThresholdOverride = r.SignatureThresholdOverride,
         CategoryName = r.Category == null ? null : r.Category.Name,
         UserAddedAttributes = r.RuleAttributes
-            .Where(a => a.Type == RuleAttributeType.User)
+            .Where(a => a.Type == RuleAttributeType.UserAdded)
             .OrderBy(a => a.Id)
             .Select(a => new RuleAttributeInput(a.Name, a.Value))
             .ToList(),
         ExtractedReferences = r.RuleAttributes
-            .Where(a => a.Type == RuleAttributeType.Reference)
+            .Where(a => a.Type == RuleAttributeType.RuleReference)
             .OrderBy(a => a.Id)
             .Select(a => new RuleAttributeInput(a.Name, a.Value))
             .ToList()
