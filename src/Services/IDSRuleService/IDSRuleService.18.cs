@@ -122,7 +122,7 @@ namespace BrameRix.Services.IDSRuleService
                     if (batch.Count == 0) break;
 
                     var now = _dateTimeProvider.UtcNow;
-                    // CreatedBy is null because the purge has no acting user.
+                    // The purge has no acting user, so the rows name the cleanup itself.
                     var ruleChanges = batch.Select(r => new RuleChange
                     {
                         SignatureId = r.SignatureId,
@@ -132,7 +132,7 @@ namespace BrameRix.Services.IDSRuleService
                         ChangedItem = RuleChangedItem.RuleOrRevisionAddedOrDeleted,
                         OldValue = r.SignatureSourceCode,
                         NewValue = null,
-                        CreatedBy = null,
+                        CreatedBy = ExpiredRulesDeletionChangedBy,
                         CreatedAt = now
                     }).ToList();
                     var batchIds = batch.Select(r => r.Id).ToList();

@@ -207,7 +207,7 @@ public partial class IDSRuleService : IIDSRuleService
             // The bags have no order, so both lists are sorted by SignatureId. For example,
             // signature ids arriving as 3, 1, 2 come out as 1, 2, 3, which keeps the package order
             // the same from one build to the next.
-            return new ServiceResponse<(ICollection<(long, string)>, ICollection<(long, string Warning)>)>(true, ResponseStatus.Ok, new(compiledRules.OrderBy(r => r.Item1).ToList(), rulesWarnings.OrderBy(r => r.SignatureId).ToList()));
+            return new ServiceResponse<(ICollection<(long, string)>, ICollection<(long, string Warning)>)>(true, ResponseStatus.Ok, (compiledRules.OrderBy(r => r.Item1).ToList(), rulesWarnings.OrderBy(r => r.SignatureId).ToList()));
         }
         catch (Exception ex)
         {
@@ -365,7 +365,7 @@ public partial class IDSRuleService : IIDSRuleService
             if (warnings.Count > 0)
                 return ServiceResponse<(long, string)>.SucceedWithWarnings(warnings, new(rule.SignatureId, sourceCode));
 
-            return new ServiceResponse<(long, string)>(true, ResponseStatus.Ok, new(rule.SignatureId, sourceCode));
+            return new ServiceResponse<(long, string)>(true, ResponseStatus.Ok, (rule.SignatureId, sourceCode));
         }
         catch (Exception ex)
         {
