@@ -204,30 +204,45 @@ public static partial class DatabaseMigrationFunctions
     // An existing override wins over every other rule, even unreadable text; the deployed base is
     // the text's value when readable, otherwise the stored one.
     if (existingOverride != null)
-      return Deliberate<T>(textIsReadable ? text : stored, existingOverride, RuleValueReason.OverrideAlreadySet);
+      return Deliberate(textIsReadable ? text : stored, existingOverride, RuleValueReason.OverrideAlreadySet);
     if (!textIsReadable)
     {
       // With unreadable text a stored value must become an override to keep deploying as before;
       // with no stored value there is nothing to keep.
       if (!HasNoValue(storedForm))
-        return KeepAsOverride<T>(stored, RuleValueReason.TextUnreadable);
-      return Deliberate<T>(stored, noOverride, RuleValueReason.TextUnreadable);
+        return KeepAsOverride(stored, RuleValueReason.TextUnreadable);
+      return Deliberate(stored, noOverride, RuleValueReason.TextUnreadable);
     }
     if (storedForm == textForm)
-      return Deliberate<T>(text, noOverride, RuleValueReason.MatchesText);
+      return Deliberate(text, noOverride, RuleValueReason.MatchesText);
     // When HasNoValue holds for both differing forms, the reason is TextChangedSinceTheEdit; when
     // the text has a value, the empty stored value gives way to it as ResetToTheText.
     if (HasNoValue(storedForm))
-      return Deliberate<T>(text, noOverride, HasNoValue(textForm) ? RuleValueReason.TextChangedSinceTheEdit : RuleValueReason.ResetToTheText);
+      return Deliberate(text, noOverride, HasNoValue(textForm) ? RuleValueReason.TextChangedSinceTheEdit : RuleValueReason.ResetToTheText);
     if (lastUserChangeFollowsTheText)
-      return Deliberate<T>(text, noOverride, RuleValueReason.ResetToTheText);
+      return Deliberate(text, noOverride, RuleValueReason.ResetToTheText);
     // The loadability check runs only after every earlier case has passed and only when the text
     // has a value to fall back on; an unloadable stored threshold facing an empty text value is
     // kept as an override instead.
     if (!HasNoValue(textForm) && suricata8CannotLoadStored())
-      return Deliberate<T>(text, noOverride, RuleValueReason.UnloadableResetToTheText);
+      return Deliberate(text, noOverride, RuleValueReason.UnloadableResetToTheText);
     // Anything left has readable text and a stored value that differs from it without being reset.
-    return KeepAsOverride<T>(text, RuleValueReason.KeptAsOverride);
+    return KeepAsOverride(text, RuleValueReason.KeptAsOverride);
+
+    // The rule takes the given value and override; it changes when either differs from what is
+    // stored, and the history entry follows from the reason.
+    ValueDecision<T> Deliberate(T value, T @override, RuleValueReason reason) => new ValueDecision<T>(
+      value,
+      @override,
+      reason,
+      kind.AsHistoryText(value) != storedForm || kind.AsHistoryText(@override) != kind.AsHistoryText(existingOverride),
+      HistoryChangeOf(kind.HistoryItem, reason, storedForm, kind.AsHistoryText(@override)));
+
+    // The rule takes the given value and keeps the stored value as its override, unless the stored
+    // value is too long for an override: then it is dropped and kept in the history only.
+    ValueDecision<T> KeepAsOverride(T value, RuleValueReason reason) => kind.FitsAnOverride(stored)
+      ? Deliberate(value, stored, reason)
+      : Deliberate(value, noOverride, RuleValueReason.TooLongResetToTheText);
   }
 
   /// <summary>
@@ -303,7 +318,7 @@ public static partial class DatabaseMigrationFunctions
     {
       // Example: a latest change that stored "drop" explains an override of "drop" as deliberate,
       // but an override of "alert" as changed mid-revision.
-      OverrideOrigin origin = backIn == kept.Value ? OverrideOrigin.DeliberateFromLatestEdit : OverrideOrigin.MidRevisionChange;
+      OverrideOrigin origin = backIn == kept.Value ? OverrideOrigin.RecordedUserChoice : OverrideOrigin.HistoryDoesNotExplain;
       return new ExplainedOverride(kept, origin, (string) null);
     }
     // Among earlier revisions whose text gave the same value, the newest one is named; later

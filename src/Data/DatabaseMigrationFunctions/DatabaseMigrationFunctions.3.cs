@@ -11,7 +11,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using CsvHelper;
-using CsvHelper.Configuration;
 using BrameRix.Data;
 using BrameRix.Helpers;
 using BrameRix.Models;
@@ -67,8 +66,8 @@ public static partial class DatabaseMigrationFunctions
             var value = ValueName(group.Key);
             var count = group.Count();
             // Overrides that match the latest user change are counted but not listed. For example,
-            // 10 action overrides with 7 of origin UserChoice log 7 user choices and 3 for review.
-            var unexplained = group.Where(o => o.Origin != OverrideOrigin.UserChoice).ToList();
+            // 10 action overrides with 7 of origin RecordedUserChoice log 7 user choices and 3 for review.
+            var unexplained = group.Where(o => o.Origin != OverrideOrigin.RecordedUserChoice).ToList();
 
             logger.LogInformation(
                 "Migration v3.1.0 → v3.2.0: {Value}: {Count} stored value(s) that differ from the rule text " +
@@ -76,7 +75,7 @@ public static partial class DatabaseMigrationFunctions
                 "change of this value on record, {ForReview} are listed for review.",
                 value, count, count - unexplained.Count, unexplained.Count);
 
-            // Each remaining origin gets its own review line, in enum order. UserChoice never gets
+            // Each remaining origin gets its own review line, in enum order. RecordedUserChoice never gets
             // here because it was filtered out above, and ReviewReason has no wording for it and
             // would throw.
             foreach (var byOrigin in unexplained.GroupBy(o => o.Origin).OrderBy(g => g.Key))
@@ -212,14 +211,14 @@ public static partial class DatabaseMigrationFunctions
             foreach (var row in rowsInStatement)
             {
                 // The order of these values must match the column list of the INSERT below. Every
-                // row is recorded as a Manual change by RuleValueOverridesChangedBy, at the same
+                // row is recorded as a RuleRevisionUpdated change by RuleValueOverridesChangedBy, at the same
                 // createdAt.
                 object?[] values =
                 [
                     row.SignatureId,
                     row.ChangesCorrelationId,
                     row.SignatureRev,
-                    (int)RuleChangeType.Manual,
+                    (int)RuleChangeType.RuleRevisionUpdated,
                     (int)row.Change.HistoryItem,
                     row.Change.OldValue,
                     row.Change.NewValue,
@@ -296,13 +295,13 @@ public static partial class DatabaseMigrationFunctions
     };
 
     /// <summary>
-    /// Columns of the Signatures table, each paired with the column that overrides it.
+    /// Columns of the IDSRules table, each paired with the column that overrides it.
     /// </summary>
     private static readonly (string SignatureColumn, string OverrideColumn)[] StringOverrideColumns =
     [
-        (nameof(Signature.SignatureAction), nameof(Signature.SignatureActionOverride)),
-        (nameof(Signature.SignatureTarget), nameof(Signature.SignatureTargetOverride)),
-        (nameof(Signature.SignatureThreshold), nameof(Signature.SignatureThresholdOverride))
+        (nameof(IDSRule.SignatureAction), nameof(IDSRule.SignatureActionOverride)),
+        (nameof(IDSRule.SignatureTarget), nameof(IDSRule.SignatureTargetOverride)),
+        (nameof(IDSRule.SignatureThreshold), nameof(IDSRule.SignatureThresholdOverride))
     ];
 
     /// <summary>

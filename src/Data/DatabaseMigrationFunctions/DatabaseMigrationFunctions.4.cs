@@ -64,7 +64,7 @@ public static partial class DatabaseMigrationFunctions
         /// threshold order.
         /// </summary>
         public IEnumerable<ValueHistoryChange> HistoryChanges =>
-            (ValueHistoryChange?[])[Action.HistoryChange, Priority.HistoryChange, Target.HistoryChange, Threshold.HistoryChange]
+            new ValueHistoryChange?[] { Action.HistoryChange, Priority.HistoryChange, Target.HistoryChange, Threshold.HistoryChange }
             .OfType<ValueHistoryChange>();
 
         /// <summary>

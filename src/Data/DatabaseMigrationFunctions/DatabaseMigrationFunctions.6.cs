@@ -80,31 +80,210 @@ public static partial class DatabaseMigrationFunctions
         throw new InvalidOperationException($"Deployment templates '{newTemplateName}' and '{legacyTemplateName}' both exist and select other clusters than {whereToDeploy} [{string.Join(",", clusterIds)}]");
     }
 
-    public static async System.Threading.Tasks.Task<LatestUserValueChanges>
-        LoadLatestUserValueChangesAsync(BrameRixContext dbContext)
+    /// <summary>
+    /// Builds, per value column of StringOverrideColumns, the latest value a person set on each
+    /// rule. History rows with UserId 0 or a username containing "System" are ignored, and the
+    /// rest are read newest id first, so the first value seen for a rule is its latest. A rule
+    /// with a second person-made change to the same column is dropped altogether: changes id 40
+    /// "a" and id 12 "b" on rule 9 leave rule 9 with no entry.
+    /// </summary>
+    private static async Task<LatestUserValueChanges> LoadLatestUserValueChangesAsync(BrameRixContext dbContext)
     {
-        // Only these four value kinds are read; changes to any other item are ignored.
-        var valueItems = new System.Collections.Generic.List<RuleChangedItem>(4)
-        {
-            RuleActionValue.HistoryItem,
-            RulePriorityValue.HistoryItem,
-            RuleTargetValue.HistoryItem,
-            RuleThresholdValue.HistoryItem
-        };
-        System.Linq.IQueryable<RuleChange> filteredChanges = dbContext.RuleChanges
-            .Where(c => valueItems.Contains(c.ChangedItem) && c.CreatedBy != RuleValueOverridesChangedBy);
-        // For each signature and item, the highest change Id is taken as the latest change.
-        System.Linq.IQueryable<long> latestChangeIds = filteredChanges
-            .GroupBy(c => new {
-                c.SignatureId,
-                c.ChangedItem
-            }).Select(changes => changes.Max((RuleChange c) => c.Id));
-        // A second query fetches the rows for those Ids, with the grouping kept as a subquery.
-        var latestRows = await dbContext.RuleChanges
-            .Where(c => latestChangeIds.Contains(c.Id)).Select(c => new { c.SignatureId, c.ChangedItem, c.NewValue })
+        var valueColumns = StringOverrideColumns.Select(static c => c.ValueColumn);
+        // Both filters run in SQL: valueColumns becomes an IN list, and whether the "System"
+        // test ignores case follows the username column's collation.
+        var loaded = await dbContext.IdsRuleChangeHistory
+            .Where(h => valueColumns.Contains(h.ColumnNameChanged) && h.UserId != 0 && !h.UserUsername.Contains("System"))
+            .OrderByDescending(h => h.Id)
+            .Select(static h => new { h.IDSRuleId, h.ColumnNameChanged, h.ChangedTo })
             .ToListAsync();
-        // Each group yields one Id, so the (SignatureId, ChangedItem) keys are unique and map to
-        // that change's NewValue.
-        return new LatestUserValueChanges(latestRows.ToDictionary(c => (c.SignatureId, c.ChangedItem), c => c.NewValue));
+
+        // Column names are keys that ignore case, so a history row naming "classificationid"
+        // is filed under ClassificationId.
+        var latestIdsByColumn = new Dictionary<string, Dictionary<long, string>>(StringComparer.OrdinalIgnoreCase);
+        var ambiguousIdsByColumn = new Dictionary<string, HashSet<long>>(StringComparer.OrdinalIgnoreCase);
+
+        foreach (var change in loaded)
+        {
+            if (!latestIdsByColumn.TryGetValue(change.ColumnNameChanged, out var latestById))
+            {
+                latestById = new Dictionary<long, string>();
+                latestIdsByColumn[change.ColumnNameChanged] = latestById;
+            }
+
+            // TryAdd keeps the first, newest value for each rule; a later, older row for the
+            // same rule fails to add and marks the rule ambiguous.
+            if (latestById.TryAdd(change.IDSRuleId, change.ChangedTo))
+            {
+                continue;
+            }
+
+            if (!ambiguousIdsByColumn.TryGetValue(change.ColumnNameChanged, out var ambiguousIds))
+            {
+                ambiguousIds = new HashSet<long>();
+                ambiguousIdsByColumn[change.ColumnNameChanged] = ambiguousIds;
+            }
+
+            ambiguousIds.Add(change.IDSRuleId);
+        }
+
+        // Removal happens after the scan, because removing during it would let a third change
+        // of the same rule be added again as if it were the latest.
+        foreach (var (column, ambiguousIds) in ambiguousIdsByColumn)
+        {
+            foreach (var id in ambiguousIds)
+            {
+                latestIdsByColumn[column].Remove(id);
+            }
+        }
+
+        // The dictionary has no entry for a column that no person changed.
+        return new LatestUserValueChanges(latestIdsByColumn);
+    }
+
+    /// <summary>
+    /// All of the kept overrides in one pass, grouped by the reason they
+    /// are kept.
+    /// </summary>
+    public static async Task<List<KeptOverride>> KeptOverrdeWarnCollect(BrameRixContext dbContext)
+    {
+        // Sorting by SID, then newest revision first, carries into each group because grouping
+        // keeps source order, so every SID list comes out ascending.
+        var rows = await dbContext.IDSRules
+            .Where(r => r.SignatureThresholdOverride != null)
+            .Select(r => new { r.SignatureId, r.SignatureRev, r.SignatureAction,
+                                r.SignatureThresholdOverride })
+            .OrderBy(r => r.SignatureId)
+            .ThenByDescending(r => r.SignatureRev)
+            .ToListAsync();
+
+        // Groups come out in the order each reason first appears, and each count is rows, not
+        // distinct SIDs.
+        return rows
+            .Select(r => new { r.SignatureId, r.SignatureRev, r.SignatureAction,
+                                Reason = WhySuricata8CannotLoad(r.SignatureThresholdOverride) })
+            .Where(r => r.Reason is not null)
+            .GroupBy(r => r.Reason!, StringComparer.Ordinal)
+            .Select(g => new KeptOverride(g.Key, g.Count(), g.Select(r => r.SignatureId).Distinct().ToList()))
+            .ToList();
+    }
+
+    /// <summary>
+    /// The 3.0.0 step's reconciliation of each rule's classification override with the latest
+    /// user change, written against rules with a ClassificationId and an override of it.
+    /// </summary>
+    private static async Task ReconcileClassificationOverridesAsync(BrameRixContext dbContext, IDSRuleService customizingColumnIdsParser, LatestUserValueChanges latestUserChanges, HashSet<long> unreadableRuleIds)
+    {
+        // Pairs of a rule value property and its user-override property, resolved by
+        // reflection from these names; this step handles ClassificationId and its override
+        // only, while the helpers shared with the 3.2.0 step work on StringOverrideColumns.
+        var valueCustomizingColumnIds = new (string ValueColumn, string OverrideColumn)[]
+      {
+                (nameof(IDSRule.ClassificationId), nameof(IDSRule.OverridenClassificationId)),
+      };
+
+        const int batchSize = 5000;
+        // All rule ids are loaded first, then the rules in chunks of 5,000 in id order: 12,001
+        // rules give chunks of 5,000, 5,000 and 2,001. This loop sits outside any try, so an
+        // exception here reaches the caller instead of returning false.
+        var batchIds = await dbContext.IDSRules.OrderBy(r => r.Id).Select(r => r.Id).ToListAsync();
+        var unreadableRuleIds = new HashSet<long>();
+
+        foreach (var ids in batchIds.Chunk(batchSize))
+        {
+            var rules = await dbContext.IDSRules.Where(r => ids.Contains(r.Id)).OrderBy(r => r.Id).ToListAsync();
+            var changedRules = new List<IDSRule>();
+
+            foreach (var rule in rules)
+            {
+                var changedInBatch = false;
+
+                foreach (var (valueColumn, overrideColumn) in valueCustomizingColumnIds)
+                {
+                    // Properties are looked up by name: a missing property makes the ! access
+                    // throw, and a value that is not a string reads as null through as.
+                    var userOverride = rule.GetType().GetProperty(overrideColumn)!.GetValue(rule) as string;
+                    var ruleValue = rule.GetType().GetProperty(valueColumn)!.GetValue(rule) as string;
+                    // The boolean result is ignored; only whether latestUserChange.UserChange
+                    // is null decides which branch runs below.
+                    latestUserChanges.TryGetById(rule.Id, valueColumn, out var latestUserChange);
+
+                    // A rule with a value that the parser cannot locate for this field is
+                    // noted as unreadable and left unchanged; a rule whose value is null skips
+                    // the check and is processed.
+                    if (ruleValue != null && !customizingColumnIdsParser.TryGetHeaderIdByFieldName(rule, valueColumn, out _))
+                    {
+                        unreadableRuleIds.Add(rule.Id);
+                        continue;
+                    }
+
+                    // A person's latest change wins: the override is set to it unless it
+                    // already equals it ignoring case, so "ET" and "et" count as equal and
+                    // nothing is written; either way, this column is then done.
+                    if (latestUserChange.UserChange is not null)
+                    {
+                        if (!string.Equals(latestUserChange.UserChange, userOverride, StringComparison.OrdinalIgnoreCase))
+                        {
+                            rule.GetType().GetProperty(overrideColumn)!.SetValue(rule, latestUserChange.UserChange);
+                            changedInBatch = true;
+                        }
+
+                        continue;
+                    }
+
+                    // With no person-made change, an empty override stays empty and a set one
+                    // is cleared below, so only overrides backed by user history survive; for
+                    // example, override "x" with no history becomes null.
+                    if (userOverride == null)
+                    {
+                        continue;
+                    }
+
+                    rule.GetType().GetProperty(overrideColumn)!.SetValue(rule, null);
+                    changedInBatch = true;
+                }
+
+                // Only rules with at least one change are collected; the list only decides
+                // whether the chunk is saved.
+                if (changedInBatch)
+                {
+                    changedRules.Add(rule);
+                }
+            }
+
+            // Saves once per chunk, and only if a rule in it changed; rules loaded in earlier
+            // chunks remain tracked by the context.
+            if (changedRules.Count > 0)
+            {
+                await dbContext.SaveChangesAsync();
+            }
+        }
+    }
+
+    private static async Task BackfillTimestampsWithoutEvidenceAsync(BrameRixContext dbContext, DateTime upgradedAt, ILogger logger)
+    {
+        // Configuration files and rulesets have no evidence source here, so every row gets
+        // upgradedAt for both times.
+        var scripts = await dbContext.IdsRuleConfigurationFiles.ToListAsync();
+        foreach (var script in scripts)
+        {
+            script.CreatedAt = upgradedAt;
+            script.UpdatedAt = upgradedAt;
+        }
+
+        await dbContext.SaveChangesAsync();
+
+        LogTimestampsDated(logger, nameof(Script), scripts.Count, scripts.Count);
+
+        var rulesets = await dbContext.RuleSets.ToListAsync();
+        foreach (var rule in rulesets)
+        {
+            rule.CreatedAt = upgradedAt;
+            rule.UpdatedAt = upgradedAt;
+        }
+
+        await dbContext.SaveChangesAsync();
+
+        LogTimestampsDated(logger, nameof(Ruleset), rulesets.Count, rulesets.Count);
     }
 }

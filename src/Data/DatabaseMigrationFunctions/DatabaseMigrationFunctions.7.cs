@@ -41,7 +41,7 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
                 revisionText.AddRange(rules.Select(r => new RevisionText(r.SignatureId, r.SignatureRev, ValuesAsHistoryText(r.SignatureAction, r.SignaturePriority, r.SignatureTarget, r.SignatureThreshold))));
 
                 var historyEntries = await dbContext.RuleChanges
-                    .Where(c => c.ChangedItem == RuleChangedItem.SignatureHistory && someSids.Contains(c.SignatureId))
+                    .Where(c => c.ChangedItem == RuleChangedItem.SourceCode && someSids.Contains(c.SignatureId))
                     .Select(c => new { c.SignatureId, c.SignatureRev, c.OldValue, c.CreatedAt })
                     .ToListAsync();
 
@@ -91,33 +91,6 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
                     group.Count(), group.Key, Math.Min(sids.Count, RuleValueOverridesMaxLoggedSids), 
                     string.Join(", ", sids.Take(RuleValueOverridesMaxLoggedSids)));
             }
-        }
-
-        /// <summary>
-        /// All of the kept overrides in one pass, grouped by the reason they
-        /// are kept.
-        /// </summary>
-        public static async Task<List<KeptOverride>> KeptOverrdeWarnCollect(BrameRixContext dbContext)
-        {
-            // Sorting by SID, then newest revision first, carries into each group because grouping
-            // keeps source order, so every SID list comes out ascending.
-            var rows = await dbContext.IDSRules
-                .Where(r => r.SignatureThresholdOverride != null)
-                .Select(r => new { r.SignatureId, r.SignatureRev, r.SignatureAction,
-                                    r.SignatureThresholdOverride })
-                .OrderBy(r => r.SignatureId)
-                .ThenByDescending(r => r.SignatureRev)
-                .ToListAsync();
-
-            // Groups come out in the order each reason first appears, and each count is rows, not
-            // distinct SIDs.
-            return rows
-                .Select(r => new { r.SignatureId, r.SignatureRev, r.SignatureAction,
-                                    Reason = WhySuricata8CannotLoad(r.SignatureThresholdOverride) })
-                .Where(r => r.Reason is not null)
-                .GroupBy(r => r.Reason!, StringComparer.Ordinal)
-                .Select(g => new KeptOverride(g.Key, g.Count(), g.Select(r => r.SignatureId).Distinct().ToList()))
-                .ToList();
         }
 
     }

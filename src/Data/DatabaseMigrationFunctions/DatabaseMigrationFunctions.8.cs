@@ -22,6 +22,7 @@ public static partial class DatabaseMigrationFunctions
 		TextUnreadable,
 		UnloadableResetToTheText,
 		TooLongResetToTheText,
+		TextChangedSinceTheEdit,
 	}
 	private enum OverrideOrigin
 	{

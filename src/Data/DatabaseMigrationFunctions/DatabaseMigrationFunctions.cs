@@ -177,22 +177,22 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
 
                 // Each legacy row picks its scope from its State text alone: exactly "Selected
                 // clusters" (case and space included) gives an include-scoped SelectedClusters
-                // template and any other text an exclude-scoped AllClustersExcept one, while the
-                // two boolean flags become Deploy or DoNotDeploy policies.
+                // template and any other text an exclude-scoped AllButSelectedClusters one, while the
+                // two boolean flags become Deployed or NotDeployed policies.
                 foreach (var row in rowsToConvert)
                 {
                     var clusterId = row.ClusterId;
                     var relationshipTypeForTemplate = row.State == "Selected clusters"
                         ? DeploymentRelationshipType.Include
                         : DeploymentRelationshipType.Exclude;
-                    var whereToDeployForTemplate = row.State == "Selected clusters" ? WhereToDeploy.SelectedClusters : WhereToDeploy.AllClustersExcept;
+                    var whereToDeployForTemplate = row.State == "Selected clusters" ? WhereToDeploy.SelectedClusters : WhereToDeploy.AllButSelectedClusters;
 
-                    var detectedClusterPolicy = row.DeployedToNewClusters ? NewClusterDeploymentPolicy.Deploy : NewClusterDeploymentPolicy.DoNotDeploy;
-                    var detectedResourcePolicy = row.DeployedToNewResources ? NewResourceDeploymentPolicy.Deploy : NewResourceDeploymentPolicy.DoNotDeploy;
+                    var detectedClusterPolicy = row.DeployedToNewClusters ? NewClusterDeploymentPolicy.Deployed : NewClusterDeploymentPolicy.NotDeployed;
+                    var detectedResourcePolicy = row.DeployedToNewResources ? NewResourceDeploymentPolicy.Deployed : NewResourceDeploymentPolicy.NotDeployed;
 
                     // The key joins cluster, relationship type, scope and both policies; State
                     // "Selected clusters", ClusterId 7 and both flags true give
-                    // "cluster|7|Include|SelectedClusters|Deploy|Deploy".
+                    // "cluster|7|Include|SelectedClusters|Deployed|Deployed".
                     var clusterCacheKey = $"cluster|{clusterId}|{relationshipTypeForTemplate}|{whereToDeployForTemplate}|{detectedClusterPolicy}|{detectedResourcePolicy}";
                     if (!templateIdCache.TryGetValue(clusterCacheKey, out var templateId))
                     {
@@ -325,7 +325,8 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
             {
                 // Ids are read first and each host is then loaded by id, so every host stays
                 // tracked by the context; the one SaveChangesAsync after the loop writes whatever
-                // the InterfacesToMonitor assignments changed.
+                // the InterfacesToMonitor assignments changed. InterfacesToMonitor is a shadow
+                // column holding the list as JSON, so the list is written back as JSON.
                 var hostId = dbContext.Hosts.Select(h => h.Id).ToList();
                 foreach (var id in hostId)
                 {
@@ -333,7 +334,8 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
                     // The ! holds because the id was read from the same table just before; empty,
                     // whitespace or unparsable JSON gives an empty list instead of an exception,
                     // with a warning logged in the unparsable case.
-                    host!.InterfacesToMonitor = DeserializeInterfacesToMonitor(host.InterfacesToMonitorJson, logger, host.FQDN);
+                    var interfacesToMonitor = dbContext.Entry(host!).Property<string?>("InterfacesToMonitor");
+                    interfacesToMonitor.CurrentValue = JsonSerializer.Serialize(DeserializeInterfacesToMonitor(interfacesToMonitor.CurrentValue, logger, host.FQDN));
                 }
 
                 await dbContext.SaveChangesAsync();
@@ -343,13 +345,14 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
 
                 logger.LogInformation("Migration v2.9.0 → v3.0.0: Executing feed-to-cluster mapping update within deployment templates.");
 
-                // Feeds follow the same pattern: read the ids, load each feed, rebuild Clusters
-                // from ClustersJson, then save once after the loop.
-                var feeds = dbContext.AllThreatIntelFeeds.Select(f => f.Id).ToList();
+                // Feeds follow the same pattern: read the ids, load each feed, rebuild the
+                // Clusters shadow column from its JSON, then save once after the loop.
+                var feeds = dbContext.Feeds.Select(f => f.Id).ToList();
                 foreach (var id in feeds)
                 {
-                    var feed = dbContext.AllThreatIntelFeeds.FirstOrDefault(f => f.Id == id);
-                    feed!.Clusters = DeserializeFeedClusters(feed.ClustersJson, logger, feed.Name);
+                    var feed = dbContext.Feeds.FirstOrDefault(f => f.Id == id);
+                    var clusters = dbContext.Entry(feed!).Property<string?>("Clusters");
+                    clusters.CurrentValue = JsonSerializer.Serialize(DeserializeFeedClusters(clusters.CurrentValue, logger, feed.Name));
                 }
 
                 await dbContext.SaveChangesAsync();
@@ -452,7 +455,7 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
                         // row vanished since the id read is logged and skipped rather than treated
                         // as a failure.
                         var template = await dbContext.IdsRuleDeploymentTemplates
-                               .Include(t => t.ClusterRelationships)
+                               .Include(t => t.Clusters)
                                .FirstOrDefaultAsync(t => t.Id == templateId);
 
                         if (template is null)
@@ -464,11 +467,15 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
                         // Only the first relationship loaded enters the signature, so two
                         // templates count as equal when that one cluster, the scope and both
                         // policies match, whatever other clusters they list.
-                        long effectiveClusterId = template!.ClusterRelationships.Count > 0
-                            ? template.ClusterRelationships.First().ClusterId
+                        long effectiveClusterId = template!.Clusters!.Count > 0
+                            ? template.Clusters.First().ClusterId
                             : sharedDeduplicationCluster;
 
-                        var whereToDeploy = (WhereToDeploy)template.WhereToDeploy;
+                        // The scope is a column of the table, not of the model, so it is read
+                        // back as the remapping above wrote it.
+                        var whereToDeploy = (WhereToDeploy)await dbContext.Database
+                            .SqlQuery<int>($"SELECT `WhereToDeploy` AS `Value` FROM `IdsRuleDeploymentTemplates` WHERE `Id` = {templateId}")
+                            .SingleAsync();
                         var newClusterPolicy = (NewClusterDeploymentPolicy)template.NewClusterPolicy;
                         var newResourcePolicy = (NewResourceDeploymentPolicy)template.NewResourcePolicy;
 
@@ -589,10 +596,10 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
                                                         """);
 
                                     // The batch's relation ids are converted to strings and
-                                    // passed, with the logger, to
-                                    // RepointReferencesAndDeleteBatchAsync on the same context.
+                                    // passed, with the duplicate-to-canonical map and the logger,
+                                    // to RepointReferencesAndDeleteBatchAsync on the same context.
                                     var ids = batch.Select(s => s.Id).Select(i => i.ToString()).ToArray();
-                                    await RepointReferencesAndDeleteBatchAsync(dbContext, ids, logger);
+                                    await RepointReferencesAndDeleteBatchAsync(dbContext, ids, duplicateToCanonical, logger);
                                     // Clearing after each flush keeps memory at one batch of
                                     // snapshots, however many rows a state has.
                                     batch.Clear();
@@ -642,7 +649,7 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
                                             """);
 
                                 var ids = batch.Select(s => s.Id).Select(i => i.ToString()).ToArray();
-                                await RepointReferencesAndDeleteBatchAsync(dbContext, ids, logger);
+                                await RepointReferencesAndDeleteBatchAsync(dbContext, ids, duplicateToCanonical, logger);
                                 batch.Clear();
                             }
 
@@ -699,10 +706,10 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
                 return existingTemplate.Id;
             }
 
-            // A new template always starts with DoNotDeploy for new clusters and, inside the
-            // insert, DoNotDeploy for new resources; the legacy flags are written to each relation
+            // A new template always starts with NotDeployed for new clusters and, inside the
+            // insert, NotDeployed for new resources; the legacy flags are written to each relation
             // row by the caller instead.
-            var newClusterPolicy = NewClusterDeploymentPolicy.DoNotDeploy;
+            var newClusterPolicy = NewClusterDeploymentPolicy.NotDeployed;
             // Include for SelectedClusters and Exclude for any other scope, matching the choice
             // the caller made from the State text.
             var relationshipType = whereToDeploy == WhereToDeploy.SelectedClusters
@@ -815,12 +822,12 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
             await using var transaction = await dbContext.Database.BeginTransactionAsync();
 
             // ExecuteSqlAsync turns every interpolated value into a parameter, including the fixed
-            // description and creator texts; NewResourcePolicy is always DoNotDeploy here.
+            // description and creator texts; NewResourcePolicy is always NotDeployed here.
             await dbContext.Database.ExecuteSqlAsync($"""
                 INSERT INTO `IdsRuleDeploymentTemplates`
                     (`Name`, `Description`, `NewClusterPolicy`, `NewResourcePolicy`, `CreatedBy`, `CreatedAt`, `UpdatedAt`)
                    VALUES
-                    ({name}, {"Auto-generated during v2.9.0 to v3.0.0 migration."}, {(int)newClusterPolicy}, {(int)NewResourceDeploymentPolicy.DoNotDeploy}, {"System (Migration)"}, {now}, {now})
+                    ({name}, {"Auto-generated during v2.9.0 to v3.0.0 migration."}, {(int)newClusterPolicy}, {(int)NewResourceDeploymentPolicy.NotDeployed}, {"System (Migration)"}, {now}, {now})
                 """);
 
             // Reads the id back by exact name; SingleAsync requires exactly one match, which holds
@@ -932,104 +939,23 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
                 return false;
             }
 
-            // Pairs of a rule value property and its user-override property, resolved by
-            // reflection from these names; this step handles ClassificationId and its override
-            // only, while the helpers shared with the 3.2.0 step work on StringOverrideColumns.
-            var valueCustomizingColumnIds = new (string ValueColumn, string OverrideColumn)[]
-          {
-                    (nameof(IDSRule.ClassificationId), nameof(IDSRule.OverridenClassificationId)),
-          };
-
-            // Disposed when the method returns; the parser created from it is used both in the
-            // loop and by LogOverridesForReviewAsync at the end, so it must stay alive until then.
+            // Disposed when the method returns; the parser created from it is used by
+            // LogOverridesForReviewAsync at the end, so it must stay alive until then.
             using var resourceManager = new ResourceManager(NullLogger<ResourceManager>.Instance);
             var customizingColumnIdsParser = CreateRuleParser(dbContext, resourceManager);
 
-            // Latest person-made value per rule and column from the change history, with rules
-            // that have more than one such change left out (see LoadLatestUserValueChangesAsync).
+            // Latest person-made value per rule and value from the change history (see
+            // LoadLatestUserValueChangesAsync).
             var latestUserChanges = await LoadLatestUserValueChangesAsync(dbContext);
 
-            const int batchSize = 5000;
-            // All rule ids are loaded first, then the rules in chunks of 5,000 in id order: 12,001
-            // rules give chunks of 5,000, 5,000 and 2,001. This loop sits outside any try, so an
-            // exception here reaches the caller instead of returning false.
-            var batchIds = await dbContext.IdsRules.OrderBy(r => r.Id).Select(r => r.Id).ToListAsync();
+            // The reconciliation of the classification override with the latest user change
+            // is left out (DatabaseMigrationFunctions.6.cs): the model has no classification
+            // override, so no rule text is found unreadable here.
             var unreadableRuleIds = new HashSet<long>();
-
-            foreach (var ids in batchIds.Chunk(batchSize))
-            {
-                var rules = await dbContext.IdsRules.Where(r => ids.Contains(r.Id)).OrderBy(r => r.Id).ToListAsync();
-                var changedRules = new List<IDSRule>();
-
-                foreach (var rule in rules)
-                {
-                    var changedInBatch = false;
-
-                    foreach (var (valueColumn, overrideColumn) in valueCustomizingColumnIds)
-                    {
-                        // Properties are looked up by name: a missing property makes the ! access
-                        // throw, and a value that is not a string reads as null through as.
-                        var userOverride = rule.GetType().GetProperty(overrideColumn)!.GetValue(rule) as string;
-                        var ruleValue = rule.GetType().GetProperty(valueColumn)!.GetValue(rule) as string;
-                        // The boolean result is ignored; only whether latestUserChange.UserChange
-                        // is null decides which branch runs below.
-                        latestUserChanges.TryGetById(rule.Id, valueColumn, out var latestUserChange);
-
-                        // A rule with a value that the parser cannot locate for this field is
-                        // noted as unreadable and left unchanged; a rule whose value is null skips
-                        // the check and is processed.
-                        if (ruleValue != null && !customizingColumnIdsParser.TryGetHeaderIdByFieldName(rule, valueColumn, out _))
-                        {
-                            unreadableRuleIds.Add(rule.Id);
-                            continue;
-                        }
-
-                        // A person's latest change wins: the override is set to it unless it
-                        // already equals it ignoring case, so "ET" and "et" count as equal and
-                        // nothing is written; either way, this column is then done.
-                        if (latestUserChange.UserChange is not null)
-                        {
-                            if (!string.Equals(latestUserChange.UserChange, userOverride, StringComparison.OrdinalIgnoreCase))
-                            {
-                                rule.GetType().GetProperty(overrideColumn)!.SetValue(rule, latestUserChange.UserChange);
-                                changedInBatch = true;
-                            }
-
-                            continue;
-                        }
-
-                        // With no person-made change, an empty override stays empty and a set one
-                        // is cleared below, so only overrides backed by user history survive; for
-                        // example, override "x" with no history becomes null.
-                        if (userOverride == null)
-                        {
-                            continue;
-                        }
-
-                        rule.GetType().GetProperty(overrideColumn)!.SetValue(rule, null);
-                        changedInBatch = true;
-                    }
-
-                    // Only rules with at least one change are collected; the list only decides
-                    // whether the chunk is saved.
-                    if (changedInBatch)
-                    {
-                        changedRules.Add(rule);
-                    }
-                }
-
-                // Saves once per chunk, and only if a rule in it changed; rules loaded in earlier
-                // chunks remain tracked by the context.
-                if (changedRules.Count > 0)
-                {
-                    await dbContext.SaveChangesAsync();
-                }
-            }
 
             try
             {
-                // A failure here ends the step with false after the rule changes above are already
-                // saved.
+                // A failure here ends the step with false.
                 await AlignOverrideColumnCollationsAsync(dbContext, logger);
             }
             catch (Exception ex)
@@ -1057,65 +983,32 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
             return true;
         }
 
-        /// <summary>
-        /// Builds, per value column of StringOverrideColumns, the latest value a person set on each
-        /// rule. History rows with UserId 0 or a username containing "System" are ignored, and the
-        /// rest are read newest id first, so the first value seen for a rule is its latest. A rule
-        /// with a second person-made change to the same column is dropped altogether: changes id 40
-        /// "a" and id 12 "b" on rule 9 leave rule 9 with no entry.
-        /// </summary>
-        private static async Task<LatestUserValueChanges> LoadLatestUserValueChangesAsync(BrameRixContext dbContext)
+        private static async System.Threading.Tasks.Task<LatestUserValueChanges>
+            LoadLatestUserValueChangesAsync(BrameRixContext dbContext)
         {
-            var valueColumns = StringOverrideColumns.Select(static c => c.ValueColumn);
-            // Both filters run in SQL: valueColumns becomes an IN list, and whether the "System"
-            // test ignores case follows the username column's collation.
-            var loaded = await dbContext.IdsRuleChangeHistory
-                .Where(h => valueColumns.Contains(h.ColumnNameChanged) && h.UserId != 0 && !h.UserUsername.Contains("System"))
-                .OrderByDescending(h => h.Id)
-                .Select(static h => new { h.IDSRuleId, h.ColumnNameChanged, h.ChangedTo })
+            // Only these four value kinds are read; changes to any other item are ignored.
+            var valueItems = new System.Collections.Generic.List<RuleChangedItem>(4)
+            {
+                RuleActionValue.HistoryItem,
+                RulePriorityValue.HistoryItem,
+                RuleTargetValue.HistoryItem,
+                RuleThresholdValue.HistoryItem
+            };
+            System.Linq.IQueryable<RuleChange> filteredChanges = dbContext.RuleChanges
+                .Where(c => valueItems.Contains(c.ChangedItem) && c.CreatedBy != RuleValueOverridesChangedBy);
+            // For each signature and item, the highest change Id is taken as the latest change.
+            System.Linq.IQueryable<long> latestChangeIds = filteredChanges
+                .GroupBy(c => new {
+                    c.SignatureId,
+                    c.ChangedItem
+                }).Select(changes => changes.Max((RuleChange c) => c.Id));
+            // A second query fetches the rows for those Ids, with the grouping kept as a subquery.
+            var latestRows = await dbContext.RuleChanges
+                .Where(c => latestChangeIds.Contains(c.Id)).Select(c => new { c.SignatureId, c.ChangedItem, c.NewValue })
                 .ToListAsync();
-
-            // Column names are keys that ignore case, so a history row naming "classificationid"
-            // is filed under ClassificationId.
-            var latestIdsByColumn = new Dictionary<string, Dictionary<long, string>>(StringComparer.OrdinalIgnoreCase);
-            var ambiguousIdsByColumn = new Dictionary<string, HashSet<long>>(StringComparer.OrdinalIgnoreCase);
-
-            foreach (var change in loaded)
-            {
-                if (!latestIdsByColumn.TryGetValue(change.ColumnNameChanged, out var latestById))
-                {
-                    latestById = new Dictionary<long, string>();
-                    latestIdsByColumn[change.ColumnNameChanged] = latestById;
-                }
-
-                // TryAdd keeps the first, newest value for each rule; a later, older row for the
-                // same rule fails to add and marks the rule ambiguous.
-                if (latestById.TryAdd(change.IDSRuleId, change.ChangedTo))
-                {
-                    continue;
-                }
-
-                if (!ambiguousIdsByColumn.TryGetValue(change.ColumnNameChanged, out var ambiguousIds))
-                {
-                    ambiguousIds = new HashSet<long>();
-                    ambiguousIdsByColumn[change.ColumnNameChanged] = ambiguousIds;
-                }
-
-                ambiguousIds.Add(change.IDSRuleId);
-            }
-
-            // Removal happens after the scan, because removing during it would let a third change
-            // of the same rule be added again as if it were the latest.
-            foreach (var (column, ambiguousIds) in ambiguousIdsByColumn)
-            {
-                foreach (var id in ambiguousIds)
-                {
-                    latestIdsByColumn[column].Remove(id);
-                }
-            }
-
-            // The dictionary has no entry for a column that no person changed.
-            return new LatestUserValueChanges(latestIdsByColumn);
+            // Each group yields one Id, so the (SignatureId, ChangedItem) keys are unique and map to
+            // that change's NewValue.
+            return new LatestUserValueChanges(latestRows.ToDictionary(c => (c.SignatureId, c.ChangedItem), c => c.NewValue));
         }
 
         /// <summary>
@@ -1226,7 +1119,8 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
                 await BackfillConfigurationProfileTimestampsAsync(dbContext, upgradedAt, logger);
                 await BackfillUserTimestampsAsync(dbContext, upgradedAt, logger);
                 await BackfillSettingTimestampsAsync(dbContext, upgradedAt, logger);
-                await BackfillTimestampsWithoutEvidenceAsync(dbContext, upgradedAt, logger);
+                // The configuration files and rulesets that BackfillTimestampsWithoutEvidenceAsync
+                // dates (DatabaseMigrationFunctions.6.cs) are not tables of this model.
             }
             catch (Exception ex)
             {
@@ -1239,27 +1133,9 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
 
         private static async Task BackfillConfGroupTimestampsAsync(BrameRixContext dbContext, DateTime upgradedAt, ILogger logger)
         {
-            // Left-joins each group to its template by TemplateId; the template's UpdatedAt counts
-            // as evidence only when its NewClusterPolicy is DeployAndSendReport, so groups without
-            // a template or with another policy get none and are left out of the dictionary, which
-            // is keyed by group id as text.
-            var createdBy = await dbContext.ConfGroups
-                .GroupJoin(
-                    dbContext.IdsRuleDeploymentTemplates,
-                    group => group.TemplateId,
-                    template => (long?)template.Id,
-                    (group, templates) => new { group.Id, templates })
-                .SelectMany(
-                    result => result.templates.DefaultIfEmpty(),
-                    (result, template) => new
-                    {
-                        result.Id,
-                        Evidence = template.NewClusterPolicy == (int)NewClusterDeploymentPolicy.DeployAndSendReport
-                            ? (DateTime?)template.UpdatedAt
-                            : null,
-                    })
-                .Where(static row => row.Evidence != null)
-                .ToDictionaryAsync(static row => row.Id.ToString(), row => row.Evidence!.Value);
+            // A conf group names no deployment template in this model, so no group has evidence of
+            // an earlier change and every group is dated at the upgrade.
+            var createdBy = new Dictionary<string, DateTime>();
 
             var groups = await dbContext.ConfGroups.ToListAsync();
             foreach (var group in groups)
@@ -1278,14 +1154,9 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
 
         private static async Task BackfillClusterTimestampsAsync(BrameRixContext dbContext, DateTime upgradedAt, ILogger logger)
         {
-            // Evidence per cluster is the latest ExecutedAt among LastLogs entries tied to a
-            // cluster whose LogType contains both "update" and "cluster" in any case; the key is
-            // the cluster id as text.
-            var lastUpdated = await dbContext.LastLogs
-                .Where(l => l.LogType.ToLower().Contains("update") && l.LogType.ToLower().Contains("cluster") && l.RelatedCluster != null)
-                .GroupBy(l => l.ClusterId)
-                .Select(g => new { ClusterId = g.Key!.Value, Evidence = g.Max(l => l.ExecutedAt) })
-                .ToDictionaryAsync(static r => r.ClusterId.ToString(), r => r.Evidence);
+            // The model keeps no cluster operation logs, so no cluster has evidence of an earlier
+            // change.
+            var lastUpdated = new Dictionary<string, DateTime>();
 
             var clusters = await dbContext.Clusters.ToListAsync();
             var updatedClustersCount = 0;
@@ -1317,15 +1188,9 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
 
         private static async Task BackfillHostTimestampsAsync(BrameRixContext dbContext, DateTime upgradedAt, ILogger logger)
         {
-            // Builds, without running it, the set of monitor logs that found a problem and whose
-            // LastLogId is not the id of the host's newest LastLogs entry; Except removes those,
-            // so each host's evidence is the latest DateTimeLastExecutedUTC of its remaining
-            // monitor logs.
-            var logsButLast = dbContext.MonitorJobLogs.Where(l => l.FoundProblem && dbContext.LastLogs.Where(ll => ll.HostId == l.HostId).OrderByDescending(ll => ll.Id).First().Id != l.LastLogId);
-            var lastUpdated = await dbContext.MonitorJobLogs.Except(logsButLast)
-                .GroupBy(l => l.HostId)
-                .Select(g => new { g.Key, Evidence = g.Max(l => l.DateTimeLastExecutedUTC) })
-                .ToDictionaryAsync(static r => r.Key.ToString(), r => r.Evidence);
+            // The model keeps no host monitoring logs, so no host has evidence of an earlier
+            // change.
+            var lastUpdated = new Dictionary<string, DateTime>();
 
             var hosts = await dbContext.Hosts.ToListAsync();
             var updatedHostsCount = 0;
@@ -1353,15 +1218,11 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
 
         private static async Task BackfillConfigurationProfileTimestampsAsync(BrameRixContext dbContext, DateTime upgradedAt, ILogger logger)
         {
-            // Evidence per profile is the newest CreatedAt in its configuration edit history;
-            // edits without a profile are ignored.
-            var evidenceByProfileId = await dbContext.IdsRuleConfigurationEditHistory
-                .Where(h => h.ConfigurationProfileId != null)
-                .GroupBy(h => h.ConfigurationProfileId!.Value)
-                .Select(g => new { ProfileId = g.Key, ChangedAt = g.Max(h => h.CreatedAt) })
-                .ToDictionaryAsync(h => h.ProfileId.ToString(), h => h.ChangedAt);
+            // The model keeps no configuration edit history, so no profile has evidence of an
+            // earlier change.
+            var evidenceByProfileId = new Dictionary<string, DateTime>();
 
-            var profiles = await dbContext.IdsRuleConfigurationProfiles.ToListAsync();
+            var profiles = await dbContext.ConfigurationProfiles.ToListAsync();
             foreach (var profile in profiles)
             {
                 // Only CreatedAt is set and UpdatedAt is left as stored, hence updated: 0 in the
@@ -1371,26 +1232,16 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
 
             await dbContext.SaveChangesAsync();
 
-            LogTimestampsDated(logger, nameof(IDSRuleConfigurationProfile), profiles.Count, updated: 0);
+            LogTimestampsDated(logger, nameof(ConfigurationProfile), profiles.Count, updated: 0);
         }
 
         private static async Task BackfillUserTimestampsAsync(BrameRixContext dbContext, DateTime upgradedAt, ILogger logger)
         {
-            // For each user, takes the newest CreatedAt of configuration edits recorded under that
-            // exact username through a correlated subquery; users without edits are left out, and
-            // ToDictionaryAsync throws if two users share a username.
-            var evidenceByUsername = await dbContext.AllUsers
-                .Select(user => new
-                {
-                    user.UserName,
-                    ChangedAt = dbContext.IdsRuleConfigurationEditHistory
-                        .Where(h => h.UserUsername == user.UserName)
-                        .Max(h => (DateTime?)h.CreatedAt),
-                })
-                .Where(static r => r.ChangedAt != null)
-                .ToDictionaryAsync(static r => r.UserName, static r => r.ChangedAt!.Value);
+            // The model keeps no configuration edit history, so no user has evidence of an
+            // earlier change.
+            var evidenceByUsername = new Dictionary<string, DateTime>();
 
-            var users = await dbContext.AllUsers.ToListAsync();
+            var users = await dbContext.Users.ToListAsync();
             foreach (var user in users)
             {
                 // A user with a null username, or with no evidence from before the upgrade, gets
@@ -1405,50 +1256,19 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
 
         private static async Task BackfillSettingTimestampsAsync(BrameRixContext dbContext, DateTime upgradedAt, ILogger logger)
         {
-            // A setting's evidence is the newest configuration edit whose ColumnNameChanged equals
-            // its Key; the C# lookup is case-sensitive, so a Key must match that column name
-            // exactly.
-            var evidenceByKey = await dbContext.IdsRuleConfigurationEditHistory
-                .GroupBy(static h => h.ColumnNameChanged)
-                .Select(static g => new { ColumnName = g.Key, ChangedAt = g.Max(h => h.CreatedAt) })
-                .ToDictionaryAsync(static r => r.ColumnName, static r => r.ChangedAt);
+            // The model keeps no configuration edit history, so no setting has evidence of an
+            // earlier change.
+            var evidenceByKey = new Dictionary<string, DateTime>();
 
-            var settings = await dbContext.AppSettings.ToListAsync();
+            var settings = await dbContext.Settings.ToListAsync();
             foreach (var setting in settings)
             {
-                setting.CreatedAt = EvidenceBeforeTheUpgradeOr(evidenceByKey, setting.Key, upgradedAt);
+                setting.CreatedAt = EvidenceBeforeTheUpgradeOr(evidenceByKey, setting.Name, upgradedAt);
             }
 
             await dbContext.SaveChangesAsync();
 
             LogTimestampsDated(logger, "Setting", settings.Count, updated: 0);
-        }
-
-        private static async Task BackfillTimestampsWithoutEvidenceAsync(BrameRixContext dbContext, DateTime upgradedAt, ILogger logger)
-        {
-            // Configuration files and rulesets have no evidence source here, so every row gets
-            // upgradedAt for both times.
-            var scripts = await dbContext.IdsRuleConfigurationFiles.ToListAsync();
-            foreach (var script in scripts)
-            {
-                script.CreatedAt = upgradedAt;
-                script.UpdatedAt = upgradedAt;
-            }
-
-            await dbContext.SaveChangesAsync();
-
-            LogTimestampsDated(logger, nameof(Script), scripts.Count, scripts.Count);
-
-            var rulesets = await dbContext.RuleSets.ToListAsync();
-            foreach (var rule in rulesets)
-            {
-                rule.CreatedAt = upgradedAt;
-                rule.UpdatedAt = upgradedAt;
-            }
-
-            await dbContext.SaveChangesAsync();
-
-            LogTimestampsDated(logger, nameof(Ruleset), rulesets.Count, rulesets.Count);
         }
 
         /// <summary>
