@@ -1,14 +1,15 @@
 /*
  * The schema-version chain at start: a database in the shape of the 3.1.0 schema is upgraded to
- * 3.2.0 by DatabaseUtils, and a version outside the chain stops with the code's message. The
- * database comes from the program's own start code (TestHost), which creates the 3.2.0 schema from
- * the model; the parts the 3.1.0 -> 3.2.0 step converts are then put back in their older form.
+ * 3.2.0 when the program's start code runs on it, and a version outside the chain stops the start
+ * with the code's message. The database comes from the program's own start code (TestHost), which
+ * creates the 3.2.0 schema from the model; what the 3.1.0 -> 3.2.0 step converts is then put back
+ * in its older form and version 3.1.0 recorded in place of 3.2.0.
  */
 using BrameRix.Data;
+using BrameRix.Infrastructure;
 using BrameRix.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 
 namespace BrameRix.Tests;
 
@@ -16,90 +17,97 @@ public class DatabaseUpgradeTests
 {
     private const string UpgradeChangedBy = "System: Upgrade to v3.2.0";
 
-    [Fact]
-    public async Task UpgradesA310DatabaseTo320()
+    private static IDSRule Rule(long sid, string action, string? storedAction) => new()
     {
-        using var host = await new TestHost().StartAsync();
-        await using var scope = host.Scope();
-        var provider = scope.ServiceProvider;
-        var context = provider.GetRequiredService<BrameRixContext>();
-        var logger = provider.GetRequiredService<ILogger<DatabaseUpgradeTests>>();
+        SignatureSourceCode = $"{action} tcp $HOME_NET any -> $EXTERNAL_NET any (msg:\"upgrade test\"; sid:{sid}; rev:1;)",
+        SignatureAction = storedAction,
+        SignatureId = sid,
+        SignatureRev = 1,
+        CreatedAt = DateTime.UtcNow,
+        UpdatedAt = DateTime.UtcNow,
+    };
 
-        // A rule whose stored action differs from the action its text says, with no override: the
-        // 3.1.0 form, where the stored values and the overrides were not yet separated.
-        context.IDSRules.Add(new IDSRule
-        {
-            SignatureSourceCode = "alert tcp $HOME_NET any -> $EXTERNAL_NET any (msg:\"upgrade test\"; sid:9000001; rev:1;)",
-            SignatureAction = "drop",
-            SignatureId = 9000001,
-            SignatureRev = 1,
-            CreatedAt = DateTime.UtcNow,
-            UpdatedAt = DateTime.UtcNow,
-        });
-        await context.SaveChangesAsync();
-
-        // An override column whose collation differs from the column it overrides.
-        await context.Database.ExecuteSqlRawAsync(
-            "ALTER TABLE `IDSRules` MODIFY `SignatureActionOverride` varchar(255) CHARACTER SET utf8mb4 COLLATE utf8mb4_bin NULL");
-
-        // Feeds that still carry the hash of their last download, and settings dated long ago.
-        await context.Database.ExecuteSqlAsync($"UPDATE `Feeds` SET `LastDownloadedVersionHash` = {"0123456789abcdef"}");
-        var longAgo = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-        await context.Database.ExecuteSqlAsync($"UPDATE `Settings` SET `CreatedAt` = {longAgo}");
-
-        // Version 3.1.0 recorded, as a 3.1.0 database has it.
+    private static async Task RecordOnlyVersionAsync(BrameRixContext context, string version)
+    {
         await context.Database.ExecuteSqlRawAsync("DELETE FROM `database_version_history`");
-        await context.Database.ExecuteSqlAsync($"INSERT INTO `database_version_history` (`Version`, `UpdatedAt`) VALUES ({"3.1.0"}, {DateTime.UtcNow})");
-        context.ChangeTracker.Clear();
-
-        var upgradeStartedAt = DateTime.UtcNow.AddSeconds(-1);
-        var result = await DatabaseUtils.UpgradeDatabaseSchemaToTargetVersionAsync(context, new Version("3.2.0"), provider, logger);
-
-        Assert.True(result.Success, result.ErrorSummary);
-        context.ChangeTracker.Clear();
-
-        // 3.2.0 recorded.
-        Assert.Equal(new Version("3.2.0"), await DatabaseUtils.GetCurrentDatabaseSchemaVersionAsync(context));
-        Assert.Contains(await context.DatabaseVersionHistories.Select(h => h.Version).ToListAsync(), v => v == "3.2.0");
-
-        // The override column has the character set and collation of the column it overrides.
-        var collations = await context.Database.SqlQuery<string>($"""
-            SELECT COLLATION_NAME AS Value FROM information_schema.COLUMNS
-            WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = {"IDSRules"}
-              AND COLUMN_NAME IN ({"SignatureAction"}, {"SignatureActionOverride"})
-            """).ToListAsync();
-        Assert.Equal(2, collations.Count);
-        Assert.Equal(collations[0], collations[1]);
-
-        // The rule still deploys its stored action, and the upgrade wrote its history.
-        var rule = await context.IDSRules.SingleAsync(r => r.SignatureId == 9000001);
-        Assert.Equal("drop", rule.SignatureActionOverride ?? rule.SignatureAction);
-        Assert.True(await context.RuleChanges.AnyAsync(c =>
-            c.SignatureId == 9000001 && c.CreatedBy == UpgradeChangedBy && c.ChangedItem == RuleChangedItem.ActionOverrideSettings));
-
-        // The feeds' download hashes are cleared.
-        Assert.All(await context.Feeds.Select(f => f.LastDownloadedVersionHash).ToListAsync(), hash => Assert.Null(hash));
-
-        // The settings, with no evidence of an earlier change, are dated at the upgrade.
-        Assert.All(await context.Settings.Select(s => s.CreatedAt).ToListAsync(), createdAt => Assert.True(createdAt >= upgradeStartedAt));
+        await context.Database.ExecuteSqlAsync($"INSERT INTO `database_version_history` (`Version`, `UpdatedAt`) VALUES ({version}, {DateTime.UtcNow})");
     }
 
     [Fact]
-    public async Task AnUnsupportedVersionStopsWithTheCodesMessage()
+    public async Task StartUpgradesA310DatabaseTo320()
     {
         using var host = await new TestHost().StartAsync();
-        await using var scope = host.Scope();
-        var provider = scope.ServiceProvider;
-        var context = provider.GetRequiredService<BrameRixContext>();
-        var logger = provider.GetRequiredService<ILogger<DatabaseUpgradeTests>>();
+        var longAgo = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        await using (var scope = host.Scope())
+        {
+            var context = scope.ServiceProvider.GetRequiredService<BrameRixContext>();
 
-        await context.Database.ExecuteSqlRawAsync("DELETE FROM `database_version_history`");
-        await context.Database.ExecuteSqlAsync($"INSERT INTO `database_version_history` (`Version`, `UpdatedAt`) VALUES ({"1.0.0"}, {DateTime.UtcNow})");
+            // The 3.1.0 form of the rule values: a stored action that differs from the rule text,
+            // with no override (kept as an override by the step); a stored action the user last
+            // reset to the text's default (the text's action is taken); one that matches its text.
+            context.IDSRules.AddRange(Rule(9000001, "alert", "drop"), Rule(9000002, "alert", "drop"), Rule(9000003, "alert", "alert"));
+            context.RuleChanges.Add(new RuleChange
+            {
+                SignatureId = 9000002, SignatureRev = 1, ChangesCorrelationId = Guid.NewGuid(),
+                ChangeType = RuleChangeType.RuleRevisionUpdated, ChangedItem = RuleChangedItem.ActionOverrideSettings,
+                OldValue = "drop", NewValue = "Reseted To Default: alert", CreatedBy = "admin", CreatedAt = longAgo,
+            });
+            await context.SaveChangesAsync();
 
-        var result = await DatabaseUtils.UpgradeDatabaseSchemaToTargetVersionAsync(context, new Version("3.2.0"), provider, logger);
+            // An override column whose collation differs from the column it overrides, feeds that
+            // still carry the hash of their last download, and settings dated long ago.
+            await context.Database.ExecuteSqlRawAsync(
+                "ALTER TABLE `IDSRules` MODIFY `SignatureActionOverride` varchar(255) CHARACTER SET utf8mb4 COLLATE utf8mb4_bin NULL");
+            await context.Database.ExecuteSqlAsync($"UPDATE `Feeds` SET `LastDownloadedVersionHash` = {"0123456789abcdef"}");
+            await context.Database.ExecuteSqlAsync($"UPDATE `Settings` SET `CreatedAt` = {longAgo}");
+            await RecordOnlyVersionAsync(context, "3.1.0");
+        }
 
-        Assert.False(result.Success);
-        Assert.Equal("The current database scheme version 1.0.0 is not supported by auto migration.", result.ErrorSummary);
-        Assert.Equal(new Version("1.0.0"), await DatabaseUtils.GetCurrentDatabaseSchemaVersionAsync(context));
+        var upgradeStartedAt = DateTime.UtcNow.AddSeconds(-1);
+        await host.StartAsync();
+
+        await using (var scope = host.Scope())
+        {
+            var context = scope.ServiceProvider.GetRequiredService<BrameRixContext>();
+
+            Assert.Equal(["3.1.0", "3.2.0"], await context.DatabaseVersionHistories.Select(h => h.Version).OrderBy(v => v).ToListAsync());
+
+            var collations = await context.Database.SqlQuery<string>($"""
+                SELECT COLLATION_NAME AS Value FROM information_schema.COLUMNS
+                WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = {"IDSRules"}
+                  AND COLUMN_NAME IN ({"SignatureAction"}, {"SignatureActionOverride"})
+                """).ToListAsync();
+            Assert.Single(collations.Distinct());
+
+            var rules = await context.IDSRules.Where(r => r.SignatureId >= 9000001 && r.SignatureId <= 9000003)
+                .OrderBy(r => r.SignatureId).Select(r => new { r.SignatureAction, r.SignatureActionOverride }).ToListAsync();
+            Assert.Equal(new { SignatureAction = (string?)"alert", SignatureActionOverride = (string?)"drop" }, rules[0]);
+            Assert.Equal(new { SignatureAction = (string?)"alert", SignatureActionOverride = (string?)null }, rules[1]);
+            Assert.Equal(new { SignatureAction = (string?)"alert", SignatureActionOverride = (string?)null }, rules[2]);
+
+            var history = await context.RuleChanges.Where(c => c.CreatedBy == UpgradeChangedBy)
+                .OrderBy(c => c.SignatureId).Select(c => new { c.SignatureId, c.ChangedItem, c.OldValue, c.NewValue }).ToListAsync();
+            Assert.Equal(
+                [
+                    new { SignatureId = 9000001L, ChangedItem = RuleChangedItem.ActionOverrideSettings, OldValue = (string?)null, NewValue = (string?)"drop" },
+                    new { SignatureId = 9000002L, ChangedItem = RuleChangedItem.ActionOverrideSettings, OldValue = (string?)"drop", NewValue = (string?)null },
+                ],
+                history);
+
+            Assert.All(await context.Feeds.Select(f => f.LastDownloadedVersionHash).ToListAsync(), Assert.Null);
+            Assert.All(await context.Settings.Select(s => s.CreatedAt).ToListAsync(), createdAt => Assert.True(createdAt >= upgradeStartedAt));
+        }
+    }
+
+    [Fact]
+    public async Task StartStopsOnAVersionOutsideTheChain()
+    {
+        using var host = await new TestHost().StartAsync();
+        await using (var scope = host.Scope())
+            await RecordOnlyVersionAsync(scope.ServiceProvider.GetRequiredService<BrameRixContext>(), "1.0.0");
+
+        var error = await Assert.ThrowsAsync<StartupConfigurationException>(host.StartAsync);
+
+        Assert.Equal("The current database scheme version 1.0.0 is not supported by auto migration.", error.Message);
     }
 }
