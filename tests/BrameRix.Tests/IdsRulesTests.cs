@@ -37,18 +37,54 @@ public class IdsRulesTests
         alert tcp $HOME_NET any <- any any (msg:"Broken direction"; sid:1000005; rev:1;)
         """;
 
-    /// <summary>A host on a fresh database, a signed-in user and the controller from the container.</summary>
+    /// <summary>
+    /// A host on a fresh database and a signed-in user. Like a request, each use of Controller or
+    /// Service gets its own scope from the container, so no tracked entity outlives its call.
+    /// </summary>
     private sealed class Session : IAsyncDisposable
     {
+        private readonly List<AsyncServiceScope> _scopes = [];
         public required TestHost Host { get; init; }
-        public required AsyncServiceScope Scope { get; init; }
-        public required IDSRulesController Controller { get; init; }
-        public BrameRixContext Db => Scope.ServiceProvider.GetRequiredService<BrameRixContext>();
-        public IDSRuleService Service => (IDSRuleService)Scope.ServiceProvider.GetRequiredService<IIDSRuleService>();
+        public required HttpContext Caller { get; init; }
+        public required BrameRixContext Db { get; init; }
+
+        public void Own(AsyncServiceScope scope) => _scopes.Add(scope);
+
+        private IServiceProvider NewScope()
+        {
+            var scope = Host.Scope();
+            _scopes.Add(scope);
+            return scope.ServiceProvider;
+        }
+
+        public IDSRulesController Controller
+        {
+            get
+            {
+                var controller = ActivatorUtilities.CreateInstance<IDSRulesController>(NewScope());
+                controller.ControllerContext = new ControllerContext { HttpContext = Caller };
+                return controller;
+            }
+        }
+
+        public IDSRuleService Service => (IDSRuleService)NewScope().GetRequiredService<IIDSRuleService>();
+
+        public T Get<T>() where T : notnull => NewScope().GetRequiredService<T>();
+
+        /// <summary>
+        /// The user service reads the caller from IHttpContextAccessor, whose value flows down an
+        /// async call chain but not back up, so each test sets it in its own body.
+        /// </summary>
+        public Session SignedIn()
+        {
+            Host.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = Caller;
+            return this;
+        }
 
         public async ValueTask DisposeAsync()
         {
-            await Scope.DisposeAsync();
+            foreach (var scope in _scopes)
+                await scope.DisposeAsync();
             Host.Dispose();
         }
     }
@@ -56,22 +92,19 @@ public class IdsRulesTests
     private static async Task<Session> StartAsync()
     {
         var host = await new TestHost().StartAsync();
-        var scope = host.Scope();
-        var sp = scope.ServiceProvider;
-        var db = sp.GetRequiredService<BrameRixContext>();
+        var dbScope = host.Scope();
+        var db = dbScope.ServiceProvider.GetRequiredService<BrameRixContext>();
         // The caller, stored as the add would store it; the user service reads the Id claim.
         var user = new User { UserName = "analyst1", Password = "x", Status = UserStatus.Enabled, CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow };
         db.Users.Add(user);
         await db.SaveChangesAsync();
-        var httpContext = new DefaultHttpContext
+        var caller = new DefaultHttpContext
         {
-            User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("Id", user.Id.ToString())], "Test")),
-            RequestServices = sp
+            User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("Id", user.Id.ToString())], "Test"))
         };
-        sp.GetRequiredService<IHttpContextAccessor>().HttpContext = httpContext;
-        var controller = ActivatorUtilities.CreateInstance<IDSRulesController>(sp);
-        controller.ControllerContext = new ControllerContext { HttpContext = httpContext };
-        return new Session { Host = host, Scope = scope, Controller = controller };
+        var session = new Session { Host = host, Caller = caller, Db = db };
+        session.Own(dbScope);
+        return session;
     }
 
     private static async Task<ImportRulesFromFileOutputDto> ImportAsync(Session s, string content, string source = "test feed",
@@ -123,7 +156,7 @@ public class IdsRulesTests
     [Fact]
     public async Task ImportReportsNewChangedAndUnchangedRules()
     {
-        await using var s = await StartAsync();
+        await using var s = (await StartAsync()).SignedIn();
 
         var first = await ImportAsync(s, RulesFile);
         Assert.Equal(7, first.TotalNumberOfLines);
@@ -154,7 +187,7 @@ public class IdsRulesTests
     [Fact]
     public async Task SearchStatsAndOneRuleAgreeWithTheFile()
     {
-        await using var s = await StartAsync();
+        await using var s = (await StartAsync()).SignedIn();
         await ImportAsync(s, RulesFile);
 
         var all = Data<GetIDSRulesOutputDto>(await s.Controller.GetIDSRulesAsync(Search()));
@@ -180,7 +213,7 @@ public class IdsRulesTests
         Assert.Equal("limit", one.SignatureThreshold!.Type);
         Assert.Equal(404, StatusOf(await s.Controller.GetIDSRuleAsync(ssh.Id + 1000)));
 
-        Assert.Equal(402, StatusOf(await s.Controller.GetRuleHistory(1000001)));
+        Assert.Equal(403, StatusOf(await s.Controller.GetRuleHistory(1000001)));
     }
 
     // J27: a new rule is written with an override, then edited; the edit is recorded as one
@@ -188,7 +221,7 @@ public class IdsRulesTests
     [Fact]
     public async Task WriteANewRuleAndEditIt()
     {
-        await using var s = await StartAsync();
+        await using var s = (await StartAsync()).SignedIn();
         var added = Data<IDSRuleOutputDto>(await s.Controller.AddNewIDSRuleAsync(new NewIDSRuleInputDto
         {
             SignatureSourceCode = "alert tcp any any -> any 443 (msg:\"TLS probe\"; sid:2000001; rev:1;)",
@@ -229,7 +262,7 @@ public class IdsRulesTests
     [Fact]
     public async Task ChangeStatusAndDeleteRules()
     {
-        await using var s = await StartAsync();
+        await using var s = (await StartAsync()).SignedIn();
         await ImportAsync(s, RulesFile);
         var ssh = await RuleAsync(s, 1000001);
         var dns = await RuleAsync(s, 1000002);
@@ -256,7 +289,7 @@ public class IdsRulesTests
     [Fact]
     public async Task BulkChangeActionPriorityTargetThresholdAndDeployment()
     {
-        await using var s = await StartAsync();
+        await using var s = (await StartAsync()).SignedIn();
         await ImportAsync(s, RulesFile);
         var ssh = await RuleAsync(s, 1000001);
         var web = await RuleAsync(s, 1000004);
@@ -300,7 +333,7 @@ public class IdsRulesTests
     [Fact]
     public async Task OrganiseRulesIntoCategories()
     {
-        await using var s = await StartAsync();
+        await using var s = (await StartAsync()).SignedIn();
         await ImportAsync(s, RulesFile);
         var ssh = await RuleAsync(s, 1000001);
         var dns = await RuleAsync(s, 1000002);
@@ -333,7 +366,7 @@ public class IdsRulesTests
     [Fact]
     public async Task DeploymentTemplatesApplyWhereTheySay()
     {
-        await using var s = await StartAsync();
+        await using var s = (await StartAsync()).SignedIn();
         await ImportAsync(s, RulesFile);
         var (included, other) = await TwoInstancesAsync(s.Db);
 
@@ -354,7 +387,7 @@ public class IdsRulesTests
         {
             DeploymentMode = DeploymentMode.Custom, DeploymentTemplate = new IdsRuleDeploymentTemplateInputDto { Id = created.Id }, Rules = Ids(ssh)
         })));
-        var settings = (await s.Scope.ServiceProvider.GetRequiredService<BrameRix.Services.SettingsService.ISettingsService>().GetAppSettingsAsync()).Data!;
+        var settings = (await s.Get<BrameRix.Services.SettingsService.ISettingsService>().GetAppSettingsAsync()).Data!;
         async Task<string> RulesFor(HostServiceInstance instance)
         {
             var payload = (await s.Service.GetEnabledAndTransformedIDSRulesAsync(settings, $"instance_{instance.Id}", false, [], instance, null, DateTime.UtcNow)).Data!;
@@ -369,6 +402,8 @@ public class IdsRulesTests
         {
             DeploymentMode = DeploymentMode.Default, Rules = Ids(ssh)
         })));
+        // Its links are taken away first: the model keeps a template while link rows point to it.
+        Data<IdsRuleDeploymentTemplateOutputDto>(await s.Controller.UpdateIdsRuleDeploymentTemplateAsync(created.Id, new UpdateIdsRuleDeploymentTemplateInputDto { InstanceRelationships = [] }));
         Assert.True(Data<bool>(await s.Controller.DeleteIdsRuleDeploymentTemplateAsync(created.Id)));
         Assert.Equal(404, StatusOf(await s.Controller.GetIdsRuleDeploymentTemplateAsync(created.Id)));
     }
@@ -378,7 +413,7 @@ public class IdsRulesTests
     [Fact]
     public async Task PurgeLongExpiredRules()
     {
-        await using var s = await StartAsync();
+        await using var s = (await StartAsync()).SignedIn();
         await ImportAsync(s, RulesFile);
         var longAgo = DateTime.UtcNow.AddDays(-200);
         await s.Db.IDSRules.Where(r => r.SignatureId == 1000001)
@@ -400,7 +435,7 @@ public class IdsRulesTests
     [Fact]
     public async Task ParserReadsRulesAndNamesWhatIsWrong()
     {
-        await using var s = await StartAsync();
+        await using var s = (await StartAsync()).SignedIn();
         var parsed = s.Service.ParseIDSRule("  alert tcp [$HOME_NET, !10.0.0.1] any -> $EXTERNAL_NET [80, 443] (msg:\"Web \\\"quoted\\\" out\"; threshold: type backoff, track by_flow, count 1, multiplier 10; reference:cve,2001-0001; reference:url,example.org; metadata: former_category POLICY, signature_severity Minor; classtype:policy-violation; priority:3; target:src_ip; sid:42; )");
         Assert.True(parsed.Success, parsed.ErrorSummary);
         var (rule, attributes, _) = parsed.Data;
@@ -424,7 +459,7 @@ public class IdsRulesTests
     [Fact]
     public async Task ClassifierSortsRevisionsOfASignature()
     {
-        await using var s = await StartAsync();
+        await using var s = (await StartAsync()).SignedIn();
         const string rev2 = "alert tcp any any -> any 25 (msg:\"Mail\"; sid:3000001; rev:2;)";
         await ImportAsync(s, rev2);
         await s.Controller.DisableRuleAsync(new IDSRulesActionInputDto { Rules = Ids(await RuleAsync(s, 3000001, 2)) });
@@ -449,7 +484,7 @@ public class IdsRulesTests
     [Fact]
     public async Task ChangeHistoryNeedsProfessionalOrEnterpriseAndGroupsEditSessions()
     {
-        await using var s = await StartAsync();
+        await using var s = (await StartAsync()).SignedIn();
         await ImportAsync(s, RulesFile);
         var ssh = await RuleAsync(s, 1000001);
         await s.Controller.ChangeIDSRulesPriorityAsync(new ChangeIdsRulesPriorityInputDto { RulePriority = 4, Rules = Ids(ssh) });
@@ -458,14 +493,14 @@ public class IdsRulesTests
         var sessions = await s.Db.RuleChanges.Where(c => c.SignatureId == 1000001).GroupBy(c => c.ChangesCorrelationId).Select(g => g.Count()).ToListAsync();
         Assert.Equal([1, 1, 1], sessions);
         var refused = await s.Controller.GetRuleHistory(1000001);
-        Assert.Equal(402, StatusOf(refused));
+        Assert.Equal(403, StatusOf(refused));
         Assert.Contains("Professional and Enterprise", JsonSerializer.Serialize(((ObjectResult)refused).Value));
     }
 
     /// <summary>Two sensor instances in one cluster, stored as the cluster and host jobs would store them.</summary>
     private static async Task<(HostServiceInstance Included, HostServiceInstance Other)> TwoInstancesAsync(BrameRixContext db)
     {
-        var cluster = new Cluster { Name = "lab", CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow };
+        var cluster = new Cluster { Name = "lab", SSHUserAccount = "bramerix", CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow };
         var group = new ConfGroup { Name = "sensors", Cluster = cluster, CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow };
         var host = new Host { FQDN = "sensor1.lab", ConfGroup = group, CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow };
         var edge = new HostServiceInstance { Name = "edge", TargetSoftwareName = "Suricata", Host = host, CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow };

@@ -27,7 +27,10 @@ public partial class IDSRuleService
                 applyActionOnAllSearchResults: input.ApplyActionOnAllSearchResults,
                 searchParameters: input.SearchParameters,
                 rules: input.Rules,
-                includeCategories: false);
+                includeCategories: false,
+                includeRuleAttributes: false,
+                includeRuleSources: false,
+                includeRuleDeploymentTemplate: false);
             if (!query.Success)
                 return new ServiceResponse<bool>(query.Success, query.StatusCode, query.ErrorSummary);
 
