@@ -15,6 +15,41 @@ namespace BrameRix.Services.IDSRuleService
 {
     public partial class IDSRuleService : IIDSRuleService
     {
+        public async Task<ServiceResponse<bool>> SetRuleStatusAsync(IDSRulesActionInputDto input, SignatureStatus newStatus, string changedBy)
+        {
+            try
+            {
+                // Get the current status before changing it
+                var signature = await _dbcontext.Signatures
+                    .FirstOrDefaultAsync(s => s.Id == input.IDSRuleId);
+
+                if (signature == null)
+                {
+                    return new ServiceResponse<bool>(false, ResponseStatus.NotFound,
+                        $"Signature with ID {input.IDSRuleId} not found.");
+                }
+
+                // Store the previous status for logging
+                var previousStatus = signature.Status;
+
+                // Set the signature status
+                await _signatureService.SetSignatureStatus(input.IDSRuleId, newStatus);
+
+                await _dbcontext.SaveChangesAsync();
+
+                _logger.LogInformation("IDS rule status changed from {PreviousStatus} to {NewStatus}",
+                    previousStatus, newStatus);
+
+                return new ServiceResponse<bool>(true, ResponseStatus.Ok, true);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error retrieving IDS rule: {Msg}", ex.Message);
+                return new ServiceResponse<bool>(false, ResponseStatus.BackendError,
+                    $"Unexpected error encountered while setting status of IDS rule: {ex.Message}");
+            }
+        }
+
     #region Helper Methods
 
     /// <summary>
