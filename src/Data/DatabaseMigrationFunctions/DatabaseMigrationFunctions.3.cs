@@ -44,12 +44,13 @@ public static partial class DatabaseMigrationFunctions
         SignatureThreshold? ThresholdOverride);
 
     /// <summary>
-    /// The character set and collation of one of the rule columns.
+    /// The character set and collation of one of the rule columns; both are null for a column that
+    /// holds no text.
     /// </summary>
     private sealed record RuleColumnCharacterSet(
         string ColumnName,
-        string CharacterSetName,
-        string CollationName);
+        string? CharacterSetName,
+        string? CollationName);
 
     /// <summary>
     /// Writes the overrides that were kept as stored values, grouped by the rule value they concern,
