@@ -100,6 +100,33 @@ public class DatabaseUpgradeTests
     }
 
     [Fact]
+    public async Task StartUpgradesA300DatabaseHopByHop()
+    {
+        // The 3.0.0 form: the configuration tables have no creation and change times yet.
+        string[] datedColumns = ["ConfGroups.CreatedAt", "ConfGroups.UpdatedAt", "Hosts.CreatedAt", "Hosts.UpdatedAt",
+            "Clusters.CreatedAt", "Clusters.UpdatedAt", "ConfigurationProfiles.CreatedAt", "Users.CreatedAt", "Settings.CreatedAt"];
+        using var host = await new TestHost().StartAsync();
+        await using (var scope = host.Scope())
+        {
+            var context = scope.ServiceProvider.GetRequiredService<BrameRixContext>();
+            foreach (var column in datedColumns.Select(c => c.Split('.')))
+                await context.Database.ExecuteSqlRawAsync($"ALTER TABLE `{column[0]}` DROP COLUMN `{column[1]}`");
+            await RecordOnlyVersionAsync(context, "3.0.0");
+        }
+
+        var upgradeStartedAt = DateTime.UtcNow.AddSeconds(-1);
+        await host.StartAsync();
+
+        await using (var scope = host.Scope())
+        {
+            var context = scope.ServiceProvider.GetRequiredService<BrameRixContext>();
+            Assert.Equal(["3.0.0", "3.1.0", "3.2.0"], await context.DatabaseVersionHistories.Select(h => h.Version).OrderBy(v => v).ToListAsync());
+            Assert.All(await context.Settings.Select(s => s.CreatedAt).ToListAsync(), createdAt => Assert.True(createdAt >= upgradeStartedAt));
+            Assert.All(await context.ConfigurationProfiles.Select(p => p.CreatedAt).ToListAsync(), createdAt => Assert.True(createdAt >= upgradeStartedAt));
+        }
+    }
+
+    [Fact]
     public async Task StartStopsOnAVersionOutsideTheChain()
     {
         using var host = await new TestHost().StartAsync();
