@@ -102,15 +102,20 @@ public class DatabaseUpgradeTests
     [Fact]
     public async Task StartUpgradesA300DatabaseHopByHop()
     {
-        // The 3.0.0 form: the configuration tables have no creation and change times yet.
+        // The 3.0.0 form: the configuration tables have no creation and change times yet, and the
+        // tables 3.1.0 added are missing.
         string[] datedColumns = ["ConfGroups.CreatedAt", "ConfGroups.UpdatedAt", "Hosts.CreatedAt", "Hosts.UpdatedAt",
             "Clusters.CreatedAt", "Clusters.UpdatedAt", "ConfigurationProfiles.CreatedAt", "Users.CreatedAt", "Settings.CreatedAt"];
+        string[] tablesOf310 = ["DeploymentTemplateInstanceRelationship", "DeploymentTemplateHostRelationship",
+            "DeploymentTemplateConfGroupRelationship", "HostServiceInstances", "DataProtectionKeys"];
         using var host = await new TestHost().StartAsync();
         await using (var scope = host.Scope())
         {
             var context = scope.ServiceProvider.GetRequiredService<BrameRixContext>();
             foreach (var column in datedColumns.Select(c => c.Split('.')))
                 await context.Database.ExecuteSqlRawAsync($"ALTER TABLE `{column[0]}` DROP COLUMN `{column[1]}`");
+            foreach (var table in tablesOf310)
+                await context.Database.ExecuteSqlRawAsync($"DROP TABLE `{table}`");
             await RecordOnlyVersionAsync(context, "3.0.0");
         }
 
@@ -121,6 +126,10 @@ public class DatabaseUpgradeTests
         {
             var context = scope.ServiceProvider.GetRequiredService<BrameRixContext>();
             Assert.Equal(["3.0.0", "3.1.0", "3.2.0"], await context.DatabaseVersionHistories.Select(h => h.Version).OrderBy(v => v).ToListAsync());
+            Assert.Equal(tablesOf310.Length, await context.Database.SqlQuery<int>($"""
+                SELECT COUNT(*) AS Value FROM information_schema.TABLES
+                WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME IN ({tablesOf310[0]}, {tablesOf310[1]}, {tablesOf310[2]}, {tablesOf310[3]}, {tablesOf310[4]})
+                """).SingleAsync());
             Assert.All(await context.Settings.Select(s => s.CreatedAt).ToListAsync(), createdAt => Assert.True(createdAt >= upgradeStartedAt));
             Assert.All(await context.ConfigurationProfiles.Select(p => p.CreatedAt).ToListAsync(), createdAt => Assert.True(createdAt >= upgradeStartedAt));
         }

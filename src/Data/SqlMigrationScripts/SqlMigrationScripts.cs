@@ -13,7 +13,25 @@ namespace BrameRix.Data.SqlMigrationScripts
 
         public const string v2_5_0_to_2_6_0 = "SELECT 1;";
 
-        public const string v2_6_0_to_2_7_0 = "SELECT 1;";
+        // The join tables the 2.7.0 migration (InitialCreateV270) creates.
+        public const string v2_6_0_to_2_7_0 = """
+            CREATE TABLE IF NOT EXISTS `ClusterConfProfile` (
+                `ClusterId` bigint NOT NULL,
+                `ConfProfileId` bigint NOT NULL,
+                CONSTRAINT `PK_ClusterConfProfile` PRIMARY KEY (`ClusterId`, `ConfProfileId`),
+                CONSTRAINT `FK_ClusterConfProfile_Cluster_ClusterId` FOREIGN KEY (`ClusterId`) REFERENCES `Clusters` (`Id`) ON DELETE CASCADE,
+                CONSTRAINT `FK_ClusterConfProfile_ConfProfile_ConfProfileId` FOREIGN KEY (`ConfProfileId`) REFERENCES `ConfigurationProfiles` (`Id`) ON DELETE CASCADE
+            ) CHARACTER SET=utf8mb4;
+            CREATE INDEX IF NOT EXISTS `IX_ClusterConfProfile_ConfProfileId` ON `ClusterConfProfile` (`ConfProfileId`);
+            CREATE TABLE IF NOT EXISTS `IDSRuleCluster` (
+                `ClusterId` bigint NOT NULL,
+                `IDSRuleId` bigint NOT NULL,
+                CONSTRAINT `PK_IDSRuleCluster` PRIMARY KEY (`ClusterId`, `IDSRuleId`),
+                CONSTRAINT `FK_IDSRuleCluster_Cluster_ClusterId` FOREIGN KEY (`ClusterId`) REFERENCES `Clusters` (`Id`) ON DELETE RESTRICT,
+                CONSTRAINT `FK_IDSRuleCluster_IDSRule_IDSRuleId` FOREIGN KEY (`IDSRuleId`) REFERENCES `IDSRules` (`Id`) ON DELETE RESTRICT
+            ) CHARACTER SET=utf8mb4;
+            CREATE INDEX IF NOT EXISTS `IX_IDSRuleCluster_IDSRuleId` ON `IDSRuleCluster` (`IDSRuleId`);
+            """;
 
         // The 2.7.0 to 3.1.0 steps run their schema changes from the embedded
         // Migration_From_*.sql resources themselves.
