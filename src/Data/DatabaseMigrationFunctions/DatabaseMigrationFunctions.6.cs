@@ -1,6 +1,9 @@
 /*
- * Supports a data migration in two separate ways: finding a deployment-template ID for a deploy
- * target and cluster list, and loading the newest user-set value for each rule and value kind. The
+ * Out of the build: pieces of the upgrade written against another design (rule history by column
+ * name, classification overrides, configuration files and rulesets, legacy template names) that
+ * nothing in the chain calls. It finds a deployment-template ID for a deploy target and cluster
+ * list, loads the newest user-set value per rule and column, reconciles classification overrides,
+ * dates configuration files and rulesets, and groups kept threshold overrides by reason. The
  * template lookup checks a cache owned by the caller first. It then tries a new-style name and a
  * legacy name in turn, reusing a template only when its policy and cluster relationships match
  * exactly, and creating one under a free name. Every result is written back to the cache, so a

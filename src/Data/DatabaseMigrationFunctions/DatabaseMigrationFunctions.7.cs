@@ -1,9 +1,9 @@
 /*
  * Reads rule rows and stored edit history for an upgrade. One routine pairs each signature's
- * current values with the values recorded before each edit. Two others run the same reason check
- * on every stored threshold override and group SIDs by the reason text the check returns. One of
- * them logs each group as a warning, and the other returns the groups. Nothing here writes to the
- * database, and the routines need no particular call order.
+ * current values with the values recorded before each edit. The other runs a reason check on every
+ * stored threshold override, groups SIDs by the reason text the check returns and logs each group
+ * as a warning. Nothing here writes to the database, and the routines need no particular call
+ * order.
  */
 using BrameRix.Models;
 using BrameRix.Services.IDSRuleService;
