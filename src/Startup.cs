@@ -378,7 +378,7 @@ namespace BrameRix
             // Pending issue 'Clusters': services.AddScoped<IConfGroupService, ConfGroupService>();
             // Pending issue 'Clusters': services.AddScoped<IConfAttributeService, ConfAttributeService>();
             // Pending issue 'Clusters': services.AddScoped<IConfSetService, ConfSetService>();
-            // Pending issue 'IDS rules': services.AddScoped<IIDSRuleService, IDSRuleService>();
+            services.AddScoped<IIDSRuleService, IDSRuleService>();
             services.AddSingleton<ILicenseState, LicenseState>();
             services.AddScoped<ILicenseService, LicenseService>();
             services.AddScoped<ISettingsService, SettingsService>();
@@ -413,11 +413,11 @@ namespace BrameRix
                 c.CronExpression = @"10 0 * * *"; // Midnight + 10 mins
             });
             
-            // Pending issue 'IDS rules': services.AddCronJob<DeleteExpiredRulesScheduledTask>(c =>
-            // Pending issue 'IDS rules': {
-            // Pending issue 'IDS rules':     c.TimeZoneInfo = TimeZoneInfo.Local;
-            // Pending issue 'IDS rules':     c.CronExpression = @"20 0 * * *"; // Midnight + 20 mins
-            // Pending issue 'IDS rules': });
+            services.AddCronJob<DeleteExpiredRulesScheduledTask>(c =>
+            {
+                c.TimeZoneInfo = TimeZoneInfo.Local;
+                c.CronExpression = @"20 0 * * *"; // Midnight + 20 mins
+            });
 
             services.AddCronJob<CheckForAppUpdatesScheduledTask>(c =>
             {

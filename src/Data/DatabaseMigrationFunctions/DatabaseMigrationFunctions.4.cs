@@ -64,7 +64,7 @@ public static partial class DatabaseMigrationFunctions
         /// threshold order.
         /// </summary>
         public IEnumerable<ValueHistoryChange> HistoryChanges =>
-            (ValueHistoryChange?[])[Action.HistoryChange, Priority.HistoryChange, Target.HistoryChange, Threshold.HistoryChange]
+            new ValueHistoryChange?[] { Action.HistoryChange, Priority.HistoryChange, Target.HistoryChange, Threshold.HistoryChange }
             .OfType<ValueHistoryChange>();
 
         /// <summary>
@@ -79,11 +79,4 @@ public static partial class DatabaseMigrationFunctions
             .Where(value => value.Reason == RuleValueReason.TooLongResetToTheText)
             .Select(value => value.HistoryItem);
     }
-
-    private sealed partial record KeptOverride(
-        long SignatureId,
-        long ValueHistoryId,
-        long ReasonHistoryId,
-        RuleChangedItem Item,
-        string OverrideText);
 }
