@@ -95,8 +95,7 @@ public class SettingsTests(SettingsFixture fixture) : IClassFixture<SettingsFixt
         var details = await Settings(s => s.GetLicenseDetailsAsync());
 
         Assert.True(details.Success, details.ErrorSummary);
-        Assert.False(details.Data!.IsConfigured);
-        Assert.False(details.Data.IsValid);
+        Assert.Equal((false, false, "No license key configured. Please activate your license."), (details.Data!.IsConfigured, details.Data.IsValid, details.Data.ValidationError));
         Assert.Equal(Utils.GetAppVersion(), details.Data.AppVersion);
         Assert.Equal("999.0.0", details.Data.LatestAppVersion);
         Assert.Equal(new DateTime(2030, 1, 2), details.Data.LatestAppVersionReleaseDate);
