@@ -3,6 +3,8 @@
  * details (J5), telemetry opt-ins (J6), cluster-operation timeouts (J8), rule and indicator settings
  * by name (J32, J33, J37), feeds (J39) and export profiles (J40), each through ISettingsService
  * resolved from the program's own container, with one harmless mistake that the code checks.
+ * SettingsController also takes IFeedService and IAWSConnectorService, whose parts are not in the
+ * build yet, so the jobs are called through the service its actions call.
  */
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json;
