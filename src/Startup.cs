@@ -385,7 +385,7 @@ namespace BrameRix
             // Pending issue 'Telemetry': services.AddScoped<ITelemetryService, TelemetryService>();
             // Pending issue 'Telemetry': services.AddSingleton<ITelemetrySanitizer, TelemetrySanitizer>();
             // Pending issue 'Telemetry': services.AddSingleton<ITelemetryFailureReporter, TelemetryFailureReporter>();
-            // Pending issue 'Feeds': services.AddScoped<IFeedService, FeedService>();
+            services.AddScoped<IFeedService, FeedService>();
             // Pending issue 'Indicators': services.AddScoped<IIndicatorService, IndicatorService>();
             // Pending issue 'AWS connector': services.AddScoped<IAWSConnectorService, AWSConnectorService>();
             // Pending issue 'Exports': services.AddScoped<IExportsService, ExportsService>();
@@ -395,11 +395,11 @@ namespace BrameRix
             // Pending issue 'Ansible': services.AddSingleton<IResourceManager, ResourceManager>();
             services.AddSingleton<IGeneratedFileCache, GeneratedFileCache>();
 
-            // Pending issue 'Feeds': services.AddCronJob<FeedsUpdateScheduledTask>(c =>
-            // Pending issue 'Feeds': {
-            // Pending issue 'Feeds':     c.TimeZoneInfo = TimeZoneInfo.Local;
-            // Pending issue 'Feeds':     c.CronExpression = @"* * * * *"; // Each minute
-            // Pending issue 'Feeds': });
+            services.AddCronJob<FeedsUpdateScheduledTask>(c =>
+            {
+                c.TimeZoneInfo = TimeZoneInfo.Local;
+                c.CronExpression = @"* * * * *"; // Each minute
+            });
 
             // Pending issue 'Indicators': services.AddCronJob<IndicatorsExpiryScheduledTask>(c =>
             // Pending issue 'Indicators': {

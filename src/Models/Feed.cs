@@ -9,7 +9,7 @@ using System.ComponentModel.DataAnnotations;
 
 namespace BrameRix.Models;
 
-public class Feed
+public partial class Feed
 {
     public long Id { get; set; }
 

@@ -64,8 +64,8 @@ namespace BrameRix.Models.ThreatIntelFeeds
             if(result.Success == false)
             {
                 // we got an error when trying to parse the text file
-                _logger.LogError("Failed to parse feed text file, error: {Msg}", result.Description);
-                ServiceResponse<FeedParsingResult> faultExit = new(false, result.StatusCode, result.Description);
+                _logger.LogError("Failed to parse feed text file, error: {Msg}", result.ErrorSummary);
+                ServiceResponse<FeedParsingResult> faultExit = new(false, result.StatusCode, result.ErrorSummary);
                 return faultExit;
             }
 

@@ -1,5 +1,6 @@
 namespace BrameRix.Models.ThreatIntelFeeds;
 
+using BrameRix.Infrastructure.ResponseHandler;
 using Microsoft.Extensions.Logging;
 
 /// <summary>
@@ -17,5 +18,22 @@ public class GenericSuricataRulsetFeed : ThreatIntelligenceFeed
         ILogger logger)
     : base(httpClientFactory, logger, false, false)
     {
+    }
+
+    // A ruleset feed holds IDS rules, which are imported as files through the IDS rule service;
+    // it has no indicators to extract.
+    public override Task<ServiceResponse<FeedParsingResult>> GetIndicatorsAsync(ICollection<MemoryStream> feedFiles, FeedFormatSettings formatSettings)
+    {
+        throw new NotSupportedException();
+    }
+
+    public override Task<Indicator> GetIndicatorAsync(object indicatorRecrod)
+    {
+        throw new NotSupportedException();
+    }
+
+    public override Task<ICollection<IndicatorAttribute>> GetIndicatorAttributesAsync(object indicatorRecrod)
+    {
+        throw new NotSupportedException();
     }
 }

@@ -8,15 +8,11 @@ using CsvHelper;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using BrameRix.Infrastructure.ResponseHandler;
-using BrameRix.Models.ViewModels;
 using BrameRix.Helpers;
-using BrameRix.Constants;
 using BrameRix.Infrastructure.Extensions;
 using Microsoft.AspNetCore.WebUtilities;
 using System.Text.Json;
-using BrameRix.Models.ThreatIntelFeeds.SupportModels;
 using BrameRix.Models.ThreatIntelFeeds.TAXII.v21;
-using BrameRix.Models.ThreatIntelFeeds.STIX.v21;
 using System.Collections.Concurrent;
 
 namespace BrameRix.Models.ThreatIntelFeeds
@@ -59,17 +55,17 @@ namespace BrameRix.Models.ThreatIntelFeeds
 
         public override async Task<ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>> DownloadFeedContentAsync(
     Feed feed,
-    bool verifyOnly = false,
+    bool get100Rows = false,
     long? downloadFromTimestamp = null,
-    int? page = null,
+    int? pageNumber = null,
     int? limit = null,
     string collectionPath = null)
         {
             // Determine if we need to discover the server or fetch collections
-            // Scenario 1: CollectionName is null/empty AND verifyOnly is true -> Fetch collections
+            // Scenario 1: CollectionName is null/empty AND get100Rows is true -> Discover server and fetch collections
             // Scenario 2: CollectionName has value -> Discover server and download feed
-            // Scenario 3: CollectionName is null/empty AND verifyOnly is false -> Discover server (no download)
-            bool shouldDiscoverServer = !verifyOnly || (verifyOnly && !string.IsNullOrEmpty(collectionPath));
+            // Scenario 3: CollectionName is null/empty AND get100Rows is false -> Discover server (no download)
+            bool shouldDiscoverServer = !get100Rows || string.IsNullOrEmpty(collectionPath);
 
             // Initialize TAXII client - create simple HttpClient for server discovery
             if (shouldDiscoverServer)
@@ -77,19 +73,20 @@ namespace BrameRix.Models.ThreatIntelFeeds
                 using var taxiiClient = _httpClientFactory.CreateClient("TaxiiAnonymousV21");
                 var taxiiResult = await TAXII.ServerDiscovery.DiscoverTaxiiServerAsync(taxiiClient, feed.Source, _logger);
                 if (!taxiiResult.Success)
-                    return new ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>(taxiiResult.Success, taxiiResult.Status, taxiiResult.Message);
+                    return new ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>(taxiiResult.Success, taxiiResult.StatusCode, taxiiResult.ErrorSummary);
 
-                // Create TAXII client with discovered server URL and appropriate version (2.1 or 2.0) and jwt token
-                _taxiiClient = taxiiResult.Data.Version == "2.1" ? new Taxii21Client(_httpClientFactory, _logger, taxiiResult.Data.ApiRoot, feed.JwtToken) :
-                                new TAXII.Taxii20Client(_httpClientFactory, _logger, taxiiResult.Data.ApiRoot, feed.JwtToken);
+                // Create TAXII client with discovered API root and appropriate version (2.1 or 2.0) and the feed's credentials
+                _taxiiClient = taxiiResult.Data.Version == "2.1"
+                    ? new Taxii21Client(_httpClientFactory, taxiiResult.Data.ApiRoot, feed.AuthData?.Username, feed.AuthData?.Password, feed.IgnoreTlsErrors, _logger) { ApiRoots = [taxiiResult.Data.ApiRoot] }
+                    : new TAXII.v20.Taxii20Client(_httpClientFactory, taxiiResult.Data.ApiRoot, feed.AuthData?.Username, feed.AuthData?.Password, feed.IgnoreTlsErrors, _logger) { ApiRoots = [taxiiResult.Data.ApiRoot] };
             }
 
             // Get collections
-            if (verifyOnly && string.IsNullOrEmpty(collectionPath))
+            if (get100Rows && string.IsNullOrEmpty(collectionPath))
             {
                 var collectionsResult = await GetCollectionsAsync();
                 if (!collectionsResult.Success)
-                    return new ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>(false, collectionsResult.Status, collectionsResult.Message);
+                    return new ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>(false, collectionsResult.StatusCode, collectionsResult.ErrorSummary);
                 var collections = collectionsResult.Data;
                 var collectionsJson = JsonSerializer.Serialize(collections);
                 var collectionMem = new MemoryStream(Encoding.UTF8.GetBytes(collectionsJson));
@@ -100,11 +97,12 @@ namespace BrameRix.Models.ThreatIntelFeeds
             }
 
             // download feed content based on collection
-            if (!verifyOnly && !string.IsNullOrEmpty(collectionPath))
+            if (!get100Rows && !string.IsNullOrEmpty(collectionPath))
             {
-                var res = await _taxiiClient.DownloadCollectionContentAsync(collectionPath, downloadFromTimestamp, page, limit);
+                // The feed service counts pages from 1, the clients from 0.
+                var res = await _taxiiClient.DownloadFeedsFilesAsync(downloadFromTimestamp, pageNumber - 1, limit, collectionPath);
                 if (!res.Success)
-                    return new ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>(res.Success, res.Status, res.Message);
+                    return new ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>(res.Success, res.StatusCode, res.ErrorSummary);
                 return new ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>(true, ResponseStatus.Ok, res.Data);
             }
 

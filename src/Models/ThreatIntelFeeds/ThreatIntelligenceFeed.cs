@@ -9,7 +9,6 @@ using Microsoft.Extensions.Logging;
 using CsvHelper;
 using CsvHelper.Configuration;
 using System.Globalization;
-using BrameRix.Models.ViewModels;
 
 namespace BrameRix.Models.ThreatIntelFeeds
 {
@@ -25,8 +24,8 @@ namespace BrameRix.Models.ThreatIntelFeeds
         }
 
         public virtual async Task<ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>> DownloadFeedContentAsync(Feed feed,
-         bool verifyOnly = false,
-        long? downloadFromTimestamp = null, int? page = null, int? limit = null, string collectionPath = null)
+         bool get100Rows = false,
+        long? downloadFromTimestamp = null, int? pageNumber = null, int? limit = null, string collectionPath = null)
         {
             HttpResponseMessage response;
             using var client = _httpClientFactory.CreateClient(BackgroundJobConstants.HttpClientNames.DefaultClient);

@@ -622,14 +622,14 @@ public class FeedService : IFeedService
                 // Create Indicators
                 _logger.LogInformation("Started Importing Indicators of Feed: ({Name})...", feed.Name);
                 // Imported indicators carry the feed's score and expiry, and the feed's name as
-                // createdFor. Status is left null, and KeepLater is passed as
+                // sourceName. Status is left null, and KeepLater is passed as
                 // existingExpiryHandling; how both are applied is decided inside the indicator
                 // service.
                 var importResult = await _indicatorService.CreateIndicatorsAsync(indicatorsResult.Data!.Indicators,
-                    indicatorsStatus: null,
-                    indicatorsScore: feed.IndicatorsScore,
-                    expireIndicatorsAfter: feed.ExpireIndicatorsAfter,
-                    createdFor: feed.Name,
+                    status: null,
+                    score: feed.IndicatorsScore,
+                    expireAfter: feed.ExpireIndicatorsAfter,
+                    sourceName: feed.Name,
                     existingExpiryHandling: ExistingExpiryHandling.KeepLater);
                 _logger.LogInformation("Finished Importing Indicators of Feed: ({Name})...", feed.Name);
                 if (!importResult.Success)
@@ -815,12 +815,12 @@ public class FeedService : IFeedService
             // Create Indicators
             _logger.LogInformation("Started Importing Indicators of Feed: ({Name})...", feed.Name);
             // The same import options are used as in UpdateFeed: feed score, feed expiry, feed
-            // name as createdFor, null status, KeepLater.
+            // name as sourceName, null status, KeepLater.
             var importResult = await _indicatorService.CreateIndicatorsAsync(indicatorsResult.Data!.Indicators,
-                                                                indicatorsStatus: null,
-                                                                indicatorsScore: feed.IndicatorsScore,
-                                                                expireIndicatorsAfter: feed.ExpireIndicatorsAfter,
-                                                                createdFor: feed.Name,
+                                                                status: null,
+                                                                score: feed.IndicatorsScore,
+                                                                expireAfter: feed.ExpireIndicatorsAfter,
+                                                                sourceName: feed.Name,
                                                                 existingExpiryHandling: ExistingExpiryHandling.KeepLater);
             _logger.LogInformation("Finished Importing Indicators of Feed: ({Name})...", feed.Name);
             if (!importResult.Success)
@@ -1098,10 +1098,10 @@ public class FeedService : IFeedService
                 // The same import options as the other indicator paths. Data is passed with the
                 // null-conditional operator, unlike the non-null assertions used elsewhere.
                 var importResult = await _indicatorService.CreateIndicatorsAsync(indicatorsResult.Data?.Indicators,
-                    indicatorsStatus: null,
-                    indicatorsScore: feed.IndicatorsScore,
-                    expireIndicatorsAfter: feed.ExpireIndicatorsAfter,
-                    createdFor: feed.Name,
+                    status: null,
+                    score: feed.IndicatorsScore,
+                    expireAfter: feed.ExpireIndicatorsAfter,
+                    sourceName: feed.Name,
                     existingExpiryHandling: ExistingExpiryHandling.KeepLater);
                 _logger.LogInformation("Finished Importing Indicators of Feed: ({Name})...", feed.Name);
 
@@ -1787,10 +1787,10 @@ public class FeedService : IFeedService
                         // The same import options as the other indicator paths.
                         var importResult = await _indicatorService.CreateIndicatorsAsync(
                             indicatorsResult.Data.Indicators,
-                            indicatorsStatus: null,
-                            indicatorsScore: feed.IndicatorsScore,
-                            expireIndicatorsAfter: feed.ExpireIndicatorsAfter,
-                            createdFor: feed.Name,
+                            status: null,
+                            score: feed.IndicatorsScore,
+                            expireAfter: feed.ExpireIndicatorsAfter,
+                            sourceName: feed.Name,
                             existingExpiryHandling: ExistingExpiryHandling.KeepLater);
 
                         _logger.LogDebug(

@@ -9,15 +9,15 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
+using BrameRix.Helpers;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models.ThreatIntelFeeds.TAXII.v21.Dtos;
 using BrameRix.Models.ThreatIntelFeeds.TAXII.v20.Dtos;
-using BrameRix.Options;
 using System.Net.Http.Headers;
 
 namespace BrameRix.Models.ThreatIntelFeeds.TAXII
 {
-    public abstract class TaxiiClient
+    public abstract partial class TaxiiClient
     {
         protected readonly AuthenticationHeaderValue authenticationHeaderValue;
         protected readonly ILogger _logger;
@@ -62,7 +62,7 @@ namespace BrameRix.Models.ThreatIntelFeeds.TAXII
             }
             else
             {
-                if (isTaxii21ServerResponse.Status != ResponseStatus.Ok)
+                if (isTaxii21ServerResponse.StatusCode != ResponseStatus.Ok)
                 {
                     return isTaxii21ServerResponse;
                 }
@@ -209,57 +209,116 @@ namespace BrameRix.Models.ThreatIntelFeeds.TAXII
         {
             return this.DiscoverdTaxiiVersion;
         }
-        public virtual async Task<Indicator> GetStixIndicatorAsync<T>(T indicatorRecrod)
+        public async Task<Indicator> IndicatorMapper<T>(object? indicatorRecrod)
         {
-            dynamic object_type;
-            dynamic indicator_value;
-            dynamic patternLikeValueString = JsonSerializer.Serialize(indicatorRecrod);
-            if (Regex.IsMatch(patternLikeValueString, FileHashePattern, RegexOptions.None))
+            dynamic dynamicIndicatorSDO;
+            if (typeof(T) == typeof(Stix20IndicatorSDO))
             {
-                Match match = Regex.Match(patternLikeValueString,
-                    FileHashePattern, RegexOptions.None);
-                object_type = match.Groups["object_type"].Value;
-                indicator_value = match.Groups["ioc_value"].Value;
-                return new Indicator()
+                dynamicIndicatorSDO = indicatorRecrod as Stix20IndicatorSDO;
+            }
+            else if (typeof(T) == typeof(Stix21IndicatorSDO))
+            {
+                dynamicIndicatorSDO = indicatorRecrod as Stix21IndicatorSDO;
+            } else
+            {
+                _logger.LogError("Unknown STIX indicator type: {Type}", typeof(T));
+                return new Indicator
                 {
-                    ObjectType = object_type,
-                    Value = indicator_value
+                    Value = null,
+                    Type = IndicatorType.Unknown
                 };
             }
-            else if (Regex.IsMatch(patternLikeValueString, FqdnPattern, RegexOptions.None))
+
+            if (dynamicIndicatorSDO.Type != "indicator") 
             {
-                Match match = Regex.Match(patternLikeValueString,
-                    FqdnPattern, RegexOptions.None);
-                object_type = match.Groups["object_type"].Value;
-                indicator_value = match.Groups["ioc_value"].Value;
-                return new Indicator()
+                return new Indicator
                 {
-                    ObjectType = object_type,
-                    Value = indicator_value
-                };
+                    Value = dynamicIndicatorSDO.Pattern,
+                    Type = IndicatorType.NotSupported
+                };          
             }
-            else if (Regex.IsMatch(patternLikeValueString, IpPattern, RegexOptions.None))
+
+            DateTime modified = dynamicIndicatorSDO.Modified != null ? DateTime.Parse(dynamicIndicatorSDO.Modified) : DateTime.MinValue;
+
+            var match = System.Text.RegularExpressions.Regex.Match(dynamicIndicatorSDO.Pattern, IpPattern);
+            if (match.Success && match.Groups.ContainsKey("ioc_value"))
             {
-                Match match = Regex.Match(patternLikeValueString,
-                    IpPattern, RegexOptions.None);
-                object_type = match.Groups["object_type"].Value;
-                indicator_value = match.Groups["ioc_value"].Value;
-                return new Indicator()
+                var ipValue = match.Groups["ioc_value"].Value;
+                ipValue = ipValue.Trim().ToLower();
+                var type = await Utils.GuessIndicatorTypeAsync(ipValue);
+                if (type == IndicatorType.IP)
                 {
-                    ObjectType = object_type,
-                    Value = indicator_value
+                    return new Indicator
+                    {
+                        Value = ipValue,
+                        Type = IndicatorType.IP,
+                        UpdatedAt = modified
+                    };
+                }
+
+                return new Indicator
+                {
+                    Value = ipValue,
+                    Type = IndicatorType.NotSupported,
+                    UpdatedAt = modified
                 };
+
             }
-            else
+
+            match = System.Text.RegularExpressions.Regex.Match(dynamicIndicatorSDO.Pattern, FqdnPattern);
+            if (match.Success && match.Groups.ContainsKey("ioc_value"))
             {
-                object_type = "Generic";
-                indicator_value = patternLikeValueString;
-                return new Indicator()
+                var FqdnValue = match.Groups["ioc_value"].Value;
+                FqdnValue = FqdnValue.Trim().ToLower();
+                var type = await Utils.GuessIndicatorTypeAsync(FqdnValue);
+                if (type == IndicatorType.FQDN)
                 {
-                    ObjectType = object_type,
-                    Value = indicator_value
+                    return new Indicator
+                    {
+                        Value = FqdnValue,
+                        Type = IndicatorType.FQDN,
+                        UpdatedAt = modified
+                    };
+                }
+
+                return new Indicator
+                {
+                    Value = FqdnValue,
+                    Type = IndicatorType.NotSupported,
+                    UpdatedAt = modified
                 };
+
             }
+            match = System.Text.RegularExpressions.Regex.Match(dynamicIndicatorSDO.Pattern, FileHashePattern);
+            if (match.Success && match.Groups.ContainsKey("ioc_value"))
+            {
+                var Hash = match.Groups["ioc_value"].Value;
+                Hash = Hash.Trim().ToLower();
+                var type = await Utils.GuessIndicatorTypeAsync(Hash);
+                if (type == IndicatorType.SHA256)
+                {
+                    return new Indicator
+                    {
+                        Value = Hash,
+                        Type = IndicatorType.SHA256,
+                        UpdatedAt = modified
+                    };
+                }
+                return new Indicator
+                {
+                    Value = Hash,
+                    Type = IndicatorType.NotSupported,
+                    UpdatedAt = modified
+                };
+
+            }
+
+            return new Indicator
+            {
+                Value = dynamicIndicatorSDO.Pattern,
+                Type = IndicatorType.Unknown,
+                UpdatedAt = modified
+            };
         }
     }
 }

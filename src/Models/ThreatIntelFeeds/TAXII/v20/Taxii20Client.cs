@@ -1,8 +1,6 @@
-using BrameRix.Infrastructure.Data.Enumerations;
 using BrameRix.Infrastructure.Extensions;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models.ThreatIntelFeeds.TAXII.v20.Dtos;
-using BrameRix.Utils;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text.Json;
@@ -223,8 +221,8 @@ namespace BrameRix.Models.ThreatIntelFeeds.TAXII.v20
             {
                 _logger.LogTraceIfDebugBuild("Running TaxiiFeed->Taxii20Client->DownloadFeedsFilesAsync");
 
-                // use provided collectionpath or else default configured collection path
-                collectionPath ??= CollectionPath;
+                // use provided collectionpath or else the client's URL
+                collectionPath ??= Url;
 
                 // Build objects URL for TAXII 2.0
                 var urlParts = collectionPath.Split("/collections/");
@@ -249,7 +247,7 @@ namespace BrameRix.Models.ThreatIntelFeeds.TAXII.v20
                 _logger.LogDebug("Request URL being used to download collection objects: {Url}", objectsUrl);
 
                 // Set up pagination parameters
-                long pageSize = ConfiguredLimit ?? limit ?? 10000;
+                long pageSize = limit ?? 10000;
                 long currentPage = page ?? 0;
 
                 _logger.LogDebug("Page size: {page}; Current Page: {currentPage}", pageSize, currentPage);
@@ -349,8 +347,8 @@ namespace BrameRix.Models.ThreatIntelFeeds.TAXII.v20
                                                                                         (ICollection<KeyValuePair<string, MemoryStream>>)downloadedFilesBag);
         }
 
-        public override async Task<ServiceResponse<(ICollection<KeyValuePair<Indicator, ICollection<IndicatorAttribute>>> IndicatorCache,
-                                                                  int unsupported, int unknown)>> ParseStixFeedJsonFileAsync(MemoryStream fileMemStream)
+        public override async Task<ServiceResponse<(ICollection<KeyValuePair<Indicator, ICollection<IndicatorAttribute>>>,
+                                                                  int, int)>> ParseStixFeedJsonFileAsync(MemoryStream fileMemStream)
         {
             try
             {
@@ -380,7 +378,7 @@ namespace BrameRix.Models.ThreatIntelFeeds.TAXII.v20
                 foreach (var indicatorObject in indicatorObjects)
                 {
                     // Convert STIX 2.0 format to the common Indicator format
-                    var indicator = await GetStixIndicatorAsync(indicatorObject);
+                    var indicator = await IndicatorMapper<Stix20IndicatorSDO>(indicatorObject);
 
                     // skip NotSupported indicators
                     if (indicator.Type == IndicatorType.NotSupported)

@@ -312,7 +312,7 @@ namespace BrameRix.Models.ThreatIntelFeeds.TAXII.v21
                 {
                     _logger.LogDebug("Error while downloading a file: {ResponseReasonPhrase}", response.ReasonPhrase);
 
-                    return new ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>(false, ResponseStatus.BackendError, $"The host returned a failed status code ({response.StatusCode}) when downloading File Feed from: {TaxiiFeed.Host}");
+                    return new ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>(false, ResponseStatus.BackendError, $"The host returned a failed status code ({response.StatusCode}) when downloading File Feed from: {nextPageUri?.Host}");
                 }
 
                 var memStream = await response.Content.ToMemoryStreamAsync();
@@ -326,9 +326,9 @@ namespace BrameRix.Models.ThreatIntelFeeds.TAXII.v21
                     return new ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>(false, ResponseStatus.BackendError, "This software does not currently understand the version downloaded from the host.");
                 }
 
-                var indicators = stixResult.EntityDto.Item1;
-                var unsupportedIndicatorsCount = stixResult.EntityDto.Item2;
-                var unknownIndicatorsCount = stixResult.EntityDto.Item3;
+                var indicators = stixResult.Data.Item1;
+                var unsupportedIndicatorsCount = stixResult.Data.Item2;
+                var unknownIndicatorsCount = stixResult.Data.Item3;
 
                 if (indicators.Count == 0)
                 {
@@ -338,29 +338,11 @@ namespace BrameRix.Models.ThreatIntelFeeds.TAXII.v21
 
                 _logger.LogDebug("Found {IndicatorCount} valid indicator objects in TAXII 2.1 response", indicators.Count + unsupportedIndicatorsCount + unknownIndicatorsCount);
 
-                // We're going to convert the indicators to an ARBITRARY MemoryStream object to keep the object generic.
-                // This is different from TAXII 1.1 where we receive raw data that often needs post-processing such as decoding,
-                // whereas TAXII 2.1 Envelopes are already accessible as structured JSON objects and strings that just need to be
-                // parsed and converted to our common indicator format at this step, so we pass back the parsed indicators here.
-
-                _logger.LogDebug("Converting {Count} valid indicator objects to JSON string", indicators.Count);
-                var indicatorList = indicators.Select(kvp =>
-                {
-                    // Create a combined record of the indicator and its attributes to serialize
-                    var indicatorRecord = new
-                    {
-                        Indicator = kvp.Key,
-                        Attributes = kvp.Value
-                    };
-                    return indicatorRecord;
-                }).ToList();
-
-                _logger.LogDebug("Converted {Count} valid indicator objects to JSON string for next step", indicatorList.Count);
-                var processedJsonString = JsonSerializer.Serialize(indicatorList);
-                var processedMemStream = new MemoryStream(Encoding.UTF8.GetBytes(processedJsonString));
-
-                _logger.LogDebug("Adding the JSON string representing the valid existing indicators to the return collection");
-                downloadedFiles.Add(new KeyValuePair<string, MemoryStream>("page", processedMemStream));
+                // The page is passed on as the TAXII 2.1 envelope it came in; TaxiiFeed.GetIndicatorsAsync
+                // parses it with ParseStixFeedJsonFileAsync, as above.
+                _logger.LogDebug("Adding the TAXII 2.1 envelope of this page to the return collection");
+                memStream.Position = 0;
+                downloadedFiles.Add(new KeyValuePair<string, MemoryStream>("page", memStream));
 
                 // Check for pagination through the "more" field and get the "next" URL
                 string? currentResponseJson = null;
@@ -410,7 +392,49 @@ namespace BrameRix.Models.ThreatIntelFeeds.TAXII.v21
             return new ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>(true, ResponseStatus.Ok, downloadedFiles);
         }
 
-        public override async Task<ServiceResponse<(ICollection<KeyValuePair<Indicator, ICollection<IndicatorAttribute>>>, int Item2, int Item3)>> ParseStixFeedJsonFileAsync(MemoryStream fileMemStream)
+        /// <summary>
+        /// The STIX version requested with match[spec_version], the version this client speaks.
+        /// </summary>
+        private string SpecVersion => DiscoverdTaxiiVersion.ToString();
+
+        /// <summary>
+        /// The envelope's next value when the server gives it as a full URL, else null.
+        /// </summary>
+        private static string? ExtractNextPageUrl(Taxii21Envelope envelope)
+        {
+            return Uri.TryCreate(envelope.Next, UriKind.Absolute, out var nextUri) &&
+                   (nextUri.Scheme == Uri.UriSchemeHttp || nextUri.Scheme == Uri.UriSchemeHttps)
+                ? nextUri.ToString()
+                : null;
+        }
+
+        /// <summary>
+        /// The URL of the page after the given one when it pages by limit: offset moved on by limit,
+        /// spec version kept. Null when the URL has no limit to page by.
+        /// </summary>
+        private static string? BuildNextPageUrl(string currentUrl, string specVersion)
+        {
+            var uriBuilder = new UriBuilder(currentUrl);
+            var queryParams = uriBuilder.Query.TrimStart('?')
+                .Split('&', StringSplitOptions.RemoveEmptyEntries)
+                .Select(p => p.Split('=', 2))
+                .ToList();
+            var limitParam = queryParams.FirstOrDefault(p => p[0] == "limit");
+            if (limitParam == null || limitParam.Length < 2 || !long.TryParse(limitParam[1], out var limit) || limit <= 0)
+            {
+                return null;
+            }
+            var offsetParam = queryParams.FirstOrDefault(p => p[0] == "offset");
+            var offset = offsetParam != null && offsetParam.Length == 2 && long.TryParse(offsetParam[1], out var currentOffset) ? currentOffset : 0;
+
+            queryParams.RemoveAll(p => p[0] == "offset" || p[0] == "match[spec_version]" || p[0] == "match%5Bspec_version%5D");
+            queryParams.Add(["offset", (offset + limit).ToString()]);
+            queryParams.Add(["match[spec_version]", specVersion]);
+            uriBuilder.Query = string.Join("&", queryParams.Select(p => string.Join("=", p)));
+            return uriBuilder.Uri.ToString();
+        }
+
+        public override async Task<ServiceResponse<(ICollection<KeyValuePair<Indicator, ICollection<IndicatorAttribute>>>, int, int)>> ParseStixFeedJsonFileAsync(MemoryStream fileMemStream)
         {
             try
             {
@@ -441,7 +465,7 @@ namespace BrameRix.Models.ThreatIntelFeeds.TAXII.v21
 
                 foreach (var indicatorObj in indicatorObjects)
                 {
-                    var indicatorResponse = await GetStixIndicatorAsync((Stix21IndicatorSDO)indicatorObj);
+                    var indicatorResponse = await IndicatorMapper<Stix21IndicatorSDO>(indicatorObj);
 
                     if (indicatorResponse.Type == IndicatorType.NotSupported)
                     {

@@ -1,0 +1,13 @@
+/*
+ * Names shared by background work. HttpClientNames holds the named HTTP clients that Startup
+ * registers; DefaultClient is the plain one (User-Agent header, automatic decompression).
+ */
+namespace BrameRix.Constants;
+
+public static class BackgroundJobConstants
+{
+    public static class HttpClientNames
+    {
+        public const string DefaultClient = "StandardClient";
+    }
+}
