@@ -13,10 +13,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using BrameRix.Data;
 using BrameRix.Dtos.IDSRuleDtos;
-using BrameRix.Infrastructure.Exceptions;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
-using BrameRix.Services.DateTimeProvider;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -71,8 +69,8 @@ namespace BrameRix.Services.IDSRuleService
 
                 _logger.LogDebug("Taking category: {Name} out of {Count} rule revisions and deleting it", categoryName, ruleChanges.Count);
                 await InsertHistoryThenUpdateRulesAsync(
-                    ruleChanges: ruleChanges,
-                    updateRules: async _ =>
+                    ruleChangeLogs: ruleChanges,
+                    updateRulesAsync: async _ =>
                     {
                         // This runs one UPDATE in the database without the change tracker. The
                         // cast gives SetProperty the nullable column type it needs for null.
@@ -85,7 +83,7 @@ namespace BrameRix.Services.IDSRuleService
                 );
 
                 _logger.LogDebug("Exiting DeleteCategoryAsync successfully");
-                return new ServiceResponse<bool>(Data: true);
+                return new ServiceResponse<bool>(true, ResponseStatus.Ok, true);
             }
             catch (Exception e)
             {
@@ -116,7 +114,7 @@ namespace BrameRix.Services.IDSRuleService
                     // Ordering by Id makes Take pick a stable set, and projecting four columns
                     // avoids tracking full entities.
                     var batch = await _dbcontext.IDSRules
-                        .Where(r => r.Status == IDSStatus.Expired && r.UpdatedAt <= cutoff)
+                        .Where(r => r.Status == SignatureStatus.Expired && r.UpdatedAt <= cutoff)
                         .OrderBy(r => r.Id)
                         .Select(r => new { r.Id, r.SignatureId, r.SignatureRev, r.SignatureSourceCode })
                         .Take(1000)
@@ -124,17 +122,17 @@ namespace BrameRix.Services.IDSRuleService
                     if (batch.Count == 0) break;
 
                     var now = _dateTimeProvider.UtcNow;
-                    // CreatedBy is null because the purge has no acting user.
+                    // The purge has no acting user, so the rows name the cleanup itself.
                     var ruleChanges = batch.Select(r => new RuleChange
                     {
                         SignatureId = r.SignatureId,
                         ChangesCorrelationId = correlationId,
                         SignatureRev = r.SignatureRev,
-                        ChangeType = RuleChangeType.RuleDeleted,
-                        ChangedItem = RuleChangedItem.Rule,
+                        ChangeType = RuleChangeType.RuleRevisionDeleted,
+                        ChangedItem = RuleChangedItem.RuleOrRevisionAddedOrDeleted,
                         OldValue = r.SignatureSourceCode,
                         NewValue = null,
-                        CreatedBy = null,
+                        CreatedBy = ExpiredRulesDeletionChangedBy,
                         CreatedAt = now
                     }).ToList();
                     var batchIds = batch.Select(r => r.Id).ToList();
@@ -155,7 +153,7 @@ namespace BrameRix.Services.IDSRuleService
                 }
 
                 _logger.LogInformation("Deleted {Count} IDS rule revisions that expired more than {Days} days ago", totalDeleted, expiredSinceDays);
-                return new ServiceResponse<bool>(Data: true);
+                return new ServiceResponse<bool>(true, ResponseStatus.Ok, true);
             }
             catch (Exception e)
             {

@@ -14,18 +14,12 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using CsvHelper;
-using CsvHelper.Configuration;
 using ICSharpCode.SharpZipLib.Zip;
 using BrameRix.Data;
 using BrameRix.Dtos.IDSRuleDtos;
-using BrameRix.Infrastructure.EmailTemplateGenerator;
-using BrameRix.Infrastructure.IDSRuleFileGenerator;
 using BrameRix.Infrastructure.GeneratedFileCaching;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
-using BrameRix.Cli;
-using BrameRix.Cli.IDSRuleService;
-using BrameRix.Cli.NeoPI;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -33,9 +27,7 @@ using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Cronos;
 using BrameRix.Helpers;
-using BrameRix.Models.Profiles;
 using BrameRix.Services.Interfaces;
-using BrameRix.Helpers.Extensions;
 using System.Linq.Expressions;
 
 namespace BrameRix.Services.IDSRuleService;
@@ -63,70 +55,6 @@ public partial class IDSRuleService : IIDSRuleService
         _dateTimeProvider = dateTimeProvider;
         _logger = logger;
         _resourceManager = resourceManager ?? throw new ArgumentNullException(nameof(resourceManager));
-    }
-
-    /// <summary>
-    /// Deletes rules whose ValidToDate is on or before now minus expiredSinceDays. For example, 30
-    /// removes rules that expired at least 30 days ago, and 0 removes everything expired up to now.
-    /// Rows with a null ValidToDate never satisfy the comparison, so they are never deleted here.
-    /// This method has no try/catch, so a database error reaches the caller.
-    /// </summary>
-    public async Task<ServiceResponse<bool>> DeleteExpiredRulesAsync(int expiredSinceDays)
-    {
-        _logger.LogDebug("Running DeleteExpiredRulesAsync, for rows expired for more than {Days}", expiredSinceDays);
-        var totalRowsDeleted = 0;
-        // The cutoff is computed once, before the loop, so every batch uses the same boundary even
-        // if the loop runs for a long time.
-        var cutoffDate = _dateTimeProvider.Now.AddDays(-expiredSinceDays);
-
-        // Each pass re-queries for at most 10000 matching ids, so the loop stops only when a query
-        // finds none. For example, 25000 expired rows are removed in batches of 10000, 10000 and
-        // 5000, and a fourth, empty query ends the loop.
-        while (true)
-        {
-            // 1. Materialize only the PK values in memory
-            var idsToDelete = await _dbcontext.IDSRules.Where(r => r.ValidToDate <= cutoffDate).Select(r => r.Id).Take(10000).ToListAsync(); // Caps memory usage if millions of rows are expired
-
-            if (idsToDelete.Count == 0)
-                break;
-
-            // 2. Perform the surgical delete by passing the IDs back to the temp table
-            await _dbcontext.IDSRules.Where(r => idsToDelete.Contains(r.Id)).ExecuteDeleteAsync();
-            // The running total adds the number of ids fetched, which is what the final log line
-            // reports.
-            totalRowsDeleted += idsToDelete.Count;
-            _logger.LogDebug("Deleted {Count} expired rules in this batch.", idsToDelete.Count);
-        }
-
-        _logger.LogDebug("Done deleting {Count} expired rows.", totalRowsDeleted);
-        return new ServiceResponse<bool>(true, ResponseStatus.Ok, true);
-    }
-
-
-
-
-    /// <summary>
-    /// Stamps ChangedBy on the selected rows and then deletes them, as two separate set-based
-    /// statements that skip the change tracker. Ids that match no rule are ignored, and an empty
-    /// Ids list affects no rows but still returns Ok.
-    /// </summary>
-    public async Task<ServiceResponse<bool>> DeleteRuleAsync(IDSRulesActionInputDto input, string changedBy)
-    {
-        try
-        {
-            _logger.LogDebug("Running DeleteRuleAsync with: {@Context}", input);
-            // Use ExecuteDeleteAsync for bulk delete
-            await _dbcontext.IDSRules.Where(r => input.Ids.Contains(r.Id)).ExecuteUpdateAsync(s => s.SetProperty(r => r.ChangedBy, changedBy));
-            await _dbcontext.IDSRules.Where(r => input.Ids.Contains(r.Id)).ExecuteDeleteAsync();
-            _logger.LogDebug("Successfully deleted rules with IDs: {ids}", input.Ids);
-            return new ServiceResponse<bool>(true, ResponseStatus.Ok, true);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error in DeleteRuleAsync with: {@Context}, Msg: {Msg}", input, ex.Message);
-            _logger.LogDebug("{Stack}", ex.ToString());
-            return new ServiceResponse<bool>(false, ResponseStatus.BackendError, "Unexpected error encountered while deleting rule.");
-        }
     }
 
     /// <summary>
@@ -175,66 +103,10 @@ public partial class IDSRuleService : IIDSRuleService
     }
 
     /// <summary>
-    /// Stamps and deletes every rule whose CategoryId matches, then deletes the category row
-    /// itself. All statements run directly against the database without loading entities.
-    /// </summary>
-    public async Task<ServiceResponse<bool>> DeleteCategoryAsync(CategoryInputDto input, string changedBy)
-    {
-        try
-        {
-            _logger.LogDebug("Running DeleteCategoryAsync: [{Context}]", input);
-            // The id is converted to long once, and the three queries below compare CategoryId and
-            // Id against that value.
-            var inputId = (long)input.Id;
-            // Use ExecuteDeleteAsync for bulk delete
-            await _dbcontext.IDSRules.Where(r => r.CategoryId == inputId).ExecuteUpdateAsync(s => s.SetProperty(r => r.ChangedBy, changedBy));
-            await _dbcontext.IDSRules.Where(r => r.CategoryId == inputId).ExecuteDeleteAsync();
-            // Use ExecuteDeleteAsync for bulk delete
-            if (!await _dbcontext.Categories.Where(r => r.Id == inputId).AnyAsync())
-                return new ServiceResponse<bool>(false, ResponseStatus.NotFound, $"Could not find category to be deleted with Id: {inputId}");
-
-            // This runs only after AnyAsync has confirmed that a category row with this id exists.
-            // Otherwise the method has already returned NotFound.
-            await _dbcontext.Categories.Where(r => r.Id == inputId).ExecuteDeleteAsync();
-            _logger.LogDebug("Successfully deleted category with id:{Id}", inputId);
-            return new ServiceResponse<bool>(true, ResponseStatus.Ok, true);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error in DeleteCategoryAsync with: {@Context}, Msg: {Msg}", input, ex.Message);
-            _logger.LogDebug("{Stack}", ex.ToString());
-            return new ServiceResponse<bool>(false, ResponseStatus.BackendError, "Unexpected error encountered while deleting category.");
-        }
-    }
-
-    /// <summary>
-    /// Returns every deployment template, unfiltered and read without tracking, each mapped through
-    /// ToIdsRuleDeploymentTemplateOutputDto. An empty table gives an empty list with Ok.
-    /// </summary>
-    public async Task<ServiceResponse<ICollection<IdsRuleDeploymentTemplateOutputDto>>> GetAvailableIdsRuleDeploymentTemplatesAsync()
-    {
-        try
-        {
-            _logger.LogDebug("Running GetAvailableIdsRuleDeploymentTemplatesAsync");
-            var rows = await _dbcontext.IdsRuleDeploymentTemplates.AsNoTracking().ToListAsync();
-
-            ICollection<IdsRuleDeploymentTemplateOutputDto> returnedRows = rows.Select(r => r.ToIdsRuleDeploymentTemplateOutputDto()).ToList();
-            _logger.LogDebug("{Count} rows are returned", returnedRows.Count);
-            return new ServiceResponse<ICollection<IdsRuleDeploymentTemplateOutputDto>>(true, ResponseStatus.Ok, returnedRows);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error in GetAvailableIdsRuleDeploymentTemplatesAsync: {Msg}", ex.Message);
-            _logger.LogDebug("{Stack}", ex.ToString());
-            return new ServiceResponse<ICollection<IdsRuleDeploymentTemplateOutputDto>>(false, ResponseStatus.BackendError, "Unexpected error encountered getting deployment policy templates.");
-        }
-    }
-
-    /// <summary>
     /// Builds the rule package for one instance. It filters rules in the database, projects them to
-    /// RuleTransformInput, applies the license filter, and compiles them through
-    /// GetFinalRulesString. The result is the joined rule bytes, a cache string and usage
-    /// statistics. A failure from GetFinalRulesString is passed through as a failed response.
+    /// RuleTransformInput and compiles them through GetFinalRulesString. The result is the joined
+    /// rule text with the warnings. A failure from GetFinalRulesString is passed through as a
+    /// failed response.
     /// </summary>
     public async Task<ServiceResponse<GeneratedPayload>> GetEnabledAndTransformedIDSRulesAsync(AppSettings appSettings, string cacheEntryNameSuffix, bool awsNetworkFirewallCompatible, ICollection<string> definedAwsRuleVariables, HostServiceInstance instance,
         DateTime? requesterUpdatedAt, DateTime buildBeganAt)
@@ -252,54 +124,38 @@ public partial class IDSRuleService : IIDSRuleService
          instance.Id, buildBeganAt, requesterUpdatedAt);
         try
         {
-            // Keeps enabled rules that have no ValidToDate or whose ValidToDate is still in the
-            // future. A null ValidToDate therefore means the rule never expires for export.
-            var rulesQuery = _dbcontext.IDSRules.Where(r => r.Enabled == true && (r.ValidToDate == null || r.ValidToDate > DateTime.Now)).AsNoTracking();
-            // Instances flagged this way receive no rules whose DeploymentMode is Block. All other
-            // modes are still exported.
-            if (instance.BlockedIDSRulesExport == true)
-            {
-                _logger.LogDebug("The requesting instance used in Audit mode, so blocked IDS rules are not exported.");
-                rulesQuery = rulesQuery.Where(r => !(r.DeploymentMode == ERuleDeploymentMode.Block));
-            }
-            // An empty category list means no category filter, so rules from all categories are
-            // exported. Otherwise CategoryId must be one of the listed category ids.
-            rulesQuery = instance.ExportedEnabledIDSRuleCategories.Count == 0 ? rulesQuery :
-            rulesQuery.Where(r => instance.ExportedEnabledIDSRuleCategories.Select(c => c.Id).ToList().Contains(r.CategoryId));
+            // Keeps enabled rules, narrowed to the rules the deployment settings give this
+            // instance.
+            var rulesQuery = BuildDeploymentFilterQuery(_dbcontext.IDSRules.Where(r => r.Status == SignatureStatus.Enabled).AsNoTracking(), instance);
             // Only the columns needed by the transforms are selected, so full rule entities are
             // never loaded.
             var rules = await rulesQuery
-            .Select(r => new RuleTransformInput(r.Id, r.SignatureSourceCode, r.CategoryName, r.SignatureId, r.SignatureMessage, r.SignatureActionOverride, r.SignaturePriorityOverride, r.SignatureTargetOverride,
-            r.SignatureThresholdOverride, r.UserAddedAttributes, r.ExtractedReferences)).ToListAsync();
+            .Select(RuleTransformInput.FromRule).ToListAsync();
 
             _logger.LogDebug("Loaded {Count} rows from the DB onto the memeory", rules.Count);
-            // The license service may remove rules here, judging each one by its
-            // SignatureSourceCode.
-            var licensedRules = _licenseService.ValidateOrFilterLicensedRules(rules, a => a.SignatureSourceCode);
-            var idsRulesString = GetFinalRulesString(licensedRules, appSettings, definedAwsRuleVariables: definedAwsRuleVariables,
+            var idsRulesString = GetFinalRulesString(rules, appSettings, definedAwsRuleVariables: definedAwsRuleVariables,
             awsNetworkFirewallCompatible: awsNetworkFirewallCompatible);
-            // The maximum ModifiedAt is taken over the whole IDSRules table, not only the exported
-            // rows. An empty table or all-null values fall back to the provider's current time.
-            var maxLastModifiedDate = await _dbcontext.IDSRules.MaxAsync(r => r.ModifiedAt) ?? _dateTimeProvider.Now;
+            // The maximum UpdatedAt is taken over the whole IDSRules table, not only the exported
+            // rows. An empty table falls back to the provider's current time.
+            var maxLastModifiedDate = await _dbcontext.IDSRules.MaxAsync(r => (DateTime?)r.UpdatedAt) ?? _dateTimeProvider.UtcNow;
             var lastModifiedTime = GetTransformedIDSRulesLastModifiedTimeString($"{cacheEntryNameSuffix}-{maxLastModifiedDate}");
-            // A failed compile is returned with the inner response attached as its source, so the
-            // caller sees the original status and error summary.
+            // A failed compile is returned with the inner status and error summary, so the caller
+            // sees the original failure.
             if (!idsRulesString.Success)
             {
-                _logger.LogDebug("GetFinalRulesString did not succeed in getting the IDS rules final string, responded with status: {Code}, data: {Data}, Msg: {Msg}.", idsRulesString.ResponseStatus, idsRulesString.Data, idsRulesString.ErrorSummary);
-                return new ServiceResponse<GeneratedPayload>(false, sourceServiceResponse: idsRulesString);
+                _logger.LogDebug("GetFinalRulesString did not succeed in getting the IDS rules final string, responded with status: {Code}, data: {Data}, Msg: {Msg}.", idsRulesString.StatusCode, idsRulesString.Data, idsRulesString.ErrorSummary);
+                return new ServiceResponse<GeneratedPayload>(false, idsRulesString.StatusCode, idsRulesString.ErrorSummary);
             }
 
             var (rulesString, rulesWarnings) = idsRulesString.Data;
             // Rule texts are joined with newlines in the SignatureId order that
-            // GetFinalRulesString returns, then encoded as ASCII bytes.
-            var bytes = Encoding.ASCII.GetBytes(string.Join("\n", rulesString.Select(r => r.RuleString)));
+            // GetFinalRulesString returns.
+            var rulesText = string.Join("\n", rulesString.Select(r => r.RuleString));
             _logger.LogDebug("Finished GetEnabledAndTransformedIDSRulesAsync method.");
-            // The second statistic is rules loaded minus warning entries. For example, 100 rules
-            // with 3 warnings gives 97. A rule can add several warnings, and rules that succeed
-            // with warnings are counted too. The third value is true when the license is not
-            // valid.
-            return new ServiceResponse<GeneratedPayload>(true, ResponseStatus.Ok, new(bytes, lastModifiedTime, new(rules.Count, rules.Count - rulesWarnings.Count, !_licenseService.IsLicenseValid(), _licenseService.LicenseFilePath, _licenseService.SignaturesLicenseUsageStats, appSettings.GetAppSettingsSnapshot() ?? new Dictionary<string, object?>() )));
+            _logger.LogDebug("Built {Count} rules with {Warnings} warnings, last modified: {LastModified}.", rules.Count, rulesWarnings.Count, lastModifiedTime);
+            // The payload carries the rules text and the warnings of the rules that were changed
+            // or left out.
+            return new ServiceResponse<GeneratedPayload>(true, ResponseStatus.Ok, GeneratedPayload.Inline(rulesText, rulesWarnings.Select(w => w.Warning).ToList()));
         }
         catch (Exception ex)
         {
@@ -316,7 +172,7 @@ public partial class IDSRuleService : IIDSRuleService
     /// ErrorSummary as a warning, so skipped rules appear only in the warnings list. ConcurrentBag
     /// is used because the callbacks add items from several threads.
     /// </summary>
-    internal ServiceResponse<(ICollection<(long SignatureId, string RuleString)>, ICollection<(long SignatureId, string Warning)>)> GetFinalRulesString(IReadOnlyList<RuleTransformInput> rulesList, AppSettings appSettings, bool awsNetworkFirewallCompatible, ICollection<string> definedAwsRuleVariables)
+    internal ServiceResponse<(ICollection<(long SignatureId, string RuleString)> compiledRules, ICollection<(long SignatureId, string Warning)> rulesWarnings)> GetFinalRulesString(IReadOnlyList<RuleTransformInput> rulesList, AppSettings appSettings, bool awsNetworkFirewallCompatible, ICollection<string> definedAwsRuleVariables)
     {
         try
         {
@@ -351,7 +207,7 @@ public partial class IDSRuleService : IIDSRuleService
             // The bags have no order, so both lists are sorted by SignatureId. For example,
             // signature ids arriving as 3, 1, 2 come out as 1, 2, 3, which keeps the package order
             // the same from one build to the next.
-            return new ServiceResponse<(ICollection<(long, string)>, ICollection<(long, string Warning)>)>(true, ResponseStatus.Ok, new(compiledRules.OrderBy(r => r.Item1).ToList(), rulesWarnings.OrderBy(r => r.SignatureId).ToList()));
+            return new ServiceResponse<(ICollection<(long, string)>, ICollection<(long, string Warning)>)>(true, ResponseStatus.Ok, (compiledRules.OrderBy(r => r.Item1).ToList(), rulesWarnings.OrderBy(r => r.SignatureId).ToList()));
         }
         catch (Exception ex)
         {
@@ -509,7 +365,7 @@ public partial class IDSRuleService : IIDSRuleService
             if (warnings.Count > 0)
                 return ServiceResponse<(long, string)>.SucceedWithWarnings(warnings, new(rule.SignatureId, sourceCode));
 
-            return new ServiceResponse<(long, string)>(true, ResponseStatus.Ok, new(rule.SignatureId, sourceCode));
+            return new ServiceResponse<(long, string)>(true, ResponseStatus.Ok, (rule.SignatureId, sourceCode));
         }
         catch (Exception ex)
         {
