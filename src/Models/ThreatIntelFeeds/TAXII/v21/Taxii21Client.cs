@@ -240,9 +240,9 @@ namespace BrameRix.Models.ThreatIntelFeeds.TAXII.v21
                 }
                 else if (firstPage)
                 {
-                    // First request - build the full URL with path as provided in discovery.
+                    // First request - build the objects URL of the collection path as provided in discovery.
                     // Use provided collectionPath if specified, otherwise fall back to Url
-                    var targetPath = collectionPath ?? Url;
+                    var targetPath = (collectionPath ?? Url).TrimEnd('/') + "/objects/";
                     _logger.LogDebug("First page request for TAXII 2.1 feed at: {Url}", targetPath);
 
                     // If parameters are provided, build a query string according to TAXII 2.1 spec
