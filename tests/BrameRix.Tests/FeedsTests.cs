@@ -578,10 +578,11 @@ public class FeedsTests(FeedsFixture fixture) : IClassFixture<FeedsFixture>
         var stampedAt = DateTime.UtcNow.AddHours(-2);
         await UpdateFeedAsync(id, f => { f.LastSuccessfulUpdate = stampedAt; f.LastSuccessfulCheck = stampedAt; });
         await OnlyEnabledAsync(id);
+        var requestsBefore = Server.RequestsTo("/same/list.txt").Count;
 
         await ScheduledRunAsync();
 
-        Assert.Equal(2, Server.RequestsTo("/same/list.txt").Count);
+        Assert.Equal(requestsBefore + 1, Server.RequestsTo("/same/list.txt").Count);
         var after = Assert.Single(await IndicatorsFromAsync("Unchanged feed"));
         Assert.Equal(before.LastIngestedAt, after.LastIngestedAt);
         Assert.Equal(before.UpdatedAt, after.UpdatedAt);
@@ -606,17 +607,16 @@ public class FeedsTests(FeedsFixture fixture) : IClassFixture<FeedsFixture>
         var disabledId = await AddAsync(Input("Disabled feed", FeedType.IOC, Url("/disabled/list.txt")));
         await UpdateFeedAsync(recentId, f => f.LastSuccessfulUpdate = DateTime.UtcNow.AddMinutes(-10));
         await OnlyEnabledAsync(dueId, recentId);
+        var verified = Server.Requests.Count;
 
         var task = fixture.Host.Services.GetServices<IHostedService>().OfType<FeedsUpdateScheduledTask>().Single();
         await task.DoWorkAsync(CancellationToken.None);
-        Assert.Empty(Server.RequestsTo("/due/list.txt"));
+        Assert.Equal(verified, Server.Requests.Count);
 
         var run = await ScheduledRunAsync();
 
         Assert.True(run.Success, run.ErrorSummary);
-        Assert.Single(Server.RequestsTo("/due/list.txt"));
-        Assert.Empty(Server.RequestsTo("/recent/list.txt"));
-        Assert.Empty(Server.RequestsTo("/disabled/list.txt"));
+        Assert.Equal(["/due/list.txt"], Server.Requests.Skip(verified).Select(r => r.Path));
         Assert.Equal("203.0.113.111", Assert.Single(await IndicatorsFromAsync("Due feed")).Value);
     }
 }
