@@ -419,7 +419,7 @@ public class FeedsTests(FeedsFixture fixture) : IClassFixture<FeedsFixture>
         var indicators = await IndicatorsFromAsync("TAXII 2.1 feed");
         Assert.Equal(["198.51.100.61", "taxii21.example.com"], indicators.Select(i => i.Value));
         Assert.Contains(indicators[0].IndicatorAttributes!, a => a.Name == "STIX: name" && a.Value == "C2 address");
-        Assert.Empty(Server.Requests.Where(r => r.Path.Contains("c-write")));
+        Assert.DoesNotContain(Server.Requests, r => r.Path.Contains("c-write"));
         Assert.Equal(InitialDownloadStatus.Completed, (await FeedAsync(id)).InitialDownloadStatus);
     }
 
