@@ -387,7 +387,7 @@ namespace BrameRix
             services.AddSingleton<ITelemetryFailureReporter, TelemetryFailureReporter>();
             // Pending issue 'Feeds': services.AddScoped<IFeedService, FeedService>();
             // Pending issue 'Indicators': services.AddScoped<IIndicatorService, IndicatorService>();
-            // Pending issue 'AWS connector': services.AddScoped<IAWSConnectorService, AWSConnectorService>();
+            services.AddScoped<IAWSConnectorService, AWSConnectorService>();
             // Pending issue 'Exports': services.AddScoped<IExportsService, ExportsService>();
             services.AddSingleton<IDateTimeProvider, DateTimeProvider>();
             services.AddScoped<IGuidGenerator, GuidGenerator>();
@@ -439,11 +439,11 @@ namespace BrameRix
 
             if (!appConfig.DemoModeEnabled)
             {
-                // Pending issue 'AWS connector': services.AddCronJob<AWSConnectorScheduledTask>(c =>
-                // Pending issue 'AWS connector': {
-                // Pending issue 'AWS connector':     c.TimeZoneInfo = TimeZoneInfo.Local;
-                // Pending issue 'AWS connector':     c.CronExpression = @"*/15 * * * *"; // every 15th minute
-                // Pending issue 'AWS connector': });
+                services.AddCronJob<AWSConnectorScheduledTask>(c =>
+                {
+                    c.TimeZoneInfo = TimeZoneInfo.Local;
+                    c.CronExpression = @"*/15 * * * *"; // every 15th minute
+                });
             }
         }
 

@@ -37,7 +37,7 @@ namespace BrameRix.Services
                 _logger.LogDebug(ex.ToString());
                 return new ServiceResponse<bool>(false, ResponseStatus.BackendError, "Error validating AWS credentials: Token Expired, check AWS credentials configurations are correct", false);
             }
-            catch (Amazon.SecurityToken.Model.InvalidClientTokenIdException ex)
+            catch (Amazon.SecurityToken.AmazonSecurityTokenServiceException ex) when (ex.ErrorCode == "InvalidClientTokenId")
             {
                 _logger.LogError(ex, "Error validating AWS credentials: {Message}", ex.Message);
                 _logger.LogDebug(ex.ToString());
@@ -54,37 +54,6 @@ namespace BrameRix.Services
                 _logger.LogError(ex, "Error validating AWS credentials: {Message}", ex.Message);
                 _logger.LogDebug(ex.ToString());
                 return new ServiceResponse<bool>(false, ResponseStatus.BackendError, "Error validating AWS credentials, check AWS credentials and other settings are correct", false);
-            }
-        }
-
-        public async Task<ServiceResponse<ICollection<AWSRegionOutputDto>>> GetAWSRegionsAsync()
-        {
-            _logger.LogDebug("Running GetAWSRegionsAsync");
-            try
-            {
-                var regions = RegionEndpoint.EnumerableAllRegions.ToList();
-
-                _logger.LogDebug("Exiting GetAWSRegionsAsync successfully");
-
-                var output = regions
-                    .Select(r =>
-                    {
-                        return new AWSRegionOutputDto
-                        {
-                            DisplayName = r.DisplayName,
-                            SystemName = r.SystemName,
-                            FullName = $"{r.DisplayName} - {r.SystemName}"
-                        };
-                    })
-                    .ToList();
-
-                return new ServiceResponse<ICollection<AWSRegionOutputDto>>(true, ResponseStatus.Ok, output);
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Error in GetAWSRegionsAsync: {Message}", ex.Message);
-                _logger.LogDebug(ex.ToString());
-                return new ServiceResponse<ICollection<AWSRegionOutputDto>>(false, ResponseStatus.BackendError, "Unexpected error encountered while running retrieving available AWS Regions.");
             }
         }
 

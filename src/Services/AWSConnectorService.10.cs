@@ -23,7 +23,7 @@ namespace BrameRix.Services
     public partial class AWSConnectorService : IAWSConnectorService
     {
         /// <inheritdoc />
-        public async Task<ServiceResponse<bool>> ExportToFirewallAsync(AwsConnectorExport awsExport, AwsConnectorIdsSettings exportSettings, RegionEndpoint region, bool hardFail = false)
+        public async Task<ServiceResponse<bool>> ExportMaliciousIPsToAwsNetworkFirewallAsStatefulRuleGroup(Connector awsExport, RegionEndpoint region, AwsConnectorSettings exportSettings, bool hardFail = false)
         {
             // The export name is only used for logging; everything sent to the firewall comes from
             // the indicators, the settings and the region.

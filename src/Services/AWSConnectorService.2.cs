@@ -5,9 +5,8 @@
  * id and stops at the first failure; both go through RunSingleExport. RunSingleExport checks the
  * licensed region limit, then for each enabled region exports IDS rules, malicious domains and
  * malicious addresses in that order, each only when its setting is on. Warnings from every step go
- * into one list, and any warning turns a success into a Warning status. Helpers split rule
- * variables into IP sets and port sets, and map the configured stateful rule order to the SDK's
- * RuleOrder.
+ * into one list, and any warning turns a success into a Warning status. Helpers map the
+ * configured stateful rule order to the SDK's RuleOrder.
  */
 using Amazon;
 using Amazon.NetworkFirewall;
@@ -19,8 +18,6 @@ using BrameRix.Dtos.SettingsDto;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
 using BrameRix.Services.Interfaces;
-using BrameRix.Dtos.WizardDto;
-using BrameRix.Dtos.ExportsDto;
 
 namespace BrameRix.Services;
 
@@ -109,7 +106,8 @@ public partial class AWSConnectorService : IAWSConnectorService
             return new ServiceResponse<ICollection<AWSRegionOutputDto>>(true, ResponseStatus.Ok, awsRegions.Select(x => new AWSRegionOutputDto()
             {
                 SystemName = x.SystemName,
-                DisplayName = x.DisplayName
+                DisplayName = x.DisplayName,
+                FullName = $"{x.DisplayName} - {x.SystemName}"
             }).OrderBy(x => x.DisplayName).ToList());
         }
         catch (Exception ex)
@@ -122,58 +120,6 @@ public partial class AWSConnectorService : IAWSConnectorService
                 ResponseStatus.BackendError,
                 "Unexpected error encountered while retrieving AWS regions list.");
         }
-    }
-
-    /// <summary>
-    /// Builds the IP sets dictionary by passing each variable whose value type is RFC1918,
-    /// RFC1918_OR_ANY, IP_ADDRESSES or CIDR to AddRuleIpSetRuleVariables. All other value types,
-    /// such as ports, are skipped here and handled by GetPortSetsRuleVariables.
-    /// </summary>
-    private async Task<Dictionary<string, IPSet>> GetIPSetsRuleVariables(ICollection<AwsConnectorIdsRuleVariable> rulesVariables)
-    {
-        var ipsets = new Dictionary<string, IPSet>();
-        // The name is matched by lowercasing, so "HOME_NET" and "home_net" both match. Only the
-        // first match is rewritten below.
-        var home_net = rulesVariables.FirstOrDefault(x => x.Variable.ToLower() == "home_net");
-
-        if (home_net != null && home_net.ValueType == (int)RuleVariableValueType.RFC1918_OR_ANY)
-        {
-            home_net.Value = "[0.0.0.0/0]";
-        }
-
-        foreach (var rulesVariable in rulesVariables)
-        {
-            if (rulesVariable.ValueType != (int)RuleVariableValueType.RFC1918 && rulesVariable.ValueType != (int)RuleVariableValueType.RFC1918_OR_ANY && (rulesVariable.ValueType != (int)RuleVariableValueType.IP_ADDRESSES) && (rulesVariable.ValueType != (int)RuleVariableValueType.CIDR))
-            {
-                continue;
-            }
-
-            await AddRuleIpSetRuleVariables(ipsets, rulesVariable.Variable, rulesVariable.Value);
-        }
-
-        return ipsets;
-    }
-
-    /// <summary>
-    /// Builds the port sets the same way: only PORT and PORTS variables are passed to
-    /// AddRulePortSetRuleVariables, and every other value type is skipped.
-    /// </summary>
-    private async Task<Dictionary<string, PortSet>> GetPortSetsRuleVariables(ICollection<AwsConnectorIdsRuleVariable> rulesVariables)
-    {
-        var portsets = new Dictionary<string, PortSet>();
-
-        foreach (var rulesVariable in rulesVariables)
-        {
-            if (rulesVariable.ValueType != (int)RuleVariableValueType.PORTS
-                && rulesVariable.ValueType != (int)RuleVariableValueType.PORT)
-            {
-                continue;
-            }
-
-            await AddRulePortSetRuleVariables(portsets, rulesVariable.Variable, rulesVariable.Value);
-        }
-
-        return portsets;
     }
 
     /// <summary>

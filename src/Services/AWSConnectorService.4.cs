@@ -13,11 +13,7 @@ using Ab = Amazon.NetworkFirewall.Model.Address;
 using Amazon.NetworkFirewall;
 using Amazon.NetworkFirewall.Model;
 using CsvHelper;
-using BrameRix.Dtos.AWSConnectorDto;
-using BrameRix.Dtos.DataDictionary;
-using BrameRix.Dtos.ExportsDto;
 using BrameRix.Dtos.SettingsDto;
-using BrameRix.Extensions.DataDictionary;
 using BrameRix.Data;
 using BrameRix.Dtos;
 using BrameRix.Infrastructure.ResponseHandler;
@@ -28,7 +24,6 @@ using Microsoft.EntityFrameworkCore;
 using MySqlConnector;
 using Serilog.Core;
 using Microsoft.IdentityModel.Tokens;
-using BrameRix.Extensions;
 using System.Linq;
 using Microsoft.Extensions.Options;
 using System.Collections;
@@ -38,7 +33,6 @@ using System.Net.Http;
 using System.Text.Unicode;
 using Newtonsoft.Json;
 using System.Net.Http.Headers;
-using BrameRix.Extensions.Snort;
 
 namespace BrameRix.Services;
 
@@ -411,7 +405,7 @@ public partial class AWSConnectorService : IAWSConnectorService
             {
                 // Each connector stores its settings as JSON, and they are turned back into
                 // AwsConnectorSettings row by row.
-                var settings = DeserializeConnectorSettings<AwsConnectorSettings>(connectorSettingsJson: connector.Settings);
+                var settings = DeserializeConnectorSettings<AwsConnectorSettings>(connector.Settings);
                 // Intersect is lazy and compares strings case-sensitively, keeping each shared
                 // region once. For example, stored {"us-east-1","eu-west-1"} and requested
                 // {"eu-west-1","ap-south-1"} give "eu-west-1", and both Any() and the messages
@@ -430,7 +424,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                         _logger.LogWarning("Another export \"{ExportName}\" has \"Export IDS Rules\" enabled for region: {Regions}, please change settings to prevent IDS Rules from being exported to the same AWS Region twice.", 
                             connector.Name, string.Join(", ", overlappedRegions));
                         return new ServiceResponse<bool>(false, ResponseStatus.BadRequest, 
-                            $"Another export \"{connector.Name}\" has \"Export IDS Rules\" enabled for region: {string.Join(", ", overlappedRegions)}, please change settings to prevent IDS Rules from being exported to the same AWS Region twice.", outputData: false);
+                            $"Another export \"{connector.Name}\" has \"Export IDS Rules\" enabled for region: {string.Join(", ", overlappedRegions)}, please change settings to prevent IDS Rules from being exported to the same AWS Region twice.", data: false);
                     }
                     // This is the same test as above, applied to malicious domains.
                     if (settings.ExportMaliciousDomains && exportMaliciousDomains && connector.ConnectorCredential.Id == usedAwsCredentialsId && overlappedRegions.Any())
@@ -438,7 +432,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                         _logger.LogWarning("Another export \"{ExportName}\" has \"Export Malicious Domains\" enabled for region: {Regions}, please change settings to prevent Malicious Domains from being exported to the same AWS Region twice.", 
                             connector.Name, string.Join(", ", overlappedRegions));
                         return new ServiceResponse<bool>(false, ResponseStatus.BadRequest, 
-                            $"Another export \"{connector.Name}\" has \"Export Malicious Domains\" enabled for region: {string.Join(", ", overlappedRegions)}, please change settings to prevent Malicious Domains from being exported to the same AWS Region twice.", outputData: false);
+                            $"Another export \"{connector.Name}\" has \"Export Malicious Domains\" enabled for region: {string.Join(", ", overlappedRegions)}, please change settings to prevent Malicious Domains from being exported to the same AWS Region twice.", data: false);
                     }
                     // This is the same test, applied to malicious IPs. As in the other branches,
                     // outputData is false, matching the failed Success flag.
@@ -447,7 +441,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                         _logger.LogWarning("Another export \"{ExportName}\" has \"Export Malicious IPs\" enabled for region: {Regions}, please change settings to prevent Malicious Domains from being exported to the same AWS Region twice.", 
                             connector.Name, string.Join(", ", overlappedRegions));
                         return new ServiceResponse<bool>(false, ResponseStatus.BadRequest, 
-                            $"Another export \"{connector.Name}\" has \"Export Malicious IPs\" enabled for region: {string.Join(", ", overlappedRegions)}, please change settings to prevent Malicious Domains from being exported to the same AWS Region twice.", outputData: false);
+                            $"Another export \"{connector.Name}\" has \"Export Malicious IPs\" enabled for region: {string.Join(", ", overlappedRegions)}, please change settings to prevent Malicious Domains from being exported to the same AWS Region twice.", data: false);
                     }
                 }
             }

@@ -13,7 +13,6 @@ using Amazon.NetworkFirewall;
 using Amazon.NetworkFirewall.Model;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
-using BrameRix.Models.Identity;
 using BrameRix.Services.Interfaces;
 
 namespace BrameRix.Services;
@@ -25,8 +24,8 @@ public partial class AWSConnectorService : IAWSConnectorService
     /// with a status and a message, and only the last line reports success, carrying the warnings
     /// gathered along the way.
     /// </summary>
-    public async Task<ServiceResponse<bool>> ExportIDSRulesToAWSConnectorAME(AwsConnectorExport awsExport,
-        AwsConnectorExportSettings exportSettings, RegionEndpoint region)
+    public async Task<ServiceResponse<bool>> ExportIDSRulesToAwsNetworkFirewallAsStatefulRuleGroup(Connector awsExport,
+        RegionEndpoint region, AwsConnectorSettings exportSettings)
     {
         _logger.LogDebug("Exporting IDS Rules to AWS Network Firewall as Stateful Rule Group for AWS Connector Export: ({Name})",
             awsExport.Name);
@@ -530,6 +529,6 @@ public partial class AWSConnectorService : IAWSConnectorService
         _logger.LogInformation("Finished Exporting IDS Rules for AWS Connector Export: ({Name}).", awsExport.Name);
         // Success reports OkWithWarnings whenever a warning was collected, and OK otherwise, and
         // carries the warnings list.
-        return new ServiceResponse<bool>(true, generatedWarnings.Count > 0 ? ResponseStatus.OkWithWarnings : ResponseStatus.OK, generatedWarnings);
+        return new ServiceResponse<bool>(true, generatedWarnings.Count > 0 ? ResponseStatus.OkWithWarnings : ResponseStatus.Ok, generatedWarnings);
     }
 }

@@ -9,7 +9,6 @@
  */
 using BrameRix.Models;
 using BrameRix.Services.Interfaces;
-using BrameRix.Services.Repository;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -24,7 +23,7 @@ namespace BrameRix.Services
         /// or let it go on. Relies on the _logger, _dbcontext and _appConfig fields shared across
         /// the partial class.
         /// </summary>
-        public async Task<Infrastructure.ResponseHandler.ServiceResponse<bool>> PublishAwsNetworkFirewallRuleGroup(Models.Connector awsExport, Amazon.RegionEndpoint region, Models.AwsConnectorSettings exportSettings, bool hardFail)
+        public async Task<Infrastructure.ResponseHandler.ServiceResponse<bool>> ExportMaliciousFQDNsToAwsNetworkFirewallAsStatefulRuleGroup(Models.Connector awsExport, Amazon.RegionEndpoint region, Models.AwsConnectorSettings exportSettings, bool hardFail)
         {
             // This outer try turns service exceptions not handled by the inner blocks, and any
             // other exception, into failed responses at the end of the method.

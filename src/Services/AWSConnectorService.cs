@@ -16,7 +16,6 @@ using Amazon.SecurityToken;
 using Amazon.SecurityToken.Model;
 using BrameRix.Data;
 using BrameRix.Dtos.SettingsDto;
-using BrameRix.Extensions;
 using BrameRix.Helpers;
 using BrameRix.Infrastructure.GeneratedFileCaching;
 using BrameRix.Infrastructure.ResponseHandler;
@@ -205,7 +204,7 @@ namespace BrameRix.Services
             {
                 _logger.LogDebug("Running AddAwsExportAsync");
                 // Check AWS Connector License.
-                var licenseExportCheck = await VerifyAwsConnectorLicenseLimits(connectorId: -1, selectedAwsRegions: input.SelectedAwsRegions, exportIDSRules: input.ExportIDSRules, exportMaliciousDomains: input.ExportMaliciousDomains, exportMaliciousIPs: input.ExportMaliciousIPs);
+                var licenseExportCheck = await VerifyAwsConnectorLicenseLimits(id: -1, awsRegions: input.SelectedAwsRegions, exportIDSRules: input.ExportIDSRules, exportMaliciousDomains: input.ExportMaliciousDomains, exportMaliciousIPs: input.ExportMaliciousIPs);
                 if (!licenseExportCheck.Success)
                 {
                     // The status code comes from the license check itself, while the message
