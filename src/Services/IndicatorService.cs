@@ -394,10 +394,10 @@ public class IndicatorService : IIndicatorService
                     };
 
                     // Detect indicator type
-                    if (indicator.Type == IndicatorType.Unknown)
+                    if (indicator.Type == IndicatorType.Unknown || indicator.Type == default)
                     {
-                        // Type is only guessed when the caller left it Unknown, and the helper's
-                        // answer decides whether the value is kept just below.
+                        // Type is only guessed when the caller left it unset or Unknown, and the
+                        // helper's answer decides whether the value is kept just below.
                         newIndicator.Type = await BrameRix.Helpers.Utils.GuessIndicatorTypeAsync(indicator.Value);
                     }
                     else
@@ -1092,7 +1092,7 @@ public class IndicatorService : IIndicatorService
             {
                 // Passes on the selection's own error code and summary, such as BadRequest when no
                 // search parameters or ids were given.
-                return new(false, selectedIndicators.ErrorCode!.Value, selectedIndicators.ErrorSummary!);
+                return new(false, selectedIndicators.StatusCode, selectedIndicators.ErrorSummary!);
             }
             else if (await selectedIndicators.Data.CountAsync() == 0)
             {
@@ -1530,8 +1530,9 @@ public class IndicatorService : IIndicatorService
     /// Serves the public list endpoint. Optional filters on a value substring, types, statuses,
     /// attribute name and attribute value are applied in that order, followed by ordering and one
     /// page. Each stage is a local function that rewrites the query through ref and leaves it
-    /// unchanged when its argument is null. Returns the filtered total and the page, with types and
-    /// statuses turned into strings.
+    /// unchanged when its argument is null (or, for types and statuses, empty). Returns the request
+    /// parameters, the filtered total with its page count, and the page, with types and statuses
+    /// turned into strings.
     /// </summary>
     public async Task<ServiceResponse<PublicApiV1GetIndicatorsOutputDto>> PublicApi_GetIndicatorsAsync(string? valueFilter, string[]? types, string[]? statuses, string? attributeName, string? attributeValue, string? orderBy, string? orderDirection, int pageNumber, int pageSize)
     {
@@ -1553,28 +1554,29 @@ public class IndicatorService : IIndicatorService
 
             void FilterWithType(ref IQueryable<Indicator> query)
             {
-                if (types == null)
+                if (types == null || types.Length == 0)
                 {
                     _logger.LogDebug("Type filter was not provided.");
                     return;
                 }
                 _logger.LogDebug("Applying type filter: {types}", types);
                 // The strings are converted with Indicator.StringToIndicatorType before filtering,
-                // so the database compares enum values.
-                var filteredTypes = types.Select(t => BrameRix.Models.Indicator.StringToIndicatorType(t)).ToArray();
+                // so the database compares enum values. A list, not an array: C# 14 binds an
+                // array's Contains to the span overload, which EF Core 9.0.11 cannot evaluate.
+                var filteredTypes = types.Select(t => BrameRix.Models.Indicator.StringToIndicatorType(t)).ToList();
                 query = query.Where(d => filteredTypes.Contains(d.Type));
             }
 
             void FilterWithStatus(ref IQueryable<Indicator> query)
             {
-                if (statuses == null)
+                if (statuses == null || statuses.Length == 0)
                 {
                     _logger.LogDebug("Status filter was not provided.");
                     return;
                 }
 
                 _logger.LogDebug("Applying status filter: {statuses}", statuses);
-                var filteredStatuses = statuses.Select(s => BrameRix.Models.Indicator.StringToIndicatorStatus(s)).ToArray();
+                var filteredStatuses = statuses.Select(s => BrameRix.Models.Indicator.StringToIndicatorStatus(s)).ToList();
                 query = query.Where(d => filteredStatuses.Contains(d.Status));
             }
 
@@ -1608,7 +1610,7 @@ public class IndicatorService : IIndicatorService
             void ApplyOrderBy(ref IQueryable<Indicator> query)
             {
                 _logger.LogDebug("Ordering results by: {orderBy}", orderBy);
-                query = orderBy!.ToLower() switch // this must be lower cased
+                query = orderBy?.ToLower() switch // this must be lower cased
                 {
                     "id" => query.OrderBy(d => d.Id),
                     "value" => query.OrderBy(d => d.Value),
@@ -1713,10 +1715,22 @@ public class IndicatorService : IIndicatorService
             _logger.LogDebug("Exiting PublicApi_GetIndicatorsAsync successfully");
             return new(true, ResponseStatus.Ok, new PublicApiV1GetIndicatorsOutputDto
             {
-                TotalNumberOfIndicators = totalNumber,
-                numberOfReturnedIndicators = indicatorsRetrievalResult.Count,
-                PageNumber = pageNumber,
-                PageSize = pageSize,
+                RequestParameters = new RequestParametersDto()
+                {
+                    ValueFilter = valueFilter,
+                    Type = types,
+                    Status = statuses,
+                    AttributeName = attributeName,
+                    AttributeValue = attributeValue,
+                    OrderBy = orderBy,
+                    OrderDirection = orderDirection,
+                    PageNumber = pageNumber,
+                    PageSize = pageSize
+                },
+                CurrentPage = pageNumber,
+                IndicatorsPerPage = pageSize,
+                TotalPages = (int)Math.Ceiling((double)totalNumber / pageSize),
+                TotalIndicators = totalNumber,
                 Indicators = indicatorsRetrievalResult.ToList()
             });
         }
@@ -2095,7 +2109,7 @@ public class IndicatorService : IIndicatorService
 
             if (selectedIndicators.Success == false || selectedIndicators.Data == null)
             {
-                return new(false, selectedIndicators.ErrorCode!.Value, selectedIndicators.ErrorSummary!);
+                return new(false, selectedIndicators.StatusCode, selectedIndicators.ErrorSummary!);
             }
 
             // Calculate and Apply the new expiry date
