@@ -1,14 +1,18 @@
 /*
- * The settings part behind the licence gate, on one fresh MariaDB database: API keys (J4), licence
- * details (J5), telemetry opt-ins (J6), cluster-operation timeouts (J8), rule and indicator settings
- * by name (J32, J33, J37), feeds (J39) and export profiles (J40), each through ISettingsService
- * resolved from the program's own container, with one harmless mistake that the code checks.
- * SettingsController also takes IFeedService and IAWSConnectorService, whose parts are not in the
- * build yet, so the jobs are called through the service its actions call.
+ * The settings part on one fresh MariaDB database, behind the licence gate: API keys (J4), licence
+ * details and key (J5), telemetry opt-ins (J6), cluster-operation timeouts (J8), rule and indicator
+ * settings by name (J32, J33, J37), feeds (J39) and export profiles (J40), each through
+ * SettingsController resolved from the program's own container, with one harmless mistake that
+ * the code checks. The licence paths the gate lets through also run over HTTP; the host runs with
+ * DisableAuthentication so that no account is needed for them. No licence key that passes the
+ * check is made.
  */
-using System.ComponentModel.DataAnnotations;
+using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json;
+using BrameRix.Controllers;
 using BrameRix.Data;
+using BrameRix.Dtos.ClusterDtos;
 using BrameRix.Dtos.SettingsDto;
 using BrameRix.Dtos.SettingsDto.ApiKeysDtos;
 using BrameRix.Dtos.SettingsDto.ExportsDtos;
@@ -18,6 +22,8 @@ using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
 using BrameRix.Services.Interfaces;
 using BrameRix.Services.SettingsService;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -25,7 +31,7 @@ namespace BrameRix.Tests;
 
 public sealed class SettingsFixture : IAsyncLifetime
 {
-    public TestHost Host { get; } = new();
+    public TestHost Host { get; } = new(new() { ["AdvancedSettings:DisableAuthentication"] = "true" });
 
     public Task InitializeAsync() => Host.StartAsync();
 
@@ -38,70 +44,108 @@ public sealed class SettingsFixture : IAsyncLifetime
 
 public class SettingsTests(SettingsFixture fixture) : IClassFixture<SettingsFixture>
 {
-    /// <summary>Runs one call on the settings service of a fresh scope, as one request would.</summary>
-    private async Task<T> Settings<T>(Func<ISettingsService, Task<T>> call)
+    private const string Settings = "/api/v1/Settings";
+
+    private static SettingsController Controller(IServiceProvider services)
+    {
+        var controller = ActivatorUtilities.CreateInstance<SettingsController>(services);
+        controller.ControllerContext = new ControllerContext { HttpContext = new DefaultHttpContext { RequestServices = services } };
+        return controller;
+    }
+
+    /// <summary>Runs one action on a controller of a fresh scope, as one request would.</summary>
+    private async Task<(int Http, ApiResponse<T> Body)> Call<T>(Func<SettingsController, Task<ActionResult>> action)
     {
         await using var scope = fixture.Host.Scope();
-        return await call(scope.ServiceProvider.GetRequiredService<ISettingsService>());
+        var result = (ObjectResult)await action(Controller(scope.ServiceProvider));
+        return (result.StatusCode ?? StatusCodes.Status200OK, (ApiResponse<T>)result.Value!);
     }
 
-    private async Task<AppSettings> GroupAsync(string group)
+    private async Task<T> Ok<T>(Func<SettingsController, Task<ActionResult>> action)
     {
-        var result = await Settings(s => s.GetAppSettingsAsync([group]));
-        Assert.True(result.Success, result.ErrorSummary);
-        return result.Data!;
+        var (http, body) = await Call<T>(action);
+        Assert.True(http == StatusCodes.Status200OK && body.Success, body.ErrorSummary);
+        return body.Data!;
     }
 
-    private static void AssertRefused<T>(ServiceResponse<T> result, ResponseStatus status)
+    private async Task<bool> IsValidModel(object input)
     {
-        Assert.False(result.Success);
-        Assert.Equal(status, result.StatusCode);
+        await using var scope = fixture.Host.Scope();
+        return Controller(scope.ServiceProvider).TryValidateModel(input);
+    }
+
+    private async Task<string?> StoredAsync(string group, string name)
+    {
+        await using var scope = fixture.Host.Scope();
+        return await scope.ServiceProvider.GetRequiredService<BrameRixContext>().Settings
+            .Where(s => s.Group == group && s.Name == name).Select(s => s.Value).SingleOrDefaultAsync();
     }
 
     // J4
     [Fact]
     public async Task ApiKeys_CreateListGetUpdateDelete()
     {
-        var first = await Settings(s => s.CreateApiKeyAsync(new CreateApiKeyInputDto { Name = "siem-one", Value = "key-one-0123456789", IsEnabled = true }));
-        var second = await Settings(s => s.CreateApiKeyAsync(new CreateApiKeyInputDto { Name = "siem-two", Value = "key-two-0123456789", IsEnabled = true }));
-        Assert.True(first.Success, first.ErrorSummary);
-        Assert.Equal("key-one-0123456789", first.Data!.Value);
+        var first = await Ok<ApiKeyOutputDto>(c => c.CreateApiKeyAsync(new CreateApiKeyInputDto { Name = "siem-one", Value = "key-one-0123456789", IsEnabled = true }));
+        var second = await Ok<ApiKeyOutputDto>(c => c.CreateApiKeyAsync(new CreateApiKeyInputDto { Name = "siem-two", Value = "key-two-0123456789", IsEnabled = true }));
+        Assert.Equal("key-one-0123456789", first.Value);
 
-        var list = await Settings(s => s.GetApiKeysAsync());
-        Assert.Equal(["siem-one", "siem-two"], list.Data!.Select(k => k.Name).Order());
+        var list = await Ok<ICollection<ApiKeyOutputDto>>(c => c.GetApiKeysAsync());
+        Assert.Equal(["siem-one", "siem-two"], list.Select(k => k.Name).Order());
+        Assert.Equal("siem-two", (await Ok<ApiKeyOutputDto>(c => c.GetApiKeyAsync(second.Id))).Name);
 
-        var got = await Settings(s => s.GetApiKeyAsync(second.Data!.Id));
-        Assert.Equal("siem-two", got.Data!.Name);
+        var updated = await Ok<ApiKeyOutputDto>(c => c.UpdateApiKeyAsync(second.Id, new UpdateApiKeyInputDto { Name = "siem-renamed", IsEnabled = false }));
+        Assert.Equal(("siem-renamed", false, "key-two-0123456789"), (updated.Name, updated.IsEnabled!.Value, updated.Value));
 
-        var updated = await Settings(s => s.UpdateApiKeyAsync(second.Data!.Id, new UpdateApiKeyInputDto { Name = "siem-renamed", IsEnabled = false }));
-        Assert.True(updated.Success, updated.ErrorSummary);
-        Assert.Equal(("siem-renamed", false, "key-two-0123456789"), (updated.Data!.Name, updated.Data.IsEnabled!.Value, updated.Data.Value));
+        // A name or a value another key holds is refused, on create and on update.
+        Assert.Equal(400, (await Call<ApiKeyOutputDto>(c => c.CreateApiKeyAsync(new CreateApiKeyInputDto { Name = "SIEM-ONE", Value = "key-three-0123456789", IsEnabled = true }))).Http);
+        Assert.Equal(400, (await Call<ApiKeyOutputDto>(c => c.UpdateApiKeyAsync(second.Id, new UpdateApiKeyInputDto { Value = "key-one-0123456789" }))).Http);
 
-        // A name taken by another key, in other letters, is refused on create and on update.
-        AssertRefused(await Settings(s => s.CreateApiKeyAsync(new CreateApiKeyInputDto { Name = "SIEM-ONE", Value = "key-three-0123456789", IsEnabled = true })), ResponseStatus.BadRequest);
-        AssertRefused(await Settings(s => s.UpdateApiKeyAsync(second.Data!.Id, new UpdateApiKeyInputDto { Value = "key-one-0123456789" })), ResponseStatus.BadRequest);
-
-        Assert.True((await Settings(s => s.DeleteApiKeyAsync(first.Data.Id))).Data);
-        AssertRefused(await Settings(s => s.GetApiKeyAsync(first.Data.Id)), ResponseStatus.NotFound);
-        Assert.Equal(["siem-renamed"], (await Settings(s => s.GetApiKeysAsync())).Data!.Select(k => k.Name));
+        Assert.True(await Ok<bool>(c => c.DeleteApiKeyAsync(first.Id)));
+        Assert.Equal(404, (await Call<ApiKeyOutputDto>(c => c.GetApiKeyAsync(first.Id))).Http);
+        Assert.Equal(["siem-renamed"], (await Ok<ICollection<ApiKeyOutputDto>>(c => c.GetApiKeysAsync())).Select(k => k.Name));
     }
 
-    // J5: no licence key is loaded on a fresh installation; the details say so and carry the
-    // last stored update-check result.
+    // J5: on a fresh installation no licence is loaded, and the details say so, with the last
+    // stored update-check result.
     [Fact]
-    public async Task LicenseDetails_OnAFreshInstallation_ShowNoLicenceAndTheLastUpdateCheck()
+    public async Task LicenseDetails_ShowNoLicenceAndTheLastUpdateCheck()
     {
         var check = JsonSerializer.Serialize(new CheckForAppUpdatesDto { LatestAppVersion = "999.0.0", ReleaseDate = new DateTime(2030, 1, 2) });
-        Assert.True((await Settings(s => s.UpdateAppSettingAsync(SettingNames.Generic.AppUpdatesCheckResults, check))).Success);
+        await using (var scope = fixture.Host.Scope())
+            Assert.True((await scope.ServiceProvider.GetRequiredService<ISettingsService>().UpdateAppSettingAsync(SettingNames.Generic.AppUpdatesCheckResults, check)).Success);
 
-        var details = await Settings(s => s.GetLicenseDetailsAsync());
+        var details = await Ok<LicenseOutputDto>(c => c.GetLicenseDetailsAsync());
 
-        Assert.True(details.Success, details.ErrorSummary);
-        Assert.Equal((false, false, "No license key configured. Please activate your license."), (details.Data!.IsConfigured, details.Data.IsValid, details.Data.ValidationError));
-        Assert.Equal(Utils.GetAppVersion(), details.Data.AppVersion);
-        Assert.Equal("999.0.0", details.Data.LatestAppVersion);
-        Assert.Equal(new DateTime(2030, 1, 2), details.Data.LatestAppVersionReleaseDate);
-        Assert.False(details.Data.AppVersionIsUpToDate);
+        Assert.Equal((false, false, "No license key configured. Please activate your license."), (details.IsConfigured, details.IsValid, details.ValidationError));
+        Assert.Equal(Utils.GetAppVersion(), details.AppVersion);
+        Assert.Equal(("999.0.0", new DateTime(2030, 1, 2), false), (details.LatestAppVersion, details.LatestAppVersionReleaseDate, details.AppVersionIsUpToDate));
+    }
+
+    // J5 over HTTP, where the gate lets the licence paths through: an invalid key is refused,
+    // nothing is stored and the statistics choice sent with it is not applied.
+    [Fact]
+    public async Task LicencePaths_OverHttp_RefuseAnInvalidKeyAndStoreNothing()
+    {
+        var client = fixture.Host.CreateClient();
+
+        var details = await client.GetAsync(Settings + "/getLicenseDetails");
+        Assert.Equal(HttpStatusCode.OK, details.StatusCode);
+        Assert.False(JsonDocument.Parse(await details.Content.ReadAsStringAsync()).RootElement.GetProperty("data").GetProperty("isConfigured").GetBoolean());
+
+        var telemetryBefore = await StoredAsync(SettingsGroups.Telemetry, SettingNames.Telemetry.TelemetryEnabled);
+        var update = await client.PostAsJsonAsync(Settings + "/updateLicenseKey", new { licenseKey = "not-a-licence-key", shareUsageStatistics = telemetryBefore != "true" });
+        var body = JsonDocument.Parse(await update.Content.ReadAsStringAsync()).RootElement;
+        Assert.Equal(HttpStatusCode.PaymentRequired, update.StatusCode);
+        Assert.Equal((int)ResponseStatus.InvalidLicense, body.GetProperty("statusCode").GetInt32());
+        Assert.Null(await StoredAsync(SettingsGroups.License, SettingNames.License.Key));
+        Assert.Equal(telemetryBefore, await StoredAsync(SettingsGroups.Telemetry, SettingNames.Telemetry.TelemetryEnabled));
+
+        var revalidate = await client.GetAsync(Settings + "/revalidateLicense");
+        Assert.Equal(HttpStatusCode.PaymentRequired, revalidate.StatusCode);
+        Assert.Equal((int)ResponseStatus.LicenseNotConfigured, JsonDocument.Parse(await revalidate.Content.ReadAsStringAsync()).RootElement.GetProperty("statusCode").GetInt32());
+
+        // Every other settings path is behind the gate.
+        Assert.Equal(HttpStatusCode.PaymentRequired, (await client.GetAsync(Settings + "/apiKeys")).StatusCode);
     }
 
     // J6: the stored switches are what the telemetry state reads, but an opt-out in the
@@ -109,12 +153,6 @@ public class SettingsTests(SettingsFixture fixture) : IClassFixture<SettingsFixt
     [Fact]
     public async Task TelemetrySettings_UpdateStoresTheSwitches_AndTheEnvironmentOptOutWins()
     {
-        var instanceId = (await GroupAsync(SettingsGroups.Telemetry)).InstanceId;
-        Task<ServiceResponse<bool>> SetAsync(string updateCheck, string telemetry) => Settings(s => s.UpdateAppSettingsAsync(SettingsGroups.Telemetry, new Dictionary<string, string>
-        {
-            [SettingNames.Telemetry.CheckForUpdatesEnabled] = updateCheck,
-            [SettingNames.Telemetry.TelemetryEnabled] = telemetry,
-        }));
         async Task<(bool, bool)> StateAsync()
         {
             await using var scope = fixture.Host.Scope();
@@ -122,18 +160,21 @@ public class SettingsTests(SettingsFixture fixture) : IClassFixture<SettingsFixt
             return (state.UpdateCheckEnabled, state.TelemetryEnabled);
         }
 
-        Assert.True((await SetAsync("false", "false")).Success);
-        var stored = await GroupAsync(SettingsGroups.Telemetry);
-        Assert.Equal((false, false, instanceId), (stored.CheckForUpdatesEnabled, stored.TelemetryEnabled, stored.InstanceId));
+        await Ok<bool>(c => c.UpdateTelemetrySettingsAsync(new UpdateTelemetrySettingsInputDto { CheckForUpdatesEnabled = false, TelemetryEnabled = false }));
+        var stored = await Ok<AppSettings>(c => c.GetTelemetrySettingsAsync());
+        Assert.Equal((false, false), (stored.CheckForUpdatesEnabled, stored.TelemetryEnabled));
+        Assert.False(string.IsNullOrEmpty(stored.InstanceId));
         Assert.Equal((false, false), await StateAsync());
 
-        Assert.True((await SetAsync("true", "true")).Success);
-        Assert.Equal((true, true), await StateAsync());
+        // A switch left out of the body keeps its stored value.
+        await Ok<bool>(c => c.UpdateTelemetrySettingsAsync(new UpdateTelemetrySettingsInputDto { CheckForUpdatesEnabled = true }));
+        Assert.Equal((true, false), await StateAsync());
+
         Environment.SetEnvironmentVariable(TelemetryOverrides.UpdateCheckOptOutVariable, "1");
         try
         {
-            Assert.Equal((false, true), await StateAsync());
-            Assert.True((await GroupAsync(SettingsGroups.Telemetry)).CheckForUpdatesEnabled);
+            Assert.Equal((false, false), await StateAsync());
+            Assert.True((await Ok<AppSettings>(c => c.GetTelemetrySettingsAsync())).CheckForUpdatesEnabled);
         }
         finally
         {
@@ -145,71 +186,86 @@ public class SettingsTests(SettingsFixture fixture) : IClassFixture<SettingsFixt
     [Fact]
     public async Task AdvancedSettings_UpdateChangesOnlyTheGivenTimeouts()
     {
-        var result = await Settings(s => s.UpdateAppSettingsAsync(SettingsGroups.ClusterOperations, new Dictionary<string, string>
-        {
-            [SettingNames.ClusterOperations.LongOperationTimeoutSeconds] = "2400",
-        }));
+        await Ok<bool>(c => c.UpdateAdvancedSettingsAsync(new UpdateAdvancedSettingsInputDto { LongOperationTimeoutSeconds = 2400 }));
 
-        Assert.True(result.Success, result.ErrorSummary);
-        var timeouts = await GroupAsync(SettingsGroups.ClusterOperations);
+        var timeouts = await Ok<AppSettings>(c => c.GetAdvancedSettingsAsync());
         Assert.Equal((300, 300, 2400), (timeouts.PackageManagerTaskTimeoutSeconds, timeouts.QuickOperationTimeoutSeconds, timeouts.LongOperationTimeoutSeconds));
     }
 
-    // The group overload writes all or nothing: a name that is not a setting of the group is
+    // The group update writes all or nothing: a name that is not a setting of the group is
     // refused, and the other names of the call are not stored.
     [Fact]
     public async Task GroupUpdate_WithANameOutsideTheGroup_StoresNothing()
     {
-        var result = await Settings(s => s.UpdateAppSettingsAsync(SettingsGroups.ClusterOperations, new Dictionary<string, string>
+        await using var scope = fixture.Host.Scope();
+        var result = await scope.ServiceProvider.GetRequiredService<ISettingsService>().UpdateAppSettingsAsync(SettingsGroups.ClusterOperations, new Dictionary<string, string>
         {
             [SettingNames.ClusterOperations.QuickOperationTimeoutSeconds] = "5",
             [SettingNames.Telemetry.TelemetryEnabled] = "false",
-        }));
+        });
 
-        AssertRefused(result, ResponseStatus.NotFound);
-        Assert.Equal(300, (await GroupAsync(SettingsGroups.ClusterOperations)).QuickOperationTimeoutSeconds);
+        Assert.Equal((false, ResponseStatus.NotFound), (result.Success, result.StatusCode));
+        Assert.Equal("300", await StoredAsync(SettingsGroups.ClusterOperations, SettingNames.ClusterOperations.QuickOperationTimeoutSeconds));
     }
 
-    // J32, J33, J37: one setting by name, read back in its own group only.
-    [Theory]
-    [InlineData(SettingsGroups.IdsRulesTransformation, SettingNames.IdsRulesTransformation.TransformExternalNetToAny, "true")]
-    [InlineData(SettingsGroups.IdsRulesManagement, SettingNames.IdsRulesManagement.DeleteExpiredRulesAfter, "90")]
-    [InlineData(SettingsGroups.IndicatorsAlerting, SettingNames.IndicatorsAlerting.DeleteExpiredIndicatorsAfter, "30")]
-    public async Task SettingByName_IsStoredAndReadInItsGroup(string group, string name, string value)
-    {
-        Assert.True((await Settings(s => s.UpdateAppSettingAsync(name, value))).Success);
-
-        var settings = await GroupAsync(group);
-
-        Assert.Equal(value, typeof(AppSettings).GetProperty(name)!.GetValue(settings)!.ToString()!.ToLower());
-        var otherGroup = group == SettingsGroups.IdsRulesTransformation ? SettingsGroups.IndicatorsAlerting : SettingsGroups.IdsRulesTransformation;
-        Assert.Null(typeof(AppSettings).GetProperty(name)!.GetValue(await GroupAsync(otherGroup)));
-    }
-
+    // J32
     [Fact]
-    public async Task SettingByName_UnknownName_IsRefused()
+    public async Task RulesTransformationSetting_IsUpdatedByName()
     {
-        AssertRefused(await Settings(s => s.UpdateAppSettingAsync("TransformEverything", "true")), ResponseStatus.NotFound);
+        await Ok<bool>(c => c.UpdateIdsRulesTransformationSettingsAsync("TransformExternalNetToAny", new UpdateIdsRulesTransformationSettingsInputDto { TransformExternalNetToAny = true }));
+
+        var settings = await Ok<AppSettingsOutputDto>(c => c.GetIdsRulesTransformationSettingsAsync());
+        Assert.Equal((true, true), (settings.TransformExternalNetToAny, settings.TransformRuleAction));
+        Assert.Null(settings.DeleteExpiredIndicators);
+
+        Assert.Equal(400, (await Call<bool>(c => c.UpdateIdsRulesTransformationSettingsAsync("transformexternalnettoany", new UpdateIdsRulesTransformationSettingsInputDto()))).Http);
+        Assert.Equal("true", await StoredAsync(SettingsGroups.IdsRulesTransformation, "TransformExternalNetToAny"));
     }
 
-    // J39: the seeded feeds list; a built-in feed is read, disabled (its download state reset),
-    // enabled and edited; only a custom feed can be deleted.
+    // J33
+    [Fact]
+    public async Task RulesManagementSetting_IsUpdatedByName()
+    {
+        await Ok<bool>(c => c.UpdateIdsRulesManagementSettingsAsync("DeleteExpiredRulesAfter", new UpdateIdsRulesManagementSettingsInputDto { DeleteExpiredRulesAfter = 90 }));
+        await Ok<bool>(c => c.UpdateIdsRulesManagementSettingsAsync("DeleteExpiredRules", new UpdateIdsRulesManagementSettingsInputDto { DeleteExpiredRules = false }));
+
+        var settings = await Ok<AppSettingsOutputDto>(c => c.GetIdsRulesManagementSettingsAsync());
+        Assert.Equal((false, 90), (settings.DeleteExpiredRules, settings.DeleteExpiredRulesAfter));
+
+        Assert.Equal(400, (await Call<bool>(c => c.UpdateIdsRulesManagementSettingsAsync("DeleteExpiredIndicators", new UpdateIdsRulesManagementSettingsInputDto()))).Http);
+    }
+
+    // J37: the retention is kept between 7 and 356 days by the request's validation.
+    [Fact]
+    public async Task IndicatorsAlertingSetting_IsUpdatedByName()
+    {
+        await Ok<bool>(c => c.UpdateIndicatorsAlertingSettingsAsync("DeleteExpiredIndicatorsAfter", new UpdateIndicatorsAlertingSettingsInputDto { DeleteExpiredIndicatorsAfter = 30 }));
+        await Ok<bool>(c => c.UpdateIndicatorsAlertingSettingsAsync("AlertOnMaliciousFilesUploads", new UpdateIndicatorsAlertingSettingsInputDto { AlertOnMaliciousFilesUploads = false }));
+
+        var settings = await Ok<AppSettingsOutputDto>(c => c.GetIndicatorsAlertingSettingsAsync());
+        Assert.Equal((30, false, true), (settings.DeleteExpiredIndicatorsAfter, settings.AlertOnMaliciousFilesUploads, settings.AlertOnMaliciousFilesDownloads));
+
+        Assert.Equal(400, (await Call<bool>(c => c.UpdateIndicatorsAlertingSettingsAsync("DeleteExpiredRules", new UpdateIndicatorsAlertingSettingsInputDto()))).Http);
+        Assert.True(await IsValidModel(new UpdateIndicatorsAlertingSettingsInputDto { DeleteExpiredIndicatorsAfter = 7 }));
+        Assert.False(await IsValidModel(new UpdateIndicatorsAlertingSettingsInputDto { DeleteExpiredIndicatorsAfter = 3 }));
+    }
+
+    // J39: the seeded feeds list; a built-in feed is read, enabled, disabled (its download state
+    // reset) and edited; only a custom feed can be deleted.
     [Fact]
     public async Task Feeds_ListGetEnableDisableUpdateDelete()
     {
-        var feeds = (await Settings(s => s.GetFeedsAsync())).Data!;
-        Assert.True(feeds.Count >= 2);
-        var builtIn = feeds.First(f => f.CodeName == "EtOpen");
-        var other = feeds.First(f => f.CodeName != "EtOpen" && f.Url != null);
+        var feeds = await Ok<ICollection<FeedOutputDto>>(c => c.GetFeedsAsync());
+        Assert.Equal(12, feeds.Count);
+        var builtIn = feeds.Single(f => f.CodeName == "EtOpen");
+        var other = feeds.Single(f => f.CodeName == "EtPro");
 
         await using (var scope = fixture.Host.Scope())
-        {
-            var context = scope.ServiceProvider.GetRequiredService<BrameRixContext>();
-            await context.Feeds.Where(f => f.Id == builtIn.Id).ExecuteUpdateAsync(u => u.SetProperty(f => f.LastDownloadedVersionHash, "abc"));
-        }
-        Assert.True((await Settings(s => s.SetFeedStatusAsync(builtIn.Id, FeedStatus.Enabled))).Data);
-        Assert.Equal(FeedStatus.Enabled, (await Settings(s => s.GetFeedAsync(builtIn.Id))).Data!.Status);
-        Assert.True((await Settings(s => s.SetFeedStatusAsync(builtIn.Id, FeedStatus.Disabled))).Data);
+            await scope.ServiceProvider.GetRequiredService<BrameRixContext>().Feeds.Where(f => f.Id == builtIn.Id)
+                .ExecuteUpdateAsync(u => u.SetProperty(f => f.LastDownloadedVersionHash, "abc"));
+        Assert.True(await Ok<bool>(c => c.EnableFeedAsync(builtIn.Id)));
+        Assert.Equal(FeedStatus.Enabled, (await Ok<FeedOutputDto>(c => c.GetFeedsAsync(builtIn.Id))).Status);
+        Assert.True(await Ok<bool>(c => c.DisableFeedAsync(builtIn.Id)));
         await using (var scope = fixture.Host.Scope())
         {
             var stored = await scope.ServiceProvider.GetRequiredService<BrameRixContext>().Feeds.AsNoTracking().SingleAsync(f => f.Id == builtIn.Id);
@@ -228,16 +284,19 @@ public class SettingsTests(SettingsFixture fixture) : IClassFixture<SettingsFixt
             StatusForCurrentRuleRev = "Expired",
             DeploymentMode = DeploymentMode.Default,
         };
-        Assert.True((await Settings(s => s.UpdateFeedAsync(builtIn.Id, edit))).Data);
-        var edited = (await Settings(s => s.GetFeedAsync(builtIn.Id))).Data!;
+        Assert.True(await Ok<bool>(c => c.UpdateFeedAsync(builtIn.Id, edit)));
+        var edited = await Ok<FeedOutputDto>(c => c.GetFeedsAsync(builtIn.Id));
         Assert.Equal((edit.Url, true, UpdateFrequency.EveryHour, "Review"), (edited.Url, edited.IgnoreTlsErrors, edited.UpdateFrequency, edited.StatusForNewRule));
 
-        // Another feed's URL is refused.
+        // Two enabled revisions of one rule, or another feed's URL, are refused.
+        edit.StatusForCurrentRuleRev = "Enabled";
+        Assert.Equal(400, (await Call<bool>(c => c.UpdateFeedAsync(builtIn.Id, edit))).Http);
+        edit.StatusForCurrentRuleRev = "Expired";
         edit.Url = other.Url;
-        AssertRefused(await Settings(s => s.UpdateFeedAsync(builtIn.Id, edit)), ResponseStatus.BadRequest);
+        Assert.Equal(400, (await Call<bool>(c => c.UpdateFeedAsync(builtIn.Id, edit))).Http);
 
-        AssertRefused(await Settings(s => s.DeleteFeedAsync(builtIn.Id)), ResponseStatus.BadRequest);
-        Assert.True((await Settings(s => s.AddNewFeedAsync(new addNewFeedInputDto
+        Assert.Equal(400, (await Call<bool>(c => c.DeleteFeedAsync(builtIn.Id))).Http);
+        Assert.True(await Ok<bool>(c => c.AddNewFeedAsync(new addNewFeedInputDto
         {
             Name = "Local list",
             Type = FeedType.IOC,
@@ -248,10 +307,10 @@ public class SettingsTests(SettingsFixture fixture) : IClassFixture<SettingsFixt
             UpdateFrequency = UpdateFrequency.EveryDay,
             IndicatorsScore = 5,
             ExpireIndicatorsAfter = 7,
-        }))).Data);
-        var custom = (await Settings(s => s.GetFeedsAsync())).Data!.Single(f => f.Name == "Local list");
-        Assert.True((await Settings(s => s.DeleteFeedAsync(custom.Id))).Data);
-        AssertRefused(await Settings(s => s.GetFeedAsync(custom.Id)), ResponseStatus.NotFound);
+        })));
+        var custom = (await Ok<ICollection<FeedOutputDto>>(c => c.GetFeedsAsync())).Single(f => f.Name == "Local list");
+        Assert.True(await Ok<bool>(c => c.DeleteFeedAsync(custom.Id)));
+        Assert.Equal(404, (await Call<FeedOutputDto>(c => c.GetFeedsAsync(custom.Id))).Http);
     }
 
     private static ExportInputDto Export(string name, ExportType type = ExportType.IdsRules, ExportOutputFormat format = ExportOutputFormat.Text) => new()
@@ -269,27 +328,26 @@ public class SettingsTests(SettingsFixture fixture) : IClassFixture<SettingsFixt
     [Fact]
     public async Task Exports_ListGetAddUpdateDeleteEnableDisable()
     {
-        var rules = await Settings(s => s.AddExportAsync(Export("rules export")));
-        var iocs = await Settings(s => s.AddExportAsync(Export("ioc export", ExportType.IOCs, ExportOutputFormat.Stix21)));
-        Assert.True(rules.Success && iocs.Success, rules.ErrorSummary + iocs.ErrorSummary);
+        var rules = await Ok<ExportOutputDto>(c => c.AddExportAsync(Export("rules export")));
+        var iocs = await Ok<ExportOutputDto>(c => c.AddExportAsync(Export("ioc export", ExportType.IOCs, ExportOutputFormat.Stix21)));
 
-        var names = (await Settings(s => s.GetExportsAsync())).Data!.Select(e => e.Name).ToList();
+        var names = (await Ok<ICollection<ExportOutputDto>>(c => c.GetExportsAsync())).Select(e => e.Name).ToList();
         Assert.Contains("rules export", names);
         Assert.Contains("ioc export", names);
-        Assert.Equal(ExportOutputFormat.Stix21, (await Settings(s => s.GetExportAsync(iocs.Data!.Id))).Data!.OutputFormat);
+        Assert.Equal(ExportOutputFormat.Stix21, (await Ok<ExportOutputDto>(c => c.GetExportAsync(iocs.Id))).OutputFormat);
 
         var renamed = Export("rules export renamed");
         renamed.IsEnabled = false;
-        var updated = await Settings(s => s.UpdateExportAsync(rules.Data!.Id, renamed));
-        Assert.Equal(("rules export renamed", false), (updated.Data!.Name, updated.Data.IsEnabled));
+        var updated = await Ok<ExportOutputDto>(c => c.UpdateExportAsync(rules.Id, renamed));
+        Assert.Equal(("rules export renamed", false), (updated.Name, updated.IsEnabled));
 
-        Assert.True((await Settings(s => s.UpdateExportStatusAsync(rules.Data.Id, true))).Data);
-        Assert.True((await Settings(s => s.GetExportAsync(rules.Data.Id))).Data!.IsEnabled);
-        Assert.True((await Settings(s => s.UpdateExportStatusAsync(rules.Data.Id, false))).Data);
-        Assert.False((await Settings(s => s.GetExportAsync(rules.Data.Id))).Data!.IsEnabled);
+        Assert.True(await Ok<bool>(c => c.EnableExportAsync(rules.Id)));
+        Assert.True((await Ok<ExportOutputDto>(c => c.GetExportAsync(rules.Id))).IsEnabled);
+        Assert.True(await Ok<bool>(c => c.DisableExportAsync(rules.Id)));
+        Assert.False((await Ok<ExportOutputDto>(c => c.GetExportAsync(rules.Id))).IsEnabled);
 
-        Assert.True((await Settings(s => s.DeleteExportAsync(iocs.Data!.Id))).Data);
-        AssertRefused(await Settings(s => s.GetExportAsync(iocs.Data.Id)), ResponseStatus.NotFound);
+        Assert.True(await Ok<bool>(c => c.DeleteExportAsync(iocs.Id)));
+        Assert.Equal(404, (await Call<ExportOutputDto>(c => c.GetExportAsync(iocs.Id))).Http);
     }
 
     // The rules an export profile rests on: a name is unique (in any letters), indicators exported
@@ -297,12 +355,11 @@ public class SettingsTests(SettingsFixture fixture) : IClassFixture<SettingsFixt
     [Fact]
     public async Task Exports_NameAndSidRangeRules()
     {
-        Assert.True((await Settings(s => s.AddExportAsync(Export("taken name")))).Success);
+        await Ok<ExportOutputDto>(c => c.AddExportAsync(Export("taken name")));
 
-        AssertRefused(await Settings(s => s.AddExportAsync(Export("TAKEN NAME"))), ResponseStatus.BadRequest);
-        AssertRefused(await Settings(s => s.AddExportAsync(Export("iocs as rules", ExportType.IOCs, ExportOutputFormat.IOCsAsSuricataRules))), ResponseStatus.BadRequest);
-
-        var empty = Export("");
-        Assert.False(Validator.TryValidateObject(empty, new ValidationContext(empty), [], validateAllProperties: true));
+        Assert.Equal(400, (await Call<ExportOutputDto>(c => c.AddExportAsync(Export("TAKEN NAME")))).Http);
+        Assert.Equal(400, (await Call<ExportOutputDto>(c => c.AddExportAsync(Export("iocs as rules", ExportType.IOCs, ExportOutputFormat.IOCsAsSuricataRules)))).Http);
+        Assert.True(await IsValidModel(Export("new name")));
+        Assert.False(await IsValidModel(Export("")));
     }
 }
