@@ -6,7 +6,6 @@
  * in memory on that list, and any exception becomes a BackendError response.
  */
 using BrameRix.Dtos.IDSRuleDtos;
-using BrameRix.Infrastructure.Context;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
 using BrameRix.Services.LicenseService;
@@ -190,10 +189,19 @@ namespace BrameRix.Services.IDSRuleService
                     DescendingOrder = descendingOrder,
                     GroupedRuleChanges = pagedResults.Select((rcg, index) => new GroupedRuleChangesOutputDto{
                         ChangesCorrelationId = rcg.ChangesCorrelationId,
-                        Index = descendingOrder ? globalIndexStart - index : globalIndexStart + index + 1,
+                        SequentialGroupId = descendingOrder ? globalIndexStart - index : globalIndexStart + index + 1,
                         CreatedBy = rcg.CreatedBy,
                         CreatedAt = rcg.CreatedAt,
-                        Changes = rcg.Changes
+                        IndividualRuleChanges = rcg.Changes.Select(rc => new RuleChangeOutputDto
+                        {
+                            Id = rc.Id,
+                            SignatureId = rc.SignatureId,
+                            SignatureRev = rc.SignatureRev,
+                            RuleChangeType = rc.ChangeType,
+                            RuleChangedItem = rc.ChangedItem,
+                            OldValue = rc.OldValue,
+                            NewValue = rc.NewValue
+                        }).ToList()
                     }).ToList()
                 });
 
