@@ -388,7 +388,7 @@ namespace BrameRix
             services.AddScoped<IFeedService, FeedService>();
             services.AddScoped<IIndicatorService, IndicatorService>();
             // Pending issue 'AWS connector': services.AddScoped<IAWSConnectorService, AWSConnectorService>();
-            // Pending issue 'Exports': services.AddScoped<IExportsService, ExportsService>();
+            services.AddScoped<IExportsService, ExportsService>();
             services.AddSingleton<IDateTimeProvider, DateTimeProvider>();
             services.AddScoped<IGuidGenerator, GuidGenerator>();
             services.AddSingleton<IIndexHtmlModifier, IndexHtmlModifier>();

@@ -30,6 +30,7 @@ using BrameRix.Services.IDSRuleService;
 using BrameRix.Services.Interfaces;
 using BrameRix.Services.LicenseService;
 using BrameRix.Services.SettingsService;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
 namespace BrameRix.Services
@@ -100,6 +101,123 @@ namespace BrameRix.Services
             _guidGenerator = guidGenerator;
             _generatedFileCache = generatedFileCache;
             _logger = logger;
+        }
+
+        /// <summary>
+        /// Checks the export's id, auth key and state, then answers with its payload and content
+        /// type: from the generated-file cache when the cached file is fresh, otherwise generated
+        /// into the cache and read back from it. A fresh file was built after the export's own
+        /// last update and after the last update of the items it selects, from as many items as it
+        /// selects now. disableCache skips the freshness check, so the file is rebuilt and cached
+        /// anew.
+        /// </summary>
+        public async Task<ServiceResponse<(string ExportFileName, GeneratedPayload ExportFile)>> GetExportAsync(long id, string authKey, bool disableCache)
+        {
+            try
+            {
+                _logger.LogDebug("Running GetExportAsync for export with id: {Id}, disableCache: {DisableCache}", id, disableCache);
+                var export = await _dbcontext.Exports.AsNoTracking().FirstOrDefaultAsync(e => e.Id == id);
+                if (export is null)
+                {
+                    _logger.LogWarning("Could not find export with id: {Id}", id);
+                    return new ServiceResponse<(string, GeneratedPayload)>(false, ResponseStatus.NotFound, $"Could not find export with id: {id}");
+                }
+                if (string.IsNullOrWhiteSpace(authKey))
+                {
+                    _logger.LogWarning("authKey is required.");
+                    return new ServiceResponse<(string, GeneratedPayload)>(false, ResponseStatus.Unauthorized, $"authKey is required.");
+                }
+                if (export.AuthKey != authKey)
+                {
+                    _logger.LogWarning("Invalid auth key provided for export with id: {Id}", id);
+                    return new ServiceResponse<(string, GeneratedPayload)>(false, ResponseStatus.Unauthorized, $"Invalid auth key: {authKey}");
+                }
+                if (!export.IsEnabled)
+                {
+                    _logger.LogWarning("Export with id: {Id} is disabled.", id);
+                    return new ServiceResponse<(string, GeneratedPayload)>(false, ResponseStatus.BadRequest, $"Export with id: {id} is disabled.");
+                }
+                string contentType = export.OutputFormat == ExportOutputFormat.Stix21 ? "application/json" : "text/plain";
+
+                // Taken before any item is read, so an item changed while the file is built counts
+                // as newer than the file.
+                DateTime buildBeganAt = _dateTimeProvider.UtcNow;
+
+                BrameRix.Helpers.AppSettings? idsRulesTransformationSettings = null;
+                ServiceResponse<ExportItemsCountAndLastUpdateDto> itemsRes;
+                var cacheEntryName = $"cachedExport_id_{export.Id}";
+                if (export.Type == ExportType.IdsRules)
+                {
+                    idsRulesTransformationSettings = await ResolveIdsRulesTransformationSettingsAsync(export.Settings!);
+                    // The transformation settings are part of the key, so a change to them, which
+                    // touches neither the rules nor the export, leads to a new file.
+                    cacheEntryName += $"_{HashIdsRulesTransformationSettings(idsRulesTransformationSettings)}";
+                    itemsRes = await _idsRuleService.GetIDSRulesForExportsCountAndLastUpdateAsync(export.Settings!.UseCustomFiltrationSettings!.Value, export.Settings.CustomFiltrationSettings!);
+                }
+                else
+                {
+                    itemsRes = await _indicatorService.GetIndicatorsForExportsCountAndLastUpdateAsync(export.Settings!.UseCustomFiltrationSettings!.Value, export.Settings.CustomFiltrationSettings!);
+                }
+                if (!itemsRes.Success)
+                {
+                    _logger.LogError("Error in GetExportAsync: {Msg}", itemsRes.ErrorSummary);
+                    return new ServiceResponse<(string, GeneratedPayload)>(false, itemsRes.StatusCode, itemsRes.ErrorSummary);
+                }
+                ExportItemsCountAndLastUpdateDto items = itemsRes.Data!;
+                _logger.LogDebug("cache entry name is: {CachedEntryName}", cacheEntryName);
+
+                bool IsFresh(GeneratedFileCacheEntry entry) =>
+                    entry.CreatedAt >= export.UpdatedAt
+                    && entry.CreatedAt >= items.LastUpdatedAt
+                    && entry.CachedItemsCount == items.ItemsCount;
+
+                // With nothing selected there is no last update to compare with, so no cached
+                // file is returned.
+                bool useCache = !disableCache && items.LastUpdatedAt is not null;
+                if (items.LastUpdatedAt is null)
+                {
+                    _logger.LogDebug("No IDS Rules or Indicators found in the database, not returning a cached export");
+                }
+                if (useCache && _generatedFileCache.TryOpenFresh(cacheEntryName, IsFresh, out var cachedStream, out _))
+                {
+                    _logger.LogDebug("Returning cached export for export with id: {Id}", export.Id);
+                    return new ServiceResponse<(string, GeneratedPayload)>(true, ResponseStatus.Ok, (contentType, GeneratedPayload.FromStream(cachedStream)));
+                }
+
+                using var generationLease = await _generatedFileCache.AcquireGenerationLeaseAsync(cacheEntryName, null);
+
+                // Another request may have built the file while this one waited for the lease.
+                if (useCache && _generatedFileCache.TryOpenFresh(cacheEntryName, IsFresh, out var builtWhileWaitingStream, out _))
+                {
+                    _logger.LogDebug("Returning the export generated while waiting, for export with id: {Id}", export.Id);
+                    return new ServiceResponse<(string, GeneratedPayload)>(true, ResponseStatus.Ok, (contentType, GeneratedPayload.FromStream(builtWhileWaitingStream)));
+                }
+
+                await using (var payloadWriter = _generatedFileCache.BeginWrite(cacheEntryName)!)
+                {
+                    var generatedExport = await GenerateExportAsync(export, idsRulesTransformationSettings, _licenseService.GetLicenseType(), payloadWriter.Stream);
+                    if (!generatedExport.Success)
+                    {
+                        _logger.LogWarning("Error generating export for export with id: {Id}, statusCode: {Code} errorSummary: {Summary}", export.Id, generatedExport.StatusCode, generatedExport.ErrorSummary);
+                        return new ServiceResponse<(string, GeneratedPayload)>(false, generatedExport.StatusCode, generatedExport.ErrorSummary); // Propagate the error
+                    }
+                    _logger.LogDebug("Caching generated export for export with id: {Id}", export.Id);
+                    await payloadWriter.CommitAsync(buildBeganAt, items.ItemsCount);
+                }
+
+                if (!_generatedFileCache.TryOpenFresh(cacheEntryName, _ => true, out var generatedStream, out _))
+                {
+                    return new ServiceResponse<(string, GeneratedPayload)>(false, ResponseStatus.BackendError, "Generated export could not be read back from the cache.");
+                }
+                _logger.LogDebug("Exiting GetExportAsync successfully");
+                return new ServiceResponse<(string, GeneratedPayload)>(true, ResponseStatus.Ok, (contentType, GeneratedPayload.FromStream(generatedStream)));
+            }
+            catch (Exception x)
+            {
+                _logger.LogError("Error in GetExportAsync: {Msg}", x.Message);
+                _logger.LogDebug(x.ToString());
+                return new ServiceResponse<(string, GeneratedPayload)>(false, ResponseStatus.BackendError, $"Unexpected error encountered while retrieving export.");
+            }
         }
 
         /// <summary>
