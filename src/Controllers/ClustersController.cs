@@ -11,7 +11,6 @@
 using BrameRix.Dtos.ClusterDtos;
 using BrameRix.Infrastructure.Extensions;
 using BrameRix.Infrastructure.Filters;
-using BrameRix.Infrastructure.Security;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
 using BrameRix.Services.ClusterService;

@@ -8,40 +8,20 @@
  * saved, and skipped hosts are reported back as warnings.
  */
 using System.Text.Json;
-using BrameRix.Dtos.AuthenticationDtos;
 using BrameRix.Dtos.ClusterDtos;
-using BrameRix.Dtos.CommonApiDtos;
 using BrameRix.Dtos.HostDtos;
-using BrameRix.Dtos.MasterUpgradeTaskDtos;
-using BrameRix.Dtos.ReleaseReadinessDtos;
-using BrameRix.Dtos.RuleSourceDtos;
-using BrameRix.Dtos.SystemInventoryDtos;
-using BrameRix.Dtos.TargetSoftwareDtos;
 using BrameRix.Helpers;
-using BrameRix.Infrastructure.ExceptionHandler;
 using BrameRix.Infrastructure.Extensions;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
-using BrameRix.Services.BackupResourceService;
 using BrameRix.Services.ClusterService;
-using BrameRix.Services.ClusterStateSynchronizationService;
 using BrameRix.Services.ConfGroupService;
-using BrameRix.Services.HostGroupService;
-using BrameRix.Services.ReleaseReadinessService;
-using BrameRix.Services.RestorationService;
-using BrameRix.Services.RuleSourceService;
-using BrameRix.Services.TargetService;
-using BrameRix.Services.TargetSoftwareService;
-using BrameRix.Services.TargetSoftwareVersionService;
-using BrameRix.Services.WindowService;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.ComponentModel;
 using BrameRix.Services.AnsiblePlaybookService;
 using System.Linq;
-using BrameRix.Services.ConnectionTester;
 using System.Collections.Concurrent;
-using BrameRix.Services.ClusterDiagnosticTaskService;
 
 namespace BrameRix.Services.ClusterService
 {

@@ -8,17 +8,12 @@
  * into a failure response instead of throwing.
  */
 using Cronos;
-using BrameRix.Constants;
 using BrameRix.Data;
 using BrameRix.Dtos;
 using BrameRix.Dtos.AnsibleDtos;
 using BrameRix.Dtos.ClusterDtos;
-using BrameRix.Dtos.Request.ClusterRequestDtos;
-using BrameRix.Enums;
-using BrameRix.Interfaces;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Infrastructure.Extensions.DtoMapping;
-using BrameRix.Infrastructure.Extensions.Encryption;
 using BrameRix.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -97,7 +92,7 @@ public partial class ClusterService : IClusterService
     /// <summary>
     /// Returns both the untracked entity and its DTO; NotFound when no cluster has the id.
     /// </summary>
-    public async Task<ServiceResponse<(Cluster Model, ClusterOutputDto Dto)>> GetClusterAsync(long clusterId)
+    public async Task<ServiceResponse<(Cluster cluster, ClusterOutputDto clusterOutputDto)>> GetClusterAsync(long clusterId)
     {
         try
         {

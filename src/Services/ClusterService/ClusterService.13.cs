@@ -11,14 +11,10 @@
 using BrameRix.Data;
 using BrameRix.Dtos;
 using BrameRix.Dtos.ClusterDtos;
-using BrameRix.Dtos.ConfGroupDtos;
 using BrameRix.Dtos.HostDtos;
-using BrameRix.Dtos.SuricataRuleDtos;
-using BrameRix.Extensions;
 using BrameRix.Helpers;
 using BrameRix.Infrastructure.Extensions;
 using BrameRix.Infrastructure.ResponseHandler;
-using BrameRix.Infrastructure.SoftwareMetadata;
 using BrameRix.Models;
 using BrameRix.Services.AnsiblePlaybookService;
 using BrameRix.Services.ConfGroupService;

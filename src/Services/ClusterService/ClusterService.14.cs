@@ -14,14 +14,9 @@ using BrameRix.Infrastructure.Extensions;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
 using BrameRix.Dtos.ClusterDtos;
-using BrameRix.Dtos.GeneralDtos;
 using BrameRix.Dtos.LicenseDtos;
-using BrameRix.Dtos.VolumeDtos;
 using BrameRix.Helpers;
-using BrameRix.Dtos.ContainerDtos;
-using BrameRix.Dtos.FilterAndSortDtos;
 using BrameRix.Dtos.HostDtos;
-using BrameRix.Dtos.VendorDtos;
 using BrameRix.Services.Interfaces;
 namespace BrameRix.Services.ClusterService;
 

@@ -3,14 +3,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using BrameRix.Dtos.ClusterDtos;
 using BrameRix.Dtos.HostDtos;
-using BrameRix.Infrastructure.DbClasses;
 using BrameRix.Infrastructure.ResponseHandler;
-using BrameRix.Infrastructure.Services.ConfAttributeRenderService;
-using BrameRix.Infrastructure.Services.ConfGroupService;
-using BrameRix.Infrastructure.Services.EncryptionService;
-using BrameRix.Infrastructure.Services.UserService;
 using BrameRix.Helpers;
-using BrameRix.Infrastructure.Integrations.AnsibleRelatedHelpers;
 using BrameRix.Infrastructure.Extensions.DtoMapping;
 
 namespace BrameRix.Services.ClusterService;

@@ -15,7 +15,6 @@ using BrameRix.Models;
 using BrameRix.Services.ConfGroupService;
 using BrameRix.Services.Interfaces;
 using Microsoft.EntityFrameworkCore;
-using static BrameRix.Data.EfExtensions;
 
 namespace BrameRix.Services.ClusterService;
 

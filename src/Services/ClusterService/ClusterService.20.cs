@@ -10,33 +10,21 @@
  * check, stopping at the first failure.
  */
 using BrameRix.Data;
-using Ps = BrameRix.Data.PaginationConfig.Cluster.Params;
 using BrameRix.Dtos.ClusterDtos;
-using BrameRix.Dtos.DownloadAgentDtos;
 using BrameRix.Dtos.HostDtos;
 using BrameRix.Dtos.UserDtos;
-using BrameRix.Exceptions;
 using BrameRix.Helpers;
 using BrameRix.Infrastructure;
-using BrameRix.Infrastructure.Connectors;
 using BrameRix.Infrastructure.Extensions;
-using BrameRix.Infrastructure.HttpUtils;
 using BrameRix.Infrastructure.ResponseHandler;
-using BrameRix.Infrastructure.Services;
-using BrameRix.Infrastructure.Validators;
 using BrameRix.Models;
-using BrameRix.Queues.ServerToAgent;
-using BrameRix.RabbitMQ;
-using BrameRix.RabbitMQ.RPC;
 using BrameRix.Services.AnsiblePlaybookService;
-using BrameRix.Services.RepositoryMetadataService.RepositoryMetadataServiceUtils;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
 using System.Text.Json;
-using DownloadAgentResponse = BrameRix.Models.DownloadAgentResponse;
 
 namespace BrameRix.Services.ClusterService
 {

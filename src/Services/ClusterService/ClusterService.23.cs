@@ -20,7 +20,7 @@ namespace BrameRix.Services.ClusterService;
 public partial class ClusterService : IClusterService
 {
     public async Task<ServiceResponse<ClusterTaskOutputDto>> UpdateHostsInstances
-    (long clusterId, ClusterUpdateHostsInstancesInputDto input)
+    (long clusterId, UpdateHostsInstancesInputDto input)
     {
         try
         {

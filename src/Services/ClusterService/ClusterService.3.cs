@@ -10,21 +10,13 @@
  * single call at the end.
  */
 using BrameRix.Dtos.ClusterDtos;
-using BrameRix.Dtos.ConfigDtos;
-using BrameRix.Entities;
-using BrameRix.Enums;
 using BrameRix.Helpers;
-using BrameRix.Infrastructure.ExceptionHandling;
 using BrameRix.Infrastructure.Extensions.DtoMapping;
 using BrameRix.Infrastructure.Extensions;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
-using BrameRix.Services.AmazonServices;
 using BrameRix.Services.AnsiblePlaybookService;
-using BrameRix.Services.ClusterBootstrapper;
 using BrameRix.Services.ConfGroupService;
-using BrameRix.Services.HostService;
-using BrameRix.Services.HostServiceInstance;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 

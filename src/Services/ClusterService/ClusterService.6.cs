@@ -10,7 +10,6 @@ using Cronos;
 using BrameRix.Data;
 using BrameRix.Dtos;
 using BrameRix.Dtos.ClusterDtos;
-using BrameRix.Enums;
 using BrameRix.Helpers;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;

@@ -11,7 +11,6 @@
 using System.Linq.Expressions;
 using System.Text.Json;
 using BrameRix.Dtos.ClusterDtos;
-using BrameRix.Dtos.ConfAttributeDtos;
 using BrameRix.Dtos.HostDtos;
 using BrameRix.Infrastructure.Extensions;
 using BrameRix.Infrastructure.Extensions.DtoMapping;
@@ -25,7 +24,7 @@ namespace BrameRix.Services.ClusterService;
 
 public partial class ClusterService
 {
-    public async Task<ServiceResponse<ClusterTaskOutputDto>> UpdateClusterCapabilitiesAsync(long clusterId, UpdateCapabilitiesInputDto input)
+    public async Task<ServiceResponse<ClusterTaskOutputDto>> UpdateClusterCapabilitiesAsync(long clusterId, UpdateClusterCapabilitiesInputDto input)
     {
         try
         {

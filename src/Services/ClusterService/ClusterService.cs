@@ -17,9 +17,6 @@ using BrameRix.Services.AnsiblePlaybookService;
 using BrameRix.Services.ConfAttributeService;
 using BrameRix.Services.ConfGroupService;
 using BrameRix.Services.Interfaces;
-using BrameRix.Services.TaskResultService;
-using BrameRix.Utilities;
-using BrameRix.Utilities.Interfaces;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

@@ -2,8 +2,6 @@ using Microsoft.AspNetCore.Mvc;
 using BrameRix.Controllers;
 using BrameRix.Data;
 using BrameRix.Dtos.ConfGroupDto;
-using BrameRix.Dtos.ConfSetDtos;
-using BrameRix.Dtos.ConfAttributeDtos;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
 using Microsoft.EntityFrameworkCore;

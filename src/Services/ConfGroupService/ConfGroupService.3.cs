@@ -1,35 +1,15 @@
 using BrameRix.Data;
-using BrameRix.Dtos.CatalogDtos;
 using BrameRix.Dtos.ConfGroupDto;
-using BrameRix.Dtos.CredentialDtos;
 using BrameRix.Dtos.HostDtos;
-using BrameRix.Dtos.LogModuleConfigDtos;
-using BrameRix.Dtos.MiscestellaneousDtos;
-using BrameRix.Dtos.MultiTierServiceDtos;
-using BrameRix.Dtos.RuleRelatedDtos;
-using BrameRix.Dtos.RoleDtos;
-using BrameRix.Dtos.SuricataRuleDetailsDtos;
-using BrameRix.Dtos.ThresholdDtos;
-using BrameRix.Dtos.TierDtos;
-using BrameRix.Dtos.VolumeManagementTypeDtos;
-using BrameRix.Dtos.vServiceDtos;
-using BrameRix.Infrastructure.Extensions.AnsibleResult;
 using BrameRix.Infrastructure.Extensions.DtoMapping;
-using BrameRix.Infrastructure.Extensions.ModelMapping;
 using BrameRix.Infrastructure.Extensions;
-using BrameRix.Infrastructure.Mapping;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
-using BrameRix.Services.AnsibleRunnerService;
-using BrameRix.Services.CatalogService;
-using BrameRix.Services.MiscService;
 using BrameRix.Services.ConfGroupService;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using BrameRix.Dtos.ApplicationSettingsDtos;
 using Microsoft.Extensions.Options;
 using System.Security.Claims;
-using BrameRix.Providers.Interfaces;
 using System.Text.Json;
 
 namespace BrameRix.Services.ConfGroupService;
@@ -154,7 +134,7 @@ public partial class ConfGroupService : IConfGroupService
     /// </remarks>
     /// <param name="hosts">The hosts to get the settings from</param>
     /// <returns>An object containing the host settings | an empty dictionary in case of an error</returns>
-    private Dictionary<string, AnsiblePlaybookHostSpecificSettingsInputDto> GetHostSpecificSettings(ICollection<HostInputDto> hosts, Dictionary<string, ICollection<string>>? suricataTargetInstancesNamesPerHost = null)
+    private Dictionary<string, AnsiblePlaybookHostSpecificSettingsInputDto> GetHostSpecificSettings(ICollection<HostInputDto> hosts, Dictionary<string, ICollection<string>>? suricataTargetInstancesNamesPerHost = null, Dictionary<string, ICollection<string>>? suricataTargetInstancesServiceNamesPerHost = null)
     {
         try
         {
@@ -178,7 +158,8 @@ public partial class ConfGroupService : IConfGroupService
                             FQDN = host.FQDN,
                             ApiKey = host.ApiKey,
                             servicesInstances = host.ServicesInstances,
-                            SuricataTargetInstancesNames = suricataTargetInstancesNamesPerHost?.GetValueOrDefault(host.FQDN)
+                            SuricataTargetInstancesNames = suricataTargetInstancesNamesPerHost?.GetValueOrDefault(host.FQDN),
+                            SuricataTargetInstancesServiceNames = suricataTargetInstancesServiceNamesPerHost?.GetValueOrDefault(host.FQDN)
                         });
                 } else {
                     _logger.LogError("duplicate hosts found, will be ignored, Host: {Fqdn}", host.FQDN);
@@ -202,7 +183,7 @@ public partial class ConfGroupService : IConfGroupService
     /// </remarks>
     /// <param name="hosts">The hosts to get the settings from</param>
     /// <returns>A JSON object wrapped in an object containing the host settings, to be used in an ansible extravars playbook | a failed response in case of an error</returns>
-    public ServiceResponse<string> GetHostSpecificSettingsAsJson(ICollection<Host> hosts, Dictionary<string, ICollection<string>>? suricataTargetInstancesNamesPerHost = null)
+    public ServiceResponse<string> GetHostSpecificSettingsAsJson(ICollection<Host> hosts, Dictionary<string, ICollection<string>>? suricataTargetInstancesNamesPerHost = null, Dictionary<string, ICollection<string>>? suricataTargetInstancesServiceNamesPerHost = null)
     {
         try
         {
@@ -212,7 +193,7 @@ public partial class ConfGroupService : IConfGroupService
             // Get the host-specific settings
             ICollection<HostInputDto> hostDtos = hosts.ToInputDto();
             _logger.LogDebug("getting host settings into the appropriate json format.");
-            Dictionary<string, AnsiblePlaybookHostSpecificSettingsInputDto>? hostSpecificSettings = GetHostSpecificSettings(hostDtos, suricataTargetInstancesNamesPerHost);
+            Dictionary<string, AnsiblePlaybookHostSpecificSettingsInputDto>? hostSpecificSettings = GetHostSpecificSettings(hostDtos, suricataTargetInstancesNamesPerHost, suricataTargetInstancesServiceNamesPerHost);
             if(hostSpecificSettings == null)
             {
                 _logger.LogError("Error in GetHostSpecificSettingsAsJson: hostSpecificSettings is null");

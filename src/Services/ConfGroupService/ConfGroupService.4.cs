@@ -8,7 +8,6 @@ using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
 using BrameRix.Services.ConfAttributeService;
 using BrameRix.Services.ConfSetService;
-using BrameRix.Services.UserService;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

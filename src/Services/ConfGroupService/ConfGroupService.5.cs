@@ -1,17 +1,10 @@
 using BrameRix.Data;
-using BrameRix.Data.Interfaces;
-using BrameRix.Dtos.AttributeDtos;
 using BrameRix.Dtos.ClusterDtos;
 using BrameRix.Dtos.ConfGroupDto;
 using BrameRix.Helpers;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
-using BrameRix.Models.QueryObjects;
-using BrameRix.Services.ArchivingService;
-using BrameRix.Services.AuditService;
 using BrameRix.Services.ConfSetService;
-using BrameRix.Services.ConfSetService.Metadata;
-using BrameRix.Services.NetworkFirewallService;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;

@@ -1,10 +1,9 @@
 using BrameRix.Data;
-using BrameRix.Dtos.ConfGroupDtos;
+using BrameRix.Dtos.ConfGroupDto;
 using BrameRix.Dtos.UserDtos;
 using BrameRix.Infrastructure.Extensions;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
-using BrameRix.Services.UserService;
 using Microsoft.EntityFrameworkCore;
 
 
@@ -12,7 +11,7 @@ namespace BrameRix.Services.ConfGroupService
 {
  public partial class ConfGroupService : IConfGroupService
  {
-  public async Task<ServiceResponse<bool>> UpdateConfGroupSettingsAsync(long confGroupId, UpdateConfGroupSettingsDto input)
+  public async Task<ServiceResponse<bool>> UpdateConfGroupSettingsAsync(long confGroupId, UpdateConfGroupSettingsInputDto input)
   {
    try
    {

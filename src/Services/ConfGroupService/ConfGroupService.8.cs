@@ -1,13 +1,7 @@
-using BrameRix.ConfGroupService;
-using BrameRix.ConfService;
-using BrameRix.Configuration;
 using BrameRix.Data;
 using BrameRix.Dtos.ClusterDtos;
-using BrameRix.Dtos.ConfGroupDtos;
-using BrameRix.EventAPIService;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
-using BrameRix.SyncAgentService;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 

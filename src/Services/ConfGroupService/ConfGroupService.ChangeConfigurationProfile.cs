@@ -2,7 +2,6 @@ using System;
 using BrameRix.Data;
 using BrameRix.Dtos.ConfGroupDto;
 using BrameRix.Dtos.HostDtos;
-using BrameRix.Dtos.PagedResultDto;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
 using BrameRix.Services.ConfAttributeService;
