@@ -373,11 +373,11 @@ namespace BrameRix
                 .SetDefaultKeyLifetime(TimeSpan.FromDays(30));
 
             services.AddScoped<IAnsiblePlaybookService, AnsiblePlaybookService>();
-            // Pending issue 'Clusters': services.AddScoped<IClusterService, ClusterService>();
+            services.AddScoped<IClusterService, ClusterService>();
             // Pending issue 'Hosts': services.AddScoped<IHostService, HostService>();
-            // Pending issue 'Clusters': services.AddScoped<IConfGroupService, ConfGroupService>();
-            // Pending issue 'Clusters': services.AddScoped<IConfAttributeService, ConfAttributeService>();
-            // Pending issue 'Clusters': services.AddScoped<IConfSetService, ConfSetService>();
+            services.AddScoped<IConfGroupService, ConfGroupService>();
+            services.AddScoped<IConfAttributeService, ConfAttributeService>();
+            services.AddScoped<IConfSetService, ConfSetService>();
             // Pending issue 'IDS rules': services.AddScoped<IIDSRuleService, IDSRuleService>();
             services.AddSingleton<ILicenseState, LicenseState>();
             // Pending issue 'Users': services.AddScoped<ILicenseService, LicenseService>();

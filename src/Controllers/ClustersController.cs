@@ -141,7 +141,7 @@ namespace BrameRix.Controllers
             // Settings are required for every local deployment, and for existing clusters only
             // when ConfigurationManagement is enabled. An Existing cluster without that capability
             // may omit TargetSoftwareSettings entirely.
-            if (input.DeploymentType == DeploymentType.Local || (input.DeploymentType == DeploymentType.Existing && input.Capabilities.ConfigurationManagement))
+            if (input.DeploymentType == DeploymentType.Fresh || (input.DeploymentType == DeploymentType.Existing && input.Capabilities.ConfigurationManagement))
             {
                 if (input.TargetSoftwareSettings == null || input.TargetSoftwareSettings.Count == 0)
                 {
@@ -154,7 +154,7 @@ namespace BrameRix.Controllers
 
             // For local deployments every settings entry must carry at least one custom setting.
             // One empty CustomSettings list among several entries rejects the whole request.
-            if (input.DeploymentType == DeploymentType.Local)
+            if (input.DeploymentType == DeploymentType.Fresh)
             {
                 if (input.TargetSoftwareSettings.Any(s => s.CustomSettings.Count == 0))
                 {
@@ -163,7 +163,7 @@ namespace BrameRix.Controllers
                 }
             }
 
-            if (input.DeploymentType == DeploymentType.Local)
+            if (input.DeploymentType == DeploymentType.Fresh)
             {
                 // The interface requirement applies only when one of the target software names is
                 // Suricata, compared case-insensitively.
@@ -217,7 +217,7 @@ namespace BrameRix.Controllers
             // Validation and the real addition share AddNewHostsToClusterAsync. isValidation true
             // is what separates this call from addNewHosts, which sends the same DTO type with
             // false.
-            return (await _clusterService.AddNewHostsToClusterAsync(clusterId, input, isValidation: true)).ToApiResponseResult();
+            return (await _clusterService.AddNewHostsToClusterAsync(clusterId, input, ValidateOnly: true)).ToApiResponseResult();
         }
 
         [HttpPost("{clusterId}/addNewHosts")]
@@ -237,7 +237,7 @@ namespace BrameRix.Controllers
 
             // Reached only after the credentials check; the service gets isValidation false for
             // the same input shape validateNewHosts accepts.
-            return (await _clusterService.AddNewHostsToClusterAsync(clusterId, input, isValidation: false)).ToApiResponseResult();
+            return (await _clusterService.AddNewHostsToClusterAsync(clusterId, input, ValidateOnly: false)).ToApiResponseResult();
         }
 
         [HttpPost("{clusterId}/removeHosts")]

@@ -51,6 +51,22 @@ public static class ServiceResponseExtensions
         return new ObjectResult(body) { StatusCode = GetHttpStatusCode(response) };
     }
 
+    /// <summary>
+    /// Same reply as above, but the body carries project(Data) instead of Data; a failed response
+    /// (or one without data) carries none, so project is only called on data that is there.
+    /// </summary>
+    public static ActionResult ToApiResponseResult<T, TOut>(this ServiceResponse<T> response, Func<T, TOut> project)
+    {
+        var body = new ApiResponse<TOut>(response.Success, response.StatusCode)
+        {
+            ErrorSummary = response.ErrorSummary,
+            Warnings = response.Warnings,
+            StructuredErrors = response.StructuredErrors,
+            Data = response.Success && response.Data is not null ? project(response.Data) : default
+        };
+        return new ObjectResult(body) { StatusCode = GetHttpStatusCode(response) };
+    }
+
     private static int GetHttpStatusCode<T>(ServiceResponse<T> response)
     {
         if (response.Success)

@@ -263,15 +263,15 @@ public partial class ClusterService : IClusterService
 
             // Pass the (possibly null) cluster.Capabilities directly.
             var resetSSHTrustResults = await _ansiblePlaybookService.ResetSSHTrustAsync(
-                Hosts: serviceVMs,
-                SSHUserAccount: input.SSHUserAccount,
-                SSHPassword: input.SSHPassword,
-                SSHPrivateKey: input.SSHPrivateKey,
-                SSHPort: input.SSHPort,
-                SSHPublicKeyToSetUp: sshPublicKeyToUse,
-                SSHPrivateKeyToSetUp: sshPrivateKeyToUse,
-                DeploymentType: cluster.DeploymentType,
-                Capabilities: cluster.Capabilities
+                hostsFQDNs: serviceVMs,
+                sshUserAccount: input.SSHUserAccount,
+                sshPassword: input.SSHPassword,
+                sshAuthKey: input.SSHPrivateKey,
+                sshPort: input.SSHPort,
+                clusterPublicSshKeyContent: sshPublicKeyToUse,
+                clusterPrivateSshKeyContent: sshPrivateKeyToUse,
+                deploymentType: cluster.DeploymentType,
+                capabilities: cluster.Capabilities
             );
 
             // On failure the method returns before anything is saved, so a newly generated key

@@ -239,11 +239,11 @@ public partial class ClusterService : IClusterService
             // versions.
             var confGroupsUpdateResult = await _confGroupService.ChangeConfGroupsConfigurationProfileAsync(
                 confGroups: cluster.ConfGroups,
-                currentConfigurationProfile: currentProfile,
-                targetConfigurationProfile: newProfile,
+                oldConfigurationProfile: currentProfile,
+                newConfigurationProfile: newProfile,
                 targetSoftware: input.TargetSoftwareName,
-                saveChanges: false,
-                confGroupBackupDescription: $"Configuration profile \"{currentProfile.Name}\" upgraded from version {currentProfile.Version} to version {newProfile.Version} for {input.TargetSoftwareName}"
+                saveChangesToDb: false,
+                notes: $"Configuration profile \"{currentProfile.Name}\" upgraded from version {currentProfile.Version} to version {newProfile.Version} for {input.TargetSoftwareName}"
             );
 
             // On failure the service's status code is passed through, and this method returns

@@ -56,7 +56,7 @@ namespace BrameRix.Services.ClusterService
 
 				// Check if cluster has Suricata
 				bool hasSuricataSoftware = cluster.TargetSoftwares?.Any(ts =>
-					ts.Name.ToLower() == SoftwareName.Suricata.ToString().ToLower() && ts.Type == SoftwareType.IDS) ?? false;
+					ts.Name.ToLower() == IDSSoftware.Suricata.ToString().ToLower() && ts.Type == SoftwareType.IDS) ?? false;
 
 				// The software match ignores case because both sides are lowered, and it also
 				// requires Type IDS. A null TargetSoftwares collection counts the same as no
@@ -83,7 +83,7 @@ namespace BrameRix.Services.ClusterService
 
 				// Get Suricata configuration profile to check version
 				var suricataProfile = cluster.ConfigurationProfiles?
-					.FirstOrDefault(cp => cp.TargetSoftware.ToLower() == SoftwareName.Suricata.ToString().ToLower());
+					.FirstOrDefault(cp => cp.TargetSoftware.ToLower() == IDSSoftware.Suricata.ToString().ToLower());
 
 				// FirstOrDefault means that only the first matching profile in the loaded
 				// collection is checked when several target the engine. A null
@@ -412,7 +412,7 @@ namespace BrameRix.Services.ClusterService
 
 				_logger.LogDebug("running the validation playbook");
 				var validationResponse = await _ansiblePlaybookService.ValidateNewClusterAsync(
-					input, setup.Data.repositoryPublicToken, setup.Data.keyPair.PublicKey, setup.Data.keyPair.PrivateKey);
+					input, setup.Data.targetSoftwareSettings, setup.Data.keyPair.PublicKey, setup.Data.keyPair.PrivateKey);
 				_logger.LogDebug("finished running the validation playbook");
 
 				if (!validationResponse.Success)
@@ -426,7 +426,7 @@ namespace BrameRix.Services.ClusterService
 				}
 
 				// validation successful, check the availability of software versions (for new multi-host deployments only).
-				if (input.DeploymentType == DeploymentType.New && input.Hosts.Count > 1)
+				if (input.DeploymentType == DeploymentType.Fresh && input.Hosts.Count > 1)
 				{
 					// Only software whose Repository is OSDefault is compared across hosts; other
 					// repository types are skipped. Existing deployments and single-host clusters

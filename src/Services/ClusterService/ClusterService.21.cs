@@ -236,6 +236,109 @@ namespace BrameRix.Services.ClusterService
         }
 
         /// <summary>
+        /// Builds everything needed to create a cluster without persisting it: it returns the target
+        /// software string and the merged configuration attributes from the configuration group
+        /// service, plus a freshly generated SSH key pair. The input object is modified in place, so
+        /// callers see the host API keys and any validation target software settings afterwards.
+        /// </summary>
+        public async Task<ServiceResponse<(string targetSoftwareSettings, List<ConfAttribute> confAttributes, SshKeyPair keyPair)>> PrepareNewClusterSetupAsync(NewClusterInputDto input, bool isValidation = false)
+        {
+            _logger.LogDebug($"Running {nameof(PrepareNewClusterSetupAsync)} with isValidation: {{IsValidation}}", isValidation);
+
+            try
+            {
+                // In validation mode any caller-supplied TargetSoftwareSettings are replaced. Each
+                // target software gets the highest-Version configuration profile whose TargetSoftware
+                // equals its name, or a null profile reference when none exists, and an empty custom
+                // settings list.
+                if (isValidation == true)
+                {
+                    input.TargetSoftwareSettings = [];
+                    // get the appropriate confprofile for each targetsoftware
+                    foreach (var ts in input.TargetSoftwares)
+                    {
+                        // Sorting by Version descending and taking the first row picks the newest
+                        // profile; for stored versions 1, 3 and 2 the profile with 3 is chosen.
+                        var cp = await _dbcontext.ConfigurationProfiles
+                            .Where(cp => cp.TargetSoftware == ts.Name)
+                            .OrderByDescending(ts => ts.Version)
+                            .FirstOrDefaultAsync();
+
+                        input.TargetSoftwareSettings.Add(new TargetSoftwareSettings
+                        {
+                            TargetSoftwareName = ts.Name,
+                            configurationProfile = cp is not null ? new ConfigurationProfileReferenceInputDto
+                            {
+                                Id = cp.Id,
+                                Name = cp.Name
+                            } : null,
+                            CustomSettings = new Dictionary<string, string>()
+                        });
+                    }
+                }
+
+                _logger.LogDebug("generating hosts Api Keys for {Count} hosts.", input.Hosts.Count);
+                // Each host gets a new random API key before the settings lookup, because the hosts
+                // are passed into that lookup next; calling this method twice yields different keys
+                // each time.
+                foreach (var newHost in input.Hosts) newHost.ApiKey = Utils.GenerateRandomHostApiKey();
+
+                _logger.LogDebug("getting the new cluster settings.");
+                // The merged settings come back as a pair of target software string and attribute
+                // list; -1 is passed in the group id position together with the new hosts and the
+                // whole input.
+                var newClusterSettings = await _confGroupService
+                    .GetConfGroupLatestInheritedConfAttributesWithHostSpecificSettingsAsync(
+                        -1,
+                        input.Hosts,
+                        input);
+
+                // Both checks must pass: a response flagged Success but carrying a non-Ok status
+                // code is still treated as a failure, and its status and error summary are passed
+                // through unchanged.
+                if (!newClusterSettings.Success || newClusterSettings.StatusCode != ResponseStatus.Ok)
+                {
+                    _logger.LogError("failed to get the new cluster settings");
+                    _logger.LogError(newClusterSettings.ErrorSummary);
+                    return ServiceResponse<(string, List<ConfAttribute>, SshKeyPair)>
+                        .Fail(newClusterSettings.StatusCode, newClusterSettings.ErrorSummary);
+                }
+
+                SshKeyPair keyPair;
+                // Only InvalidOperationException and ArgumentException from key generation become a
+                // BackendError carrying the exception message here; any other exception falls through
+                // to the outer catch and gets the generic unexpected-error text.
+                try
+                {
+                    keyPair = await _encryptionService.GenerateSshKeyPairBasedOnAppConfigurationsAsync();
+                }
+                catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
+                {
+                    _logger.LogError(ex, "Could not prepare the cluster setup: {Msg}", ex.Message);
+                    return ServiceResponse<(string, List<ConfAttribute>, SshKeyPair)>.Fail(ResponseStatus.BackendError, $"Could not prepare the cluster setup: {ex.Message}");
+                }
+
+
+                _logger.LogDebug($"Exiting {nameof(PrepareNewClusterSetupAsync)} successfully.");
+                // Data is read only after the success check above, so the tuple fields come from a
+                // response known to have succeeded.
+                return ServiceResponse<(string, List<ConfAttribute>, SshKeyPair)>.Succeed((
+                    newClusterSettings.Data.hostSpecificSettingsJson,
+                    newClusterSettings.Data.latestInheritedConfAttributes,
+                    keyPair));
+            }
+            catch (Exception ex)
+            {
+                // The template mixes string interpolation for the method name with doubled braces,
+                // which leave a literal {Msg} placeholder for the logger to fill from ex.Message.
+                _logger.LogError(ex, $"Error in {nameof(PrepareNewClusterSetupAsync)}: {{Msg}}", ex.Message);
+                _logger.LogDebug(ex.ToString());
+                return ServiceResponse<(string, List<ConfAttribute>, SshKeyPair)>
+                    .Fail(ResponseStatus.BackendError, $"Unexpected error encountered while preparing new cluster setup, details: {ex.Message}");
+            }
+        }
+
+        /// <summary>
         /// Collects per-host failures while service states are restored. HostFailures is keyed by
         /// FQDN without regard to case, so "HOST1" and "host1" share one entry.
         /// </summary>

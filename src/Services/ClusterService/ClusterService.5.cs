@@ -147,7 +147,7 @@ namespace BrameRix.Services.ClusterService
                 // The service receives the loaded, tracked groups, the outgoing and incoming
                 // profiles and the tool name. Its result decides whether the method continues.
                 var responseChangeHostsConfiguration = await _confGroupService.ChangeConfGroupsConfigurationProfileAsync(cluster.ConfGroups,
-                     currentConfigurationProfile, newConfigurationProfile, input.TargetSoftwareName);
+                     currentConfigurationProfile, newConfigurationProfile, input.TargetSoftwareName, false);
 
                 if (!responseChangeHostsConfiguration.Success)
                 {

@@ -12,6 +12,7 @@ using System.Linq.Expressions;
 using System.Text.Json;
 using BrameRix.Dtos.ClusterDtos;
 using BrameRix.Dtos.HostDtos;
+using BrameRix.Helpers;
 using BrameRix.Infrastructure.Extensions;
 using BrameRix.Infrastructure.Extensions.DtoMapping;
 using BrameRix.Infrastructure.ResponseHandler;
@@ -49,7 +50,7 @@ public partial class ClusterService
 
             // Fresh clusters are refused outright; only non-Fresh clusters reach the capability
             // logic below.
-            if (cluster.DeploymentType == ClusterDeploymentType.Fresh)
+            if (cluster.DeploymentType == DeploymentType.Fresh)
             {
                 _logger.LogError("Cannot update capabilities for Fresh deployment cluster {ClusterId}", clusterId);
                 return ServiceResponse<ClusterTaskOutputDto>.Fail(ResponseStatus.BadRequest,
@@ -342,7 +343,7 @@ public partial class ClusterService
                 // way.
                 var highestIdsVersion = hosts
                     .SelectMany(h => h.ServicesVersion ?? new List<ServiceVersion>())
-                    .Where(sv => IsIdsServiceName(sv.Target))
+                    .Where(sv => SupportedSoftware.IsIdsSoftware(sv.Name))
                     .Select(sv => sv.Version)
                     .MaxBy(v => Version.Parse(v));
 
@@ -411,8 +412,8 @@ public partial class ClusterService
             // The task-name list is passed only when Package Management was just enabled, and
             // profiles only when CM was just enabled and at least one was resolved.
             var updateResponse = await UpdateHostsConfigAsync(clusterId, updateInput,
-                OnlyServerSideTasks: pmChanged ? new[] { "validateTargetSoftwareRequirements" } : null,
-                ConfigurationProfilesToAssociate: cmEnabled && cmProfilesToAssociate.Count > 0 ? cmProfilesToAssociate : null);
+                additionalTags: pmChanged ? new[] { "validateTargetSoftwareRequirements" } : null,
+                additionalConfigurationProfilesToInclude: cmEnabled && cmProfilesToAssociate.Count > 0 ? cmProfilesToAssociate : null);
 
             if (cmEnabled && updateResponse.Success)
             {

@@ -83,8 +83,8 @@ namespace BrameRix.Services.ConfGroupService
                     if (!confSetConfAttrResponse.Success || confSetConfAttrResponse.StatusCode != ResponseStatus.Ok)
                     {
                         _logger.LogError("Could not get the Config attributes of ConfSet with Id: {Id} and version: {Version}", latestConfSet.Id, latestConfSet.Version);
-                        _logger.LogError(confSetConfAttrResponse.Description);
-                        return new ServiceResponse<(string, List<ConfAttribute>)>(false, confSetConfAttrResponse.StatusCode, confSetConfAttrResponse.Description);
+                        _logger.LogError(confSetConfAttrResponse.ErrorSummary);
+                        return new ServiceResponse<(string, List<ConfAttribute>)>(false, confSetConfAttrResponse.StatusCode, confSetConfAttrResponse.ErrorSummary);
                     }
                     confAttrsList = confSetConfAttrResponse.Data.Item1;
                     _logger.LogDebug("getting Config Attributes of ConfSet with Id: {Id} and version: {Version}", latestConfSet.Id, latestConfSet.Version);
@@ -100,8 +100,8 @@ namespace BrameRix.Services.ConfGroupService
                     if (!defaultSettings.Success)
                     {
                         _logger.LogError("Could not get the Default Config Attributes for TargetSoftwares: {TargetSoftwaresNames}", string.Join(", ", input.TargetSoftwares.Select(x => x.Name)));
-                        _logger.LogError(defaultSettings.Description);
-                        return new ServiceResponse<(string, List<ConfAttribute>)>(false, ResponseStatus.BackendError, defaultSettings.Description);
+                        _logger.LogError(defaultSettings.ErrorSummary);
+                        return new ServiceResponse<(string, List<ConfAttribute>)>(false, ResponseStatus.BackendError, defaultSettings.ErrorSummary);
                     }
                     //final adjusts to data, marge the default settings with the custom settings
                     _logger.LogDebug("merging the default settings with the custom settings");

@@ -200,7 +200,7 @@ public partial class ConfGroupService : IConfGroupService
                 return new ServiceResponse<string>(
                     success: false,
                     statusCode: ResponseStatus.BackendError,
-                    message: "Unexpected error encountered while retrieving host-specific settings, message: hostSpecificSettings is null"
+                    errorSummary: "Unexpected error encountered while retrieving host-specific settings, message: hostSpecificSettings is null"
                 );
             }
             // Serialize the host settings to JSON
@@ -223,7 +223,7 @@ public partial class ConfGroupService : IConfGroupService
             return new ServiceResponse<string>(
                 success: false,
                 statusCode: ResponseStatus.BackendError,
-                message: "Unexpected error encountered while retrieving host-specific settings, message: " + ex.Message);
+                errorSummary: "Unexpected error encountered while retrieving host-specific settings, message: " + ex.Message);
         }
     }
     /// <summary>
@@ -247,7 +247,7 @@ public partial class ConfGroupService : IConfGroupService
                 return new ServiceResponse<bool>(
                     success: false,
                     statusCode: ResponseStatus.NotFound,
-                    message: $"Config Group with id: {input.confGroupId} not found");
+                    errorSummary: $"Config Group with id: {input.confGroupId} not found");
             }
             _logger.LogDebug("verifying all hosts exist in the same cluster");
             Cluster? cluster = await _dbcontext.Clusters
@@ -268,7 +268,7 @@ public partial class ConfGroupService : IConfGroupService
                     return new ServiceResponse<bool>(
                         success: false,
                         statusCode: ResponseStatus.NotFound,
-                        message: "host " + hostfqdn + " not found in Cluster: " + cluster.Name);
+                        errorSummary: "host " + hostfqdn + " not found in Cluster: " + cluster.Name);
                 }
             }
             List<Host> hostsToMove = cluster.ConfGroups
@@ -303,7 +303,7 @@ public partial class ConfGroupService : IConfGroupService
             return new ServiceResponse<bool>(
                 success: false,
                 statusCode: ResponseStatus.BackendError,
-                message: "Unexpected error encountered while moving hosts to config group.");
+                errorSummary: "Unexpected error encountered while moving hosts to config group.");
         }
     }   
 }

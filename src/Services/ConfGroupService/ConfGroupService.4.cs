@@ -54,11 +54,11 @@ namespace BrameRix.Services.ConfGroupService
                 var confSetProfileValidation = ValidateHistoricalConfSetProfileSupport(confSetToRevertTo);
                 if (!confSetProfileValidation.Success)
                 {
-                    _logger.LogDebug("Historical configuration profile support validation failed: {Description}", confSetProfileValidation.Description);
+                    _logger.LogDebug("Historical configuration profile support validation failed: {Description}", confSetProfileValidation.ErrorSummary);
                     return new ServiceResponse<bool>(
                         false,
                         confSetProfileValidation.StatusCode,
-                        confSetProfileValidation.Description
+                        confSetProfileValidation.ErrorSummary
                     );
                 }
 
@@ -88,8 +88,8 @@ namespace BrameRix.Services.ConfGroupService
                 if (!confAttrsResult.Success || confAttrsResult.StatusCode != ResponseStatus.Ok)
                 {
                     _logger.LogError("Could not get the config attributes of ConfSet with Id: {ConfSetId}", input.ConfSetId);
-                    _logger.LogError(confAttrsResult.Description);
-                    return new ServiceResponse<bool>(false, confAttrsResult.StatusCode, confAttrsResult.Description);
+                    _logger.LogError(confAttrsResult.ErrorSummary);
+                    return new ServiceResponse<bool>(false, confAttrsResult.StatusCode, confAttrsResult.ErrorSummary);
                 }
 
                 // validate configuration profile consistency at the cluster level to determine which profiles and attributes to restore
@@ -97,8 +97,8 @@ namespace BrameRix.Services.ConfGroupService
                 var profileConsistencyValidation = ValidateConfigurationProfileConsistency(confGroup, confGroup.Cluster, confSetToRevertTo, confAttrsResult.Data);
                 if (!profileConsistencyValidation.Success)
                 {
-                    _logger.LogDebug("Configuration profile consistency validation failed: {Description}", profileConsistencyValidation.Description);
-                    return new ServiceResponse<bool>(false, profileConsistencyValidation.StatusCode, profileConsistencyValidation.Description);
+                    _logger.LogDebug("Configuration profile consistency validation failed: {Description}", profileConsistencyValidation.ErrorSummary);
+                    return new ServiceResponse<bool>(false, profileConsistencyValidation.StatusCode, profileConsistencyValidation.ErrorSummary);
                 }
 
                 // Initialize variables to capture the results of our expanded switch statement logic.
@@ -297,8 +297,8 @@ namespace BrameRix.Services.ConfGroupService
                             else
                             {
                                 _logger.LogWarning("Failed to get current Configuration settings for Config Version {Version} of Configuration Group {ConfigGroupName} in Cluster {ClusterName}, details: {Description}",
-                                    confGroupCurrentConfSet2.Version, confGroup.Name, confGroup.Cluster.Name, currentConfGroupAttrsResult2.Description);
-                                return new ServiceResponse<bool>(false, ResponseStatus.BackendError, $"Failed to get current Configuration settings for Config Version {confGroupCurrentConfSet2.Version} of Configuration Group {confGroup.Name} in Cluster {confGroup.Cluster.Name}, details: {currentConfGroupAttrsResult2.Description}");
+                                    confGroupCurrentConfSet2.Version, confGroup.Name, confGroup.Cluster.Name, currentConfGroupAttrsResult2.ErrorSummary);
+                                return new ServiceResponse<bool>(false, ResponseStatus.BackendError, $"Failed to get current Configuration settings for Config Version {confGroupCurrentConfSet2.Version} of Configuration Group {confGroup.Name} in Cluster {confGroup.Cluster.Name}, details: {currentConfGroupAttrsResult2.ErrorSummary}");
                             }
                         }
                         else
@@ -325,7 +325,7 @@ namespace BrameRix.Services.ConfGroupService
                     var attributeCreateResponse = await _confAttributeService.CreateConfAttributeAsync(confAttribute.Key, confAttribute.Value, confAttribute.ConfigurationProfile.Id, newConfSet, true);
                     if (!attributeCreateResponse.Success)
                     {
-                        return new ServiceResponse<bool>(false, attributeCreateResponse.StatusCode, attributeCreateResponse.Description);
+                        return new ServiceResponse<bool>(false, attributeCreateResponse.StatusCode, attributeCreateResponse.ErrorSummary);
                     }
                 }
 

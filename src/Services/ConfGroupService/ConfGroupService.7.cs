@@ -82,11 +82,11 @@ namespace BrameRix.Services.ConfGroupService
     {
      _logger.LogError("could not get the default Config Attribute list for the targetSoftware: {TargetSoftwaresNames}"
      , string.Join(", ", confGroup.Cluster.TargetSoftwares.Select(x => x.Name)));
-     _logger.LogError(defaultConfAttributeListResponse.Description);
+     _logger.LogError(defaultConfAttributeListResponse.ErrorSummary);
      return new ServiceResponse<bool>(false
       , defaultConfAttributeListResponse.StatusCode
       , $"could not get the default Config Attribute list for the targetSoftware: {string.Join(",", confGroup.Cluster.TargetSoftwares.Select(x => x.Name))}"
-      + $", Description: {defaultConfAttributeListResponse.Description}");
+      + $", Description: {defaultConfAttributeListResponse.ErrorSummary}");
     }
 
     // next, create a simple dictionary with all the changed attributes with name and value

@@ -105,10 +105,10 @@ public partial class ConfGroupService : IConfGroupService
                     {
                         _logger.LogDebug(
                             "Failed to get latest ConfAttributes for Config Group {ConfigGroupName}: {Description}",
-                            confGroup.Name, latestDefaultInheritedAttrsResponse.Description);
+                            confGroup.Name, latestDefaultInheritedAttrsResponse.ErrorSummary);
                         return new ServiceResponse<bool>(false, latestDefaultInheritedAttrsResponse.StatusCode,
                             "Failed to get latest configuration settings for Configuration Group " + confGroup.Name +
-                            ": " + latestDefaultInheritedAttrsResponse.Description);
+                            ": " + latestDefaultInheritedAttrsResponse.ErrorSummary);
                     }
 
                     // For Default Config Group only, We want to preserve the existing custom config attributes and just change the default attributes to new profile defaults
@@ -176,10 +176,10 @@ public partial class ConfGroupService : IConfGroupService
                     {
                         _logger.LogDebug(
                             "Failed to get current overridden ConfAttributes for Config Group {ConfigGroupName}: {Description}",
-                            confGroup.Name, currentOverriddenAttrs.Description);
+                            confGroup.Name, currentOverriddenAttrs.ErrorSummary);
                         return new ServiceResponse<bool>(false, currentOverriddenAttrs.StatusCode,
                             "Failed to get current overridden configuration settings for Configuration Group " +
-                            confGroup.Name + ": " + currentOverriddenAttrs.Description);
+                            confGroup.Name + ": " + currentOverriddenAttrs.ErrorSummary);
                     }
 
                     // Get configuration profile default config attributes for the new configuration profile # targetsoftware
@@ -191,10 +191,10 @@ public partial class ConfGroupService : IConfGroupService
                     {
                         _logger.LogDebug(
                             "Failed to get default ConfAttributes for new configuration profile {ProfileName}: {Description}",
-                            newConfigurationProfile.Name, newConfigurationProfileDefaultAttrs.Description);
+                            newConfigurationProfile.Name, newConfigurationProfileDefaultAttrs.ErrorSummary);
                         return new ServiceResponse<bool>(false, newConfigurationProfileDefaultAttrs.StatusCode,
                             "Failed to get default configuration settings for new configuration profile " +
-                            newConfigurationProfile.Name + ": " + newConfigurationProfileDefaultAttrs.Description);
+                            newConfigurationProfile.Name + ": " + newConfigurationProfileDefaultAttrs.ErrorSummary);
                     }
 
                     // Construct new ConfAttributes with current overridden settings, but exclude those targeting new configuration profile (to avoid duplicates)
@@ -308,15 +308,15 @@ public partial class ConfGroupService : IConfGroupService
                         var createAttrResponse = await _confAttributeService.CreateConfAttributeAsync(
                             newAttr.Key, newAttr.Value,
                             newAttr.ConfigurationProfile.Id,
-                            newConfSet, saveChanges: false);
+                            newConfSet, saveChangesToDb: false);
                         if (!createAttrResponse.Success)
                         {
                             _logger.LogError("Failed to create ConfAttribute for key {Key}: {Description}",
                                 newAttr.Key,
-                                createAttrResponse.Description);
+                                createAttrResponse.ErrorSummary);
                             return new ServiceResponse<bool>(false, createAttrResponse.StatusCode,
                                 "Failed to create configuration settings for key " + newAttr.Key + ": " +
-                                createAttrResponse.Description);
+                                createAttrResponse.ErrorSummary);
                         }
                     }
                 }

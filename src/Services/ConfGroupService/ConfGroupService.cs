@@ -104,8 +104,8 @@ namespace BrameRix.Services.ConfGroupService
 
         if (!loggedInUser.Success)
         {
-          _logger.LogError("Could not get logged in user details: {Description}", loggedInUser.Description);
-          return new ServiceResponse<bool>(false, loggedInUser.StatusCode, "Could not get logged in user details: " + loggedInUser.Description);
+          _logger.LogError("Could not get logged in user details: {Description}", loggedInUser.ErrorSummary);
+          return new ServiceResponse<bool>(false, loggedInUser.StatusCode, "Could not get logged in user details: " + loggedInUser.ErrorSummary);
         }
 
         // Generate the latest inherited ConfAttributes with host specific settings
@@ -119,8 +119,8 @@ namespace BrameRix.Services.ConfGroupService
 
         if (!latestConfAttrs.Success)
         {
-          _logger.LogError("Could not get latest ConfAttributes for Default ConfGroup: {Description}", latestConfAttrs.Description);
-          return new ServiceResponse<bool>(false, latestConfAttrs.StatusCode, latestConfAttrs.Description);
+          _logger.LogError("Could not get latest ConfAttributes for Default ConfGroup: {Description}", latestConfAttrs.ErrorSummary);
+          return new ServiceResponse<bool>(false, latestConfAttrs.StatusCode, latestConfAttrs.ErrorSummary);
         }
 
         // Create new ConfSet
@@ -147,8 +147,8 @@ namespace BrameRix.Services.ConfGroupService
 
           if (!confAttrRes.Success)
           {
-            _logger.LogError("Failed to create ConfAttribute for key {Key}: {Description}", confAttr.Key, confAttrRes.Description);
-            return new ServiceResponse<bool>(false, confAttrRes.StatusCode, "Failed to create ConfAttribute for key " + confAttr.Key + ": " + confAttrRes.Description);
+            _logger.LogError("Failed to create ConfAttribute for key {Key}: {Description}", confAttr.Key, confAttrRes.ErrorSummary);
+            return new ServiceResponse<bool>(false, confAttrRes.StatusCode, "Failed to create ConfAttribute for key " + confAttr.Key + ": " + confAttrRes.ErrorSummary);
           }
           _logger.LogDebug("Created ConfAttribute for ConfGroup {ConfGroupName} with key: {Key}", confGroupWithCluster.Name, confAttr.Key);
         }

@@ -70,11 +70,11 @@ namespace BrameRix.Services.ConfSetService
                     _logger.LogError(
                         "could not get inherited config attributes of ConfSet with Id: {ConfSetId}",
                         confSetId);
-                    _logger.LogError(inheritedConfAttrsResponse.Description);
+                    _logger.LogError(inheritedConfAttrsResponse.ErrorSummary);
                     return new ServiceResponse<ConfSetOutputDto>(
                         false,
                         inheritedConfAttrsResponse.StatusCode,
-                        inheritedConfAttrsResponse.Description);
+                        inheritedConfAttrsResponse.ErrorSummary);
                 }
                 ConfSetOutputDto cg = confSet.ToDto();
                 cg.ConfAttributes = inheritedConfAttrsResponse.Data.Item2;
@@ -188,11 +188,11 @@ namespace BrameRix.Services.ConfSetService
                     _logger.LogError(
                         "could not get the non-inherited config attributes for ConfSet with Id: {ConfSetId}",
                         confSetId);
-                    _logger.LogError(nonInheritedConfAttrsResponse.Description);
+                    _logger.LogError(nonInheritedConfAttrsResponse.ErrorSummary);
                     return new ServiceResponse<(List<ConfAttribute>, List<ConfAttributeOutputDto>)>(
                         false,
                         nonInheritedConfAttrsResponse.StatusCode,
-                        nonInheritedConfAttrsResponse.Description);
+                        nonInheritedConfAttrsResponse.ErrorSummary);
                 }
 
                 if (confSet.ConfGroup.Name == "Default")
@@ -232,11 +232,11 @@ namespace BrameRix.Services.ConfSetService
                     _logger.LogError(
                         "could not get the latest ConfSet of the Default Config Group for ConfSet with Id: {ConfSetId}",
                         confSetId);
-                    _logger.LogError(latestDefaultConfSetResponse.Description);
+                    _logger.LogError(latestDefaultConfSetResponse.ErrorSummary);
                     return new ServiceResponse<(List<ConfAttribute>, List<ConfAttributeOutputDto>)>(
                         false,
                         latestDefaultConfSetResponse.StatusCode,
-                        latestDefaultConfSetResponse.Description);
+                        latestDefaultConfSetResponse.ErrorSummary);
                 }
 
                 _logger.LogDebug(
@@ -256,11 +256,11 @@ namespace BrameRix.Services.ConfSetService
                     _logger.LogError(
                         "could not get the none inherited Config attributes for ConfSet with Id: {ConfSetId}",
                         confSetId);
-                    _logger.LogError(defaultConfAttrsResponse.Description);
+                    _logger.LogError(defaultConfAttrsResponse.ErrorSummary);
                     return new ServiceResponse<(List<ConfAttribute>, List<ConfAttributeOutputDto>)>(
                         false,
                         defaultConfAttrsResponse.StatusCode,
-                        defaultConfAttrsResponse.Description);
+                        defaultConfAttrsResponse.ErrorSummary);
                 }
                 _logger.LogDebug(
                     "got {Count} none inherited Config attributes for ConfSet with Id: {ConfSetId}",
