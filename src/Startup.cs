@@ -140,7 +140,7 @@ namespace BrameRix
             };
 
             // Services
-            // Pending issue 'Users': services.AddScoped<IUserService, UserService>();
+            services.AddScoped<IUserService, UserService>();
 
             // Authentication
             if (appConfig.AdvancedSettings.DisableAuthentication)
@@ -380,7 +380,7 @@ namespace BrameRix
             services.AddScoped<IConfSetService, ConfSetService>();
             // Pending issue 'IDS rules': services.AddScoped<IIDSRuleService, IDSRuleService>();
             services.AddSingleton<ILicenseState, LicenseState>();
-            // Pending issue 'Users': services.AddScoped<ILicenseService, LicenseService>();
+            services.AddScoped<ILicenseService, LicenseService>();
             // Pending issue 'Settings': services.AddScoped<ISettingsService, SettingsService>();
             // Pending issue 'Telemetry': services.AddScoped<ITelemetryService, TelemetryService>();
             // Pending issue 'Telemetry': services.AddSingleton<ITelemetrySanitizer, TelemetrySanitizer>();
