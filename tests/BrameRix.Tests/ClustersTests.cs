@@ -16,6 +16,7 @@ using BrameRix.Dtos.ClusterDtos;
 using BrameRix.Dtos.ConfGroupDto;
 using BrameRix.Dtos.HostDtos;
 using BrameRix.Dtos.UserDtos;
+using BrameRix.Infrastructure.Extensions;
 using BrameRix.Infrastructure.Extensions.DtoMapping;
 using BrameRix.Infrastructure.Filters;
 using BrameRix.Infrastructure.ResponseHandler;
@@ -36,13 +37,14 @@ using Microsoft.Extensions.DependencyInjection;
 namespace BrameRix.Tests;
 
 /// <summary>
-/// One program for the class. Its ansible-playbook runs the stand-in with every host whose name
-/// starts with "down" reported unreachable, and logs each argument list.
+/// One program for the class. Its ansible-playbook runs the stand-in, reporting unreachable the
+/// hosts a test names through Unreachable, and logs each argument list.
 /// </summary>
 public sealed class ClustersFixture : IAsyncLifetime
 {
     public string Directory { get; } = System.IO.Directory.CreateTempSubdirectory("bramerix_clusters_").FullName;
     public string StubLog => Path.Combine(Directory, "argv.jsonl");
+    private string UnreachableFile => Path.Combine(Directory, "unreachable");
     public TestHost Host { get; private set; } = null!;
     public long UserId { get; private set; }
 
@@ -51,8 +53,7 @@ public sealed class ClustersFixture : IAsyncLifetime
         var binary = Path.Combine(Directory, "ansible-playbook");
         await File.WriteAllTextAsync(binary,
             "#!/bin/sh\n" +
-            "down=$(printf '%s\\n' \"$@\" | tr ',' '\\n' | grep '^down' | paste -sd, -)\n" +
-            "export ANSIBLE_STUB_UNREACHABLE=\"$down\"\n" +
+            $"export ANSIBLE_STUB_UNREACHABLE=\"$(cat '{UnreachableFile}' 2>/dev/null)\"\n" +
             $"export ANSIBLE_STUB_LOG='{StubLog}'\n" +
             $"exec '{Path.Combine(TestHost.RepositoryDirectory, "stubs", "ansible-playbook")}' \"$@\"\n");
         File.SetUnixFileMode(binary, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
@@ -72,6 +73,31 @@ public sealed class ClustersFixture : IAsyncLifetime
         });
         Assert.True(added.Success, added.ErrorSummary);
         UserId = added.Data!.Id;
+    }
+
+    /// <summary>Until disposed, the stand-in reports these hosts unreachable.</summary>
+    public IDisposable Unreachable(params string[] hosts)
+    {
+        File.WriteAllText(UnreachableFile, string.Join(",", hosts));
+        return new Restore(() => File.Delete(UnreachableFile));
+    }
+
+    private sealed class Restore(Action action) : IDisposable
+    {
+        public void Dispose() => action();
+    }
+
+    /// <summary>The host API keys the latest playbook run was given, by host.</summary>
+    public Dictionary<string, string> ApiKeysSentToHosts()
+    {
+        var argv = JsonSerializer.Deserialize<List<string>>(File.ReadLines(StubLog).Last())!;
+        foreach (var argument in argv.Where(a => a.StartsWith('{') && a.Contains("hostSpecificSettings")))
+        {
+            var settings = JsonDocument.Parse(argument).RootElement;
+            if (settings.TryGetProperty("hostSpecificSettings", out var hosts))
+                return hosts.EnumerateObject().ToDictionary(h => h.Name, h => h.Value.GetProperty("ApiKey").GetString()!);
+        }
+        return [];
     }
 
     /// <summary>The tags of the latest playbook run.</summary>
@@ -173,12 +199,8 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         await using var session = new Session(fixture);
         var services = session.Services;
         var db = session.Db;
-        var profile = await db.ConfigurationProfiles.FirstAsync(p => p.TargetSoftware == "Suricata" && p.Name == "IDS");
+        var profile = await WithIdsProfileAsync(db, input);
         input.DeploymentStage = DeploymentStage.Deployment;
-        input.TargetSoftwareSettings =
-        [
-            new TargetSoftwareSettings { TargetSoftwareName = "Suricata", configurationProfile = new ConfigurationProfileReferenceInputDto { Id = profile.Id, Name = profile.Name }, CustomSettings = new Dictionary<string, string>() }
-        ];
 
         var clusterService = (ClusterService)services.GetRequiredService<IClusterService>();
         var setup = await clusterService.PrepareNewClusterSetupAsync(input, false);
@@ -239,6 +261,17 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         return cluster;
     }
 
+    /// <summary>The deploy step's settings: the seeded "IDS" profile for Suricata, one custom setting.</summary>
+    private static async Task<ConfigurationProfile> WithIdsProfileAsync(BrameRixContext db, NewClusterInputDto input)
+    {
+        var profile = await db.ConfigurationProfiles.FirstAsync(p => p.TargetSoftware == "Suricata" && p.Name == "IDS");
+        input.TargetSoftwareSettings =
+        [
+            new TargetSoftwareSettings { TargetSoftwareName = "Suricata", configurationProfile = new ConfigurationProfileReferenceInputDto { Id = profile.Id, Name = profile.Name }, CustomSettings = new Dictionary<string, string> { ["Suricata_HOME_NET"] = "10.10.0.0/16" } }
+        ];
+        return profile;
+    }
+
     private async Task<Cluster> LoadAsync(long clusterId)
     {
         await using var session = new Session(fixture);
@@ -272,10 +305,212 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
 
         var (setStatus, set) = Reply<ConfSetOutputDto>(await session.Controller<ConfSetsController>().GetConfSetAsync(confSet.Id));
         Assert.Equal(200, setStatus);
-        Assert.Contains(set.Data!.ConfAttributes!, a => a.Key == "Suricata_HOME_NET" && a.Value == "10.0.0.0/8,172.16.0.0/12,192.168.0.0/16");
+        Assert.Contains(set.Data!.ConfAttributes!, a => a.Key == "Suricata_HOME_NET" && a.Value == "10.10.0.0/16");
 
         var (snippetStatus, snippet) = Reply<List<RulesRegistrationInstanceStatusDto>>(await session.Clusters.GetRulesRegistrationSnippetAsync(stored.Id));
         Assert.Equal(200, snippetStatus);
         Assert.Equal(2, snippet.Data!.Count);
+    }
+
+    // J10 -----------------------------------------------------------------------------------------
+
+    [Fact]
+    public async Task J10_OptionsAreOfferedButValidatingOrDeployingANewClusterIsRefusedByTheLicenceLimit()
+    {
+        await using var session = new Session(fixture);
+        var (optionsStatus, options) = Reply<BuiltInTargetSoftwarePackagesOutputDto>(session.Clusters.GetBuiltInTargetSoftwarePackages());
+        Assert.Equal(200, optionsStatus);
+        Assert.Contains(options.Data!.Packages, p => p.SoftwareName == "Suricata" && p.MajorVersion == "7");
+        var (profilesStatus, profiles) = Reply<List<ConfigurationProfileOutputDto>>(await session.Clusters.GetConfigurationProfilesAsync());
+        Assert.Equal(200, profilesStatus);
+        Assert.Contains(profiles.Data!, p => p.Name == "IDS" && p.TargetSoftware == "Suricata");
+
+        var (validateStatus, validate) = Reply<ClusterTaskOutputDto>(await session.Clusters.ValidateNewCluster(NewCluster("unlicensed", "new1.example", "new2.example")));
+        var deployInput = NewCluster("unlicensed", "new1.example", "new2.example");
+        await WithIdsProfileAsync(session.Db, deployInput);
+        var (deployStatus, deploy) = Reply<ClusterTaskOutputDto>(await session.Clusters.DeployNewCluster(deployInput));
+
+        Assert.Equal((403, ResponseStatus.LicenseLimitReached), (validateStatus, validate.StatusCode));
+        Assert.Equal((403, ResponseStatus.LicenseLimitReached), (deployStatus, deploy.StatusCode));
+        Assert.Equal("You will exceed the license limit of 0 of allowed number of clusters.", deploy.ErrorSummary);
+        Assert.False(await session.Db.Clusters.AnyAsync(c => c.Name == "unlicensed"));
+        Assert.False(await session.Db.Hosts.AnyAsync(h => h.FQDN == "new1.example"));
+    }
+
+    [Fact]
+    public async Task J10_TwoHostDeploymentGivesEachHostItsOwnApiKeyWhichThePlaybookReceivesAndTheDatabaseKeeps()
+    {
+        var stored = await DeployAsync(NewCluster("two-hosts", "pair1.example", "pair2.example"));
+
+        var sent = fixture.ApiKeysSentToHosts();
+        var cluster = await LoadAsync(stored.Id);
+        var hosts = HostsOf(cluster);
+        Assert.Equal(["pair1.example", "pair2.example"], hosts.Select(h => h.FQDN));
+        Assert.All(hosts, h =>
+        {
+            Assert.Matches("^[A-Za-z0-9+/]{43}=$", h.ApiKey);
+            Assert.Equal(sent[h.FQDN], h.ApiKey);
+            Assert.Equal("ids1", Assert.Single(h.ServicesInstances).Name);
+            Assert.Equal(["lo", "eth0"], h.NetworkInterfaces);
+        });
+        Assert.NotEqual(hosts[0].ApiKey, hosts[1].ApiKey);
+        Assert.Equal(1, Assert.Single(Assert.Single(cluster.ConfGroups).ConfSets).Version);
+        await using var session = new Session(fixture);
+        Assert.StartsWith("ssh-", session.Services.GetRequiredService<IEncryptionService>().Decrypt(cluster.EncryptedPublicKey));
+    }
+
+    [Fact]
+    public async Task J10_DeployRunWithAnUnreachableHostFailsBeforeAnyClusterIsStored()
+    {
+        await using var session = new Session(fixture);
+        var input = NewCluster("half-made", "half1.example", "half2.example");
+        input.DeploymentStage = DeploymentStage.Deployment;
+        await WithIdsProfileAsync(session.Db, input);
+        var clusterService = (ClusterService)session.Services.GetRequiredService<IClusterService>();
+        var setup = await clusterService.PrepareNewClusterSetupAsync(input, false);
+
+        using var down = fixture.Unreachable("half2.example");
+        var run = await session.Services.GetRequiredService<IAnsiblePlaybookService>().DeployNewClusterAsync(
+            input, setup.Data.targetSoftwareSettings, setup.Data.keyPair.PublicKey, setup.Data.keyPair.PrivateKey);
+        var failed = run.ToFailedAnsibleOperationResponse("New cluster deployment failed");
+
+        Assert.False(failed.Success);
+        Assert.Equal(ResponseStatus.PlaybookExecutionFailed, failed.StatusCode);
+        Assert.Equal("half2.example", Assert.Single(failed.StructuredErrors!).Host);
+        Assert.False(await session.Db.Clusters.AnyAsync(c => c.Name == "half-made"));
+        Assert.False(await session.Db.Hosts.AnyAsync(h => h.FQDN == "half1.example"));
+    }
+
+    [Fact]
+    public async Task J10_NewClusterRequestChecks()
+    {
+        await using var session = new Session(fixture);
+        var noCredentials = NewCluster("checks", "chk1.example");
+        noCredentials.SSHPassword = " ";
+        var suricata6 = NewCluster("checks", "chk1.example");
+        suricata6.TargetSoftwares.Single().Version = "6.0.15";
+        suricata6.TargetSoftwares.Single().MajorVersion = "6";
+        var noSettings = NewCluster("checks", "chk1.example");
+
+        var credentials = Reply<string>(await session.Clusters.ValidateNewCluster(noCredentials));
+        var version = Reply<string>(await session.Clusters.ValidateNewCluster(suricata6));
+        var settings = Reply<ClusterTaskOutputDto>(await session.Clusters.DeployNewCluster(noSettings));
+
+        Assert.Equal((400, "Please provide either sshPassword or sshPrivateKey"), (credentials.Status, credentials.Body.ErrorSummary));
+        Assert.Equal((400, "Suricata 6.x is no longer supported, please use Suricata 7 or newer."), (version.Status, version.Body.ErrorSummary));
+        Assert.Equal((400, "targetSoftwareSettings is required."), (settings.Status, settings.Body.ErrorSummary));
+    }
+
+    [Fact]
+    public void J10_DuplicateHostsInANewClusterRequestFailModelValidation()
+    {
+        var input = NewCluster("dup", "same.example", "same.example");
+        var results = new List<ValidationResult>();
+
+        Assert.False(Validator.TryValidateObject(input, new ValidationContext(input), results, validateAllProperties: true));
+        Assert.Contains(results, r => r.ErrorMessage == "duplicate hosts sent: same.example");
+    }
+
+    // J11 -----------------------------------------------------------------------------------------
+
+    [Fact]
+    public async Task J11_ValidatingOrAddingAThirdHostIsRefusedByTheLicenceLimit()
+    {
+        var stored = await DeployAsync(NewCluster("grow", "grow1.example", "grow2.example"));
+        await using var session = new Session(fixture);
+        var groupId = (await LoadAsync(stored.Id)).ConfGroups.Single().Id;
+        AddNewHostsToClusterDto Third() => new() { ConfGroupId = groupId, SSHPassword = "ssh-pass", Hosts = [NewHost("grow3.example")] };
+
+        var validate = Reply<ClusterTaskOutputDto>(await session.Clusters.ValidateNewHosts(stored.Id, Third()));
+        var add = Reply<ClusterTaskOutputDto>(await session.Clusters.AddHostsToCluster(stored.Id, Third()));
+        var noCredentials = Reply<string>(await session.Clusters.AddHostsToCluster(stored.Id, new AddNewHostsToClusterDto { ConfGroupId = groupId, Hosts = [NewHost("grow3.example")] }));
+
+        Assert.Equal((403, ResponseStatus.LicenseLimitReached), (validate.Status, validate.Body.StatusCode));
+        Assert.Equal((403, "You will exceed the license limit of allowed number of IDS Hosts of 0."), (add.Status, add.Body.ErrorSummary));
+        Assert.Equal(400, noCredentials.Status);
+        Assert.Equal(2, HostsOf(await LoadAsync(stored.Id)).Count);
+    }
+
+    // J12 -----------------------------------------------------------------------------------------
+
+    [Fact]
+    public async Task J12_RemovingAHostUninstallsItAndDeletesItsRows()
+    {
+        var stored = await DeployAsync(NewCluster("shrink", "shrink1.example", "shrink2.example", "shrink3.example"));
+        await using var session = new Session(fixture);
+
+        var (status, reply) = Reply<ClusterTaskOutputDto>(await session.Clusters.RemoveHostsFromCluster(stored.Id,
+            new RemoveHostsFromClusterDto { Hosts = [new HostInputDto { FQDN = "shrink3.example" }] }));
+
+        Assert.Equal(200, status);
+        Assert.Equal("shrink3.example", Assert.Single(reply.Data!.HostsStatus).FQDN);
+        Assert.Equal("uninstall", fixture.LastTags());
+        Assert.Equal(["shrink1.example", "shrink2.example"], HostsOf(await LoadAsync(stored.Id)).Select(h => h.FQDN));
+        Assert.False(await session.Db.HostServiceInstances.AnyAsync(i => i.Host.FQDN == "shrink3.example"));
+    }
+
+    [Fact]
+    public async Task J12_AnUnreachableHostIsKeptUnlessItsRemovalIsForced()
+    {
+        var stored = await DeployAsync(NewCluster("shrink-down", "keep.example", "gone.example"));
+        await using var session = new Session(fixture);
+        using var down = fixture.Unreachable("gone.example");
+        RemoveHostsFromClusterDto Remove(bool force) => new() { Hosts = [new HostInputDto { FQDN = "gone.example" }], ForceRemoveUnresponsiveHosts = force };
+
+        var refused = Reply<ClusterTaskOutputDto>(await session.Clusters.RemoveHostsFromCluster(stored.Id, Remove(false)));
+        Assert.Equal((400, ResponseStatus.PlaybookExecutionFailed), (refused.Status, refused.Body.StatusCode));
+        Assert.StartsWith("Failed to remove hosts from cluster", refused.Body.ErrorSummary);
+        Assert.Equal(2, HostsOf(await LoadAsync(stored.Id)).Count);
+
+        var forced = Reply<ClusterTaskOutputDto>(await session.Clusters.RemoveHostsFromCluster(stored.Id, Remove(true)));
+        Assert.Equal(200, forced.Status);
+        Assert.Equal(["keep.example"], HostsOf(await LoadAsync(stored.Id)).Select(h => h.FQDN));
+    }
+
+    [Fact]
+    public async Task J12_HostsOfAnotherClusterOrAnUnknownClusterAreNotFound()
+    {
+        var stored = await DeployAsync(NewCluster("shrink-other", "mine.example"));
+        await using var session = new Session(fixture);
+
+        var foreign = Reply<ClusterTaskOutputDto>(await session.Clusters.RemoveHostsFromCluster(stored.Id,
+            new RemoveHostsFromClusterDto { Hosts = [new HostInputDto { FQDN = "elsewhere.example" }] }));
+        var unknown = Reply<ClusterTaskOutputDto>(await session.Clusters.RemoveHostsFromCluster(long.MaxValue,
+            new RemoveHostsFromClusterDto { Hosts = [new HostInputDto { FQDN = "mine.example" }] }));
+
+        Assert.Equal((404, "Host(s) not found in the provided cluster."), (foreign.Status, foreign.Body.ErrorSummary));
+        Assert.Equal((404, "Cluster not found."), (unknown.Status, unknown.Body.ErrorSummary));
+        Assert.Single(HostsOf(await LoadAsync(stored.Id)));
+    }
+
+    // J13 -----------------------------------------------------------------------------------------
+
+    [Fact]
+    public async Task J13_UninstallingAClusterRemovesItsHostsThenDeletesIt()
+    {
+        var stored = await DeployAsync(NewCluster("gone", "gone1.example", "gone2.example"));
+        await using var session = new Session(fixture);
+
+        var (status, _) = Reply<ClusterTaskOutputDto>(await session.Clusters.UninstallCluster(stored.Id, new UninstallClusterInputDto()));
+
+        Assert.Equal(200, status);
+        Assert.Equal("uninstall", fixture.LastTags());
+        Assert.False(await session.Db.Clusters.AnyAsync(c => c.Id == stored.Id));
+        Assert.False(await session.Db.Hosts.AnyAsync(h => h.FQDN.StartsWith("gone")));
+        Assert.False(await session.Db.ConfGroups.AnyAsync(g => g.Cluster.Id == stored.Id));
+    }
+
+    [Fact]
+    public async Task J13_AClusterWithAnUnreachableHostIsNotDeleted()
+    {
+        var stored = await DeployAsync(NewCluster("stays", "stays1.example", "stays2.example"));
+        await using var session = new Session(fixture);
+        using var down = fixture.Unreachable("stays2.example");
+
+        var (status, reply) = Reply<ClusterTaskOutputDto>(await session.Clusters.UninstallCluster(stored.Id, new UninstallClusterInputDto()));
+
+        Assert.Equal(400, status);
+        Assert.StartsWith("Cluster uninstallation failed", reply.ErrorSummary);
+        Assert.Equal(2, HostsOf(await LoadAsync(stored.Id)).Count);
     }
 }
