@@ -100,6 +100,14 @@ public sealed class ClustersFixture : IAsyncLifetime
         return [];
     }
 
+    public int Runs() => File.Exists(StubLog) ? File.ReadLines(StubLog).Count() : 0;
+
+    /// <summary>The tags of each playbook run after the first <paramref name="runs"/>.</summary>
+    public List<string> TagsOfRunsAfter(int runs) => File.ReadLines(StubLog).Skip(runs)
+        .Select(line => JsonSerializer.Deserialize<List<string>>(line)!)
+        .Select(argv => argv[argv.IndexOf("--tags") + 1])
+        .ToList();
+
     /// <summary>The tags of the latest playbook run.</summary>
     public string LastTags()
     {
@@ -128,7 +136,11 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         public BrameRixContext Db => Services.GetRequiredService<BrameRixContext>();
         private readonly HttpContext _httpContext;
 
-        public Session(ClustersFixture fixture)
+        /// <remarks>
+        /// Only the test method itself opens a signed-in session: setting the accessor's HttpContext
+        /// clears the one an enclosing flow had set.
+        /// </remarks>
+        public Session(ClustersFixture fixture, bool signIn = true)
         {
             Scope = fixture.Host.Scope();
             _httpContext = new DefaultHttpContext
@@ -136,7 +148,8 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
                 RequestServices = Scope.ServiceProvider,
                 User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("Id", fixture.UserId.ToString())], "BrameRixAuth"))
             };
-            Services.GetRequiredService<IHttpContextAccessor>().HttpContext = _httpContext;
+            if (signIn)
+                Services.GetRequiredService<IHttpContextAccessor>().HttpContext = _httpContext;
         }
 
         public T Controller<T>() where T : ControllerBase
@@ -196,7 +209,7 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
     /// </summary>
     private async Task<Cluster> DeployAsync(NewClusterInputDto input)
     {
-        await using var session = new Session(fixture);
+        await using var session = new Session(fixture, signIn: false);
         var services = session.Services;
         var db = session.Db;
         var profile = await WithIdsProfileAsync(db, input);
@@ -274,7 +287,7 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
 
     private async Task<Cluster> LoadAsync(long clusterId)
     {
-        await using var session = new Session(fixture);
+        await using var session = new Session(fixture, signIn: false);
         return await session.Db.Clusters.AsNoTracking()
             .Include(c => c.ConfigurationProfiles)
             .Include(c => c.ConfGroups).ThenInclude(g => g.Hosts).ThenInclude(h => h.ServicesInstances)
@@ -512,5 +525,115 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         Assert.Equal(400, status);
         Assert.StartsWith("Cluster uninstallation failed", reply.ErrorSummary);
         Assert.Equal(2, HostsOf(await LoadAsync(stored.Id)).Count);
+    }
+
+    // J14 -----------------------------------------------------------------------------------------
+
+    private static UpdateConfGroupSettingsInputDto Settings(string json, string notes) => new()
+    {
+        ChangedTargetSoftwaresSettings = JsonDocument.Parse(json).RootElement,
+        Notes = notes
+    };
+
+    private static UpdateHostsConfigDto Push(params string[] fqdns) => new() { Hosts = fqdns.Select(f => new HostInputDto { FQDN = f }).ToList() };
+
+    [Fact]
+    public async Task J14_ChangedSettingsFlagTheHostsAndPushingThemClearsTheFlags()
+    {
+        var stored = await DeployAsync(NewCluster("push", "push1.example", "push2.example"));
+        await using var session = new Session(fixture);
+        var group = (await LoadAsync(stored.Id)).ConfGroups.Single();
+
+        var (changeStatus, _) = Reply<bool>(await session.ConfGroups.UpdateConfGroupSettings(group.Id,
+            Settings("""{"Suricata_HOME_NET": "10.20.0.0/16"}""", "narrower home net")));
+        Assert.Equal(200, changeStatus);
+        Assert.All(HostsOf(await LoadAsync(stored.Id)), h => Assert.True(h.NeedsConfigUpdate));
+
+        var runs = fixture.Runs();
+        var (pushStatus, pushed) = Reply<ClusterTaskOutputDto>(await session.Clusters.UpdateHostsConfigAsync(stored.Id, Push("push1.example", "push2.example")));
+
+        Assert.Equal(200, pushStatus);
+        Assert.All(pushed.Data!.HostsStatus, h => Assert.True(h.Success));
+        Assert.Equal("configure", fixture.TagsOfRunsAfter(runs)[0]);
+        var argv = JsonSerializer.Deserialize<List<string>>(File.ReadLines(fixture.StubLog).Skip(runs).First())!;
+        Assert.Contains(argv, a => a.Contains("\"Suricata_HOME_NET\":\"10.20.0.0/16\""));
+        Assert.All(HostsOf(await LoadAsync(stored.Id)), h => Assert.False(h.NeedsConfigUpdate));
+    }
+
+    [Fact]
+    public async Task J14_WhenAHostCannotBeReachedTheGroupsHostsStayFlagged()
+    {
+        var stored = await DeployAsync(NewCluster("push-down", "ok.example", "late.example"));
+        await using var session = new Session(fixture);
+        var group = (await LoadAsync(stored.Id)).ConfGroups.Single();
+        Assert.Equal(200, Reply<bool>(await session.ConfGroups.UpdateConfGroupSettings(group.Id,
+            Settings("""{"Suricata_HTTP_PORTS": "8080"}""", "proxy port"))).Status);
+        using var down = fixture.Unreachable("late.example");
+
+        var (status, reply) = Reply<ClusterTaskOutputDto>(await session.Clusters.UpdateHostsConfigAsync(stored.Id, Push("ok.example", "late.example")));
+
+        Assert.Equal(400, status);
+        // The playbook service fails the run as a whole (PlaybookExecutionFailed), so every host of
+        // the group is reported failed and keeps its flag.
+        Assert.Equal(ResponseStatus.PlaybookExecutionFailed, reply.StatusCode);
+        Assert.Contains("late.example: Failed to connect to the host via ssh", reply.ErrorSummary);
+        Assert.All(HostsOf(await LoadAsync(stored.Id)), h => Assert.True(h.NeedsConfigUpdate));
+    }
+
+    [Fact]
+    public async Task J14_PushingToAHostOfAnotherClusterIsNotFound()
+    {
+        var stored = await DeployAsync(NewCluster("push-other", "solo.example"));
+        await using var session = new Session(fixture);
+
+        var (status, reply) = Reply<ClusterTaskOutputDto>(await session.Clusters.UpdateHostsConfigAsync(stored.Id, Push("stranger.example")));
+
+        Assert.Equal((404, "Host stranger.example not found in Cluster push-other."), (status, reply.ErrorSummary));
+    }
+
+    // J15 -----------------------------------------------------------------------------------------
+
+    [Fact]
+    public async Task J15_ConfGroupsCreateMoveHostsChangeRevertAndDelete()
+    {
+        var stored = await DeployAsync(NewCluster("groups", "grp1.example", "grp2.example"));
+        await using var session = new Session(fixture);
+        var defaultGroup = (await LoadAsync(stored.Id)).ConfGroups.Single();
+
+        var (createStatus, created) = Reply<ConfGroup>(await session.ConfGroups.CreateConfGroup(
+            new CreateConfGroupInputDto { Name = "dmz", Description = "DMZ sensors", ClusterId = stored.Id }));
+        Assert.Equal(200, createStatus);
+        var duplicate = Reply<ConfGroup>(await session.ConfGroups.CreateConfGroup(new CreateConfGroupInputDto { Name = "DMZ", ClusterId = stored.Id }));
+        Assert.Equal((400, "Cluster already have a Config Group with the name \"DMZ\", please choose a different name."), (duplicate.Status, duplicate.Body.ErrorSummary));
+
+        Assert.Equal(200, Reply<bool>(await session.ConfGroups.MoveHostsToConfGroup(
+            new MoveHostsToConfGroupInputDto { confGroupId = created.Data!.Id, Hosts = [new HostInputDto { FQDN = "grp2.example" }] })).Status);
+        var afterMove = await LoadAsync(stored.Id);
+        Assert.Equal("dmz", HostsOf(afterMove).Single(h => h.FQDN == "grp2.example").ConfGroup.Name);
+        Assert.Equal([false, true], HostsOf(afterMove).Select(h => h.NeedsConfigUpdate));
+
+        // A change in a custom group flags only its own hosts.
+        Assert.Equal(200, Reply<bool>(await session.ConfGroups.UpdateConfGroupSettings(created.Data.Id,
+            Settings("""{"Suricata_HOME_NET": "192.168.50.0/24"}""", "dmz range"))).Status);
+        Assert.Equal(200, Reply<ClusterTaskOutputDto>(await session.Clusters.UpdateHostsConfigAsync(stored.Id, Push("grp2.example"))).Status);
+        Assert.Equal(200, Reply<bool>(await session.ConfGroups.UpdateConfGroupSettings(created.Data.Id,
+            Settings("""{"Suricata_HOME_NET": "192.168.60.0/24"}""", "dmz range again"))).Status);
+        Assert.Equal([false, true], HostsOf(await LoadAsync(stored.Id)).Select(h => h.NeedsConfigUpdate));
+
+        // Reverting the Default group to its first conf set makes a new set and flags every host.
+        var firstSet = defaultGroup.ConfSets.Single();
+        var (revertStatus, _) = Reply<bool>(await session.ConfGroups.RevertConfGroupSettingsToConfSet(defaultGroup.Id,
+            new RevertConfGroupSettingInputDto { ConfSetId = firstSet.Id, Notes = "back to the start" }));
+        Assert.Equal(200, revertStatus);
+        var reverted = await LoadAsync(stored.Id);
+        Assert.Contains(reverted.ConfGroups.Single(g => g.Name == "Default").ConfSets, cs => cs.Notes == "back to the start");
+        Assert.All(HostsOf(reverted), h => Assert.True(h.NeedsConfigUpdate));
+
+        var keepDefault = Reply<bool>(await session.ConfGroups.DeleteConfGroup(new DeleteConfGroupInputDto { Id = defaultGroup.Id }));
+        Assert.Equal((400, "Default Configuration Group can not be deleted."), (keepDefault.Status, keepDefault.Body.ErrorSummary));
+        Assert.Equal(200, Reply<bool>(await session.ConfGroups.DeleteConfGroup(new DeleteConfGroupInputDto { Id = created.Data.Id })).Status);
+        var afterDelete = await LoadAsync(stored.Id);
+        Assert.Equal(["Default"], afterDelete.ConfGroups.Select(g => g.Name));
+        Assert.Equal(["grp1.example", "grp2.example"], HostsOf(afterDelete).Select(h => h.FQDN));
     }
 }
