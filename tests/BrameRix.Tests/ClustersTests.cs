@@ -142,6 +142,7 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         /// </remarks>
         public Session(ClustersFixture fixture, bool signIn = true)
         {
+            _fixture = fixture;
             Scope = fixture.Host.Scope();
             _httpContext = new DefaultHttpContext
             {
@@ -152,9 +153,15 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
                 Services.GetRequiredService<IHttpContextAccessor>().HttpContext = _httpContext;
         }
 
+        private readonly ClustersFixture _fixture;
+        private readonly List<AsyncServiceScope> _requestScopes = [];
+
+        /// <summary>A controller in a scope of its own, as each request gets one.</summary>
         public T Controller<T>() where T : ControllerBase
         {
-            var controller = ActivatorUtilities.CreateInstance<T>(Services);
+            var scope = _fixture.Host.Scope();
+            _requestScopes.Add(scope);
+            var controller = ActivatorUtilities.CreateInstance<T>(scope.ServiceProvider);
             controller.ControllerContext = new ControllerContext { HttpContext = _httpContext };
             return controller;
         }
@@ -162,7 +169,12 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         public ClustersController Clusters => Controller<ClustersController>();
         public ConfGroupsController ConfGroups => Controller<ConfGroupsController>();
 
-        public ValueTask DisposeAsync() => Scope.DisposeAsync();
+        public async ValueTask DisposeAsync()
+        {
+            foreach (var scope in _requestScopes)
+                await scope.DisposeAsync();
+            await Scope.DisposeAsync();
+        }
     }
 
     private static (int Status, ApiResponse<T> Body) Reply<T>(ActionResult result)
@@ -277,7 +289,7 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
     /// <summary>The deploy step's settings: the seeded "IDS" profile for Suricata, one custom setting.</summary>
     private static async Task<ConfigurationProfile> WithIdsProfileAsync(BrameRixContext db, NewClusterInputDto input)
     {
-        var profile = await db.ConfigurationProfiles.FirstAsync(p => p.TargetSoftware == "Suricata" && p.Name == "IDS");
+        var profile = await db.ConfigurationProfiles.OrderBy(p => p.Id).FirstAsync(p => p.TargetSoftware == "Suricata" && p.Name == "IDS");
         input.TargetSoftwareSettings =
         [
             new TargetSoftwareSettings { TargetSoftwareName = "Suricata", configurationProfile = new ConfigurationProfileReferenceInputDto { Id = profile.Id, Name = profile.Name }, CustomSettings = new Dictionary<string, string> { ["Suricata_HOME_NET"] = "10.10.0.0/16" } }
@@ -635,5 +647,197 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         var afterDelete = await LoadAsync(stored.Id);
         Assert.Equal(["Default"], afterDelete.ConfGroups.Select(g => g.Name));
         Assert.Equal(["grp1.example", "grp2.example"], HostsOf(afterDelete).Select(h => h.FQDN));
+    }
+
+    // J16 -----------------------------------------------------------------------------------------
+
+    [Fact]
+    public async Task J16_ChangingTheConfigurationProfileSwitchesItAndFlagsTheHosts()
+    {
+        var stored = await DeployAsync(NewCluster("profile", "prof1.example", "prof2.example"));
+        await using var session = new Session(fixture);
+        var nsm = await session.Db.ConfigurationProfiles.SingleAsync(p => p.Name == "IDS + NSM");
+
+        var (status, _) = Reply<bool>(await session.Clusters.ChangeConfigurationProfileAsync(stored.Id,
+            new ChangeConfigurationProfileInputDto { TargetSoftwareName = "Suricata", NewConfigurationProfileId = nsm.Id }));
+        var again = Reply<bool>(await session.Clusters.ChangeConfigurationProfileAsync(stored.Id,
+            new ChangeConfigurationProfileInputDto { TargetSoftwareName = "Suricata", NewConfigurationProfileId = nsm.Id }));
+
+        Assert.Equal(200, status);
+        var cluster = await LoadAsync(stored.Id);
+        Assert.Equal(["IDS + NSM"], cluster.ConfigurationProfiles.Select(p => p.Name));
+        Assert.Equal(2, cluster.ConfGroups.Single().ConfSets.Count);
+        Assert.All(HostsOf(cluster), h => Assert.True(h.NeedsConfigUpdate));
+        Assert.Equal(400, again.Status);
+        Assert.StartsWith("You are already using the configuration profile \"IDS + NSM\"", again.Body.ErrorSummary);
+    }
+
+    [Fact]
+    public async Task J16_UpgradingTheProfileTakesOnlyANewerVersionOfTheSameProfile()
+    {
+        var stored = await DeployAsync(NewCluster("upgrade-profile", "upprof1.example"));
+        await using var session = new Session(fixture);
+        var current = await session.Db.ConfigurationProfiles.Include(p => p.ConfAttributes).OrderBy(p => p.Id)
+            .FirstAsync(p => p.TargetSoftware == "Suricata" && p.Name == "IDS");
+        var nsm = await session.Db.ConfigurationProfiles.SingleAsync(p => p.Name == "IDS + NSM");
+        // A newer release of the "IDS" profile with one more setting and one other default,
+        // stored as the start's seeding stores a profile.
+        ConfAttribute Copy(ConfAttribute a, string key, string? value) => new()
+        {
+            TargetSoftware = a.TargetSoftware, ConfigurationSection = a.ConfigurationSection, ConfigurationSectionOrder = a.ConfigurationSectionOrder,
+            ConfigurationSubSection = a.ConfigurationSubSection, ConfigurationSubSectionOrder = a.ConfigurationSubSectionOrder,
+            DisplayName = a.DisplayName, DisplayOptions = a.DisplayOptions, Type = a.Type, Key = key,
+            Value = value, Order = a.Order, IsDefault = true, IsTemplate = a.IsTemplate
+        };
+        var defaults = current.ConfAttributes!.Where(a => a.IsDefault).ToList();
+        var newer = new ConfigurationProfile
+        {
+            Name = current.Name, TargetSoftware = current.TargetSoftware, Version = "3.9.0", Description = current.Description,
+            CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow,
+            ConfAttributes = defaults.Select(a => Copy(a, a.Key, a.Key == "Suricata_HTTP_PORTS" ? "80,8080" : a.Value))
+                .Append(Copy(defaults.Single(a => a.Key == "Suricata_HTTP_PORTS"), "Suricata_MODBUS_PORTS", "502")).ToList()
+        };
+        session.Db.ConfigurationProfiles.Add(newer);
+        await session.Db.SaveChangesAsync();
+        UpgradeConfigurationProfileInputDto To(long id) => new() { TargetSoftwareName = "Suricata", TargetConfigurationProfileId = id };
+
+        var same = Reply<bool>(await session.Clusters.UpgradeConfigurationProfileAsync(stored.Id, To(current.Id)));
+        var other = Reply<bool>(await session.Clusters.UpgradeConfigurationProfileAsync(stored.Id, To(nsm.Id)));
+        var (status, _) = Reply<bool>(await session.Clusters.UpgradeConfigurationProfileAsync(stored.Id, To(newer.Id)));
+
+        Assert.Equal(400, same.Status);
+        Assert.Equal(400, other.Status);
+        Assert.StartsWith("Cannot upgrade configuration profile from \"IDS\" to \"IDS + NSM\"", other.Body.ErrorSummary);
+        Assert.Equal(200, status);
+        var cluster = await LoadAsync(stored.Id);
+        Assert.Equal([newer.Id], cluster.ConfigurationProfiles.Select(p => p.Id));
+        Assert.All(HostsOf(cluster), h => Assert.True(h.NeedsConfigUpdate));
+
+        var after = await session.Controller<ConfSetsController>().GetConfSetAsync(cluster.ConfGroups.Single().ConfSets.MaxBy(cs => cs.Version)!.Id);
+        // The new setting arrives with its default; values the cluster's set already held stay.
+        var attributes = Reply<ConfSetOutputDto>(after).Body.Data!.ConfAttributes!;
+        Assert.Contains(attributes, a => a.Key == "Suricata_MODBUS_PORTS" && a.Value == "502");
+        Assert.Contains(attributes, a => a.Key == "Suricata_HTTP_PORTS" && a.Value == "80");
+        Assert.Contains(attributes, a => a.Key == "Suricata_HOME_NET" && a.Value == "10.10.0.0/16");
+    }
+
+    // J17 -----------------------------------------------------------------------------------------
+
+    [Fact]
+    public async Task J17_InstancesRenameChangeMonitoredInterfacesAndDelete()
+    {
+        var input = NewCluster("instances", "inst1.example");
+        input.Hosts.Single().ServicesInstances!.Add(new HostServiceInstanceInputDto
+        {
+            Name = "ids2", TargetSoftwareName = "Suricata", TargetSoftwareType = SoftwareType.IDS,
+            Interfaces = [new HostInterfaceInputDto { Name = "eth0" }, new HostInterfaceInputDto { Name = "lo", IsMonitored = true }]
+        });
+        // Two instances on a host, as a deployment under an Enterprise licence stores them.
+        var stored = await DeployAsync(input);
+        await using var session = new Session(fixture);
+        var instances = HostsOf(await LoadAsync(stored.Id)).Single().ServicesInstances.OrderBy(i => i.Id).ToList();
+
+        var rename = Reply<object>(await session.Clusters.RenameHostServiceInstanceAsync(stored.Id,
+            new RenameHostServiceInstanceInputDto { InstanceId = instances[0].Id, NewName = "edge" }));
+        var clash = Reply<object>(await session.Clusters.RenameHostServiceInstanceAsync(stored.Id,
+            new RenameHostServiceInstanceInputDto { InstanceId = instances[1].Id, NewName = "EDGE" }));
+        Assert.Equal(200, rename.Status);
+        Assert.Equal((400, "Instance name 'EDGE' is already used by another instance on this host. Instance names must be unique per host."), (clash.Status, clash.Body.ErrorSummary));
+
+        var (interfacesStatus, _) = Reply<bool>(await session.Clusters.ChangeHostsInstancesMonitoredInterfacesAsync(stored.Id,
+            new ChangeHostsInstancesMonitoredInterfacesInputDto
+            {
+                Instances = [new HostServiceInstanceInputDto { Id = instances[0].Id, Interfaces = [new HostInterfaceInputDto { Name = "eth0" }, new HostInterfaceInputDto { Name = "lo", IsMonitored = true }] }]
+            }));
+        var unknownInterface = Reply<bool>(await session.Clusters.ChangeHostsInstancesMonitoredInterfacesAsync(stored.Id,
+            new ChangeHostsInstancesMonitoredInterfacesInputDto
+            {
+                Instances = [new HostServiceInstanceInputDto { Id = instances[0].Id, Interfaces = [new HostInterfaceInputDto { Name = "eth9", IsMonitored = true }] }]
+            }));
+        Assert.Equal(200, interfacesStatus);
+        Assert.Equal(400, unknownInterface.Status);
+
+        var afterEdits = HostsOf(await LoadAsync(stored.Id)).Single();
+        var edge = afterEdits.ServicesInstances.Single(i => i.Id == instances[0].Id);
+        Assert.Equal("edge", edge.Name);
+        Assert.Equal(["lo"], edge.Interfaces.Where(i => i.IsMonitored).Select(i => i.Name));
+        Assert.True(afterEdits.NeedsConfigUpdate);
+
+        var (deleteStatus, _) = Reply<ClusterTaskOutputDto>(await session.Clusters.DeleteHostsServicesInstancesAsync(stored.Id,
+            new HostsServicesInstancesActionInputDto { Action = "delete", Instances = [new HostServiceInstanceInputDto { Id = instances[1].Id }] }));
+        var last = Reply<ClusterTaskOutputDto>(await session.Clusters.DeleteHostsServicesInstancesAsync(stored.Id,
+            new HostsServicesInstancesActionInputDto { Action = "delete", Instances = [new HostServiceInstanceInputDto { Id = instances[0].Id }] }));
+        Assert.Equal(200, deleteStatus);
+        Assert.Equal((400, "You cannot delete all Suricata instances from host inst1.example. At least one instance must remain."), (last.Status, last.Body.ErrorSummary));
+        Assert.Equal(["edge"], HostsOf(await LoadAsync(stored.Id)).Single().ServicesInstances.Select(i => i.Name));
+    }
+
+    [Fact]
+    public async Task J17_UpdatingInstancesWithoutChangesSucceedsAndAddingOneMeetsTheLicenceLimit()
+    {
+        var stored = await DeployAsync(NewCluster("instances-update", "instu1.example"));
+        await using var session = new Session(fixture);
+        var host = HostsOf(await LoadAsync(stored.Id)).Single();
+        var current = host.ServicesInstances.ToInputDto().ToList();
+        var added = current.Append(new HostServiceInstanceInputDto
+        {
+            Name = "ids2", TargetSoftwareName = "Suricata", TargetSoftwareType = SoftwareType.IDS,
+            Interfaces = [new HostInterfaceInputDto { Name = "eth0", IsMonitored = true }]
+        }).ToList();
+
+        var (sameStatus, same) = Reply<ClusterTaskOutputDto>(await session.Clusters.UpdateHostsInstancesAsync(stored.Id,
+            new UpdateHostsInstancesInputDto { Hosts = [new HostEntry { HostId = host.Id, Instances = current }] }));
+        var more = Reply<ClusterTaskOutputDto>(await session.Clusters.UpdateHostsInstancesAsync(stored.Id,
+            new UpdateHostsInstancesInputDto { Hosts = [new HostEntry { HostId = host.Id, Instances = added }] }));
+        var unknown = Reply<ClusterTaskOutputDto>(await session.Clusters.UpdateHostsInstancesAsync(stored.Id,
+            new UpdateHostsInstancesInputDto { Hosts = [new HostEntry { HostId = long.MaxValue, Instances = current }] }));
+
+        Assert.Equal(200, sameStatus);
+        Assert.Equal("No changes needed.", Assert.Single(same.Data!.HostsStatus).Description);
+        Assert.Equal((403, ResponseStatus.LicenseLimitReached), (more.Status, more.Body.StatusCode));
+        Assert.Equal(404, unknown.Status);
+        Assert.Single(HostsOf(await LoadAsync(stored.Id)).Single().ServicesInstances);
+    }
+
+    // J18 -----------------------------------------------------------------------------------------
+
+    [Fact]
+    public async Task J18_ServicesAndInstancesAreStoppedStartedAndRestarted()
+    {
+        var stored = await DeployAsync(NewCluster("services", "svc1.example", "svc2.example"));
+        await using var session = new Session(fixture);
+        var hosts = HostsOf(await LoadAsync(stored.Id));
+        var allHosts = new StartHostsServicesInputDto { Hosts = hosts.Select(h => new HostInputDto { FQDN = h.FQDN }).ToList(), Services = ["Suricata"] };
+
+        var runs = fixture.Runs();
+        Assert.Equal(200, Reply<ClusterTaskOutputDto>(await session.Clusters.StopHostsServicesAsync(stored.Id, allHosts)).Status);
+        Assert.All(HostsOf(await LoadAsync(stored.Id)).SelectMany(h => h.ServicesInstances), i => Assert.Equal("inactive", i.ConfiguredServiceStatus));
+        Assert.Equal(200, Reply<ClusterTaskOutputDto>(await session.Clusters.StartHostsServicesAsync(stored.Id, allHosts)).Status);
+        Assert.All(HostsOf(await LoadAsync(stored.Id)).SelectMany(h => h.ServicesInstances), i => Assert.Equal(("active", "active"), (i.ConfiguredServiceStatus, i.ActualServiceStatus)));
+
+        var one = new HostsServicesInstancesActionInputDto { Instances = [new HostServiceInstanceInputDto { Id = hosts[0].ServicesInstances.Single().Id }] };
+        Assert.Equal(200, Reply<ClusterTaskOutputDto>(await session.Clusters.StopHostsServicesInstancesAsync(stored.Id, one)).Status);
+        Assert.Equal(["inactive", "active"], HostsOf(await LoadAsync(stored.Id)).Select(h => h.ServicesInstances.Single().ConfiguredServiceStatus));
+        Assert.Equal(200, Reply<ClusterTaskOutputDto>(await session.Clusters.StartHostsServicesInstancesAsync(stored.Id, one)).Status);
+        Assert.Equal(200, Reply<ClusterTaskOutputDto>(await session.Clusters.RestartHostsServicesInstancesAsync(stored.Id, one)).Status);
+        Assert.Equal(["active", "active"], HostsOf(await LoadAsync(stored.Id)).Select(h => h.ServicesInstances.Single().ConfiguredServiceStatus));
+        Assert.Equal(5, fixture.TagsOfRunsAfter(runs).Count);
+    }
+
+    [Fact]
+    public async Task J18_HostsWaitingForConfigurationAreNotStarted()
+    {
+        var stored = await DeployAsync(NewCluster("services-pending", "pend1.example"));
+        await using var session = new Session(fixture);
+        var group = (await LoadAsync(stored.Id)).ConfGroups.Single();
+        Assert.Equal(200, Reply<bool>(await session.ConfGroups.UpdateConfGroupSettings(group.Id, Settings("""{"Suricata_SSH_PORTS": "2222"}""", "ssh port"))).Status);
+        var runs = fixture.Runs();
+
+        var (status, reply) = Reply<ClusterTaskOutputDto>(await session.Clusters.StartHostsServicesAsync(stored.Id,
+            new StartHostsServicesInputDto { Hosts = [new HostInputDto { FQDN = "pend1.example" }], Services = ["Suricata"] }));
+
+        Assert.Equal(400, status);
+        Assert.Contains(ClusterService.ApplyPendingConfigurationHint, reply.ErrorSummary);
+        Assert.Equal(runs, fixture.Runs());
     }
 }
