@@ -840,4 +840,121 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         Assert.Contains(ClusterService.ApplyPendingConfigurationHint, reply.ErrorSummary);
         Assert.Equal(runs, fixture.Runs());
     }
+
+    // J19 -----------------------------------------------------------------------------------------
+
+    [Fact]
+    public async Task J19_LogShipperIsAddedWithItsProfileAndRemovedAgain()
+    {
+        var stored = await DeployAsync(NewCluster("software", "sw1.example", "sw2.example"));
+        await using var session = new Session(fixture);
+        var elastic = await session.Db.ConfigurationProfiles.SingleAsync(p => p.Name == "Send events to ElasticSearch");
+        var runs = fixture.Runs();
+
+        var (addStatus, added) = Reply<ClusterTaskOutputDto>(await session.Clusters.AddTargetSoftwareAsync(stored.Id, new AddTargetSoftwareInputDto
+        {
+            Name = "Filebeat", MajorVersion = "8", Version = "8.17.0", Type = SoftwareType.LogShipper, Repository = RepositoryType.OSDefault,
+            ConfigurationProfile = new ConfigurationProfileReferenceInputDto { Id = elastic.Id, Name = elastic.Name }
+        }));
+        Assert.Equal(200, addStatus);
+        Assert.All(added.Data!.HostsStatus, h => Assert.True(h.Success));
+        Assert.NotEmpty(fixture.TagsOfRunsAfter(runs));
+        var withFilebeat = await LoadAsync(stored.Id);
+        Assert.Equal(["Filebeat", "Suricata"], withFilebeat.TargetSoftwares!.Select(t => t.Name).Order());
+        Assert.Contains(withFilebeat.ConfigurationProfiles, p => p.Id == elastic.Id);
+
+        var twice = Reply<ClusterTaskOutputDto>(await session.Clusters.AddTargetSoftwareAsync(stored.Id, new AddTargetSoftwareInputDto
+        {
+            Name = "Suricata", MajorVersion = "7", Version = "7.0.10", Type = SoftwareType.IDS, Repository = RepositoryType.OSDefault
+        }));
+        Assert.Equal(400, twice.Status);
+
+        var (removeStatus, _) = Reply<ClusterTaskOutputDto>(await session.Clusters.RemoveTargetSoftwareAsync(stored.Id,
+            new RemoveTargetSoftwareInputDto { TargetSoftwareName = "Filebeat" }));
+        Assert.Equal(200, removeStatus);
+        Assert.Equal(["Suricata"], (await LoadAsync(stored.Id)).TargetSoftwares!.Select(t => t.Name));
+    }
+
+    [Fact]
+    public async Task J19_UpgradeInstallsTheRequestedVersionAndRefusesMalformedOnes()
+    {
+        var stored = await DeployAsync(NewCluster("upgrade", "upg1.example", "upg2.example"));
+        await using var session = new Session(fixture);
+        UpgradeTargetSoftwareInputDto To(string version) => new()
+        {
+            TargetSoftwareName = "Suricata", NewTargetSoftwareVersion = version,
+            Hosts = [new HostInputDto { FQDN = "upg1.example" }, new HostInputDto { FQDN = "upg2.example" }]
+        };
+
+        var malformed = Reply<ClusterTaskOutputDto>(await session.Clusters.UpgradeTargetSoftwareAsync(stored.Id, To("seven")));
+        var (status, _) = Reply<ClusterTaskOutputDto>(await session.Clusters.UpgradeTargetSoftwareAsync(stored.Id, To("7.0.11")));
+
+        Assert.Equal(400, malformed.Status);
+        Assert.Equal(200, status);
+        var suricata = (await LoadAsync(stored.Id)).TargetSoftwares!.Single();
+        Assert.Equal(("7.0.11", "7"), (suricata.Version, suricata.MajorVersion));
+    }
+
+    [Fact]
+    public async Task J19_RepositoryTypeChangesAndTheInstalledVersionIsAcceptedOnlyWhenHostsAgree()
+    {
+        var stored = await DeployAsync(NewCluster("accept", "acc1.example", "acc2.example"));
+        await using var session = new Session(fixture);
+        Assert.Equal(200, Reply<bool>(await session.Clusters.ChangeTargetSoftwareRepositoryTypeAsync(stored.Id,
+            new ChangeTargetSoftwareRepositoryTypeInputDto { TargetSoftwareName = "Suricata", NewRepositoryType = RepositoryType.PreInstalled })).Status);
+        Assert.Equal(RepositoryType.PreInstalled, (await LoadAsync(stored.Id)).TargetSoftwares!.Single().Repository);
+
+        // The versions the hosts report with their heartbeat.
+        async Task ReportAsync(params string[] versions)
+        {
+            await using var scope = fixture.Host.Scope();
+            var db = scope.ServiceProvider.GetRequiredService<BrameRixContext>();
+            var hosts = await db.Hosts.Where(h => h.FQDN.StartsWith("acc")).OrderBy(h => h.FQDN).ToListAsync();
+            for (var i = 0; i < hosts.Count; i++)
+                hosts[i].ServicesVersion = [new ServiceVersion { Name = "Suricata", Version = versions[i], UpdatedAt = DateTime.UtcNow }];
+            await db.SaveChangesAsync();
+        }
+        AcceptInstalledTargetSoftwareVersionRequest Accept(string version) => new() { TargetSoftwareName = "Suricata", AcceptedVersion = version };
+
+        await ReportAsync("7.0.12", "7.0.11");
+        var disagree = Reply<bool>(await session.Clusters.AcceptInstalledTargetSoftwareVersionAsync(stored.Id, Accept("7.0.12")));
+        Assert.Equal(400, disagree.Status);
+        Assert.Equal(["acc1.example", "acc2.example"], disagree.Body.StructuredErrors!.Select(e => e.Host));
+
+        await ReportAsync("7.0.12", "7.0.12");
+        var stale = Reply<bool>(await session.Clusters.AcceptInstalledTargetSoftwareVersionAsync(stored.Id, Accept("7.0.11")));
+        var (status, _) = Reply<bool>(await session.Clusters.AcceptInstalledTargetSoftwareVersionAsync(stored.Id, Accept("7.0.12")));
+
+        Assert.Equal(400, stale.Status);
+        Assert.StartsWith("The installed version reported by hosts (7.0.12) no longer matches", stale.Body.ErrorSummary);
+        Assert.Equal(200, status);
+        var suricata = (await LoadAsync(stored.Id)).TargetSoftwares!.Single();
+        Assert.Equal(("7.0.12", "7"), (suricata.Version, suricata.MajorVersion));
+    }
+
+    // J20 -----------------------------------------------------------------------------------------
+
+    [Fact]
+    public async Task J20_ResettingSshTrustInstallsANewClusterKeyPair()
+    {
+        var stored = await DeployAsync(NewCluster("trust", "trust1.example", "trust2.example"));
+        await using var session = new Session(fixture);
+        var before = (await LoadAsync(stored.Id)).EncryptedPublicKey;
+
+        var (status, reply) = Reply<ClusterTaskOutputDto>(await session.Clusters.ResetSSHTrustAsync(stored.Id, new ResetSSHTrustDto
+        {
+            Hosts = [new HostInputDto { FQDN = "trust1.example" }, new HostInputDto { FQDN = "trust2.example" }],
+            SSHUserAccount = "bramerix", SSHPort = 22, SSHPassword = "new-ssh-pass"
+        }));
+        var noCredentials = Reply<ClusterTaskOutputDto>(await session.Clusters.ResetSSHTrustAsync(stored.Id, new ResetSSHTrustDto
+        {
+            Hosts = [new HostInputDto { FQDN = "trust1.example" }], SSHUserAccount = "bramerix", SSHPort = 22
+        }));
+
+        Assert.Equal(200, status);
+        Assert.Equal(2, reply.Data!.HostsStatus.Count);
+        Assert.Equal("setupSSHTrust", fixture.LastTags());
+        Assert.NotEqual(before, (await LoadAsync(stored.Id)).EncryptedPublicKey);
+        Assert.Equal(400, noCredentials.Status);
+    }
 }
