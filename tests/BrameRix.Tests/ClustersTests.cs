@@ -957,4 +957,122 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         Assert.NotEqual(before, (await LoadAsync(stored.Id)).EncryptedPublicKey);
         Assert.Equal(400, noCredentials.Status);
     }
+
+    // J21 -----------------------------------------------------------------------------------------
+
+    [Fact]
+    public async Task J21_ClusterNameIsChangedToAFreeNameOnly()
+    {
+        var stored = await DeployAsync(NewCluster("old-name", "name1.example"));
+        await DeployAsync(NewCluster("taken-name", "name2.example"));
+        await using var session = new Session(fixture);
+
+        var same = Reply<bool>(await session.Clusters.UpdateClusterNameAsync(stored.Id, new UpdateClusterNameRequest { NewName = "old-name" }));
+        var taken = Reply<bool>(await session.Clusters.UpdateClusterNameAsync(stored.Id, new UpdateClusterNameRequest { NewName = "taken-name" }));
+        var (status, _) = Reply<bool>(await session.Clusters.UpdateClusterNameAsync(stored.Id, new UpdateClusterNameRequest { NewName = "new-name" }));
+
+        Assert.Equal((400, "The new cluster name is the same as the current name."), (same.Status, same.Body.ErrorSummary));
+        Assert.Equal(400, taken.Status);
+        Assert.Equal(200, status);
+        Assert.Equal("new-name", (await LoadAsync(stored.Id)).Name);
+    }
+
+    [Fact]
+    public async Task J21_SettingsAreStoredAndPushedToTheHosts()
+    {
+        var stored = await DeployAsync(NewCluster("settings", "set1.example", "set2.example"));
+        await using var session = new Session(fixture);
+        var runs = fixture.Runs();
+
+        var (status, _) = Reply<ClusterTaskOutputDto>(await session.Clusters.UpdateClusterSettingsAsync(stored.Id, new UpdateClusterSettingsInputDto
+        {
+            LogManagement = new LogManagementSettingsInputDto { Enabled = true, KeepDays = 30, DiskUtilizationThreshold = 70, RunFrequencyMinutes = 5 }
+        }));
+
+        Assert.Equal(200, status);
+        var cluster = await LoadAsync(stored.Id);
+        Assert.Equal((30, 70, 5), (cluster.Settings!.LogManagement.KeepDays, cluster.Settings.LogManagement.DiskUtilizationThreshold, cluster.Settings.LogManagement.RunFrequencyMinutes));
+        Assert.Equal("configure", fixture.TagsOfRunsAfter(runs)[0]);
+        Assert.All(HostsOf(cluster), h => Assert.False(h.NeedsConfigUpdate));
+    }
+
+    private static NewClusterInputDto ExistingCluster(string name, string fqdn)
+    {
+        var input = NewCluster(name, fqdn);
+        input.DeploymentType = DeploymentType.Existing;
+        input.Capabilities = new ClusterCapabilitiesInputDto { RulesManagement = true, HealthMonitoring = true, LogManagement = false };
+        return input;
+    }
+
+    private static UpdateClusterCapabilitiesInputDto Capabilities(bool serviceControl) => new()
+    {
+        RulesManagement = true, HealthMonitoring = true, ServiceControl = serviceControl,
+        PackageManagement = false, ConfigurationManagement = false, LogManagement = false
+    };
+
+    [Fact]
+    public async Task J21_CapabilitiesOfAnExistingClusterAreSwitchedOnButAFreshClusterKeepsAll()
+    {
+        var existing = await DeployAsync(ExistingCluster("adopted", "adopt1.example"));
+        var fresh = await DeployAsync(NewCluster("fresh", "fresh1.example"));
+        await using var session = new Session(fixture);
+
+        var (status, _) = Reply<ClusterTaskOutputDto>(await session.Clusters.UpdateClusterCapabilitiesAsync(existing.Id,
+            Capabilities(serviceControl: true)));
+        var none = Reply<ClusterTaskOutputDto>(await session.Clusters.UpdateClusterCapabilitiesAsync(existing.Id,
+            new UpdateClusterCapabilitiesInputDto { RulesManagement = false, HealthMonitoring = false, ServiceControl = false, PackageManagement = false, ConfigurationManagement = false, LogManagement = false }));
+        var freshReply = Reply<ClusterTaskOutputDto>(await session.Clusters.UpdateClusterCapabilitiesAsync(fresh.Id,
+            Capabilities(serviceControl: false)));
+
+        Assert.Equal(200, status);
+        var capabilities = (await LoadAsync(existing.Id)).Capabilities!;
+        Assert.Equal((true, true, true, false), (capabilities.RulesManagement, capabilities.HealthMonitoring, capabilities.ServiceControl, capabilities.ConfigurationManagement));
+        Assert.Equal((400, "At least one capability must be enabled."), (none.Status, none.Body.ErrorSummary));
+        Assert.Equal(400, freshReply.Status);
+        Assert.StartsWith("Cannot update capabilities for a Fresh deployment cluster.", freshReply.Body.ErrorSummary);
+    }
+
+    // Checks the jobs rest on ----------------------------------------------------------------------
+
+    private async Task<ActionResult?> RunCapabilityFilterAsync(string capability, long clusterId)
+    {
+        await using var scope = fixture.Host.Scope();
+        var httpContext = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+        var context = new ActionExecutingContext(
+            new ActionContext(httpContext, new RouteData(), new ActionDescriptor()),
+            [], new Dictionary<string, object?> { ["clusterId"] = clusterId }, controller: null!);
+        var reached = false;
+        await new RequireClusterCapabilityAttribute(capability).OnActionExecutionAsync(context, () =>
+        {
+            reached = true;
+            return Task.FromResult(new ActionExecutedContext(context, [], controller: null!));
+        });
+        return reached ? null : (ActionResult?)context.Result;
+    }
+
+    [Fact]
+    public async Task CapabilityFilterLetsEnabledCapabilitiesThroughAndAnswersMissingOnesAndUnknownClusters()
+    {
+        var existing = await DeployAsync(ExistingCluster("filtered", "filt1.example"));
+
+        Assert.Null(await RunCapabilityFilterAsync("RulesManagement", existing.Id));
+        var missing = Assert.IsType<BadRequestObjectResult>(await RunCapabilityFilterAsync("ServiceControl", existing.Id));
+        Assert.Equal("The 'ServiceControl' capability is not enabled for this cluster. Please enable it in cluster settings to use this feature.",
+            Assert.IsType<ApiResponse<string>>(missing.Value).ErrorSummary);
+        Assert.IsType<NotFoundObjectResult>(await RunCapabilityFilterAsync("ServiceControl", long.MaxValue));
+    }
+
+    [Fact]
+    public async Task UnknownClusterIsNotFoundAcrossTheJobs()
+    {
+        await using var session = new Session(fixture);
+        const long unknown = long.MaxValue;
+
+        Assert.Equal(404, Reply<ClusterOutputDto>(await session.Clusters.GetClusterAsync(unknown)).Status);
+        Assert.Equal(404, Reply<ClusterTaskOutputDto>(await session.Clusters.UninstallCluster(unknown, new UninstallClusterInputDto())).Status);
+        Assert.Equal(404, Reply<ClusterTaskOutputDto>(await session.Clusters.UpdateHostsConfigAsync(unknown, Push("x.example"))).Status);
+        Assert.Equal(404, Reply<bool>(await session.Clusters.UpdateClusterNameAsync(unknown, new UpdateClusterNameRequest { NewName = "x" })).Status);
+        Assert.Equal(404, Reply<ConfGroup>(await session.ConfGroups.CreateConfGroup(new CreateConfGroupInputDto { Name = "x", ClusterId = unknown })).Status);
+        Assert.Equal(404, Reply<bool>(await session.ConfGroups.UpdateConfGroupSettings(unknown, Settings("{}", "x"))).Status);
+    }
 }
