@@ -1,10 +1,9 @@
 using BrameRix.Data;
-using BrameRix.Dtos.ConfGroupDtos;
+using BrameRix.Dtos.ConfGroupDto;
 using BrameRix.Dtos.UserDtos;
 using BrameRix.Infrastructure.Extensions;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
-using BrameRix.Services.UserService;
 using Microsoft.EntityFrameworkCore;
 
 
@@ -12,7 +11,7 @@ namespace BrameRix.Services.ConfGroupService
 {
  public partial class ConfGroupService : IConfGroupService
  {
-  public async Task<ServiceResponse<bool>> UpdateConfGroupSettingsAsync(long confGroupId, UpdateConfGroupSettingsDto input)
+  public async Task<ServiceResponse<bool>> UpdateConfGroupSettingsAsync(long confGroupId, UpdateConfGroupSettingsInputDto input)
   {
    try
    {
@@ -83,11 +82,11 @@ namespace BrameRix.Services.ConfGroupService
     {
      _logger.LogError("could not get the default Config Attribute list for the targetSoftware: {TargetSoftwaresNames}"
      , string.Join(", ", confGroup.Cluster.TargetSoftwares.Select(x => x.Name)));
-     _logger.LogError(defaultConfAttributeListResponse.Description);
+     _logger.LogError(defaultConfAttributeListResponse.ErrorSummary);
      return new ServiceResponse<bool>(false
       , defaultConfAttributeListResponse.StatusCode
       , $"could not get the default Config Attribute list for the targetSoftware: {string.Join(",", confGroup.Cluster.TargetSoftwares.Select(x => x.Name))}"
-      + $", Description: {defaultConfAttributeListResponse.Description}");
+      + $", Description: {defaultConfAttributeListResponse.ErrorSummary}");
     }
 
     // next, create a simple dictionary with all the changed attributes with name and value
