@@ -374,7 +374,7 @@ namespace BrameRix
 
             services.AddScoped<IAnsiblePlaybookService, AnsiblePlaybookService>();
             services.AddScoped<IClusterService, ClusterService>();
-            // Pending issue 'Hosts': services.AddScoped<IHostService, HostService>();
+            services.AddScoped<IHostService, HostService>();
             services.AddScoped<IConfGroupService, ConfGroupService>();
             services.AddScoped<IConfAttributeService, ConfAttributeService>();
             services.AddScoped<IConfSetService, ConfSetService>();

@@ -7,7 +7,6 @@
  * a second freshness check after the lease is granted. The detection-rules path hands cache-backed
  * generation to the rule service and then records on the instance when rules were last delivered.
  */
-using BrameRix.Constants;
 using BrameRix.Data;
 using BrameRix.Dtos.HostDtos;
 using BrameRix.Infrastructure.GeneratedFileCaching;
@@ -88,7 +87,7 @@ namespace BrameRix.Services
                     .MaxAsync(s => (DateTime?)s.UpdatedAt);
 
                 // real residual-validity counter: a freshly enabled or disabled IP indicator changes this count
-                // relative to the cached entry's recorded value, invalidating the cache even when its file mtime
+                // relative to the cached entry's recorded value, invalidating the cache even when its build time
                 // is later than the selected indicators' UpdatedAt.
                 var enabledIpIndicatorsCount = await _dbcontext.Indicators.AsNoTracking()
                     .Where(i => i.Status == IndicatorStatus.Enabled)
@@ -108,12 +107,10 @@ namespace BrameRix.Services
                 // validity test for the cached source-name list, evaluated against directory-file columns only
                 bool IsMemoFresh(GeneratedFileCacheEntry memoEntry)
                 {
-                    // caller must have recorded the version-hash at write time
-                    if (memoEntry.Hash == null) return false;
-                    // memo file's mtime must be later than the most recently changed selected indicator
-                    if (lastSelectedIndicatorUpdatedAt != null && memoEntry.LastWriteTimeUtc <= lastSelectedIndicatorUpdatedAt.Value.ToUniversalTime()) return false;
-                    // memo file's mtime must be later than the most recently changed IP-type setting
-                    if (lastAlertingSettingUpdatedAt != null && memoEntry.LastWriteTimeUtc <= lastAlertingSettingUpdatedAt.Value.ToUniversalTime()) return false;
+                    // memo file's build time must be later than the most recently changed selected indicator
+                    if (lastSelectedIndicatorUpdatedAt != null && memoEntry.CreatedAt <= lastSelectedIndicatorUpdatedAt.Value.ToUniversalTime()) return false;
+                    // memo file's build time must be later than the most recently changed IP-type setting
+                    if (lastAlertingSettingUpdatedAt != null && memoEntry.CreatedAt <= lastAlertingSettingUpdatedAt.Value.ToUniversalTime()) return false;
                     // residual rebuild everything when the enabled IP indicator count differs from what the memo was built from
                     if (memoEntry.CachedItemsCount != enabledIpIndicatorsCount) return false;
                     return true;
@@ -130,7 +127,7 @@ namespace BrameRix.Services
                 // The lease is held until the method returns, covering the rebuild, the commit and
                 // the read-back. Concurrent requests for the same key wait here and then usually
                 // take the recheck below.
-                using var generationLease = await _generatedFileCache.AcquireGenerationLeaseAsync(cachedEntryName);
+                using var generationLease = await _generatedFileCache.AcquireGenerationLeaseAsync(cachedEntryName, null);
 
                 // recheck after acquiring lease in case some other process released the lease already after they updated.
                 if (_generatedFileCache.TryOpenFresh(cachedEntryName, IsMemoFresh, out var memoStreamAfterWait, out var _))
@@ -306,7 +303,7 @@ namespace BrameRix.Services
                 // The cache entry name is per instance, for example
                 // "cluster_3_confGroup_7_host_12_instance_40", so each instance gets its own
                 // cached rules file. buildBeganAt is passed as the build time baseline.
-                var finalRules = await _idsRuleService.GetEnabledAndTransformedIDSRulesAsync(getAppSettingsResponse.Data, entryName, false, [], instance.Data, buildBeganAt: buildBeganAt);
+                var finalRules = await _idsRuleService.GetEnabledAndTransformedIDSRulesAsync(getAppSettingsResponse.Data, entryName, false, [], instance.Data, requesterUpdatedAt: null, buildBeganAt: buildBeganAt);
                 
                 // handle error if data is null
                 if (!finalRules.Success)
@@ -346,17 +343,17 @@ namespace BrameRix.Services
             // method always uses the default 0 and so always goes through the cache.
             if(score != 0)
             {
-                var rescannedSourceNames = await ScanSortedEnabledIpIndicatorSourceNamesAsync(score);
+                var rescannedSourceNames = await GetIndicatorSourceNames(score);
                 return rescannedSourceNames;
             }
 
-            // validity test that does not open any file: mtime of the cache file must dominate every indicator updatedat and the count must match
+            // validity test that does not open any file: build time of the cache file must dominate every indicator updatedat and the count must match
             bool IsMemoFresh(GeneratedFileCacheEntry memoEntry)
             {
-                // Unlike the rules-file check, this check does not look at the Hash or the
+                // Unlike the rules-file check, this check does not look at the
                 // alerting settings; only indicator changes and the enabled count can invalidate
                 // the name list.
-                if (lastIndicatorUpdatedAt != null && memoEntry.LastWriteTimeUtc <= lastIndicatorUpdatedAt.Value.ToUniversalTime()) return false;
+                if (lastIndicatorUpdatedAt != null && memoEntry.CreatedAt <= lastIndicatorUpdatedAt.Value.ToUniversalTime()) return false;
                 if (memoEntry.CachedItemsCount != enabledIpIndicatorsCount) return false;
                 return true;
             }
@@ -371,7 +368,7 @@ namespace BrameRix.Services
             }
 
             // generation lease so only one request rebuilds this list at a time
-            using var generationLease = await _generatedFileCache.AcquireGenerationLeaseAsync(IpRepSourceNamesCacheKey);
+            using var generationLease = await _generatedFileCache.AcquireGenerationLeaseAsync(IpRepSourceNamesCacheKey, null);
 
             // recheck after lease acquisition: a previous holder may have just finished writing the file
              if (_generatedFileCache.TryOpenFresh(IpRepSourceNamesCacheKey, IsMemoFresh, out var memoStreamAfterWait, out var memoEntryAfterWait))
@@ -382,7 +379,7 @@ namespace BrameRix.Services
 
             // slow path: scan all enabled ip-type indicators, write the result into the memo, and return the fresh list
             var (sortedDistinctSourceNames, scannedCount) =
-                await ScanSortedEnabledIpIndicatorSourceNamesAsync(0);
+                await GetIndicatorSourceNames(0);
 
             // The writer lives until the method returns, so the lease and the writer both stay
             // open through the commit.

@@ -172,9 +172,9 @@ public partial class HostService : IHostService
                     return new ServiceResponse<bool>(true, ResponseStatus.Ok, true);
                 }
 
-                // Reconciliation is off when the host has no configuration group or cluster, when
-                // the deployment type is None, or when Capabilities is null. The decision is made
-                // once and applies to every instance in this heartbeat.
+                // Reconciliation is off when the host has no configuration group or cluster, or
+                // when Capabilities is null. The decision is made once and applies to every
+                // instance in this heartbeat.
                 var cluster = host.ConfGroup?.Cluster;
                 // Host heartbeat may participate in monitored-interface reconciliation only when all
                 // required conditions, including the configuration-management capability, are met.
@@ -182,7 +182,6 @@ public partial class HostService : IHostService
                 // monitored interfaces.
                 var enableMonitoredInterfaceReconciliation =
                     cluster is not null &&
-                    cluster.DeploymentType is not DeploymentType.None &&
                     cluster.Capabilities is { ConfigurationManagement: false };
                 _logger.LogDebug(
                     "Heartbeat monitored-interface reconciliation for host {FQDN}: enabled={Enabled} (deploymentType={DeploymentType}, configurationManagement={ConfigurationManagement})",

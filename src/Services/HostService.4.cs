@@ -5,7 +5,6 @@
  * fixed per-instance layout or from the instance's own rules and config paths. Finally, it checks
  * that a requesting host has a Suricata IDS instance matching a given name.
  */
-using BrameRix.Configurations;
 using BrameRix.Data;
 using BrameRix.Dtos;
 using BrameRix.Dtos.ClusterDtos;
@@ -13,7 +12,6 @@ using BrameRix.Dtos.HostDtos;
 using BrameRix.Helpers;
 using BrameRix.Infrastructure.GeneratedFileCaching;
 using BrameRix.Infrastructure.ResponseHandler;
-using BrameRix.Interfaces;
 using BrameRix.Models;
 using BrameRix.Services.Interfaces;
 using System.Text;
@@ -145,14 +143,11 @@ namespace BrameRix.Services
         }
 
         /// <summary>
-        /// Container clusters always use the managed layout. Other clusters use it when
-        /// Capabilities is absent or ConfigurationManagement is set.
+        /// Clusters use the managed layout when Capabilities is absent or ConfigurationManagement
+        /// is set.
         /// </summary>
         private static bool UseBrameRixManagedLayout(Cluster cluster)
         {
-            if (cluster.DeploymentType == DeploymentType.Container)
-                return true;
-
             return cluster.Capabilities == null || cluster.Capabilities.ConfigurationManagement;
         }
 

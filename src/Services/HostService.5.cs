@@ -11,12 +11,9 @@ using System.Text;
 
 using BrameRix.Dtos;
 using BrameRix.Dtos.HostDtos;
-using BrameRix.Dtos.Results;
 using BrameRix.Helpers;
-using BrameRix.Infrastructure.Database;
 using BrameRix.Infrastructure.GeneratedFileCaching;
 using BrameRix.Infrastructure.ResponseHandler;
-using BrameRix.Mappings;
 using BrameRix.Models;
 using BrameRix.Services.Interfaces;
 
@@ -30,18 +27,8 @@ using System.IO;
 
 namespace BrameRix.Services;
 
-public partial class HostService(BrameRixDbContext dbcontext, ISettingsService settingsService, IMailService mailService, ICacheService cacheService, ILogger<HostService> logger, IHttpClientFactory httpClientFactory, IGeneratedFileCache generatedFileCache, IOptions<GeneratedIndicatorsOptions> generatedIndicatorsOptions, IDateTimeProvider dateTimeProvider) : IHostService
+public partial class HostService : IHostService
 {
-    private readonly BrameRixDbContext _dbcontext = dbcontext;
-    private readonly ISettingsService _settingsService = settingsService;
-    private readonly IMailService _mailService = mailService;
-    private readonly ICacheService _cacheService = cacheService;
-    private readonly ILogger<HostService> _logger = logger;
-    private readonly IHttpClientFactory _httpClientFactory = httpClientFactory;
-    private readonly IGeneratedFileCache _generatedFileCache = generatedFileCache;
-    private readonly IOptions<GeneratedIndicatorsOptions> _generatedIndicatorsOptions = generatedIndicatorsOptions;
-    private readonly IDateTimeProvider _dateTimeProvider = dateTimeProvider;
-
     public async Task<ServiceResponse<GeneratedPayload>> GetHostSuricataDatasetsIndicatorsFileAsync(HostRulesInputDto input, IndicatorType type, long score)
     {
         _logger.LogDebug("Running GetHostSuricataDatasetsIndicatorsFileAsync with type: {Type} and score: {Score}", type, score > 0 ? score.ToString() : "All Scores");
@@ -80,7 +67,7 @@ public partial class HostService(BrameRixDbContext dbcontext, ISettingsService s
             // Uses the same three filters as the count and the chunk query, so freshness is judged
             // on exactly the rows the file would contain. A null result makes any cached entry
             // count as fresh.
-            DateTime? lastSelectedIndicatorUpdatedAt = await _dbcontext.Indicators.AsNoTracking().Where(i => i.Status == IndicatorStatus.Enabled).Where(i => (int)i.Type == (int)type).Where(i => score == 0 || i.Score == score).MaxAsync(i => i.UpdatedAt);
+            DateTime? lastSelectedIndicatorUpdatedAt = await _dbcontext.Indicators.AsNoTracking().Where(i => i.Status == IndicatorStatus.Enabled).Where(i => (int)i.Type == (int)type).Where(i => score == 0 || i.Score == score).MaxAsync(i => (DateTime?)i.UpdatedAt);
             _logger.LogDebug("the last update of a {Type} indicator this file selects was at {UpdatedAt}", type, lastSelectedIndicatorUpdatedAt);
 
             long enabledIndicatorsCount = await _dbcontext.Indicators.AsNoTracking().Where(i => i.Status == IndicatorStatus.Enabled).Where(i => (int)i.Type == (int)type).Where(i => score == 0 || i.Score == score).CountAsync();
@@ -105,7 +92,7 @@ public partial class HostService(BrameRixDbContext dbcontext, ISettingsService s
 
             // A fast path without the lease. An entry passes only if it was generated at or after
             // the newest matching indicator update.
-            if (_generatedFileCache.TryOpenFresh(cacheKey, entry => lastSelectedIndicatorUpdatedAt is null || entry.GeneratedAt >= (DateTimeOffset)lastSelectedIndicatorUpdatedAt, out var entryStream, out var cachedEntry))
+            if (_generatedFileCache.TryOpenFresh(cacheKey, entry => lastSelectedIndicatorUpdatedAt is null || entry.CreatedAt >= lastSelectedIndicatorUpdatedAt, out var entryStream, out var cachedEntry))
             {
                 _logger.LogDebug("returning cached entry since it passed all checks.");
 
@@ -119,11 +106,11 @@ public partial class HostService(BrameRixDbContext dbcontext, ISettingsService s
 
             // Only one caller per key regenerates at a time. The using keeps the lease until the
             // method returns, so it covers the write, the read-back and the stamp.
-            using var generationLease = await _generatedFileCache.AcquireGenerationLeaseAsync(cacheKey);
+            using var generationLease = await _generatedFileCache.AcquireGenerationLeaseAsync(cacheKey, null);
 
             // Checked again under the lease because another request may have finished the same
             // file while this one waited. Without this check the file would be built twice.
-            if (_generatedFileCache.TryOpenFresh(cacheKey, entry => lastSelectedIndicatorUpdatedAt is null || entry.GeneratedAt >= (DateTimeOffset)lastSelectedIndicatorUpdatedAt, out var freshStream, out cachedEntry))
+            if (_generatedFileCache.TryOpenFresh(cacheKey, entry => lastSelectedIndicatorUpdatedAt is null || entry.CreatedAt >= lastSelectedIndicatorUpdatedAt, out var freshStream, out cachedEntry))
             {
                 _logger.LogDebug("the indicators file for cache entry: {Name} was generated while waiting for the lease, returning it.", cacheKey);
 

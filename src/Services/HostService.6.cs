@@ -11,7 +11,6 @@ using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
 
-using BrameRix.Datasets;
 using BrameRix.Dtos.HostDtos;
 using BrameRix.Helpers;
 using BrameRix.Infrastructure;

@@ -15,12 +15,9 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using BrameRix.Dtos.HostDtos;
-using BrameRix.Dtos.IndicatorDtos;
 using BrameRix.Helpers;
 using BrameRix.Infrastructure.GeneratedFileCaching;
 using BrameRix.Infrastructure.ResponseHandler;
-using BrameRix.Infrastructure.SuricataGenerationHandler;
-using BrameRix.Migrations;
 using BrameRix.Models;
 using BrameRix.Services.Interfaces;
 using Microsoft.AspNetCore.Http;
@@ -36,7 +33,7 @@ namespace BrameRix.Services
         /// opened on the cached file. A score of 0 keeps indicators of every score, and any other
         /// value keeps only indicators whose Score equals it exactly.
         /// </summary>
-        public async ValueTask<ServiceResponse<GeneratedPayload>> GetHostSuricataIPrepIndicatorsFileAsync(HostRulesInputDto input, long score = -1)
+        public async Task<ServiceResponse<GeneratedPayload>> GetHostSuricataIPrepIndicatorsFileAsync(HostRulesInputDto input, long score = -1)
         {
             try
             {
@@ -58,7 +55,7 @@ namespace BrameRix.Services
                 // On failure, the status code and summary are passed through unchanged. On
                 // success, Data holds the SuricataInstance that every successful path below
                 // stamps.
-                ServiceResponse<SuricataInstance> validationResult = ValidateHostAndSuricataInstanceAsync(host, input.InstanceName);
+                ServiceResponse<HostServiceInstance> validationResult = ValidateHostAndSuricataInstanceAsync(host, input.InstanceName);
                 if (!validationResult.Success)
                 {
                     return new ServiceResponse<GeneratedPayload>(success: false,
@@ -91,10 +88,10 @@ namespace BrameRix.Services
                     .Where(i => i.Status == IndicatorStatus.Enabled)
                     .Where(i => i.Type == IndicatorType.IP || i.Type == IndicatorType.IP_PORT);
                 // The newest UpdatedAt among the selected indicators sets the freshness bar: a
-                // cache entry is reused only when its Version is at least this value.
+                // cache entry is reused only when its CreatedAt is at least this value.
                 var lastSelectedIndicatorUpdatedAt = await query
                     .Where(i => score == 0 || i.Score == score)
-                    .MaxAsync(i => i.UpdatedAt);
+                    .MaxAsync(i => (DateTime?)i.UpdatedAt);
                 _logger.LogDebug("the last update of an indicator this file selects was at {UpdatedAt}", lastSelectedIndicatorUpdatedAt);
 
                 // The count decides the empty case below and is passed to the source-name lookup,
@@ -130,9 +127,9 @@ namespace BrameRix.Services
                 // use a fresh cache entry when possible
                 if (_generatedFileCache.TryOpenFresh(
                         cacheEntryName,
-                        validate: entry => entry.Version >= lastSelectedIndicatorUpdatedAt,
+                        isFresh: entry => entry.CreatedAt >= lastSelectedIndicatorUpdatedAt,
                         entry: out var cached,
-                        payload: out var cachedReadStream))
+                        contentStream: out var cachedReadStream))
                 {
                     _logger.LogDebug("returning cached entry since it passed all checks.");
                     // Stamping happens on every successful return, whether from the cache or
@@ -147,14 +144,14 @@ namespace BrameRix.Services
 
                 // at this point, generate and store the file as encountered. To prevent multiple threads
                 // from racing into the expensive generation, hold a generation lease for this entry.
-                using (var _ = await _generatedFileCache.AcquireGenerationLeaseAsync(cacheEntryName))
+                using (var _ = await _generatedFileCache.AcquireGenerationLeaseAsync(cacheEntryName, null))
                 {
                     // another thread may have populated the cache while we were waiting for the lease.
                     if (_generatedFileCache.TryOpenFresh(
                             cacheEntryName,
-                            validate: entry => entry.Version >= lastSelectedIndicatorUpdatedAt,
+                            isFresh: entry => entry.CreatedAt >= lastSelectedIndicatorUpdatedAt,
                             entry: out var refreshed,
-                            payload: out var refreshedReadStream))
+                            contentStream: out var refreshedReadStream))
                     {
                         // This recheck under the lease keeps two concurrent misses from both
                         // regenerating: the second caller finds here the entry the first one
@@ -292,14 +289,14 @@ namespace BrameRix.Services
 
                         // The stored version is requestStartTime rather than the commit time, so
                         // changes made during generation are not hidden behind a later version.
-                        await cacheWriter.CommitAsync(requestStartTime, committedCount: committedCount);
+                        await cacheWriter.CommitAsync(requestStartTime, cachedItemsCount: committedCount);
                     }
 
                     // The entry just committed is read back with a check that accepts any version,
                     // so the response is always served from the cache file. If the entry cannot be
                     // opened, the call fails with BackendError.
                     if (!_generatedFileCache.TryOpenFresh(cacheEntryName,
-                            validate: _ => true, entry: out var stored, payload: out var storedReadStream))
+                            isFresh: _ => true, entry: out var stored, contentStream: out var storedReadStream))
                     {
                         return new ServiceResponse<GeneratedPayload>(success: false, statusCode: ResponseStatus.BackendError,
                             errorSummary: "Generated IP reputation indicators file could not be read back from the cache.");

@@ -127,18 +127,17 @@ namespace BrameRix.Services
                 //4.cheap cache-hit fast path (no generation needed)
                 if (_generatedFileCache.TryOpenFresh(
                         cachedEntryName,
-                        entry => entry.LineageLastIndicatorUpdatedAt ==
-                                 lastSelectedIndicatorUpdatedAt?.ToString("yyyyMMddHHmmss") &&
-                                 entry.LineageIndicatorsCount == enabledIpIndicatorsCount,
+                        entry => (lastSelectedIndicatorUpdatedAt is null ||
+                                  entry.CreatedAt >= lastSelectedIndicatorUpdatedAt) &&
+                                 entry.CachedItemsCount == enabledIpIndicatorsCount,
                         out var cachedPayloadContent,
                         out _))
                 {
-                    // Freshness requires both the stored timestamp, compared at second precision
-                    // through yyyyMMddHHmmss, and the stored count to match. An edit moves the max
+                    // Freshness requires the entry to have been built no earlier than the newest
+                    // selected UpdatedAt, and the stored count to match. An edit moves the max
                     // UpdatedAt, while disabling an indicator that was not the newest changes only
                     // the count, say from 120 to 119, so each check catches what the other misses.
-                    // With no enabled IP indicators the max is null and the string compared is
-                    // null.
+                    // With no enabled IP indicators the max is null and only the count is compared.
                     _logger.LogDebug("returning cached entry since it passed all checks.");
                     return new ServiceResponse<GeneratedPayload>(
                         true,
@@ -148,16 +147,16 @@ namespace BrameRix.Services
 
                 //5.not cached or stale with no one generating - take the generation lease, then recheck
                 //(another request may have satisfied this key while we waited) before building
-                using var generationLease = await _generatedFileCache.AcquireGenerationLeaseAsync(cachedEntryName);
+                using var generationLease = await _generatedFileCache.AcquireGenerationLeaseAsync(cachedEntryName, null);
 
                 // The same predicate is checked again under the lease because another request may
                 // have built this key while this one waited. Without this check the file would be
                 // rebuilt once for every waiting request.
                 if (_generatedFileCache.TryOpenFresh(
                         cachedEntryName,
-                        entry => entry.LineageLastIndicatorUpdatedAt ==
-                                 lastSelectedIndicatorUpdatedAt?.ToString("yyyyMMddHHmmss") &&
-                                 entry.LineageIndicatorsCount == enabledIpIndicatorsCount,
+                        entry => (lastSelectedIndicatorUpdatedAt is null ||
+                                  entry.CreatedAt >= lastSelectedIndicatorUpdatedAt) &&
+                                 entry.CachedItemsCount == enabledIpIndicatorsCount,
                         out var rebuiltPayloadContent,
                         out _))
                 {
@@ -176,11 +175,11 @@ namespace BrameRix.Services
                     lastSelectedIndicatorUpdatedAt,
                     enabledIpIndicatorsCount);
 
-                var sourceNames = sourceNamesResult.Names;
+                var sourceNames = sourceNamesResult.SourceNames;
                 // The count the names were built from is what gets committed, not
                 // enabledIpIndicatorsCount read earlier, because the two come from separate
                 // queries.
-                var namesBuiltFromCount = sourceNamesResult.BuiltFromCount;
+                var namesBuiltFromCount = sourceNamesResult.Count;
                 _logger.LogDebug("{Count} dynamic category found", sourceNames.Count);
 
                 //add custom categories
