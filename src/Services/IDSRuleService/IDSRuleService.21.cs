@@ -8,17 +8,9 @@
  */
 using System.Text.Encodings.Web;
 using CsvHelper;
-using CsvHelper.Configuration;
-using BrameRix.Dbcontext;
 using BrameRix.Dtos.IDSRuleDtos;
-using BrameRix.Exceptions;
-using BrameRix.Infrastructure.BackgroundJob;
 using BrameRix.Infrastructure.ResponseHandler;
-using BrameRix.Infrastructure.Security.CredentialProtection;
-using BrameRix.Infrastructure.Security.Encryption;
 using BrameRix.Models;
-using BrameRix.Services.MiddlewareService;
-using BrameRix.Utilities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Serilog.Context;
@@ -91,7 +83,7 @@ public partial class IDSRuleService : IIDSRuleService {
             _logger.LogDebug(ex.ToString());
             return
                 new ServiceResponse<GetIDSRulesStatsOutputDto>(success: false,
-                    message: "Unexpected error encountered while retrieving IDS Rules stats.",
+                    errorSummary: "Unexpected error encountered while retrieving IDS Rules stats.",
                     statusCode: ResponseStatus.BackendError);
         }
     }
@@ -116,7 +108,7 @@ public partial class IDSRuleService : IIDSRuleService {
                 return new ServiceResponse<string>(
                     success: false,
                     statusCode: patternMatch.StatusCode,
-                    message: patternMatch.ErrorSummary
+                    errorSummary: patternMatch.ErrorSummary
                 );
             }
 
@@ -171,7 +163,7 @@ public partial class IDSRuleService : IIDSRuleService {
                 new ServiceResponse<string>(
                     success: false,
                     statusCode: ResponseStatus.NotFound,
-                    message: "Could not determine Target Keyword Value using Heuristics"
+                    errorSummary: "Could not determine Target Keyword Value using Heuristics"
                 );
         }
         catch (Exception ex) {
@@ -186,7 +178,7 @@ public partial class IDSRuleService : IIDSRuleService {
             return
                 new ServiceResponse<string>(
                     success: false,
-                    message: $"Unexpected error encountered while running {nameof(getRuleTargetKeywordValueUsingHeuristicsAsync)}.",
+                    errorSummary: $"Unexpected error encountered while running {nameof(getRuleTargetKeywordValueUsingHeuristicsAsync)}.",
                     statusCode: ResponseStatus.BackendError
                 );
         }
