@@ -1,9 +1,9 @@
 /*
  * Reads rule rows and stored edit history for an upgrade. One routine pairs each signature's
- * current values with the values recorded before each edit. Two others run the same reason check
- * on every stored threshold override and group SIDs by the reason text the check returns. One of
- * them logs each group as a warning, and the other returns the groups. Nothing here writes to the
- * database, and the routines need no particular call order.
+ * current values with the values recorded before each edit. The other runs a reason check on every
+ * stored threshold override, groups SIDs by the reason text the check returns and logs each group
+ * as a warning. Nothing here writes to the database, and the routines need no particular call
+ * order.
  */
 using BrameRix.Models;
 using BrameRix.Services.IDSRuleService;
@@ -18,7 +18,7 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
         /// Collects, per signature, the current revision's values and the
         /// values each recorded edit had before it was made.
         /// </summary>
-        public static async Task<OriginEvidence> CollectOriginEvidenceAsync(List<long> sids, BrameRixContext dbContext, IDSRuleService parser)
+        private static async Task<OriginEvidence> CollectOriginEvidenceAsync(List<long> sids, BrameRixContext dbContext, IDSRuleService parser)
         {
             // Both lists grow across all chunks and become lookups only at the end, so a SID with
             // no rule row or no history gives an empty sequence rather than a missing key.
@@ -41,7 +41,7 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
                 revisionText.AddRange(rules.Select(r => new RevisionText(r.SignatureId, r.SignatureRev, ValuesAsHistoryText(r.SignatureAction, r.SignaturePriority, r.SignatureTarget, r.SignatureThreshold))));
 
                 var historyEntries = await dbContext.RuleChanges
-                    .Where(c => c.ChangedItem == RuleChangedItem.SignatureHistory && someSids.Contains(c.SignatureId))
+                    .Where(c => c.ChangedItem == RuleChangedItem.SourceCode && someSids.Contains(c.SignatureId))
                     .Select(c => new { c.SignatureId, c.SignatureRev, c.OldValue, c.CreatedAt })
                     .ToListAsync();
 
@@ -91,33 +91,6 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
                     group.Count(), group.Key, Math.Min(sids.Count, RuleValueOverridesMaxLoggedSids), 
                     string.Join(", ", sids.Take(RuleValueOverridesMaxLoggedSids)));
             }
-        }
-
-        /// <summary>
-        /// All of the kept overrides in one pass, grouped by the reason they
-        /// are kept.
-        /// </summary>
-        public static async Task<List<KeptOverride>> KeptOverrdeWarnCollect(BrameRixContext dbContext)
-        {
-            // Sorting by SID, then newest revision first, carries into each group because grouping
-            // keeps source order, so every SID list comes out ascending.
-            var rows = await dbContext.IDSRules
-                .Where(r => r.SignatureThresholdOverride != null)
-                .Select(r => new { r.SignatureId, r.SignatureRev, r.SignatureAction,
-                                    r.SignatureThresholdOverride })
-                .OrderBy(r => r.SignatureId)
-                .ThenByDescending(r => r.SignatureRev)
-                .ToListAsync();
-
-            // Groups come out in the order each reason first appears, and each count is rows, not
-            // distinct SIDs.
-            return rows
-                .Select(r => new { r.SignatureId, r.SignatureRev, r.SignatureAction,
-                                    Reason = WhySuricata8CannotLoad(r.SignatureThresholdOverride) })
-                .Where(r => r.Reason is not null)
-                .GroupBy(r => r.Reason!, StringComparer.Ordinal)
-                .Select(g => new KeptOverride(g.Key, g.Count(), g.Select(r => r.SignatureId).Distinct().ToList()))
-                .ToList();
         }
 
     }
