@@ -53,7 +53,7 @@ namespace BrameRix.Services
                     .Include(h => h.ServicesInstances)
                     .FirstOrDefaultAsync(h => h.ApiKey == input.APIKEY);
                 // On failure, the status code and summary are passed through unchanged. On
-                // success, Data holds the SuricataInstance that every successful path below
+                // success, Data holds the Suricata instance that every successful path below
                 // stamps.
                 ServiceResponse<HostServiceInstance> validationResult = ValidateHostAndSuricataInstanceAsync(host, input.InstanceName);
                 if (!validationResult.Success)
