@@ -121,12 +121,15 @@ public partial class IDSRuleService : IIDSRuleService
         }
 
         _logger.LogDebug("Running GetEnabledAndTransformedIDSRulesAsync for instance {ServiceInstanceId}, build began at {BuildBeganAt:O}, requester updated at {RequesterUpdatedAt}.",
-         instance.Id, buildBeganAt, requesterUpdatedAt);
+         instance?.Id, buildBeganAt, requesterUpdatedAt);
         try
         {
             // Keeps enabled rules, narrowed to the rules the deployment settings give this
-            // instance.
-            var rulesQuery = BuildDeploymentFilterQuery(_dbcontext.IDSRules.Where(r => r.Status == SignatureStatus.Enabled).AsNoTracking(), instance);
+            // instance. Without an instance (the AWS Network Firewall export passes none), every
+            // enabled rule is kept.
+            var rulesQuery = _dbcontext.IDSRules.Where(r => r.Status == SignatureStatus.Enabled).AsNoTracking();
+            if (instance != null)
+                rulesQuery = BuildDeploymentFilterQuery(rulesQuery, instance);
             // Only the columns needed by the transforms are selected, so full rule entities are
             // never loaded.
             var rules = await rulesQuery
