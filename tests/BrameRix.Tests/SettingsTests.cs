@@ -135,13 +135,13 @@ public class SettingsTests(SettingsFixture fixture) : IClassFixture<SettingsFixt
         var telemetryBefore = await StoredAsync(SettingsGroups.Telemetry, SettingNames.Telemetry.TelemetryEnabled);
         var update = await client.PostAsJsonAsync(Settings + "/updateLicenseKey", new { licenseKey = "not-a-licence-key", shareUsageStatistics = telemetryBefore != "true" });
         var body = JsonDocument.Parse(await update.Content.ReadAsStringAsync()).RootElement;
-        Assert.Equal(HttpStatusCode.PaymentRequired, update.StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, update.StatusCode);
         Assert.Equal((int)ResponseStatus.InvalidLicense, body.GetProperty("statusCode").GetInt32());
         Assert.Null(await StoredAsync(SettingsGroups.License, SettingNames.License.Key));
         Assert.Equal(telemetryBefore, await StoredAsync(SettingsGroups.Telemetry, SettingNames.Telemetry.TelemetryEnabled));
 
         var revalidate = await client.GetAsync(Settings + "/revalidateLicense");
-        Assert.Equal(HttpStatusCode.PaymentRequired, revalidate.StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, revalidate.StatusCode);
         Assert.Equal((int)ResponseStatus.LicenseNotConfigured, JsonDocument.Parse(await revalidate.Content.ReadAsStringAsync()).RootElement.GetProperty("statusCode").GetInt32());
 
         // Every other settings path is behind the gate.

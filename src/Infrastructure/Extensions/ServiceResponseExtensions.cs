@@ -76,8 +76,8 @@ public static class ServiceResponseExtensions
         {
             ResponseStatus.NotFound => StatusCodes.Status404NotFound,
             ResponseStatus.Unauthorized => StatusCodes.Status401Unauthorized,
-            ResponseStatus.InvalidLicense or ResponseStatus.LicenseNotConfigured => StatusCodes.Status402PaymentRequired,
-            ResponseStatus.LicenseLimitReached or ResponseStatus.LicenseFeatureNotIncluded => StatusCodes.Status403Forbidden,
+            ResponseStatus.InvalidLicense or ResponseStatus.LicenseNotConfigured
+                or ResponseStatus.LicenseLimitReached or ResponseStatus.LicenseFeatureNotIncluded => StatusCodes.Status403Forbidden,
             ResponseStatus.Conflict or ResponseStatus.ResourceExists => StatusCodes.Status409Conflict,
             ResponseStatus.OperationTimedOut or ResponseStatus.PlaybookTimedOut => StatusCodes.Status504GatewayTimeout,
             ResponseStatus.BackendError or ResponseStatus.InternalError or ResponseStatus.None => StatusCodes.Status500InternalServerError,
