@@ -41,14 +41,7 @@ public static class ServiceResponseExtensions
 
     public static ActionResult ToApiResponseResult<T>(this ServiceResponse<T> response)
     {
-        var body = new ApiResponse<T>(response.Success, response.StatusCode)
-        {
-            ErrorSummary = response.ErrorSummary,
-            Warnings = response.Warnings,
-            StructuredErrors = response.StructuredErrors,
-            Data = response.Data
-        };
-        return new ObjectResult(body) { StatusCode = GetHttpStatusCode(response) };
+        return ToApiResponseResult(response, response.Data);
     }
 
     /// <summary>
@@ -57,12 +50,17 @@ public static class ServiceResponseExtensions
     /// </summary>
     public static ActionResult ToApiResponseResult<T, TOut>(this ServiceResponse<T> response, Func<T, TOut> project)
     {
+        return ToApiResponseResult(response, response.Success && response.Data is not null ? project(response.Data) : default);
+    }
+
+    private static ActionResult ToApiResponseResult<T, TOut>(ServiceResponse<T> response, TOut? data)
+    {
         var body = new ApiResponse<TOut>(response.Success, response.StatusCode)
         {
             ErrorSummary = response.ErrorSummary,
             Warnings = response.Warnings,
             StructuredErrors = response.StructuredErrors,
-            Data = response.Success && response.Data is not null ? project(response.Data) : default
+            Data = data
         };
         return new ObjectResult(body) { StatusCode = GetHttpStatusCode(response) };
     }

@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using BrameRix.Data;
 using BrameRix.Dtos.ClusterDtos;
 using BrameRix.Helpers;
+using BrameRix.Infrastructure.Extensions.DtoMapping;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
 using BrameRix.Services.Interfaces;
@@ -119,20 +120,8 @@ public class LicenseService(
             _logger.LogInformation("License key {LicenseId} for {ClientName} was saved.", license.LicenseId, license.ClientName);
 
             _logger.LogDebug("Exiting SaveLicenseKeyAsync successfully");
-            return new ServiceResponse<LicenseOutputDto>(true, ResponseStatus.Ok, new LicenseOutputDto
-            {
-                LicenseId = license.LicenseId,
-                ClientName = license.ClientName,
-                StartDate = license.StartDate,
-                ExpiryDate = license.ExpiryDate,
-                Clusters = license.Clusters,
-                Servers = license.Servers,
-                AwsRegions = _licenseState.GetLicensedAwsRegionsCount(),
-                Users = license.Users,
-                LicenseType = license.LicenseType,
-                IsConfigured = true,
-                IsValid = true
-            });
+            // The state now holds this licence, configured and valid.
+            return new ServiceResponse<LicenseOutputDto>(true, ResponseStatus.Ok, _licenseState.ToDto());
         }
         catch (Exception ex)
         {

@@ -960,23 +960,8 @@ public class SettingsService(BrameRixContext dbcontext, IOptions<AppConfig> opti
             _logger.LogDebug("Running GetLicenseDetailsAsync");
 
             // get the license details from the license state
-            var license = _licenseState.Current ?? new();
-            LicenseOutputDto output = new()
-            {
-                LicenseId = license.LicenseId,
-                ClientName = license.ClientName,
-                StartDate = license.StartDate,
-                ExpiryDate = license.ExpiryDate,
-                Clusters = license.Clusters,
-                Servers = license.Servers,
-                AwsRegions = _licenseState.GetLicensedAwsRegionsCount(),
-                Users = license.Users,
-                LicenseType = license.LicenseType,
-                IsConfigured = _licenseState.IsConfigured,
-                IsValid = _licenseState.IsValid,
-                ValidationError = _licenseState.ValidationError,
-                AppVersion = BrameRix.Helpers.Utils.GetAppVersion()
-            };
+            LicenseOutputDto output = _licenseState.ToDto();
+            output.AppVersion = BrameRix.Helpers.Utils.GetAppVersion();
 
             // get the check result from database
             Setting? dbResult = await _dbcontext.Settings.AsNoTracking().Where(s => s.Name == nameof(AppSettings.AppUpdatesCheckResults)).FirstOrDefaultAsync();
