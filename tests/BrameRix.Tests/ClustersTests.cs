@@ -60,19 +60,7 @@ public sealed class ClustersFixture : IAsyncLifetime
         Host = new TestHost(new() { ["AdvancedSettings:AnsiblePlaybookBinaryPath"] = binary });
         await Host.StartAsync();
 
-        await using var scope = Host.Scope();
-        var context = scope.ServiceProvider.GetRequiredService<BrameRixContext>();
-        var adminRoleId = await context.Roles.Where(r => r.Name == BuiltInRolesList.Admin.Name).Select(r => r.Id).SingleAsync();
-        var added = await scope.ServiceProvider.GetRequiredService<IUserService>().AddUserAsync(new UserInputDto
-        {
-            UserName = "operator",
-            Email = "operator@example.test",
-            Password = "Operator-Pass-1",
-            Status = UserStatus.Enabled,
-            Roles = [adminRoleId]
-        });
-        Assert.True(added.Success, added.ErrorSummary);
-        UserId = added.Data!.Id;
+        UserId = await Host.AddAdminUserAsync("operator", "Operator-Pass-1", "operator@example.test");
     }
 
     /// <summary>Until disposed, the stand-in reports these hosts unreachable.</summary>

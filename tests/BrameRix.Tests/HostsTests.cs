@@ -46,18 +46,7 @@ public sealed class HostsFixture : IAsyncLifetime
         await Host.StartAsync();
         await using var scope = Host.Scope();
         var services = scope.ServiceProvider;
-        var adminRoleId = await services.GetRequiredService<BrameRixContext>().Roles
-            .Where(r => r.Name == BuiltInRolesList.Admin.Name).Select(r => r.Id).SingleAsync();
-        var user = await services.GetRequiredService<IUserService>().AddUserAsync(new UserInputDto
-        {
-            UserName = "sensor-admin",
-            Email = "sensor-admin@example.test",
-            Password = "Sensor-Admin-1",
-            Status = UserStatus.Enabled,
-            Roles = [adminRoleId]
-        });
-        Assert.True(user.Success, user.ErrorSummary);
-        UserId = user.Data!.Id;
+        UserId = await Host.AddAdminUserAsync("sensor-admin", "Sensor-Admin-1", "sensor-admin@example.test");
 
         var indicators = services.GetRequiredService<IIndicatorService>();
         async Task AddAsync(string source, long score, IndicatorStatus status, params (string Value, IndicatorType Type)[] values)

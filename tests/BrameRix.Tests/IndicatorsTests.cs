@@ -51,17 +51,7 @@ public sealed class IndicatorsFixture : IAsyncLifetime
         await Host.StartAsync();
         await using var scope = Host.Scope();
         var services = scope.ServiceProvider;
-        var adminRoleId = await services.GetRequiredService<BrameRixContext>().Roles
-            .Where(r => r.Name == BuiltInRolesList.Admin.Name).Select(r => r.Id).SingleAsync();
-        var user = await services.GetRequiredService<IUserService>().AddUserAsync(new UserInputDto
-        {
-            UserName = UserName,
-            Password = "Ioc-Analyst-1",
-            Status = UserStatus.Enabled,
-            Roles = [adminRoleId]
-        });
-        Assert.True(user.Success, user.ErrorSummary);
-        UserId = user.Data!.Id;
+        UserId = await Host.AddAdminUserAsync(UserName, "Ioc-Analyst-1");
 
         var key = await services.GetRequiredService<ISettingsService>().CreateApiKeyAsync(
             new CreateApiKeyInputDto { Name = "integration", Value = ApiKeyValue, IsEnabled = true });

@@ -6,6 +6,10 @@
  */
 using BrameRix;
 using BrameRix.Data;
+using BrameRix.Dtos.UserDtos;
+using BrameRix.Models;
+using BrameRix.Services.Interfaces;
+using BrameRix.Services.RBAC;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
@@ -81,6 +85,27 @@ public class TestHost : WebApplicationFactory<Program>
     }
 
     public AsyncServiceScope Scope() => Services.CreateAsyncScope();
+
+    /// <summary>
+    /// Adds an enabled user with the Admin role through the users service, as the add action
+    /// would, and returns its id.
+    /// </summary>
+    public async Task<long> AddAdminUserAsync(string userName, string password, string? email = null)
+    {
+        await using var scope = Scope();
+        var adminRoleId = await scope.ServiceProvider.GetRequiredService<BrameRixContext>().Roles
+            .Where(r => r.Name == BuiltInRolesList.Admin.Name).Select(r => r.Id).SingleAsync();
+        var added = await scope.ServiceProvider.GetRequiredService<IUserService>().AddUserAsync(new UserInputDto
+        {
+            UserName = userName,
+            Email = email,
+            Password = password,
+            Status = UserStatus.Enabled,
+            Roles = [adminRoleId]
+        });
+        Assert.True(added.Success, added.ErrorSummary);
+        return added.Data!.Id;
+    }
 
     protected override void Dispose(bool disposing)
     {
