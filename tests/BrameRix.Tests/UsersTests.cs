@@ -1,6 +1,6 @@
 /*
- * The users part through HTTP on the real pipeline: the first account on a fresh installation in
- * DisableAuthentication mode, then, on the same database with authentication on, sign-in and own
+ * The users part through HTTP on the real pipeline: the first account, made by the start's --add-user
+ * option on a fresh installation in DisableAuthentication mode, then, on the same database with authentication on, sign-in and own
  * account (J1), user management (J2), roles and permissions (J3) and the licence gate. No licence
  * key that passes the check is made: the program runs unlicensed, as a fresh installation does.
  */
@@ -10,6 +10,7 @@ using System.Net.Http.Json;
 using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using BrameRix.Data;
 using BrameRix.Dtos.UserDtos;
 using BrameRix.Infrastructure.ResponseHandler;
@@ -27,7 +28,9 @@ namespace BrameRix.Tests;
 public sealed class UsersFixture : IAsyncLifetime
 {
     public const string AdminName = "admin";
-    public const string AdminPassword = "First-Admin-1";
+
+    /// <summary>The password --add-user generated and printed for the first account.</summary>
+    public string AdminPassword { get; private set; } = null!;
 
     /// <summary>The fresh installation, started in DisableAuthentication mode.</summary>
     public TestHost NoAuthHost { get; } = new(new() { ["AdvancedSettings:DisableAuthentication"] = "true" });
@@ -41,25 +44,37 @@ public sealed class UsersFixture : IAsyncLifetime
     {
         await NoAuthHost.StartAsync();
 
-        // The add action refuses while authentication is disabled (PreventWhenAuthenticationDisabled),
-        // so the first account is stored by the service the action calls, in that mode's container.
+        // The add action refuses while authentication is disabled, so the first account comes from
+        // the start's --add-user option, on that mode's configuration.
+        var (exitCode, output) = await RunStartOptionAsync(NoAuthHost, "--add-user", AdminName);
+        Assert.Equal(0, exitCode);
+        AdminPassword = Regex.Match(output, $"'{AdminName}' was added with the Admin role. Password: (\\S+)").Groups[1].Value;
+        Assert.NotEmpty(AdminPassword);
+
         await using (var scope = NoAuthHost.Scope())
-        {
-            var context = scope.ServiceProvider.GetRequiredService<BrameRixContext>();
-            AdminRoleId = await context.Roles.Where(r => r.Name == BuiltInRolesList.Admin.Name).Select(r => r.Id).SingleAsync();
-            var added = await scope.ServiceProvider.GetRequiredService<IUserService>().AddUserAsync(new UserInputDto
-            {
-                UserName = AdminName,
-                Email = "admin@example.test",
-                Password = AdminPassword,
-                Status = UserStatus.Enabled,
-                Roles = [AdminRoleId]
-            });
-            Assert.True(added.Success, added.ErrorSummary);
-        }
+            AdminRoleId = await scope.ServiceProvider.GetRequiredService<BrameRixContext>().Roles
+                .Where(r => r.Name == BuiltInRolesList.Admin.Name).Select(r => r.Id).SingleAsync();
 
         Host = new TestHost(databaseName: NoAuthHost.DatabaseName);
         await Host.StartAsync();
+    }
+
+    /// <summary>Runs the program's start with the host's settings and one option; answers its exit code and what it printed.</summary>
+    public static async Task<(int ExitCode, string Output)> RunStartOptionAsync(TestHost host, string option, string value)
+    {
+        var configFile = Path.Combine(host.WorkDirectory, "start-option.json");
+        await File.WriteAllTextAsync(configFile, JsonSerializer.Serialize(host.Settings));
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            return (await Program.Main(["--config", configFile, option, value]), output.ToString());
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
     }
 
     public Task DisposeAsync()
@@ -125,7 +140,7 @@ public class UsersTests(UsersFixture fixture) : IClassFixture<UsersFixture>
 
         foreach (var refused in new[]
                  {
-                     await client.PostAsJsonAsync(Users + "/login", new { login = UsersFixture.AdminName, password = UsersFixture.AdminPassword }),
+                     await client.PostAsJsonAsync(Users + "/login", new { login = UsersFixture.AdminName, password = fixture.AdminPassword }),
                      await client.PostAsJsonAsync(Users + "/add", new { userName = "x", password = "x", status = UserStatus.Enabled, roles = new[] { fixture.AdminRoleId } })
                  })
         {
@@ -145,8 +160,7 @@ public class UsersTests(UsersFixture fixture) : IClassFixture<UsersFixture>
         Assert.Equal("Wrong user credentials.", wrong.GetProperty("errorSummary").GetString());
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync(Users + "/getCurrentUserDetails")).StatusCode);
 
-        // The login matches the e-mail address as well as the user name.
-        Assert.True((await LoginAsync(client, "admin@example.test", UsersFixture.AdminPassword)).GetProperty("success").GetBoolean());
+        Assert.True((await LoginAsync(client, UsersFixture.AdminName, fixture.AdminPassword)).GetProperty("success").GetBoolean());
         var me = (await JsonOf(await client.GetAsync(Users + "/getCurrentUserDetails"))).GetProperty("data");
         Assert.Equal(UsersFixture.AdminName, me.GetProperty("userName").GetString());
         Assert.True(me.GetProperty("isTheLoggedInUser").GetBoolean());
@@ -158,7 +172,7 @@ public class UsersTests(UsersFixture fixture) : IClassFixture<UsersFixture>
     [Fact]
     public async Task ChangeMyPassword_NeedsTheCurrentPassword_ThenOnlyTheNewOneSignsIn()
     {
-        var admin = await SignedInAsync(UsersFixture.AdminName, UsersFixture.AdminPassword);
+        var admin = await SignedInAsync(UsersFixture.AdminName, fixture.AdminPassword);
         await AddUserAsync(admin, "carol", "Carol-Old-1", fixture.AdminRoleId);
         var carol = await SignedInAsync("carol", "Carol-Old-1");
 
@@ -169,13 +183,29 @@ public class UsersTests(UsersFixture fixture) : IClassFixture<UsersFixture>
         Assert.Equal(HttpStatusCode.OK, changed.StatusCode);
 
         Assert.False((await LoginAsync(Client(fixture.Host), "carol", "Carol-Old-1")).GetProperty("success").GetBoolean());
-        Assert.True((await LoginAsync(Client(fixture.Host), "carol", "Carol-New-1")).GetProperty("success").GetBoolean());
+        // The login matches the e-mail address as well as the user name.
+        Assert.True((await LoginAsync(Client(fixture.Host), "carol@example.test", "Carol-New-1")).GetProperty("success").GetBoolean());
+    }
+
+    [Fact]
+    public async Task ResetPasswordAtTheStart_OnlyThePrintedPasswordSignsIn_UnknownUserIsRefused()
+    {
+        var admin = await SignedInAsync(UsersFixture.AdminName, fixture.AdminPassword);
+        await AddUserAsync(admin, "ivan", "Ivan-Old-1", fixture.AdminRoleId);
+
+        var (exitCode, output) = await UsersFixture.RunStartOptionAsync(fixture.Host, "--reset-password", "ivan");
+        Assert.Equal(0, exitCode);
+        var password = Regex.Match(output, "'ivan' was changed. Password: (\\S+)").Groups[1].Value;
+        Assert.False((await LoginAsync(Client(fixture.Host), "ivan", "Ivan-Old-1")).GetProperty("success").GetBoolean());
+        Assert.True((await LoginAsync(Client(fixture.Host), "ivan", password)).GetProperty("success").GetBoolean());
+
+        Assert.Equal(1, (await UsersFixture.RunStartOptionAsync(fixture.Host, "--reset-password", "nobody")).ExitCode);
     }
 
     [Fact]
     public async Task AddedUser_DisabledCannotSignIn_EnabledAgainCan()
     {
-        var admin = await SignedInAsync(UsersFixture.AdminName, UsersFixture.AdminPassword);
+        var admin = await SignedInAsync(UsersFixture.AdminName, fixture.AdminPassword);
         var bobId = await AddUserAsync(admin, "bob", "Bob-Pass-1", fixture.AdminRoleId);
 
         var listed = await admin.GetAsync(Users);
@@ -198,7 +228,7 @@ public class UsersTests(UsersFixture fixture) : IClassFixture<UsersFixture>
     [Fact]
     public async Task UpdateUser_ChangeTheirPassword_ThenDelete()
     {
-        var admin = await SignedInAsync(UsersFixture.AdminName, UsersFixture.AdminPassword);
+        var admin = await SignedInAsync(UsersFixture.AdminName, fixture.AdminPassword);
         var daveId = await AddUserAsync(admin, "dave", "Dave-Pass-1", fixture.AdminRoleId);
 
         var updated = await admin.PostAsJsonAsync($"{Users}/{daveId}/update", new { name = "Dave Renamed", email = "dave@example.test", status = UserStatus.Enabled, roles = new[] { fixture.AdminRoleId } });
@@ -216,13 +246,14 @@ public class UsersTests(UsersFixture fixture) : IClassFixture<UsersFixture>
     [Fact]
     public async Task AddUser_RefusesATakenUserNameOrEmail()
     {
-        var admin = await SignedInAsync(UsersFixture.AdminName, UsersFixture.AdminPassword);
+        var admin = await SignedInAsync(UsersFixture.AdminName, fixture.AdminPassword);
 
         var sameName = await admin.PostAsJsonAsync(Users + "/add", new { userName = UsersFixture.AdminName, email = "other@example.test", password = "Pw-123456", status = UserStatus.Enabled, roles = new[] { fixture.AdminRoleId } });
         Assert.Equal(HttpStatusCode.BadRequest, sameName.StatusCode);
         Assert.Equal("Username: admin already Exist.", (await JsonOf(sameName)).GetProperty("errorSummary").GetString());
 
-        var sameEmail = await admin.PostAsJsonAsync(Users + "/add", new { userName = "erin", email = "admin@example.test", password = "Pw-123456", status = UserStatus.Enabled, roles = new[] { fixture.AdminRoleId } });
+        await AddUserAsync(admin, "grace", "Grace-Pw-1", fixture.AdminRoleId);
+        var sameEmail = await admin.PostAsJsonAsync(Users + "/add", new { userName = "erin", email = "grace@example.test", password = "Pw-123456", status = UserStatus.Enabled, roles = new[] { fixture.AdminRoleId } });
         Assert.Equal(HttpStatusCode.BadRequest, sameEmail.StatusCode);
         Assert.Equal("Provided Email has been used before, please use a unique email address.", (await JsonOf(sameEmail)).GetProperty("errorSummary").GetString());
     }
@@ -230,7 +261,7 @@ public class UsersTests(UsersFixture fixture) : IClassFixture<UsersFixture>
     [Fact]
     public async Task UserWithoutTheRole_IsDeniedThePolicy_ButReadsOwnDetails()
     {
-        var admin = await SignedInAsync(UsersFixture.AdminName, UsersFixture.AdminPassword);
+        var admin = await SignedInAsync(UsersFixture.AdminName, fixture.AdminPassword);
         await AddUserAsync(admin, "frank", "Frank-Pass-1");
         var frank = await SignedInAsync("frank", "Frank-Pass-1");
 
@@ -242,7 +273,7 @@ public class UsersTests(UsersFixture fixture) : IClassFixture<UsersFixture>
     [Fact]
     public async Task RolesAndPermissions_AreListed_CustomRolesNeedAnEnterpriseLicence()
     {
-        var admin = await SignedInAsync(UsersFixture.AdminName, UsersFixture.AdminPassword);
+        var admin = await SignedInAsync(UsersFixture.AdminName, fixture.AdminPassword);
 
         var listing = (await JsonOf(await admin.GetAsync(Users + "/getRolesAndPermissions"))).GetProperty("data");
         var roles = listing.GetProperty("roles").EnumerateArray().ToList();
@@ -264,7 +295,7 @@ public class UsersTests(UsersFixture fixture) : IClassFixture<UsersFixture>
     [Fact]
     public async Task LicenceGate_WithoutAKey_GatedPathsAnswer402_ExemptPathsPass()
     {
-        var admin = await SignedInAsync(UsersFixture.AdminName, UsersFixture.AdminPassword);
+        var admin = await SignedInAsync(UsersFixture.AdminName, fixture.AdminPassword);
 
         var api = await admin.GetAsync("/api/v1/Settings/feeds");
         Assert.Equal(HttpStatusCode.PaymentRequired, api.StatusCode);
@@ -289,9 +320,7 @@ public class UsersTests(UsersFixture fixture) : IClassFixture<UsersFixture>
     {
         // The start's --set-license-key option, on the fixture's database. The key is well formed,
         // with the claims of an Enterprise licence, but not signed by the vendor's key.
-        var configFile = Path.Combine(fixture.Host.WorkDirectory, "set-license-key.json");
-        await File.WriteAllTextAsync(configFile, JsonSerializer.Serialize(fixture.Host.Settings));
-        Assert.Equal(1, await Program.Main(["--config", configFile, "--set-license-key", TokenSignedByAnotherKey()]));
+        Assert.Equal(1, (await UsersFixture.RunStartOptionAsync(fixture.Host, "--set-license-key", TokenSignedByAnotherKey())).ExitCode);
 
         await using var scope = fixture.Host.Scope();
         var licenseService = scope.ServiceProvider.GetRequiredService<ILicenseService>();
