@@ -1,11 +1,13 @@
 /*
  * The start: a fresh database gets the schema, the schema version row and the seeded defaults, a
- * second start on it seeds nothing twice, and a bad configuration stops the program with the
+ * second start on it seeds nothing twice, an SSH key file an interrupted run left in the temporary
+ * directory is removed, and a bad configuration stops the program with the
  * configuration message and a non-zero exit code.
  */
 using BrameRix.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using System.Security.Cryptography;
 
 namespace BrameRix.Tests;
 
@@ -15,7 +17,11 @@ public class StartTests
     public async Task FreshDatabaseGetsSchemaVersionAndDefaultsOnce()
     {
         using var host = new TestHost();
+        var leftoverKey = Path.Combine(Path.GetTempPath(), "bramerix_ssh_key_" + Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant());
+        await File.WriteAllTextAsync(leftoverKey, "key");
+        File.SetLastWriteTimeUtc(leftoverKey, DateTime.UtcNow.AddHours(-3));
         await host.StartAsync();
+        Assert.False(File.Exists(leftoverKey));
 
         async Task<(int profiles, int feeds, int settings, int permissions, int roles, List<string> versions)> CountAsync()
         {
