@@ -361,8 +361,9 @@ public class IdsRulesTests
             .OrderBy(c => c.Id).Select(c => c.OldValue).ToListAsync());
     }
 
-    // J31: templates are listed, read, created, updated and deleted (not while a rule uses one),
-    // and a template applies where it says: its instance gets the rule, another instance does not.
+    // J31: templates are listed, read (with their links' host, conf group and cluster), created,
+    // updated and deleted with their links (not while a rule uses one), and a template applies
+    // where it says: its instance gets the rule, another instance does not.
     [Fact]
     public async Task DeploymentTemplatesApplyWhereTheySay()
     {
@@ -380,7 +381,9 @@ public class IdsRulesTests
             InstanceRelationships = [new BaseDeploymentRelationshipDto { ResourceId = included.Id, RelationshipType = DeploymentRelationshipType.Include }]
         })) is { Description: "only the edge sensor" });
         Assert.Equal("edge only", Assert.Single(Data<List<IdsRuleDeploymentTemplateOutputDto>>(await s.Controller.GetAvailableIdsRuleDeploymentTemplatesAsync())).Name);
-        Assert.Equal("only the edge sensor", Data<IdsRuleDeploymentTemplateOutputDto>(await s.Controller.GetIdsRuleDeploymentTemplateAsync(created.Id)).Description);
+        var one = Data<IdsRuleDeploymentTemplateOutputDto>(await s.Controller.GetIdsRuleDeploymentTemplateAsync(created.Id));
+        Assert.Equal("only the edge sensor", one.Description);
+        Assert.True(Assert.Single(one.InstanceRelationships!) is { HostFQDN: "sensor1.lab", ConfGroupName: "sensors", ClusterName: "lab" });
 
         var ssh = await RuleAsync(s, 1000001);
         Assert.True(Data<bool>(await s.Controller.ChangeIdsRulesDeploymentSettingsAsync(new ChangeIdsRulesDeploymentSettingsInputDto
@@ -402,8 +405,7 @@ public class IdsRulesTests
         {
             DeploymentMode = DeploymentMode.Default, Rules = Ids(ssh)
         })));
-        // Its links are taken away first: the model keeps a template while link rows point to it.
-        Data<IdsRuleDeploymentTemplateOutputDto>(await s.Controller.UpdateIdsRuleDeploymentTemplateAsync(created.Id, new UpdateIdsRuleDeploymentTemplateInputDto { InstanceRelationships = [] }));
+        // Its link to the instance goes with it.
         Assert.True(Data<bool>(await s.Controller.DeleteIdsRuleDeploymentTemplateAsync(created.Id)));
         Assert.Equal(404, StatusOf(await s.Controller.GetIdsRuleDeploymentTemplateAsync(created.Id)));
     }

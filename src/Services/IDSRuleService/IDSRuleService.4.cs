@@ -58,8 +58,8 @@ public partial class IDSRuleService : IIDSRuleService
     }
 
     /// <summary>
-    /// Loads the template with tracking so it can be removed through the change tracker. The
-    /// template is deleted only when it exists and no rule references it through
+    /// Loads the template and its link rows with tracking so they can be removed through the change
+    /// tracker. The template is deleted only when it exists and no rule references it through
     /// DeploymentTemplateId.
     /// </summary>
     public async Task<ServiceResponse<bool>> DeleteIdsRuleDeploymentTemplateAsync(long templateId, string deletedBy)
@@ -68,7 +68,9 @@ public partial class IDSRuleService : IIDSRuleService
         {
             _logger.LogDebug("Running DeleteIdsRuleDeploymentTemplateAsync with ID: {Id}", templateId);
 
-            var existingTemplate = await _dbcontext.IdsRuleDeploymentTemplates.FirstOrDefaultAsync(t => t.Id == templateId);
+            var existingTemplate = await _dbcontext.IdsRuleDeploymentTemplates
+                .Include(t => t.Clusters).Include(t => t.ConfGroups).Include(t => t.Hosts).Include(t => t.Instances)
+                .FirstOrDefaultAsync(t => t.Id == templateId);
             if (existingTemplate == null)
             {
                 _logger.LogDebug("Template with ID {Id} not found", templateId);
@@ -85,8 +87,12 @@ public partial class IDSRuleService : IIDSRuleService
                     $"Cannot delete the deployment policy template because {rulesUsingTemplateCount} rule(s) are currently using it. Please update those rules to use a different template first.");
             }
 
-            // Remove only marks the entity. Nothing reaches the database until SaveChangesAsync
-            // runs on the next line.
+            // Remove only marks the entities. Nothing reaches the database until SaveChangesAsync
+            // runs; the link rows go with the template, as the model restricts deleting it before them.
+            _dbcontext.RemoveRange(existingTemplate.Clusters!);
+            _dbcontext.RemoveRange(existingTemplate.ConfGroups!);
+            _dbcontext.RemoveRange(existingTemplate.Hosts!);
+            _dbcontext.RemoveRange(existingTemplate.Instances!);
             _dbcontext.IdsRuleDeploymentTemplates.Remove(existingTemplate);
             await _dbcontext.SaveChangesAsync();
 
