@@ -545,7 +545,7 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         var group = (await LoadAsync(stored.Id)).ConfGroups.Single();
 
         var (changeStatus, _) = Reply<bool>(await session.ConfGroups.UpdateConfGroupSettings(group.Id,
-            Settings("""{"Suricata_HOME_NET": "10.20.0.0/16"}""", "narrower home net")));
+            Settings("""{"Suricata_HOME_NET": "10.20.0.0/16", "Suricata_outputs_evelog_types_alert_payloadprintable": "no"}""", "narrower home net")));
         Assert.Equal(200, changeStatus);
         Assert.All(HostsOf(await LoadAsync(stored.Id)), h => Assert.True(h.NeedsConfigUpdate));
 
@@ -557,6 +557,8 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         Assert.Equal("configure", fixture.TagsOfRunsAfter(runs)[0]);
         var argv = JsonSerializer.Deserialize<List<string>>(File.ReadLines(fixture.StubLog).Skip(runs).First())!;
         Assert.Contains(argv, a => a.Contains("\"Suricata_HOME_NET\":\"10.20.0.0/16\""));
+        // A key that extends another key's name is stored as its own, and the shorter one keeps its value.
+        Assert.Contains(argv, a => a.Contains("\"Suricata_outputs_evelog_types_alert_payloadprintable\":false") && a.Contains("\"Suricata_outputs_evelog_types_alert_payload\":true"));
         Assert.All(HostsOf(await LoadAsync(stored.Id)), h => Assert.False(h.NeedsConfigUpdate));
     }
 

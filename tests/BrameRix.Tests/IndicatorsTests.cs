@@ -30,6 +30,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Abstractions;
 using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.AspNetCore.Mvc.ModelBinding.Validation;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -94,6 +95,17 @@ public class IndicatorsTests(IndicatorsFixture fixture) : IClassFixture<Indicato
     {
         var objectResult = Assert.IsType<ObjectResult>(result);
         return (objectResult.StatusCode!.Value, Assert.IsType<ApiResponse<T>>(objectResult.Value));
+    }
+
+    /// <summary>
+    /// What [ApiController] would refuse with 400: a request body checked by the program's own MVC
+    /// validator, as after model binding (the licence gate keeps HTTP requests out here).
+    /// </summary>
+    private static IEnumerable<string> Refusals(AsyncServiceScope scope, object body)
+    {
+        var context = new ActionContext(new DefaultHttpContext { RequestServices = scope.ServiceProvider }, new RouteData(), new ActionDescriptor());
+        scope.ServiceProvider.GetRequiredService<IObjectModelValidator>().Validate(context, null, "", body);
+        return context.ModelState.Values.SelectMany(v => v.Errors).Select(e => e.ErrorMessage);
     }
 
     /// <summary>
@@ -217,7 +229,9 @@ public class IndicatorsTests(IndicatorsFixture fixture) : IClassFixture<Indicato
             (states["198.51.100.7"].Status, states["actions.example"].Status, states[hash].Status));
 
         // All results of a search: only the value the search names is set to review.
-        await controller.SetIndicatorStatusToReviewAsync(new IndicatorsActionInputDto { ApplyActionOnAllSearchResults = true, SearchParameters = Search("actions.example") });
+        var allResults = new IndicatorsActionInputDto { ApplyActionOnAllSearchResults = true, SearchParameters = Search("actions.example") };
+        Assert.Empty(Refusals(scope, allResults));
+        await controller.SetIndicatorStatusToReviewAsync(allResults);
         Assert.Equal(IndicatorStatus.Review, (await Now())["actions.example"].Status);
 
         await controller.ExpireIndicatorAsync(ByIds(ids["198.51.100.7"]));
@@ -225,7 +239,7 @@ public class IndicatorsTests(IndicatorsFixture fixture) : IClassFixture<Indicato
         Assert.Equal(IndicatorStatus.Expired, expired.Status);
         Assert.InRange(expired.ExpiresAt, DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow.AddMinutes(5));
 
-        await controller.UpdateIndicatorScoreAsync(new UpdateIndicatorsScoreInputDto { Indicators = ByIds(ids["198.51.100.7"], ids[hash]).Indicators, Score = 9 });
+        await controller.UpdateIndicatorScoreAsync(new UpdateIndicatorsScoreInputDto { Indicators = ByIds(ids["198.51.100.7"], ids[hash]).Indicators!, Score = 9 });
         states = await Now();
         Assert.Equal((9L, 5L, 9L), (states["198.51.100.7"].Score, states["actions.example"].Score, states[hash].Score));
 
@@ -304,7 +318,9 @@ public class IndicatorsTests(IndicatorsFixture fixture) : IClassFixture<Indicato
         Assert.Equal(("actor", "spider"), (rows["198.51.100.77"].IndicatorAttributes!.Single().Name, rows["198.51.100.77"].IndicatorAttributes!.Single().Value));
 
         var update = Input("write-api.example", 4, "disabled", "other-feed");
-        update.Attributes = [];
+        // Value and attributes left out, as the update's documented body allows.
+        (update.Value, update.Attributes) = (null, null);
+        Assert.Empty(Refusals(scope, update));
         var updated = await controller.UpdateIndicator(rows["write-api.example"].Id, update);
         Assert.Equal((200, 4L, "disabled"), (updated.Status, updated.Data!.Score, updated.Data.Status));
         Assert.Equal(["other-feed"], updated.Data.Sources.Select(s => s.Name));
@@ -315,10 +331,12 @@ public class IndicatorsTests(IndicatorsFixture fixture) : IClassFixture<Indicato
         var clash = await controller.UpdateIndicatorByValue("198.51.100.78", Input("write-api.example", 3, "enabled"));
         Assert.Equal((400, "Indicator with Value: write-api.example already exist in Database."), (clash.Status, clash.Description));
 
-        var bulk = await controller.BulkUpdateIndicators([
+        List<PublicApiV1BulkUpdateIndicatorInputDto> bulkBody = [
             new PublicApiV1BulkUpdateIndicatorInputDto { Id = rows["write-api.example"].Id, Score = 7, Status = "enabled", Sources = ["partner-feed"], ExpiresAt = "2031-06-01T00:00:00Z" },
             new PublicApiV1BulkUpdateIndicatorInputDto { Id = 987654321, Score = 7, Status = "enabled", Sources = ["partner-feed"], ExpiresAt = "2031-06-01T00:00:00Z" }
-        ]);
+        ];
+        Assert.Empty(Refusals(scope, bulkBody));
+        var bulk = await controller.BulkUpdateIndicators(bulkBody);
         Assert.Equal((true, 200), (bulk.Success, bulk.Status));
         Assert.Contains("Id: 987654321", Assert.Single(bulk.Warnings!));
         Assert.Equal(7L, (await RowsAsync(scope, "write-api.example"))["write-api.example"].Score);

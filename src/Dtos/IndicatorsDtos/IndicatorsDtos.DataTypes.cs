@@ -87,7 +87,7 @@ public class IndicatorOutputDto
 
 public class IndicatorsActionInputDto
 {
-    public ICollection<IndicatorInputDto> Indicators { get; set; } = null!;
+    public ICollection<IndicatorInputDto>? Indicators { get; set; } = null!;
 
     public bool ApplyActionOnAllSearchResults { get; set; }
 

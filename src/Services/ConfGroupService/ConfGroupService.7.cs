@@ -106,7 +106,7 @@ namespace BrameRix.Services.ConfGroupService
      _logger.LogDebug("working on attribute {Key}", attr.Key);
 
      // return a tuple if found, if not, null
-     (string Key, string Value) attrPair = changedAttributesNameValueList.FirstOrDefault(a => a.Key.StartsWith(attr.Key));
+     (string Key, string Value) attrPair = changedAttributesNameValueList.FirstOrDefault(a => a.Key == attr.Key);
 
      // if current config group is "Default" config group, the confset of attributes need to be 100% (all of the attributes need to be supplied from TargetSoftware)
      // so change either all CgAttributes or Default Attributes if CgAttribute wasn't supplied

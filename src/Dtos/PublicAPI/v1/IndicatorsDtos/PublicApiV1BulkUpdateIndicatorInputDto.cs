@@ -59,5 +59,5 @@ public class PublicApiV1BulkUpdateIndicatorInputDto
     /// Carries no validation attributes, so a missing or empty attribute list is accepted at this
     /// level.
     /// </summary>
-    public ICollection<PublicApiV1IndicatorAttributeInputDto> Attributes { get; set; }
+    public ICollection<PublicApiV1IndicatorAttributeInputDto>? Attributes { get; set; }
 }

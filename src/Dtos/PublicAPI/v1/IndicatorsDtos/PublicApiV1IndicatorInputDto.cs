@@ -26,7 +26,7 @@ public class PublicApiV1IndicatorInputDto
     /// Supported indicator types are ipv4, ipv6, md5, sha1, sha256, sha512, domain, url, email (Lowercased).
     /// </summary>
     [IsSupportedIndicatorValueType]
-    public string Value { get; set; }
+    public string? Value { get; set; }
 
     /// <summary>
     /// should be a positive integer between 1 and 10
@@ -63,5 +63,5 @@ public class PublicApiV1IndicatorInputDto
     /// Has no validation attributes, so an omitted or empty attribute list passes; each attribute's
     /// own rules sit on PublicApiV1IndicatorAttributeInputDto.
     /// </summary>
-    public ICollection<PublicApiV1IndicatorAttributeInputDto> Attributes { get; set; }
+    public ICollection<PublicApiV1IndicatorAttributeInputDto>? Attributes { get; set; }
 }
