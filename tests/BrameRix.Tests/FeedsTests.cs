@@ -9,6 +9,9 @@
 using System.Collections.Concurrent;
 using System.Formats.Tar;
 using System.IO.Compression;
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using BrameRix.Data;
@@ -31,8 +34,8 @@ using Microsoft.Extensions.Logging;
 namespace BrameRix.Tests;
 
 /// <summary>
-/// A small Kestrel server on 127.0.0.2 that answers the paths a test registers and 404 to the
-/// rest, and keeps every request it received.
+/// A small Kestrel server on 127.0.0.2 (HTTPS when given a certificate) that answers the paths a
+/// test registers and 404 to the rest, and keeps every request it received.
 /// </summary>
 public sealed class FeedServer : IAsyncDisposable
 {
@@ -45,12 +48,15 @@ public sealed class FeedServer : IAsyncDisposable
 
     public string BaseUrl { get; private set; } = null!;
 
-    public static async Task<FeedServer> StartAsync()
+    public static async Task<FeedServer> StartAsync(X509Certificate2? certificate = null)
     {
         var server = new FeedServer();
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls("http://127.0.0.2:0");
+        if (certificate == null)
+            builder.WebHost.UseUrls("http://127.0.0.2:0");
+        else
+            builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Parse("127.0.0.2"), 0, l => l.UseHttps(certificate)));
         server._app = builder.Build();
         server._app.Run(async context =>
         {
@@ -376,9 +382,39 @@ public class FeedsTests(FeedsFixture fixture) : IClassFixture<FeedsFixture>
         Assert.Equal(100, query.RootElement.GetProperty("limit").GetInt32());
         Assert.InRange(query.RootElement.GetProperty("timestamp").GetInt64(),
             DateTimeOffset.UtcNow.AddDays(-30).AddMinutes(-5).ToUnixTimeSeconds(), DateTimeOffset.UtcNow.AddDays(-30).AddMinutes(5).ToUnixTimeSeconds());
+        // The short page ends the initial download: it is completed and the cursor is stored, so
+        // the next pull asks from the cursor, not the start of the window.
         var feed = await FeedAsync(id);
-        Assert.Equal(InitialDownloadStatus.InProgress, feed.InitialDownloadStatus);
-        Assert.Equal(1, feed.CurrentPage);
+        Assert.Equal(InitialDownloadStatus.Completed, feed.InitialDownloadStatus);
+        Assert.Null(feed.CurrentPage);
+        Assert.NotNull(feed.LastDownloadedItemTimestamp);
+        Assert.True((await PullAsync(id)).Success);
+        using var next = JsonDocument.Parse(Server.RequestsTo("/mispapi/attributes/restSearch").Last().Body);
+        Assert.True(next.RootElement.GetProperty("timestamp").GetInt64() > DateTimeOffset.UtcNow.AddDays(-1).ToUnixTimeSeconds());
+    }
+
+    // J38, a feed set to ignore TLS errors reads an HTTPS source with a self-signed certificate:
+    // a rules feed is pulled and TAXII 2.1 discovery answers; without the setting it fails.
+    [Fact]
+    public async Task FeedsIgnoringTlsErrorsReadSelfSignedHttpsSources()
+    {
+        using var key = ECDsa.Create();
+        using var certificate = new CertificateRequest("CN=127.0.0.2", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        await using var https = await FeedServer.StartAsync(certificate);
+        https.Serve("/tls.rules", Rule(9300001, "Feed over self-signed TLS"));
+        https.Serve("/tls/taxii2/", Json(new { api_roots = new[] { https.BaseUrl + "/tls/api/" } }), "application/taxii+json;version=2.1");
+        https.Serve("/tls/api/collections/", Json(new { collections = new[] { new { id = "c-tls", title = "TLS", can_read = true, can_write = false } } }), "application/taxii+json;version=2.1");
+        var rules = Input("TLS rules feed", FeedType.Rules, https.BaseUrl + "/tls.rules");
+        var taxii = Input("TLS TAXII feed", FeedType.TAXII, https.BaseUrl + "/tls");
+        Assert.False((await VerifyAsync(rules)).Success);
+        rules.IgnoreTlsErrors = taxii.IgnoreTlsErrors = true;
+
+        var pulled = await PullAsync(await AddAsync(rules));
+
+        Assert.True(pulled.Success, pulled.ErrorSummary);
+        Assert.Equal([9300001L], (await RulesFromAsync("TLS rules feed")).Select(r => r.SignatureId));
+        var verified = await VerifyAsync(taxii);
+        Assert.True(verified.Success, verified.ErrorSummary);
     }
 
     private static object StixIndicator(string id, string pattern, string name) => new

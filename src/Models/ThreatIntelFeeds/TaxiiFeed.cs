@@ -7,6 +7,7 @@ using CsvHelper.Configuration;
 using CsvHelper;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using BrameRix.Constants;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Helpers;
 using BrameRix.Infrastructure.Extensions;
@@ -70,7 +71,7 @@ namespace BrameRix.Models.ThreatIntelFeeds
             // Initialize TAXII client - create simple HttpClient for server discovery
             if (shouldDiscoverServer)
             {
-                using var taxiiClient = _httpClientFactory.CreateClient("TaxiiAnonymousV21");
+                using var taxiiClient = _httpClientFactory.CreateClient(feed.IgnoreTlsErrors ? BackgroundJobConstants.HttpClientNames.IgnoringTlsErrorsClient : BackgroundJobConstants.HttpClientNames.DefaultClient);
                 var taxiiResult = await TAXII.ServerDiscovery.DiscoverTaxiiServerAsync(taxiiClient, feed.Source, _logger);
                 if (!taxiiResult.Success)
                     return new ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>(taxiiResult.Success, taxiiResult.StatusCode, taxiiResult.ErrorSummary);

@@ -28,7 +28,7 @@ namespace BrameRix.Models.ThreatIntelFeeds
         long? downloadFromTimestamp = null, int? pageNumber = null, int? limit = null, string collectionPath = null)
         {
             HttpResponseMessage response;
-            using var client = _httpClientFactory.CreateClient(BackgroundJobConstants.HttpClientNames.DefaultClient);
+            using var client = _httpClientFactory.CreateClient(feed.IgnoreTlsErrors ? BackgroundJobConstants.HttpClientNames.IgnoringTlsErrorsClient : BackgroundJobConstants.HttpClientNames.DefaultClient);
             var url = feed.Source;
             var headers = feed.Headers;
             if (headers != null)

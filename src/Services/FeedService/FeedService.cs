@@ -877,9 +877,9 @@ public class FeedService : IFeedService
     /// <summary>
     /// Pages through a MISP API feed by time window. A new feed starts an initial download with
     /// status InProgress. CurrentPage records the last imported page so an interrupted run resumes
-    /// there. An empty page marks the download Completed and stores LastDownloadedItemTimestamp as
-    /// the cursor for later incremental runs. Nothing is hashed; progress is tracked only by these
-    /// fields.
+    /// there. The last page, empty or short, marks the download Completed and stores
+    /// LastDownloadedItemTimestamp as the cursor for later incremental runs. Nothing is hashed;
+    /// progress is tracked only by these fields.
     /// </summary>
     private async Task<ServiceResponse<bool>> UpdateMispApiFeed(Feed feed, bool forceUpdate = false)
     {
@@ -942,7 +942,7 @@ public class FeedService : IFeedService
                 _logger.LogDebug("Initial Download for Feed: ({Name}) will start from timestamp: {Timestamp} (Last {Days} days).",
                     feed.Name, downloadFromTimestamp, feed.InitialDownloadRangeDays);
                 // The InProgress status set next is only flagged. It is persisted by the first
-                // page save, the empty-page save, or the failure record.
+                // page save, the completion save, or the failure record.
                 currentPageNumber = 1;
 
                 // mark initial download as Started
@@ -1063,33 +1063,12 @@ public class FeedService : IFeedService
                 // An empty page ends the download
                 if (indicatorsResult.Data?.TotalIndicatorObjects == 0)
                 {
-                    // Only an empty page runs this completion block. A loop that ends on a short
-                    // page skips it, so InitialDownloadStatus, CurrentPage and
-                    // LastDownloadedItemTimestamp keep whatever the last page import set.
                     _logger.LogDebug("No new indicators were found in feed: ({Name}) for page {PageNumber}.",
                         feed.Name, currentPageNumber);
 
-                    // Mark initial download as completed since this was the last page
-                    if (feed.InitialDownloadStatus == InitialDownloadStatus.InProgress)
-                    {
-                        feed.InitialDownloadStatus = InitialDownloadStatus.Completed;
-                        _dbcontext.Entry(feed).Property(f => f.InitialDownloadStatus).IsModified = true;
-                    }
-
-                    // Reset pagination tracking and store the download cursor
-                    feed.CurrentPage = null;
-                    _dbcontext.Entry(feed).Property(f => f.CurrentPage).IsModified = true;
-                    // When no page in this run had indicators, the cursor moves to the current
-                    // time instead.
-                    feed.LastDownloadedItemTimestamp = lastEntryTimestamp ?? Utils.DateTimeToUnixTimestamp(_dateTimeProvider.UtcNow);
-                    _dbcontext.Entry(feed).Property(f => f.LastDownloadedItemTimestamp).IsModified = true;
                     // Keeps the time of an earlier successful page import. Only a run whose first
                     // page is empty gets the current time here.
                     lastSuccessfulImport ??= _dateTimeProvider.UtcNow;
-
-                    // This save writes the status, page and cursor changes together before leaving
-                    // the loop.
-                    await _dbcontext.SaveChangesAsync();
                     break;
                 }
 
@@ -1142,6 +1121,23 @@ public class FeedService : IFeedService
                 importResult = null;
 
             } while (hasMorePages); // Continue while there are more pages
+
+            // The last page (empty or short) was reached: mark the initial download as completed
+            if (feed.InitialDownloadStatus == InitialDownloadStatus.InProgress)
+            {
+                feed.InitialDownloadStatus = InitialDownloadStatus.Completed;
+                _dbcontext.Entry(feed).Property(f => f.InitialDownloadStatus).IsModified = true;
+            }
+
+            // Reset pagination tracking and store the download cursor
+            feed.CurrentPage = null;
+            _dbcontext.Entry(feed).Property(f => f.CurrentPage).IsModified = true;
+            // When no page in this run had indicators, the cursor moves to the current
+            // time instead.
+            feed.LastDownloadedItemTimestamp = lastEntryTimestamp ?? Utils.DateTimeToUnixTimestamp(_dateTimeProvider.UtcNow);
+            _dbcontext.Entry(feed).Property(f => f.LastDownloadedItemTimestamp).IsModified = true;
+            // This save writes the status, page and cursor changes together.
+            await _dbcontext.SaveChangesAsync();
 
             // The hash argument is null, so LastDownloadedVersionHash stays unchanged. The
             // download and import times of the last successful page become LastSuccessfulCheck and
