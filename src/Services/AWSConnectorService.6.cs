@@ -281,9 +281,9 @@ public partial class AWSConnectorService : IAWSConnectorService
                 response = null;
             }
 
-            // Rules are counted by matching Environment.NewLine and subtracting one: a text of
-            // three lines, each ending in a newline, gives three matches and a count of two.
-            var countRulesRequestedToBeExported = System.Text.RegularExpressions.Regex.Matches(idsRulesString, Environment.NewLine).Count - 1;
+            // The rule service joins the rules with "\n" and adds no trailing newline, so the rules
+            // are counted as the newlines plus one: three rules give two newlines and a count of three.
+            var countRulesRequestedToBeExported = System.Text.RegularExpressions.Regex.Matches(idsRulesString, "\n").Count + 1;
             var maximumNumRulesToExport = countRulesRequestedToBeExported;
 
             // A new group is limited by the configured capacity. An existing group is limited by
@@ -307,29 +307,28 @@ public partial class AWSConnectorService : IAWSConnectorService
                 maximumNumRulesToExport = response.RuleGroupResponse.Capacity.Value;
             }
 
-            // Cuts the rules text to at most maximumNumRulesToExport + 1 lines. For example, a
-            // capacity of 100 and a trimmed text of 151 lines (150 newlines) keeps the first 101
-            // lines, which hold 100 newlines, so removedRulesCount is 150 - 100 = 50.
+            // Cuts the rules text to at most maximumNumRulesToExport lines, one rule each. For
+            // example, a capacity of 100 and a trimmed text of 150 lines keeps the first 100
+            // lines, so removedRulesCount is 150 - 100 = 50.
             if (maximumNumRulesToExport < countRulesRequestedToBeExported)
             {
                 var removedRulesCount = 0;
-                var rulesListCount = maximumNumRulesToExport + 1;
+                var rulesListCount = maximumNumRulesToExport;
                 _logger.LogDebug(
                     "removing rules so that rules list count is equal to maximumNumRulesToExport of {MaxRules}...",
                     rulesListCount);
 
-                var slice = System.Text.RegularExpressions.Regex.Matches(idsRulesString.TrimEnd(), Environment.NewLine)
-                    .Count;
+                var slice = System.Text.RegularExpressions.Regex.Matches(idsRulesString.TrimEnd(), "\n")
+                    .Count + 1;
 
                 // When the trimmed text already fits, nothing is cut, and the warning below still
                 // reports 0 removed rules.
                 if (slice > rulesListCount)
                 {
                     var splitArr = idsRulesString.TrimEnd()
-                        .Split(Environment.NewLine, StringSplitOptions.None).Take(rulesListCount);
-                    idsRulesString = string.Join(Environment.NewLine, splitArr);
-                    removedRulesCount = slice - System.Text.RegularExpressions.Regex.Matches(idsRulesString.TrimEnd(), Environment.NewLine)
-                        .Count;
+                        .Split("\n", StringSplitOptions.None).Take(rulesListCount);
+                    idsRulesString = string.Join("\n", splitArr);
+                    removedRulesCount = slice - rulesListCount;
                 }
 
                 var rulesListLengthExceedsGroupCapacity =

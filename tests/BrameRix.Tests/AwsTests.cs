@@ -444,10 +444,19 @@ public class AwsTests(LocalSts sts) : IClassFixture<LocalSts>
     }
 
     [Fact]
-    public async Task IndicatorGroups_AreCutToTheirCapacity_OrLeftUntouchedInHardFailMode()
+    public async Task Groups_AreCutToTheirCapacity_OrIndicatorGroupsLeftUntouchedInHardFailMode()
     {
         using var host = await StartWithContentAsync("198.51.100.1", "198.51.100.2", "198.51.100.3", "198.51.100.4", "198.51.100.5",
             "a.example", "b.example", "c.example");
+        // Four rules go out without variables (sid 1000001 and three more); capacity 2 keeps the lowest two SIDs.
+        await ImportRulesAsync(host, string.Concat(Enumerable.Range(5, 3).Select(i => $"alert tcp any any -> any 4444 (msg:\"AWS test {i}\"; content:\"x{i}\"; sid:100000{i}; rev:1;)\n")));
+        var cut = NewAccessKey();
+        var rules = Assert.Single(await RunExportStepsAsync(host, await StoreExportAsync(host, await StoreCredentialAsync(host, cut, "cut"),
+            Settings(capacity: 2, indicators: false), "cut")));
+        Assert.True(rules.Success, rules.ErrorSummary);
+        Assert.Equal(["sid:1000001;", "sid:1000005;"], Regex.Matches(Groups(cut)["bramerix-suricata-rules"].RuleGroup.RulesSource.RulesString, @"sid:\d+;").Select(m => m.Value));
+        Assert.Contains(rules.Warnings, w => w.Contains("we removed (2) IDS rules") && w.Contains("minimum of (4)"));
+
         var soft = NewAccessKey();
         var results = await RunExportStepsAsync(host, await StoreExportAsync(host, await StoreCredentialAsync(host, soft, "soft"),
             Settings(capacity: 4, rules: false), "soft"), hardFail: false);
