@@ -307,29 +307,19 @@ public partial class AWSConnectorService : IAWSConnectorService
                 maximumNumRulesToExport = response.RuleGroupResponse.Capacity.Value;
             }
 
-            // Cuts the rules text to at most maximumNumRulesToExport lines, one rule each. For
-            // example, a capacity of 100 and a trimmed text of 150 lines keeps the first 100
-            // lines, so removedRulesCount is 150 - 100 = 50.
+            // Cuts the rules text to maximumNumRulesToExport lines, one rule each. For example, a
+            // capacity of 100 and a text of 150 rules keeps the first 100 rules, so
+            // removedRulesCount is 150 - 100 = 50.
             if (maximumNumRulesToExport < countRulesRequestedToBeExported)
             {
-                var removedRulesCount = 0;
                 var rulesListCount = maximumNumRulesToExport;
                 _logger.LogDebug(
                     "removing rules so that rules list count is equal to maximumNumRulesToExport of {MaxRules}...",
                     rulesListCount);
 
-                var slice = System.Text.RegularExpressions.Regex.Matches(idsRulesString.TrimEnd(), "\n")
-                    .Count + 1;
-
-                // When the trimmed text already fits, nothing is cut, and the warning below still
-                // reports 0 removed rules.
-                if (slice > rulesListCount)
-                {
-                    var splitArr = idsRulesString.TrimEnd()
-                        .Split("\n", StringSplitOptions.None).Take(rulesListCount);
-                    idsRulesString = string.Join("\n", splitArr);
-                    removedRulesCount = slice - rulesListCount;
-                }
+                var splitArr = idsRulesString.Split("\n", StringSplitOptions.None).Take(rulesListCount);
+                idsRulesString = string.Join("\n", splitArr);
+                var removedRulesCount = countRulesRequestedToBeExported - rulesListCount;
 
                 var rulesListLengthExceedsGroupCapacity =
                     $"Enabled IDS Rules list count exceeds current stateful group capacity, we removed ({removedRulesCount}) " +
