@@ -23,7 +23,7 @@ public class AbuseChThreatFoxFeed(IHttpClientFactory httpClientFactory, ILogger 
     {
         try
         {
-            using var client = _httpClientFactory.CreateClient(feed.IgnoreTlsErrors ? BackgroundJobConstants.HttpClientNames.IgnoringTlsErrorsClient : BackgroundJobConstants.HttpClientNames.DefaultClient);
+            using var client = CreateHttpClient(feed);
             using var request = new HttpRequestMessage(HttpMethod.Post, feed.Source)
             {
                 Content = JsonContent.Create(new { query = "get_iocs", days = 1 })

@@ -199,7 +199,7 @@ public class MispFeed : ThreatIntelligenceFeed
     /// </summary>
     protected virtual HttpClient CreateFeedHttpClient(Feed feed)
     {
-        var client = _httpClientFactory.CreateClient(feed.IgnoreTlsErrors ? BackgroundJobConstants.HttpClientNames.IgnoringTlsErrorsClient : BackgroundJobConstants.HttpClientNames.DefaultClient);
+        var client = CreateHttpClient(feed);
         foreach (var header in feed.Headers)
         {
             client.DefaultRequestHeaders.TryAddWithoutValidation(header.Key, header.Value);

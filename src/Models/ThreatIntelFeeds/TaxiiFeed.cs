@@ -7,7 +7,6 @@ using CsvHelper.Configuration;
 using CsvHelper;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using BrameRix.Constants;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Helpers;
 using BrameRix.Infrastructure.Extensions;
@@ -71,7 +70,7 @@ namespace BrameRix.Models.ThreatIntelFeeds
             // Initialize TAXII client - create simple HttpClient for server discovery
             if (shouldDiscoverServer)
             {
-                using var taxiiClient = _httpClientFactory.CreateClient(feed.IgnoreTlsErrors ? BackgroundJobConstants.HttpClientNames.IgnoringTlsErrorsClient : BackgroundJobConstants.HttpClientNames.DefaultClient);
+                using var taxiiClient = CreateHttpClient(feed);
                 var taxiiResult = await TAXII.ServerDiscovery.DiscoverTaxiiServerAsync(taxiiClient, feed.Source, _logger);
                 if (!taxiiResult.Success)
                     return new ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>(taxiiResult.Success, taxiiResult.StatusCode, taxiiResult.ErrorSummary);

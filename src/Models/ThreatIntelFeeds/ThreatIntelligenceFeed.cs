@@ -23,12 +23,19 @@ namespace BrameRix.Models.ThreatIntelFeeds
             _logger = logger;
         }
 
+        /// <summary>
+        /// The registered HTTP client the feed's setting names: the one that accepts any server
+        /// certificate when the feed ignores TLS errors, else the default client.
+        /// </summary>
+        protected HttpClient CreateHttpClient(Feed feed) => _httpClientFactory.CreateClient(feed.IgnoreTlsErrors
+            ? BackgroundJobConstants.HttpClientNames.IgnoringTlsErrorsClient : BackgroundJobConstants.HttpClientNames.DefaultClient);
+
         public virtual async Task<ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>> DownloadFeedContentAsync(Feed feed,
          bool get100Rows = false,
         long? downloadFromTimestamp = null, int? pageNumber = null, int? limit = null, string collectionPath = null)
         {
             HttpResponseMessage response;
-            using var client = _httpClientFactory.CreateClient(feed.IgnoreTlsErrors ? BackgroundJobConstants.HttpClientNames.IgnoringTlsErrorsClient : BackgroundJobConstants.HttpClientNames.DefaultClient);
+            using var client = CreateHttpClient(feed);
             var url = feed.Source;
             var headers = feed.Headers;
             if (headers != null)
