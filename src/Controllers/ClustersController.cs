@@ -167,7 +167,7 @@ namespace BrameRix.Controllers
             {
                 // The interface requirement applies only when one of the target software names is
                 // Suricata, compared case-insensitively.
-                if (input.TargetSoftwares.Select(ts => ts.Name.ToLower()).Contains("Suricata".ToLower()))
+                if (input.TargetSoftwares != null && input.TargetSoftwares.Select(ts => ts.Name.ToLower()).Contains("Suricata".ToLower()))
                 {
                     // Every host needs at least one service instance, and every instance needs at
                     // least one interface. The clauses put each null test before the matching
