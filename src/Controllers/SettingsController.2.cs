@@ -310,6 +310,7 @@ namespace BrameRix.Controllers
         }
 
         [HttpPost("updateIndicatorsAlertingSettings/{settingName}")]
+        [Authorize(Policy = "IndicatorsAlertingSettings.Update")]
         public async Task<ActionResult> UpdateIndicatorsAlertingSettingsAsync(string settingName, [FromBody] UpdateIndicatorsAlertingSettingsInputDto input)
         {
             ServiceResponse<bool> response;
