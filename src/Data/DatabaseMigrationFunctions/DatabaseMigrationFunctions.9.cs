@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 
 namespace BrameRix.Data.DatabaseMigrationFunctions
 {
-    public static class DatabaseMigrationFunctions
+    public static partial class DatabaseMigrationFunctions
     {
         public static async Task<bool> From__V2_8_0__To__V2_9_0(BrameRixContext dbContext,
                                                                 IServiceProvider serviceProvider,
