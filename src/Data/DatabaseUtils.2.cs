@@ -145,6 +145,7 @@ public static class DatabaseUtils
                 if (!result)
                 {
                     _logger.LogError("Error while running code migration from version {FromVersion} to version {ToVersion}", currentSchemaVersion, nextSchemaVersion);
+                    return new(false, ResponseStatus.BackendError, $"Error while running code migration from version {currentSchemaVersion} to version {nextSchemaVersion}.");
                 }
                 _logger.LogInformation("Saving Databases Changes.");
                 await dbcontext.SaveChangesAsync();
