@@ -60,7 +60,8 @@ public static class DbDefaultConfigInitializer
                 .Where(u => !u.UserRoles.Any())
                 .ToListAsync();
 
-            if (usersWithoutRoles.Any())
+            // Only assign the default admin role when no user has any role yet (databases created before RBAC)
+            if (usersWithoutRoles.Any() && !await dbcontext.UserRoles.AnyAsync())
             {
                 // Find the admin role
                 var adminRole = await dbcontext.Roles
