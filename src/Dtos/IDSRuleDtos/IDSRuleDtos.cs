@@ -13,10 +13,10 @@ namespace BrameRix.Dtos.IDSRuleDtos
         [Required]
         public IndicatorStatus IndicatorsStatus { get; set; }
         [Required]
-        [IntegerValidator(MinValue = 1, MaxValue = 10, ExcludeRange = true)]
+        [Range(typeof(long), "1", "10")]
         public long? IndicatorsScore { get; set; }
         [Required]
-        [IntegerValidator(MinValue = -1, MaxValue = 84, ExcludeRange = true)]
+        [Range(typeof(long), "-1", "84")]
         public long? ExpireIndicatorsAfter { get; set; }
     }
 
@@ -46,7 +46,7 @@ namespace BrameRix.Dtos.IDSRuleDtos
         [MinLength(1)]
         public ICollection<IndicatorsDtos.IndicatorInputDto> Indicators { get; set; } 
         [Required]
-        [IntegerValidator(MinValue = 0, MaxValue = 10, ExcludeRange = true)]
+        [Range(typeof(long), "0", "10")]
         public long Score { get; set; }
     }
 }
