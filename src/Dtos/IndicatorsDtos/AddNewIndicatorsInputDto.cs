@@ -23,7 +23,8 @@ public class AddNewIndicatorsInputDto
     public IndicatorStatus IndicatorsStatus { get; set; }
 
     [Required]
-    [IntegerValidator(MinValue = 1, MaxValue = 10, ExcludeRange = true)]
+    [IntegerValidator(MinValue = 1, MaxValue = 10, ExcludeRange = false)]
+    [Range(typeof(long), "1", "10")]
     public long? IndicatorsScore { get; set; } = null;
 
     [Required]
