@@ -15,11 +15,11 @@ public class AddNewIndicatorsInputDto
     public IndicatorStatus IndicatorsStatus { get; set; }
 
     [Required]
-    [IntegerValidator(MinValue = 1, MaxValue = 10, ExcludeRange = true)]
+    [Range(typeof(long), "1", "10")]
     public long? IndicatorsScore { get; set; }
 
     [Required]
-    [IntegerValidator(MinValue = -1, MaxValue = 84, ExcludeRange = true)]
+    [Range(typeof(long), "-1", "84")]
     public long? ExpireIndicatorsAfter { get; set; }
 }
 
@@ -106,7 +106,7 @@ public class UpdateIndicatorsScoreInputDto
     public ICollection<IndicatorInputDto> Indicators { get; set; } = null!;
 
     [Required]
-    [IntegerValidator(MinValue = 0, MaxValue = 10, ExcludeRange = true)]
+    [Range(typeof(long), "0", "10")]
     public long Score { get; set; }
 }
 
@@ -131,11 +131,11 @@ public class ImportIndicatorsFromFileInputDto
     public IndicatorStatus IndicatorsStatus { get; set; }
 
     [Required]
-    [IntegerValidator(MinValue = 1, MaxValue = 10, ExcludeRange = true)]
+    [Range(typeof(long), "1", "10")]
     public long? IndicatorsScore { get; set; }
 
     [Required]
-    [IntegerValidator(MinValue = -1, MaxValue = 84, ExcludeRange = true)]
+    [Range(typeof(long), "-1", "84")]
     public long? ExpireIndicatorsAfter { get; set; }
 }
 
