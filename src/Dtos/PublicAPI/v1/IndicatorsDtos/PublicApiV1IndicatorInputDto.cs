@@ -32,7 +32,7 @@ public class PublicApiV1IndicatorInputDto
     /// should be a positive integer between 1 and 10
     /// </summary>
     [Required]
-    [IntegerValidator(MinValue = 1, MaxValue = 10, ExcludeRange = true)]
+    [Range(typeof(long), "1", "10")]
     public long? Score { get; set; }
 
     /// <summary>
