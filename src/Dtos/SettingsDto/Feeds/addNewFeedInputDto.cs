@@ -48,6 +48,7 @@ public class addNewFeedInputDto
     public bool ImportOldRuleRev { get; set; }
     
     [IntegerValidator(MinValue = 1, MaxValue = 10, ExcludeRange = true)]
+    [Range(typeof(long), "0", "10", ErrorMessage = "Indicators score must be between 0 and 10")]
     public long IndicatorsScore { get; set; }
     
     [IntegerValidator(MinValue = -1, MaxValue = 84, ExcludeRange = true)]
