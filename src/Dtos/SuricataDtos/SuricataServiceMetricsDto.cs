@@ -37,6 +37,8 @@ public class SuricataServiceMetricsDto
         var uptimeDifference = SuricataCounters!.SecondMeasurement!.Message!.Uptime - SuricataCounters!.FirstMesurement!.Message!.Uptime;
         var moment1 = SuricataCounters!.FirstMesurement!.Message!.Capture!.KernelPackets;
         var moment2 = SuricataCounters!.SecondMeasurement!.Message!.Capture!.KernelPackets;
+        if (SuricataCounters!.SecondMeasurement!.Message!.Uptime <= SuricataCounters!.FirstMesurement!.Message!.Uptime || moment2 < moment1)
+            return 0;
         var result = (moment2 - moment1) / uptimeDifference;
 
         return result;
@@ -61,6 +63,8 @@ public class SuricataServiceMetricsDto
         var uptimeDifference = SuricataCounters!.SecondMeasurement!.Message!.Uptime - SuricataCounters!.FirstMesurement!.Message!.Uptime;
         var moment1 = SuricataCounters!.FirstMesurement!.Message!.Capture!.KernelDrops;
         var moment2 = SuricataCounters!.SecondMeasurement!.Message!.Capture!.KernelDrops;
+        if (SuricataCounters!.SecondMeasurement!.Message!.Uptime <= SuricataCounters!.FirstMesurement!.Message!.Uptime || moment2 < moment1)
+            return 0;
         var result = (moment2 - moment1) / uptimeDifference;
 
         return result;
@@ -85,6 +89,8 @@ public class SuricataServiceMetricsDto
         var uptimeDifference = SuricataCounters!.SecondMeasurement!.Message!.Uptime - SuricataCounters!.FirstMesurement!.Message!.Uptime;
         var moment1 = SuricataCounters!.FirstMesurement!.Message!.Capture!.CaptureErrors;
         var moment2 = SuricataCounters!.SecondMeasurement!.Message!.Capture!.CaptureErrors;
+        if (SuricataCounters!.SecondMeasurement!.Message!.Uptime <= SuricataCounters!.FirstMesurement!.Message!.Uptime || moment2 < moment1)
+            return 0;
         var result = (moment2 - moment1) / uptimeDifference;
 
         return result;
@@ -109,6 +115,8 @@ public class SuricataServiceMetricsDto
         var uptimeDifference = SuricataCounters!.SecondMeasurement!.Message!.Uptime - SuricataCounters!.FirstMesurement!.Message!.Uptime;
         var moment1 = SuricataCounters!.FirstMesurement!.Message!.Decoder!.Bytes;
         var moment2 = SuricataCounters!.SecondMeasurement!.Message!.Decoder!.Bytes;
+        if (SuricataCounters!.SecondMeasurement!.Message!.Uptime <= SuricataCounters!.FirstMesurement!.Message!.Uptime || moment2 < moment1)
+            return 0;
         var result = (moment2 - moment1) / uptimeDifference;
 
         return result;
