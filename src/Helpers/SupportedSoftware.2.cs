@@ -13,9 +13,9 @@ namespace BrameRix.Helpers
         public const string Filebeat = "Filebeat";
 
         /// <summary>
-        /// Regex pattern for database migrations: ^Suricata|Filebeat$ (no escaping needed)
+        /// Regex pattern for database migrations: ^(Suricata|Filebeat)$ (no escaping needed)
         /// </summary>
-        public const string ValidationRegexPattern = "^Suricata|Filebeat$";
+        public const string ValidationRegexPattern = "^(Suricata|Filebeat)$";
 
         /// <summary>
         /// Log shipper software patterns for cluster software type validation:
