@@ -7,6 +7,7 @@
  * A cluster whose ConfGroups is null fails both running checks and so reports Error.
  */
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using BrameRix.Dtos.ClusterDtos;
 using BrameRix.Dtos.ConfGroupDto;
@@ -66,14 +67,16 @@ public static class ClusterMappingExtensions
 
     public static Cluster ToEntity(this NewClusterInputDto clusterDto)
     {
-        // Settings, profiles and groups are not set here. Capabilities are converted without a
-        // deployment type, so the PrimarySecondary override is not applied on this path.
+        // Settings, profiles and groups are not set here. Capabilities are converted with the
+        // deployment type, so the PrimarySecondary override is applied on this path.
         var cluster = new Cluster
         {
             Name = clusterDto.Name,
             Description = clusterDto.Description,
             DeploymentType = clusterDto.DeploymentType,
-            Capabilities = clusterDto.Capabilities?.ToEntity(),
+            Capabilities = clusterDto.DeploymentType == DeploymentType.PrimarySecondary
+                ? ToEntity(clusterDto.Capabilities!, DeploymentType.PrimarySecondary)
+                : clusterDto.Capabilities?.ToEntity(),
             TargetSoftwares = clusterDto.TargetSoftwares?.ToEntity()
         };
         cluster.SSHUserAccount = clusterDto.SSHUserAccount;
@@ -209,7 +212,7 @@ public static class ClusterMappingExtensions
                     return false;
 
                 // Parse "85%"
-                if (!float.TryParse(diskUsageStr.Replace("%", ""), out float diskUsage))
+                if (!float.TryParse(diskUsageStr.Replace("%", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out float diskUsage))
                     return false;
 
                 // For "85%" the percent sign is removed, 85 parses, and 85 > 80 gives a warning;
