@@ -197,6 +197,7 @@ public class AnsibleTests(AnsibleFixture fixture) : IClassFixture<AnsibleFixture
             "loop.example":{"failed":true,"msg":"One or more items failed","results":[
               {"failed":true,"msg":"No package suricata available.","_ansible_item_label":"suricata"},
               {"failed":false,"msg":"ok","_ansible_item_label":"jq"},
+              {"failed":false,"msg":["a message given","as a list"],"_ansible_item_label":"curl"},
               "a failed item given as plain text"]}}},
           {"task":{"id":"t3","name":"packages : fail"},"hosts":{
             "loop.example":{"failed":true,"msg":"Installing the packages failed"}}}]}],

@@ -45,8 +45,7 @@ public class AnsibleResultsConverter : JsonConverter<ICollection<HostTaskResults
 
         var result = new HostTaskResults();
 
-        if (doc.RootElement.TryGetProperty("msg", out var msgEl))
-          result.Msg = msgEl.GetString();
+        result.Msg = ReadStringProperty(doc.RootElement, "msg");
 
         // failed
         if (doc.RootElement.TryGetProperty("failed", out var failedEl) && failedEl.ValueKind == JsonValueKind.True)
