@@ -34,6 +34,7 @@ public class QueryBuilderRule : IQueryBuilderBaseRule, IValidatableObject
             if (!filterableField.SupportedOperators.Select(o => o.Operator).ToList().Contains(Operator!.Value))
             {
                 yield return new ValidationResult($"Operator '{Operator}' is not supported for FilterFieldId '{FilterFieldId}'.");
+                yield break;
             }
         }
 
