@@ -216,6 +216,21 @@ public class IdsRulesTests
         Assert.Equal(403, StatusOf(await s.Controller.GetRuleHistory(1000001)));
     }
 
+    // Export filter: a tags In filter selects the rules holding any of the listed tags.
+    [Fact]
+    public async Task ExportFilterOnTagsSelectsRulesHoldingAnyListedTag()
+    {
+        await using var s = (await StartAsync()).SignedIn();
+        await ImportAsync(s, RulesFile);
+        var tags = JsonSerializer.Serialize(new[] { new { name = "protocol", value = "tcp" }, new { name = "classtype", value = "attempted-recon" } });
+        var rule = JsonSerializer.Serialize(new { filterFieldId = "idsRuleTags", @operator = (int)BrameRix.Models.QueryBuilder.QueryBuilderRuleOperator.In, value = tags });
+        var filter = JsonSerializer.Deserialize<BrameRix.Models.QueryBuilder.QueryBuilderRulesGroup>($"{{\"condition\":1,\"rules\":[{rule}]}}", new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+
+        var selected = await s.Service.GetIDSRulesForExportsCountAndLastUpdateAsync(true, filter);
+        Assert.True(selected.Success, selected.ErrorSummary);
+        Assert.Equal(2, selected.Data!.ItemsCount);
+    }
+
     // J27: a new rule is written with an override, then edited; the edit is recorded as one
     // change session, and a rule the parser rejects is refused.
     [Fact]

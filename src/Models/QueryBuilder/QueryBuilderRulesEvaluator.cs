@@ -337,7 +337,7 @@ public static class QueryBuilderRulesEvaluator
                                                                         left,
                                                                         Expression.Lambda(binx, p));
 
-                        rule_attribute_expression = rule_attribute_expression != null ? Expression.And(rule_attribute_expression, rule_attribute_query_with_value) : rule_attribute_query_with_value;
+                        rule_attribute_expression = rule_attribute_expression != null ? Expression.OrElse(rule_attribute_expression, rule_attribute_query_with_value) : rule_attribute_query_with_value;
 
                     }
 
@@ -396,7 +396,7 @@ public static class QueryBuilderRulesEvaluator
                                                                         left,
                                                                         Expression.Lambda(binx, p));
 
-                        rule_attribute_expression = rule_attribute_expression != null ? Expression.And(rule_attribute_expression, rule_attribute_query_with_value) : rule_attribute_query_with_value;
+                        rule_attribute_expression = rule_attribute_expression != null ? Expression.OrElse(rule_attribute_expression, rule_attribute_query_with_value) : rule_attribute_query_with_value;
 
                     }
 
@@ -483,7 +483,7 @@ public static class QueryBuilderRulesEvaluator
                                                                 Expression.GreaterThanOrEqual(left, convertedValue1Expression_nb),
                                                                 Expression.LessThanOrEqual(left, convertedValue2Expression_nb))
                                                            ),
-                                            Expression.Equal(left, Expression.Constant(null)));
+                                            Expression.Equal(left, Expression.Constant(null, typeof(Int64?))));
 
                 }
                 else
