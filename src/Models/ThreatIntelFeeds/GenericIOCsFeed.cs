@@ -57,7 +57,7 @@ namespace BrameRix.Models.ThreatIntelFeeds
             else
             {
                 _logger.LogError("Unknown Feed Format: {Format}", formatSettings.Format);
-                ServiceResponse<FeedParsingResult> faultExit = new(false, ResponseStatus.Ok, $"Unknown Feed Format: {formatSettings.Format}");
+                ServiceResponse<FeedParsingResult> faultExit = new(false, ResponseStatus.BadRequest, $"Unknown Feed Format: {formatSettings.Format}");
                 return faultExit;
             }
 
