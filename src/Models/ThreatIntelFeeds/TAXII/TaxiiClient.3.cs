@@ -26,7 +26,7 @@ namespace BrameRix.Models.ThreatIntelFeeds.TAXII
 
         private string FqdnPattern = @"domain-name:value\s*=\s*'(?<ioc_value>[^']+)'";
 
-        private string FileHashePattern = @"file:hashes\.(?<ioc_value>SHA-256) = '[^']*'";
+        private string FileHashePattern = @"file:hashes\.SHA-256 = '(?<ioc_value>[^']*)'";
 
         protected IndicatorType IndicatorTypeMapper(string stixType)
         {
