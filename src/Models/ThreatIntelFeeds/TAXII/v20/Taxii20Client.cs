@@ -283,6 +283,13 @@ namespace BrameRix.Models.ThreatIntelFeeds.TAXII.v20
                                     (ICollection<KeyValuePair<string, MemoryStream>>)downloadedFilesBag);
                             }
 
+                            if (!response.IsSuccessStatusCode)
+                            {
+                                _logger.LogWarning("Download of page {page} failed with HTTP {StatusCode}", currentPage, response.StatusCode);
+                                return new ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>(false, ResponseStatus.BackendError,
+                                    $"HTTP {response.StatusCode} while downloading STIX 2.0 file(s).");
+                            }
+
                             // Log content-range
                             _logger.LogInformation("Downloaded {statuscode}; Content-Range: {range}/{total}",
                                                     response.StatusCode,
