@@ -75,6 +75,7 @@ namespace BrameRix.Models.ThreatIntelFeeds
                 return new ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>(false, ResponseStatus.BackendError, ex.Message);
             }
 
+            using var ownedResponse = response;
             if (response.StatusCode != System.Net.HttpStatusCode.OK)
                 return new ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>(false, ResponseStatus.BackendError, string.Format("Invalid status code returned by remote source, received status code {0}, expected 200 (OK)", response.StatusCode));
 
