@@ -26,12 +26,12 @@ namespace BrameRix.Security.Validation
 
                     List<string> Values = ruleVar.Value.Trim().Split(",").Select(v => v.Trim()).ToList();
 
-                    if (Values.Count == 0)
+                    if (Values.Count == 0 || Values.All(v => v == ""))
                         return new("Rule variable values for variable: " + ruleVar.Name + " are invalid.");
 
                     if (ruleVar.Type == AwsConnectorIdsRuleVariableType.IP_SET)
                     {
-                        string IPv4WithOptionalCIDR = @"^([0-9]{1,3}\.){3}[0-9]{1,3}(\/([0-9]|[1-2][0-9]|3[0-2]))?$";
+                        string IPv4WithOptionalCIDR = @"^((25[0-5]|2[0-4][0-9]|[01]?[0-9]{1,2})\.){3}(25[0-5]|2[0-4][0-9]|[01]?[0-9]{1,2})(\/([0-9]|[1-2][0-9]|3[0-2]))?$";
                         try
                         {
                             if (!Values.All(v => Regex.IsMatch(v, IPv4WithOptionalCIDR)))
