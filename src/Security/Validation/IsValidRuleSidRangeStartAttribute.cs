@@ -14,7 +14,7 @@ namespace BrameRix.Security.Validation
 
             long Val = (long)value;
 
-            if (Val == 0)
+            if (Val <= 0)
             {
                 return new ValidationResult("The " + validationContext.DisplayName + " field should be greater than 0.");
             }
