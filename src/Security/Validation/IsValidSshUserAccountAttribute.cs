@@ -17,7 +17,7 @@ public class IsValidSshUserAccountAttribute : ValidationAttribute
     /// is at most 255 characters. For example, "svc_ids" and "host01$" match, while "Admin" and
     /// "1user" do not.
     /// </summary>
-    private const string DefaultPattern = @"^[a-z_]([a-z0-9_-]{0,254}|[a-z0-9_-]{0,253}\$)$";
+    private const string DefaultPattern = @"^[a-z_]([a-z0-9_-]{0,254}|[a-z0-9_-]{0,253}\$)\z";
     private readonly Regex _regex;
 
     public IsValidSshUserAccountAttribute() : base()
