@@ -33,7 +33,7 @@ namespace BrameRix.Security.Validation
                         return new ValidationResult(GetErrorMessage());
                     }
             }
-            else
+            else if (value != null)
             {
                 return new ValidationResult(GetErrorMessage());
             }
