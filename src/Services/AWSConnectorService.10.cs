@@ -79,7 +79,7 @@ namespace BrameRix.Services
                     {
                         var message = "Stateful Rule Group ({RuleGroupName}) is still being deleted by AWS Network Firewall, please re-run the export again in few minutes.";
                         _logger.LogWarning(message, existingRuleGroup.RuleGroupResponse.RuleGroupName);
-                        return new ServiceResponse<bool>(false, ResponseStatus.BackendError, message);
+                        return new ServiceResponse<bool>(false, ResponseStatus.BackendError, $"Stateful Rule Group ({existingRuleGroup.RuleGroupResponse.RuleGroupName}) is still being deleted by AWS Network Firewall, please re-run the export again in few minutes.");
                     }
                 }
                 catch (ResourceNotFoundException ex)
@@ -120,7 +120,8 @@ namespace BrameRix.Services
                         _logger.LogWarning(message, ruleGroupName, existingRuleGroup.RuleGroupResponse.Capacity.Value, exportSettings.Capacity, existingRuleGroup.RuleGroupResponse.NumberOfAssociations);
                         if (hardFail)
                         {
-                            return new ServiceResponse<bool>(false, ResponseStatus.BackendError, message);
+                            return new ServiceResponse<bool>(false, ResponseStatus.BackendError, $"Can not update the capacity of AWS Network Firewall Stateful Rule Group ({ruleGroupName}) from {existingRuleGroup.RuleGroupResponse.Capacity.Value} to {exportSettings.Capacity} since the rule group already used in {existingRuleGroup.RuleGroupResponse.NumberOfAssociations} firewall policies, " +
+                                "please remove the rule group from those policies or delete it so that BrameRix can recreate the rule group with the new Capacity.");
                         }
                     }
                     else
@@ -174,7 +175,8 @@ namespace BrameRix.Services
                         if ((waitForRuleDeletion *= 2) > 64)
                         {
                             string message = "AWS Network Firewall took too much time to delete Stateful Rule Group {RuleGroupName}, please wait for a couple of minutes and re-run the export again, or wait for the scheduled export to run.";
-                            return new ServiceResponse<bool>(false, ResponseStatus.BackendError, message);
+                            _logger.LogWarning(message, ruleGroupName);
+                            return new ServiceResponse<bool>(false, ResponseStatus.BackendError, message.Replace("{RuleGroupName}", ruleGroupName));
                         }
                     }
                 }
@@ -355,7 +357,7 @@ namespace BrameRix.Services
                         // result is NotFound rather than BackendError.
                         var message = "Stateful Rule Group Was not found name: {RuleGroupName} with ARN: {RuleGroupArn} in AWS Network Firewall in Region: {RegionName}.";
                         _logger.LogError(ex, message, existingRuleGroup.RuleGroupResponse.RuleGroupName, existingRuleGroup.RuleGroupResponse.RuleGroupArn, region.DisplayName);
-                        return new ServiceResponse<bool>(false, ResponseStatus.NotFound, message);
+                        return new ServiceResponse<bool>(false, ResponseStatus.NotFound, $"Stateful Rule Group Was not found name: {existingRuleGroup.RuleGroupResponse.RuleGroupName} with ARN: {existingRuleGroup.RuleGroupResponse.RuleGroupArn} in AWS Network Firewall in Region: {region.DisplayName}.");
                     }
                     catch (InvalidTokenException ex)
                     {
@@ -364,7 +366,7 @@ namespace BrameRix.Services
                         // export picks up a fresh token.
                         var message = "Update token is invalid or stale for Stateful Rule Group: {RuleGroupName} with ARN: {RuleGroupArn} in AWS Network Firewall in Region: {RegionName}.";
                         _logger.LogError(ex, message, existingRuleGroup.RuleGroupResponse.RuleGroupName, existingRuleGroup.RuleGroupResponse.RuleGroupArn, region.DisplayName);
-                        return new ServiceResponse<bool>(false, ResponseStatus.BackendError, message);
+                        return new ServiceResponse<bool>(false, ResponseStatus.BackendError, $"Update token is invalid or stale for Stateful Rule Group: {existingRuleGroup.RuleGroupResponse.RuleGroupName} with ARN: {existingRuleGroup.RuleGroupResponse.RuleGroupArn} in AWS Network Firewall in Region: {region.DisplayName}.");
                     }
                 }
 
@@ -387,7 +389,7 @@ namespace BrameRix.Services
                 // scheduled run has to try again.
                 var message = "AWS Network Firewall in Region: {RegionName} returned a Throttling Exception indicating that we are sending too many requests.";
                 _logger.LogWarning(ex, message, region.DisplayName);
-                return new ServiceResponse<bool>(false, ResponseStatus.BackendError, message);
+                return new ServiceResponse<bool>(false, ResponseStatus.BackendError, message.Replace("{RegionName}", region.DisplayName));
             }
             catch (InvalidRequestException ex)
             {
@@ -395,7 +397,7 @@ namespace BrameRix.Services
                 // map to BadRequest instead of BackendError.
                 var message = "Invalid Request sent to AWS Network Firewall: {Message}.";
                 _logger.LogError(ex, message, ex.Message);
-                return new ServiceResponse<bool>(false, ResponseStatus.BadRequest, message);
+                return new ServiceResponse<bool>(false, ResponseStatus.BadRequest, message.Replace("{Message}", ex.Message));
             }
             catch (TaskCanceledException ex)
             {
@@ -403,7 +405,7 @@ namespace BrameRix.Services
                 // failure to the regional endpoint.
                 var message = "BrameRix was unable to connect to AWS Network Firewall API in Region: {RegionName}.";
                 _logger.LogError(ex, message, region.DisplayName);
-                return new ServiceResponse<bool>(false, ResponseStatus.BackendError, message);
+                return new ServiceResponse<bool>(false, ResponseStatus.BackendError, message.Replace("{RegionName}", region.DisplayName));
             }
             catch (Exception ex)
             {
@@ -411,7 +413,7 @@ namespace BrameRix.Services
                 // query and SDK exceptions not caught above.
                 var message = "Unexpected error encountered while Exporting Malicious IPs IOCs for AWS Connector Export: ({Name}), details: {Message}";
                 _logger.LogError(ex, message, awsExport.Name, ex.Message);
-                return new ServiceResponse<bool>(false, ResponseStatus.BackendError, message);
+                return new ServiceResponse<bool>(false, ResponseStatus.BackendError, $"Unexpected error encountered while Exporting Malicious IPs IOCs for AWS Connector Export: ({awsExport.Name}), details: {ex.Message}");
             }
         }
     }
