@@ -26,8 +26,8 @@ namespace BrameRix.Services
         /// <summary>
         /// The describe call must come first, because the update sends back the full rule group
         /// with the UpdateToken it returned, and Network Firewall rejects an update whose token is
-        /// stale. Errors from either AWS call are not caught here and reach the caller; when both
-        /// calls complete, the result is always true.
+        /// stale. Errors from either AWS call are not caught here and reach the caller; a rule
+        /// variable that cannot be parsed fails the call before the update.
         /// </summary>
         public async Task<ServiceResponse<bool>> ProcessRuleGroup(AwsConnectorRuleGroupUpdateDto ruleGroupToUpdate)
         {
@@ -42,12 +42,17 @@ namespace BrameRix.Services
 
             _logger.LogDebug("{RuleGroup}", networkFirewallApiResponse.RuleGroup);
 
+            var ipSets = await GetIPSetsRuleVariables(ruleGroupToUpdate.RulesVariables);
+            var portSets = await GetPortSetsRuleVariables(ruleGroupToUpdate.RulesVariables);
+            if (ipSets == null || portSets == null)
+                return new ServiceResponse<bool>(false, ResponseStatus.BackendError, "Unexpected error encountered while parsing rule variables.");
+
             // The whole Variables object is replaced, so variables on the group that are not in
-            // the DTO are removed; either set is null when its parser caught an error.
+            // the DTO are removed.
             networkFirewallApiResponse.RuleGroup.Variables = new()
             {
-                IPSets = await GetIPSetsRuleVariables(ruleGroupToUpdate.RulesVariables),
-                PortSets = await GetPortSetsRuleVariables(ruleGroupToUpdate.RulesVariables),
+                IPSets = ipSets,
+                PortSets = portSets,
             };
 
             var updateRuleGroupRequest = new UpdateRuleGroupRequest
@@ -56,7 +61,7 @@ namespace BrameRix.Services
                 UpdateToken = networkFirewallApiResponse.UpdateToken,
                 RuleGroupArn = networkFirewallApiResponse.RuleGroup.RuleGroupArn,
                 Description = ruleGroupToUpdate.Description,
-                Type = networkFirewallApiResponse.RuleGroup.RulesSource.StatefulRules == null ? RuleGroupType.STATELESS : RuleGroupType.STATEFUL,
+                Type = networkFirewallApiResponse.RuleGroupResponse.Type,
                 Capacity = networkFirewallApiResponse.RuleGroup.Capacity,
             };
 
