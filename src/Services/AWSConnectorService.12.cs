@@ -200,7 +200,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                     $"License Limits check failed, By adding this exports you will exceed you Licensed AWS Regions Count of ({_appConfig.GetLicensedAwsRegionsCount()}), please visit https://www.product-vendor.example to upgrade your license.");
             }
             
-            var existExport = await _dbcontext.Connectors.AsNoTracking().Where(c => c.Type == ConnectorType.AWS && c.Name == input.Name)
+            var existExport = await _dbcontext.Connectors.AsNoTracking().Where(c => c.Type == ConnectorType.AWS && c.Name == input.Name.Trim())
                 .FirstOrDefaultAsync();
             if (existExport != null)
             {
