@@ -80,7 +80,7 @@ namespace BrameRix.Services
             }
 
             _logger.LogError("Unknown Rule Order: {RuleOrder}.", ruleOrder);
-            throw new ArgumentException("Unknown Rule Order: {ruleOrder}.");
+            throw new ArgumentException($"Unknown Rule Order: {ruleOrder}.");
         }
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace BrameRix.Services
             }
 
             _logger.LogError("Unknown Rule Order: {RuleOrder}.", ruleOrder);
-            throw new ArgumentException("Unknown Rule Order: {ruleOrder}.");
+            throw new ArgumentException($"Unknown Rule Order: {ruleOrder}.");
         }
 
         /// <summary>
@@ -132,7 +132,7 @@ namespace BrameRix.Services
             }
 
             _logger.LogError("Unknown Rule Order: {RuleOrder}.", ruleOrder);
-            throw new ArgumentException("Unknown Rule Order: {ruleOrder}.");
+            throw new ArgumentException($"Unknown Rule Order: {ruleOrder}.");
         }
 
         /// <summary>
@@ -283,7 +283,7 @@ namespace BrameRix.Services
                             _logger.LogError(exportMalFqdnError);
                             if (hardFail)
                             {
-                                return new ServiceResponse<bool>(false, maliciousFqdnsExportResult.StatusCode, exportMalFqdnError, idsRulesExportResult?.Warnings);
+                                return new ServiceResponse<bool>(false, maliciousFqdnsExportResult.StatusCode, exportMalFqdnError, warnings);
                             }
                         }
                     }
@@ -308,7 +308,7 @@ namespace BrameRix.Services
                             _logger.LogError(exportMalIpsError);
                             if (hardFail)
                             {
-                                return new ServiceResponse<bool>(false, maliciousIpsExportResult.StatusCode, exportMalIpsError, idsRulesExportResult?.Warnings);
+                                return new ServiceResponse<bool>(false, maliciousIpsExportResult.StatusCode, exportMalIpsError, warnings);
                             }
                         }
                     }
