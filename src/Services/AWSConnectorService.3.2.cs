@@ -66,7 +66,7 @@ namespace BrameRix.Services
                 if (awsCredential.UserName != input.AwsAccessKeyId ||
                     (!string.IsNullOrWhiteSpace(input.AwsSecretKey) && awsCredential.Password != input.AwsSecretKey.Trim()))
                 {
-                    var verificationResponse = await this.VerifyAwsCredentialAsync(input.AwsAccessKeyId.Trim(), input.AwsSecretKey.Trim());
+                    var verificationResponse = await this.VerifyAwsCredentialAsync(input.AwsAccessKeyId.Trim(), string.IsNullOrWhiteSpace(input.AwsSecretKey) ? awsCredential.Password : input.AwsSecretKey.Trim());
                     if (!verificationResponse.Success)
                     {
                         _logger.LogWarning("{VerifyDescription}", verificationResponse.Description);
@@ -134,7 +134,7 @@ namespace BrameRix.Services
                 }
 
                 var existExportWithName = await _dbcontext.Connectors
-                    .Where(c => c.Type == ConnectorType.AWS && c.Id != id && c.Name == input.Name)
+                    .Where(c => c.Type == ConnectorType.AWS && c.Id != id && c.Name == input.Name.Trim())
                     .FirstOrDefaultAsync();
 
                 if (existExportWithName != null)
