@@ -177,10 +177,10 @@ namespace BrameRix.Services
                 }
 
                 // ensure that there isnt another AWS Export with the same Name in the Database
-                var exportWithSameName = await _dbcontext.Connectors.Where(c => c.Type == ConnectorType.AWS && c.Id != id && c.Name == input.Name).FirstOrDefaultAsync();
+                var exportWithSameName = await _dbcontext.Connectors.Where(c => c.Type == ConnectorType.AWS && c.Id != id && c.Name == input.Name.Trim()).FirstOrDefaultAsync();
                 
                 // Export names must be unique only among the other AWS exports. The input name is
-                // compared as given but saved trimmed.
+                // compared and saved trimmed.
                 if (exportWithSameName != null)
                 {
                     _logger.LogWarning("AWS Export with the Name: {Name} already exist.", input.Name);
