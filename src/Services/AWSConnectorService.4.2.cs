@@ -160,6 +160,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                         _logger.LogWarning(ex,
                             "Provided Credential with awsAccessKeyId: {AccessKeyId} does not have Permission to Create Stateless Rule Group on AWS Network Firewall Service in AWS Region: {RegionName}, details: {ErrorMessage}",
                             awsAccessKeyId, resolvedAwsRegion.DisplayName, ex.Message);
+                        await DeleteTemporaryRuleGroupsAsync(awsNetworkFirewallClient, tmpRuleGroupName);
                         return new ServiceResponse<bool>(false, ResponseStatus.BadRequest,
                             $"Provided Credential with awsAccessKeyId: {awsAccessKeyId} dose not have Permission to Create Stateless Rule Group on AWS Network Firewall Service in AWS Region: {resolvedAwsRegion.DisplayName}, details: {ex.Message}");
                     }
@@ -185,6 +186,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                         _logger.LogWarning(ex,
                             "Provided Credential with awsAccessKeyId: {AccessKeyId} does not have Permission to Update Stateful Rule Group on AWS Network Firewall Service in AWS Region: {RegionName}, details: {ErrorMessage}",
                             awsAccessKeyId, resolvedAwsRegion.DisplayName, ex.Message);
+                        await DeleteTemporaryRuleGroupsAsync(awsNetworkFirewallClient, tmpRuleGroupName);
                         return new ServiceResponse<bool>(false, ResponseStatus.BadRequest,
                             $"Provided Credential with awsAccessKeyId: {awsAccessKeyId} dose not have Permission to Update Stateful Rule Group on AWS Network Firewall Service in AWS Region: {resolvedAwsRegion.DisplayName}, details: {ex.Message}");
                     }
@@ -240,6 +242,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                         _logger.LogWarning(ex,
                             "Provided Credential with awsAccessKeyId: {AccessKeyId} does not have Permission to Update Stateless Rule Group on AWS Network Firewall Service in AWS Region: {RegionName}, details: {ErrorMessage}",
                             awsAccessKeyId, resolvedAwsRegion.DisplayName, ex.Message);
+                        await DeleteTemporaryRuleGroupsAsync(awsNetworkFirewallClient, tmpRuleGroupName);
                         return new ServiceResponse<bool>(false, ResponseStatus.BadRequest,
                             $"Provided Credential with awsAccessKeyId: {awsAccessKeyId} dose not have Permission to Update Stateless Rule Group on AWS Network Firewall Service in AWS Region: {resolvedAwsRegion.DisplayName}, details: {ex.Message}");
                     }
@@ -261,6 +264,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                         _logger.LogWarning(ex,
                             "Provided Credential with awsAccessKeyId: {AccessKeyId} does not have Permission to Delete Stateful Rule Group on AWS Network Firewall Service in AWS Region: {RegionName}, details: {ErrorMessage}",
                             awsAccessKeyId, resolvedAwsRegion.DisplayName, ex.Message);
+                        await DeleteTemporaryRuleGroupsAsync(awsNetworkFirewallClient, tmpRuleGroupName);
                         return new ServiceResponse<bool>(false, ResponseStatus.BadRequest,
                             $"Provided Credential with awsAccessKeyId: {awsAccessKeyId} dose not have Permission to Delete Stateful Rule Group on AWS Network Firewall Service in AWS Region: {resolvedAwsRegion.DisplayName}, details: {ex.Message}");
                     }
@@ -305,6 +309,26 @@ public partial class AWSConnectorService : IAWSConnectorService
             _logger.LogDebug(ex.ToString());
             return new ServiceResponse<bool>(false, ResponseStatus.BackendError,
                 "Unexpected error encountered while running VerifyAwsCredentialAsync, details: " + ex.Message);
+        }
+    }
+
+    private async Task DeleteTemporaryRuleGroupsAsync(AmazonNetworkFirewallClient client, string ruleGroupName)
+    {
+        foreach (var type in new[] { RuleGroupType.STATEFUL, RuleGroupType.STATELESS })
+        {
+            try
+            {
+                await client.DeleteRuleGroupAsync(new DeleteRuleGroupRequest()
+                {
+                    RuleGroupName = ruleGroupName,
+                    Type = type
+                });
+            }
+            catch (Exception deleteEx)
+            {
+                _logger.LogWarning(deleteEx, "Could not delete temporary Rule Group {RuleGroupName}, details: {ErrorMessage}",
+                    ruleGroupName, deleteEx.Message);
+            }
         }
     }
 
