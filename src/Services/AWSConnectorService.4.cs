@@ -214,6 +214,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                             awsAccessKeyId,
                             resolvedAwsRegion.DisplayName,
                             ex.Message);
+                        await TryDeleteTemporaryRuleGroupAsync(awsNetworkFirewallClient, tmpRuleGroupName, Amazon.NetworkFirewall.RuleGroupType.STATEFUL);
                         return new ServiceResponse<bool>(false, ResponseStatus.BadRequest,
                             $"Provided Credential with awsAccessKeyId: {awsAccessKeyId} dose not have Permission to Create Stateless Rule Group on AWS Network Firewall Service in AWS Region: {resolvedAwsRegion.DisplayName}, details: {ex.Message}");
                     }
@@ -244,6 +245,8 @@ public partial class AWSConnectorService : IAWSConnectorService
                             awsAccessKeyId,
                             resolvedAwsRegion.DisplayName,
                             ex.Message);
+                        await TryDeleteTemporaryRuleGroupAsync(awsNetworkFirewallClient, tmpRuleGroupName, Amazon.NetworkFirewall.RuleGroupType.STATEFUL);
+                        await TryDeleteTemporaryRuleGroupAsync(awsNetworkFirewallClient, tmpRuleGroupName, Amazon.NetworkFirewall.RuleGroupType.STATELESS);
                         return new ServiceResponse<bool>(false, ResponseStatus.BadRequest,
                             $"Provided Credential with awsAccessKeyId: {awsAccessKeyId} dose not have Permission to Update Stateful Rule Group on AWS Network Firewall Service in AWS Region: {resolvedAwsRegion.DisplayName}, details: {ex.Message}");
                     }
@@ -304,6 +307,8 @@ public partial class AWSConnectorService : IAWSConnectorService
                             awsAccessKeyId,
                             resolvedAwsRegion.DisplayName,
                             ex.Message);
+                        await TryDeleteTemporaryRuleGroupAsync(awsNetworkFirewallClient, tmpRuleGroupName, Amazon.NetworkFirewall.RuleGroupType.STATEFUL);
+                        await TryDeleteTemporaryRuleGroupAsync(awsNetworkFirewallClient, tmpRuleGroupName, Amazon.NetworkFirewall.RuleGroupType.STATELESS);
                         return new ServiceResponse<bool>(false, ResponseStatus.BadRequest,
                             $"Provided Credential with awsAccessKeyId: {awsAccessKeyId} dose not have Permission to Update Stateless Rule Group on AWS Network Firewall Service in AWS Region: {resolvedAwsRegion.DisplayName}, details: {ex.Message}");
                     }
@@ -330,6 +335,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                             awsAccessKeyId,
                             resolvedAwsRegion.DisplayName,
                             ex.Message);
+                        await TryDeleteTemporaryRuleGroupAsync(awsNetworkFirewallClient, tmpRuleGroupName, Amazon.NetworkFirewall.RuleGroupType.STATELESS);
                         return new ServiceResponse<bool>(false, ResponseStatus.BadRequest,
                             $"Provided Credential with awsAccessKeyId: {awsAccessKeyId} dose not have Permission to Delete Stateful Rule Group on AWS Network Firewall Service in AWS Region: {resolvedAwsRegion.DisplayName}, details: {ex.Message}");
                     }
@@ -375,6 +381,21 @@ public partial class AWSConnectorService : IAWSConnectorService
             _logger.LogError(ex, "Error in VerifyAwsCredentialAsync: {ErrorMessage}", ex.Message);
             _logger.LogDebug("{ExceptionObject}", ex.ToString());
             return new ServiceResponse<bool>(false, ResponseStatus.BackendError, "Unexpected error encountered while running VerifyAwsCredentialAsync, details: " + ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Removes a temporary rule group, logging rather than throwing when the removal fails.
+    /// </summary>
+    private async Task TryDeleteTemporaryRuleGroupAsync(AmazonNetworkFirewallClient client, string ruleGroupName, Amazon.NetworkFirewall.RuleGroupType type)
+    {
+        try
+        {
+            await client.DeleteRuleGroupAsync(new DeleteRuleGroupRequest() { RuleGroupName = ruleGroupName, Type = type });
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Could not remove temporary Rule Group {RuleGroupName} of type {RuleGroupType}: {ErrorMessage}", ruleGroupName, type, ex.Message);
         }
     }
 
