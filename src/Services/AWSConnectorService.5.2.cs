@@ -23,6 +23,7 @@ public partial class AWSConnectorService : IAWSConnectorService
         AwsConnectorSettings exportSettings)
     {
         List<string> outputLogs = [];
+        var exportedAny = false;
 
         var awsClient = new AmazonNetworkFirewallClient(exportSettings.AccessKeyId, exportSettings.SecretKeyId, region);
 
@@ -53,7 +54,7 @@ public partial class AWSConnectorService : IAWSConnectorService
         int totalRulesSize = 0;
 
         if (!iocs.Any(x => x.Key == IntelConstants.REDACTED_AWS_RULE_NAME))
-            iocs = new List<Indicator>
+            iocs = iocs.Concat(new List<Indicator>
             {
                 new()
                 {
@@ -64,13 +65,15 @@ public partial class AWSConnectorService : IAWSConnectorService
                         Name = IntelConstants.REDACTED_AWS_RULE_NAME
                     }
                 }
-            }.GroupBy(y => y.AssociatedRuleSet.Name!);
+            }.GroupBy(y => y.AssociatedRuleSet.Name!));
 
         var ids_rule_configs = (await _connectorsService.GetAwsConnectorIdsRuleFileConfigs()).Data;
         
         foreach (var indicators in iocs)
         {
             var indicatorList = indicators.ToList();
+            newRules = new();
+            totalRulesSize = 0;
 
             if (!ids_rule_configs.Any(x => x.Name.Equals(indicators.Key)))
                 continue;
@@ -225,7 +228,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                     {
                         var rule = outputRules[i];
                         var ip = rule.Split("destination:")[1].Split(";")[0].Replace("[", "").Replace("]", "").Replace(" ", "");
-                        if ((homeNetVariableValues.Any(x => x == ip) || homeNetVariableValues.Any(x => ip.Contains(x)))
+                        if ((homeNetVariableValues.Any(x => x == ip) || homeNetVariableValues.Any(x => ip.Split(',').Contains(x)))
                             && rule.Contains($"sid:{permittedRulesVariable}"))
                         {
                             outputLogs.Add($"[+] Skipping to add IOC at AWS to avoid blocking rules to verified IPs...");
@@ -282,7 +285,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                     {
                         updateRuleGroupRequest = ServiceAwsNetworkFirewallProvider
                             .BuildStatefulRuleGroupUpdateRequestFromRuleStrings(
-                                newRules, ids_rule_config.AwsName, awsExport.Id,
+                                outputRules, ids_rule_config.AwsName, awsExport.Id,
                                 groupState.RuleGroup.RuleVariables.IPSets.ContainsKey("EXTERNAL_NET")
                                     ? groupState.RuleGroup.RuleVariables.IPSets["EXTERNAL_NET"].Definition
                                     : null,
@@ -300,9 +303,12 @@ public partial class AWSConnectorService : IAWSConnectorService
 
                 outputLogs.Add(
                     $"[+] Updating with {updateRuleGroupRequest.RuleGroup.RulesSource.StatefulRules.Count} STATEFUL rules!");
-                var updatedRules =
-                    await awsClient.UpdateRuleGroupAsync(updateRuleGroupRequest);
-                success = true;
+                if (outputRules.Count < 5_000)
+                {
+                    var updatedRules =
+                        await awsClient.UpdateRuleGroupAsync(updateRuleGroupRequest);
+                    success = true;
+                }
             }
             catch (Exception ex)
             {
@@ -312,13 +318,17 @@ public partial class AWSConnectorService : IAWSConnectorService
             }
 
             if (success)
+            {
+                exportedAny = true;
                 outputLogs.Add(
                     $"[+] Successfully exported TYPE stateful rule file '{indicators.Key}' ({indicatorList.Count()} rules) to AWS (OK)!");
+            }
             else
                 outputLogs.Add($"[+] Unable to export TYPE stateful rule file '{indicators.Key}' ({indicatorList.Count()} rules) to AWS (BAD)!");
         }
 
 
-        return ServiceResponse<bool>.ReturningResponse(outputLogs.Count > 0, true);
+        Log.Information("{ExportLog}", string.Join(Environment.NewLine, outputLogs));
+        return ServiceResponse<bool>.ReturningResponse(exportedAny, true);
     }
 }
