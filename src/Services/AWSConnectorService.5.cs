@@ -95,7 +95,7 @@ namespace BrameRix.Services
 
             // The stored access and secret keys are decrypted for this client only, and the client
             // is bound to the given region.
-            var client = new AmazonNetworkFirewallClient(exportSettings.AccessKey.Decrypt(), exportSettings.SecretKey.Decrypt(), region);
+            using var client = new AmazonNetworkFirewallClient(exportSettings.AccessKey.Decrypt(), exportSettings.SecretKey.Decrypt(), region);
             // The existing group is described before it is deleted, because its reference sets and
             // HOME_NET variable are read from this response after the delete; reversing these two
             // calls would lose them.
@@ -123,7 +123,7 @@ namespace BrameRix.Services
                         {
                             Definition = allowIpList.Count == 0
                                 ? new List<string>()
-                                : validAddressesForAllowedIpList.ToList()
+                                : allowIpList.SelectMany(v => v.Value.Definition).ToList()
                         }
                     },
                     {
@@ -391,7 +391,7 @@ namespace BrameRix.Services
         {
             var msg = $"msg:\"Observable IoC Manager - Blocked\";";
 
-            return $"pass ip any any -> any any ({msg} sid:{rule.RuleOptions.First().Settings.First()}; metadata:imported custom_rules; rev:1; rule_list:default; rule_index:{index}; rule_type:custom_drop;)";
+            return $"drop ip any any -> any any ({msg} sid:{rule.RuleOptions.First().Settings.First()}; metadata:imported custom_rules; rev:1; rule_list:default; rule_index:{index}; rule_type:custom_drop;)";
         }
 
         /// <summary>
