@@ -141,11 +141,11 @@ public partial class AWSConnectorService : IAWSConnectorService
                 if (oldRuleGroup?.RuleGroupResponse.NumberOfAssociations > 0)
                 {
                     string msg = $"Can not update Rule Order of AWS Network Firewall Stateful "
-                        + $"Rule Group ({statefulRuleGroupName}) from {await GetRuleOrderAsWord(oldRuleGroup.RuleGroup.StatefulRuleOptions.RuleOrder)} "
+                        + $"Rule Group ({statefulRuleGroupName}) from {await GetRuleOrderAsWord(oldRuleGroup.RuleGroup?.StatefulRuleOptions?.RuleOrder ?? RuleOrder.DEFAULT_ACTION_ORDER)} "
                         + $"to {await GetRuleOrderAsWord(exportSettings.StatefulRuleOrder)} since the rule group already used in {oldRuleGroup.RuleGroupResponse.NumberOfAssociations} firewall policies, please "
                         + $"remove the rule group from those policies so that BrameRix can "
                         + $"update the Rule Group settings or revert the Stateful rule order to "
-                        + $"{await GetRuleOrderAsWord(oldRuleGroup.RuleGroup.StatefulRuleOptions.RuleOrder)} in export settings.";
+                        + $"{await GetRuleOrderAsWord(oldRuleGroup.RuleGroup?.StatefulRuleOptions?.RuleOrder ?? RuleOrder.DEFAULT_ACTION_ORDER)} in export settings.";
                     _logger.LogWarning(msg);
                     warnings.Add(msg);
                 }
@@ -262,7 +262,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                 int numberOfLinesInRulesString = Regex.Matches(getRulesResponse.Data.TrimEnd(), Environment.NewLine).Count;
                 IEnumerable<string> newList = getRulesResponse.Data.TrimEnd().Split(Environment.NewLine).TakeWhile(line => 
                 {
-                    totalRulesSize += line.Length;
+                    totalRulesSize += line.Length + Environment.NewLine.Length;
                     return totalRulesSize < 2000000;
                 });
 
