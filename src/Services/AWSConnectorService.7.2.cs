@@ -79,7 +79,7 @@ namespace BrameRix.Services
                         return new ServiceResponse<bool>(
                             false,
                             ResponseStatus.BackendError,
-                            "Stateful Rule Group ({RuleGroupName}) is still being deleted" +
+                            $"Stateful Rule Group ({ruleGroupDescribe.RuleGroupResponse.RuleGroupName}) is still being deleted" +
                             " by AWS Network Firewall" +
                             ", please re-run the export again in few minutes.");
                     }
@@ -188,7 +188,7 @@ namespace BrameRix.Services
                                 false,
                                 ResponseStatus.BackendError,
                                 "AWS Network Firewall took too much time to delete Stateful" +
-                                " Rule Group {RuleGroupName}, please wait for a couple of minutes and" +
+                                $" Rule Group {ruleGroupDescribe?.RuleGroupResponse.RuleGroupName}, please wait for a couple of minutes and" +
                                 " re-run the export again, or wait for the scheduled export to run.");
                         }
                     }
@@ -284,7 +284,7 @@ namespace BrameRix.Services
                         return new ServiceResponse<bool>(
                             false,
                             ResponseStatus.BackendError,
-                            "AWS Network Firewall in Region: {DisplayName} couldn't perform the operation" +
+                            $"AWS Network Firewall in Region: {region.DisplayName} couldn't perform the operation" +
                             " because It doesn't currently have enough available capacity" +
                             " to fulfill our request.");
                     }
@@ -297,7 +297,7 @@ namespace BrameRix.Services
                         return new ServiceResponse<bool>(
                             false,
                             ResponseStatus.BackendError,
-                            "AWS Network Firewall in Region: {DisplayName} couldn't perform the operation" +
+                            $"AWS Network Firewall in Region: {region.DisplayName} couldn't perform the operation" +
                             " because doing so would violate a limit setting.");
                     }
                 }
@@ -344,8 +344,8 @@ namespace BrameRix.Services
                         return new ServiceResponse<bool>(
                                 false,
                                 ResponseStatus.NotFound,
-                                "Stateful Rule Group Was not found name: {RuleGroupName} with ARN: {RuleGroupArn}" +
-                                " in AWS Network Firewall in Region: {DisplayName}.");
+                                $"Stateful Rule Group Was not found name: {ruleGroupDescribe.RuleGroupResponse.RuleGroupName} with ARN: {ruleGroupDescribe.RuleGroupResponse.RuleGroupArn}" +
+                                $" in AWS Network Firewall in Region: {region.DisplayName}.");
                     }
                     catch (Amazon.NetworkFirewall.Model.InvalidTokenException stateToken)
                     {
@@ -358,8 +358,8 @@ namespace BrameRix.Services
                         return new ServiceResponse<bool>(
                                 false,
                                 ResponseStatus.BackendError,
-                                "Update token is invalid or stale for Stateful Rule Group: {RuleGroupName} with ARN: {RuleGroupArn}" +
-                                " in AWS Network Firewall in Region: {DisplayName}.");
+                                $"Update token is invalid or stale for Stateful Rule Group: {ruleGroupDescribe.RuleGroupResponse.RuleGroupName} with ARN: {ruleGroupDescribe.RuleGroupResponse.RuleGroupArn}" +
+                                $" in AWS Network Firewall in Region: {region.DisplayName}.");
                     }
                 }
             }
@@ -376,7 +376,7 @@ namespace BrameRix.Services
                 return new ServiceResponse<bool>(
                     false,
                     ResponseStatus.BackendError,
-                    "AWS Network Firewall in Region: {DisplayName} couldn't perform" +
+                    $"AWS Network Firewall in Region: {region.DisplayName} couldn't perform" +
                     " the operation" +
                     " and returned an Internal Server Error Exception.");
             }
@@ -389,7 +389,7 @@ namespace BrameRix.Services
                 return new ServiceResponse<bool>(
                     false,
                     ResponseStatus.BackendError,
-                    "AWS Network Firewall in Region: {DisplayName} returned a Throttling Exception" +
+                    $"AWS Network Firewall in Region: {region.DisplayName} returned a Throttling Exception" +
                     " indicating that we are sending too many requests.");
             }
             catch (Amazon.NetworkFirewall.Model.InvalidRequestException invalidRequest)
@@ -402,7 +402,7 @@ namespace BrameRix.Services
                 return new ServiceResponse<bool>(
                     false,
                     ResponseStatus.BadRequest,
-                    errMsg);
+                    $"Invalid Request sent to AWS Network Firewall: {invalidRequest.Message}.");
             }
             catch (TaskCanceledException opCancel)
             {
@@ -413,7 +413,7 @@ namespace BrameRix.Services
                 return new ServiceResponse<bool>(
                     false,
                     ResponseStatus.BackendError,
-                    "BrameRix was unable to connect to AWS Network Firewall API in Region: {DisplayName}.");
+                    $"BrameRix was unable to connect to AWS Network Firewall API in Region: {region.DisplayName}.");
             }
             catch (Exception ex)
             {
@@ -426,7 +426,7 @@ namespace BrameRix.Services
                     false,
                     ResponseStatus.BackendError,
                     "Unexpected error encountered while Exporting Malicious FQDNs IOCs for" +
-                        " AWS Connector Export: ({Name}), details: {Message}");
+                        $" AWS Connector Export: ({awsExport.Name}), details: {ex.Message}");
             }
 
             _logger.LogInformation("Finished Exporting Malicious FQDNs IOCs for" +
