@@ -45,11 +45,19 @@ public class AWSConnectorService(IAWSFirewallConnectorService awsFirewallConnect
 
         string feedName = exportSettings.FirewallPolicyRuleGroupName;
 
-        DescribeRuleGroupResponse ruleGroupResponse = await client.DescribeRuleGroupAsync(new DescribeRuleGroupRequest
+        DescribeRuleGroupResponse ruleGroupResponse = null;
+        try
         {
-            RuleGroupName = feedName,
-            Type = RuleGroupType.STATEFUL
-        });
+            ruleGroupResponse = await client.DescribeRuleGroupAsync(new DescribeRuleGroupRequest
+            {
+                RuleGroupName = feedName,
+                Type = RuleGroupType.STATEFUL
+            });
+        }
+        catch (ResourceNotFoundException)
+        {
+            ruleGroupResponse = null;
+        }
 
         var response = await _awsFirewallConnectorService.UpdateOrCreateRuleGroup(feedName, client, ruleGroupResponse, indicators, exportSettings);
 
