@@ -63,7 +63,8 @@ public partial class AWSConnectorService : IAWSConnectorService
                     var message =
                         "Stateful Rule Group ({RuleGroupName}) is still being deleted by AWS Network Firewall, please re-run the export again in few minutes.";
                     _logger.LogWarning(message, currentRuleGroup.RuleGroupResponse.RuleGroupName);
-                    return new ServiceResponse<bool>(false, ResponseStatus.BackendError, message);
+                    return new ServiceResponse<bool>(false, ResponseStatus.BackendError,
+                        $"Stateful Rule Group ({currentRuleGroup.RuleGroupResponse.RuleGroupName}) is still being deleted by AWS Network Firewall, please re-run the export again in few minutes.");
                 }
             }
             catch (ResourceNotFoundException rne)
@@ -72,7 +73,7 @@ public partial class AWSConnectorService : IAWSConnectorService
             }
 
             var ruleGroupDescription =
-                $"This Rule Group is automatically managed by BrameRix, last update (UTC): {{UpdateTime}}";
+                $"This Rule Group is automatically managed by BrameRix, last update (UTC): {DateTime.UtcNow}";
             var deleteAndReCreateActive = false;
             if (currentRuleGroup is not null &&
                 exportSettings.Capacity != currentRuleGroup?.RuleGroupResponse?.Capacity)
@@ -100,7 +101,10 @@ public partial class AWSConnectorService : IAWSConnectorService
                     if (hardFail)
                     {
                         return new ServiceResponse<bool>(false,
-                            ResponseStatus.BackendError, message);
+                            ResponseStatus.BackendError,
+                            $"Can not update the capacity of AWS Network Firewall Stateful Rule Group ({statefulRuleGroupName}) from {currentRuleGroup.RuleGroupResponse.Capacity.Value} to {exportSettings.Capacity} " +
+                            $"since the rule group already used in {currentRuleGroup.RuleGroupResponse.NumberOfAssociations} firewall policies, " +
+                            "please remove the rule group from those policies or delete it so that BrameRix can recreate the rule group with the new Capacity.");
                     }
                 }
                 else
@@ -145,7 +149,9 @@ public partial class AWSConnectorService : IAWSConnectorService
                     {
                         const string timeoutMessage =
                             "AWS Network Firewall took too much time to delete Stateful Rule Group {RuleGroupName}, please wait for a couple of minutes and re-run the export again, or wait for the scheduled export to run.";
-                        return new ServiceResponse<bool>(false, ResponseStatus.BackendError, timeoutMessage);
+                        _logger.LogWarning(timeoutMessage, currentRuleGroup?.RuleGroupResponse.RuleGroupName);
+                        return new ServiceResponse<bool>(false, ResponseStatus.BackendError,
+                            $"AWS Network Firewall took too much time to delete Stateful Rule Group {currentRuleGroup?.RuleGroupResponse.RuleGroupName}, please wait for a couple of minutes and re-run the export again, or wait for the scheduled export to run.");
                     }
                 }
 
@@ -338,7 +344,9 @@ public partial class AWSConnectorService : IAWSConnectorService
                     _logger.LogError(rnfe, message,
                         currentRuleGroup.RuleGroupResponse.RuleGroupName,
                         currentRuleGroup.RuleGroupResponse.RuleGroupArn, region.DisplayName);
-                    return new ServiceResponse<bool>(false, ResponseStatus.NotFound, message);
+                    return new ServiceResponse<bool>(false, ResponseStatus.NotFound,
+                        $"Stateful Rule Group Was not found name: {currentRuleGroup.RuleGroupResponse.RuleGroupName} with ARN: {currentRuleGroup.RuleGroupResponse.RuleGroupArn} " +
+                        $"in AWS Network Firewall in Region: {region.DisplayName}.");
                 }
                 catch (InvalidTokenException ite)
                 {
@@ -348,7 +356,9 @@ public partial class AWSConnectorService : IAWSConnectorService
                     _logger.LogError(ite, message,
                         currentRuleGroup.RuleGroupResponse.RuleGroupName,
                         currentRuleGroup.RuleGroupResponse.RuleGroupArn, region.DisplayName);
-                    return new ServiceResponse<bool>(false, ResponseStatus.BackendError, message);
+                    return new ServiceResponse<bool>(false, ResponseStatus.BackendError,
+                        $"Update token is invalid or stale for Stateful Rule Group: {currentRuleGroup.RuleGroupResponse.RuleGroupName}" +
+                        $" with ARN: {currentRuleGroup.RuleGroupResponse.RuleGroupArn} in AWS Network Firewall in Region: {region.DisplayName}.");
                 }
             }
 
@@ -371,26 +381,30 @@ public partial class AWSConnectorService : IAWSConnectorService
             const string message =
                 "AWS Network Firewall in Region: {RegionName} returned a Throttling Exception indicating that we are sending too many requests.";
             _logger.LogWarning(te, message, region.DisplayName);
-            return new ServiceResponse<bool>(false, ResponseStatus.BackendError, message);
+            return new ServiceResponse<bool>(false, ResponseStatus.BackendError,
+                $"AWS Network Firewall in Region: {region.DisplayName} returned a Throttling Exception indicating that we are sending too many requests.");
         }
         catch (InvalidRequestException ire)
         {
             const string message = "Invalid Request sent to AWS Network Firewall: {Message}.";
             _logger.LogError(ire, message, ire.Message);
-            return new ServiceResponse<bool>(false, ResponseStatus.BadRequest, message);
+            return new ServiceResponse<bool>(false, ResponseStatus.BadRequest,
+                $"Invalid Request sent to AWS Network Firewall: {ire.Message}.");
         }
         catch (TaskCanceledException tce)
         {
             const string message = "BrameRix was unable to connect to AWS Network Firewall API in Region: {RegionName}.";
             _logger.LogError(tce, message, region.DisplayName);
-            return new ServiceResponse<bool>(false, ResponseStatus.BackendError, message);
+            return new ServiceResponse<bool>(false, ResponseStatus.BackendError,
+                $"BrameRix was unable to connect to AWS Network Firewall API in Region: {region.DisplayName}.");
         }
         catch (Exception ex)
         {
             const string message =
                 "Unexpected error encountered while Exporting Malicious IPs IOCs for AWS Connector Export: ({Name}), details: {Message}";
             _logger.LogError(ex, message, awsExport.Name, ex.Message);
-            return new ServiceResponse<bool>(false, ResponseStatus.BackendError, message);
+            return new ServiceResponse<bool>(false, ResponseStatus.BackendError,
+                $"Unexpected error encountered while Exporting Malicious IPs IOCs for AWS Connector Export: ({awsExport.Name}), details: {ex.Message}");
         }
     }
 }
