@@ -163,7 +163,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                             exportSettings.IpSetReferenceName,
                             new IPSet
                             {
-                                Definition = indicators.ConvertAll(x => x.Value.EndsWith("/30") || x.Value.EndsWith("/31") || x.Value.EndsWith("/32") ? $"{x.Value}" : $"{x.Value}/32"),
+                                Definition = indicators.ConvertAll(x => x.Value.Contains('/') ? $"{x.Value}" : x.Value.Contains(':') ? $"{x.Value}/128" : $"{x.Value}/32"),
                             }
                         }
                     }
@@ -174,7 +174,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                 ruleGroup.StatelessRulesAndCustomActions.StatelessRules[0].RuleDefinition.MatchAttributes.Sources =
                     indicators.Select(x => new Address
                     {
-                        AddressDefinition = x.Value.EndsWith("/30") || x.Value.EndsWith("/31") || x.Value.EndsWith("/32") ? $"{x.Value}" : $"{x.Value}/32",
+                        AddressDefinition = x.Value.Contains('/') ? $"{x.Value}" : x.Value.Contains(':') ? $"{x.Value}/128" : $"{x.Value}/32",
                     }).ToList();
             }
 
@@ -204,7 +204,7 @@ public partial class AWSConnectorService : IAWSConnectorService
 
             // The first pass clears the existing addresses, either in the IP sets or in the rule's
             // sources.
-            if (exportSettings.IpSetReferenceName != null && ruleGroupResponse.RuleGroup.Variables.IPSets != null)
+            if (exportSettings.IpSetReferenceName != null && ruleGroupResponse.RuleGroup.Variables?.IPSets != null)
             {
                 // Lists the local stateless IP sets. Every returned name becomes a key with an
                 // empty definition, replacing the group's current IP set map.
@@ -250,7 +250,7 @@ public partial class AWSConnectorService : IAWSConnectorService
 
             // The second pass writes the indicators. The IP set map is replaced by a single entry
             // keyed by the configured name, which drops the emptied sets added in the first pass.
-            if (exportSettings.IpSetReferenceName != null && ruleGroupResponse.RuleGroup?.Variables.IPSets != null)
+            if (exportSettings.IpSetReferenceName != null && ruleGroupResponse.RuleGroup?.Variables?.IPSets != null)
             {
                 updateRuleGroupRequest.RuleGroup = ruleGroupResponse.RuleGroup;
                 updateRuleGroupRequest.RuleGroup.Variables.IPSets = new Dictionary<string, IPSet>
@@ -259,7 +259,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                                 exportSettings.IpSetReferenceName,
                                 new IPSet
                                 {
-                                    Definition = indicators.ConvertAll(x => x.Value.EndsWith("/30") || x.Value.EndsWith("/31") || x.Value.EndsWith("/32") ? $"{x.Value}" : $"{x.Value}/32"),
+                                    Definition = indicators.ConvertAll(x => x.Value.Contains('/') ? $"{x.Value}" : x.Value.Contains(':') ? $"{x.Value}/128" : $"{x.Value}/32"),
                                 }
                             }
                         };
@@ -271,7 +271,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                 updateRuleGroupRequest.RuleGroup.StatelessRulesAndCustomActions.StatelessRules[0].RuleDefinition.MatchAttributes.Sources =
                     indicators.ConvertAll(x => new Address
                     {
-                        AddressDefinition = x.Value.EndsWith("/30") || x.Value.EndsWith("/31") || x.Value.EndsWith("/32") ? $"{x.Value}" : $"{x.Value}/32",
+                        AddressDefinition = x.Value.Contains('/') ? $"{x.Value}" : x.Value.Contains(':') ? $"{x.Value}/128" : $"{x.Value}/32",
                     });
             }
 
