@@ -212,7 +212,7 @@ namespace BrameRix.Services
                     return new ServiceResponse<bool>(false, licenseExportCheck.StatusCode, $"License Limits check failed, By adding this exports you will exceed you Licensed AWS Regions Count of ({_licenseService.GetLicensedAwsRegionsCount()}), please visit https://licensing.example to upgrade your license.");
                 }
                 //check if any export with the same Name exists.
-                var dbExport = await _dbcontext.Connectors.AsNoTracking().Where(c => c.Type == ConnectorType.AWS && c.Name == input.Name).FirstOrDefaultAsync();
+                var dbExport = await _dbcontext.Connectors.AsNoTracking().Where(c => c.Type == ConnectorType.AWS && c.Name == input.Name.Trim()).FirstOrDefaultAsync();
 
                 if (dbExport is not null)
                 {
@@ -264,8 +264,8 @@ namespace BrameRix.Services
                 
                 //adding the export
                 var now = _dateTimeProvider.UtcNow;
-                // The name is trimmed when stored, but the duplicate lookup above compares it
-                // untrimmed. Settings holds the ToString form of the settings object.
+                // The name is trimmed when stored, as in the duplicate lookup above. Settings
+                // holds the ToString form of the settings object.
                 var awsExport = new Connector
                 {
                     Type = ConnectorType.AWS,
@@ -290,15 +290,15 @@ namespace BrameRix.Services
         }
 
         /// <summary>
-        /// FindAsync can return an entity the context already tracks without querying again. The
-        /// lookup is by Id only, with no Type filter.
+        /// The lookup filters by AWS type and Id, so an id of another connector type is reported
+        /// as not found.
         /// </summary>
         public async Task<ServiceResponse<bool>> DeleteAwsExportAsync(long id)
         {
             try
             {
                 _logger.LogDebug("Running DeleteAwsExportAsync");
-                var awsExport = await _dbcontext.Connectors.FindAsync(id);
+                var awsExport = await _dbcontext.Connectors.Where(c => c.Type == ConnectorType.AWS && c.Id == id).FirstOrDefaultAsync();
 
                 if (awsExport is null)
                 {
