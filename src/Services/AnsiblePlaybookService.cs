@@ -98,8 +98,10 @@ public class AnsiblePlaybookService : IAnsiblePlaybookService
             {
                 process.Start();
 
-                string ansibleOutput = await process.StandardOutput.ReadToEndAsync();
-                string ansibleErrOutput = await process.StandardError.ReadToEndAsync();
+                var stdOutTask = process.StandardOutput.ReadToEndAsync();
+                var stdErrTask = process.StandardError.ReadToEndAsync();
+                string ansibleOutput = await stdOutTask;
+                string ansibleErrOutput = await stdErrTask;
 
                 await process.WaitForExitAsync();
 
@@ -1162,6 +1164,8 @@ public class AnsiblePlaybookService : IAnsiblePlaybookService
         catch (Exception e)
         {
             _logger.LogError(e, "Failed to write temporary SSH key");
+            if (!string.IsNullOrEmpty(keyPath) && File.Exists(keyPath))
+                await Utils.SecureDeleteAsync(keyPath);
             await CleanupTemporarySshKeysAsync();
 
             // Log the error securely without exposing the key content
