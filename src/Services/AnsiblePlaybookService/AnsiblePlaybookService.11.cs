@@ -349,8 +349,10 @@ namespace BrameRix.Services.AnsiblePlaybookService
                 using var process = new Process() { StartInfo = startInfo };
                 process.Start();
 
-                string outputJson = await process.StandardOutput.ReadToEndAsync();
-                var errors = await process.StandardError.ReadToEndAsync();
+                var outputTask = process.StandardOutput.ReadToEndAsync();
+                var errorsTask = process.StandardError.ReadToEndAsync();
+                string outputJson = await outputTask;
+                var errors = await errorsTask;
 
                 await process.WaitForExitAsync();
 
@@ -412,17 +414,17 @@ namespace BrameRix.Services.AnsiblePlaybookService
                                 (string TaskName, string Msg)? betterMessageIncluded = null;
                                 if (failedTasks.Count > 1)
                                 {
-                                    betterMessageIncluded = failedTasks.FirstOrDefault(f =>
+                                    betterMessageIncluded = failedTasks.Where(f =>
                                         !string.IsNullOrWhiteSpace(f.TaskName) &&
                                         !f.TaskName.EndsWith(" : fail")
                                         && !string.IsNullOrWhiteSpace(f.Msg)
-                                    );
+                                    ).Select(f => ((string TaskName, string Msg)?)(f.TaskName, f.Msg)).FirstOrDefault();
                                 }
 
                                 if (betterMessageIncluded != null)
                                 {
                                     host.Description +=
-                                        $"task: \"{task.TaskName}\" failed with error message: \"{task.Msg}\"";
+                                        $"task: \"{betterMessageIncluded.Value.TaskName}\" failed with error message: \"{betterMessageIncluded.Value.Msg}\"";
                                     break;
                                 }
 
@@ -1400,7 +1402,7 @@ namespace BrameRix.Services.AnsiblePlaybookService
 
                             var matchingVersions = availableVersions
                                 .Distinct()
-                                .Where(v => v.StartsWith(versionPrefix))
+                                .Where(v => v == versionPrefix || v.StartsWith(versionPrefix + "."))
                                 .Where(v => Version.TryParse(v, out _))
                                 .Select(v => new Version(v))
                                 .OrderByDescending(v => v)
