@@ -173,7 +173,7 @@ public partial class AnsiblePlaybookService : IAnsiblePlaybookService
 
             _logger.LogDebug("Ansible Command: {Path} {Args}", ansiblePlaybookPath, tempCommand);
 
-            var process = new Process();
+            using var process = new Process();
             process.StartInfo = processInfo;
 
             process.Start();
