@@ -99,8 +99,8 @@ namespace BrameRix.Services
                         _logger.LogError("Failed to update hosts configurations files.");
                         cgHostsToUpdate.ForEach(h =>
                         {
-                            _logger.LogError("{Description}, {HostDescription}", ansibleOutput.Description, ansibleOutput.Data?.HostsStatus?.Find(x => x.FQDN == h.FQDN).Description);
-                            output.HostsStatus.Add(new ClusterHostStatus() { Success = false, FQDN = h.FQDN, Description = ansibleOutput.Description + ", " + ansibleOutput.Data?.HostsStatus?.Find(x => x.FQDN == h.FQDN).Description });
+                            _logger.LogError("{Description}, {HostDescription}", ansibleOutput.Description, ansibleOutput.Data?.HostsStatus?.Find(x => x.FQDN == h.FQDN)?.Description);
+                            output.HostsStatus.Add(new ClusterHostStatus() { Success = false, FQDN = h.FQDN, Description = ansibleOutput.Description + ", " + ansibleOutput.Data?.HostsStatus?.Find(x => x.FQDN == h.FQDN)?.Description });
                         });
                         continue;
                     }
