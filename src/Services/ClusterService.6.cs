@@ -99,7 +99,7 @@ namespace BrameRix.Services
                         p.Repository == targetSoftware.Repository &&
                         (p.Version.ToString() == input.NewTargetSoftwareVersion ||
                         (input.NewTargetSoftwareVersion.Contains(".x") &&
-                            p.Version.ToString().StartsWith(input.NewTargetSoftwareVersion.Replace(".x", ""))))
+                            (p.Version.ToString() + ".").StartsWith(input.NewTargetSoftwareVersion.Replace(".x", "") + ".")))
                     ).ToList();
                     if (filtered.Count == 0)
                     {
@@ -149,7 +149,7 @@ namespace BrameRix.Services
                     _logger.LogError("Installed {Name} version is empty.", targetSoftware.Name);
                     return new ServiceResponse<ClusterTaskOutputDto>(false, ResponseStatus.BackendError, "Installed " + targetSoftware.Name + " version is empty.");
                 }
-                if (input.NewTargetSoftwareVersion.Contains(".x") && !installedVer.StartsWith(input.NewTargetSoftwareVersion.Replace(".x", "")) ||
+                if (input.NewTargetSoftwareVersion.Contains(".x") && !(installedVer + ".").StartsWith(input.NewTargetSoftwareVersion.Replace(".x", "") + ".") ||
                     !input.NewTargetSoftwareVersion.Contains(".x") && installedVer != input.NewTargetSoftwareVersion)
                 {
                     _logger.LogDebug("Updating {Name} version to: {NewVer} was not successful, host(s) reported installed version: {InstalledVer}", targetSoftware.Name, input.NewTargetSoftwareVersion, installedVer);
