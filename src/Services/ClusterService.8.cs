@@ -145,6 +145,27 @@ namespace BrameRix.Services
                                 Repository = RepositoryType.UserCustom
                             });
                         }
+
+                        var filebeatPackages_ = Directory.EnumerateFiles(userCustomPackagesDir, "filebeat*", SearchOption.AllDirectories)
+                            .Where(file => filebeatPackageRegex.IsMatch(Path.GetFileName(file)))
+                            .ToList();
+
+                        foreach (var file in filebeatPackages_)
+                        {
+                            var regexResponse = MatchPattern(Path.GetFileName(file).Trim(), filebeatRegexPattern, ["version"]);
+                            if (!regexResponse.Success) continue;
+                            _logger.LogDebug("User-Custom Packages Repo: found Filebeat package version: {Version}", regexResponse.Data.First()["version"]);
+                            var buildVersion = new Version(regexResponse.Data.First()["version"]);
+                            var majorVersion = new Version($"{buildVersion.Major}.{buildVersion.Minor}");
+                            predefinedPackages.Add(new SoftwarePackage
+                            {
+                                SoftwareName = "Filebeat",
+                                Version = buildVersion,
+                                MajorVersion = $"{majorVersion}",
+                                Type = SoftwareType.LogShipper,
+                                Repository = RepositoryType.UserCustom
+                            });
+                        }
                     }
                     else _logger.LogDebug("User-Custom Packages Repo: directory not found: {Dir}", userCustomPackagesDir);
                 }
