@@ -270,7 +270,7 @@ public partial class ClusterService : IClusterService
                 {
                     _logger.LogDebug("adding host: {FQDN}",host.FQDN);
 
-                    if (input.TargetSoftwares.Select(ts => ts.Name.ToLower()).Contains("suricata") &&  !(input.Hosts.Where(h=>h.FQDN == host.FQDN).FirstOrDefault()?.InterfacesToMonitor?.Count == 0))
+                    if (input.TargetSoftwares.Select(ts => ts.Name.ToLower()).Contains("suricata") &&  !(input.Hosts.Where(h=>h.FQDN == host.FQDN).FirstOrDefault()?.InterfacesToMonitor?.Count is null or 0))
                     {
                         var newhost = new Host
                         {
