@@ -179,7 +179,12 @@ public partial class ClusterService : IClusterService
                 if (service.Value.Count > 0)
                 {
                     areAllHostsReportingSameLatestVersion[service.Key] =
-                        service.Value.TrueForAll(v => v == latestVersionsAvailableInClusterHosts[service.Key]);
+                        hosts
+                        .SelectMany(h => h.ServicesVersion ?? new())
+                        .Where(sv => sv.Name == service.Key && sv.AvailableVersions != null && sv.AvailableVersions.Count > 0)
+                        .All(sv => sv.AvailableVersions
+                            .Select(v => Version.TryParse(v, out var pv) ? pv : null)
+                            .Max() == latestVersionsAvailableInClusterHosts[service.Key]);
                 }
                 else
                 {
