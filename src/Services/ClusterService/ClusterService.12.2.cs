@@ -193,7 +193,7 @@ public partial class ClusterService : IClusterService
                     if (dbInstance != null)
                     {
                         // Update interfaces
-                        dbInstance.Interfaces = inputInstance.Interfaces.Select(i => new HostInterface
+                        dbInstance.Interfaces = (inputInstance.Interfaces ?? new List<HostInterfaceInputDto>()).Select(i => new HostInterface
                         {
                             Name = i.Name,
                             IsMonitored = i.IsMonitored
