@@ -221,7 +221,9 @@ namespace BrameRix.Services.ClusterService
                             }
                             break;
                         default:
-                            throw new ArgumentException();
+                            return new ServiceResponse<ClusterTaskOutputDto>(
+                                ResponseStatus.BadRequest, "In instance with Id: " + instOfTargetSoftware.Id + ". " +
+                                                          "Target software is not supported.");
                     }
                 }
             }
