@@ -959,11 +959,11 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
 
         var same = Reply<bool>(await session.Clusters.UpdateClusterNameAsync(stored.Id, new UpdateClusterNameRequest { NewName = "old-name" }));
         var taken = Reply<bool>(await session.Clusters.UpdateClusterNameAsync(stored.Id, new UpdateClusterNameRequest { NewName = "taken-name" }));
-        var (status, _) = Reply<bool>(await session.Clusters.UpdateClusterNameAsync(stored.Id, new UpdateClusterNameRequest { NewName = "new-name" }));
+        var (status, renamed) = Reply<bool>(await session.Clusters.UpdateClusterNameAsync(stored.Id, new UpdateClusterNameRequest { NewName = "new-name" }));
 
         Assert.Equal((400, "The new cluster name is the same as the current name."), (same.Status, same.Body.ErrorSummary));
         Assert.Equal(400, taken.Status);
-        Assert.Equal(200, status);
+        Assert.Equal((200, true), (status, renamed.Data));
         Assert.Equal("new-name", (await LoadAsync(stored.Id)).Name);
     }
 

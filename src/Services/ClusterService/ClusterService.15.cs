@@ -202,7 +202,7 @@ public partial class ClusterService : IClusterService
                 oldName, input.NewName, clusterId);
 
             _logger.LogDebug("Exiting UpdateClusterNameAsync successfully.");
-            return ServiceResponse<bool>.Succeed(false);
+            return ServiceResponse<bool>.Succeed(true);
         }
         catch (Exception ex)
         {
