@@ -146,7 +146,7 @@ public partial class ClusterService : IClusterService
                 // same software name (ignoring case) and repository. The version must equal the
                 // requested string or, for a wildcard, start with the request minus ".x". Because
                 // && binds tighter than ||, "24.4.1" matches only a package printed as "24.4.1",
-                // while "24.4.x" matches any version starting with "24.4".
+                // while "24.4.x" matches "24.4" and any version starting with "24.4.".
                 var repositoryName = targetSoftware.Repository is RepositoryType.BuiltIn
                     ? "Built-In"
                     : "User Custom";
@@ -157,7 +157,7 @@ public partial class ClusterService : IClusterService
                     && (
                         p.Version.ToString() == input.NewTargetSoftwareVersion
                         || input.NewTargetSoftwareVersion.Contains(".x")
-                        && p.Version.ToString().StartsWith(input.NewTargetSoftwareVersion.Replace(".x", ""))
+                        && (p.Version.ToString() + ".").StartsWith(input.NewTargetSoftwareVersion.Replace(".x", "") + ".")
                     )
                 ).ToList();
                 if (filteredPackages.Count == 0)
@@ -294,7 +294,7 @@ public partial class ClusterService : IClusterService
                         // The dot after the prefix prevents false matches on a longer segment:
                         // with prefix "24.4", "24.4.7" passes but "24.40.1" fails. A host that
                         // reports no version always fails.
-                        return string.IsNullOrWhiteSpace(v) || !v.StartsWith(versionPrefix + ".");
+                        return string.IsNullOrWhiteSpace(v) || !(v + ".").StartsWith(versionPrefix + ".");
                     })
                     .ToList();
                 // Any mismatch returns a BackendError that lists only the failing hosts, before
@@ -403,7 +403,7 @@ public partial class ClusterService : IClusterService
                 // "24.x" with "24.4.3" installed passes, while requesting "24.4.1" and getting
                 // "24.4.2" fails.
                 if (input.NewTargetSoftwareVersion.Contains(".x")
-                    && !installedVersion.StartsWith(input.NewTargetSoftwareVersion.Replace(".x", "")) ||
+                    && !(installedVersion + ".").StartsWith(input.NewTargetSoftwareVersion.Replace(".x", "") + ".") ||
                     !input.NewTargetSoftwareVersion.Contains(".x") &&
                     installedVersion != input.NewTargetSoftwareVersion)
                 {
@@ -474,9 +474,9 @@ public partial class ClusterService : IClusterService
                 // For mixed-mode, each host has its own installed version; for uniform
                 // mode the uniform version is already in `installedVersion`.
                 var hostInstalledVersion = input.AllowMixedVersions
-                    ? (versionProperty?.GetValue(
-                           upgradeResults.Data.GetAllHosts().FirstOrDefault(h => h.FQDN == host.FQDN)?.Facts)
-                       as string) ?? installedVersion
+                    ? (upgradeResults.Data.GetAllHosts().FirstOrDefault(h => h.FQDN == host.FQDN)?.Facts is { } hostFacts
+                           ? versionProperty?.GetValue(hostFacts) as string
+                           : null) ?? installedVersion
                     : installedVersion;
 
                 // In an existing list only the entry for this software, matched ignoring case, is
