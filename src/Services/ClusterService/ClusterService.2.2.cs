@@ -85,7 +85,7 @@ namespace BrameRix.Services.ClusterService
                         return new ServiceResponse<ClusterTaskOutputDto>(false, ResponseStatus.BackendError, "Failed to get available versions for " + input.Name);
                     }
 
-                    var validPackages = availableVersionsResult.Data!.Packages.Where(p => p.SoftwareName.ToLower() == input.Name.ToLower() && p.Repository == targetSoftware.Repository && (p.Version.ToString() == input.Version || (input.Version.Contains(".x") && p.Version.ToString().StartsWith(input.Version.Replace(".x", "")))))
+                    var validPackages = availableVersionsResult.Data!.Packages.Where(p => p.SoftwareName.ToLower() == input.Name.ToLower() && p.Repository == targetSoftware.Repository && (p.Version.ToString() == input.Version || (input.Version.Contains(".x") && (p.Version.ToString() == input.Version.Replace(".x", "") || p.Version.ToString().StartsWith(input.Version.Replace(".x", "") + ".")))))
                             .ToList();
 
                     var repositoryName = targetSoftware.Repository == RepositoryType.BuiltIn ? "Built-In" : "User Custom";
