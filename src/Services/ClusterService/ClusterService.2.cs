@@ -181,9 +181,11 @@ namespace BrameRix.Services.ClusterService
 
                     _logger.LogDebug("{Count} hosts already exist in the system.",
                         existingHosts.Count);
-                    return ServiceResponse<ClusterTaskOutputDto>.Fail(
+                    var existingHostsResponse = ServiceResponse<ClusterTaskOutputDto>.Fail(
                         ResponseStatus.BadRequest,
                         "Host(s) already exist in another cluster.");
+                    existingHostsResponse.Data = output;
+                    return existingHostsResponse;
                 }
 
                 // validate service instances fields
