@@ -71,13 +71,9 @@ public partial class ClusterService(
         var clusterDb = await _dbcontext.Clusters
                             .Include(c => c.ClusterCapabilities)
                             .Include(c => c.FileStorageAttachments
-                                .Where(fsa => fsa.FileStorage.FileType == FileType.ClusterCapabilitiesCertificateBundle))
-                                .ThenInclude(fsa => fsa.FileStorage)
-                            .Include(c => c.FileStorageAttachments
-                                .Where(fsa => fsa.FileStorage.FileType == FileType.ClusterCapabilitiesDhParams))
-                                .ThenInclude(fsa => fsa.FileStorage)
-                            .Include(c => c.FileStorageAttachments
-                                .Where(fsa => fsa.FileStorage.FileType == FileType.ClusterCapabilitiesCertificate))
+                                .Where(fsa => fsa.FileStorage.FileType == FileType.ClusterCapabilitiesCertificateBundle
+                                    || fsa.FileStorage.FileType == FileType.ClusterCapabilitiesDhParams
+                                    || fsa.FileStorage.FileType == FileType.ClusterCapabilitiesCertificate))
                                 .ThenInclude(fsa => fsa.FileStorage)
                             .AsSplitQuery()
                             .FirstOrDefaultAsync(c => c.Id == clusterId);
@@ -282,6 +278,12 @@ public partial class ClusterService(
             {
                 var dbInput = liveNetworkInterfacesDb!.FirstOrDefault(dbIface =>
                     dbIface.Name == nicInput.Name);
+
+                if (dbInput is null)
+                {
+                    _logger.LogError("{MethodName}: Network interface {Name} was not found on host with Id : {Id}", nameof(UpdateHostsConfigAsync), nicInput.Name, inputHost.HostId);
+                    return ServiceResponse<ClusterTaskOutputDto>.Fail(ResponseStatus.BadRequest, $"Network interface {nicInput.Name} was not found on host with Id : {inputHost.HostId}");
+                }
 
                 _logger.LogDebug("updating network interface: {Name}", nicInput.Name);
                 _logger.LogDebug("updating the network interface basic properties");
