@@ -787,6 +787,12 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         Assert.Equal((403, ResponseStatus.LicenseLimitReached), (more.Status, more.Body.StatusCode));
         Assert.Equal(404, unknown.Status);
         Assert.Single(HostsOf(await LoadAsync(stored.Id)).Single().ServicesInstances);
+
+        // A rename is a change (not "No changes needed"), so it too meets the unlicensed limit.
+        current.Single().Name = "renamed";
+        var renamed = Reply<ClusterTaskOutputDto>(await session.Clusters.UpdateHostsInstancesAsync(stored.Id,
+            new UpdateHostsInstancesInputDto { Hosts = [new HostEntry { HostId = host.Id, Instances = current }] }));
+        Assert.Equal((403, ResponseStatus.LicenseLimitReached), (renamed.Status, renamed.Body.StatusCode));
     }
 
     // J18 -----------------------------------------------------------------------------------------

@@ -93,20 +93,13 @@ public partial class ClusterService : IClusterService
                     (ResponseStatus.BadRequest, validationError);
             }
 
-            // A host counts as affected only if its instance count changes and at least one input
-            // instance has a name that no existing instance uses. For example, existing a,b with
-            // input a,b,c is affected. Input a,x has the same count, so it is not affected, and
-            // neither is input a with one instance removed.
+            // A host counts as affected when HasInstanceChanges finds an added, removed, renamed
+            // or otherwise changed instance, with a null list counting as empty.
             var affectedHosts = input.Hosts.Where(
-                                          h =>
-                                          dbHosts.First(
-                                              dbHost => dbHost.Id == h.HostId)
-                                                 .ServicesInstances.Count !=
-                                          h.Instances.Count &&
-                                          h.Instances.Any(si =>
-                                              dbHosts.First(dbHost => dbHost.Id == h.HostId)
-                                                     .ServicesInstances.All(db_si =>
-                                                         si.Name != db_si.Name)))
+                                          h => HasInstanceChanges(
+                                              dbHosts.First(dbHost => dbHost.Id == h.HostId),
+                                              h.Instances ?? new List<HostServiceInstanceInputDto>(),
+                                              canEditMonitoredInterfaces))
                                      .Select(h => h.HostId).ToHashSet();
 
             // If no input host meets the affected rule, the method returns success at this point,
