@@ -648,12 +648,12 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         await using var session = new Session(fixture);
         var nsm = await session.Db.ConfigurationProfiles.SingleAsync(p => p.Name == "IDS + NSM");
 
-        var (status, _) = Reply<bool>(await session.Clusters.ChangeConfigurationProfileAsync(stored.Id,
+        var (status, changed) = Reply<bool>(await session.Clusters.ChangeConfigurationProfileAsync(stored.Id,
             new ChangeConfigurationProfileInputDto { TargetSoftwareName = "Suricata", NewConfigurationProfileId = nsm.Id }));
         var again = Reply<bool>(await session.Clusters.ChangeConfigurationProfileAsync(stored.Id,
             new ChangeConfigurationProfileInputDto { TargetSoftwareName = "Suricata", NewConfigurationProfileId = nsm.Id }));
 
-        Assert.Equal(200, status);
+        Assert.Equal((200, true), (status, changed.Data));
         var cluster = await LoadAsync(stored.Id);
         Assert.Equal(["IDS + NSM"], cluster.ConfigurationProfiles.Select(p => p.Name));
         Assert.Equal(2, cluster.ConfGroups.Single().ConfSets.Count);

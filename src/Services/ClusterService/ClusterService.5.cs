@@ -178,7 +178,7 @@ namespace BrameRix.Services.ClusterService
                 await _dbcontext.SaveChangesAsync();
 
                 _logger.LogDebug("Exiting ChangeConfigurationProfileAsync successfully.");
-                return ServiceResponse<bool>.Succeed(false);
+                return ServiceResponse<bool>.Succeed(true);
             }
             catch (Exception ex)
             {
