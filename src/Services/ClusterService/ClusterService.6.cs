@@ -114,7 +114,7 @@ public partial class ClusterService : IClusterService
                 // in this loop have not been changed yet.
                 if (!dbInstanceInterfacesNames.SequenceEqual(inputInstanceInterfacesNames))
                 {
-                    var invalidInterfaces = inputInstance.Interfaces.FirstOrDefault(i => !dbInstanceInterfacesNames.Contains(i.Name));
+                    var invalidInterfaces = inputInstanceInterfacesNames.Where(n => !dbInstanceInterfacesNames.Contains(n)).ToList();
                     _logger.LogDebug("Monitored interfaces settings for instance {Id} on host {FQDN} do not match the interfaces settings in the database, invalid interfaces are: {InvalidInterfaces}", dbInstance.Id, dbInstance.Host.FQDN, string.Join(',', invalidInterfaces));
                     return new ServiceResponse<bool>(false, ResponseStatus.BadRequest,
                         $"Monitored interfaces settings for instance {inputInstance.Id} on host {dbInstance.Host.FQDN} do not match the interfaces settings in the database, invalid interfaces: {string.Join(',', invalidInterfaces)}");
