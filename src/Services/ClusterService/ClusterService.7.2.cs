@@ -92,8 +92,11 @@ namespace BrameRix.Services.ClusterService {
         Dictionary<string, bool> areAllHostsReportingSameLatestVersion = new();
         foreach (var service in versionsAvailableInClusterHosts) {
           if (service.Value.Count > 0) {
-            areAllHostsReportingSameLatestVersion[service.Key] = service.Value
-                .TrueForAll(v => v == latestVersionsAvailableInClusterHosts[service.Key]);
+            areAllHostsReportingSameLatestVersion[service.Key] = hosts
+                .SelectMany(h => (h.ServicesVersion ?? new List<ServiceVersion>())
+                    .Where(sv => sv.Name == service.Key && sv.AvailableVersions != null && sv.AvailableVersions.Count > 0)
+                    .Select(sv => sv.AvailableVersions.Select(a => Version.TryParse(a, out var pv) ? pv : null).Max()))
+                .All(v => v == latestVersionsAvailableInClusterHosts[service.Key]);
           } else {
             areAllHostsReportingSameLatestVersion[service.Key] = false;
           }
