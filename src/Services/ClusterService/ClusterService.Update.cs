@@ -340,12 +340,12 @@ public partial class ClusterService
             {
                 // Picks the highest installed IDS version by comparing parsed Version values, so
                 // "7.0.10" beats "7.0.9", which a plain string comparison would order the other
-                // way.
+                // way. Values that do not parse rank below any that do.
                 var highestIdsVersion = hosts
                     .SelectMany(h => h.ServicesVersion ?? new List<ServiceVersion>())
                     .Where(sv => SupportedSoftware.IsIdsSoftware(sv.Name))
                     .Select(sv => sv.Version)
-                    .MaxBy(v => Version.Parse(v));
+                    .MaxBy(v => Version.TryParse(v, out var parsedVersion) ? parsedVersion : null);
 
                 var tsVersion = cluster.TargetSoftwares?.FirstOrDefault(ts => ts.Type == SoftwareType.IDS)?.Version;
                 // Falls back in order: highest installed version, then the cluster's non-blank IDS
@@ -503,7 +503,7 @@ public partial class ClusterService
         }
         catch (Exception ex)
         {
-            // Any exception, including a failing parse or a missing flag value, ends in a logged
+            // Any exception, including a missing flag value, ends in a logged
             // BackendError with a generic message.
             _logger.LogError(ex, "Error updating capabilities for cluster {ClusterId}", clusterId);
             return ServiceResponse<ClusterTaskOutputDto>.Fail(ResponseStatus.BackendError,
