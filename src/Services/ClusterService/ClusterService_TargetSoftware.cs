@@ -97,7 +97,7 @@ namespace BrameRix.Services.ClusterService
                     var availableVersions_ = availableVersionsResponse.Data.Packages.Where(p => p.SoftwareName.ToLower() == input.TargetSoftwareName.ToLower() &&
                         p.Repository == targetSoftware.Repository &&
                         (p.Version.ToString() == input.NewTargetSoftwareVersion ||
-                        (input.NewTargetSoftwareVersion.Contains(".x") && p.Version.ToString().StartsWith(input.NewTargetSoftwareVersion.Replace(".x", ""))))).ToList();
+                        (input.NewTargetSoftwareVersion.Contains(".x") && (p.Version.ToString() + ".").StartsWith(input.NewTargetSoftwareVersion.Replace(".x", "") + ".")))).ToList();
 
                     if (availableVersions_.Count == 0)
                     {
@@ -167,7 +167,7 @@ namespace BrameRix.Services.ClusterService
                     return new ServiceResponse<ClusterTaskOutputDto>(false, ResponseStatus.BackendError, $"Installed {targetSoftware.Name} version is empty.");
                 }
 
-                if (input.NewTargetSoftwareVersion.Contains(".x") && !installedHostsVer.StartsWith(input.NewTargetSoftwareVersion.Replace(".x", "")) ||
+                if (input.NewTargetSoftwareVersion.Contains(".x") && !(installedHostsVer + ".").StartsWith(input.NewTargetSoftwareVersion.Replace(".x", "") + ".") ||
                 !input.NewTargetSoftwareVersion.Contains(".x") && installedHostsVer != input.NewTargetSoftwareVersion)
                 {
                     _logger.LogDebug("Updating {Name} version to: {NewVer} was not successful, host(s) reported installed version: {InstalledVer}", targetSoftware.Name, input.NewTargetSoftwareVersion, installedHostsVer);
@@ -183,8 +183,8 @@ namespace BrameRix.Services.ClusterService
                 // update targetSoftware version in the DB
                 _logger.LogDebug("Updating {Name} version to {Ver} in the database", input.TargetSoftwareName, installedHostsVer);
                 cluster.TargetSoftwares.First(ts => ts.Name.ToLower() == input.TargetSoftwareName.ToLower()).Version = installedHostsVer;
-                var versionInfo = new Version(installedHostsVer);
-                cluster.TargetSoftwares.First(ts => ts.Name.ToLower() == input.TargetSoftwareName.ToLower()).MajorVersion = versionInfo.Major.ToString();
+                var versionInfo = Regex.Match(installedHostsVer, @"^\d+");
+                cluster.TargetSoftwares.First(ts => ts.Name.ToLower() == input.TargetSoftwareName.ToLower()).MajorVersion = versionInfo.Success ? versionInfo.Value : targetSoftware.MajorVersion;
                 _dbcontext.Entry(cluster).Property(c => c.TargetSoftwares).IsModified = true;
 
                 // update host ServicesVersions
@@ -198,6 +198,15 @@ namespace BrameRix.Services.ClusterService
                         {
                             hostTargetServiceVersion.Version = installedHostsVer;
                             hostTargetServiceVersion.UpdatedAt = _dateTimeProvider.UtcNow;
+                        }
+                        else
+                        {
+                            host.ServicesVersion.Add(new ServiceVersion {
+                                Name = targetSoftware.Name,
+                                Version = installedHostsVer,
+                                AvailableVersions = new List<string>(),  // leave it empty since we don't know which other versions are available
+                                UpdatedAt = _dateTimeProvider.UtcNow
+                            });
                         }
                     }
                     else
