@@ -204,11 +204,19 @@ namespace BrameRix.Services
                         if (updatedAttr.Item1 != null)
                         {
                             var newConfAttributeResponse = await _confAttributeService.CreateConfAttributeAsync(updatedAttr.Item1, updatedAttr.Item2, attr.ConfigurationProfile.Id, newConfSet);
+                            if (!newConfAttributeResponse.Success)
+                            {
+                                return new ServiceResponse<bool>(success: false, statusCode: newConfAttributeResponse.StatusCode, description: newConfAttributeResponse.Description);
+                            }
                             _logger.LogDebug("added new Config attribute to the Default Config Group from the updated list with key {Key}, value: {Value}", updatedAttr.Item1, updatedAttr.Item2.Substring(0, int.Min(20, updatedAttr.Item2.Length)) + (updatedAttr.Item2.Length > 20 ? "..." : ""));
 						}
                         else
                         {
 							var newConfAttributeResponse = await _confAttributeService.CreateConfAttributeAsync(attr.Key, attr.Value, attr.ConfigurationProfile.Id, newConfSet);
+							if (!newConfAttributeResponse.Success)
+							{
+								return new ServiceResponse<bool>(success: false, statusCode: newConfAttributeResponse.StatusCode, description: newConfAttributeResponse.Description);
+							}
 							_logger.LogDebug("added new Config attribute to the Default Config Group from the default list with key {Key}, value: {Value}", attr.Key, attr.Value.Substring(0, int.Min(20, attr.Value.Length)) + (attr.Value.Length > 20 ? "..." : ""));
 						}
                     }
@@ -217,6 +225,10 @@ namespace BrameRix.Services
                     else if (updatedAttr.Item1 != null)
                     {
                         var newConfAttributeResponse = await _confAttributeService.CreateConfAttributeAsync(updatedAttr.Item1, updatedAttr.Item2, attr.ConfigurationProfile.Id, newConfSet);
+                        if (!newConfAttributeResponse.Success)
+                        {
+                            return new ServiceResponse<bool>(success: false, statusCode: newConfAttributeResponse.StatusCode, description: newConfAttributeResponse.Description);
+                        }
                         _logger.LogDebug("added new Config attribute to custom Config Group \"{name}\" from the updated list with key {Key}, value: {Value}", confGroup.Name, updatedAttr.Item1, updatedAttr.Item2.Substring(0, int.Min(20, updatedAttr.Item2.Length)) + (updatedAttr.Item2.Length > 20 ? "..." : ""));
 					}
                 }
@@ -463,7 +475,10 @@ namespace BrameRix.Services
 								foreach (KeyValuePair<string,string> kvp in softwareSetting.CustomSettings)
 								{
                                     _logger.LogDebug("adding Key: {Key} , Value: {Value}", kvp.Key, (kvp.Value.ToString().Length > 20 ? kvp.Value.ToString().Substring(0, 20) + "..." : kvp.Value.ToString()));
-									settingsFromUser.Add(kvp.Key, kvp.Value.ToString());
+									if (!settingsFromUser.TryAdd(kvp.Key, kvp.Value.ToString()))
+									{
+										_logger.LogWarning("duplicate custom setting Key: {Key} ignored, keeping the first value.", kvp.Key);
+									}
 								}
 							}
 						}
@@ -574,7 +589,7 @@ namespace BrameRix.Services
                     WriteIndented = false,
 					Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
 				};
-				string JsonFormatedConf = JsonSerializer.Serialize(confSettings);
+				string JsonFormatedConf = JsonSerializer.Serialize(confSettings, options);
 
                 _logger.LogDebug("Exiting GetConfGroupLatestInheritedConfAttributesWithHostSpecificSettingsAsync successfully.");
                 return new ServiceResponse<(string, List<ConfAttribute>)>(success: true, statusCode: ResponseStatus.Ok, data: (JsonFormatedConf, confAttrsList));
