@@ -131,6 +131,7 @@ namespace BrameRix.Services.ConfGroupService
                     {
                         _logger.LogError(ex, "Error while iterating over input.TargetSoftwareSettings: {Message}", ex.Message);
                         _logger.LogDebug(ex.ToString());
+                        return new ServiceResponse<(string, List<ConfAttribute>)>(false, ResponseStatus.BadRequest, "Invalid TargetSoftwareSettings custom settings: duplicate or missing custom settings.");
                     }
                     var settingsWithDefaultAndCustom = new List<ConfAttribute>();
                     _logger.LogDebug("merge the default settings with the custom settings (if any), with custom settings taking precedent");
