@@ -639,6 +639,29 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         Assert.Equal(["grp1.example", "grp2.example"], HostsOf(afterDelete).Select(h => h.FQDN));
     }
 
+    [Fact]
+    public async Task J15_RevertingAGroupToASetWithoutALaterProfileKeepsThatProfilesSettings()
+    {
+        var stored = await DeployAsync(NewCluster("revert-merge", "rm1.example"));
+        await using var session = new Session(fixture);
+        var dmz = Reply<ConfGroup>(await session.ConfGroups.CreateConfGroup(new CreateConfGroupInputDto { Name = "dmz", ClusterId = stored.Id })).Body.Data!;
+        Assert.Equal(200, Reply<bool>(await session.ConfGroups.UpdateConfGroupSettings(dmz.Id, Settings("""{"Suricata_HOME_NET": "192.168.50.0/24"}""", "dmz range"))).Status);
+        var suricataOnly = (await LoadAsync(stored.Id)).ConfGroups.Single(g => g.Id == dmz.Id).ConfSets.MaxBy(cs => cs.Version)!;
+        // The cluster gains the log shipper's profile after that set, and the group sets one of its settings.
+        var cluster = await session.Db.Clusters.Include(c => c.ConfigurationProfiles).SingleAsync(c => c.Id == stored.Id);
+        cluster.ConfigurationProfiles!.Add(await session.Db.ConfigurationProfiles.SingleAsync(p => p.Name == "Send events to ElasticSearch"));
+        cluster.TargetSoftwares = [.. cluster.TargetSoftwares!, new TargetSoftware { Name = "Filebeat", MajorVersion = "8", Version = "8.17.0", Type = SoftwareType.LogShipper }];
+        await session.Db.SaveChangesAsync();
+        Assert.Equal(200, Reply<bool>(await session.ConfGroups.UpdateConfGroupSettings(dmz.Id, Settings("""{"logshipper_outputHosts": "es1.example:9200"}""", "shipper"))).Status);
+
+        Assert.Equal(200, Reply<bool>(await session.ConfGroups.RevertConfGroupSettingsToConfSet(dmz.Id, new RevertConfGroupSettingInputDto { ConfSetId = suricataOnly.Id, Notes = "back" })).Status);
+
+        var newest = (await LoadAsync(stored.Id)).ConfGroups.Single(g => g.Id == dmz.Id).ConfSets.MaxBy(cs => cs.Version)!;
+        var attributes = await session.Db.ConfAttributes.Where(a => a.ConfSet!.Id == newest.Id).ToListAsync();
+        Assert.Contains(attributes, a => a.Key == "Suricata_HOME_NET" && a.Value == "192.168.50.0/24");
+        Assert.Contains(attributes, a => a.Key == "logshipper_outputHosts" && a.Value == "es1.example:9200");
+    }
+
     // J16 -----------------------------------------------------------------------------------------
 
     [Fact]

@@ -150,7 +150,7 @@ namespace BrameRix.Services.ConfGroupService
                         targetClusterProfiles = confGroup.Cluster.ConfigurationProfiles.ToList();
 
                         // Get the latest ConfSet for this config group (current ConfSet before reversion)
-                        var confGroupCurrentConfSet = confGroup.ConfSets.OrderByDescending(cs => cs.Version).FirstOrDefault();
+                        var confGroupCurrentConfSet = confGroup.ConfSets.Where(cs => cs != newConfSet).OrderByDescending(cs => cs.Version).FirstOrDefault();
 
                         if (confGroupCurrentConfSet != null)
                         {
@@ -212,6 +212,12 @@ namespace BrameRix.Services.ConfGroupService
                                 _logger.LogDebug("Merged {HistoricalCount} historical attributes with {CurrentCount} current attributes for missing profiles, total: {TotalCount}",
                                     confAttrsResult.Data.Count, additionalCurrentAttributes.Count, confAttributesToRestore.Count);
                             }
+                            else
+                            {
+                                _logger.LogWarning("Failed to get current Configuration settings for Config Version {Version} of Configuration Group {ConfigGroupName} in Cluster {ClusterName}, details: {Description}",
+                                    confGroupCurrentConfSet.Version, confGroup.Name, confGroup.Cluster.Name, currentConfGroupAttrsResult.ErrorSummary);
+                                return new ServiceResponse<bool>(false, ResponseStatus.BackendError, $"Failed to get current Configuration settings for Config Version {confGroupCurrentConfSet.Version} of Configuration Group {confGroup.Name} in Cluster {confGroup.Cluster.Name}, details: {currentConfGroupAttrsResult.ErrorSummary}");
+                            }
                         }
                         else
                         {
@@ -233,7 +239,7 @@ namespace BrameRix.Services.ConfGroupService
                                                                                      .ToList();
 
                         // Step 2: Get current ConfGroup ConfSet and find missing profiles in filtered historical set
-                        var confGroupCurrentConfSet2 = confGroup.ConfSets.OrderByDescending(cs => cs.Version).FirstOrDefault();
+                        var confGroupCurrentConfSet2 = confGroup.ConfSets.Where(cs => cs != newConfSet).OrderByDescending(cs => cs.Version).FirstOrDefault();
 
                         if (confGroupCurrentConfSet2 != null)
                         {
