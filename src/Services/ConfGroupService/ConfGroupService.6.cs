@@ -99,12 +99,16 @@ public partial class ConfGroupService : IConfGroupService
         try
         {
             // Update name and targetsoftwares
-            await SetConfGroupAttributes(confGroup, input);
+            var attributesResponse = await SetConfGroupAttributes(confGroup, input);
+            if (!attributesResponse.Success)
+                return attributesResponse;
 
             // Eventually update default confAttributes
             if (input.ConfAttributes is not null)
             {
-                await SetConfAttributes(confGroup, input.ConfAttributes);
+                var confAttributesResponse = await SetConfAttributes(confGroup, input.ConfAttributes);
+                if (!confAttributesResponse.Success)
+                    return confAttributesResponse;
             }
 
             await _dbcontext.SaveChangesAsync();
@@ -161,7 +165,9 @@ public partial class ConfGroupService : IConfGroupService
         };
 
         _dbcontext.ConfGroup.Add(newConfGroup);
-        ConfGroupValidator.ValidateConfGroup(newConfGroup);
+        var validationResult = ConfGroupValidator.ValidateConfGroup(newConfGroup);
+        if (!validationResult.Success)
+            return ServiceResponseHandler.HandleInternalServerErrorResponse<bool>(validationResult.Message!);
 
         // Save changes to generate ids for attributes and profiles (needed for review update function)
         await _dbcontext.SaveChangesAsync();
@@ -417,7 +423,7 @@ public partial class ConfGroupService : IConfGroupService
 
     private async Task<ServiceResponse<bool>> RunConfGroupCreateTransaction(CreateUnauthenticCrossInputDto input)
     {
-        var tx = await _dbcontext.Database.BeginTransactionAsync();
+        await using var tx = await _dbcontext.Database.BeginTransactionAsync();
         try
         {
             // Get DefaultConfSet for new ConfGroup
