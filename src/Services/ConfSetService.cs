@@ -201,7 +201,7 @@ public class ConfSetService : IConfSetService
                 {
                     var overridingConfAttr = nonInheritedConfAttrsResp.Data.Find(oca => 
                     oca.TargetSoftware == attr.TargetSoftware && 
-                    oca.Key == attr.Key);
+                    oca.Key == attr.Key && oca.Value != null);
                     if (overridingConfAttr == null)
                     {
                         _logger.LogDebug($"Config attribute with Key: {attr.Key} is NOT in the overriding list");
@@ -216,7 +216,7 @@ public class ConfSetService : IConfSetService
                 {
                     var overridingConfAttr = nonInheritedConfAttrsResp.Data.Find(oca => 
                     oca.TargetSoftware == attr.TargetSoftware && 
-                    oca.Key == attr.Key);
+                    oca.Key == attr.Key && oca.Value != null);
                     if (overridingConfAttr == null)
                     {
                         return new ConfAttributeOutputDto
