@@ -350,7 +350,7 @@ namespace BrameRix.Services
                 else
                 {
                     _logger.LogDebug("Unknown format for IDS Rules: {Format}", format);
-                    return new ServiceResponse<string>(success: false, statusCode: ResponseStatus.BadRequest, data: $"Unknown format for IDS Rules: {format}");
+                    return new ServiceResponse<string>(false, ResponseStatus.BadRequest, $"Unknown format for IDS Rules: {format}");
                 }
                 _logger.LogDebug("Returning output of length {OutputLength}", output.Length);
                 return new ServiceResponse<string>(success: true, statusCode: ResponseStatus.Ok, data: output!);
@@ -496,7 +496,7 @@ namespace BrameRix.Services
                 else
                 {
                     _logger.LogDebug("Unknown format for Indicators: {Format}", format);
-                    return new ServiceResponse<string>(success: false, statusCode: ResponseStatus.BadRequest, data: $"Unknown format for Indicators: {format}");
+                    return new ServiceResponse<string>(false, ResponseStatus.BadRequest, $"Unknown format for Indicators: {format}");
                 }
                 _logger.LogDebug("Returning output of length {OutputLength}", output.Length);
                 return new ServiceResponse<string>(success: true, statusCode: ResponseStatus.Ok, data: output!);
