@@ -758,6 +758,11 @@ namespace BrameRix.Services
             return new ServiceResponse<bool>(true, ResponseStatus.Ok, true);
         }
 
+        private static string EscapeStixStringLiteral(string value)
+        {
+            return value.Replace("\\", "\\\\").Replace("'", "\\'");
+        }
+
         private string GetStixPatternValue(ExportIndicatorDto indicator)
         {
             if (indicator.Type == IndicatorType.IP)
@@ -782,24 +787,24 @@ namespace BrameRix.Services
 
                 if (ipOnly.Contains(":"))
                 {
-                    return $"[ipv6-addr:value = '{ipOnly}' AND port:value = '{portOnly}']";
+                    return $"[network-traffic:dst_ref.type = 'ipv6-addr' AND network-traffic:dst_ref.value = '{ipOnly}' AND network-traffic:dst_port = {portOnly}]";
                 }
                 else
                 {
-                    return $"[ipv4-addr:value = '{ipOnly}' AND port:value = '{portOnly}']";
+                    return $"[network-traffic:dst_ref.type = 'ipv4-addr' AND network-traffic:dst_ref.value = '{ipOnly}' AND network-traffic:dst_port = {portOnly}]";
                 }
             }
             else if (indicator.Type == IndicatorType.FQDN)
             {
-                return $"[domain-name:value = '{indicator.Value}']";
+                return $"[domain-name:value = '{EscapeStixStringLiteral(indicator.Value)}']";
             }
             else if (indicator.Type == IndicatorType.EmailAddress)
             {
-                return $"[email-addr:value = '{indicator.Value}']";
+                return $"[email-addr:value = '{EscapeStixStringLiteral(indicator.Value)}']";
             }
             else if (indicator.Type == IndicatorType.URL)
             {
-                return $"[url:value = '{indicator.Value}']";
+                return $"[url:value = '{EscapeStixStringLiteral(indicator.Value)}']";
             }
             else if (indicator.Type == IndicatorType.MD5)
             {

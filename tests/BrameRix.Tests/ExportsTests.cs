@@ -226,7 +226,7 @@ public class ExportsTests(ExportsFixture fixture) : IClassFixture<ExportsFixture
         Assert.Equal(new[]
         {
             "[ipv4-addr:value = '198.51.100.7']",
-            "[ipv4-addr:value = '198.51.100.8' AND port:value = '8443']",
+            "[network-traffic:dst_ref.type = 'ipv4-addr' AND network-traffic:dst_ref.value = '198.51.100.8' AND network-traffic:dst_port = 8443]",
             "[domain-name:value = 'bad.example']",
             "[url:value = 'http://bad.example/x']",
             $"[file:hashes.'SHA-256' = '{Exporting.Sha256Value}']",
