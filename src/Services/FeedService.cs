@@ -27,6 +27,7 @@ public class FeedService : IFeedService
     private readonly ILogger<FeedService> _logger;
     // Constants for cache keys
     private static readonly string feedUpdateLockKeyPrefix = "feed_update_lock_feed_id_";
+    private static readonly object feedUpdateLockSync = new object();
 
     public FeedService(BrameRixContext dbcontext, ISettingsService settingsService, IIDSRuleService idsRuleService, IIndicatorService indicatorService,
         IMemoryCache memoryCache, IHttpClientFactory httpClientFactory, ILogger<FeedService> logger)
@@ -60,7 +61,7 @@ public class FeedService : IFeedService
                 _logger.LogInformation("Running scheduled update for feed: {Name}...", feed.Name);
 
                 // Check if feed ID is locked
-                if (await IsFeedBeingUpdatedAsync(feed.Id))
+                if (!TryLockFeedUpdate(feed.Id))
                 {
                     _logger.LogInformation("Feed: ({Name}) is is already being updated by another task, thus skipping it...", feed.Name);
                     continue;
@@ -110,6 +111,7 @@ public class FeedService : IFeedService
 
     public async Task<ServiceResponse<bool>> DownloadFeedUpdatesAsync(long feedId)
     {
+        bool lockTaken = false;
         try
         {
             _logger.LogDebug("Running UpdateFeed for feed with id: {Id}", feedId);
@@ -134,7 +136,7 @@ public class FeedService : IFeedService
             }
 
             // Check if feed ID is locked
-            if (await IsFeedBeingUpdatedAsync(feedId))
+            if (!TryLockFeedUpdate(feedId))
             {
                 return new ServiceResponse<bool>(
                     false,
@@ -142,6 +144,8 @@ public class FeedService : IFeedService
                     $"feed is is already being updated by a background task, please wait for the update to finish before attempting to run it again."
                 );
             }
+
+            lockTaken = true;
 
             // Lock feed ID
             await SetFeedUpdateLockAsync(feedId);
@@ -178,7 +182,10 @@ public class FeedService : IFeedService
             try
             {
                 // Unlock feed ID in case of an exception
-                await ClearFeedUpdateLockAsync(feedId);
+                if (lockTaken)
+                {
+                    await ClearFeedUpdateLockAsync(feedId);
+                }
             }
             catch
             {
@@ -302,7 +309,7 @@ public class FeedService : IFeedService
                     {
                         _logger.LogWarning("Some of the clusters in feed: {Name} are no longer valid, removing them from the feed.", feed.Name);
                         feed.Clusters = dbClusters;
-                        _dbcontext.Entry(feed).Property(f => f.Clusters).IsModified = true;
+                        _dbcontext.Entry(feed).Collection(f => f.Clusters).IsModified = true;
                         await _dbcontext.SaveChangesAsync();
                     }
                 }
@@ -535,5 +542,20 @@ public class FeedService : IFeedService
     {
         string cacheKey = $"{feedUpdateLockKeyPrefix}{feedId}";
         _cache.Remove(cacheKey);
+    }
+
+    // Atomically checks and sets the lock for a feed ID, returns false if it is already locked
+    private bool TryLockFeedUpdate(long feedId)
+    {
+        string cacheKey = $"{feedUpdateLockKeyPrefix}{feedId}";
+        lock (feedUpdateLockSync)
+        {
+            if (_cache.TryGetValue<bool>(cacheKey, out _))
+            {
+                return false;
+            }
+            _cache.Set(cacheKey, true, TimeSpan.FromMinutes(60));
+            return true;
+        }
     }
 }
