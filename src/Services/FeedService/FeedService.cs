@@ -303,7 +303,7 @@ public class FeedService : IFeedService
             }
 
             // UpdatedAt is stamped on every recorded failure. The secret-code check in
-            // UpdateOutdatedFeeds compares against this same property.
+            // UpdateOutdatedFeeds compares against the value this property held before the update.
             feed.UpdatedAt = _dateTimeProvider.UtcNow;
             _dbcontext.Entry(feed).Property(f => f.UpdatedAt).IsModified = true;
 
@@ -1209,6 +1209,7 @@ public class FeedService : IFeedService
                 {
                     // forceUpdate false applies the one-hour pause window, the hash skip, and the
                     // ten-failure skip of the MISP API and TAXII paths.
+                    var updatedAtBeforeUpdate = feed.UpdatedAt;
                     var updateResult = await UpdateFeed(feed, forceUpdate: false);
                     if (updateResult.Success)
                     {
@@ -1237,12 +1238,13 @@ public class FeedService : IFeedService
                         if (feed.AuthData?.AuthType == FeedAuthType.SecretCode)
                         {
                             // A feed set to secret-code authentication whose code is now blank is
-                            // disabled, but only once UpdatedAt is more than 15 minutes old.
+                            // disabled, but only once UpdatedAt, as read before this run, is more
+                            // than 15 minutes old.
                             // Example: UpdatedAt 10:00 and now 10:20, so 10:15 is earlier than now
                             // and the feed is disabled.
                             if (string.IsNullOrWhiteSpace(feed.AuthData?.SecretCode))
                             {
-                                if (feed.UpdatedAt.AddMinutes(15) < _dateTimeProvider.UtcNow)
+                                if (updatedAtBeforeUpdate.AddMinutes(15) < _dateTimeProvider.UtcNow)
                                 {
                                     // The feed comes from the settings service and may not be
                                     // tracked by this context. It is attached before Status and
