@@ -174,7 +174,7 @@ public class HostService : IHostService
                         i.TargetSoftwareName.ToLower() == inputServiceStatus.Name.ToLower() &&
                         (
                             (i.Name != null && i.Name.ToLower() == inputInstance.InstanceName.ToLower()) ||
-                            (i.Name == null && (host.ServicesInstances.ToList().IndexOf(i) + 1).ToString() == inputInstance.InstanceName)
+                            (i.Name == null && (host.ServicesInstances.Where(x => x.TargetSoftwareName.ToLower() == inputServiceStatus.Name.ToLower()).ToList().IndexOf(i) + 1).ToString() == inputInstance.InstanceName)
                         )
                     );
                     if (instance == null)
@@ -875,7 +875,7 @@ public class HostService : IHostService
                 .Where(i => i.Type == IndicatorType.IP || i.Type == IndicatorType.IP_PORT);
 
             var indicators = await query.Where(i => score == 0 || i.Score == score).ToListAsync();
-            var categoriesList = indicators.Select(i => i.Sources).SelectMany(s => s.Select(x => x.Name)).Distinct().OrderBy((c) => c);
+            var categoriesList = (await query.Select(i => i.Sources).ToListAsync()).SelectMany(s => s.Select(x => x.Name)).Distinct().OrderBy((c) => c);
             if (indicators == null)
             {
                 _logger.LogError("Could not retrieve enabled IPRep Indicators.");
