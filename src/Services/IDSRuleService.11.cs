@@ -29,6 +29,7 @@ public partial class IDSRuleService : IIDSRuleService
         bool awsNetworkFirewallCompatible = false,
         ICollection<AwsRuleVariable>? definedAwsRuleVariables = null)
     {
+        string? heldLockName = null;
         try
         {
             _logger.LogDebug("Running GetEnabledAndTransformedIDSRulesAsync");
@@ -159,6 +160,7 @@ public partial class IDSRuleService : IIDSRuleService
 
             _logger.LogDebug("saving lock cache entry with name: {Name}.", lockName);
             _cache.Set(lockName, locked, lockOptions);
+            heldLockName = lockName;
 
             _logger.LogDebug("retrieving enabled rules");
             IQueryable<IDSRule> idsrulesDb = _dbcontext.IDSRules.AsNoTracking()
@@ -217,6 +219,10 @@ public partial class IDSRuleService : IIDSRuleService
         }
         catch (Exception e)
         {
+            if (heldLockName != null)
+            {
+                _cache.Remove(heldLockName);
+            }
             _logger.LogError("Error in GetEnabledAndTransformedIDSRulesAsync: {msg}", e.Message);
             _logger.LogDebug(e.ToString());
             return new ServiceResponse<string>(
