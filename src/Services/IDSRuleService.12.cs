@@ -88,7 +88,7 @@ public partial class IDSRuleService : IIDSRuleService
 
         rulesContent = idsRule.Content;
 
-        var totalGroups = await _dbContext.IDSRuleChange.GroupBy(r => r.GroupId)
+        var totalGroups = await query.GroupBy(r => new { r.GroupId, r.CreatedBy, r.CreatedAt })
             .CountAsync();
 
         var historyLogs = ruleChangeGroups
