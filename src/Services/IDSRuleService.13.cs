@@ -140,6 +140,7 @@ public partial class IDSRuleService : IIDSRuleService
 					// Any other column name falls back to newest first, whatever descendingOrder
 					// is set to.
 					_logger.LogDebug("Unknown OrderBy value used when ordering IDS Rules changes history: {OrderBy}, by default, OrderBy CreatedAt Desc", orderBy);
+					descendingOrder = true;
 					ruleChangesGrouped = ruleChangesGrouped.OrderByDescending(rcg => rcg.CreatedAt).ToList();
 				}
 		    }
@@ -149,6 +150,7 @@ public partial class IDSRuleService : IIDSRuleService
 			    // Set so that the DTO reports the order that was actually applied instead of an
 			    // empty value.
 			    orderBy = "CreatedAt";
+			    descendingOrder = true;
 			    ruleChangesGrouped = ruleChangesGrouped.OrderByDescending(rcg => rcg.CreatedAt).ToList();
 		    }
 
