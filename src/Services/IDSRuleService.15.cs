@@ -301,6 +301,9 @@ namespace BrameRix.Services
 
                 ruleAttributeCache = ruleAttributeCache.Where(a => a.Value.Length <= 255).ToList();
 
+                statefulRule.Action = StatefulAction.FindValue(_actionCache.ToUpper());
+                statefulRule.RuleOptions = _ruleOptionCache;
+
                 _logger.LogTraceIfDebugBuild("Exiting ParseIDSRuleAsync successfully");
                 return new ServiceResponse<(IDSRule, ICollection<RuleAttribute>, StatefulRule)>(true, ResponseStatus.Ok, (idsRule, ruleAttributeCache, statefulRule));
             }
