@@ -299,7 +299,7 @@ public partial class IDSRuleService : IIDSRuleService
                 _dbcontext.Entry(existingRule).Reference(x => x.Category).IsModified = true;
             }
 
-            if (existingRule.WhereToDeploy != input.WhereToDeploy || (input.WhereToDeploy != WhereToDeploy.Nowhere && !existingRule.Clusters.Select(c => c.Id).Order().SequenceEqual(input.Clusters?.Select(c => c.Id).Order())))
+            if (existingRule.WhereToDeploy != input.WhereToDeploy || (input.WhereToDeploy != WhereToDeploy.Nowhere && !existingRule.Clusters.Select(c => c.Id).Order().SequenceEqual(dbClusters.Select(c => c.Id).Order())))
             {
                 var oldValue = Utils.GetDeploymentSettingsAsString(existingRule.WhereToDeploy, existingRule.Clusters);
                 existingRule.WhereToDeploy = input.WhereToDeploy;
@@ -313,7 +313,7 @@ public partial class IDSRuleService : IIDSRuleService
                     // remove
                     foreach (var existingRuleCluster in existingRule.Clusters.ToList())
                     {
-                        if (!input.Clusters!.Select(c => c.Id).Contains(existingRuleCluster.Id))
+                        if (!dbClusters.Select(c => c.Id).Contains(existingRuleCluster.Id))
                         {
                             existingRule.Clusters?.Remove(existingRuleCluster);
                         }
@@ -397,6 +397,11 @@ public partial class IDSRuleService : IIDSRuleService
             if (changes.Count > 0)
             {
                 _logger.LogDebug("adding rule {Count} changes...", changes.Count);
+                foreach (var change in changes)
+                {
+                    change.SignatureId = existingRule.SignatureId;
+                    change.SignatureRev = existingRule.SignatureRev;
+                }
                 await _dbcontext.RuleChanges.AddRangeAsync(changes);
             }
             else
