@@ -46,7 +46,7 @@ public partial class IDSRuleService : IIDSRuleService
                 string[] compressedFileExtensions = [".zip", ".tar", ".tar.gz", ".tgz"];
                 string[] extentionsToExtract = [".txt", ".text", ".rule", ".rules"];
 
-                if (Array.Exists(compressedFileExtensions, element => file.FileName.EndsWith(element)))
+                if (Array.Exists(compressedFileExtensions, element => file.FileName.EndsWith(element, StringComparison.OrdinalIgnoreCase)))
                 {
                     using MemoryStream fileStream = new();
                     await file.CopyToAsync(fileStream);
