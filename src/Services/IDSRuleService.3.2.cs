@@ -234,9 +234,9 @@ namespace BrameRix.Services
 
 				List<string> stringList = new List<string>();
 
-				// Logs the current call stack from Environment.StackTrace, with each line indented
+				// Logs the exception's stack trace, with each line indented
 				// by three spaces and rejoined with \n.
-				foreach (var line in Environment.StackTrace.Split(new string[] { Environment.NewLine }, StringSplitOptions.None))
+				foreach (var line in (ex.StackTrace ?? string.Empty).Split(new string[] { Environment.NewLine }, StringSplitOptions.None))
 					stringList.Add("   " + line.ToString());
 
 				_logger.LogError("StackTrace: {trace}", String.Join("\n", stringList));
