@@ -38,7 +38,7 @@ public class IDSRuleService : IIDSRuleService
             List<RuleAttribute> rulesAttributes = new(15);
             idsRule.SignatureSourceCode = rule;
             idsRule.StandBy = false;
-            var idsSourceCodeRegex = GetOrAddCompiledRegex(@"^(\#)*\s*(?<actions>\w+)\s(?<protocol>\w+)\s(.+)\s->\s.+\s\((.+)\)");
+            var idsSourceCodeRegex = GetOrAddCompiledRegex(@"^(\#)*\s*(?<actions>\w+)\s(?<protocol>\w+)\s(.+)\s(->|<>)\s.+\s\((.+)\)");
             if (!idsSourceCodeRegex.IsMatch(rule))
             {
                 _logger.LogError("Invalid Snort IDS Rule format detected. Original rule is: {Rule}", rule);
@@ -373,7 +373,7 @@ public class IDSRuleService : IIDSRuleService
                         Protocol = idsRule.SignatureProtocol,
                         Source = idsRule.SignatureSourceNetwork,
                         SourcePort = idsRule.SignatureSourcePort,
-                        Direction = fields["direction"].Contains('>') ? StatefulRuleDirection.Forward : StatefulRuleDirection.Any,
+                        Direction = fields["direction"] == "->" ? StatefulRuleDirection.Forward : StatefulRuleDirection.Any,
                         Destination = idsRule.SignatureDestinationNetwork,
                         DestinationPort = idsRule.SignatureDestinationPort
                     },
@@ -388,7 +388,13 @@ public class IDSRuleService : IIDSRuleService
                                 RuleAttributeType.RuleMetadata => $"{att.Name} {att.Value}",
                                 _ => $"{att.Value}"
                             };
-                            return new RuleOption() { Keyword = att.Name, Settings = new List<string>() { val } };
+                            var keyword = att.Type switch
+                            {
+                                RuleAttributeType.RuleRefrence => "reference",
+                                RuleAttributeType.RuleMetadata => "metadata",
+                                _ => att.Name
+                            };
+                            return new RuleOption() { Keyword = keyword, Settings = new List<string>() { val } };
                         })
                         .ToList()
                 };
@@ -481,15 +487,15 @@ public class IDSRuleService : IIDSRuleService
             ArgumentNullException.ThrowIfNull(rulesBatch);
             if (rulesBatch.Count == 0) return new ServiceResponse<ICollection<(IDSRule, ResponseStatus, string)>>(true, ResponseStatus.Ok, null!);
             var result = new List<(IDSRule, ResponseStatus, string)>(rulesBatch.Count);
-            var ruleSource = new RuleSource()
-            {
-                DateAddedOrUpdated = DateTime.Now,
-                IDSRule = null!,
-                Name = idsRuleSourceName
-            };
             
             foreach (var (idsRule, idsRuleAttributes) in rulesBatch)
             {
+                var ruleSource = new RuleSource()
+                {
+                    DateAddedOrUpdated = DateTime.Now,
+                    IDSRule = null!,
+                    Name = idsRuleSourceName
+                };
                 var currDrule = await _dbcontext.IDSRules.FirstOrDefaultAsync(r => r.SignatureId == idsRule.SignatureId);
                 if (currDrule == null) // Add Rule First Time
                 {
@@ -548,7 +554,8 @@ public class IDSRuleService : IIDSRuleService
                     if (category == null)
                     {
                         // Category not found, set as missing
-                        var missingCategory = await _dbcontext.Categories.FirstOrDefaultAsync(c => c.ClassType.ToLower().Contains("missing"));
+                        var missingCategory = _dbcontext.Categories.Local.FirstOrDefault(c => c.ClassType.ToLower().Contains("missing"))
+                                              ?? await _dbcontext.Categories.FirstOrDefaultAsync(c => c.ClassType.ToLower().Contains("missing"));
                         if (missingCategory == null)
                         {
                             // Missing category not found, add it to DB on the fly
@@ -607,7 +614,7 @@ public class IDSRuleService : IIDSRuleService
                     newRule.Clusters = currDrule.Clusters;
                     newRule.RulesStatusChanged = new[] { ruleStatusChanged };
                     newRule.WhereToDeploy = whereToDeploy;
-                    newRule.Status = statusForNewRule;
+                    newRule.Status = statusForNewRuleRev;
                     ruleSource.IDSRule = newRule;
                     newRule.RuleSources = new[] { ruleSource };
                     if (newRule.Category.Id != idsRule.Category.Id) newRule.Category = idsRule.Category;
@@ -640,7 +647,7 @@ public class IDSRuleService : IIDSRuleService
                 oldRule.Clusters = oldRuleClusters!;
                 oldRule.RulesStatusChanged = new[] { ruleStatusChanged_NO_REAL_USE };
                 oldRule.WhereToDeploy = whereToDeploy;
-                ruleSource.IDSRule = currDrule;
+                ruleSource.IDSRule = oldRule;
                 oldRule.RuleSources = new[] { ruleSource };
                 if (oldRule.Category.Id != idsRule.Category.Id) oldRule.Category = idsRule.Category;
                 await _dbcontext.IDSRules.AddAsync(oldRule);
