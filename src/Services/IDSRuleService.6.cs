@@ -259,7 +259,7 @@ namespace BrameRix.Services
                 var ruleSources = (await _repository.GetSourceRuleByRuleId(ruleId)).Data;
                 ruleSources = ruleSources.Where(x => inputClusterIds.Contains(x.ClusterId)).ToList();
 
-                if (inputClusterIds.Contains(HostCluster.Id))
+                if (HostCluster is not null && inputClusterIds.Contains(HostCluster.Id))
                 {
                     await sourceManagementService.UpdateRuleSource(originalRule, $"updated by {changedBy}", correlationId);
                 }
@@ -270,6 +270,10 @@ namespace BrameRix.Services
                     if (!ruleSources.Any(x => x.ClusterId == cl.Id))
                     {
                         var sourceCluster = dbClusters.FirstOrDefault(x => x.Id == cl.Id);
+                        if (sourceCluster is null)
+                        {
+                            continue;
+                        }
                         await sourceManagementService.SendAndAddRuleAsync(originalRule, sourceCluster, HostCluster, $"updated by {changedBy}", correlationId);
                     }
                 }
@@ -319,7 +323,7 @@ namespace BrameRix.Services
 
                     changes.Add(categoryChanged);
                 }
-                if (messageFromRuleUpdate is not null)
+                if (messageFromRuleUpdate is not null || input.Message is not null)
                 {
                     var messageFromRule = new RuleChange
                     {
