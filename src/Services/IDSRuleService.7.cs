@@ -41,7 +41,7 @@ public partial class IDSRuleService : IIDSRuleService
       {
         dbClusters = await _dbcontext.Clusters.Where(c => input.Clusters.Select(c => c.Id).Contains(c.Id)).ToListAsync();
 
-        if (dbClusters.Count != input.Clusters.Count)
+        if (dbClusters.Count != input.Clusters.Select(c => c.Id).Distinct().Count())
         {
           var nfClusters = input.Clusters.Where(c => !dbClusters.Select(x => x.Id).Contains(c.Id)).ToList();
           _logger.LogWarning("Clusters with the following IDs were not found: {Clusters}", string.Join(", ", nfClusters.Select(c => c.Id.ToString())));
