@@ -401,6 +401,19 @@ namespace BrameRix.Services
                                     _logger.LogTraceIfDebugBuild("Adding Old Rule to database sid (rev):{sid} ({rev}) ,msg: {msg}", ruleItem.Item1.SignatureId, ruleItem.Item1.SignatureRev, ruleItem.Item1.SignatureMessage);
                                     _dbcontext.IDSRules.Add(ruleItem.Item1);
 
+                                    // Add attributes
+                                    foreach (var attr in ruleItem.Item2)
+                                    {
+                                        await _dbcontext.RuleAttributes.AddAsync(new RuleAttribute()
+                                        {
+                                            Type = attr.Type,
+                                            Name = attr.Name,
+                                            Value = attr.Value,
+                                            IDSRule = ruleItem.Item1
+                                        });
+                                        _logger.LogTraceIfDebugBuild("added attribute with Name: {Name} ,Value: {val}", attr.Name, attr.Value);
+                                    }
+
                                     // add rule change for a new rule revision added (old)
                                     _logger.LogTraceIfDebugBuild("Adding a rule change for adding an old revision: {Rev} for rule: {SID}", ruleInDbLatestRev.SignatureRev, ruleInDbLatestRev.SignatureId);
                                     await _dbcontext.RuleChanges.AddAsync(new RuleChange()
