@@ -76,7 +76,7 @@ public partial class IDSRuleService : IIDSRuleService
 
         // only capture the beginning of rule and does not match the end of rule
         NetworkPattern =
-            @"^(?<action>pass|drop|reject|alert|rejectsrc|rejectdst|rejectboth)\s+(?<protocol>[^\s]+)\s+(?<source_network>[^\s]+)\s(?<source_port>[^\s]+)\s+->\s+(?<destination_network>[^\s]+)";
+            @"^(?<action>pass|drop|reject|alert|rejectsrc|rejectdst|rejectboth)\s+(?<protocol>[^\s]+)\s+(?<source_network>[^\s]+)\s+(?<source_port>[^\s]+)\s+->\s+(?<destination_network>[^\s]+)";
 
         NetworkPatternMatchGroupNames = new List<string> { "source_network", "destination_network" };
 
