@@ -157,6 +157,8 @@ namespace BrameRix.Services.IDSRuleService
         {
             var correlationId = Guid.NewGuid();
             var category = await _categoryProviderService.GetCategory(input.NewCategoryId, correlationId);
+            if (category == null)
+                return new() { IsSuccessful = false, Message = "Category not found.", Code = ErrorCodes.RESOURCE_NOT_FOUND, CorrelationId = correlationId };
             var now = DateTime.UtcNow;
             ServiceResponse<IQueryable<IDSRule>> query = new ();
             if (input.SelectedSIDs != null)
@@ -260,12 +262,12 @@ namespace BrameRix.Services.IDSRuleService
             {
                 throw new NotSupportedException("Pagination is limited to 50 items per page or less when filters are applied");
             }                    
-            groupedRuleChangesList = groupedRuleChangesList.SkipTake(skip, take);
+            var idsrulecount = groupedRuleChangesList.Count();
             
-            var idsrulecount = await _dbcontext.RuleChanges.AsNoTracking().CountAsync();
             var globalIndexStart = (int)((idsrulecount - 1) - (skip ?? 0));
             
             groupedRuleChangesList = descendingOrder == true ? groupedRuleChangesList.OrderByDescending(rc => rc.CreatedAt) : groupedRuleChangesList.OrderBy(rc => rc.CreatedAt);
+            groupedRuleChangesList = groupedRuleChangesList.SkipTake(skip, take);
             var result = groupedRuleChangesList
                 .Select((grc, index) => new GroupedRuleChangesOutputDto
                 {
@@ -342,7 +344,7 @@ namespace BrameRix.Services.IDSRuleService
             var response = new ServiceResponse<bool> { CorrelationId = Guid.NewGuid() };
 
             // Retrieve the IDSRule from the database
-            var idsRule = await _dbcontext.IDSRules.FirstOrDefaultAsync(i => i.Id == ruleId);
+            var idsRule = await _dbcontext.IDSRules.Include(r => r.RuleAttributes).FirstOrDefaultAsync(i => i.Id == ruleId);
 
             if (idsRule == null)
             {
@@ -351,8 +353,10 @@ namespace BrameRix.Services.IDSRuleService
                 return response;
             }
 
-            var flag = idsRule.RuleAttributes.Remove(attr);
-            _dbcontext.Entry(attr).State = EntityState.Deleted;
+            var trackedAttr = idsRule.RuleAttributes?.FirstOrDefault(a => a.Id == attr.Id);
+            var flag = trackedAttr != null && idsRule.RuleAttributes!.Remove(trackedAttr);
+            if (flag)
+                _dbcontext.Entry(trackedAttr!).State = EntityState.Deleted;
 
             await _dbcontext.SaveChangesAsync();
 
@@ -417,7 +421,7 @@ namespace BrameRix.Services.IDSRuleService
         {
             var response = new ServiceResponse<string>() { CorrelationId = Guid.NewGuid() };
 
-            var rule = await _dbcontext.IDSRules.Include(r => r.RuleAttributes).FirstOrDefaultAsync(r => r.Id == ruleId);
+            var rule = await _dbcontext.IDSRules.Include(r => r.RuleAttributes).Include(r => r.Category).Include(r => r.DeploymentTemplate).FirstOrDefaultAsync(r => r.Id == ruleId);
             if (rule == null)
             {
                 response.IsSuccessful = false;
