@@ -285,7 +285,7 @@ public partial class IDSRuleService : IIDSRuleService
         {
             _logger.LogDebug("processing rule with SID: {Sid}, Rev: {Rev}", rule.SignatureId, rule.SignatureRev);
 
-            if (rulesAlreadyInDatabaseWithSameSID is not null && rulesAlreadyInDatabaseWithSameSID.Exists(r => r.SignatureRev == rule.SignatureRev))
+            if (rulesAlreadyInDatabaseWithSameSID is not null && rulesAlreadyInDatabaseWithSameSID.Exists(r => r.SignatureId == rule.SignatureId && r.SignatureRev == rule.SignatureRev))
             {
                 _logger.LogWarning("IDS Rule With Same SID & Revision ALREADY exist for the rule with SID {Sid} Rev {Rev}", rule.SignatureId, rule.SignatureRev);
                 result.Add((
@@ -309,20 +309,19 @@ public partial class IDSRuleService : IIDSRuleService
 
             bool ruleRevNotUnique = await _dbcontext.IDSRules.AsNoTracking()
                 .Where(r => r.SignatureId == rule.SignatureId)
-                .Where(r => r.SignatureRev == rule.SignatureRev)
+                .Where(r => r.SignatureRev != rule.SignatureRev)
                 .AnyAsync();
 
             if (ruleRevNotUnique)
             {
                 _logger.LogDebug("rule is not the first revision of the SID. marking rule as newest revision.");
-                _dbcontext.ChangeTracker.Clear();
                 rule.Status = SignatureStatus.Enabled;
 
                 _logger.LogDebug("resetting attributes until this point, this will remove attributes that were parsed from the signature, later this will be corrected");
                 ruleAttributes.Clear();
 
                 // get latest signature with same SID and with Enabled Status
-                var rulesWithSameSID = await _dbcontext.IDSRules.AsNoTracking()
+                var rulesWithSameSID = await _dbcontext.IDSRules
                         .Where(r => r.SignatureId == rule.SignatureId &&
                             r.SignatureRev != rule.SignatureRev
                         )
@@ -428,13 +427,13 @@ public partial class IDSRuleService : IIDSRuleService
             );
 
             RuleChangeType ruleChangeType;
-            if (rulesAlreadyInDatabaseWithSameSID is null || rulesAlreadyInDatabaseWithSameSID.Count == 0)
+            if (rulesAlreadyInDatabaseWithSameSID is null || !rulesAlreadyInDatabaseWithSameSID.Exists(r => r.SignatureId == rule.SignatureId))
             {
                 ruleChangeType = RuleChangeType.NewRuleAdded;
             }
             else
             {
-                var latestRevisionOfSameSID = rulesAlreadyInDatabaseWithSameSID.OrderByDescending(r => r.SignatureRev).First();
+                var latestRevisionOfSameSID = rulesAlreadyInDatabaseWithSameSID.Where(r => r.SignatureId == rule.SignatureId).OrderByDescending(r => r.SignatureRev).First();
                 if (rule.SignatureRev > latestRevisionOfSameSID.SignatureRev)
                 {
                     ruleChangeType = RuleChangeType.NewRuleRevisionAdded;
