@@ -326,12 +326,12 @@ public partial class IDSRuleService : IIDSRuleService
                         // Update old revision status using EF context
                         _dbcontext.Attach(highestRevisionInDb);
                         var priorStatus = Utils.GetSignatureStatusAsString(highestRevisionInDb.Status);
-                        if (statusForCurrentRuleRev == "Expired" && highestRevisionInDb.Status != SignatureStatus.Expired)
+                        if (statusForCurrentRuleRev == "Expired")
                         {
                             highestRevisionInDb.Status = SignatureStatus.Expired;
                             _logger.LogTraceIfDebugBuild("Current Rule Revision status is updated from {CurrentStatus} to: Expired", priorStatus);
                         }
-                        else if (statusForCurrentRuleRev == "Enabled" && highestRevisionInDb.Status != SignatureStatus.Enabled)
+                        else if (statusForCurrentRuleRev == "Enabled")
                         {
                             highestRevisionInDb.Status = SignatureStatus.Enabled;
                             _logger.LogTraceIfDebugBuild("Current Rule Revision status is updated from {CurrentStatus} to: Enabled", priorStatus);
