@@ -327,6 +327,9 @@ public class IdsRulesTests
         Assert.Equal("dest_ip", ssh.SignatureTargetOverride);
         Assert.Null(web.SignatureTargetOverride);
         Assert.Equal(("threshold", "by_dst", 10L), (ssh.SignatureThresholdOverride!.Type, ssh.SignatureThresholdOverride.Track, ssh.SignatureThresholdOverride.Count!.Value));
+        // Asking for the rule's own action again drops the override.
+        Assert.True(Data<bool>(await s.Controller.ChangeIDSRulesActionAsync(new ChangeIDSRulesActionInputDto { RuleAction = "reject", Rules = Ids(web) })));
+        Assert.Null((await RuleAsync(s, 1000004)).SignatureActionOverride);
 
         Assert.True(Data<bool>(await s.Controller.ChangeIDSRulesActionAsync(new ChangeIDSRulesActionInputDto { ResetToDefault = true, Rules = Ids(ssh, web) })));
         Assert.Null((await RuleAsync(s, 1000001)).SignatureActionOverride);

@@ -89,7 +89,7 @@ public partial class IDSRuleService : IIDSRuleService
             await InsertHistoryThenUpdateRulesAsync(
                 ruleChanges,
                 timestamp => changingRules.ExecuteUpdateAsync(s => s
-                    .SetProperty(r => r.SignatureActionOverride, requestedAction)
+                    .SetProperty(r => r.SignatureActionOverride, r => r.SignatureAction == requestedAction ? null : requestedAction)
                     .SetProperty(r => r.UpdatedAt, timestamp)));
 
             _logger.LogDebug("Exiting ChangeIDSRulesActionAsync successfully");
