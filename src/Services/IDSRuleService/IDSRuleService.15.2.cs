@@ -159,7 +159,7 @@ namespace BrameRix.Services.IDSRuleService
                         DescendingOrder = descendingOrder,
                         GroupedRuleChanges = paginatedChanges.Select((cg, i) => new GroupedRuleChangesOutputDto
                         {
-                            ChangeBatchId = globalIndexStart + i + 1,
+                            ChangeBatchId = descendingOrder ? globalIndexStart - i : globalIndexStart + i + 1,
                             ChangesCorrelationId = cg.ChangesCorrelationId,
                             CreatedBy = cg.CreatedBy,
                             CreatedAt = cg.CreatedAt,
