@@ -93,7 +93,7 @@ public partial class IDSRuleService : IIDSRuleService
                     SignatureRev = r.SignatureRev,
                     ChangeType = RuleChangeType.RuleRevisionUpdated,
                     ChangedItem = RuleChangedItem.PriorityOverrideSettings,
-                    OldValue = r.SignaturePriority == null ? null : r.SignaturePriority.ToString(),
+                    OldValue = r.SignaturePriorityOverride == null ? null : r.SignaturePriorityOverride.ToString(),
                     NewValue = requestedPriority.ToString(),
                     CreatedBy = changedBy,
                     CreatedAt = now,
