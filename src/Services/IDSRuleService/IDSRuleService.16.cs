@@ -94,7 +94,7 @@ namespace BrameRix.Services.IDSRuleService
                 // query is evaluated again at update time, and UpdatedAt takes the timestamp
                 // that the helper supplies.
                 await InsertHistoryThenUpdateRulesAsync(changes, written => changingRules.ExecuteUpdateAsync(s => s
-                    .SetProperty(r => r.SignatureTargetOverride, requestedTarget)
+                    .SetProperty(r => r.SignatureTargetOverride, r => r.SignatureTarget == requestedTarget ? null : requestedTarget)
                     .SetProperty(r => r.UpdatedAt, written)));
 
                 _logger.LogDebug("Exiting ChangeIDSRulesTargetAsync successfully");
