@@ -137,14 +137,16 @@ namespace BrameRix.Services.IDSRuleService
                     }).ToList();
                     var batchIds = batch.Select(r => r.Id).ToList();
 
-                    // ExecuteDeleteAsync runs immediately as its own statement, apart from the
-                    // SaveChangesAsync below. It returns the number of rows actually removed.
+                    // ExecuteDeleteAsync runs immediately as its own statement, in the same
+                    // transaction as the SaveChangesAsync below. It returns the number of rows actually removed.
+                    using var transaction = await _dbcontext.Database.BeginTransactionAsync();
                     var deletedThisBatch = await _dbcontext.IDSRules
                         .Where(r => batchIds.Contains(r.Id))
                         .ExecuteDeleteAsync();
 
                     await _dbcontext.RuleChanges.AddRangeAsync(ruleChanges);
                     await _dbcontext.SaveChangesAsync();
+                    await transaction.CommitAsync();
 
                     // The total counts deleted rows, not the batch size, since rows removed
                     // between the read and the delete are not counted.
