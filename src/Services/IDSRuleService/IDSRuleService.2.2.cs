@@ -286,6 +286,8 @@ public partial class IDSRuleService : IIDSRuleService
             }
         }
 
+        await _dbcontext.SaveChangesAsync();
+
         return new ServiceResponse<bool>
         {
             IsSuccess = true,
