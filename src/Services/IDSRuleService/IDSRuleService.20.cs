@@ -149,6 +149,7 @@ namespace BrameRix.Services.IDSRuleService
                         // value.
                         _logger.LogDebug("Unknown OrderBy value used when ordering IDS Rules changes history: {OrderBy}, by default, OrderBy CreatedAt Desc", orderBy);
                         results = results.OrderByDescending(rcg => rcg.CreatedAt).ToList();
+                        descendingOrder = true; //Setting for numbering and the response
                     }
                 }
                 else{
@@ -157,6 +158,7 @@ namespace BrameRix.Services.IDSRuleService
                     // applied instead of null.
                     orderBy = "CreatedAt"; //Setting for the response
                     results = results.OrderByDescending(rcg => rcg.CreatedAt).ToList();
+                    descendingOrder = true; //Setting for numbering and the response
                 }
 
                 int totalChanges = results.Count;
