@@ -190,8 +190,8 @@ public partial class IDSRuleService(
                             if (attr.Name == categoryAttributes.FirstShortKeyName ||
                                 attr.Name == categoryAttributes.SecondShortKeyName)
                             {
-                                attr.Value = modifiedAttributes.FirstOrDefault(modAttr => modAttr.Name == attr.Name)!
-                                    .Value;
+                                attr.Value = modifiedAttributes.FirstOrDefault(modAttr => modAttr.Name == attr.Name)?
+                                    .Value ?? attr.Value;
                             }
                         }
                     }
@@ -218,10 +218,9 @@ public partial class IDSRuleService(
                     }
 
                     updatedOptionsString = updatedOptionsString.Trim();
-                    // NoChange is recorded only when the rebuilt string is empty; every other rule
-                    // is Updated with one "Name: Value" line per changed attribute, so a rule with
-                    // no real difference gets an empty comment.
-                    if (string.IsNullOrWhiteSpace(updatedOptionsString) && string.IsNullOrWhiteSpace(newCategoryAttributes))
+                    // NoChange is recorded when no attribute value changed; every other rule is
+                    // Updated with one "Name: Value" line per changed attribute.
+                    if (changedAttributes.Count == 0)
                     {
                         rulesChanges.Add(new(rule.ID, rule.SIDString!, changedBy, RuleStatus.NoChange, "No change in rule options str"));
                     }
@@ -232,8 +231,8 @@ public partial class IDSRuleService(
                         }"));
                     }
 
-                    // The rebuilt string replaces the old one in every case, including the empty
-                    // NoChange case.
+                    // The rebuilt string replaces the old one in every case, including an empty
+                    // one.
                     rule.OptionsString = updatedOptionsString;
                 }
             });
