@@ -38,7 +38,7 @@ public partial class IDSRuleService : IIDSRuleService
             _logger.LogDebug("Running ChangeIdsRulesDeploymentSettingsAsync with ApplyActionOnAllSearchResults: {OnAllResults}, DeploymentMode: {DeploymentMode}, TemplateId: {TemplateId}", input.ApplyActionOnAllSearchResults, input.DeploymentMode, input.DeploymentTemplate?.Id);
             
             IdsRuleDeploymentTemplate? dbDeploymentTemplate = null;
-            var templateId = input.DeploymentTemplate?.Id;
+            var templateId = input.DeploymentMode == DeploymentMode.Custom ? input.DeploymentTemplate?.Id : null;
 
             // For Custom mode, validate and fetch template once
             if (input.DeploymentMode == DeploymentMode.Custom)
