@@ -345,6 +345,16 @@ public class IdsRulesTests
         Assert.Equal(template.Id, (await RuleAsync(s, 1000004)).DeploymentTemplateId);
         Assert.Equal("Custom DeploymentTemplate: nowhere", await s.Db.RuleChanges
             .Where(c => c.SignatureId == 1000004 && c.ChangedItem == RuleChangedItem.DeploymentSettings).Select(c => c.NewValue).SingleAsync());
+        var other = Data<IdsRuleDeploymentTemplateOutputDto>(await s.Controller.CreateIdsRuleDeploymentTemplateAsync(new CreateIdsRuleDeploymentTemplateInputDto
+        {
+            Name = "other", NewClusterPolicy = NewClusterDeploymentPolicy.NotDeployed, NewResourcePolicy = NewResourceDeploymentPolicy.NotDeployed
+        }));
+        // Back to Default: a template sent along does not stay linked to the rule.
+        Assert.True(Data<bool>(await s.Controller.ChangeIdsRulesDeploymentSettingsAsync(new ChangeIdsRulesDeploymentSettingsInputDto
+        {
+            DeploymentMode = DeploymentMode.Default, DeploymentTemplate = new IdsRuleDeploymentTemplateInputDto { Id = other.Id }, Rules = Ids(web)
+        })));
+        Assert.Null((await RuleAsync(s, 1000004)).DeploymentTemplateId);
     }
 
     // J30: categories are added, rules moved into one, changed, taken out, and a category deleted.

@@ -46,9 +46,8 @@ public partial class IDSRuleService : IIDSRuleService
             _logger.LogDebug("Running ChangeIdsRulesDeploymentSettingsAsync with ApplyActionOnAllSearchResults: {OnAllResults}, DeploymentMode: {DeploymentMode}, TemplateId: {TemplateId}",
                 input.ApplyActionOnAllSearchResults, input.DeploymentMode, input.DeploymentTemplate?.Id);
             IdsRuleDeploymentTemplate? dbDeploymentTemplate = null;
-            // The id is read in every mode, so in Default mode it still carries whatever template
-            // the input sent.
-            long? templateId = input.DeploymentTemplate?.Id;
+            // In Default mode no template applies, so the id is left empty whatever the input sent.
+            long? templateId = input.DeploymentMode == DeploymentMode.Default ? null : input.DeploymentTemplate?.Id;
             // If mode is Custom, template ID must be provided and must exist
             if (input.DeploymentMode == DeploymentMode.Custom)
             {
