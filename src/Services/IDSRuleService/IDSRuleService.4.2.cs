@@ -148,10 +148,10 @@ public partial class IDSRuleService : IIDSRuleService
             ConcurrentBag<(long signatureId, string warningMessage)> rulesWarnings =
                 new ConcurrentBag<(long signatureId, string warningMessage)>();
 
-            Parallel.ForEach(rulesList, async rule =>
+            Parallel.ForEach(rulesList, rule =>
             {
-                var ruleRes = await GetFinalRuleString(rule, appSettings, awsNetworkFirewallCompatible,
-                    definedAwsRuleVariables);
+                var ruleRes = GetFinalRuleString(rule, appSettings, awsNetworkFirewallCompatible,
+                    definedAwsRuleVariables).GetAwaiter().GetResult();
 
                 if (ruleRes.Success)
                 {
