@@ -6,6 +6,7 @@
  * Enterprise licence; no key is made, so the history call shows the refusal and the tests read
  * the change rows the history is built from.
  */
+using System.IO.Compression;
 using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
@@ -108,12 +109,12 @@ public class IdsRulesTests
     }
 
     private static async Task<ImportRulesFromFileOutputDto> ImportAsync(Session s, string content, string source = "test feed",
-        string statusForNewRuleRev = "Enabled", bool importOldRuleRev = false)
+        string statusForNewRuleRev = "Enabled", bool importOldRuleRev = false, string fileName = "test.rules", byte[]? file = null)
     {
-        var bytes = Encoding.UTF8.GetBytes(content);
+        var bytes = file ?? Encoding.UTF8.GetBytes(content);
         var result = await s.Controller.ImportRulesFromFileAsync(new ImportRulesFromFileInputDto
         {
-            Files = [new FormFile(new MemoryStream(bytes), 0, bytes.Length, "Files", "test.rules")],
+            Files = [new FormFile(new MemoryStream(bytes), 0, bytes.Length, "Files", fileName)],
             StatusForNewRule = "Enabled",
             StatusForNewRuleRev = statusForNewRuleRev,
             StatusForCurrentRuleRev = "Expired",
@@ -180,6 +181,18 @@ public class IdsRulesTests
         Assert.Equal(9, rev2.SignatureThreshold!.Count);
         // An unchanged rule found in another source gains that source.
         Assert.Equal(["second feed", "test feed"], (await RuleAsync(s, 1000002)).RuleSources!.Select(x => x.Name).Order());
+    }
+
+    // J26: an archive is read whatever the case of its name's suffix.
+    [Fact]
+    public async Task ImportReadsAnArchiveWhateverTheCaseOfItsName()
+    {
+        await using var s = (await StartAsync()).SignedIn();
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, leaveOpen: true))
+        using (var writer = new StreamWriter(archive.CreateEntry("feed/a.rules").Open()))
+            writer.Write("alert tcp any any -> any 25 (msg:\"first\"; sid:4000001; rev:1;)\nalert tcp any any -> any 25 (msg:\"second\"; sid:4000001; rev:1;)\n");
+        Assert.Equal(1, (await ImportAsync(s, "", fileName: "FEED.ZIP", file: zip.ToArray())).RulesAdded);
     }
 
     // J25: search and statistics agree with the file, one rule reads back, and the change history

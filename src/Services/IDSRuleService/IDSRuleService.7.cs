@@ -43,10 +43,10 @@ public partial class IDSRuleService : IIDSRuleService
                 string[] compressedFileExtensions = [".zip", ".tar", ".tar.gz", ".tgz"];
                 // extract only files with the following extensions 
                 string[] extentionsToExtract = [".txt", ".text", ".rule", ".rules"];
-                // Detection goes by the file-name suffix only, compared case-sensitively, so a
-                // name ending in .ZIP is read as plain text. Any upload that does not match is
+                // Detection goes by the file-name suffix only, compared case-insensitively, so a
+                // name ending in .ZIP is also extracted. Any upload that does not match is
                 // read line by line as rules, whatever its extension.
-                if (Array.Exists(compressedFileExtensions, element => file.FileName.EndsWith(element)))
+                if (Array.Exists(compressedFileExtensions, element => file.FileName.EndsWith(element, StringComparison.OrdinalIgnoreCase)))
                 {
                     await using MemoryStream fileStream = new();
                     await file.CopyToAsync(fileStream);
