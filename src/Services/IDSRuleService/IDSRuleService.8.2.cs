@@ -273,11 +273,16 @@ namespace BrameRix.Services.IDSRuleService
                         $"IDS rule with ID {ruleId} not found.");
                 }
 
-                // Get the serviceId from the rule's current spec
+                // Get the serviceId from the input, else from the rule's current spec
                 var hasSpec = signature.SigInformationalSpecs.Any();
                 var serviceId = hasSpec
                     ? signature.SigInformationalSpecs.First().ServiceId
                     : await _serviceLookupService.GetServiceForCategoryAsync(signature.CategoryId);
+
+                if (input.ServiceId.HasValue)
+                {
+                    serviceId = input.ServiceId.Value;
+                }
 
                 if (serviceId == null)
                 {
