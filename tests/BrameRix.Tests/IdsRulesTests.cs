@@ -514,6 +514,7 @@ public class IdsRulesTests
         Assert.False(await s.Db.IDSRules.AnyAsync(r => r.SignatureId == 3000001 && r.SignatureRev == 1));
         Assert.Equal(1, (await ImportAsync(s, older, importOldRuleRev: true)).RulesAdded);
         Assert.Equal(SignatureStatus.Expired, (await RuleAsync(s, 3000001, 1)).Status);
+        Assert.True(await s.Db.RuleAttributes.AnyAsync(a => a.IDSRule.SignatureId == 3000001 && a.IDSRule.SignatureRev == 1 && a.Value == "tcp"));
 
         Assert.Equal(1, (await ImportAsync(s, rev2.Replace("rev:2", "rev:3"), statusForNewRuleRev: "KeepCurrentStatus")).RulesAdded);
         Assert.Equal(SignatureStatus.Disabled, (await RuleAsync(s, 3000001, 3)).Status);

@@ -363,6 +363,16 @@ public partial class IDSRuleService : IIDSRuleService
                         ruleItem.rule.CreatedAt = _dateTimeProvider.UtcNow;
                         timestampedRules.Add(ruleItem.rule);
                         await _dbcontext.IDSRules.AddAsync(ruleItem.rule);
+                        foreach (var attr in ruleItem.ruleAttribute)
+                        {
+                            await _dbcontext.RuleAttributes.AddAsync(new RuleAttribute
+                            {
+                                Type = attr.Type,
+                                Name = attr.Name,
+                                Value = attr.Value,
+                                IDSRule = ruleItem.rule // Direct reference
+                            });
+                        }
 
                         await _dbcontext.RuleChanges.AddAsync(new RuleChange
                         {
