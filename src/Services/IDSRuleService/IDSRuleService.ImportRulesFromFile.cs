@@ -37,15 +37,17 @@ public partial class IDSRuleService
         {
             _logger.LogDebug("Running ImportRulesFromFileAsync with {Count} input files.", files.Count);
             _logger.LogDebug("iterating over input files in parallel.");
-            ConcurrentBag<string> rules = [];
+            List<string?>[] fileRules = new List<string?>[files.Count];
 
-            await Parallel.ForEachAsync(files, async (file , ct) =>
+            await Parallel.ForEachAsync(files.Select((file, index) => (file, index)), async (entry , ct) =>
             {
+                var (file, index) = entry;
+                List<string?> fileLines = fileRules[index] = [];
                 _logger.LogDebug("working on File: {Name}", file.FileName);
                 string[] tarFileExtensions = [".zip", ".tar", ".tar.gz", ".tgz"];
                 string[] extentionsToExtract = [".txt", ".text", ".rule", ".rules"];
 
-                if (Array.Exists(tarFileExtensions, element => file.FileName.EndsWith(element)))
+                if (Array.Exists(tarFileExtensions, element => file.FileName.EndsWith(element, StringComparison.OrdinalIgnoreCase)))
                 {
                     await using MemoryStream fileStream = new();
                     await file.CopyToAsync(fileStream);
@@ -61,16 +63,18 @@ public partial class IDSRuleService
                         _logger.LogDebug("reading the content of the extracted file: {Name}", fileName);
                         using StreamReader reader = new(fileContentStream);
                         while (reader.Peek() >= 0)
-                            rules.Add((await reader.ReadLineAsync())?.Trim());
+                            fileLines.Add((await reader.ReadLineAsync())?.Trim());
                     }
                 }
                 else
                 {
                     using StreamReader reader = new(file.OpenReadStream());
                     while (reader.Peek() >= 0)
-                        rules.Add((await reader.ReadLineAsync())?.Trim());
+                        fileLines.Add((await reader.ReadLineAsync())?.Trim());
                 }
             });
+
+            List<string?> rules = fileRules.SelectMany(x => x).ToList();
 
             //Removing duplicated rules, we can determine PK from file content.
             List<string?> uniqueRules = rules.Distinct().ToList();
