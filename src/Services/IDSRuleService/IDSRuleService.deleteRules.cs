@@ -5,6 +5,7 @@
  * then the same query drives a bulk delete. The audit rows are added through the context and saved
  * only after the delete has run.
  */
+using System.Data;
 using BrameRix.Dtos.IDSRuleDtos;
 using BrameRix.Infrastructure.ResponseHandler;
 using BrameRix.Models;
@@ -35,6 +36,7 @@ public partial class IDSRuleService
                 return new ServiceResponse<bool>(query.Success, query.StatusCode, query.ErrorSummary);
 
             _logger.LogDebug("Preparing the rule change logs...");
+            await using var transaction = await _dbcontext.Database.BeginTransactionAsync(IsolationLevel.Serializable);
             var correlationId = Guid.CreateVersion7();
             var now = _dateTimeProvider.UtcNow;
             // The rows must be read before deletion, because ExecuteDeleteAsync removes them
@@ -76,6 +78,8 @@ public partial class IDSRuleService
                 await _dbcontext.RuleChanges.AddRangeAsync(logs);
                 await _dbcontext.SaveChangesAsync();
             }
+
+            await transaction.CommitAsync();
 
             _logger.LogDebug("Exiting DeleteRuleAsync successfully");
             return new ServiceResponse<bool>(success: true, statusCode: ResponseStatus.Ok, data: true);
