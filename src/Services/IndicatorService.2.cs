@@ -75,6 +75,11 @@ namespace BrameRix.Services
                         outputDto.UpdatedIndicators += batchAddResult.Data.updatedIndicators;
                         outputDto.SkippedIndicators += batchAddResult.Data.skippedIndicators;
                     }
+                    else
+                    {
+                        _dbcontext.ChangeTracker.Clear();
+                        return new ServiceResponse<CreateIndicatorsOutputDto>(false, ResponseStatus.BackendError, batchAddResult.Description);
+                    }
                     currentBatchNumber++;
                 }
                 _logger.LogDebug("finished adding Indicators into database");
@@ -156,7 +161,7 @@ namespace BrameRix.Services
                 {
                     var dbIndicator = dbIndicators.Where(i => i.Value == indicator.Value).FirstOrDefault();
                     var newStatus = indicator.Status != IndicatorStatus.Unknown ? indicator.Status : status.HasValue && status != IndicatorStatus.Unknown ? status.Value : dbIndicator == null || dbIndicator.Status == IndicatorStatus.Expired ? IndicatorStatus.Enabled : dbIndicator.Status;
-                    if (indicator.Score == 0 && (score == null || score == 0))
+                    if ((indicator.Score <= 0 || indicator.Score > 10) && (score == null || score == 0))
                     {
                         return new ServiceResponse<(long addedIndicators, long updatedIndicators, long skippedIndicators)>(false, ResponseStatus.BadRequest, $"Indicator: {indicator.Value} does not have a score set, please pass a score value between 1 and 10.");
                     }
@@ -669,6 +674,10 @@ namespace BrameRix.Services
             {
                 _logger.LogDebug("Running {Method} with ApplyActionOnAllSearchResults: {ApplyActionOnAllSearchResults} and newStatus: {Status}", "SetIndicatorStatusAsync", input.ApplyActionOnAllSearchResults, GetIndicatorStatusAsString(newStatus));
                 var indicatorsSetStatusQueryResult = await GetIndicatorsSearchQueryAsync(input.ApplyActionOnAllSearchResults, input.SearchParameters, input.Indicators);
+                if (!indicatorsSetStatusQueryResult.Success)
+                {
+                    return new ServiceResponse<bool>(false, ResponseStatus.BadRequest, indicatorsSetStatusQueryResult.Description);
+                }
                 _logger.LogDebug("Updating indicators status ...");
                 await indicatorsSetStatusQueryResult.Data.ExecuteUpdateAsync(s => s.SetProperty(i => i.Status, newStatus));
                 _logger.LogDebug("Exiting {Method} successfully ", "SetIndicatorStatusAsync");
@@ -827,7 +836,7 @@ namespace BrameRix.Services
                 _logger.LogDebug($"Running UpdateIndicatorScoreAsync with {input.Indicators.Count} Indicators and Score: {input.Score}");
                 var inputIndicatorsIds = input.Indicators.Select(i => i.Id).ToList();
                 var dbIndicators = await _dbcontext.Indicators.Where(i => inputIndicatorsIds.Contains(i.Id)).ToListAsync();
-                if (dbIndicators == null)
+                if (dbIndicators == null || dbIndicators.Count == 0)
                 {
                     _logger.LogWarning("Indicators with Ids: {Ids} were not found.", string.Join(", ", input.Indicators.Select(x => x.Id.ToString())));
                     return new ServiceResponse<bool>(false, ResponseStatus.NotFound,
@@ -864,7 +873,7 @@ namespace BrameRix.Services
             try
             {
                 _logger.LogDebug("Running ExpireExpiredIndicatorAsync");
-                var dbIndicators = await _dbcontext.Indicators.Where(i => i.ExpiresAt <= DateTime.UtcNow).ToListAsync();
+                var dbIndicators = await _dbcontext.Indicators.Where(i => i.ExpiresAt <= DateTime.UtcNow && i.Status != IndicatorStatus.Expired && i.Status != IndicatorStatus.Disabled && i.Status != IndicatorStatus.Whitelisted).ToListAsync();
                 if (dbIndicators == null)
                 {
                     _logger.LogWarning("Could not retrieve expired Indicators from Database.");
@@ -1291,6 +1300,7 @@ namespace BrameRix.Services
                     if (!resp.Success)
                     {
                         warningsList.Add($"Error updating Indicator with Id: {indicator.Id}, Value: {indicator.Value}, Error: {resp.Description}");
+                        _dbcontext.ChangeTracker.Clear();
                         continue;
                     }
                 }
