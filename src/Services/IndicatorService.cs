@@ -61,7 +61,7 @@ public class IndicatorService : IIndicatorService
     /// Runs the shared import pipeline for indicators paired with their attributes. The
     /// request-level status, score, expiry days and source name fill in any field an indicator
     /// leaves unset. Returns added, updated and skipped totals summed over all batches. A batch
-    /// whose merge fails adds nothing to the totals, and the method still answers Ok.
+    /// whose merge fails stops the import and its failure is returned; earlier batches stay saved.
     /// </summary>
     public async Task<ServiceResponse<CreateIndicatorsOutputDto>> CreateIndicatorsAsync(
         ICollection<KeyValuePair<Indicator, ICollection<IndicatorAttribute>>> indicators,
@@ -119,6 +119,11 @@ public class IndicatorService : IIndicatorService
                     outputDto.AddedIndicators += result.Data.Item1;
                     outputDto.UpdatedIndicators += result.Data.Item2;
                     outputDto.SkippedIndicators += result.Data.Item3;
+                }
+                else
+                {
+                    _dbcontext.ChangeTracker.Clear();
+                    return new(false, result.StatusCode, result.ErrorSummary!);
                 }
 
                 // Clearing after each saved batch drops every entity that batch tracked, which
@@ -203,8 +208,7 @@ public class IndicatorService : IIndicatorService
             // Use CreateIndicatorAsync to add the new indicators to the Database
             var result = await CreateIndicatorsAsync(keyValuePairIndicators, status, score, expireAfter, sourceName, ExistingExpiryHandling.Replace);
 
-            // CreateIndicatorsAsync reports failure only when it throws itself. Batches that fail
-            // inside it still yield a successful result, just with lower counts.
+            // CreateIndicatorsAsync reports failure when it throws or when a batch fails.
             if (result.Success is false)
             {
                 return new(false, ResponseStatus.BackendError, "Unexpected error encountered while importing Indicators from files.");
@@ -311,7 +315,7 @@ public class IndicatorService : IIndicatorService
                 }
 
                 // Resolve score: explicit indicator score takes priority over the request-level score
-                if (indicator.Score == 0 && score is null or 0)
+                if ((indicator.Score == 0 && score is null or 0) || (indicator.Score is < 1 or > 10 && score is null))
                 {
                     // Returning here abandons the whole batch, including indicators already
                     // handled in this loop, because the save only happens after the loop.
@@ -1073,7 +1077,7 @@ public class IndicatorService : IIndicatorService
     /// Sets the status of the rows chosen by GetIndicatorsSearchQueryAsync, either all search
     /// results or an id list, in one UPDATE statement that bypasses the change tracker. Counting
     /// first turns an empty selection into NotFound before any write. Setting Expired also writes
-    /// ExpiresAt as the same instant in a second UPDATE.
+    /// ExpiresAt as the same instant in a separate UPDATE run before the status change.
     /// </summary>
     public async Task<ServiceResponse<bool>> SetIndicatorStatusAsync(IndicatorsActionInputDto input, IndicatorStatus newStatus)
     {
@@ -1099,11 +1103,6 @@ public class IndicatorService : IIndicatorService
                 return new(false, ResponseStatus.NotFound, "Indicators were not found with provided input.");
             }
 
-            // Update the status of the filtered searched to `newStatus`
-            var updatedCount = await selectedIndicators.Data.ExecuteUpdateAsync(calls => calls
-                .SetProperty(i => i.Status, newStatus)
-                .SetProperty(i => i.UpdatedAt, now));
-
             // Check if applying `newStatus` is Expired; update expiresAt
             if (newStatus == IndicatorStatus.Expired)
             {
@@ -1111,6 +1110,11 @@ public class IndicatorService : IIndicatorService
                     .SetProperty(i => i.ExpiresAt, now)
                     .SetProperty(i => i.UpdatedAt, now));
             }
+
+            // Update the status of the filtered searched to `newStatus`
+            var updatedCount = await selectedIndicators.Data.ExecuteUpdateAsync(calls => calls
+                .SetProperty(i => i.Status, newStatus)
+                .SetProperty(i => i.UpdatedAt, now));
 
             _logger.LogDebug("Exiting SetIndicatorStatusAsync successfully");
             return new(true, ResponseStatus.Ok, true);
@@ -1136,6 +1140,11 @@ public class IndicatorService : IIndicatorService
 
             // query the indicators
             var selectedIndicators = await GetIndicatorsSearchQueryAsync(input.ApplyActionOnAllSearchResults, input.SearchParameters, input.Indicators, false);
+
+            if (selectedIndicators.Success == false || selectedIndicators.Data == null)
+            {
+                return new(false, selectedIndicators.StatusCode, selectedIndicators.ErrorSummary!);
+            }
 
             // apply the action
             _logger.LogDebug("Deleting Indicators and their attributes...");
