@@ -231,8 +231,8 @@ namespace BrameRix.Services
 
         /// <summary>
         /// Core resource management method with hierarchical resource allocation:
-        /// 1. Acquire global resource (prevents total system overload)
-        /// 2. Acquire typed resource (provides operation type-specific concurrency control)
+        /// 1. Acquire typed resource (provides operation type-specific concurrency control)
+        /// 2. Acquire global resource (prevents total system overload)
         /// 3. Execute the operation with both guarantees
         /// 4. Release resources in reverse order
         /// 
@@ -245,18 +245,18 @@ namespace BrameRix.Services
             SemaphoreSlim primarySemaphore,
             CancellationToken cancellationToken = default)
         {
-            // Always acquire global resource first (this preventing total system overload)
-            await _globalResourcePool.WaitAsync(cancellationToken);
-
-            // Then acquire specific operation type semaphore - e.g. cpu-intensive
+            // Always acquire specific operation type semaphore first - e.g. cpu-intensive
             // (This will provide operation type-specific concurrency control)
+            await primarySemaphore.WaitAsync(cancellationToken);
+
+            // Then acquire global resource (this preventing total system overload)
             try
             {
-                await primarySemaphore.WaitAsync(cancellationToken);
+                await _globalResourcePool.WaitAsync(cancellationToken);
             }
             catch
             {
-                _globalResourcePool.Release();
+                primarySemaphore.Release();
                 throw;
             }
 
@@ -283,9 +283,9 @@ namespace BrameRix.Services
             {
                 _operationCounters.AddOrUpdate(operationType, 0, (key, value) => Math.Max(0, value - 1));
 
-                // Release resources in reverse order (specific first, then global)
-                primarySemaphore.Release();
+                // Release resources in reverse order (global first, then specific)
                 _globalResourcePool.Release();
+                primarySemaphore.Release();
 
                 var globalAvailable = _globalResourcePool.CurrentCount;
                 var currentOperationTypeCount = _operationCounters[operationType];
