@@ -8,7 +8,7 @@ namespace BrameRix.Services.ScheduledTasks {
         private readonly TimeZoneInfo _timeZoneInfo;
         private readonly ILogger _logger;
         
-        // Enforce minimum 60 second interval for any task
+        // 60 second interval in milliseconds
         private const int MinimumIntervalMilliseconds = 60000;
 
         protected ScheduledTaskService(string cronExpression, TimeZoneInfo timeZoneInfo, ILogger logger)
@@ -45,8 +45,8 @@ namespace BrameRix.Services.ScheduledTasks {
                 
             var delay = next.Value - DateTimeOffset.Now;
             
-            // Run immediately when the next occurrence is closer than the minimum interval (on separate thread)
-            if (delay.TotalMilliseconds < MinimumIntervalMilliseconds && !cancellationToken.IsCancellationRequested)
+            // Run immediately when the next occurrence is already due (on separate thread)
+            if (delay <= TimeSpan.Zero && !cancellationToken.IsCancellationRequested)
             {
                 // Fire and forget immediate execution on dedicated thread
                 _ = Task.Factory.StartNew(async () =>
@@ -79,8 +79,8 @@ namespace BrameRix.Services.ScheduledTasks {
                 delay = next.Value - DateTimeOffset.Now;
             }
             
-            // Ensure minimum 60 second interval for normal scheduling
-            var delayMs = Math.Max(MinimumIntervalMilliseconds, delay.TotalMilliseconds);
+            // Wait until the next occurrence (timer interval must be positive)
+            var delayMs = Math.Max(1, delay.TotalMilliseconds);
                 
             _timer = new System.Timers.Timer(delayMs);
             _timer.Elapsed += (sender, args) =>
