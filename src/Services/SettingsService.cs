@@ -252,8 +252,8 @@ public class SettingsService : ISettingsService
 
                 if (input.WhereToDeploy != WhereToDeploy.AllClusters)
                 {
+                    await _dbcontext.Entry(feed).Collection(x => x.Clusters).LoadAsync();
                     feed.Clusters = dbClusters ?? new List<Cluster>();
-                    _dbcontext.Entry(feed).Property(x => x.Clusters).IsModified = true;
                 }
             }
 
