@@ -125,7 +125,8 @@ namespace BrameRix.Services
 
                 _logger.LogDebug("user with id: {Id} found, UserName: {UserName}.", id, user.UserName);
                 _logger.LogDebug("Exiting {MethodName} successfully", nameof(GetUserAsync));
-                return new ServiceResponse<UserOutputDto>(success: true, statusCode: ResponseStatus.Ok, data: ConvertUserToUserOutputDto(user, id));
+                _ = long.TryParse(_httpContextAccessor.HttpContext?.User.Claims.FirstOrDefault(c => c.Type == "Id")?.Value, out long loggedInUserId);
+                return new ServiceResponse<UserOutputDto>(success: true, statusCode: ResponseStatus.Ok, data: ConvertUserToUserOutputDto(user, loggedInUserId));
             }
             catch (Exception exp)
             {
@@ -458,7 +459,7 @@ namespace BrameRix.Services
                     return new ServiceResponse<bool>(success: false, statusCode: ResponseStatus.BadRequest, "user can't disable himself.");
                 }
 
-                if (targetUserId == loggedInUserId && !input.Roles.SequenceEqual(user.UserRoles.Select(ur => ur.RoleId)))
+                if (targetUserId == loggedInUserId && !input.Roles.ToHashSet().SetEquals(user.UserRoles.Select(ur => ur.RoleId)))
                 {
                     _logger.LogWarning("Bad Request to {MethodName}, user can't change his own roles.", nameof(UpdateUserAsync));
                     return new ServiceResponse<bool>(success: false, statusCode: ResponseStatus.BadRequest, "user can't change his own roles.");
@@ -492,6 +493,7 @@ namespace BrameRix.Services
 
                 _ = await _dbcontext.SaveChangesAsync();
 
+                await DeleteCachedUserPermissionsEntryAsync(targetUserId);
                 _logger.LogInformation("User: {UserName} Info were updated.", user.UserName);
                 _logger.LogDebug("Exiting {MethodName} successfully", nameof(UpdateUserAsync));
                 return new ServiceResponse<bool>(success: true, statusCode: ResponseStatus.Ok, data: true);
@@ -567,6 +569,7 @@ namespace BrameRix.Services
 
                 if (getOrCreateResponse == null || !getOrCreateResponse.Success || getOrCreateResponse.Data == null)
                 {
+                    _cache.Remove(cacheKey);
                     _logger.LogWarning("No userPermissions found for User {UserId}", userId);
                     return new ServiceResponse<bool>(
                         success: false,

@@ -235,6 +235,7 @@ public class UsersTests(UsersFixture fixture) : IClassFixture<UsersFixture>
         Assert.Equal(HttpStatusCode.OK, updated.StatusCode);
         var dave = (await JsonOf(await admin.GetAsync($"{Users}/{daveId}"))).GetProperty("data");
         Assert.Equal("Dave Renamed", dave.GetProperty("name").GetString());
+        Assert.False(dave.GetProperty("isTheLoggedInUser").GetBoolean());
 
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsJsonAsync($"{Users}/{daveId}/changePassword", new { password = "Dave-New-1" })).StatusCode);
         Assert.True((await LoginAsync(Client(fixture.Host), "dave", "Dave-New-1")).GetProperty("success").GetBoolean());
