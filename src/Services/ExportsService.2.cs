@@ -508,6 +508,10 @@ namespace BrameRix.Services
                 return new ServiceResponse<string>(false, ResponseStatus.BackendError, $"Failed to convert export to format \"{format}\", error: {x.Message}");
             }
         }
+        private static string EscapeStixStringLiteral(string value)
+        {
+            return value.Replace("\\", "\\\\").Replace("'", "\\'");
+        }
         private string GetStixPatternValue(Indicator indicator)
         {
             // https://groups.oasis-open.org/higherlogic/ws/public/download/17158/stix-v2.0-csprd01.html#_Toc496709230
@@ -523,20 +527,20 @@ namespace BrameRix.Services
                 var ipAddressValue = indicator.Value.Substring(0, portSeparatorIndex);
                 var portValue = indicator.Value.Substring(portSeparatorIndex + 1);
                 if (ipAddressValue.Contains(":"))
-                    return $"[ipv6-addr:value = '{ipAddressValue}' AND port:value = '{portValue}']";
-                return $"[ipv4-addr:value = '{ipAddressValue}' AND port:value = '{portValue}']";
+                    return $"[network-traffic:dst_ref.type = 'ipv6-addr' AND network-traffic:dst_ref.value = '{ipAddressValue}' AND network-traffic:dst_port = {portValue}]";
+                return $"[network-traffic:dst_ref.type = 'ipv4-addr' AND network-traffic:dst_ref.value = '{ipAddressValue}' AND network-traffic:dst_port = {portValue}]";
             }
             else if (indicator.Type == IndicatorType.FQDN)
             {
-                return $"[domain-name:value = '{indicator.Value}']";
+                return $"[domain-name:value = '{EscapeStixStringLiteral(indicator.Value)}']";
             }
             else if (indicator.Type == IndicatorType.EmailAddress)
             {
-                return $"[email-addr:value = '{indicator.Value}']";
+                return $"[email-addr:value = '{EscapeStixStringLiteral(indicator.Value)}']";
             }
             else if (indicator.Type == IndicatorType.URL)
             {
-                return $"[url:value = '{indicator.Value}']";
+                return $"[url:value = '{EscapeStixStringLiteral(indicator.Value)}']";
             }
             else if (indicator.Type == IndicatorType.MD5)
             {
