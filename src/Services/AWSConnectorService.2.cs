@@ -403,7 +403,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                         if (hardFail)
                         {
                             return new ServiceResponse<bool>(false, maliciousDomainsExportResult.StatusCode, errMsg,
-                                idsRulesExportResult?.Warnings);
+                                warnings);
                         }
                     }
                 }
@@ -436,7 +436,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                         if (hardFail)
                         {
                             return new ServiceResponse<bool>(false, maliciousIPsExportResult.StatusCode, errMsg,
-                                idsRulesExportResult?.Warnings);
+                                warnings);
                         }
                     }
                 }
