@@ -210,10 +210,10 @@ public partial class AWSConnectorService : IAWSConnectorService
                         "since the rule group already used in {3} firewall policies, please remove the " +
                         "rule group from those policies so that BrameRix can update the Rule Group settings " +
                         "or revert the Stateful rule order to {4} in export settings.",
-                        ruleGroupName, await GetRuleOrderAsWord(response.RuleGroup.StatefulRuleOptions.RuleOrder),
+                        ruleGroupName, await GetRuleOrderAsWord(response.RuleGroup?.StatefulRuleOptions?.RuleOrder ?? RuleOrder.DEFAULT_ACTION_ORDER),
                         await GetRuleOrderAsWord(exportSettings.StatefulRuleOrder),
                         response.RuleGroupResponse.NumberOfAssociations,
-                        await GetRuleOrderAsWord(response.RuleGroup.StatefulRuleOptions.RuleOrder));
+                        await GetRuleOrderAsWord(response.RuleGroup?.StatefulRuleOptions?.RuleOrder ?? RuleOrder.DEFAULT_ACTION_ORDER));
                     _logger.LogWarning(warnMessage);
                     generatedWarnings.Add(warnMessage);
                 }
@@ -347,7 +347,7 @@ public partial class AWSConnectorService : IAWSConnectorService
                 var result2 = idsRulesString.TrimEnd()
                     .Split(Environment.NewLine, StringSplitOptions.None).TakeWhile(rule =>
                     {
-                        totalRulesSize += rule.Length;
+                        totalRulesSize += rule.Length + Environment.NewLine.Length;
                         return totalRulesSize < 2000000;
                     });
                 idsRulesString = string.Join(Environment.NewLine, result2);
