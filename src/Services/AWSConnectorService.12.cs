@@ -284,7 +284,7 @@ public partial class AWSConnectorService : IAWSConnectorService
         try
         {
             _logger.LogDebug("Running DeleteAwsExportAsync");
-            var awsExport = await _dbcontext.Connectors.FindAsync(id);
+            var awsExport = await _dbcontext.Connectors.Where(c => c.Type == ConnectorType.AWS && c.Id == id).FirstOrDefaultAsync();
             if (awsExport == null)
             {
                 _logger.LogWarning("AWS Export with Id: {Id} not found.", id);
