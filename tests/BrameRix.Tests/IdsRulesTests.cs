@@ -284,6 +284,14 @@ public class IdsRulesTests
         Assert.Equal([RuleChangedItem.SourceCode, RuleChangedItem.ActionOverrideSettings, RuleChangedItem.PriorityOverrideSettings, RuleChangedItem.Status],
             session.Select(c => c.ChangedItem).Order());
         Assert.All(session, c => Assert.Equal("analyst1", c.CreatedBy));
+
+        // An edit that raises the revision records its changes under the new revision.
+        Assert.True(Data<bool>(await s.Controller.UpdateIDSRuleAsync(added.Id, new UpdateIDSRuleInputDto
+        {
+            SignatureSourceCode = "alert tcp any any -> any 8443 (msg:\"TLS probe\"; sid:2000001; rev:2;)",
+            SignaturePriorityOverride = 3, Status = SignatureStatus.Enabled, RuleAttributes = [], DeploymentMode = DeploymentMode.Default
+        })));
+        Assert.Equal(2, (await s.Db.RuleChanges.SingleAsync(c => c.SignatureId == 2000001 && c.ChangedItem == RuleChangedItem.SourceCode && c.NewValue!.Contains("rev:2"))).SignatureRev);
     }
 
     // J28: enable, disable, expire, set to review and delete, each recorded in the change rows.

@@ -143,9 +143,8 @@ namespace BrameRix.Services.IDSRuleService
                 List<RuleChange> ruleChanges = [];
 
                 // Example: changing only the status from Disabled to Enabled skips this branch and
-                // ends with a single Status entry in ruleChanges. This entry takes the SID and
-                // revision before the parsed values are copied in, while every later entry reads
-                // them afterwards.
+                // ends with a single Status entry in ruleChanges. Every entry is given the rule's
+                // final SID and revision before it is saved.
                 if (IDSRule.SignatureSourceCode != parsedRule.Data.Item1.SignatureSourceCode)
                 {
                     //add the signature source code change record
@@ -453,6 +452,11 @@ namespace BrameRix.Services.IDSRuleService
                     _logger.LogDebug("adding rule {Count} changes...", ruleChanges.Count);
                     // The entries are only queued here; they are written by the same
                     // SaveChangesAsync as the rule.
+                    foreach (var change in ruleChanges)
+                    {
+                        change.SignatureId = IDSRule.SignatureId;
+                        change.SignatureRev = IDSRule.SignatureRev;
+                    }
                     await _dbcontext.RuleChanges.AddRangeAsync(ruleChanges);
                 }
                 else
