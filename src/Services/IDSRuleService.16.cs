@@ -61,7 +61,7 @@ public partial class IDSRuleService : IIDSRuleService
                         .Contains(c.Id)
                 ).ToListAsync();
                 
-                if (dbClusters.Count != input.Clusters.Count)
+                if (dbClusters.Count != input.Clusters.Select(c => c.Id).Distinct().Count())
                 {
                     var notFound = input.Clusters.Where(c => !dbClusters.Select(x => x.Id).Contains(c.Id)).ToList();
                     _logger.LogWarning("Clusters with the following IDs were not found: {Clusters}", string.Join(", ", notFound.Select(c => c.Id.ToString())));
