@@ -351,6 +351,10 @@ public class IdsRulesTests
         // Asking for the rule's own action again drops the override.
         Assert.True(Data<bool>(await s.Controller.ChangeIDSRulesActionAsync(new ChangeIDSRulesActionInputDto { RuleAction = "reject", Rules = Ids(web) })));
         Assert.Null((await RuleAsync(s, 1000004)).SignatureActionOverride);
+        var dns = await RuleAsync(s, 1000002);
+        Assert.True(Data<bool>(await s.Controller.ChangeIDSRulesPriorityAsync(new ChangeIdsRulesPriorityInputDto { RulePriority = 1, Rules = Ids(dns) })));
+        Assert.True(Data<bool>(await s.Controller.ChangeIDSRulesPriorityAsync(new ChangeIdsRulesPriorityInputDto { RulePriority = 2, Rules = Ids(dns) })));
+        Assert.Null((await RuleAsync(s, 1000002)).SignaturePriorityOverride);
 
         Assert.True(Data<bool>(await s.Controller.ChangeIDSRulesActionAsync(new ChangeIDSRulesActionInputDto { ResetToDefault = true, Rules = Ids(ssh, web) })));
         Assert.Null((await RuleAsync(s, 1000001)).SignatureActionOverride);

@@ -69,7 +69,7 @@ public partial class IDSRuleService : IIDSRuleService
             // Keeps only the rules affected by the request. With a requested priority of 5, a rule
             // with priority 3 and no override is kept, and a rule with priority 5 and no override
             // is skipped. A rule with priority 3 and override 5 is skipped, while priority 5 with
-            // override 2 is kept because the 2 is replaced. On reset, only rules that carry an
+            // override 2 is kept and its override cleared. On reset, only rules that carry an
             // override are kept.
             var changingRules = input.ResetToDefault
                 ? result.Data!.Where(r => r.SignaturePriorityOverride != null)
@@ -94,7 +94,7 @@ public partial class IDSRuleService : IIDSRuleService
                     ChangeType = RuleChangeType.RuleRevisionUpdated,
                     ChangedItem = RuleChangedItem.PriorityOverrideSettings,
                     OldValue = r.SignaturePriorityOverride == null ? null : r.SignaturePriorityOverride.ToString(),
-                    NewValue = requestedPriority.ToString(),
+                    NewValue = r.SignaturePriority == requestedPriority ? null : requestedPriority.ToString(),
                     CreatedBy = changedBy,
                     CreatedAt = now,
                 })
@@ -108,7 +108,7 @@ public partial class IDSRuleService : IIDSRuleService
                 // ExecuteUpdateAsync sends one set-based UPDATE that re-evaluates the narrowing
                 // filter in the database, without loading or tracking entities.
                 await changingRules.ExecuteUpdateAsync(s => s
-                    .SetProperty(r => r.SignaturePriorityOverride, requestedPriority)
+                    .SetProperty(r => r.SignaturePriorityOverride, r => r.SignaturePriority == requestedPriority ? null : requestedPriority)
                     .SetProperty(r => r.UpdatedAt, updatedAt));
             });
             
