@@ -183,7 +183,8 @@ public class IdsRulesTests
         Assert.Equal(["second feed", "test feed"], (await RuleAsync(s, 1000002)).RuleSources!.Select(x => x.Name).Order());
     }
 
-    // J26: an archive is read whatever the case of its name's suffix.
+    // J26: an archive is read whatever the case of its name's suffix, and of two lines with one
+    // SID and revision the later one is kept.
     [Fact]
     public async Task ImportReadsAnArchiveWhateverTheCaseOfItsName()
     {
@@ -193,6 +194,7 @@ public class IdsRulesTests
         using (var writer = new StreamWriter(archive.CreateEntry("feed/a.rules").Open()))
             writer.Write("alert tcp any any -> any 25 (msg:\"first\"; sid:4000001; rev:1;)\nalert tcp any any -> any 25 (msg:\"second\"; sid:4000001; rev:1;)\n");
         Assert.Equal(1, (await ImportAsync(s, "", fileName: "FEED.ZIP", file: zip.ToArray())).RulesAdded);
+        Assert.Equal("second", (await RuleAsync(s, 4000001)).SignatureMessage);
     }
 
     // J25: search and statistics agree with the file, one rule reads back, and the change history

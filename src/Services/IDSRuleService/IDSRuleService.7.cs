@@ -1,6 +1,6 @@
 /*
  * Reads rule lines from uploaded files, expands compressed uploads into their text-like entries,
- * and collects every line in a shared concurrent bag. Exact duplicate lines are dropped, and each
+ * and collects every line, file by file in upload order. Exact duplicate lines are dropped, and each
  * remaining line is parsed through _resourceManager's CPU-limited executor. The parse results are
  * tallied, reduced to one rule per signature id and revision, and written through
  * AddOrUpdateIdsRuleInDbAsync in chunks of 1000. A failed chunk does not stop later chunks, but it
@@ -32,12 +32,14 @@ public partial class IDSRuleService : IIDSRuleService
         {
             _logger.LogDebug("Running ImportRulesFromFileAsync with {Count} input files.", files.Count);
             _logger.LogDebug("iterating over input files in parallel.");
-            // Files are read concurrently, so the bag holds lines from all files mixed together in
-            // no defined order. It is the only state the parallel bodies share.
-            ConcurrentBag<string?> rules = [];
+            // Files are read concurrently, each into its own slot, and joined in upload order
+            // afterwards, so every line keeps its place.
+            List<string?>[] fileRules = new List<string?>[files.Count];
             // loop over the files (parallel by using foreach async)
-            await Parallel.ForEachAsync(files, async (file, ct) =>
+            await Parallel.ForEachAsync(files.Select((file, index) => (file, index)), async (entry, ct) =>
             {
+                var (file, index) = entry;
+                List<string?> fileLines = fileRules[index] = [];
                 _logger.LogDebug("working on File: {Name}", file.FileName);
                 // check if the file is a compressed file,
                 string[] compressedFileExtensions = [".zip", ".tar", ".tar.gz", ".tgz"];
@@ -75,7 +77,7 @@ public partial class IDSRuleService : IIDSRuleService
                         // line is trimmed, so a whitespace-only line reaches the parser as an
                         // empty string.
                         while (reader.Peek() >= 0)
-                            rules.Add((await reader.ReadLineAsync())?.Trim());
+                            fileLines.Add((await reader.ReadLineAsync())?.Trim());
                     }
                 }
                 else
@@ -85,9 +87,10 @@ public partial class IDSRuleService : IIDSRuleService
                     // This is the same loop as for extracted entries; disposing the reader also
                     // closes the upload's read stream.
                     while (reader.Peek() >= 0)
-                        rules.Add((await reader.ReadLineAsync())?.Trim());
+                        fileLines.Add((await reader.ReadLineAsync())?.Trim());
                 }
             });
+            List<string?> rules = fileRules.SelectMany(x => x).ToList();
             // remove duplicated rules while importing
             List<string> rulesWithoutDuplications = rules.Distinct().ToList();
             // Counts every line read, exact repeats included, while only the distinct lines are
@@ -163,8 +166,8 @@ public partial class IDSRuleService : IIDSRuleService
                 duplicatedRulesInFileCount);
 
             // One rule is kept per signature id and revision. Last() takes the final member of
-            // each group in the order of the results array, which follows the distinct list built
-            // from the concurrent bag rather than the line order of any file.
+            // each group in the order of the results array, which follows the line order of the
+            // files, so the last line wins.
             _logger.LogDebug("started adding parsed rules into database");
             // filter failed parsed rules, mutliple rules that has the same SigId and SigRef, and returns tuple of IDsRule and the RulesAttributes
             var successfullyParsedRules = successfullyParsedRulesList
