@@ -194,9 +194,9 @@ public partial class IDSRuleService : IIDSRuleService
              using async disposes the resource as soon as it is done awaiting instead of blocking the same thread for everything.
              Nethertheless, as performance and scalability was the main concern this degradation was accepted.
             */
-            Parallel.ForEach(rulesList, async rule =>
+            Parallel.ForEach(rulesList, rule =>
             {
-                var result = await GetFinalRuleString(rule, appSettings, awsNetworkFirewallCompatible, definedAwsRuleVariables);
+                var result = GetFinalRuleString(rule, appSettings, awsNetworkFirewallCompatible, definedAwsRuleVariables).GetAwaiter().GetResult();
                 // Success with warnings still counts as success, so the rule is exported and its
                 // warnings are also recorded under its SignatureId.
                 if (result.Success)
