@@ -122,6 +122,7 @@ namespace BrameRix.Services.IDSRuleService
                     {
                         _logger.LogDebug("Unknown OrderBy value used when ordering IDS Rules changes history: {OrderBy}, by default, OrderBy CreatedAt Desc", orderBy);
                         allChanges = allChanges.OrderByDescending(rcg => rcg.CreatedAt).ToList();
+                        descendingOrder = true;
                     }
                 }
                 else
@@ -129,6 +130,7 @@ namespace BrameRix.Services.IDSRuleService
                     _logger.LogDebug("By default, OrderBy CreatedAt Desc");
                     orderBy = "CreatedAt";
                     allChanges = allChanges.OrderByDescending(rcg => rcg.CreatedAt).ToList();
+                    descendingOrder = true;
                 }
 
                 var totalChanges = allChanges.Count;
