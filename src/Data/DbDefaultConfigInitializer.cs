@@ -92,8 +92,8 @@ namespace BrameRix.Data
             // been saved.
             SeedRoles(dbcontext, dateTimeProvider, logger);
 
-            // Only users with no role at all are handled. A user who holds any role, even a
-            // non-admin one, is left untouched by this step.
+            // Only users with no role at all are handled, and only while no user holds any role
+            // (a database from before RBAC). A user whose roles were all taken away keeps none.
             logger.LogDebug("Adding default admin role to users that dose not have any associated roles.");
             try
             {
@@ -105,9 +105,9 @@ namespace BrameRix.Data
                     .Where(u => !u.UserRoles.Any())
                     .ToListAsync();
 
-                // When the list is empty the admin role is never queried, so a database without
-                // users skips this whole block.
-                if (usersWithoutRoles.Any())
+                // When the list is empty or some user already holds a role, the admin role is
+                // never queried and this whole block is skipped.
+                if (usersWithoutRoles.Any() && !await dbcontext.UserRoles.AnyAsync())
                 {
                     // The role is matched by BuiltInRolesList.Admin.Name alone. If that role is
                     // stored under a different name, this lookup misses and the warning branch

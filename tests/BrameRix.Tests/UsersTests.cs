@@ -264,7 +264,9 @@ public class UsersTests(UsersFixture fixture) : IClassFixture<UsersFixture>
     {
         var admin = await SignedInAsync(UsersFixture.AdminName, fixture.AdminPassword);
         await AddUserAsync(admin, "frank", "Frank-Pass-1");
-        var frank = await SignedInAsync("frank", "Frank-Pass-1");
+        // A later start (here its --reset-password option) does not hand him the Admin role.
+        var output = (await UsersFixture.RunStartOptionAsync(fixture.Host, "--reset-password", "frank")).Output;
+        var frank = await SignedInAsync("frank", Regex.Match(output, "'frank' was changed. Password: (\\S+)").Groups[1].Value);
 
         Assert.Equal(HttpStatusCode.Forbidden, (await frank.GetAsync(Users)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await frank.GetAsync(Users + "/getRolesAndPermissions")).StatusCode);
