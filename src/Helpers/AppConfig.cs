@@ -176,7 +176,7 @@ public class AppConfig : Validatable
     {
         Database.Validate("Invalid configuration in Database section");
         Hosting.Validate("Invalid configuration in Hosting section");
-        Hosting.Validate("Invalid configuration in Hosting->Certificate section");
+        Hosting.Certificate?.Validate("Invalid configuration in Hosting->Certificate section");
         Logging.Validate("Invalid configuration in Logging section");
         AdvancedSettings.Validate("Invalid configuration in AdvancedSettings section");
         Validate("Invalid values in configuration file.");
