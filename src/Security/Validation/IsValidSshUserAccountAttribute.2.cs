@@ -5,7 +5,7 @@ namespace BrameRix.Security.Validation
 {
     public class IsValidSshUserAccountAttribute : ValidationAttribute
     {
-        private const string DefaultPattern = @"^[a-z_]([a-z0-9_-]{0,254}|[a-z0-9_-]{0,253}\$)$";
+        private const string DefaultPattern = @"^[a-z_]([a-z0-9_-]{0,254}|[a-z0-9_-]{0,253}\$)\z";
 
         private readonly Regex _regex;
 
