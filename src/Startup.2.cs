@@ -155,7 +155,7 @@ namespace BrameRix
                         options.Cookie.SameSite = SameSiteMode.Strict;
                         options.Cookie.HttpOnly = true;
                         options.Cookie.SecurePolicy = CookieSecurePolicy.SameAsRequest;
-                        options.LoginPath = appConfig.Hosting.PathPrefix + "/login";
+                        options.LoginPath = "/login";
                         var apiPath = new PathString("/api");
                         options.Events = new CookieAuthenticationEvents
                         {
