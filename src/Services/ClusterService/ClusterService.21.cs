@@ -143,7 +143,9 @@ namespace BrameRix.Services.ClusterService
                             Description = "Host already exist in another cluster."
                         });
                     }
-                    return ServiceResponse<ClusterTaskOutputDto>.Fail(ResponseStatus.BadRequest, "Host(s) already exist in another cluster.");
+                    var existingHostsResponse = ServiceResponse<ClusterTaskOutputDto>.Fail(ResponseStatus.BadRequest, "Host(s) already exist in another cluster.");
+                    existingHostsResponse.Data = returnDto;
+                    return existingHostsResponse;
                 }
 
                 // Validate duplicate service instance names within same host
