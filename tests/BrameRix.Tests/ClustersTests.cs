@@ -716,12 +716,12 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
 
         var same = Reply<bool>(await session.Clusters.UpgradeConfigurationProfileAsync(stored.Id, To(current.Id)));
         var other = Reply<bool>(await session.Clusters.UpgradeConfigurationProfileAsync(stored.Id, To(nsm.Id)));
-        var (status, _) = Reply<bool>(await session.Clusters.UpgradeConfigurationProfileAsync(stored.Id, To(newer.Id)));
+        var (status, upgraded) = Reply<bool>(await session.Clusters.UpgradeConfigurationProfileAsync(stored.Id, To(newer.Id)));
 
         Assert.Equal(400, same.Status);
         Assert.Equal(400, other.Status);
         Assert.StartsWith("Cannot upgrade configuration profile from \"IDS\" to \"IDS + NSM\"", other.Body.ErrorSummary);
-        Assert.Equal(200, status);
+        Assert.Equal((200, true), (status, upgraded.Data));
         var cluster = await LoadAsync(stored.Id);
         Assert.Equal([newer.Id], cluster.ConfigurationProfiles.Select(p => p.Id));
         Assert.All(HostsOf(cluster), h => Assert.True(h.NeedsConfigUpdate));

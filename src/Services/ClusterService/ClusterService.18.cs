@@ -300,9 +300,7 @@ public partial class ClusterService : IClusterService
             await _dbcontext.SaveChangesAsync();
 
             _logger.LogDebug("Exiting UpgradeConfigurationProfileAsync successfully.");
-            // The value passed to Succeed is false even on this success path, so callers should
-            // read success from the response status, not from the returned value.
-            return ServiceResponse<bool>.Succeed(false);
+            return ServiceResponse<bool>.Succeed(true);
         }
         catch (Exception e)
         {
