@@ -170,15 +170,15 @@ namespace BrameRix.Services.ClusterService
                     
                     // A package matches when its name (case-insensitive) and repository equal the
                     // request, and its version string either equals the requested version or, when
-                    // the request contains ".x", starts with the request with ".x" removed. For
-                    // example, "14.3.x" becomes the prefix "14.3", which matches packages "14.3.1"
-                    // and "14.3.4".
+                    // the request contains ".x", starts with the request with ".x" removed and a dot.
+                    // For example, "14.3.x" becomes the prefix "14.3", which matches packages
+                    // "14.3.1" and "14.3.4" but not "14.30.1".
                     var availableTargetSoftwaresForNameAndRepo = availableTargetSoftwaresResp.Data.Packages
                         .Where(p => p.SoftwareName.ToLower() == input.Name.ToLower() &&
                                     p.Repository == targetSoftware.Repository &&
                                     (p.Version.ToString() == input.Version ||
                                     (input.Version.Contains(".x") && 
-                                    p.Version.ToString().StartsWith(input.Version.Replace(".x", "")))))
+                                    (p.Version.ToString() + ".").StartsWith(input.Version.Replace(".x", "") + "."))))
                         .ToList();
                     // Used only in log and error texts, so the user is told which repository setup
                     // to check.
