@@ -308,9 +308,15 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         var (listStatus, list) = Reply<List<ClusterOutputDto>>(await session.Clusters.GetClustersAsync());
         Assert.Equal(200, listStatus);
         Assert.Contains(list.Data!, c => c.Id == stored.Id && c.Name == "view");
+        // Both hosts offer 7.0.11 as their latest, one of them also an older version.
+        var hosts = await session.Db.Hosts.Where(h => h.FQDN.StartsWith("view")).OrderBy(h => h.FQDN).ToListAsync();
+        hosts[0].ServicesVersion = [new ServiceVersion { Name = "Suricata", Version = "7.0.10", AvailableVersions = ["7.0.10", "7.0.11"] }];
+        hosts[1].ServicesVersion = [new ServiceVersion { Name = "Suricata", Version = "7.0.10", AvailableVersions = ["7.0.11"] }];
+        await session.Db.SaveChangesAsync();
 
         var (status, one) = Reply<ClusterOutputDto>(await session.Clusters.GetClusterAsync(stored.Id));
         Assert.Equal(200, status);
+        Assert.True(one.Data!.TargetSoftwares!.Single(t => t.Name == "Suricata").AllHostsReportingSameLatestVersion);
         var group = Assert.Single(one.Data!.ConfGroups!);
         Assert.Equal(["view1.example", "view2.example"], group.Hosts!.Select(h => h.FQDN).Order());
         var confSet = Assert.Single(group.ConfSets!);

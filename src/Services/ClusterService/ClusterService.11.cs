@@ -174,10 +174,13 @@ public partial class ClusterService : IClusterService
             {
                 if (service.Value.Count > 0)
                 {
-                    // The versions are pooled across hosts, so this is true only when exactly one
-                    // distinct version exists: {2.1.0} gives true, {2.0.5, 2.1.0} gives false.
-                    areAllHostsReportingSameLatestVersion[service.Key] = service.Value
-                        .TrueForAll(v => v == latestVersionsAvailableInClusterHosts[service.Key]);
+                    // Each host's own latest version is compared with the cluster's latest, so
+                    // hosts offering {2.0.5, 2.1.0} and {2.1.0} give true.
+                    areAllHostsReportingSameLatestVersion[service.Key] = hostsInCluster
+                        .SelectMany(h => (h.ServicesVersion ?? new List<ServiceVersion>())
+                            .Where(sv => sv.Name == service.Key && sv.AvailableVersions != null && sv.AvailableVersions.Count > 0)
+                            .Select(sv => sv.AvailableVersions.Select(a => Version.TryParse(a, out var pv) ? pv : null).Max()))
+                        .All(v => v == latestVersionsAvailableInClusterHosts[service.Key]);
                 }
                 else
                 {
