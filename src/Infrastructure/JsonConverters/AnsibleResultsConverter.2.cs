@@ -38,7 +38,7 @@ namespace BrameRix.Infrastructure.JsonConverters
                     {
                         if (doc.RootElement.TryGetProperty("msg", out var msgElement))
                         {
-                            results.Add(new HostTaskResults { Msg = msgElement.GetString() });
+                            results.Add(new HostTaskResults { Msg = msgElement.ValueKind == JsonValueKind.String ? msgElement.GetString() : null });
                         }
                     }
                 }
