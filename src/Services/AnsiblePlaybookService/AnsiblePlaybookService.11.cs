@@ -1570,6 +1570,8 @@ namespace BrameRix.Services.AnsiblePlaybookService
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Failed to write temporary SSH key");
+                if (!string.IsNullOrEmpty(tempPath) && File.Exists(tempPath))
+                    await Utils.SecureDeleteAsync(tempPath);
                 await CleanupTemporarySshKeysAsync();
                 
                 return new ServiceResponse<string>(
