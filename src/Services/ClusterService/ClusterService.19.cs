@@ -446,13 +446,14 @@ public partial class ClusterService : IClusterService
 
             _logger.LogDebug("Updating {Name} version to {Ver} in the database",
                 input.TargetSoftwareName, installedVersion);
-            // The stored version is the one the hosts reported. MajorVersion is taken from
-            // System.Version, so "24.4.3" gives "24", replacing a wildcard prefix such as "24.4"
-            // set earlier.
+            // The stored version is the one the hosts reported. MajorVersion is its leading
+            // number, so "24.4.3" gives "24", replacing a wildcard prefix such as "24.4" set
+            // earlier; a version without one keeps the stored MajorVersion.
             cluster.TargetSoftwares.First(ts => ts.Name.ToLower() == input.TargetSoftwareName.ToLower()).Version =
                 installedVersion;
+            var majorVersion = Regex.Match(installedVersion, @"^\d+");
             cluster.TargetSoftwares.First(ts => ts.Name.ToLower() == input.TargetSoftwareName.ToLower())
-                .MajorVersion = new Version(installedVersion).Major.ToString();
+                .MajorVersion = majorVersion.Success ? majorVersion.Value : targetSoftware.MajorVersion;
             // Flagging the property as modified makes EF Core write TargetSoftwares even though
             // only an item inside it changed in place.
             _dbcontext.Entry(cluster).Property(c => c.TargetSoftwares).IsModified = true;
@@ -479,9 +480,8 @@ public partial class ClusterService : IClusterService
                            : null) ?? installedVersion
                     : installedVersion;
 
-                // In an existing list only the entry for this software, matched ignoring case, is
-                // updated, and a list without such an entry is left as it is. Only a null list is
-                // replaced with a new one-entry list.
+                // In an existing list the entry for this software, matched ignoring case, is
+                // updated, or added when missing. A null list is replaced with a new one-entry list.
                 if (host.ServicesVersion is not null)
                 {
                     var serviceVersion = host.ServicesVersion.FirstOrDefault(sv =>
@@ -491,6 +491,16 @@ public partial class ClusterService : IClusterService
                     {
                         serviceVersion.Version = hostInstalledVersion;
                         serviceVersion.UpdatedAt = _dateTimeProvider.UtcNow;
+                    }
+                    else
+                    {
+                        host.ServicesVersion.Add(new ServiceVersion
+                        {
+                            Name = targetSoftware.Name,
+                            Version = hostInstalledVersion,
+                            AvailableVersions = [],
+                            UpdatedAt = _dateTimeProvider.UtcNow
+                        });
                     }
                 }
                 else
