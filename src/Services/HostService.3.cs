@@ -195,10 +195,9 @@ public partial class HostService : IHostService
                 {
                     // Each reported instance is matched only among the host's instances of the
                     // same software name, ignoring case. A named instance matches by name; an
-                    // unnamed one matches by its 1-based position in the host's whole instance
-                    // list. Example: an unnamed instance that is third in ServicesInstances
-                    // matches an InstanceName of "3", but only if it is also for the reported
-                    // software.
+                    // unnamed one matches by its 1-based position among the host's instances of
+                    // that software, as the rules pulls number them. Example: an unnamed Suricata
+                    // instance listed after a Filebeat one matches an InstanceName of "1".
                     foreach (var inputInstance in inputServiceStatus.Instances ?? new List<InstanceStatusInputDto>())
                     {
                         // Finding the instance(hostServiceInstance Model) in the Database, by Name or by Order (string representation in the input)
@@ -208,7 +207,7 @@ public partial class HostService : IHostService
                                 i.Name != null && i.Name.ToLower() == inputInstance.InstanceName.ToLower()
                                 ||
                                 (i.Name == null &&
-                                 (host.ServicesInstances.ToList().IndexOf(i) + 1).ToString() ==
+                                 (host.ServicesInstances.Where(x => x.TargetSoftwareName.ToLower() == inputServiceStatus.Name.ToLower()).ToList().IndexOf(i) + 1).ToString() ==
                                  inputInstance.InstanceName)
                             )
                         );
