@@ -339,12 +339,12 @@ namespace BrameRix.Services
         // the caller may receive a sorted list of source names e.g. ["alienvault", "blocklist.de", "firehol level 1", "firehol level 2", "firehol level 3", "tor exit"].
         private async Task<(List<string> SourceNames, long Count)> GetSortedEnabledIpIndicatorSourceNamesAsync(DateTime buildBeganAt, DateTime? lastIndicatorUpdatedAt, int enabledIpIndicatorsCount, long score = 0)
         {
-            // A nonzero score skips the memo entirely and returns a direct scan. The IP reputation
-            // method always uses the default 0 and so always goes through the cache.
+            // A nonzero score skips the memo and rescans the names of every score, so the
+            // categories are numbered as in the categories file; the count is the caller's.
             if(score != 0)
             {
-                var rescannedSourceNames = await GetIndicatorSourceNames(score);
-                return rescannedSourceNames;
+                var (allSourceNames, _) = await GetIndicatorSourceNames(0);
+                return (allSourceNames, enabledIpIndicatorsCount);
             }
 
             // validity test that does not open any file: build time of the cache file must dominate every indicator updatedat and the count must match
