@@ -52,6 +52,7 @@ public class addNewFeedInputDto
     public long IndicatorsScore { get; set; }
     
     [IntegerValidator(MinValue = -1, MaxValue = 84, ExcludeRange = true)]
+    [Range(typeof(long), "-1", "84")]
     public long ExpireIndicatorsAfter { get; set; }
     
     [Range(0, int.MaxValue, ErrorMessage = "Initial download range must be a positive number (>= 0)")]
