@@ -29,5 +29,6 @@ public class AddNewIndicatorsInputDto
 
     [Required]
     [IntegerValidator(MinValue = -1, MaxValue = 84, ExcludeRange = true)]
+    [Range(typeof(long), "-1", "84")]
     public long? ExpireIndicatorsAfter { get; set; } = null;
 }
