@@ -16,7 +16,7 @@ public class PublicApiV1BulkUpdateIndicatorInputDto
     [IsSupportedIndicatorValueType] public string? Value { get; set; }
 
     [Required]
-    [IntegerValidator(MinValue = 1, MaxValue = 10, ExcludeRange = true)]
+    [Range(typeof(long), "1", "10")]
     public long? Score { get; set; }
 
     [Required]

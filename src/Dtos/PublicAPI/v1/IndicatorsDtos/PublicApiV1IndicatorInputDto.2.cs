@@ -12,7 +12,7 @@ public class PublicApiV1IndicatorInputDto
     [IsSupportedIndicatorValueType] public string? Value { get; set; }
 
     [Required]
-    [IntegerValidator(MinValue = 1, MaxValue = 10, ExcludeRange = true)]
+    [Range(typeof(long), "1", "10")]
     public long? Score { get; set; }
 
     [Required]
