@@ -42,9 +42,11 @@ public class UpdateFeedInputDto
     public bool ImportOldRuleRev { get; set; }
 
     [IntegerValidator(MinValue = 1, MaxValue = 10, ExcludeRange = true)]
+    [Range(typeof(long), "0", "10")]
     public long IndicatorsScore { get; set; }
 
     [IntegerValidator(MinValue = -1, MaxValue = 84, ExcludeRange = true)]
+    [Range(typeof(long), "-1", "84")]
     public long ExpireIndicatorsAfter { get; set; }
 
     public DeploymentMode DeploymentMode { get; set; }
