@@ -1324,7 +1324,7 @@ public class IndicatorService : IIndicatorService
     /// <summary>
     /// Sets one score on every indicator whose id is listed. The rows are loaded tracked and only
     /// Score and UpdatedAt are flagged. Ids that match nothing are ignored, and an empty match
-    /// leaves nothing to save while still returning Ok. The score is written as given, with no
+    /// returns NotFound. The score is written as given, with no
     /// range check here.
     /// </summary>
     public async Task<ServiceResponse<bool>> UpdateIndicatorScoreAsync(UpdateIndicatorsScoreInputDto input)
@@ -1343,7 +1343,7 @@ public class IndicatorService : IIndicatorService
                 .ToListAsync();
 
 
-            if (indicators == null)
+            if (indicators == null || indicators.Count == 0)
             {
                 _logger.LogWarning("Indicators with Ids: {Ids} were not found.", string.Join(", ", input.Indicators.Select(x => x.Id.ToString())));
                 return new(false, ResponseStatus.NotFound, "Indicators with Ids: " + string.Join(",", input.Indicators.Select(x => x.Id.ToString())) + " were not found.");

@@ -247,6 +247,7 @@ public class IndicatorsTests(IndicatorsFixture fixture) : IClassFixture<Indicato
         var (badStatus, bad) = Reply<bool>(await controller.EnableIndicatorAsync(ByIds()));
         Assert.Equal((400, "No Indicators were provided."), (badStatus, bad.ErrorSummary));
         Assert.Equal(404, Reply<bool>(await controller.EnableIndicatorAsync(ByIds(-5))).status);
+        Assert.Equal(404, Reply<bool>(await controller.UpdateIndicatorScoreAsync(new UpdateIndicatorsScoreInputDto { Indicators = ByIds(-5).Indicators!, Score = 9 })).status);
 
         Assert.Equal(200, Reply<bool>(await controller.DeleteIndicatorAsync(ByIds(ids[hash]))).status);
         await controller.DeleteIndicatorAsync(new IndicatorsActionInputDto { ApplyActionOnAllSearchResults = true, SearchParameters = Search("198.51.100.7") });
