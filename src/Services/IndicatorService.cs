@@ -2019,6 +2019,7 @@ public class IndicatorService : IIndicatorService
                 if (!temp.Success)
                 {
                     warningsList.Add($"Error updating Indicator with Id: {indicator.Id}, Value: {indicator.Value}, Error: {temp.ErrorSummary}");
+                    _dbcontext.ChangeTracker.Clear();
                 }
             }
 
