@@ -265,6 +265,23 @@ public class HostsTests(HostsFixture fixture) : IClassFixture<HostsFixture>, IAs
     }
 
     [Fact]
+    public async Task HeartbeatNumbersAnUnnamedInstanceAmongItsSoftware()
+    {
+        var host = await DeployedHostAsync("unnamed");
+        // Instances: a Filebeat one, then an unnamed Suricata one, which the rules pulls call "1".
+        await Db.HostServiceInstances.Where(i => i.HostId == host.Id && i.Name == "ids1").ExecuteUpdateAsync(s => s.SetProperty(i => i.TargetSoftwareName, "Filebeat"));
+        await Db.HostServiceInstances.Where(i => i.HostId == host.Id && i.Name == "ids2").ExecuteUpdateAsync(s => s.SetProperty(i => i.Name, (string?)null));
+        var heartbeat = new HostHeartbeatInputDto
+        {
+            APIKEY = host.ApiKey,
+            HostMetrics = new HostMetrics(),
+            ServicesStatus = [new ServiceStatusInputDto { Name = "Suricata", Instances = [new InstanceStatusInputDto { InstanceName = "1", Status = "failed" }] }]
+        };
+        Assert.IsType<OkObjectResult>(await Hosts.HandleHostHeartbeatAsync(heartbeat));
+        Assert.Equal("failed", (await Db.HostServiceInstances.AsNoTracking().SingleAsync(i => i.HostId == host.Id && i.Name == null)).ActualServiceStatus);
+    }
+
+    [Fact]
     public async Task UnknownOrWrongHostKeyIsRefused()
     {
         var host = await DeployedHostAsync("keys");
