@@ -308,9 +308,15 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         var (listStatus, list) = Reply<List<ClusterOutputDto>>(await session.Clusters.GetClustersAsync());
         Assert.Equal(200, listStatus);
         Assert.Contains(list.Data!, c => c.Id == stored.Id && c.Name == "view");
+        // Both hosts offer 7.0.11 as their latest, one of them also an older version.
+        var hosts = await session.Db.Hosts.Where(h => h.FQDN.StartsWith("view")).OrderBy(h => h.FQDN).ToListAsync();
+        hosts[0].ServicesVersion = [new ServiceVersion { Name = "Suricata", Version = "7.0.10", AvailableVersions = ["7.0.10", "7.0.11"] }];
+        hosts[1].ServicesVersion = [new ServiceVersion { Name = "Suricata", Version = "7.0.10", AvailableVersions = ["7.0.11"] }];
+        await session.Db.SaveChangesAsync();
 
         var (status, one) = Reply<ClusterOutputDto>(await session.Clusters.GetClusterAsync(stored.Id));
         Assert.Equal(200, status);
+        Assert.True(one.Data!.TargetSoftwares!.Single(t => t.Name == "Suricata").AllHostsReportingSameLatestVersion);
         var group = Assert.Single(one.Data!.ConfGroups!);
         Assert.Equal(["view1.example", "view2.example"], group.Hosts!.Select(h => h.FQDN).Order());
         var confSet = Assert.Single(group.ConfSets!);
@@ -639,6 +645,29 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         Assert.Equal(["grp1.example", "grp2.example"], HostsOf(afterDelete).Select(h => h.FQDN));
     }
 
+    [Fact]
+    public async Task J15_RevertingAGroupToASetWithoutALaterProfileKeepsThatProfilesSettings()
+    {
+        var stored = await DeployAsync(NewCluster("revert-merge", "rm1.example"));
+        await using var session = new Session(fixture);
+        var dmz = Reply<ConfGroup>(await session.ConfGroups.CreateConfGroup(new CreateConfGroupInputDto { Name = "dmz", ClusterId = stored.Id })).Body.Data!;
+        Assert.Equal(200, Reply<bool>(await session.ConfGroups.UpdateConfGroupSettings(dmz.Id, Settings("""{"Suricata_HOME_NET": "192.168.50.0/24"}""", "dmz range"))).Status);
+        var suricataOnly = (await LoadAsync(stored.Id)).ConfGroups.Single(g => g.Id == dmz.Id).ConfSets.MaxBy(cs => cs.Version)!;
+        // The cluster gains the log shipper's profile after that set, and the group sets one of its settings.
+        var cluster = await session.Db.Clusters.Include(c => c.ConfigurationProfiles).SingleAsync(c => c.Id == stored.Id);
+        cluster.ConfigurationProfiles!.Add(await session.Db.ConfigurationProfiles.SingleAsync(p => p.Name == "Send events to ElasticSearch"));
+        cluster.TargetSoftwares = [.. cluster.TargetSoftwares!, new TargetSoftware { Name = "Filebeat", MajorVersion = "8", Version = "8.17.0", Type = SoftwareType.LogShipper }];
+        await session.Db.SaveChangesAsync();
+        Assert.Equal(200, Reply<bool>(await session.ConfGroups.UpdateConfGroupSettings(dmz.Id, Settings("""{"logshipper_outputHosts": "es1.example:9200"}""", "shipper"))).Status);
+
+        Assert.Equal(200, Reply<bool>(await session.ConfGroups.RevertConfGroupSettingsToConfSet(dmz.Id, new RevertConfGroupSettingInputDto { ConfSetId = suricataOnly.Id, Notes = "back" })).Status);
+
+        var newest = (await LoadAsync(stored.Id)).ConfGroups.Single(g => g.Id == dmz.Id).ConfSets.MaxBy(cs => cs.Version)!;
+        var attributes = await session.Db.ConfAttributes.Where(a => a.ConfSet!.Id == newest.Id).ToListAsync();
+        Assert.Contains(attributes, a => a.Key == "Suricata_HOME_NET" && a.Value == "192.168.50.0/24");
+        Assert.Contains(attributes, a => a.Key == "logshipper_outputHosts" && a.Value == "es1.example:9200");
+    }
+
     // J16 -----------------------------------------------------------------------------------------
 
     [Fact]
@@ -648,12 +677,12 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         await using var session = new Session(fixture);
         var nsm = await session.Db.ConfigurationProfiles.SingleAsync(p => p.Name == "IDS + NSM");
 
-        var (status, _) = Reply<bool>(await session.Clusters.ChangeConfigurationProfileAsync(stored.Id,
+        var (status, changed) = Reply<bool>(await session.Clusters.ChangeConfigurationProfileAsync(stored.Id,
             new ChangeConfigurationProfileInputDto { TargetSoftwareName = "Suricata", NewConfigurationProfileId = nsm.Id }));
         var again = Reply<bool>(await session.Clusters.ChangeConfigurationProfileAsync(stored.Id,
             new ChangeConfigurationProfileInputDto { TargetSoftwareName = "Suricata", NewConfigurationProfileId = nsm.Id }));
 
-        Assert.Equal(200, status);
+        Assert.Equal((200, true), (status, changed.Data));
         var cluster = await LoadAsync(stored.Id);
         Assert.Equal(["IDS + NSM"], cluster.ConfigurationProfiles.Select(p => p.Name));
         Assert.Equal(2, cluster.ConfGroups.Single().ConfSets.Count);
@@ -693,12 +722,12 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
 
         var same = Reply<bool>(await session.Clusters.UpgradeConfigurationProfileAsync(stored.Id, To(current.Id)));
         var other = Reply<bool>(await session.Clusters.UpgradeConfigurationProfileAsync(stored.Id, To(nsm.Id)));
-        var (status, _) = Reply<bool>(await session.Clusters.UpgradeConfigurationProfileAsync(stored.Id, To(newer.Id)));
+        var (status, upgraded) = Reply<bool>(await session.Clusters.UpgradeConfigurationProfileAsync(stored.Id, To(newer.Id)));
 
         Assert.Equal(400, same.Status);
         Assert.Equal(400, other.Status);
         Assert.StartsWith("Cannot upgrade configuration profile from \"IDS\" to \"IDS + NSM\"", other.Body.ErrorSummary);
-        Assert.Equal(200, status);
+        Assert.Equal((200, true), (status, upgraded.Data));
         var cluster = await LoadAsync(stored.Id);
         Assert.Equal([newer.Id], cluster.ConfigurationProfiles.Select(p => p.Id));
         Assert.All(HostsOf(cluster), h => Assert.True(h.NeedsConfigUpdate));
@@ -787,6 +816,12 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
         Assert.Equal((403, ResponseStatus.LicenseLimitReached), (more.Status, more.Body.StatusCode));
         Assert.Equal(404, unknown.Status);
         Assert.Single(HostsOf(await LoadAsync(stored.Id)).Single().ServicesInstances);
+
+        // A rename is a change (not "No changes needed"), so it too meets the unlicensed limit.
+        current.Single().Name = "renamed";
+        var renamed = Reply<ClusterTaskOutputDto>(await session.Clusters.UpdateHostsInstancesAsync(stored.Id,
+            new UpdateHostsInstancesInputDto { Hosts = [new HostEntry { HostId = host.Id, Instances = current }] }));
+        Assert.Equal((403, ResponseStatus.LicenseLimitReached), (renamed.Status, renamed.Body.StatusCode));
     }
 
     // J18 -----------------------------------------------------------------------------------------
@@ -959,11 +994,11 @@ public class ClustersTests(ClustersFixture fixture) : IClassFixture<ClustersFixt
 
         var same = Reply<bool>(await session.Clusters.UpdateClusterNameAsync(stored.Id, new UpdateClusterNameRequest { NewName = "old-name" }));
         var taken = Reply<bool>(await session.Clusters.UpdateClusterNameAsync(stored.Id, new UpdateClusterNameRequest { NewName = "taken-name" }));
-        var (status, _) = Reply<bool>(await session.Clusters.UpdateClusterNameAsync(stored.Id, new UpdateClusterNameRequest { NewName = "new-name" }));
+        var (status, renamed) = Reply<bool>(await session.Clusters.UpdateClusterNameAsync(stored.Id, new UpdateClusterNameRequest { NewName = "new-name" }));
 
         Assert.Equal((400, "The new cluster name is the same as the current name."), (same.Status, same.Body.ErrorSummary));
         Assert.Equal(400, taken.Status);
-        Assert.Equal(200, status);
+        Assert.Equal((200, true), (status, renamed.Data));
         Assert.Equal("new-name", (await LoadAsync(stored.Id)).Name);
     }
 

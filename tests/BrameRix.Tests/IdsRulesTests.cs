@@ -6,6 +6,7 @@
  * Enterprise licence; no key is made, so the history call shows the refusal and the tests read
  * the change rows the history is built from.
  */
+using System.IO.Compression;
 using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
@@ -108,12 +109,12 @@ public class IdsRulesTests
     }
 
     private static async Task<ImportRulesFromFileOutputDto> ImportAsync(Session s, string content, string source = "test feed",
-        string statusForNewRuleRev = "Enabled", bool importOldRuleRev = false)
+        string statusForNewRuleRev = "Enabled", bool importOldRuleRev = false, string fileName = "test.rules", byte[]? file = null)
     {
-        var bytes = Encoding.UTF8.GetBytes(content);
+        var bytes = file ?? Encoding.UTF8.GetBytes(content);
         var result = await s.Controller.ImportRulesFromFileAsync(new ImportRulesFromFileInputDto
         {
-            Files = [new FormFile(new MemoryStream(bytes), 0, bytes.Length, "Files", "test.rules")],
+            Files = [new FormFile(new MemoryStream(bytes), 0, bytes.Length, "Files", fileName)],
             StatusForNewRule = "Enabled",
             StatusForNewRuleRev = statusForNewRuleRev,
             StatusForCurrentRuleRev = "Expired",
@@ -182,6 +183,20 @@ public class IdsRulesTests
         Assert.Equal(["second feed", "test feed"], (await RuleAsync(s, 1000002)).RuleSources!.Select(x => x.Name).Order());
     }
 
+    // J26: an archive is read whatever the case of its name's suffix, and of two lines with one
+    // SID and revision the later one is kept.
+    [Fact]
+    public async Task ImportReadsAnArchiveWhateverTheCaseOfItsName()
+    {
+        await using var s = (await StartAsync()).SignedIn();
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, leaveOpen: true))
+        using (var writer = new StreamWriter(archive.CreateEntry("feed/a.rules").Open()))
+            writer.Write("alert tcp any any -> any 25 (msg:\"first\"; sid:4000001; rev:1;)\nalert tcp any any -> any 25 (msg:\"second\"; sid:4000001; rev:1;)\n");
+        Assert.Equal(1, (await ImportAsync(s, "", fileName: "FEED.ZIP", file: zip.ToArray())).RulesAdded);
+        Assert.Equal("second", (await RuleAsync(s, 4000001)).SignatureMessage);
+    }
+
     // J25: search and statistics agree with the file, one rule reads back, and the change history
     // is refused without a Professional or Enterprise licence.
     [Fact]
@@ -214,6 +229,21 @@ public class IdsRulesTests
         Assert.Equal(404, StatusOf(await s.Controller.GetIDSRuleAsync(ssh.Id + 1000)));
 
         Assert.Equal(403, StatusOf(await s.Controller.GetRuleHistory(1000001)));
+    }
+
+    // Export filter: a tags In filter selects the rules holding any of the listed tags.
+    [Fact]
+    public async Task ExportFilterOnTagsSelectsRulesHoldingAnyListedTag()
+    {
+        await using var s = (await StartAsync()).SignedIn();
+        await ImportAsync(s, RulesFile);
+        var tags = JsonSerializer.Serialize(new[] { new { name = "protocol", value = "tcp" }, new { name = "classtype", value = "attempted-recon" } });
+        var rule = JsonSerializer.Serialize(new { filterFieldId = "idsRuleTags", @operator = (int)BrameRix.Models.QueryBuilder.QueryBuilderRuleOperator.In, value = tags });
+        var filter = JsonSerializer.Deserialize<BrameRix.Models.QueryBuilder.QueryBuilderRulesGroup>($"{{\"condition\":1,\"rules\":[{rule}]}}", new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+
+        var selected = await s.Service.GetIDSRulesForExportsCountAndLastUpdateAsync(true, filter);
+        Assert.True(selected.Success, selected.ErrorSummary);
+        Assert.Equal(2, selected.Data!.ItemsCount);
     }
 
     // J27: a new rule is written with an override, then edited; the edit is recorded as one
@@ -256,6 +286,14 @@ public class IdsRulesTests
         Assert.Equal([RuleChangedItem.SourceCode, RuleChangedItem.ActionOverrideSettings, RuleChangedItem.PriorityOverrideSettings, RuleChangedItem.Status],
             session.Select(c => c.ChangedItem).Order());
         Assert.All(session, c => Assert.Equal("analyst1", c.CreatedBy));
+
+        // An edit that raises the revision records its changes under the new revision.
+        Assert.True(Data<bool>(await s.Controller.UpdateIDSRuleAsync(added.Id, new UpdateIDSRuleInputDto
+        {
+            SignatureSourceCode = "alert tcp any any -> any 8443 (msg:\"TLS probe\"; sid:2000001; rev:2;)",
+            SignaturePriorityOverride = 3, Status = SignatureStatus.Enabled, RuleAttributes = [], DeploymentMode = DeploymentMode.Default
+        })));
+        Assert.Equal(2, (await s.Db.RuleChanges.SingleAsync(c => c.SignatureId == 2000001 && c.ChangedItem == RuleChangedItem.SourceCode && c.NewValue!.Contains("rev:2"))).SignatureRev);
     }
 
     // J28: enable, disable, expire, set to review and delete, each recorded in the change rows.
@@ -312,6 +350,13 @@ public class IdsRulesTests
         Assert.Equal("dest_ip", ssh.SignatureTargetOverride);
         Assert.Null(web.SignatureTargetOverride);
         Assert.Equal(("threshold", "by_dst", 10L), (ssh.SignatureThresholdOverride!.Type, ssh.SignatureThresholdOverride.Track, ssh.SignatureThresholdOverride.Count!.Value));
+        // Asking for the rule's own action again drops the override.
+        Assert.True(Data<bool>(await s.Controller.ChangeIDSRulesActionAsync(new ChangeIDSRulesActionInputDto { RuleAction = "reject", Rules = Ids(web) })));
+        Assert.Null((await RuleAsync(s, 1000004)).SignatureActionOverride);
+        var dns = await RuleAsync(s, 1000002);
+        Assert.True(Data<bool>(await s.Controller.ChangeIDSRulesPriorityAsync(new ChangeIdsRulesPriorityInputDto { RulePriority = 1, Rules = Ids(dns) })));
+        Assert.True(Data<bool>(await s.Controller.ChangeIDSRulesPriorityAsync(new ChangeIdsRulesPriorityInputDto { RulePriority = 2, Rules = Ids(dns) })));
+        Assert.Null((await RuleAsync(s, 1000002)).SignaturePriorityOverride);
 
         Assert.True(Data<bool>(await s.Controller.ChangeIDSRulesActionAsync(new ChangeIDSRulesActionInputDto { ResetToDefault = true, Rules = Ids(ssh, web) })));
         Assert.Null((await RuleAsync(s, 1000001)).SignatureActionOverride);
@@ -327,6 +372,16 @@ public class IdsRulesTests
         Assert.Equal(template.Id, (await RuleAsync(s, 1000004)).DeploymentTemplateId);
         Assert.Equal("Custom DeploymentTemplate: nowhere", await s.Db.RuleChanges
             .Where(c => c.SignatureId == 1000004 && c.ChangedItem == RuleChangedItem.DeploymentSettings).Select(c => c.NewValue).SingleAsync());
+        var other = Data<IdsRuleDeploymentTemplateOutputDto>(await s.Controller.CreateIdsRuleDeploymentTemplateAsync(new CreateIdsRuleDeploymentTemplateInputDto
+        {
+            Name = "other", NewClusterPolicy = NewClusterDeploymentPolicy.NotDeployed, NewResourcePolicy = NewResourceDeploymentPolicy.NotDeployed
+        }));
+        // Back to Default: a template sent along does not stay linked to the rule.
+        Assert.True(Data<bool>(await s.Controller.ChangeIdsRulesDeploymentSettingsAsync(new ChangeIdsRulesDeploymentSettingsInputDto
+        {
+            DeploymentMode = DeploymentMode.Default, DeploymentTemplate = new IdsRuleDeploymentTemplateInputDto { Id = other.Id }, Rules = Ids(web)
+        })));
+        Assert.Null((await RuleAsync(s, 1000004)).DeploymentTemplateId);
     }
 
     // J30: categories are added, rules moved into one, changed, taken out, and a category deleted.
@@ -473,6 +528,7 @@ public class IdsRulesTests
         Assert.False(await s.Db.IDSRules.AnyAsync(r => r.SignatureId == 3000001 && r.SignatureRev == 1));
         Assert.Equal(1, (await ImportAsync(s, older, importOldRuleRev: true)).RulesAdded);
         Assert.Equal(SignatureStatus.Expired, (await RuleAsync(s, 3000001, 1)).Status);
+        Assert.True(await s.Db.RuleAttributes.AnyAsync(a => a.IDSRule.SignatureId == 3000001 && a.IDSRule.SignatureRev == 1 && a.Value == "tcp"));
 
         Assert.Equal(1, (await ImportAsync(s, rev2.Replace("rev:2", "rev:3"), statusForNewRuleRev: "KeepCurrentStatus")).RulesAdded);
         Assert.Equal(SignatureStatus.Disabled, (await RuleAsync(s, 3000001, 3)).Status);

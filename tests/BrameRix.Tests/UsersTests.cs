@@ -235,6 +235,7 @@ public class UsersTests(UsersFixture fixture) : IClassFixture<UsersFixture>
         Assert.Equal(HttpStatusCode.OK, updated.StatusCode);
         var dave = (await JsonOf(await admin.GetAsync($"{Users}/{daveId}"))).GetProperty("data");
         Assert.Equal("Dave Renamed", dave.GetProperty("name").GetString());
+        Assert.False(dave.GetProperty("isTheLoggedInUser").GetBoolean());
 
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsJsonAsync($"{Users}/{daveId}/changePassword", new { password = "Dave-New-1" })).StatusCode);
         Assert.True((await LoginAsync(Client(fixture.Host), "dave", "Dave-New-1")).GetProperty("success").GetBoolean());
@@ -263,7 +264,9 @@ public class UsersTests(UsersFixture fixture) : IClassFixture<UsersFixture>
     {
         var admin = await SignedInAsync(UsersFixture.AdminName, fixture.AdminPassword);
         await AddUserAsync(admin, "frank", "Frank-Pass-1");
-        var frank = await SignedInAsync("frank", "Frank-Pass-1");
+        // A later start (here its --reset-password option) does not hand him the Admin role.
+        var output = (await UsersFixture.RunStartOptionAsync(fixture.Host, "--reset-password", "frank")).Output;
+        var frank = await SignedInAsync("frank", Regex.Match(output, "'frank' was changed. Password: (\\S+)").Groups[1].Value);
 
         Assert.Equal(HttpStatusCode.Forbidden, (await frank.GetAsync(Users)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await frank.GetAsync(Users + "/getRolesAndPermissions")).StatusCode);

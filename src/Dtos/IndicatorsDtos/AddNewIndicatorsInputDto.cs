@@ -23,10 +23,12 @@ public class AddNewIndicatorsInputDto
     public IndicatorStatus IndicatorsStatus { get; set; }
 
     [Required]
-    [IntegerValidator(MinValue = 1, MaxValue = 10, ExcludeRange = true)]
+    [IntegerValidator(MinValue = 1, MaxValue = 10, ExcludeRange = false)]
+    [Range(typeof(long), "1", "10")]
     public long? IndicatorsScore { get; set; } = null;
 
     [Required]
     [IntegerValidator(MinValue = -1, MaxValue = 84, ExcludeRange = true)]
+    [Range(typeof(long), "-1", "84")]
     public long? ExpireIndicatorsAfter { get; set; } = null;
 }

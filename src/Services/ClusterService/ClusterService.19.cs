@@ -146,7 +146,7 @@ public partial class ClusterService : IClusterService
                 // same software name (ignoring case) and repository. The version must equal the
                 // requested string or, for a wildcard, start with the request minus ".x". Because
                 // && binds tighter than ||, "24.4.1" matches only a package printed as "24.4.1",
-                // while "24.4.x" matches any version starting with "24.4".
+                // while "24.4.x" matches "24.4" and any version starting with "24.4.".
                 var repositoryName = targetSoftware.Repository is RepositoryType.BuiltIn
                     ? "Built-In"
                     : "User Custom";
@@ -157,7 +157,7 @@ public partial class ClusterService : IClusterService
                     && (
                         p.Version.ToString() == input.NewTargetSoftwareVersion
                         || input.NewTargetSoftwareVersion.Contains(".x")
-                        && p.Version.ToString().StartsWith(input.NewTargetSoftwareVersion.Replace(".x", ""))
+                        && (p.Version.ToString() + ".").StartsWith(input.NewTargetSoftwareVersion.Replace(".x", "") + ".")
                     )
                 ).ToList();
                 if (filteredPackages.Count == 0)
@@ -294,7 +294,7 @@ public partial class ClusterService : IClusterService
                         // The dot after the prefix prevents false matches on a longer segment:
                         // with prefix "24.4", "24.4.7" passes but "24.40.1" fails. A host that
                         // reports no version always fails.
-                        return string.IsNullOrWhiteSpace(v) || !v.StartsWith(versionPrefix + ".");
+                        return string.IsNullOrWhiteSpace(v) || !(v + ".").StartsWith(versionPrefix + ".");
                     })
                     .ToList();
                 // Any mismatch returns a BackendError that lists only the failing hosts, before
@@ -403,7 +403,7 @@ public partial class ClusterService : IClusterService
                 // "24.x" with "24.4.3" installed passes, while requesting "24.4.1" and getting
                 // "24.4.2" fails.
                 if (input.NewTargetSoftwareVersion.Contains(".x")
-                    && !installedVersion.StartsWith(input.NewTargetSoftwareVersion.Replace(".x", "")) ||
+                    && !(installedVersion + ".").StartsWith(input.NewTargetSoftwareVersion.Replace(".x", "") + ".") ||
                     !input.NewTargetSoftwareVersion.Contains(".x") &&
                     installedVersion != input.NewTargetSoftwareVersion)
                 {
@@ -446,13 +446,14 @@ public partial class ClusterService : IClusterService
 
             _logger.LogDebug("Updating {Name} version to {Ver} in the database",
                 input.TargetSoftwareName, installedVersion);
-            // The stored version is the one the hosts reported. MajorVersion is taken from
-            // System.Version, so "24.4.3" gives "24", replacing a wildcard prefix such as "24.4"
-            // set earlier.
+            // The stored version is the one the hosts reported. MajorVersion is its leading
+            // number, so "24.4.3" gives "24", replacing a wildcard prefix such as "24.4" set
+            // earlier; a version without one keeps the stored MajorVersion.
             cluster.TargetSoftwares.First(ts => ts.Name.ToLower() == input.TargetSoftwareName.ToLower()).Version =
                 installedVersion;
+            var majorVersion = Regex.Match(installedVersion, @"^\d+");
             cluster.TargetSoftwares.First(ts => ts.Name.ToLower() == input.TargetSoftwareName.ToLower())
-                .MajorVersion = new Version(installedVersion).Major.ToString();
+                .MajorVersion = majorVersion.Success ? majorVersion.Value : targetSoftware.MajorVersion;
             // Flagging the property as modified makes EF Core write TargetSoftwares even though
             // only an item inside it changed in place.
             _dbcontext.Entry(cluster).Property(c => c.TargetSoftwares).IsModified = true;
@@ -474,14 +475,13 @@ public partial class ClusterService : IClusterService
                 // For mixed-mode, each host has its own installed version; for uniform
                 // mode the uniform version is already in `installedVersion`.
                 var hostInstalledVersion = input.AllowMixedVersions
-                    ? (versionProperty?.GetValue(
-                           upgradeResults.Data.GetAllHosts().FirstOrDefault(h => h.FQDN == host.FQDN)?.Facts)
-                       as string) ?? installedVersion
+                    ? (upgradeResults.Data.GetAllHosts().FirstOrDefault(h => h.FQDN == host.FQDN)?.Facts is { } hostFacts
+                           ? versionProperty?.GetValue(hostFacts) as string
+                           : null) ?? installedVersion
                     : installedVersion;
 
-                // In an existing list only the entry for this software, matched ignoring case, is
-                // updated, and a list without such an entry is left as it is. Only a null list is
-                // replaced with a new one-entry list.
+                // In an existing list the entry for this software, matched ignoring case, is
+                // updated, or added when missing. A null list is replaced with a new one-entry list.
                 if (host.ServicesVersion is not null)
                 {
                     var serviceVersion = host.ServicesVersion.FirstOrDefault(sv =>
@@ -491,6 +491,16 @@ public partial class ClusterService : IClusterService
                     {
                         serviceVersion.Version = hostInstalledVersion;
                         serviceVersion.UpdatedAt = _dateTimeProvider.UtcNow;
+                    }
+                    else
+                    {
+                        host.ServicesVersion.Add(new ServiceVersion
+                        {
+                            Name = targetSoftware.Name,
+                            Version = hostInstalledVersion,
+                            AvailableVersions = [],
+                            UpdatedAt = _dateTimeProvider.UtcNow
+                        });
                     }
                 }
                 else

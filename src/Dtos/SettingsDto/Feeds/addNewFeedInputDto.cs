@@ -48,9 +48,11 @@ public class addNewFeedInputDto
     public bool ImportOldRuleRev { get; set; }
     
     [IntegerValidator(MinValue = 1, MaxValue = 10, ExcludeRange = true)]
+    [Range(typeof(long), "0", "10", ErrorMessage = "Indicators score must be between 0 and 10")]
     public long IndicatorsScore { get; set; }
     
     [IntegerValidator(MinValue = -1, MaxValue = 84, ExcludeRange = true)]
+    [Range(typeof(long), "-1", "84")]
     public long ExpireIndicatorsAfter { get; set; }
     
     [Range(0, int.MaxValue, ErrorMessage = "Initial download range must be a positive number (>= 0)")]
