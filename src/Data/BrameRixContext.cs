@@ -268,7 +268,7 @@ namespace BrameRix.Data
             modelBuilder.Entity<IDSRule>()
                 .Property(r => r.SignatureThresholdOverride)
                 .HasConversion(CreateJsonValueConverter<SignatureThreshold>())
-                .HasMaxLength(255);
+                .HasMaxLength(IDSRule.OverrideMaxLength);
 
             // Optimize Status column storage
             var convOpts = new System.Text.Json.JsonSerializerOptions { PropertyNamingPolicy = null }; // deterministic
@@ -298,10 +298,10 @@ namespace BrameRix.Data
             // below can include them whole.
             modelBuilder.Entity<IDSRule>()
                 .Property(r => r.SignatureActionOverride)
-                .HasMaxLength(255);
+                .HasMaxLength(IDSRule.OverrideMaxLength);
             modelBuilder.Entity<IDSRule>()
                 .Property(r => r.SignatureTargetOverride)
-                .HasMaxLength(255);
+                .HasMaxLength(IDSRule.OverrideMaxLength);
             // Each override column is indexed separately, so rules carrying a given override can
             // be found without scanning the table.
             modelBuilder.Entity<IDSRule>()

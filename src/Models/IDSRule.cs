@@ -55,7 +55,7 @@ public class IDSRule
     public DateTime UpdatedAt { get; set; }
 
     /// <summary>
-    /// A named 255-character ceiling; nothing in this model applies it to the override fields.
+    /// The 255-character ceiling of the override columns; BrameRixContext applies it to them.
     /// </summary>
     public const int OverrideMaxLength = 255;
 }

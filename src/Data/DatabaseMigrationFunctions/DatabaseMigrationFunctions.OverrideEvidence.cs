@@ -27,7 +27,7 @@ namespace BrameRix.Data.DatabaseMigrationFunctions
 
             // Chunking limits each query to at most 1000 SIDs. An empty list runs no query and
             // returns two empty lookups.
-            foreach (long[] some in sids.Chunk(1000))
+            foreach (long[] some in sids.Chunk(RuleValueOverridesEvidenceSidsPerQuery))
             {
                 var someSids = some.ToList();
 

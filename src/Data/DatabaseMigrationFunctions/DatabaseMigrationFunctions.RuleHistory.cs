@@ -198,11 +198,9 @@ public static partial class DatabaseMigrationFunctions
         DateTime createdAt)
     {
         // Each row binds 9 values, so a full statement carries 1000 × 9 = 9000 parameters.
-        const int rowsPerStatement = 1000;
-
         // Chunk yields arrays of at most 1000 rows, and the last one may be shorter. An empty list
         // runs no statement.
-        foreach (var rowsInStatement in rows.Chunk(rowsPerStatement))
+        foreach (var rowsInStatement in rows.Chunk(RuleValueOverridesHistoryRowsPerInsert))
         {
             // Both lists are new for each statement, so placeholder numbering starts again at 0 in
             // every batch.

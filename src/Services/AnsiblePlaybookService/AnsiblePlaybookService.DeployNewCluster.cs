@@ -66,11 +66,11 @@ public partial class AnsiblePlaybookService : IAnsiblePlaybookService
         if (!settingsResponse.Success || settingsResponse.Data == null)
         {
             _logger.LogWarning("Failed to load ClusterOperations settings, using defaults.");
-            return (300, 300, DefaultLongOperationTimeoutSeconds);
+            return (DefaultPkgManagerTaskTimeoutSeconds, DefaultQuickOperationTimeoutSeconds, DefaultLongOperationTimeoutSeconds);
         }
 
-        var packageTimeout = settingsResponse.Data.PackageManagerTaskTimeoutSeconds ?? 300;
-        var fastTimeout = settingsResponse.Data.QuickOperationTimeoutSeconds ?? 300;
+        var packageTimeout = settingsResponse.Data.PackageManagerTaskTimeoutSeconds ?? DefaultPkgManagerTaskTimeoutSeconds;
+        var fastTimeout = settingsResponse.Data.QuickOperationTimeoutSeconds ?? DefaultQuickOperationTimeoutSeconds;
         var longTimeout = settingsResponse.Data.LongOperationTimeoutSeconds ?? DefaultLongOperationTimeoutSeconds;
         return (packageTimeout, fastTimeout, longTimeout);
     }

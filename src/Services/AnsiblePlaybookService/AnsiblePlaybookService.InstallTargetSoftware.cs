@@ -176,7 +176,7 @@ public partial class AnsiblePlaybookService : IAnsiblePlaybookService {
         // example, long=1800 and quick=300 give 1800 seconds plus the margin.
         int longestTimeoutSeconds = Math.Max(
             settings?.LongOperationTimeoutSeconds ?? DefaultLongOperationTimeoutSeconds,
-            settings?.QuickOperationTimeoutSeconds ?? 300);
+            settings?.QuickOperationTimeoutSeconds ?? DefaultQuickOperationTimeoutSeconds);
         // Negative timeouts are clamped to zero, so with both timeouts at -5 the minimum age is
         // the margin alone.
         return TimeSpan.FromSeconds((long)Math.Max(longestTimeoutSeconds, 0)) + StaleTemporaryFileAgeMargin;
@@ -377,11 +377,10 @@ public partial class AnsiblePlaybookService : IAnsiblePlaybookService {
                 // 2-second threshold and is reported. A task that took exactly 2.0 seconds is not
                 // reported.
                 double durationSec = (endTime - startTime).TotalSeconds;
-                const double threshold = 2.0;
                 string taskName = wrapper.Task.Name ?? "unnamed task";
                 string taskPath = wrapper.Task.Path ?? "unknown path";
 
-                if (durationSec > threshold)
+                if (durationSec > SlowTaskThresholdSeconds)
                 {
                     slowTasks.Add((taskName, taskPath, durationSec));
                 }

@@ -25,7 +25,7 @@ public partial class IDSRuleService : IIDSRuleService
     public async Task<ServiceResponse<bool>> ChangeIDSRulesThresholdAsync(
         ChangeIdsRulesThresholdInputDto input,
         string changedBy,
-        int batchSize = 1000
+        int batchSize = ThresholdUpdateBatchSize
     )
     {
         try
