@@ -32,8 +32,7 @@ public class MemoryMetricsClient
 
     private static bool IsUnix() {
         // Any platform other than macOS or Linux, including FreeBSD, takes the wmic path.
-        var unixLike = RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || RuntimeInformation.IsOSPlatform(OSPlatform.Linux);
-        return unixLike;
+        return RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || RuntimeInformation.IsOSPlatform(OSPlatform.Linux);
     }
 
     private static MemoryMetrics GetWindowsMetrics() {

@@ -84,9 +84,9 @@ public static partial class DatabaseMigrationFunctions
       LogActionsResetToTheText(logger, actionResetSids);
       LogThresholdsResetToTheText(logger, thresholdResetSids);
       LogValuesTooLongForAnOverride(logger, valuesTooLongForAnOverride);
-      Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(logger, "Migration v3.1.0 → v3.2.0: classified {Read} rule(s) so far, {Written} written.", (object) rulesRead, (object) rulesWritten);
+      Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(logger, "Migration v3.1.0 → v3.2.0: classified {Read} rule(s) so far, {Written} written.", rulesRead, rulesWritten);
     }
-    Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(logger, "Migration v3.1.0 → v3.2.0: classified {Read} rule(s): {Written} written, {Unchanged} already stored as this version stores them, {Unreadable} with a text that could not be read.", (object) rulesRead, (object) rulesWritten, (object) (rulesRead - rulesWritten), (object) unreadableRules.Count);
+    Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(logger, "Migration v3.1.0 → v3.2.0: classified {Read} rule(s): {Written} written, {Unchanged} already stored as this version stores them, {Unreadable} with a text that could not be read.", rulesRead, rulesWritten, rulesRead - rulesWritten, unreadableRules.Count);
     LogUnreadableRules(logger, unreadableRules);
     // Returns row Ids, not SIDs, because LogOverridesForReviewAsync matches them against each kept
     // override's RuleId.
@@ -122,7 +122,7 @@ public static partial class DatabaseMigrationFunctions
     // RuleValueOverridesMaxLoggedSids; an empty list logs nothing.
     foreach (long[] block in sids.Chunk(RuleValueOverridesMaxLoggedSids))
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(logger, "Migration v3.1.0 → v3.2.0: {Count} rule(s) now deploy their rule text's action: the latest change of their action was a bulk \"Reset To Default\", and the text's action has changed since. SIDs: {Sids}", (object) block.Length, (object) string.Join<long>(", ", (System.Collections.Generic.IEnumerable<long>) block));
+      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(logger, "Migration v3.1.0 → v3.2.0: {Count} rule(s) now deploy their rule text's action: the latest change of their action was a bulk \"Reset To Default\", and the text's action has changed since. SIDs: {Sids}", block.Length, string.Join<long>(", ", block));
     }
   }
 
@@ -130,7 +130,7 @@ public static partial class DatabaseMigrationFunctions
   {
     foreach (long[] block in sids.Chunk(RuleValueOverridesMaxLoggedSids))
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(logger, "Migration v3.1.0 → v3.2.0: {Count} rule(s) now deploy their rule text's threshold: their stored threshold could not be loaded by Suricata 8, and is kept in each rule's change history. SIDs: {Sids}", (object) block.Length, (object) string.Join<long>(", ", (System.Collections.Generic.IEnumerable<long>) block));
+      Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(logger, "Migration v3.1.0 → v3.2.0: {Count} rule(s) now deploy their rule text's threshold: their stored threshold could not be loaded by Suricata 8, and is kept in each rule's change history. SIDs: {Sids}", block.Length, string.Join<long>(", ", block));
     }
   }
 
@@ -138,7 +138,7 @@ public static partial class DatabaseMigrationFunctions
   {
     foreach (string[] block in sidsAndValues.Chunk(RuleValueOverridesMaxLoggedSids))
     {
-      Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(logger, "Migration v3.1.0 → v3.2.0: {Count} stored value(s) were dropped instead of kept as overrides, because each is longer than the {MaxLength} characters an override holds (a threshold counted as the JSON it is stored as): these rules now deploy their rule text's value, and each dropped value is kept in its rule's change history. Review them in the rule editor. SIDs: {Sids}", (object) block.Length, (object) MigratedDeploymentTemplateNameMaxLength, (object) string.Join(", ", block));
+      Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(logger, "Migration v3.1.0 → v3.2.0: {Count} stored value(s) were dropped instead of kept as overrides, because each is longer than the {MaxLength} characters an override holds (a threshold counted as the JSON it is stored as): these rules now deploy their rule text's value, and each dropped value is kept in its rule's change history. Review them in the rule editor. SIDs: {Sids}", block.Length, MigratedDeploymentTemplateNameMaxLength, string.Join(", ", block));
     }
   }
 
@@ -148,7 +148,7 @@ public static partial class DatabaseMigrationFunctions
       return;
     // The count covers every unreadable rule, but only the first RuleValueOverridesMaxLoggedSids
     // SIDs are listed, and {Shown} says how many.
-    Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(logger, "Migration v3.1.0 → v3.2.0: the text of {Count} rule(s) could not be read, so their stored priority, target and threshold were kept as overrides, and their action too when the rule header could not be read either: these rules deploy as before, except for a value too long for an override, listed above. Review them. SIDs (first {Shown}): {Sids}", (object) rules.Count, (object) System.Math.Min(rules.Count, RuleValueOverridesMaxLoggedSids), (object) string.Join<long>(", ", rules.Take(RuleValueOverridesMaxLoggedSids).Select(r => r.SignatureId)));
+    Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(logger, "Migration v3.1.0 → v3.2.0: the text of {Count} rule(s) could not be read, so their stored priority, target and threshold were kept as overrides, and their action too when the rule header could not be read either: these rules deploy as before, except for a value too long for an override, listed above. Review them. SIDs (first {Shown}): {Sids}", rules.Count, System.Math.Min(rules.Count, RuleValueOverridesMaxLoggedSids), string.Join<long>(", ", rules.Take(RuleValueOverridesMaxLoggedSids).Select(r => r.SignatureId)));
   }
 
   /// <summary>
@@ -159,7 +159,7 @@ public static partial class DatabaseMigrationFunctions
     // With no text, nothing is readable, not even the action, so every stored value is judged as
     // if the text were unreadable.
     if (string.IsNullOrWhiteSpace(sourceCode))
-      return new RuleTextValues(false, (string) null, new long?(), (string) null, (SignatureThreshold) null);
+      return new RuleTextValues(false, null, new long?(), null, null);
     ServiceResponse<(IDSRule, System.Collections.Generic.ICollection<RuleAttribute>, Amazon.NetworkFirewall.Model.StatefulRule)> serviceResponse = parser.ParseIDSRule(sourceCode, false);
     if (serviceResponse.Success)
     {
@@ -169,14 +169,14 @@ public static partial class DatabaseMigrationFunctions
     // When the full parse fails, only the action is recovered, from a leading action word followed
     // by whitespace; for "rejectboth tcp ..." the match backtracks past "reject" to "rejectboth",
     // since "reject" alone is not followed by whitespace.
-    ServiceResponse<System.Collections.Generic.ICollection<System.Collections.Generic.IDictionary<string, string>>> actionMatch = parser.MatchPattern(sourceCode, "^(?<action>" + "pass" + "|" + "drop" + "|" + "reject" + "|" + "alert" + "|" + "rejectsrc" + "|" + "rejectdst" + "|" + "rejectboth" + ")\\s+", (System.Collections.Generic.ICollection<string>) new System.Collections.Generic.List<string>(1)
+    ServiceResponse<System.Collections.Generic.ICollection<System.Collections.Generic.IDictionary<string, string>>> actionMatch = parser.MatchPattern(sourceCode, "^(?<action>" + "pass" + "|" + "drop" + "|" + "reject" + "|" + "alert" + "|" + "rejectsrc" + "|" + "rejectdst" + "|" + "rejectboth" + ")\\s+", new System.Collections.Generic.List<string>(1)
     {
       "action"
     });
-    string action = actionMatch.Success ? System.Linq.Enumerable.First<System.Collections.Generic.IDictionary<string, string>>(actionMatch.Data)["action"] : (string) null;
+    string action = actionMatch.Success ? System.Linq.Enumerable.First<System.Collections.Generic.IDictionary<string, string>>(actionMatch.Data)["action"] : null;
     // IsParsed stays false even when an action was found, so priority, target and threshold count
     // as unreadable while the action may still be readable.
-    return new RuleTextValues(false, action, new long?(), (string) null, (SignatureThreshold) null);
+    return new RuleTextValues(false, action, new long?(), null, null);
   }
 
   /// <summary>
@@ -188,7 +188,7 @@ public static partial class DatabaseMigrationFunctions
     // The action is readable whenever ReadRuleText found one, the other columns only on a full
     // parse. Only the action consults the bulk-reset history. Only the threshold gets the Suricata
     // 8 check, run lazily and only for a stored non-null threshold.
-    return new RuleValueDecisions(DecideValue<string>(RuleActionValue, rule.Action, text.Action, rule.ActionOverride, text.Action != null, latestUserChanges.ActionWasLastResetToTheText(rule.SignatureId), (System.Func<bool>) (() => false)), DecideValue<long?>(RulePriorityValue, rule.Priority, text.Priority, rule.PriorityOverride, text.IsParsed, false, (System.Func<bool>) (() => false)), DecideValue<string>(RuleTargetValue, rule.Target, text.Target, rule.TargetOverride, text.IsParsed, false, (System.Func<bool>) (() => false)), DecideValue<SignatureThreshold>(RuleThresholdValue, rule.Threshold, text.Threshold, rule.ThresholdOverride, text.IsParsed, false, (System.Func<bool>) (() => rule.Threshold != null && WhySuricata8CannotLoad(rule.Threshold) != null)));
+    return new RuleValueDecisions(DecideValue<string>(RuleActionValue, rule.Action, text.Action, rule.ActionOverride, text.Action != null, latestUserChanges.ActionWasLastResetToTheText(rule.SignatureId), () => false), DecideValue<long?>(RulePriorityValue, rule.Priority, text.Priority, rule.PriorityOverride, text.IsParsed, false, () => false), DecideValue<string>(RuleTargetValue, rule.Target, text.Target, rule.TargetOverride, text.IsParsed, false, () => false), DecideValue<SignatureThreshold>(RuleThresholdValue, rule.Threshold, text.Threshold, rule.ThresholdOverride, text.IsParsed, false, () => rule.Threshold != null && WhySuricata8CannotLoad(rule.Threshold) != null));
   }
 
   /// <summary>
@@ -278,9 +278,9 @@ public static partial class DatabaseMigrationFunctions
     List<ValidationResult> results = new List<ValidationResult>();
     // Passing true for validateAllProperties runs every validation attribute on the DTO, not only
     // the required-field checks.
-    if (!Validator.TryValidateObject((object) input, new ValidationContext((object) input), (ICollection<ValidationResult>) results, true))
-      return string.Join(" ", results.Select<ValidationResult, string>((Func<ValidationResult, string>) (p => p.ErrorMessage)));
-    return (string) null;
+    if (!Validator.TryValidateObject(input, new ValidationContext(input), results, true))
+      return string.Join(" ", results.Select<ValidationResult, string>(p => p.ErrorMessage));
+    return null;
   }
 
   /// <summary>
@@ -319,7 +319,7 @@ public static partial class DatabaseMigrationFunctions
       // Example: a latest change that stored "drop" explains an override of "drop" as deliberate,
       // but an override of "alert" as changed mid-revision.
       OverrideOrigin origin = backIn == kept.Value ? OverrideOrigin.RecordedUserChoice : OverrideOrigin.HistoryDoesNotExplain;
-      return new ExplainedOverride(kept, origin, (string) null);
+      return new ExplainedOverride(kept, origin, null);
     }
     // Among earlier revisions whose text gave the same value, the newest one is named; later
     // revisions and the current one are excluded.
@@ -332,6 +332,6 @@ public static partial class DatabaseMigrationFunctions
     if (textBeforeEdit != null)
       return new ExplainedOverride(kept, OverrideOrigin.LeftByVendorEdit, "edited " + textBeforeEdit.EditedAt.ToString("yyyy-MM-dd", (IFormatProvider) System.Globalization.CultureInfo.InvariantCulture));
     // Unknown when no latest user change, older revision or earlier text explains the value.
-    return new ExplainedOverride(kept, OverrideOrigin.Unknown, (string) null);
+    return new ExplainedOverride(kept, OverrideOrigin.Unknown, null);
   }
 }

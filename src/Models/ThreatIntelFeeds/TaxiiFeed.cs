@@ -37,8 +37,7 @@ namespace BrameRix.Models.ThreatIntelFeeds
             if (_taxiiClient == null)
                 return new ServiceResponse<ICollection<TAXII.CollectionInfo>>(false, ResponseStatus.BackendError, "TAXII client not initialized. Call DownloadFeedContentAsync first to discover server.");
 
-            var res = await _taxiiClient.GetCollectionsAsync();
-            return res;
+            return await _taxiiClient.GetCollectionsAsync();
         }
 
         public async Task<ServiceResponse<long>> DiscoverServerLimitAsync(
@@ -49,8 +48,7 @@ namespace BrameRix.Models.ThreatIntelFeeds
             if (_taxiiClient == null)
                 return new ServiceResponse<long>(false, ResponseStatus.BackendError, "TAXII client not initialized. Call DownloadFeedContentAsync first to discover server.");
 
-            var res = await _taxiiClient.DiscoverServerLimitAsync(collectionPath, downloadFromTimestamp, requestedLimit);
-            return res;
+            return await _taxiiClient.DiscoverServerLimitAsync(collectionPath, downloadFromTimestamp, requestedLimit);
         }
 
         public override async Task<ServiceResponse<ICollection<KeyValuePair<string, MemoryStream>>>> DownloadFeedContentAsync(

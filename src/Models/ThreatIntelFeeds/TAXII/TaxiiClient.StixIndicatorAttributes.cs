@@ -12,11 +12,11 @@ public abstract partial class TaxiiClient
 
         if (typeof(T) == typeof(Stix20IndicatorSDO))
         {
-            indicator = (object?)indicatorRecrod as Stix20IndicatorSDO;
+            indicator = indicatorRecrod as Stix20IndicatorSDO;
         }
         else if (typeof(T) == typeof(Stix21IndicatorSDO))
         {
-            indicator = (object?)indicatorRecrod as Stix21IndicatorSDO;
+            indicator = indicatorRecrod as Stix21IndicatorSDO;
         }
         else
         {
