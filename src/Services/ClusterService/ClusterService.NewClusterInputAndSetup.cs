@@ -193,10 +193,10 @@ namespace BrameRix.Services.ClusterService
 
                 // These flags are computed once for all hosts. Missing Capabilities counts as all
                 // capabilities off.
-                bool existingClusterValidation = input.DeploymentType == DeploymentType.Existing;
-                bool ccapValidation = input.Capabilities?.ConfigurationManagement ?? false;
-                bool rcapValidation = input.Capabilities?.RulesManagement ?? false;
-                bool lcapValidation = input.Capabilities?.LogManagement ?? false;
+                bool isExistingCluster = input.DeploymentType == DeploymentType.Existing;
+                bool configurationManagementEnabled = input.Capabilities?.ConfigurationManagement ?? false;
+                bool rulesManagementEnabled = input.Capabilities?.RulesManagement ?? false;
+                bool logManagementEnabled = input.Capabilities?.LogManagement ?? false;
 
                 foreach (HostInputDto host in input.Hosts)
                 {
@@ -209,8 +209,8 @@ namespace BrameRix.Services.ClusterService
                     NormalizeInstanceFields(instances);
                     string? err = ValidateInstancesPathFields(
                         instances,
-                        existingClusterValidation,
-                        ccapValidation, rcapValidation, lcapValidation,
+                        isExistingCluster,
+                        configurationManagementEnabled, rulesManagementEnabled, logManagementEnabled,
                         input.BackupExistingConfig
                         );
                     // A non-null string is an error. The first failing host stops the loop, and

@@ -39,9 +39,9 @@ namespace BrameRix.Models.ThreatIntelFeeds.TAXII
             {
                 HttpClient = httpClientFactory.CreateClient("StandardClient");
             }
-            var atuhByte = System.Text.Encoding.ASCII.GetBytes($"{Username}:{Password}");
+            var authBytes = System.Text.Encoding.ASCII.GetBytes($"{Username}:{Password}");
             authenticationHeaderValue = new AuthenticationHeaderValue(
-                "Basic", Convert.ToBase64String(atuhByte));
+                "Basic", Convert.ToBase64String(authBytes));
             _logger = logger;
         }
         protected string Url { get; set; }
