@@ -9,7 +9,6 @@
  * throwing.
  */
 using Amazon;
-using Ab = Amazon.NetworkFirewall.Model.Address;
 using Amazon.NetworkFirewall;
 using Amazon.NetworkFirewall.Model;
 using CsvHelper;

@@ -278,7 +278,7 @@ public class FeedService : IFeedService
             _dbcontext.Entry(feed).Property(f => f.DownloadErrorMessages).IsModified = true;
 
             // Pause feed if it has accumulated 3 or more consecutive failures
-            if (feed.ConsecutiveFailureCount >= 3)
+            if (feed.ConsecutiveFailureCount >= FeedCircuitBreaker.PauseAfterConsecutiveFailures)
             {
                 // Example: a count going from 2 to 3 sets PausedAt to now. Every later failure, at
                 // 4, 5 and so on, sets it to now again, so each new failure restarts the one-hour
@@ -515,7 +515,7 @@ public class FeedService : IFeedService
                 // if a feed is Paused skip the update for 1 hour (3600 seconds)
                 if (feed.PausedAt != null)
                 {
-                    if (feed.PausedAt.Value.AddHours(1) > _dateTimeProvider.UtcNow)
+                    if (feed.PausedAt.Value.AddHours(FeedCircuitBreaker.PauseCooldownHours) > _dateTimeProvider.UtcNow)
                     {
                         _logger.LogWarning("Feed: ({Name}) is Paused. Skipping update.", feed.Name);
                         return new ServiceResponse<bool>(true, ResponseStatus.FeedIsPaused, "Feed: (" + feed.Name + ") is Paused.");
@@ -707,7 +707,7 @@ public class FeedService : IFeedService
                 // if a feed is Paused skip the update for 1 hour (3600 seconds)
                 if (feed.PausedAt != null)
                 {
-                    if (feed.PausedAt.Value.AddHours(1) > _dateTimeProvider.UtcNow)
+                    if (feed.PausedAt.Value.AddHours(FeedCircuitBreaker.PauseCooldownHours) > _dateTimeProvider.UtcNow)
                     {
                         _logger.LogWarning("Feed: ({Name}) is Paused. Skipping update.", feed.Name);
                         return new ServiceResponse<bool>(true, ResponseStatus.FeedIsPaused, "Feed: (" + feed.Name + ") is Paused.");
@@ -910,7 +910,7 @@ public class FeedService : IFeedService
                 // if a feed is Paused skip the update for 1 hour (3600 seconds)
                 if (feed.PausedAt != null)
                 {
-                    if (feed.PausedAt.Value.AddHours(1) > _dateTimeProvider.UtcNow)
+                    if (feed.PausedAt.Value.AddHours(FeedCircuitBreaker.PauseCooldownHours) > _dateTimeProvider.UtcNow)
                     {
                         _logger.LogWarning("Feed: ({Name}) is Paused. Skipping update.", feed.Name);
                         return new ServiceResponse<bool>(true, ResponseStatus.FeedIsPaused, "Feed: (" + feed.Name + ") is Paused.");
@@ -1309,7 +1309,7 @@ public class FeedService : IFeedService
                 // if a feed is Paused skip the update for 1 hour (3600 seconds)
                 if (feed.PausedAt != null)
                 {
-                    if (feed.PausedAt.Value.AddHours(1) > _dateTimeProvider.UtcNow)
+                    if (feed.PausedAt.Value.AddHours(FeedCircuitBreaker.PauseCooldownHours) > _dateTimeProvider.UtcNow)
                     {
                         _logger.LogWarning("Feed: ({Name}) is Paused. Skipping update.", feed.Name);
                         return new ServiceResponse<bool>(true, ResponseStatus.FeedIsPaused, "Feed: (" + feed.Name + ") is Paused.");
@@ -1499,7 +1499,7 @@ public class FeedService : IFeedService
 
             if (!forceUpdate)
             {
-                if (feed.PausedAt != null && feed.PausedAt.Value.AddHours(1) > _dateTimeProvider.UtcNow)
+                if (feed.PausedAt != null && feed.PausedAt.Value.AddHours(FeedCircuitBreaker.PauseCooldownHours) > _dateTimeProvider.UtcNow)
                 {
                     _logger.LogWarning("Feed: ({Name}) is Paused. Skipping update.", feed.Name);
                     return new ServiceResponse<bool>(true, ResponseStatus.FeedIsPaused, "Feed: (" + feed.Name + ") is Paused.");

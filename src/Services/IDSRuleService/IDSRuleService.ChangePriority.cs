@@ -1,6 +1,6 @@
 /*
  * Bulk-changes the priority override of IDS rules, chosen from an explicit list or from a search,
- * on behalf of a named user (the target change lives in IDSRuleService.16.cs). The method
+ * on behalf of a named user (the target change lives in IDSRuleService.ChangeTarget.cs). The method
  * validates the input, gets a rule query from GetIdsRulesSearchQuery and narrows it to the rules
  * whose value would change. It then reads those rows into RuleChange history entries and passes the
  * entries and a bulk update to InsertHistoryThenUpdateRulesAsync. The narrowed query runs twice,

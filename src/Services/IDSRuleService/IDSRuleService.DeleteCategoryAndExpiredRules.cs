@@ -117,7 +117,7 @@ namespace BrameRix.Services.IDSRuleService
                         .Where(r => r.Status == SignatureStatus.Expired && r.UpdatedAt <= cutoff)
                         .OrderBy(r => r.Id)
                         .Select(r => new { r.Id, r.SignatureId, r.SignatureRev, r.SignatureSourceCode })
-                        .Take(1000)
+                        .Take(ExpiredRulesDeletionBatchSize)
                         .ToListAsync();
                     if (batch.Count == 0) break;
 

@@ -237,7 +237,7 @@ public partial class IDSRuleService : IIDSRuleService
     /// Forwards to the overload that takes a batch size, fixing that size at 1000.
     /// </summary>
     public Task<ServiceResponse<bool>> ChangeIDSRulesThresholdAsync(ChangeIdsRulesThresholdInputDto input, string changedBy)
-        => ChangeIDSRulesThresholdAsync(input, changedBy, batchSize: 1000);
+        => ChangeIDSRulesThresholdAsync(input, changedBy, batchSize: ThresholdUpdateBatchSize);
 
     public async Task<ServiceResponse<IdsRuleDeploymentTemplateOutputDto>> CreateIdsRuleDeploymentTemplateAsync(CreateIdsRuleDeploymentTemplateInputDto input, string createdBy)
     {
