@@ -22,13 +22,15 @@ namespace BrameRix.Tests;
 
 /// <summary>
 /// One program for the class: ansible-playbook is a small script that runs the stand-in with
-/// "down.example" reported unreachable, a task failing on "broken.example" and every argument list
-/// logged.
+/// "down.example" reported unreachable, a task failing on "broken.example", every argument list
+/// logged and an --extra-vars @file copied.
 /// </summary>
 public sealed class AnsibleFixture : IAsyncLifetime
 {
     public string Directory { get; } = System.IO.Directory.CreateTempSubdirectory("bramerix_ansible_").FullName;
     public string StubLog => Path.Combine(Directory, "argv.jsonl");
+    /// <summary>A copy, mode kept, of the latest run's --extra-vars @file, which the program deletes after the run.</summary>
+    public string ExtraVarsFileCopy => Path.Combine(Directory, "extra-vars-file");
     public TestHost Host { get; private set; } = null!;
 
     public async Task InitializeAsync()
@@ -38,6 +40,7 @@ public sealed class AnsibleFixture : IAsyncLifetime
             "#!/bin/sh\n" +
             "export ANSIBLE_STUB_UNREACHABLE=down.example ANSIBLE_STUB_FAIL=broken.example\n" +
             $"export ANSIBLE_STUB_LOG='{StubLog}'\n" +
+            $"for a in \"$@\"; do case \"$a\" in @*) cp -p \"${{a#@}}\" '{ExtraVarsFileCopy}';; esac; done\n" +
             $"exec '{Path.Combine(TestHost.RepositoryDirectory, "stubs", "ansible-playbook")}' \"$@\"\n");
         File.SetUnixFileMode(binary, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Host = new TestHost(new() { ["AdvancedSettings:AnsiblePlaybookBinaryPath"] = binary });
@@ -141,9 +144,15 @@ public class AnsibleTests(AnsibleFixture fixture) : IClassFixture<AnsibleFixture
 
         var argv = fixture.LastArguments();
         var extraVars = ExtraVars(argv);
-        // The password is escaped for Ansible's key=value parsing and sent for both logins.
-        Assert.Contains("ansible_ssh_pass=pa\\\"ss\\'w", extraVars);
-        Assert.Contains("ansible_become_password=pa\\\"ss\\'w", extraVars);
+        // The password is sent for both logins in an owner-only JSON file given as --extra-vars @file,
+        // with the value Ansible took from the escaped key=value form, and is in no argument.
+        Assert.DoesNotContain(argv, a => a.Contains("pa\"ss") || a.Contains("pa\\\"ss") || a.Contains("ansible_ssh_pass"));
+        var passwordFile = Assert.Single(extraVars, v => v.StartsWith('@'))[1..];
+        Assert.False(File.Exists(passwordFile));
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(fixture.ExtraVarsFileCopy));
+        var passwords = JsonDocument.Parse(File.ReadAllText(fixture.ExtraVarsFileCopy)).RootElement;
+        Assert.Equal("pa\"ss'w", passwords.GetProperty("ansible_ssh_pass").GetString());
+        Assert.Equal("pa\"ss'w", passwords.GetProperty("ansible_become_password").GetString());
         var keyFiles = extraVars.Where(v => v.StartsWith("cluster_ssh_")).Select(v => v[(v.IndexOf('=') + 1)..]).ToList();
         Assert.Equal(2, keyFiles.Count);
         Assert.All(keyFiles, k => Assert.False(File.Exists(k)));

@@ -311,18 +311,24 @@ public partial class AnsiblePlaybookService : IAnsiblePlaybookService
         }
         else
         {
-            string escapedPassword = EscapeString(sshPassword);
-            // The escaped form is recorded as well, because it can differ from the raw password
-            // already remembered.
-            RememberTransientSecret(escapedPassword);
+            // The password goes to ansible-playbook in an owner-only temporary file passed as
+            // --extra-vars @file, never as a process argument. The file is JSON, which carries the
+            // password as it is, so the key=value escaping is not applied. It takes the key file's
+            // field, so the cleanup after the run deletes it.
+            userProvidedPrivateKeyFilePath = Path.Combine(Path.GetTempPath(), NewTemporarySshKeyFileName());
+            RegisterLiveTemporaryPath(userProvidedPrivateKeyFilePath);
 
             _logger.LogDebug("setting ansible_ssh_pass.");
-            SetToolExtraVars("ansible_ssh_pass", escapedPassword);
-
             _logger.LogDebug("setting ansible_become_password.");
-            // The same escaped password serves as both the SSH login password and the privilege
+            // The same password serves as both the SSH login password and the privilege
             // escalation password.
-            SetToolExtraVars("ansible_become_password", escapedPassword);
+            await using (var passwordFile = OpenTemporarySshKeyFile(userProvidedPrivateKeyFilePath))
+                await JsonSerializer.SerializeAsync(passwordFile, new Dictionary<string, string?>
+                {
+                    ["ansible_ssh_pass"] = sshPassword,
+                    ["ansible_become_password"] = sshPassword
+                });
+            SetToolOption("--extra-vars", "@" + userProvidedPrivateKeyFilePath);
         }
 
         return true;

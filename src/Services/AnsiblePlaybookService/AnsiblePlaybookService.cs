@@ -80,7 +80,8 @@ namespace BrameRix.Services.AnsiblePlaybookService
         private bool isolateSshConnectionsPerRun;
         private bool playbookRunInProgress;
         /// <summary>
-        /// Paths of key files for the current run; the finally block of AddNewHostsToCluster calls
+        /// Paths of key files (or, without a key, the password file) for the current run; the
+        /// finally block of AddNewHostsToCluster calls
         /// CleanupTemporarySshKeysAsync on every exit path, early returns included.
         /// </summary>
         private string userProvidedPrivateKeyFilePath;
