@@ -1322,12 +1322,17 @@ public class AnsiblePlaybookService : IAnsiblePlaybookService
         }
         else
         {
-            string escapedSshPassword = EscapeString(sshPassword);
+            // The password goes to ansible-playbook in an owner-only temporary file passed as
+            // --extra-vars @file, never as a process argument. The file is JSON, which carries
+            // the password as it is, so the key=value escaping is not applied. It takes the key
+            // file's field, so the cleanup after the run deletes it.
+            userProvidedPrivateKeyFilePath = Path.Combine(Path.GetTempPath(), $"bramerix_ssh_key_{GenerateSecureRandomString()}");
 
             _logger.LogDebug("setting ansible_ssh_pass.");
-            SetToolExtraVars("ansible_ssh_pass", escapedSshPassword);
             _logger.LogDebug("setting ansible_become_password.");
-            SetToolExtraVars("ansible_become_password", escapedSshPassword);
+            await using (var passwordFile = new FileStream(userProvidedPrivateKeyFilePath, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite }))
+                await JsonSerializer.SerializeAsync(passwordFile, new Dictionary<string, string?> { ["ansible_ssh_pass"] = sshPassword, ["ansible_become_password"] = sshPassword });
+            SetToolOption("--extra-vars", $"@{userProvidedPrivateKeyFilePath}");
         }
 
         return true;
