@@ -322,25 +322,26 @@ string? value)
                 await this.ruleChangingRepository.RetrieveRuleModelWithSid(sid) ??
                 throw new InvalidOperationException($"Rule with sid {sid} does not exist");
 
-            // The filters, sort settings and paging values for the per-rule history go to the
-            // repository with the rule model. The returned list is the only data used to build the
-            // counts below.
-            List<dq<Guid, string, DateTime, List<RuleChange>>> res =
-                await this.ruleChangingRepository.GetRuleChangesByRule(rule, ruleChangeType, ruleChangedItem, createdBy, createdAtFrom, createdAtTo, descendingOrder, orderBy, page, pageSize);
+            // The filters and sort settings for the per-rule history go to the repository with
+            // the rule model, which returns every matching change set as one page. The requested
+            // page is cut from that list, so the counts below cover all pages.
+            List<dq<Guid, string, DateTime, List<RuleChange>>> all =
+                await this.ruleChangingRepository.GetRuleChangesByRule(rule, ruleChangeType, ruleChangedItem, createdBy, createdAtFrom, createdAtTo, descendingOrder, orderBy, 1, int.MaxValue);
+            var res = all.Skip((page - 1) * pageSize).Take(pageSize).ToList();
 
             // Unlike the overall history, Page, PageSize, OrderBy and the sort direction are
-            // echoed from the arguments, and TotalCount is the number of entries in the returned
-            // list. TotalPages uses ceiling division of that count by pageSize: 7 entries with
+            // echoed from the arguments, and TotalCount is the number of all matching entries.
+            // TotalPages uses ceiling division of that count by pageSize: 7 entries with
             // pageSize 3 give (7 + 3 - 1) / 3 = 3, and 6 entries give 8 / 3 = 2. A pageSize of
             // zero or less yields 0 instead of dividing by zero.
             var output = new IdsRuleChangesHistoryOutputDto
             {
                 ChangesList = res,
-                TotalCount = res.Count,
+                TotalCount = all.Count,
                 Page = page,
                 PageSize = pageSize,
 
-                TotalPages = pageSize > 0 ? (res.Count + pageSize - 1) / pageSize : 0,
+                TotalPages = pageSize > 0 ? (all.Count + pageSize - 1) / pageSize : 0,
                 OrderBy = orderBy,
                 DescendigOrder = descendingOrder
             };
