@@ -102,11 +102,12 @@ namespace BrameRix.Services.IDSRuleService
                         );
                     _dbcontext.IDSRules.Remove(ruleToDelete);
                     _dbcontext.RuleChangesHistory.Add(historyEntryBeforeChange);
-                    await _dbcontext.SaveChangesAsync();
 
-                    _logger.LogDebug("Rule with SID: {SID} deleted successfully and recorded in history.", sid);
+                    _logger.LogDebug("Rule with SID: {SID} marked for deletion and recorded in history.", sid);
 
                 }
+                // Saved once, after every SID was found, so a missing SID deletes none of them.
+                await _dbcontext.SaveChangesAsync();
                 _logger.LogDebug("Exiting DeleteRuleAsync successfully for all specified SIDs.");
                 return new ServiceResponse<bool>(true, ResponseStatus.Ok, true);
 
