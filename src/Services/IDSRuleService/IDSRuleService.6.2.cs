@@ -316,6 +316,7 @@ namespace BrameRix.Services.IDSRuleService
                             && ire.InstanceId == instance.Id
                             && ire.IsEnabled == true)
                         .Include(ire => ire.InstanceOverrideAttribute)
+                        .Include(ire => ire.RuleAttribute)
                         .ToListAsync();
 
                     // Check if there are applicable instance edits
