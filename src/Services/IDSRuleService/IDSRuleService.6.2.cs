@@ -189,6 +189,7 @@ namespace BrameRix.Services.IDSRuleService
                     allRulesFull = await _dbcontext.IDSRules.AsNoTracking()
                         .Include(rule => rule.Category)
                         .Include(r => r.RuleAttributes)
+                            .ThenInclude(ra => ra.AttributeType)
                         .Include(r => r.RuleSources)
                         .Include(r => r.DeploymentTemplate)
                             .ThenInclude(dt => dt.Clusters)
