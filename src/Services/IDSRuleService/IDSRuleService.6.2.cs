@@ -340,7 +340,9 @@ namespace BrameRix.Services.IDSRuleService
 
                                 _logger.LogDebug("Original ({0}) - Value : {1}.", instance_edit.RuleAttribute.Description, rule.Data);
 
-                                rule.Data = rule.Data?.Replace(oldRuleObject!, newRuleObject);
+                                // A rule without an attribute of the override's type has nothing to replace.
+                                if (ruleAttribute != null)
+                                    rule.Data = rule.Data?.Replace(oldRuleObject!, newRuleObject);
 
                                 _logger.LogDebug("Transformed ({0}) - Value : {1}.", instance_edit.RuleAttribute.Description, rule.Data);
                             }
