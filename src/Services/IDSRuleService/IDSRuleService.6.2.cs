@@ -258,6 +258,11 @@ namespace BrameRix.Services.IDSRuleService
                     );
                 }
 
+                // The rules may come from the cache that other calls and instances share, so this
+                // call's transformed data and source urls are kept here, not written onto the rules.
+                var ruleData = finalEnabledRuleset.ToDictionary(r => r, r => r.Data);
+                var ruleSourceUrls = finalEnabledRuleset.ToDictionary(r => r, r => r.RuleSources.First().SourceUrl);
+
                 /*
                  * Step 3: Apply Transformation Rules
                  * - Process each rule and apply transformations sequentially.
@@ -283,17 +288,17 @@ namespace BrameRix.Services.IDSRuleService
                         // Apply transformation rules
                         foreach (var transformation in applicableTransformationRules)
                         {
-                            _logger.LogDebug("Original ({0}) - Value : {1}.", transformation.Search, rule.Data);
+                            _logger.LogDebug("Original ({0}) - Value : {1}.", transformation.Search, ruleData[rule]);
 
-                            rule.Data = rule.Data?.Replace(transformation.Search, transformation.Replace);
+                            ruleData[rule] = ruleData[rule]?.Replace(transformation.Search, transformation.Replace);
 
-                            _logger.LogDebug("Transformed ({0}) - Value : {1}.", transformation.Search, rule.Data);
+                            _logger.LogDebug("Transformed ({0}) - Value : {1}.", transformation.Search, ruleData[rule]);
 
-                            _logger.LogDebug("Original ({0}) - Source Url: {1}.", transformation.Search, rule.RuleSources.First().SourceUrl);
+                            _logger.LogDebug("Original ({0}) - Source Url: {1}.", transformation.Search, ruleSourceUrls[rule]);
 
-                            rule.RuleSources.First().SourceUrl = rule.RuleSources.First().SourceUrl?.Replace(transformation.Search, transformation.Replace);
+                            ruleSourceUrls[rule] = ruleSourceUrls[rule]?.Replace(transformation.Search, transformation.Replace);
 
-                            _logger.LogDebug("Transformed ({0}) - Source Url: {1}.", transformation.Search, rule.RuleSources.First().SourceUrl);
+                            _logger.LogDebug("Transformed ({0}) - Source Url: {1}.", transformation.Search, ruleSourceUrls[rule]);
                         }
                     }
                 }
@@ -338,13 +343,13 @@ namespace BrameRix.Services.IDSRuleService
                                 var oldRuleObject = ruleAttribute?.RuleAttributeName + ":" + ruleAttribute?.RuleAttributeValue;
                                 var newRuleObject = instance_edit.InstanceOverrideAttribute.AttributeTypeId is 1 or 6 or 8 ? instance_edit.InstanceOverrideAttribute.RuleAttributeName + ":\\\"" + instance_edit.InstanceOverrideAttribute.RuleAttributeValue + "\\\"" : instance_edit.InstanceOverrideAttribute.RuleAttributeName + ":" + instance_edit.InstanceOverrideAttribute.RuleAttributeValue;
 
-                                _logger.LogDebug("Original ({0}) - Value : {1}.", instance_edit.RuleAttribute.Description, rule.Data);
+                                _logger.LogDebug("Original ({0}) - Value : {1}.", instance_edit.RuleAttribute.Description, ruleData[rule]);
 
                                 // A rule without an attribute of the override's type has nothing to replace.
                                 if (ruleAttribute != null)
-                                    rule.Data = rule.Data?.Replace(oldRuleObject!, newRuleObject);
+                                    ruleData[rule] = ruleData[rule]?.Replace(oldRuleObject!, newRuleObject);
 
-                                _logger.LogDebug("Transformed ({0}) - Value : {1}.", instance_edit.RuleAttribute.Description, rule.Data);
+                                _logger.LogDebug("Transformed ({0}) - Value : {1}.", instance_edit.RuleAttribute.Description, ruleData[rule]);
                             }
                         }
                     }
@@ -362,27 +367,27 @@ namespace BrameRix.Services.IDSRuleService
                         {
                             case 1:
                                 dataPart = string.Format("metadata:signature_severity {0}, created_at {1}, rule-source url {2}, service {3};reference:cve,{4};reference:url,www.snort.org/ids/ids{5};classtype:{6};",
-                                    rule.Severity, rule.SignatureCreationDate.ToString("yyyy"), rule.RuleSources.First().SourceUrl!.Replace("#", "%23"), string.Join(", ", definedAwsRuleVariables.Where(e => rule.Service!.Contains(e))), string.Join(", ", rule.Cves!.Select(c => c.CveNumber)).Replace("CVE-", ""), rule.SignatureId, rule.RuleClassTypes!.Select(rct => rct.ClassName).FirstOrDefault());
+                                    rule.Severity, rule.SignatureCreationDate.ToString("yyyy"), ruleSourceUrls[rule]!.Replace("#", "%23"), string.Join(", ", definedAwsRuleVariables.Where(e => rule.Service!.Contains(e))), string.Join(", ", rule.Cves!.Select(c => c.CveNumber)).Replace("CVE-", ""), rule.SignatureId, rule.RuleClassTypes!.Select(rct => rct.ClassName).FirstOrDefault());
                                 break;
 
                             case 2:
                                 dataPart = string.Format("metadata:signature_severity {0}, created_at {1}, updated_at {2}, rule-source url {3}, service {4};reference:cve,{5};reference:url,rules.emergingthreats.net/open/{6};classtype:{7};",
-                                    rule.Severity, rule.SignatureCreationDate.ToString("yyyy"), rule.SignatureUpdateDate.ToString("yyyy"), rule.RuleSources.First().SourceUrl!.Replace("#", "%23"), string.Join(", ", definedAwsRuleVariables.Where(e => rule.Service!.Contains(e))), string.Join(", ", rule.Cves!.Select(c => c.CveNumber)).Replace("CVE-", ""), rule.SignatureId, rule.RuleClassTypes!.Select(rct => rct.ClassName).FirstOrDefault());
+                                    rule.Severity, rule.SignatureCreationDate.ToString("yyyy"), rule.SignatureUpdateDate.ToString("yyyy"), ruleSourceUrls[rule]!.Replace("#", "%23"), string.Join(", ", definedAwsRuleVariables.Where(e => rule.Service!.Contains(e))), string.Join(", ", rule.Cves!.Select(c => c.CveNumber)).Replace("CVE-", ""), rule.SignatureId, rule.RuleClassTypes!.Select(rct => rct.ClassName).FirstOrDefault());
                                 break;
 
                             default:
                                 dataPart = string.Format("metadata:signature_severity {0}, created_at {1}, rule-source url {2}, service {3};reference:cve,{4};reference:url,www;classtype:{5};",
-                                    rule.Severity, rule.SignatureCreationDate.ToString("yyyy"), rule.RuleSources.First().SourceUrl!.Replace("#", "%23"), string.Join(", ", definedAwsRuleVariables.Where(e => rule.Service!.Contains(e))), string.Join(", ", rule.Cves!.Select(c => c.CveNumber)).Replace("CVE-", ""), rule.RuleClassTypes!.Select(rct => rct.ClassName).FirstOrDefault());
+                                    rule.Severity, rule.SignatureCreationDate.ToString("yyyy"), ruleSourceUrls[rule]!.Replace("#", "%23"), string.Join(", ", definedAwsRuleVariables.Where(e => rule.Service!.Contains(e))), string.Join(", ", rule.Cves!.Select(c => c.CveNumber)).Replace("CVE-", ""), rule.RuleClassTypes!.Select(rct => rct.ClassName).FirstOrDefault());
                                 break;
                         }
                     }
                     else
                     {
                         dataPart = string.Format("metadata:{0}, rule-source url {1};",
-                                rule.Metadata, rule.RuleSources.First().SourceUrl!.Replace("#", "%23"));
+                                rule.Metadata, ruleSourceUrls[rule]!.Replace("#", "%23"));
                     }
 
-                    ruleSetContent.Append($"{rule.Action} {rule.Protocol} {rule.Source.Variable!} {rule.SourcePorts.Trim().Replace("_", "!")} {rule.Direction} {rule.Destination.Variable!} {rule.DestinationPorts.Trim().Replace("_", "!")} ({rule.Data}{string.Format(commonPart, rule.SignatureId, rule.SignatureRevision)}{dataPart}policies: {(int)(rule.Clusters.Count>0? AddAllClustersConfGroupsHosts():AddConfGroupsHosts())})");
+                    ruleSetContent.Append($"{rule.Action} {rule.Protocol} {rule.Source.Variable!} {rule.SourcePorts.Trim().Replace("_", "!")} {rule.Direction} {rule.Destination.Variable!} {rule.DestinationPorts.Trim().Replace("_", "!")} ({ruleData[rule]}{string.Format(commonPart, rule.SignatureId, rule.SignatureRevision)}{dataPart}policies: {(int)(rule.Clusters.Count>0? AddAllClustersConfGroupsHosts():AddConfGroupsHosts())})");
                     ruleSetContent.Append(Environment.NewLine);
 
                     _logger.LogDebug("Applied Instance Edits On Rule With SID: {SID} & SMG: {SMG}.", rule.SignatureId, rule.SignatureMessage);
