@@ -315,7 +315,7 @@ public partial class IDSRuleService : IIDSRuleService
             if (ruleRevNotUnique)
             {
                 _logger.LogDebug("rule is not the first revision of the SID. marking rule as newest revision.");
-                rule.Status = SignatureStatus.Enabled;
+                rule.Status = statusForNewRuleRev == "Enabled" ? SignatureStatus.Enabled : SignatureStatus.Review;
 
                 _logger.LogDebug("resetting attributes until this point, this will remove attributes that were parsed from the signature, later this will be corrected");
                 ruleAttributes.Clear();
@@ -345,12 +345,14 @@ public partial class IDSRuleService : IIDSRuleService
                 var oldRule = rulesWithSameSID.OrderByDescending(r => r.SignatureRev).First();
                 
                 _logger.LogDebug("found latest revision, rev: {Rev}", oldRule.SignatureRev);
+                if (statusForNewRuleRev == "KeepCurrentStatus")
+                    rule.Status = oldRule.Status;
 
                 if (!importOldRuleRev || oldRule.SignatureRev < rule.SignatureRev)
                 {
-                    _logger.LogDebug("disabling old rev, since currently imported rule revision is more than the old one and user expects only latest rule revision to be enabled thus importOldRule is not passed");
+                    _logger.LogDebug("setting old rev to statusForCurrentRuleRev, since currently imported rule revision is more than the old one and user expects only latest rule revision to be enabled thus importOldRule is not passed");
 
-                    oldRule.Status = SignatureStatus.Disabled;
+                    oldRule.Status = statusForCurrentRuleRev == "Enabled" ? SignatureStatus.Enabled : SignatureStatus.Expired;
                 }
 
                 rule.SignatureAction = oldRule.SignatureAction;
@@ -386,8 +388,8 @@ public partial class IDSRuleService : IIDSRuleService
             }
             else
             {
-                _logger.LogDebug("signature is first revision of the SID. setting status to deabled.");
-                rule.Status = SignatureStatus.Disabled;
+                _logger.LogDebug("signature is first revision of the SID. setting status to statusForNewRule.");
+                rule.Status = statusForNewRule == "Enabled" ? SignatureStatus.Enabled : SignatureStatus.Review;
             }
 
             rule.DeploymentMode = deploymentMode;
