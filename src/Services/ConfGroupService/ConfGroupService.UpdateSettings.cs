@@ -116,7 +116,7 @@ namespace BrameRix.Services.ConfGroupService
        {
        // add the attribute with new value
        ServiceResponse<ConfAttribute> ca = await _confAttributeService.CreateConfAttributeAsync(attrPair.Key, attrPair.Value,
-       attr.ConfigurationProfile.Id, confSetNew, true);
+       attr.ConfigurationProfile.Id, confSetNew, false);
        if (!ca.Success) return new ServiceResponse<bool>(false, ca.StatusCode, ca.ErrorSummary);
 
        _logger.LogDebug("added new Config attribute to the Default Config Group from the updated list with Key {Key}, Value: {Value}",
@@ -126,7 +126,7 @@ namespace BrameRix.Services.ConfGroupService
       {
        // add the attribute as is without changing value from default, since this is the default config group
        ServiceResponse<ConfAttribute> ca = await _confAttributeService.CreateConfAttributeAsync(attr.Key,
-         attr.Value, attr.ConfigurationProfile.Id, confSetNew, true);
+         attr.Value, attr.ConfigurationProfile.Id, confSetNew, false);
        if (!ca.Success) return new ServiceResponse<bool>(false, ca.StatusCode, ca.ErrorSummary);
        _logger.LogDebug("added new Config attribute to the Default Config Group from the default list with Key {Key}, Value: {Value}",
         attr.Key, attr.Value.Substring(0, Math.Min(20, attr.Value.Length)) + (attr.Value.Length > 20 ? "..." : ""));
@@ -139,7 +139,7 @@ namespace BrameRix.Services.ConfGroupService
       {
        // add the attribute with new value
        ServiceResponse<ConfAttribute> ca = await _confAttributeService.CreateConfAttributeAsync(attrPair.Key, attrPair.Value,
-        attr.ConfigurationProfile.Id, confSetNew, true);
+        attr.ConfigurationProfile.Id, confSetNew, false);
        if (!ca.Success) return new ServiceResponse<bool>(false, ca.StatusCode, ca.ErrorSummary);
        _logger.LogDebug("added new Config attribute to custom Config Group \"{Name}\" from the updated list with Key {Key}, Value: {Value}",
         confGroup.Name, attrPair.Key, attrPair.Value.Substring(0, Math.Min(20, attrPair.Value.Length)) + (attrPair.Value.Length > 20 ? "..." : ""));
