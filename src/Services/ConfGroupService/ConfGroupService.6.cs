@@ -351,6 +351,12 @@ public partial class ConfGroupService : IConfGroupService
                 return ServiceResponseHandler.HandleConflictResponse<bool>(validatedAttributes.Message!);
 
             input = validatedAttributes.Data;
+
+            // If user-inputted ConfAttributes fall out of milestone validation
+            // NOTE Only on DefaultConfSet -> Do not limit customizability for other admins / orgas
+            var milestoneUpdate = await SetRemainingV603ConfAttributes(confGroup, input);
+            if (!milestoneUpdate.Success)
+                return ServiceResponseHandler.HandleConflictResponse<bool>(milestoneUpdate.Message!);
         }
 
         var dtoUpdate = await DtoToAttributeUpdate(input);
@@ -404,15 +410,6 @@ public partial class ConfGroupService : IConfGroupService
 
             if (!newAttribute.Success)
                 return ServiceResponseHandler.HandleConflictResponse<bool>(newAttribute.Message!);
-        }
-
-        // If user-inputted ConfAttributes fall out of milestone validation
-        // NOTE Only on DefaultConfSet -> Do not limit customizability for other admins / orgas
-        if (confSet.Default == true)
-        {
-            var milestoneUpdate = await SetRemainingV603ConfAttributes(confGroup, input);
-            if (!milestoneUpdate.Success)
-                return ServiceResponseHandler.HandleConflictResponse<bool>(milestoneUpdate.Message!);
         }
 
         return new ServiceResponse<bool>(null, true, null);
@@ -494,7 +491,7 @@ public partial class ConfGroupService : IConfGroupService
             if (attributeValue is null)
                 continue;
 
-            input.Add(key, attributeValue);
+            input.TryAdd(key, attributeValue);
         }
 
         return ServiceResponseHandler.HandleResponse(true);
