@@ -459,6 +459,33 @@ public class FeedsTests(FeedsFixture fixture) : IClassFixture<FeedsFixture>
         Assert.Equal(InitialDownloadStatus.Completed, (await FeedAsync(id)).InitialDownloadStatus);
     }
 
+    // TAXII 2.1 paging, one object a page: a page with no supported indicator while the server
+    // says more does not end the download.
+    [Fact]
+    public async Task Taxii21PagingGoesOnPastAPageWithoutSupportedIndicators()
+    {
+        Server.Serve("/t21p/taxii2/", Json(new { title = "Paged TAXII 2.1", api_roots = new[] { Url("/t21p/api/") } }), "application/taxii+json;version=2.1");
+        Server.Serve("/t21p/api/collections/", Json(new { collections = new[] { new { id = "c-paged", title = "Paged", can_read = true, can_write = false } } }),
+            "application/taxii+json;version=2.1");
+        var objects = new[]
+        {
+            StixIndicator("indicator--00000000-0000-4000-8000-000000000231", "[url:value = 'http://paged.example.com/x']", "unsupported pattern"),
+            StixIndicator("indicator--00000000-0000-4000-8000-000000000232", "[ipv4-addr:value = '198.51.100.62']", "C2 address")
+        };
+        Server.Serve("/t21p/api/collections/c-paged/objects/", async context =>
+        {
+            var offset = int.TryParse(context.Request.Query["offset"], out var o) ? o : 0;
+            context.Response.ContentType = "application/taxii+json;version=2.1";
+            await context.Response.WriteAsync(Json(new { more = offset + 1 < objects.Length, objects = objects.Skip(offset).Take(1) }));
+        });
+        var id = await AddAsync(Input("Paged TAXII 2.1 feed", FeedType.TAXII, Url("/t21p")));
+
+        var pulled = await PullAsync(id);
+
+        Assert.True(pulled.Success, pulled.ErrorSummary);
+        Assert.Equal(["198.51.100.62"], (await IndicatorsFromAsync("Paged TAXII 2.1 feed")).Select(i => i.Value));
+    }
+
     // J38, TAXII 2.0: no 2.1 discovery, so {url}/taxii/ is used; objects come in a STIX 2.0 bundle
     // paged with Range/Content-Range headers.
     [Fact]

@@ -332,8 +332,7 @@ namespace BrameRix.Models.ThreatIntelFeeds.TAXII.v21
 
                 if (indicators.Count == 0)
                 {
-                    _logger.LogDebug("No indicator objects in TAXII 2.1 response, skipping. Skipped {UnsupportedIndicatorsCount} unsupported and {UnknownIndicatorsCount} unknown indicators", unsupportedIndicatorsCount, unknownIndicatorsCount);
-                    break;
+                    _logger.LogDebug("No indicator objects in TAXII 2.1 response. Skipped {UnsupportedIndicatorsCount} unsupported and {UnknownIndicatorsCount} unknown indicators", unsupportedIndicatorsCount, unknownIndicatorsCount);
                 }
 
                 _logger.LogDebug("Found {IndicatorCount} valid indicator objects in TAXII 2.1 response", indicators.Count + unsupportedIndicatorsCount + unknownIndicatorsCount);
