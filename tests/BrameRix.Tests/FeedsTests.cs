@@ -417,9 +417,9 @@ public class FeedsTests(FeedsFixture fixture) : IClassFixture<FeedsFixture>
         Assert.True(verified.Success, verified.ErrorSummary);
     }
 
-    private static object StixIndicator(string id, string pattern, string name) => new
+    private static object StixIndicator(string id, string pattern, string name, string modified = "2024-05-02T10:00:00.000Z") => new
     {
-        type = "indicator", spec_version = "2.1", id, created = "2024-05-01T10:00:00.000Z", modified = "2024-05-02T10:00:00.000Z",
+        type = "indicator", spec_version = "2.1", id, created = "2024-05-01T10:00:00.000Z", modified,
         name, pattern, pattern_type = "stix", valid_from = "2024-05-01T10:00:00Z", indicator_types = new[] { "malicious-activity" }
     };
 
@@ -484,6 +484,51 @@ public class FeedsTests(FeedsFixture fixture) : IClassFixture<FeedsFixture>
 
         Assert.True(pulled.Success, pulled.ErrorSummary);
         Assert.Equal(["198.51.100.62"], (await IndicatorsFromAsync("Paged TAXII 2.1 feed")).Select(i => i.Value));
+    }
+
+    // TAXII resume: an incremental run that resumes inside collection B skips A, so it leaves the
+    // cursor where it started, and the next run still gets what A gained in between.
+    [Fact]
+    public async Task Taxii21RunResumedPastACollectionLeavesItsNewItemsForTheNextRun()
+    {
+        Server.Serve("/t21r/taxii2/", Json(new { title = "Resumed TAXII 2.1", api_roots = new[] { Url("/t21r/api/") } }), "application/taxii+json;version=2.1");
+        Server.Serve("/t21r/api/collections/", Json(new
+        {
+            collections = new[] { new { id = "c-a", title = "A", can_read = true, can_write = false }, new { id = "c-b", title = "B", can_read = true, can_write = false } }
+        }), "application/taxii+json;version=2.1");
+        var now = DateTime.UtcNow;
+        // A gained its item a minute ago, after the run that failed in B; the server honours added_after.
+        Server.Serve("/t21r/api/collections/c-a/objects/", async context =>
+        {
+            var addedAfter = DateTime.Parse(context.Request.Query["added_after"]!, null, System.Globalization.DateTimeStyles.AdjustToUniversal);
+            context.Response.ContentType = "application/taxii+json;version=2.1";
+            await context.Response.WriteAsync(Json(new
+            {
+                more = false,
+                objects = addedAfter < now.AddMinutes(-1) ? [StixIndicator("indicator--00000000-0000-4000-8000-000000000241", "[ipv4-addr:value = '198.51.100.63']", "added to A")] : Array.Empty<object>()
+            }));
+        });
+        Server.Serve("/t21r/api/collections/c-b/objects/", Json(new
+        {
+            more = false,
+            objects = new[] { StixIndicator("indicator--00000000-0000-4000-8000-000000000242", "[ipv4-addr:value = '198.51.100.64']", "in B", now.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")) }
+        }), "application/taxii+json;version=2.1");
+        var id = await AddAsync(Input("Resumed TAXII 2.1 feed", FeedType.TAXII, Url("/t21r")));
+        var lastRun = now.AddDays(-1);
+        await UpdateFeedAsync(id, f =>
+        {
+            f.InitialDownloadStatus = InitialDownloadStatus.Completed;
+            f.LastSuccessfulUpdate = lastRun;
+            f.LastDownloadedItemTimestamp = new DateTimeOffset(lastRun).ToUnixTimeSeconds();
+            f.CurrentCollectionPath = Url("/t21r/api/") + "collections/c-b";
+            f.CurrentPage = 1;
+        });
+
+        Assert.True((await PullAsync(id)).Success);
+        Assert.Empty(Server.RequestsTo("/t21r/api/collections/c-a/objects/"));
+        Assert.True((await PullAsync(id)).Success);
+
+        Assert.Equal(["198.51.100.63", "198.51.100.64"], (await IndicatorsFromAsync("Resumed TAXII 2.1 feed")).Select(i => i.Value));
     }
 
     // J38, TAXII 2.0: no 2.1 discovery, so {url}/taxii/ is used; objects come in a STIX 2.0 bundle

@@ -1185,6 +1185,8 @@ public class FeedService : IFeedService
             DateTime? successfullyCompletedCheck = null;
             DateTime? lastSuccessfulCompletedUpdate = null;
             long? lastIndicatorUpdatedAtTimestamp = null;
+            // Set when a resumed run skips collections, which this run then does not walk.
+            var skippedCollections = false;
 
             // process each collection independently for downloading only
             foreach (var collection in collections)
@@ -1193,6 +1195,7 @@ public class FeedService : IFeedService
                 if (!string.IsNullOrWhiteSpace(feed.CurrentCollectionPath) && collection.CollectionPath != feed.CurrentCollectionPath)
                 {
                     _logger.LogDebug("Skipping collection {Title} ({Id}) - not the resume point", collection.Title, collection.Id);
+                    skippedCollections = true;
                     continue;
                 }
 
@@ -1388,6 +1391,10 @@ public class FeedService : IFeedService
             feed.CurrentPage = null;
             _dbcontext.Entry(feed).Property(f => f.CurrentCollectionPath).IsModified = true;
             _dbcontext.Entry(feed).Property(f => f.CurrentPage).IsModified = true;
+
+            // A run that skipped collections keeps the cursor where it started, so the next run
+            // walks the skipped ones again and gets what they gained since the failed run.
+            if (skippedCollections) lastIndicatorUpdatedAtTimestamp = downloadFromTimestamp;
 
             // Store the last downloaded item timestamp for incremental downloads
             if (lastIndicatorUpdatedAtTimestamp.HasValue)

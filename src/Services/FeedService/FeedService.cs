@@ -1606,6 +1606,8 @@ public class FeedService : IFeedService
             DateTime? lastSuccessfulDownload = null;
             DateTime? lastSuccessfulImport = null;
             long? lastEntryTimestamp = null;
+            // Set when a resumed run skips collections, which this run then does not walk.
+            var skippedCollections = false;
 
             // Process each collection
             foreach (var collection in collections)
@@ -1619,6 +1621,7 @@ public class FeedService : IFeedService
                     // finishes, so C is then processed from page 1.
                     _logger.LogDebug("Skipping collection {Title} ({Id}) - not the resume point",
                         collection.Title, collection.Id);
+                    skippedCollections = true;
                     continue;
                 }
 
@@ -1872,6 +1875,10 @@ public class FeedService : IFeedService
             feed.CurrentPage = null;
             _dbcontext.Entry(feed).Property(f => f.CurrentCollectionPath).IsModified = true;
             _dbcontext.Entry(feed).Property(f => f.CurrentPage).IsModified = true;
+
+            // A run that skipped collections keeps the cursor where it started, so the next run
+            // walks the skipped ones again and gets what they gained since the failed run.
+            if (skippedCollections) lastEntryTimestamp = downloadFromTimestamp;
 
             // Update the download cursor: store the last entry timestamp seen
             // during this pass.
