@@ -3,8 +3,9 @@
  * scores when the score is 0, and returns it to the host that owns the given API key. The host and
  * its instance are checked first, and then the app settings. If alerting is off, or no indicator
  * matches, a short inline payload is returned instead. Otherwise a shared cached file is reused
- * when it is newer than the latest matching indicator change, or it is rebuilt under a generation
- * lease. Every successful path stamps the instance's last indicators fetch.
+ * when it is newer than the latest matching indicator change and holds as many indicators as
+ * match, or it is rebuilt under a generation lease. Every successful path stamps the instance's
+ * last indicators fetch.
  */
 using System.Net.NetworkInformation;
 using System.Text;
@@ -65,8 +66,8 @@ public partial class HostService : IHostService
             }
 
             // Uses the same three filters as the count and the chunk query, so freshness is judged
-            // on exactly the rows the file would contain. A null result makes any cached entry
-            // count as fresh.
+            // on exactly the rows the file would contain. A null result leaves only the count to
+            // compare.
             DateTime? lastSelectedIndicatorUpdatedAt = await _dbcontext.Indicators.AsNoTracking().Where(i => i.Status == IndicatorStatus.Enabled).Where(i => (int)i.Type == (int)type).Where(i => score == 0 || i.Score == score).MaxAsync(i => (DateTime?)i.UpdatedAt);
             _logger.LogDebug("the last update of a {Type} indicator this file selects was at {UpdatedAt}", type, lastSelectedIndicatorUpdatedAt);
 
@@ -91,8 +92,8 @@ public partial class HostService : IHostService
             _logger.LogDebug("cache entry name is: {Name}", cacheKey);
 
             // A fast path without the lease. An entry passes only if it was generated at or after
-            // the newest matching indicator update.
-            if (_generatedFileCache.TryOpenFresh(cacheKey, entry => lastSelectedIndicatorUpdatedAt is null || entry.CreatedAt >= lastSelectedIndicatorUpdatedAt, out var entryStream, out var cachedEntry))
+            // the newest matching indicator update and was built from as many indicators.
+            if (_generatedFileCache.TryOpenFresh(cacheKey, entry => (lastSelectedIndicatorUpdatedAt is null || entry.CreatedAt >= lastSelectedIndicatorUpdatedAt) && entry.CachedItemsCount == enabledIndicatorsCount, out var entryStream, out var cachedEntry))
             {
                 _logger.LogDebug("returning cached entry since it passed all checks.");
 
@@ -110,7 +111,7 @@ public partial class HostService : IHostService
 
             // Checked again under the lease because another request may have finished the same
             // file while this one waited. Without this check the file would be built twice.
-            if (_generatedFileCache.TryOpenFresh(cacheKey, entry => lastSelectedIndicatorUpdatedAt is null || entry.CreatedAt >= lastSelectedIndicatorUpdatedAt, out var freshStream, out cachedEntry))
+            if (_generatedFileCache.TryOpenFresh(cacheKey, entry => (lastSelectedIndicatorUpdatedAt is null || entry.CreatedAt >= lastSelectedIndicatorUpdatedAt) && entry.CachedItemsCount == enabledIndicatorsCount, out var freshStream, out cachedEntry))
             {
                 _logger.LogDebug("the indicators file for cache entry: {Name} was generated while waiting for the lease, returning it.", cacheKey);
 

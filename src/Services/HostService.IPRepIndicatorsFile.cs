@@ -3,10 +3,10 @@
  * host, the named instance and the alerting setting. It selects enabled IP and IP_PORT indicators,
  * filtered by score. It sends the result through a generated-file cache keyed by score, cluster
  * and conf group, and reuses an entry while its version is at least the newest UpdatedAt among the
- * selected indicators. On a miss, a generation lease serializes builders and the cache is checked
- * again. The file is then streamed into the cache in Id-ordered chunks and read back. Every
- * successful return stamps the instance's last indicators update, and any exception becomes a
- * BackendError response.
+ * selected indicators and its count is theirs. On a miss, a generation lease serializes builders
+ * and the cache is checked again. The file is then streamed into the cache in Id-ordered chunks
+ * and read back. Every successful return stamps the instance's last indicators update, and any
+ * exception becomes a BackendError response.
  */
 using System;
 using System.Collections.Generic;
@@ -88,7 +88,8 @@ namespace BrameRix.Services
                     .Where(i => i.Status == IndicatorStatus.Enabled)
                     .Where(i => i.Type == IndicatorType.IP || i.Type == IndicatorType.IP_PORT);
                 // The newest UpdatedAt among the selected indicators sets the freshness bar: a
-                // cache entry is reused only when its CreatedAt is at least this value.
+                // cache entry is reused only when its CreatedAt is at least this value and its
+                // count equals the count below.
                 var lastSelectedIndicatorUpdatedAt = await query
                     .Where(i => score == 0 || i.Score == score)
                     .MaxAsync(i => (DateTime?)i.UpdatedAt);
@@ -127,7 +128,7 @@ namespace BrameRix.Services
                 // use a fresh cache entry when possible
                 if (_generatedFileCache.TryOpenFresh(
                         cacheEntryName,
-                        isFresh: entry => entry.CreatedAt >= lastSelectedIndicatorUpdatedAt,
+                        isFresh: entry => entry.CreatedAt >= lastSelectedIndicatorUpdatedAt && entry.CachedItemsCount == enabledIpIndicatorsCount,
                         entry: out var cached,
                         contentStream: out var cachedReadStream))
                 {
@@ -149,7 +150,7 @@ namespace BrameRix.Services
                     // another thread may have populated the cache while we were waiting for the lease.
                     if (_generatedFileCache.TryOpenFresh(
                             cacheEntryName,
-                            isFresh: entry => entry.CreatedAt >= lastSelectedIndicatorUpdatedAt,
+                            isFresh: entry => entry.CreatedAt >= lastSelectedIndicatorUpdatedAt && entry.CachedItemsCount == enabledIpIndicatorsCount,
                             entry: out var refreshed,
                             contentStream: out var refreshedReadStream))
                     {

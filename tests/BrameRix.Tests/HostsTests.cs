@@ -422,6 +422,23 @@ public class HostsTests(HostsFixture fixture) : IClassFixture<HostsFixture>, IAs
         Assert.Equal("#BrameRix Auto-generated IP Reputation Indicators with score: 9", ips9!.Trim());
     }
 
+    [Fact]
+    public async Task IndicatorDeletedAfterAPullIsGoneFromTheNextPull()
+    {
+        var host = await DeployedHostAsync("deleted");
+        var indicators = NewScope().GetRequiredService<IIndicatorService>();
+        Assert.True((await indicators.CreateIndicatorsAsync(
+            [new(new Indicator { Value = "203.0.113.50", Type = IndicatorType.IP }, []), new(new Indicator { Value = "gone.example", Type = IndicatorType.FQDN }, [])],
+            IndicatorStatus.Enabled, 5, 30, "feed-a")).Success);
+        Assert.Contains("203.0.113.50,", (await TextOf(await Hosts.GetHostSuricataIPrepIndicatorsFileAsync(Pull(host)))).Text);
+        Assert.Contains(Base64("gone.example"), (await TextOf(await Hosts.GetHostSuricataDatasetsFQDNsIndicatorsFileAsync(Pull(host)))).Text);
+
+        Assert.True((await indicators.DeleteIndicatorsAsync(new List<string> { "203.0.113.50", "gone.example" })).Success);
+
+        Assert.DoesNotContain("203.0.113.50,", (await TextOf(await Hosts.GetHostSuricataIPrepIndicatorsFileAsync(Pull(host)))).Text);
+        Assert.DoesNotContain(Base64("gone.example"), (await TextOf(await Hosts.GetHostSuricataDatasetsFQDNsIndicatorsFileAsync(Pull(host)))).Text);
+    }
+
     /// <summary>The lines of a generated file, without its comment lines.</summary>
     private static List<string> Lines(string? file) =>
         file!.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Where(l => !l.StartsWith('#')).ToList();
