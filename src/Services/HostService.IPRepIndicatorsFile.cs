@@ -33,7 +33,7 @@ namespace BrameRix.Services
         /// opened on the cached file. A score of 0 keeps indicators of every score, and any other
         /// value keeps only indicators whose Score equals it exactly.
         /// </summary>
-        public async Task<ServiceResponse<GeneratedPayload>> GetHostSuricataIPrepIndicatorsFileAsync(HostRulesInputDto input, long score = -1)
+        public async Task<ServiceResponse<GeneratedPayload>> GetHostSuricataIPrepIndicatorsFileAsync(HostRulesInputDto input, long score = 0)
         {
             try
             {

@@ -420,6 +420,11 @@ public class HostsTests(HostsFixture fixture) : IClassFixture<HostsFixture>, IAs
         var (status, ips9) = await TextOf(await Hosts.GetHostSuricataIPrepIndicatorsFileAsync(Pull(host), 9));
         Assert.Equal(200, status);
         Assert.Equal("#BrameRix Auto-generated IP Reputation Indicators with score: 9", ips9!.Trim());
+        // The service itself, called without a score, keeps every score as its header says.
+        var unscored = await ActivatorUtilities.CreateInstance<HostService>(NewScope()).GetHostSuricataIPrepIndicatorsFileAsync(Pull(host));
+        var ipsAll = await unscored.Data!.ReadAsStringAsync();
+        Assert.StartsWith("#BrameRix Auto-generated IP Reputation Indicators with score: All Scores", ipsAll);
+        Assert.Equal(3, Lines(ipsAll).Count);
     }
 
     [Fact]
