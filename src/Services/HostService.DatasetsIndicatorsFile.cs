@@ -91,9 +91,13 @@ public partial class HostService : IHostService
             string cacheKey = $"cachedDatasetsIndicators_{type}_score{score}_cluster{host?.ConfGroup.Cluster.Id}_confgroup{host?.ConfGroup.Id}";
             _logger.LogDebug("cache entry name is: {Name}", cacheKey);
 
-            // A fast path without the lease. An entry passes only if it was generated at or after
-            // the newest matching indicator update and was built from as many indicators.
-            if (_generatedFileCache.TryOpenFresh(cacheKey, entry => (lastSelectedIndicatorUpdatedAt is null || entry.CreatedAt >= lastSelectedIndicatorUpdatedAt) && entry.CachedItemsCount == enabledIndicatorsCount, out var entryStream, out var cachedEntry))
+            // An entry passes only if it was generated at or after the newest matching indicator
+            // update and was built from as many indicators.
+            bool IsFresh(GeneratedFileCacheEntry entry) =>
+                (lastSelectedIndicatorUpdatedAt is null || entry.CreatedAt >= lastSelectedIndicatorUpdatedAt) && entry.CachedItemsCount == enabledIndicatorsCount;
+
+            // A fast path without the lease.
+            if (_generatedFileCache.TryOpenFresh(cacheKey, IsFresh, out var entryStream, out var cachedEntry))
             {
                 _logger.LogDebug("returning cached entry since it passed all checks.");
 
@@ -111,7 +115,7 @@ public partial class HostService : IHostService
 
             // Checked again under the lease because another request may have finished the same
             // file while this one waited. Without this check the file would be built twice.
-            if (_generatedFileCache.TryOpenFresh(cacheKey, entry => (lastSelectedIndicatorUpdatedAt is null || entry.CreatedAt >= lastSelectedIndicatorUpdatedAt) && entry.CachedItemsCount == enabledIndicatorsCount, out var freshStream, out cachedEntry))
+            if (_generatedFileCache.TryOpenFresh(cacheKey, IsFresh, out var freshStream, out cachedEntry))
             {
                 _logger.LogDebug("the indicators file for cache entry: {Name} was generated while waiting for the lease, returning it.", cacheKey);
 

@@ -125,10 +125,13 @@ namespace BrameRix.Services
                 string cacheEntryName = $"cachedIPRepIndicators_score{score}_cluster{host?.ConfGroup.Cluster.Id}_confgroup{host?.ConfGroup.Id}";
                 _logger.LogDebug("cache entry name is: {Name}", cacheEntryName);
 
+                bool IsFresh(GeneratedFileCacheEntry entry) =>
+                    entry.CreatedAt >= lastSelectedIndicatorUpdatedAt && entry.CachedItemsCount == enabledIpIndicatorsCount;
+
                 // use a fresh cache entry when possible
                 if (_generatedFileCache.TryOpenFresh(
                         cacheEntryName,
-                        isFresh: entry => entry.CreatedAt >= lastSelectedIndicatorUpdatedAt && entry.CachedItemsCount == enabledIpIndicatorsCount,
+                        isFresh: IsFresh,
                         entry: out var cached,
                         contentStream: out var cachedReadStream))
                 {
@@ -150,7 +153,7 @@ namespace BrameRix.Services
                     // another thread may have populated the cache while we were waiting for the lease.
                     if (_generatedFileCache.TryOpenFresh(
                             cacheEntryName,
-                            isFresh: entry => entry.CreatedAt >= lastSelectedIndicatorUpdatedAt && entry.CachedItemsCount == enabledIpIndicatorsCount,
+                            isFresh: IsFresh,
                             entry: out var refreshed,
                             contentStream: out var refreshedReadStream))
                     {
