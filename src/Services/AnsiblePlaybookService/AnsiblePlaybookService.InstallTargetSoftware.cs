@@ -23,31 +23,6 @@ namespace BrameRix.Services.AnsiblePlaybookService;
 
 public partial class AnsiblePlaybookService : IAnsiblePlaybookService {
 
-    /// <summary>
-    /// Null, empty and whitespace-only input is returned as is. Otherwise each single quote becomes
-    /// \', each backslash becomes \\, and each double quote becomes three backslashes followed by a
-    /// quote, so O'a"b comes out as O\'a\\\"b.
-    /// </summary>
-    private static string EscapeString(string input) {
-        if (string.IsNullOrWhiteSpace(input))
-            return input;
-
-        string escaped = "";
-        foreach (char c in input) {
-            if (c == '\'') {  // Escape single quotes
-                escaped += "\\'";
-            } else if (c == '"') {  // Escape double quotes
-                escaped += "\\\\\\\"";
-            } else if (c == '\\') {  // Escape single backslashes
-                escaped += "\\\\";
-            } else {
-                escaped += c;
-            }
-        }
-
-        return escaped;
-    }
-
     // Builds the error for a failed host. When none of its failed tasks reported an
     // error message, the last failed task with a name is reported instead.
     internal static (StructuredErrorDetail, string) BuildFailedHostError(string hostKey,
