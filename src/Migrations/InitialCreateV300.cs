@@ -6,8 +6,6 @@ using BrameRix.Data;
 
 namespace BrameRix.Migrations
 {
-    [DbContext(typeof(BrameRixContext))]
-    [Migration("20251215183448_InitialCreateV3.0.0")]
     /// <inheritdoc />
     public partial class InitialCreateV300 : Migration
     {
